@@ -1,0 +1,34 @@
+namespace audit.fiscal.io
+{
+    public class clsDocFileFactory
+    {
+        /// <summary>
+        /// Anything other than EfdIcmsIpi returns null.
+        /// </summary>
+        public intDocFile funcGetClass(enDocType pFileType)
+        {
+            if (pFileType.Equals(enDocType.EfdIcmsIpi))
+                return new clsEfdIcmsIpiSrv();
+
+            if (pFileType.Equals(enDocType.EfdIcmsIpi))
+                return new clsEfdPisCofinsSrv();
+
+            return null;
+        }
+
+        /// <summary>
+        /// Case-sensitive match on the type name; any other text returns null.
+        /// </summary>
+        public intDocFile funcGetClass(string pDocType)
+        {
+            if (pDocType.Equals("SPED-ICMS-IPI"))
+                return new clsEfdIcmsIpiSrv();
+
+            if (pDocType.Equals("SPED-PIS-COFINS"))
+                return new clsEfdPisCofinsSrv();
+
+            return null;
+        }
+
+    }
+}

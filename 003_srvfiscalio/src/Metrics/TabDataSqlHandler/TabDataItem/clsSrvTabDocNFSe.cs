@@ -1,0 +1,244 @@
+using System;
+
+namespace srv.fiscal.io.Metrics.TabDataSqlHandler.TabDataItem
+{
+    public class clsSrvTabDocNFSe : clsSrvAbsTabData, intSqlHandler
+    {
+
+        public clsSrvTabDocNFSe()
+        {
+            // An empty feature identifier is kept, so this handler carries no extra
+            // feature-specific filter on top of the shared document filters.
+            _FeatExtIdent = string.Empty;
+        }
+
+        /// <summary>
+        /// Always empty: this handler adds no condition to total queries, so callers must accept an
+        /// empty string here.
+        /// </summary>
+        public async override System.Threading.Tasks.Task<string> funcGetSqlConditionTotalAsync(clsAbsDataFilter pclsDataFilter)
+        {
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Builds the WHERE body for the list query by concatenating each shared filter in turn;
+        /// every fragment is expected to end with " AND " or be empty.
+        /// </summary>
+        public async override System.Threading.Tasks.Task<string> funcGetSqlConditionListAsync(clsAbsDataFilter pclsDataFilter)
+        {
+            // Starts empty so that, when no filter applies, the result stays empty after trimming.
+            string _Result = string.Empty;
+            _Result += await clsSqlFilter.funcGetDocFilterByFilialSqlAsync(pclsDataFilter);
+            _Result += await clsSqlFilter.funcGetDocFilterByInscEstSqlAsync(pclsDataFilter);
+            _Result += await clsSqlFilter.funcGetDocFilterByDocKeySqlAsync(pclsDataFilter);
+            _Result += await clsSqlFilter.funcGetDocFilterBySearchTermSqlAsync(pclsDataFilter);
+            // Some filters are synchronous and others are awaited; the order of concatenation only
+            // affects the text, because every fragment is joined with AND.
+            _Result += clsSqlFilter.funcGetDocFilterByDtAutSql(pclsDataFilter);
+            _Result += await clsSqlFilter.funcGetDocFilterByNFSeOnlySqlAsync(pclsDataFilter);
+            _Result += clsSqlFilter.funcGetDocFilterByOwnerInOutSql(pclsDataFilter);
+
+            _Result += await clsSqlFilter.funcGetDocFilterByEmitterSqlAsync(pclsDataFilter);
+
+            _Result += clsSqlFilter.funcGetDocFilterByTagSql(pclsDataFilter);
+            _Result += clsSqlFilter.funcGetDocFilterByAprCanSql(pclsDataFilter);
+            _Result += clsSqlFilter.funcGetDocFilterByHasXmlSql(pclsDataFilter);
+            _Result += clsSqlFilter.funcGetDocFilterByXmlStaSql(pclsDataFilter);
+            _Result += clsSqlFilter.funcGetDocFilterByHasLancFiscSql(pclsDataFilter);
+            _Result += clsSqlFilter.funcGetDocsByManifestSql(pclsDataFilter);
+            _Result += await clsSqlFilter.funcGetDocsByLogisticSqlAsync(pclsDataFilter);
+
+            // Strips the trailing " AND " left by the last non-empty fragment. Example: "a=1 AND
+            // b=2 AND " becomes "a=1 AND b=2".
+            _Result = util.fiscal.io.clsFunction.funcClearEnd(_Result, " AND ");
+
+            return _Result;
+        }
+
+        /// <summary>
+        /// No resume query exists for this document type; an empty string is returned for any
+        /// feature type.
+        /// </summary>
+        public override string funcGetSqlStrResume(string pFeatType)
+        {
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Produces the full list query: document header columns joined to their line items, then
+        /// the shared filter conditions and grouping.
+        /// </summary>
+        public async System.Threading.Tasks.Task<string> funcGetSqlStrSelectAsync(clsAbsDataFilter pclsDataFilter)
+        {
+
+            // Conditions are built first because they are appended straight after WHERE below.
+            string _Conditions = await funcGetSqlConditionListAsync(pclsDataFilter); 
+
+            string _Sql = string.Empty;
+
+            // Several docitem columns share names with document columns and are aliased with an
+            // "Item" prefix so that the header and item values stay distinct in the result set;
+            // keep these aliases if the reader maps by column name.
+            _Sql = @"select document.filial,document.chave,document.emitid,document.emitnome,
+            document.tomaid,document.tomanome,document.dtemi,document.hremi,
+            document.tpdoc,document.num,document.serie,document.cuf,
+            document.ano,document.mes,document.model,document.dvenc,
+            document.valor,document.dtaut,document.hraut,document.protc,
+            document.cstat,document.xmotivo,document.canceled,document.hasevent,
+            document.hasxml,document.fisioapi,document.hascancelevent,document.tag,
+            document.baseicms,document.taxaicms,document.valoricms,document.valorcarga,
+            document.baseicmsoutrauf,document.taxaicmsoutrauf,document.valoricmsoutrauf,document.cdcsticms,
+            document.vlricmsdeson,document.vlrbcst,document.vlrtotst,document.vlrtotprod,
+            document.vlrtotfrete,document.vlrtotseg,document.vlrtotdesc,document.vlrtotii,
+            document.vlrtotipi,document.vlrtotipidevol,document.vlrtotpis,document.vlrtotcofins,
+            document.vlrtotoutro,document.vlrtottrib,document.vlrtotfcp,document.vlrtotfcpufdest,
+            document.vlrtotfcpst,document.vlrtotfcpstret,document.vlrtoticmsufdest,document.vlrtoticmsufremet,
+            document.natoper,document.emitida,document.idtoken,document.hashqrcode,
+            document.finnfe,document.tpserv,document.modal,document.cmunini,
+            document.xmunini,document.ufini,document.cmunfim,document.xmunfim,
+            document.uffim,document.hasdoca1,document.modfrete,document.destinid,
+            document.retiraid,document.entregid,document.remeteid,document.remetenome,
+            document.remeteie,document.remetecmun,document.remetexmun,document.remeteuf,
+            document.cmunenv,document.xmunenv,document.ufenv,document.expediid,
+            document.expedinome,document.expediie,document.expedicmun,document.expedixmun,
+            document.expediuf,document.transpid,document.transpnome,document.transpie,
+            document.transpcmun,document.transpxmun,document.transpuf,document.recebeid,
+            document.recebenome,document.recebeie,document.recebecmun,document.recebexmun,
+            document.recebeuf,document.cfoplist,document.ncmlist,document.nsugov,
+            document.xmlerror,document.destinnome,document.destinie,document.destincmun,
+            document.destinxmun,document.destinuf,document.tomaie,document.tomacmun,
+            document.tomaxmun,document.tomauf,document.synced,document.dtexptdfe,
+            document.dtexptxml,document.dtexptpdf,document.dtexptconemb,
+            document.dtexptnotfis,document.emitie,document.emitcmun,document.emitxmun,
+            document.emituf,document.digval,document.procemi,document.codisuf,
+            document.dtregfisc,document.usregfisc,document.dtentfisc,document.dcnumfisc,
+            document.dateproc,document.procsyst,document.dfesource,document.dfedtload,
+            document.dfehrload,document.dfedtstat,document.dfehrstat,document.xmlsource,
+            document.xmldtload,document.xmlhrload,document.batchnum,document.hascteevent,
+            document.cteevtdata,document.cteevthora,document.hasmdfeevent,document.mdfeevtdata,
+            document.mdfeevthora,document.hassufvistevent,document.sufvistevtdata,document.sufvistevthora,
+            document.hassufinteevent,document.sufinteevtdata,document.sufinteevthora,document.manifcode,
+            document.manifdata,document.manifhora,document.trnplaca,document.trnuf,
+            document.trnrntc,document.volquant,document.volespec,document.volmarca,
+            document.volnumer,document.volpesol,document.volpesob,document.compranemp,
+            document.docnote,document.compraxped,document.compraxcont,document.fretepesotransp,
+            document.freteunidadepeso,document.fretevalor,document.fretevlrpesovol,document.fretevlrpedagio,
+            document.fretevlrdespacho,document.fretevlrseccat,document.fretevlritr,document.fretevlrademe,
+            document.fretevlroutras,document.indsimplesnac,document.propred,document.indpres,
+            document.indpag,document.tpag,document.indintermed,document.destincep,
+            document.destinbairro,document.tagdthr,document.taguser,document.docnotedthr,
+            document.docnoteuser,document.version,document.prestid,document.prestnome,
+            document.prestie,document.prestcmun,document.prestxmun,document.prestuf,
+            document.interid,document.internome,document.interie,document.intercmun,
+            document.interxmun,document.interuf,document.fretevoltransp,document.tpamb,
+            document.tpemit,document.cmotsub,document.xmotsub,document.prestim,
+            document.regaptribsn,document.regesptrib,document.tomaim,document.interim,
+            document.clocprest,document.cmunnfsemun,document.cverifnfsemun,document.tpsusp,
+            document.nprocesso,document.tpimunidade,document.totalret,document.emitim,
+            document.nnfsemun,document.ndpsserv,document.dtcompet,document.clocemi,
+            document.xlocemi,document.xlocprest,document.ctribmun,document.xtribmun,
+            document.destinindie,document.vpag,document.comexaverbstat,document.entregnome,
+            document.entregie,document.entregcmun,document.entregxmun,document.entreguf,
+            document.retiranome,document.retiraie,document.retiracmun,document.retiraxmun,
+            document.retirauf,document.fretepesobruto,document.fretepesoliquido,document.fretepesobrtun,
+            document.fretepesoliqun,document.fretequantidade,document.fretequantidadeun,document.stepid,
+            document.stepdthr,document.stepuser,document.valorrec,document.emitxbairro,
+            document.dtpreventrega,document.cmunfatogericms,document.cmunfatogeribscbs,document.tpnfdebito,
+            document.tpnfcredito,document.indfinal,document.tpentegov,document.redutortaxacompragov,
+            document.tpopergov,document.refnfe,document.isvalortotal,document.ibscbsbase,
+            document.ibsufvalordif,document.ibsufvalordevtrib,document.ibsufvalortotal,document.ibsmunvalordif,
+            document.ibsmunvalordevtrib,document.cbsvalordif,document.cbsvalordevtrib,document.CBSValorTotal,
+            document.cbsvalorcredpres,document.cbsvalorcredprescondsus,document.ibsmonovalor,document.cbsmonovalor,
+            document.ibsmonovalorret,document.cbsmonovalorret,document.ibsvalorestcred,document.cbsvalorestcred,
+            document.ibscbsisnfvtot,document.ibsvalortotal,document.ibsvalorcredpres,document.ibsvalorcredprescondsus,
+            document.cindop,document.refnfse,document.inddest,document.ibscbsdestcnpj,
+            document.ibscbsdestnif,document.ibscbsdestcodnaonif,document.ibscbsdestnome,document.ibscbsinscimobfisc,
+            document.ibscbscodcib,document.tprefnfe,document.tpdescrefnfe,document.ibscbsdocfiscalcodmun,
+            document.ibscbsdocfiscalnumfiscal,document.ibscbsdocfiscaldescdoc,document.ibscbsdocoutronumero,
+            document.ibscbsdocoutrodescricao,document.ibscbsforneccnpj,document.ibscbsfornecnif,document.ibscbsforneccodnaonif,
+            document.ibscbsfornecnome,document.ibscbsfornecdtemit,document.ibscbsfornecdtcompet,document.ibsmuntotvalor,
+            document.ibsmonovalorsujeitoreten,document.cbsmonovalorsujeitoreten,document.tpreerepres,document.desctpreerepres,
+            document.valorreerepres,docitem.chave,docitem.nitem,docitem.cprod,
+            docitem.cean,docitem.xprod,docitem.ncm,docitem.nve,
+            docitem.extipi,docitem.cest,docitem.cfop,docitem.ucom,
+            docitem.qcom,docitem.vuncom,docitem.vprod,docitem.ceantrib,
+            docitem.utrib,docitem.qtrib,docitem.vuntrib,docitem.vfrete,
+            docitem.vseg,docitem.vdesc,docitem.voutro,docitem.indtot,
+            docitem.nfci,docitem.xped,docitem.nitemped,docitem.infadprod,
+            docitem.vtottrib,docitem.icmsbase,docitem.icmstaxa,docitem.icmsvalor,
+            docitem.icmscdcst,docitem.icmsmodbc,docitem.icmsorig,docitem.icmscsosn,
+            docitem.icmsdeson,docitem.icmsmotdes,docitem.icmsfcpbase,docitem.icmsfcptaxa,
+            docitem.icmsfcpvalor,docitem.icmsstmod,docitem.icmsstmva,docitem.icmsstredbase,
+            docitem.icmsstbase,docitem.icmssttaxa,docitem.icmsstvalor,docitem.icmsstfcpbase,
+            docitem.icmsstfcptaxa,docitem.icmsstfcpvalor,docitem.icmscredsntaxa,docitem.icmscredsnvalor,
+            docitem.icmsufdestbase,docitem.icmsufdesttaxa,docitem.icmsufintrtaxa,docitem.icmsufdestvalor,
+            docitem.icmsufremevalor,docitem.icmsufdestfcpbase,docitem.icmsufdestfcptaxa,docitem.icmsufdestfcpvalor,
+            docitem.ipicenq,docitem.ipicdcst,docitem.ipibase,docitem.ipitaxa,
+            docitem.ipivalor,docitem.ipidevol,docitem.iibase,docitem.iivalor,
+            docitem.iidespadu,docitem.iiiof,docitem.piscdcst,docitem.pisbase,
+            docitem.pistaxa,docitem.pisvalor,docitem.cofinscdcst,docitem.cofinsbase,
+            docitem.cofinstaxa,docitem.cofinsvalor,docitem.issqncdsrv,docitem.issqnbase,
+            docitem.issqntaxa,docitem.issqnvalor,docitem.veicprodtpop,docitem.veicprodchassi,
+            docitem.veicprodccor,docitem.veicprodxcor,docitem.veicprodpot,docitem.veicprodcilin,
+            docitem.veicprodpesol,docitem.veicprodpesob,docitem.veicprodnserie,docitem.veicprodtpcomb,
+            docitem.veicprodnmotor,docitem.veicprodcmt,docitem.veicproddist,docitem.veicprodanomod,
+            docitem.veicprodanofab,docitem.veicprodtppint,docitem.veicprodtpveic,docitem.veicprodespveic,
+            docitem.veicprodvin,docitem.veicprodcondveic,docitem.veicprodcmod,docitem.veicprodccordenatran,
+            docitem.veicprodlota,docitem.veicprodtprest,docitem.icmsredbc,docitem.issqntribut,
+            docitem.issqntpret,docitem.piscoftpret,docitem.piscofvretcp,docitem.piscofvretirrf,
+            docitem.piscofvretcsll,docitem.icmsstretbase,docitem.icmsstretvalor,docitem.icmsstrettaxa,
+            docitem.icmsstsubvalor,docitem.icmsvalordif,docitem.icmstaxadif,docitem.icmsvaloroper,
+            docitem.icmsmonoretbaseqtd,docitem.icmsadremrettaxa,docitem.icmsmonoretvalor,docitem.cprodanp,
+            docitem.comexqtdaverb,docitem.icmsaliqadrem,docitem.cbenef,docitem.ccredpresumido,
+            docitem.pcredpresumido,docitem.vcredpresumido,docitem.ibstipocredpreszfm,docitem.indbemmovelusado,
+            docitem.iscdcst,docitem.isclasstrib,docitem.isbase,docitem.istaxa,
+            docitem.istaxaespec,docitem.isutrib,docitem.isqtrib,docitem.isvalor,
+            docitem.ibscbscdcst,docitem.ibscbsclasstrib as ItemIBSCBSClassTrib,docitem.ibscbsinddoacao,docitem.ibscbsbase as ItemIBSCBSBase,
+            docitem.ibsuftaxa,docitem.ibscbstaxadif,docitem.ibscbsvalordif,docitem.ibscbsdevtribvalordev,
+            docitem.ibsuftaxared,docitem.ibsuftaxaefet,docitem.ibsufvalor,docitem.ibsmuntaxa,
+            docitem.ibsmuntaxadif,docitem.ibsmunvalordif as ItemIBSMunValorDif,docitem.ibsmunvalordevtrib,docitem.ibsmuntaxared,
+            docitem.ibsmuntaxaefet,docitem.ibsvalor as ItemIBSValor,docitem.cbstaxa,
+            docitem.cbstaxadif,docitem.cbsvalordif,docitem.cbsvalordevtrib,docitem.cbstaxared,
+            docitem.cbstaxaefet,docitem.cbsvalor,docitem.ibscbstribregcdcst as ItemIBSCBSTribRegCdCst,docitem.ibscbstribregclasstrib as ItemIBSCBSTribRegClassTrib,
+            docitem.ibstribregtaxauf,docitem.ibstribregvaloruf as ItemIBSTribRegValorUF,docitem.ibstribregtaxamun,docitem.ibstribregvalormun as ItemIBSTribRegValorMun,
+            docitem.cbstribregtaxa,docitem.cbstribregvalor as ItemCBSTribRegValor,docitem.ibstaxacompuf,docitem.ibsvalorcompuf as ItemIBSValorCompUf,
+            docitem.ibstaxacompmun,docitem.ibsvalorcompmun as ItemIBSValorCompMun,docitem.cbstaxacompragov,docitem.cbsvalorcompragov as ItemCBSValorCompraGov,
+            docitem.bcmonoquant,docitem.ibstaxaadrem,docitem.cbstaxaadrem,docitem.ibsmonovalor,
+            docitem.cbsmonovalor,docitem.bcmonoretenquant,docitem.ibstaxaadremreten,docitem.cbstaxaadremreten,
+            docitem.bcmonoretquant,docitem.ibstaxaadremret,docitem.ibsvalormonoret,docitem.cbstaxaadremret,
+            docitem.cbsvalormonoret,docitem.ibstaxadif,docitem.ibsmonovalordif,docitem.cbsmonotaxadif,
+            docitem.cbsmonovalordif,docitem.ibsmonovalortotalitem,docitem.cbsmonovalortotalitem,docitem.ibsvalortransf,
+            docitem.cbsvalortransf,docitem.datacompetapur,docitem.ibsvalorcompetapur,docitem.cbsvalorcompetapur,
+            docitem.ibsvalorcredestornado,docitem.cbsvalorcredestornado,docitem.credpresbase,docitem.credpresclasstrib as ItemCredPresClassTrib,
+            docitem.ibscredprestaxa,docitem.ibscredpresvalor,docitem.ibscredprescondsusvalor,docitem.cbscredprestaxa,
+            docitem.cbscredpresvalor,docitem.cbscredprescondsusvalor,docitem.ibszfmdatacompapur,docitem.ibstpcredpreszfm,
+            docitem.ibsvalorcredpreszfm,docitem.valortotitem,docitem.refdfekey,docitem.numitemref,
+            docitem.ibscbstaxadifuf,docitem.ibscbstaxadifmun,docitem.ibscbscodlocalidadeincid,docitem.ibscbsdesclocalidadeincid,
+            docitem.ibscbsvalorcalcreerepres,docitem.ibstaxauf,docitem.ibstaxaredaliquf,docitem.ibstaxaefetuf,
+            docitem.ibstaxamun,docitem.ibstaxaredaliqmun,docitem.ibstaxaefetmun,docitem.cbstaxacredpres,
+            docitem.cbstotalvalordif,docitem.ibscbcdcst,docitem.redutortaxacompragov as ItemRedutorTaxaCompraGov,docitem.ibscbsisnfvtot as ItemIBSCBSISNFvTot,
+            docitem.ibsufvalordif as ItemIBSUFValorDif,docitem.ibsufvalortotal,docitem.cbsvalorcredpres as ItemCBSValorCredPres,
+            docitem.cbsvalortotal as Itemcbsvalortotal,docitem.ibsmuntotvalor,docitem.ibsmonovalorsujeitoreten,docitem.cbsmonovalorsujeitoreten";
+            
+            // LEFT JOIN keeps documents that have no line items, giving one row with null item
+            // columns; a document with n items yields n rows.
+            _Sql += " FROM document LEFT JOIN docitem ";
+            // If no filter applied, _Conditions is empty and the text ends in "WHERE ", so at
+            // least one filter is needed for valid SQL.
+            _Sql += " ON document.chave = docitem.chave WHERE " + _Conditions;
+
+            // The grouping clause comes from the shared filter helper and is appended after the
+            // conditions; the true argument is passed through unchanged.
+            string _GroupBy = await clsSqlFilter.funcGetDocGroupBySqlAsync(pclsDataFilter,true);
+            _Sql += _GroupBy;
+
+            return _Sql;
+        }
+
+
+
+ 
+    }
+
+}

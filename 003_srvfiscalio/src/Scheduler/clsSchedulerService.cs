@@ -1,0 +1,29 @@
+using System.ServiceProcess;
+
+using NLog;
+
+using NFe.AccessLayer;
+using NFe.ConvertTxt;
+using NFe.Utils;
+using NFe.Components;
+using NFe.Settings;
+using NFe.Threading;
+
+using util.fiscal.io;
+using data.fiscal.io;
+
+using srv.fiscal.io.SefazManager;
+using srv.fiscal.io.ServiceBus;
+
+namespace srv.fiscal.io.Scheduler
+{
+    /// <summary>
+    /// Carries no state or behaviour; construction has no effects.
+    /// </summary>
+    public class clsSchedulerService 
+    {
+        public clsSchedulerService()
+        {
+        }
+    }
+}
