@@ -5,7 +5,7 @@ namespace srv.fiscal.io {
     using System.Linq;
     using System.Threading.Tasks;
     using util.fiscal.io;
-    using com.galtalix.data;
+    using data.fiscal.io;
 
     /// <summary>
     /// clsSrvTabDocCanc

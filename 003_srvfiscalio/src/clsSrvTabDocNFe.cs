@@ -1,6 +1,6 @@
 namespace srv.fiscal.io
 {
-    using com.galtalix.data;
+    using data.fiscal.io;
     using data.fiscal.io;
     using System;
     using System.Linq;

@@ -1,5 +1,5 @@
-using data.zalsaria;
-using util.zalsaria;
+using data.fiscal.io;
+using util.fiscal.io;
 using System.Collections;
 using System.Xml;
 using Newtonsoft.Json;
@@ -9,7 +9,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Threading.Tasks;
 
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
 	public abstract class clsAbsDFeService : IDisposable
 	{

@@ -3,10 +3,10 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using util.zalsaria;
-using data.zalsaria;
+using util.fiscal.io;
+using data.fiscal.io;
 
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
     public class clsHelpService
     {

@@ -1,4 +1,4 @@
-using data.zalsaria;
+using data.fiscal.io;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -9,11 +9,11 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
-using util.zalsaria;
+using util.fiscal.io;
 using System.Xml;
-using srv.zalsaria.SecureTransport;
+using srv.fiscal.io.SecureTransport;
 
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
     public class clsNFSeWebService : clsAbsWebService
     {

@@ -1,19 +1,19 @@
 using CTe.Classes;
 using CTe.Dacte.Base;
 using CTe.Dacte.Fast;
-using data.zalsaria;
+using data.fiscal.io;
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using util.zalsaria;
+using util.fiscal.io;
 
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
     /// <summary>
     /// Implementa a montagem do PDF para o Documento de Conhecimento de Transporte
     /// </summary>
-    /// <seealso cref="srv.zalsaria.clsAbsPdfObject" />
-    /// <seealso cref="srv.zalsaria.intPdfObject" />
+    /// <seealso cref="srv.fiscal.io.clsAbsPdfObject" />
+    /// <seealso cref="srv.fiscal.io.intPdfObject" />
     public class clsPDFCTeDoc : clsAbsPdfObject, intPdfObject
     {
 
@@ -37,7 +37,7 @@ namespace srv.zalsaria
         /// <param name="pclsFilial">The p Filial.</param>
         /// <param name="pChave"></param>
         /// <returns></returns>
-        public override async Task<clsReturn> funcGenerateAsync(data.zalsaria.FilialView pclsFilial, string pChave, data.zalsaria.Document pclsDoc)
+        public override async Task<clsReturn> funcGenerateAsync(data.fiscal.io.FilialView pclsFilial, string pChave, data.fiscal.io.Document pclsDoc)
         {
             clsReturn varclsReturnFunc = new clsReturn();
             try
@@ -84,7 +84,7 @@ namespace srv.zalsaria
         /// <param name="pChave">The p chave.</param>
         /// <param name="pclsDoc">The p CLS document.</param>
         /// <returns></returns>
-        public async Task<clsReturn> funcGetReportAsync(data.zalsaria.FilialView pclsFilial, string pChave, data.zalsaria.Document pclsDoc)
+        public async Task<clsReturn> funcGetReportAsync(data.fiscal.io.FilialView pclsFilial, string pChave, data.fiscal.io.Document pclsDoc)
         {
             clsReturn varclsReturnFunc = new clsReturn();
             try
@@ -155,7 +155,7 @@ namespace srv.zalsaria
         /// <param name="pChave">The p chave.</param>
         /// <param name="pCLSDoc">The p clean document.</param>
         /// <returns></returns>
-        private async Task<clsReturn> funcGetDacteFrCteAsync(data.zalsaria.FilialView pclsFilial, string pChave, data.zalsaria.Document pCLSDoc)
+        private async Task<clsReturn> funcGetDacteFrCteAsync(data.fiscal.io.FilialView pclsFilial, string pChave, data.fiscal.io.Document pCLSDoc)
         {
             clsReturn varclsReturnFunc = new clsReturn();
             try

@@ -1,12 +1,12 @@
 using CTe.Classes;
 using CTe.Classes.Servicos.Consulta;
-using data.zalsaria;
+using data.fiscal.io;
 using FastReport;
 using System;
 using System.Threading.Tasks;
-using util.zalsaria;
+using util.fiscal.io;
 
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
     /// <summary>
     /// Gera o PDF dos eventos do CTe.
@@ -29,7 +29,7 @@ namespace srv.zalsaria
         /// <param name="pChave">The p chave.</param>
         /// <param name="pclsDoc"></param>
         /// <returns></returns>
-        public override async Task<clsReturn> funcGenerateAsync(data.zalsaria.FilialView pclsFilial, string pChave, data.zalsaria.Document pclsDoc)
+        public override async Task<clsReturn> funcGenerateAsync(data.fiscal.io.FilialView pclsFilial, string pChave, data.fiscal.io.Document pclsDoc)
         {
             clsReturn varclsReturnFunc = new clsReturn();
             try
@@ -84,7 +84,7 @@ namespace srv.zalsaria
         /// <param name="pChave">The p chave.</param>
         /// <param name="pclsDoc">The p CLS document.</param>
         /// <returns></returns>
-        public async Task<clsReturn> funcGetReportAsync(data.zalsaria.FilialView pclsFilial, string pChave, data.zalsaria.Document pclsDoc)
+        public async Task<clsReturn> funcGetReportAsync(data.fiscal.io.FilialView pclsFilial, string pChave, data.fiscal.io.Document pclsDoc)
         {
             clsReturn varclsReturnFunc = new clsReturn();
             try
@@ -145,7 +145,7 @@ namespace srv.zalsaria
         /// <param name="pChave">The p chave.</param>
         /// <param name="pclsDoc"></param>
         /// <returns></returns>
-        private async Task<clsReturn> funcGetReportEvtCCeCancelAsync(data.zalsaria.FilialView pclsFilial, string pChave, data.zalsaria.Document pclsDoc)
+        private async Task<clsReturn> funcGetReportEvtCCeCancelAsync(data.fiscal.io.FilialView pclsFilial, string pChave, data.fiscal.io.Document pclsDoc)
         {
             clsReturn varclsReturnFunc = new clsReturn();
             try
@@ -208,7 +208,7 @@ namespace srv.zalsaria
                             
                         }
                         varGeradorPdf = new FastReport.Report();
-                        System.IO.MemoryStream varmsRelatorioModelo = new System.IO.MemoryStream((byte[])global::srv.zalsaria.Properties.Resources.DocRepCTeEvtCCe);
+                        System.IO.MemoryStream varmsRelatorioModelo = new System.IO.MemoryStream((byte[])global::srv.fiscal.io.Properties.Resources.DocRepCTeEvtCCe);
                         //      
                         varGeradorPdf.Load(varmsRelatorioModelo);
                         varGeradorPdf.RegisterData(new CTe.Classes.cteProc[] { varCteProc }, "cteProc", 20);
@@ -263,7 +263,7 @@ namespace srv.zalsaria
         /// <param name="pclsEvtAction"></param>
         /// <param name="pclsDoc"></param>
         /// <returns></returns>
-        private async Task<clsReturn> funcGetReportEvtDSAsync(string pChave, clsEvtAction pclsEvtAction, data.zalsaria.Document pclsDoc)
+        private async Task<clsReturn> funcGetReportEvtDSAsync(string pChave, clsEvtAction pclsEvtAction, data.fiscal.io.Document pclsDoc)
         {
             clsReturn varclsReturnFunc = new clsReturn();
             try
@@ -274,9 +274,9 @@ namespace srv.zalsaria
                 
                 // The passed document is used when given; otherwise it is looked up by the
                 // document key.
-                data.zalsaria.Document varclsDoc = pclsDoc ?? await varclsDataDoc.funcGetItemByChaveAsync(varDocKey);
-                data.zalsaria.Event varclsEvtCancel = new data.zalsaria.Event();
-                data.zalsaria.Event varclsEvt = await _clsDataEvent.funcGetItemByKeyAsync(varDocKey, pclsEvtAction.EvtCode, pclsEvtAction.EvtSeqc);
+                data.fiscal.io.Document varclsDoc = pclsDoc ?? await varclsDataDoc.funcGetItemByChaveAsync(varDocKey);
+                data.fiscal.io.Event varclsEvtCancel = new data.fiscal.io.Event();
+                data.fiscal.io.Event varclsEvt = await _clsDataEvent.funcGetItemByKeyAsync(varDocKey, pclsEvtAction.EvtCode, pclsEvtAction.EvtSeqc);
                 // A filled ProtRef means the loaded event is a cancellation. It is kept as
                 // EvtCancel and the event it cancels is loaded through that protocol.
                 if (!clsFunction.IsEmpty(varclsEvt.ProtRef))
@@ -287,15 +287,15 @@ namespace srv.zalsaria
                 // Makes the cancel key an empty string when no cancellation exists, so the report
                 // never meets a null there.
                 varclsEvtCancel.Chave = clsFunction.funcGetValue(varclsEvtCancel.Chave, "");
-                DocRepCTeEvtDS varclsDocReport = varclsDataDoc.funcCopy<data.zalsaria.Document, DocRepCTeEvtDS>(varclsDoc);
+                DocRepCTeEvtDS varclsDocReport = varclsDataDoc.funcCopy<data.fiscal.io.Document, DocRepCTeEvtDS>(varclsDoc);
                 // tpAmb is replaced with its description for printing, changing the loaded event
                 // object itself.
                 varclsEvt.tpAmb = _clsDFeCodes.GetTpAmbDesc(varclsEvt.tpAmb);
                 varclsDocReport.MainTitle = pclsEvtAction.EvtDesc;
                 varclsDocReport.DocEvent = varclsEvt;
                 varclsDocReport.EvtCancel = varclsEvtCancel;
-                data.zalsaria.clsDataPartner varclsDataPartner = new data.zalsaria.clsDataPartner();
-                data.zalsaria.FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(varclsDoc.Filial, false);
+                data.fiscal.io.clsDataPartner varclsDataPartner = new data.fiscal.io.clsDataPartner();
+                data.fiscal.io.FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(varclsDoc.Filial, false);
                 CTe.Classes.cteProc varCTeProc = new CTe.Classes.cteProc();
                 string varXmlPath = await _XmlObject.funcGetBinaryFileAsync(varclsFilial, varclsDoc.Chave, varclsDoc, "XML");
                 // Without the XML an empty cteProc is passed on, and partner lookups rely on the
@@ -307,7 +307,7 @@ namespace srv.zalsaria
                 varclsDocReport.EmitPartner = await clsSrvGeral.funcGetCTePartnerEmitAsync(varclsDoc, varCTeProc);
                 varclsDocReport.TomadorPartner = await clsSrvGeral.funcGetCTePartnerTomadorAsync(varclsDoc, varCTeProc);
                 FastReport.Report varGeradorPdf = new FastReport.Report();
-                System.IO.MemoryStream varmsRelatorioModelo = new System.IO.MemoryStream((byte[])global::srv.zalsaria.Properties.Resources.DocRepCteEvtDS);
+                System.IO.MemoryStream varmsRelatorioModelo = new System.IO.MemoryStream((byte[])global::srv.fiscal.io.Properties.Resources.DocRepCteEvtDS);
                 //      
                 varGeradorPdf.Load(varmsRelatorioModelo);
                 varGeradorPdf.RegisterData(new DocRepCTeEvtDS[] { varclsDocReport }, "DocRepDesacordoSrv", 20);
@@ -330,7 +330,7 @@ namespace srv.zalsaria
         /// Report data source for the service disagreement layout; adds title, print stamp,
         /// partners and events to the document fields.
         /// </summary>
-        public class DocRepCTeEvtDS : data.zalsaria.Document
+        public class DocRepCTeEvtDS : data.fiscal.io.Document
         {
             public DocRepCTeEvtDS() { }
             public string MainTitle { get; set; }
@@ -340,11 +340,11 @@ namespace srv.zalsaria
             /// set earlier.
             /// </summary>
             public string DateOfPrint { get; set; } = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
-            public data.zalsaria.Event DocEvent { get; set; }
-            public data.zalsaria.Partner EmitPartner { get; set; }
-            public data.zalsaria.Partner TomadorPartner { get; set; }
+            public data.fiscal.io.Event DocEvent { get; set; }
+            public data.fiscal.io.Partner EmitPartner { get; set; }
+            public data.fiscal.io.Partner TomadorPartner { get; set; }
             public string SalesStatus { get; set; } = string.Empty;
-            public data.zalsaria.Event EvtCancel { get; set; }
+            public data.fiscal.io.Event EvtCancel { get; set; }
         }
     }
 }

@@ -1,4 +1,4 @@
-using data.zalsaria;
+using data.fiscal.io;
 using NFe.Classes;
 using NFe.Classes.Informacoes.Detalhe;
 using NFe.Classes.Informacoes.Detalhe.produto;
@@ -16,9 +16,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using util.zalsaria;
+using util.fiscal.io;
 
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
     public class clsPDFNFeDoc : clsAbsPdfObject, intPdfObject
     {
@@ -27,7 +27,7 @@ namespace srv.zalsaria
         {
             _XmlObject = pXmlObject;
         }
-        public async override Task<clsReturn> funcGenerateAsync(FilialView pclsFilial, string pChave, data.zalsaria.Document pclsDoc)
+        public async override Task<clsReturn> funcGenerateAsync(FilialView pclsFilial, string pChave, data.fiscal.io.Document pclsDoc)
         {
             clsReturn varclsReturnFunc = new clsReturn();
             try
@@ -68,7 +68,7 @@ namespace srv.zalsaria
             }
             return varclsReturnFunc;
         }
-        public async Task<clsReturn> funcGetReportAsync(FilialView pclsFilial, string pChave, data.zalsaria.Document pclsDoc)
+        public async Task<clsReturn> funcGetReportAsync(FilialView pclsFilial, string pChave, data.fiscal.io.Document pclsDoc)
         {
             clsReturn varclsReturnFunc = new clsReturn();
             try
@@ -93,7 +93,7 @@ namespace srv.zalsaria
             }
             return varclsReturnFunc;
         }
-        private async Task<clsReturn> funcGetDanfeFrNfeAsync(FilialView pclsFilial, string pChave, data.zalsaria.Document pclsDoc)
+        private async Task<clsReturn> funcGetDanfeFrNfeAsync(FilialView pclsFilial, string pChave, data.fiscal.io.Document pclsDoc)
         {
             clsReturn varclsReturnFunc = new clsReturn();
             try

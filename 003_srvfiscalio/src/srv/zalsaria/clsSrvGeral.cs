@@ -1,4 +1,4 @@
-using data.zalsaria;
+using data.fiscal.io;
 using NFe.Utils;
 using System;
 using System.Collections.Generic;
@@ -7,13 +7,13 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using util.zalsaria;
+using util.fiscal.io;
 using System.Collections.Concurrent;
 using Newtonsoft.Json;
 using System.Drawing.Imaging;
 using System.IO;
-using plugin.zalsaria;
-using plugin.zalsaria.Hub;
+using plugin.fiscal.io;
+using plugin.fiscal.io.Hub;
 using NFe.Classes;
 using CTe.Classes;
 using FluentFTP;
@@ -22,7 +22,7 @@ using WinSCP;
 using System.Reflection.Emit;
 using Microsoft.Identity.Client;
 
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
     public static class clsSrvGeral
     {

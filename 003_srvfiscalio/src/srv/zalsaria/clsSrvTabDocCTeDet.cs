@@ -1,10 +1,10 @@
 using System;
 using System.Threading.Tasks;
 
-using util.zalsaria;
-using data.zalsaria;
+using util.fiscal.io;
+using data.fiscal.io;
 
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
     /// <summary>
     /// Builds the detail listing of transport documents, one row per item and linked document, with

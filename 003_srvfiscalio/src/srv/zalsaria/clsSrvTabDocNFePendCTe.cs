@@ -2,10 +2,10 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 
-using util.zalsaria;
-using data.zalsaria;
+using util.fiscal.io;
+using data.fiscal.io;
 
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
     /// <summary>
     /// Lists invoices whose status marks a pending transport issue.

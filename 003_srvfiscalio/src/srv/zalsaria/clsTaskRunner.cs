@@ -1,11 +1,11 @@
-using data.zalsaria;
-using srv.zalsaria.DFeData;
+using data.fiscal.io;
+using srv.fiscal.io.DFeData;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using util.zalsaria;
+using util.fiscal.io;
 
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
     /// <summary>
     /// Runs one queued TaskAction through its handler and then decides, from the handler's result
@@ -479,7 +479,7 @@ namespace srv.zalsaria
         /// forms. The first matching branch wins, so exact matches placed before the
         /// Contains("DOWNLOAD-XML") test take precedence over it.
         /// </summary>
-        private async Task<clsReturn> funcExecuteFunctionAsync(data.zalsaria.TaskAction pclsTaskAction)
+        private async Task<clsReturn> funcExecuteFunctionAsync(data.fiscal.io.TaskAction pclsTaskAction)
         {
             clsReturn varclsReturnFunc = new clsReturn();
 

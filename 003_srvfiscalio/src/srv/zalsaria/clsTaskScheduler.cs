@@ -1,11 +1,11 @@
-using data.zalsaria;
-using plugin.zalsaria;
+using data.fiscal.io;
+using plugin.fiscal.io;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using util.zalsaria;
+using util.fiscal.io;
 
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
     /// <summary>
     /// Creates, updates and removes TaskAction rows in the work queue. A task is matched by branch,

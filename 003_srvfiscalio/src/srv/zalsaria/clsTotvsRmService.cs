@@ -2,15 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using data.zalsaria;
-using Connect = srv.zalsaria.Connect;
-using util.zalsaria;
-using Util = util.zalsaria;
-using Data = data.zalsaria;
+using data.fiscal.io;
+using Connect = srv.fiscal.io.Connect;
+using util.fiscal.io;
+using Util = util.fiscal.io;
+using Data = data.fiscal.io;
 using NLog;
 using MDFe.Classes.Flags;
 
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
     public class clsTotvsRmService : clsAbsConnect, intConnectType
     {

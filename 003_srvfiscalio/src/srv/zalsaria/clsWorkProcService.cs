@@ -1,4 +1,4 @@
-using data.zalsaria;
+using data.fiscal.io;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -7,10 +7,10 @@ using System.Linq;
 using System.Management;
 using System.ServiceProcess;
 using System.Threading.Tasks;
-using util.zalsaria;
+using util.fiscal.io;
 
 #pragma warning disable CS1591
-namespace srv.zalsaria
+namespace srv.fiscal.io
 {
     public class clsWorkProcService
     {
@@ -84,7 +84,7 @@ namespace srv.zalsaria
 
             String varIdentity = "";
 
-            List<data.zalsaria.WorkProc> varWorkProcList = await varclsDataWorkProc.funcGetListByTypeAsync(pSrvType);
+            List<data.fiscal.io.WorkProc> varWorkProcList = await varclsDataWorkProc.funcGetListByTypeAsync(pSrvType);
 
             int varMaxWorkProc = 999;
             if (clsFunction.IsEqual(pSrvType, "Local"))
@@ -295,7 +295,7 @@ namespace srv.zalsaria
         private async Task<IOrderedEnumerable<clsObjWorkLoad>> funcGetWorkProcLoad(String pSrvType)
         {
 
-            List<data.zalsaria.WorkProc> varWorkProcList = await varclsDataWorkProc.funcGetListByTypeAsync(pSrvType);
+            List<data.fiscal.io.WorkProc> varWorkProcList = await varclsDataWorkProc.funcGetListByTypeAsync(pSrvType);
 
             //o ultimo é do tipo dois === manutenção 100% dedicado ====, não corre o risco de ser excluido. 
             if (varWorkProcList.Count > 1)
@@ -304,7 +304,7 @@ namespace srv.zalsaria
             }
 
             List<clsObjWorkLoad> varWorkLoadList = new List<clsObjWorkLoad>();
-            foreach (data.zalsaria.WorkProc varclsWorkProc in varWorkProcList)
+            foreach (data.fiscal.io.WorkProc varclsWorkProc in varWorkProcList)
             {
 
                 var varclsWorkLoad = new clsObjWorkLoad();

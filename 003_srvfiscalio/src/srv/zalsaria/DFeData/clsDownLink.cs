@@ -1,11 +1,11 @@
-using data.zalsaria;
+using data.fiscal.io;
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using util.zalsaria;
+using util.fiscal.io;
 
-namespace srv.zalsaria.DFeData
+namespace srv.fiscal.io.DFeData
 {
     public class clsDownLink
     {

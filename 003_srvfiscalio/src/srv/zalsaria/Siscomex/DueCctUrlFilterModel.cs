@@ -1,8 +1,8 @@
-using data.zalsaria;
-using srv.zalsaria.Properties;
-using util.zalsaria;
+using data.fiscal.io;
+using srv.fiscal.io.Properties;
+using util.fiscal.io;
 
-namespace srv.zalsaria.Siscomex
+namespace srv.fiscal.io.Siscomex
 {
     /// <summary>
     /// Query filter of year, type and id for DU-E and CCT lookups.

@@ -1,11 +1,11 @@
-using data.zalsaria;
+using data.fiscal.io;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using util.zalsaria;
+using util.fiscal.io;
 
-namespace srv.zalsaria.Siscomex
+namespace srv.fiscal.io.Siscomex
 {
     //
     // Atualizar estado agregado com base nos itens de documentos.

@@ -1,10 +1,10 @@
-using data.zalsaria;
+using data.fiscal.io;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using util.zalsaria;
+using util.fiscal.io;
 
-namespace srv.zalsaria.Siscomex
+namespace srv.fiscal.io.Siscomex
 {
     public static class clsComexCodes
     {

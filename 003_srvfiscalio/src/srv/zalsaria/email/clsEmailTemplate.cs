@@ -1,12 +1,12 @@
-using data.zalsaria;
-using srv.zalsaria.Properties;
+using data.fiscal.io;
+using srv.fiscal.io.Properties;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
-using util.zalsaria;
+using util.fiscal.io;
 
-namespace srv.zalsaria.email
+namespace srv.fiscal.io.email
 {
     /// <summary>
     /// Builds notification e-mail bodies by replacing ##NAME## placeholders in HTML templates; each
@@ -77,31 +77,31 @@ namespace srv.zalsaria.email
             // would get null when offline.
             if (pDocType.Equals("210200"))
             {
-                return srv.zalsaria.Properties.Resources.event_210200;
+                return srv.fiscal.io.Properties.Resources.event_210200;
             }
             else if (pDocType.Equals("210220"))
             {
-                return srv.zalsaria.Properties.Resources.event_210220;
+                return srv.fiscal.io.Properties.Resources.event_210220;
             }
             else if (pDocType.Equals("210240"))
             {
-                return srv.zalsaria.Properties.Resources.event_210240;
+                return srv.fiscal.io.Properties.Resources.event_210240;
             }
             else if (pDocType.Equals("610110"))
             {
-                return srv.zalsaria.Properties.Resources.event_610110;
+                return srv.fiscal.io.Properties.Resources.event_610110;
             }
             else if (pDocType.Equals("610111"))
             {
-                return srv.zalsaria.Properties.Resources.event_610111;
+                return srv.fiscal.io.Properties.Resources.event_610111;
             }
             else if (pDocType.Equals("GENERIC"))
             {
-                return srv.zalsaria.Properties.Resources.doc_send;
+                return srv.fiscal.io.Properties.Resources.doc_send;
             }
             else if (pDocType.Equals("XLSX"))
             {
-                return srv.zalsaria.Properties.Resources.xlsx_send;
+                return srv.fiscal.io.Properties.Resources.xlsx_send;
             }
             else
             {

@@ -1,6 +1,6 @@
-using data.zalsaria;
+using data.fiscal.io;
 
-using srv.zalsaria.Connect.AuditorNet.Models;
+using srv.fiscal.io.Connect.AuditorNet.Models;
 
 using System;
 using System.Collections.Generic;
@@ -8,11 +8,11 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
 
-using util.zalsaria;
+using util.fiscal.io;
 
-using static srv.zalsaria.clsSrvGeral;
+using static srv.fiscal.io.clsSrvGeral;
 
-namespace srv.zalsaria.Connect.AuditorNet
+namespace srv.fiscal.io.Connect.AuditorNet
 {
     public class clsAuditorNetService : clsAbsConnect, intConnectType
     {

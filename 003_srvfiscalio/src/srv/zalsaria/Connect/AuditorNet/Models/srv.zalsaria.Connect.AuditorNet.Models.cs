@@ -1,6 +1,6 @@
-using util.zalsaria;
+using util.fiscal.io;
 
-namespace srv.zalsaria.Connect.AuditorNet.Models
+namespace srv.fiscal.io.Connect.AuditorNet.Models
 {
     public class AUDUSUAR
     {
