@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using DFe.Classes;
 using util.fiscal.io;
 using data.fiscal.io;
 using plugin.fiscal.io;

@@ -7,14 +7,8 @@ using System.Xml;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using CTe.Classes;
-using CTe.Classes.Evento;
 using CTe.Classes.Informacoes;
-using CTe.Classes.Informacoes.Identificacao.Tipos;
-using DFe.Exceptions;
-using DFe.Classes.Assinatura;
-using DFe.Classes.Flags;
 using DFe.Utils;
-using CTe.Classes.Servicos.Tipos;
 using data.fiscal.io;
 using util.fiscal.io;
 

@@ -1,7 +1,6 @@
 using util.fiscal.io;
 using data.fiscal.io;
 using plugin.fiscal.io;
-using NFe.Utils.NFe;
 using srv.fiscal.io;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using DFe.Classes.Flags;
 using data.fiscal.io;
 using System;
 using System.Collections.Generic;

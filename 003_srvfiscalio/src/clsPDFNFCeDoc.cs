@@ -8,7 +8,6 @@ using NFe.Danfe.Base;
 using NFe.Danfe.Base.NFCe;
 using NFe.Danfe.Fast;
 using NFe.Danfe.Fast.NFCe;
-using NFe.Utils;
 using util.fiscal.io;
 
 namespace srv.fiscal.io

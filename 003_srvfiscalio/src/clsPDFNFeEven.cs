@@ -12,7 +12,6 @@ using FastReport.Export.Pdf;
 using NFe.Classes;
 using NFe.Classes.Informacoes;
 using NFe.Classes.Protocolo;
-using NFe.Classes.Servicos.Tipos;
 using NFe.Danfe.Fast;
 using NFe.Danfe.Base;
 using NFe.Classes.Servicos.Consulta;

@@ -8,7 +8,6 @@ namespace srv.fiscal.io
     using NFe.Classes;
     using CTe.Classes;
     using MDFe.Classes;
-    using NFe.Utils.NFe;
     using data.fiscal.io;
     using util.fiscal.io;
 

@@ -1,5 +1,4 @@
 using data.fiscal.io;
-using DFe.Classes.Flags;
 using Newtonsoft.Json;
 using Renci.SshNet;
 using srv.fiscal.io.Api;

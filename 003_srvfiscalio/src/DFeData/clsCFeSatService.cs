@@ -1,6 +1,5 @@
 using data.fiscal.io;
 using HtmlAgilityPack;
-using NFe.Utils.NFe;
 using SharpCompress.Common;
 using srv.fiscal.io.Integration;
 using srv.fiscal.io.Janela;

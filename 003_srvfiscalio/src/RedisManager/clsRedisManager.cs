@@ -6,21 +6,12 @@ using DFe.Utils;
 using System.Net.Http;
 using NFe.Classes;
 using NFe.Danfe.Base.NFCe;
-using CFe.Danfe.Base.NFCe;
-using NFe.Classes.Protocol;
-using NFe.Settings;
 using CTe.Classes;
-using clsSerialize = DFe.Utils.clsSerializacao;
 using System.Net.NetworkInformation;
-using CTe.Classes.Inutilizacao;
 using util.fiscal.io.TextFileModel;
 using util.fiscal.io.Enumeradores;
 using data.fiscal.io.TextFileModel;
-using NFe.Classes.Informacoes.Identificacao.Tipos;
 using System.Xml.Serialization;
-using DFe.Classes.Flags;
-using DFe.Classes.Entidades;
-using NFe.ConvertTxt;
 namespace srv.fiscal.io.RedisManager
 {
     public class clsRedisManager

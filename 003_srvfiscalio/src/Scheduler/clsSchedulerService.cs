@@ -2,12 +2,6 @@ using System.ServiceProcess;
 
 using NLog;
 
-using NFe.AccessLayer;
-using NFe.ConvertTxt;
-using NFe.Utils;
-using NFe.Components;
-using NFe.Settings;
-using NFe.Threading;
 
 using util.fiscal.io;
 using data.fiscal.io;

@@ -1,4 +1,3 @@
-using NFe.Utils.NFe;
 using System;
 using System.Collections.Generic;
 using System.Linq;

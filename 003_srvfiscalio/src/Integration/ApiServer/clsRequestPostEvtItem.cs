@@ -1,6 +1,5 @@
 namespace srv.fiscal.io.Integration.ApiServer
 {
-    using DFe.Classes;
     using data.fiscal.io;
     using Newtonsoft.Json;
     using System.Threading.Tasks;

@@ -1,7 +1,6 @@
 using data.fiscal.io;
 using NFe.Classes;
 using NFe.Classes.Informacoes.Detalhe;
-using NFe.Classes.Informacoes.Detalhe.produto;
 using NFe.Classes.Informacoes.Detalhe.ProdEspecifico;
 using NFe.Classes.Informacoes.Detalhe.Tributacao.Estadual.Tipos;
 using NFe.Classes.Informacoes.Observacoes;
@@ -9,7 +8,6 @@ using NFe.Classes.Informacoes.Transporte;
 using NFe.Danfe.Base;
 using NFe.Danfe.Base.NFe;
 using NFe.Danfe.Fast.NFe;
-using NFe.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
 using data.fiscal.io;
-using NFe.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,7 +8,6 @@ using util.fiscal.io;
 using Util = util.fiscal.io;
 using Data = data.fiscal.io;
 using NLog;
-using MDFe.Classes.Flags;
 
 namespace srv.fiscal.io
 {
