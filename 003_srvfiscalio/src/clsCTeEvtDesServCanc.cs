@@ -6,9 +6,6 @@ using System.IO;
 using System.Xml;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using CTe.Classes;
-using CTe.Classes.Informacoes;
-using DFe.Utils;
 using data.fiscal.io;
 using util.fiscal.io;
 

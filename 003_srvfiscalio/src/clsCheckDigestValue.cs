@@ -1,5 +1,4 @@
 using data.fiscal.io;
-using DFe.Utils;
 using System;
 using util.fiscal.io;
 

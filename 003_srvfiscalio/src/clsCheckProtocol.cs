@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using data.fiscal.io;
-using DFe.Utils;
 using util.fiscal.io;
 
 namespace srv.fiscal.io

@@ -3,7 +3,6 @@ using System.Security.Cryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using data.fiscal.io;
-using DFe.Utils;
 using util.fiscal.io;
 
 namespace srv.fiscal.io

@@ -11,7 +11,6 @@ using util.fiscal.io;
 using data.fiscal.io;
 using plugin.fiscal.io;
 using Newtonsoft.Json;
-using NFe.Classes.Informacoes.Identificacao;
 using srv.fiscal.io.Connect;
 
 namespace srv.fiscal.io

@@ -3,8 +3,6 @@ using data.fiscal.io;
 using System.Text;
 using System.Xml;
 using util.fiscal.io;
-using DFe.Utils;
-using CTe.Classes.Informacoes;
 using System.Threading.Tasks;
 
 namespace srv.fiscal.io

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using System.Xml.Schema;
 
-using CTe.Dacte.Fast;
 using data.fiscal.io;
 using plugin.fiscal.io;
 using util.fiscal.io;

@@ -4,9 +4,7 @@ using System.Threading.Tasks;
 using data.fiscal.io;
 using NFe.Classes;
 using NFe.Classes.Informacoes.Identificacao;
-using NFe.Danfe.Base;
 using NFe.Danfe.Base.NFCe;
-using NFe.Danfe.Fast;
 using NFe.Danfe.Fast.NFCe;
 using util.fiscal.io;
 

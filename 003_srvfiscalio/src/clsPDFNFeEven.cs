@@ -10,10 +10,6 @@ using srv.fiscal.io;
 using FastReport;
 using FastReport.Export.Pdf;
 using NFe.Classes;
-using NFe.Classes.Informacoes;
-using NFe.Classes.Protocolo;
-using NFe.Danfe.Fast;
-using NFe.Danfe.Base;
 using NFe.Classes.Servicos.Consulta;
 
 namespace srv.fiscal.io

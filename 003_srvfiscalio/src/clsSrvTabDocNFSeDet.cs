@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 
 using util.fiscal.io;
 using data.fiscal.io;
-using DFe.Utils;
 
 namespace srv.fiscal.io
 {

@@ -1,6 +1,5 @@
 namespace srv.fiscal.io
 {
-    using CTe.Classes;
     using data.fiscal.io;
     using System;
     using System.Collections.Generic;

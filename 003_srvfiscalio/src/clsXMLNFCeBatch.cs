@@ -5,9 +5,6 @@ namespace srv.fiscal.io
     using System.Data.SqlClient;
     using System.Threading.Tasks;
     using System.Xml;
-    using NFe.Classes;
-    using CTe.Classes;
-    using MDFe.Classes;
     using data.fiscal.io;
     using util.fiscal.io;
 

@@ -1,13 +1,10 @@
 using System;
 using util.fiscal.io;
 using data.fiscal.io;
-using DFe.Utils;
-using NFe.Classes.Protocolo;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using plugin.fiscal.io;
-using CTe.Classes.Protocolo;
 
 namespace srv.fiscal.io
 {

@@ -1,4 +1,3 @@
-using FastReport.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using util.fiscal.io;
 using data.fiscal.io;
-using DFe.Utils;
 using System.Threading.Tasks;
 
 namespace srv.fiscal.io

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using util.fiscal.io;
 using data.fiscal.io;
 using Microsoft.Graph;
-using DFe.Utils;
 using System.IO;
 using srv.fiscal.io;
 

@@ -6,7 +6,6 @@ using data.fiscal.io;
 using System.Web.UI;
 using Newtonsoft.Json;
 using util.fiscal.io;
-using CTe.Classes;
 
 namespace srv.fiscal.io.Integration.ApiServer
 {

@@ -8,7 +8,6 @@ namespace srv.fiscal.io.Integration.ApiSocket
     using SharpCompress;
     using data.fiscal.io;
     using Newtonsoft.Json;
-    using CTe.Classes;
 
     public class clsSocketApiClient : clsAbsApiSocket
     {

@@ -4,8 +4,6 @@ using NFe.Classes.Informacoes.Detalhe;
 using NFe.Classes.Informacoes.Detalhe.ProdEspecifico;
 using NFe.Classes.Informacoes.Detalhe.Tributacao.Estadual.Tipos;
 using NFe.Classes.Informacoes.Observacoes;
-using NFe.Classes.Informacoes.Transporte;
-using NFe.Danfe.Base;
 using NFe.Danfe.Base.NFe;
 using NFe.Danfe.Fast.NFe;
 using System;

@@ -13,8 +13,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using plugin.fiscal.io;
 using plugin.fiscal.io.Hub;
-using NFe.Classes;
-using CTe.Classes;
 using FluentFTP;
 using Newtonsoft.Json.Linq;
 using WinSCP;
