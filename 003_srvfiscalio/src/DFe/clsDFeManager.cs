@@ -1,7 +1,4 @@
 using data.fiscal.io;
-using srv.fiscal.io.CTe;
-using srv.fiscal.io.MDFe;
-using srv.fiscal.io.NFe;
 using System;
 using System.Collections.Generic;
 using System.IO;

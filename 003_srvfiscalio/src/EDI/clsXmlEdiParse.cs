@@ -2,8 +2,6 @@ using data.fiscal.io;
 using System.Threading.Tasks;
 using util.fiscal.io;
 using System.Xml;
-using srv.fiscal.io.CTe;
-using srv.fiscal.io.NFe;
 
 namespace srv.fiscal.io.EDI
 {
