@@ -48,20 +48,20 @@ namespace CTe.Dacte.Fast
             var varEnd = varInf.emit?.enderEmit;
             if (varEnd != null)
             {
-                varFrx.Campo("Endereço", RelatorioFrx.Endereco(varEnd.xLgr, varEnd.nro, varEnd.xCpl, varEnd.xBairro, varEnd.xMun, varEnd.UF, varEnd.CEP?.ToString()));
+                varFrx.Campo("Endereço", RelatorioFrx.Endereco(varEnd.xLgr, varEnd.nro, varEnd.xCpl, varEnd.xBairro, varEnd.xMun, varEnd.UF, varEnd.CEP?.ToString("00000000")));
                 varFrx.Campo("Fone", varEnd.fone);
             }
 
             Parte(varFrx, "REMETENTE", varInf.rem?.xNome, varInf.rem?.CNPJ ?? varInf.rem?.CPF, varInf.rem?.IE,
-                varInf.rem?.enderReme == null ? null : RelatorioFrx.Endereco(varInf.rem.enderReme.xLgr, varInf.rem.enderReme.nro, varInf.rem.enderReme.xCpl, varInf.rem.enderReme.xBairro, varInf.rem.enderReme.xMun, varInf.rem.enderReme.UF, varInf.rem.enderReme.CEP?.ToString()));
+                varInf.rem?.enderReme == null ? null : RelatorioFrx.Endereco(varInf.rem.enderReme.xLgr, varInf.rem.enderReme.nro, varInf.rem.enderReme.xCpl, varInf.rem.enderReme.xBairro, varInf.rem.enderReme.xMun, varInf.rem.enderReme.UF, varInf.rem.enderReme.CEP?.ToString("00000000")));
             Parte(varFrx, "DESTINATÁRIO", varInf.dest?.xNome, varInf.dest?.CNPJ ?? varInf.dest?.CPF, varInf.dest?.IE,
-                varInf.dest?.enderDest == null ? null : RelatorioFrx.Endereco(varInf.dest.enderDest.xLgr, varInf.dest.enderDest.nro, varInf.dest.enderDest.xCpl, varInf.dest.enderDest.xBairro, varInf.dest.enderDest.xMun, varInf.dest.enderDest.UF, varInf.dest.enderDest.CEP?.ToString()));
+                varInf.dest?.enderDest == null ? null : RelatorioFrx.Endereco(varInf.dest.enderDest.xLgr, varInf.dest.enderDest.nro, varInf.dest.enderDest.xCpl, varInf.dest.enderDest.xBairro, varInf.dest.enderDest.xMun, varInf.dest.enderDest.UF, varInf.dest.enderDest.CEP?.ToString("00000000")));
             Parte(varFrx, "EXPEDIDOR", varInf.exped?.xNome, varInf.exped?.CNPJ ?? varInf.exped?.CPF, null, null);
             Parte(varFrx, "RECEBEDOR", varInf.receb?.xNome, varInf.receb?.CNPJ ?? varInf.receb?.CPF, null, null);
             var varToma = varInf.ide?.toma4;
             if (varToma != null)
                 Parte(varFrx, "TOMADOR DO SERVIÇO", varToma.xNome, varToma.CNPJ ?? varToma.CPF, varToma.IE,
-                    varToma.enderToma == null ? null : RelatorioFrx.Endereco(varToma.enderToma.xLgr, varToma.enderToma.nro, varToma.enderToma.xCpl, varToma.enderToma.xBairro, varToma.enderToma.xMun, varToma.enderToma.UF, varToma.enderToma.CEP?.ToString()));
+                    varToma.enderToma == null ? null : RelatorioFrx.Endereco(varToma.enderToma.xLgr, varToma.enderToma.nro, varToma.enderToma.xCpl, varToma.enderToma.xBairro, varToma.enderToma.xMun, varToma.enderToma.UF, varToma.enderToma.CEP?.ToString("00000000")));
 
             if (varInf.vPrest != null)
             {
