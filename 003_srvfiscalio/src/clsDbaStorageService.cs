@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using util.fiscal.io;
 using srv.fiscal.io.Storage;
 using System.Windows.Forms;
-using data.fiscal.io.clsAbsEngineer;
+using static data.fiscal.io.clsAbsEngineer;
 
 
 namespace srv.fiscal.io

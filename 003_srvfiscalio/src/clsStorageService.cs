@@ -41,7 +41,7 @@ namespace srv.fiscal.io
                 }
 
                 var varclsDbaFactory = new clsDbaFactory();
-                intDataProvider varIDataProvider = await varclsDbaFactory.funcGetClassAsync();
+                intDatabase varIDataProvider = await varclsDbaFactory.funcGetClassAsync();
                 // Credentials are fetched only for a local database. Any other provider stops here
                 // with an empty result.
                 if(varIDataProvider.funcIsLocalDba() == false)
