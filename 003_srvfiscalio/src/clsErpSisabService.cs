@@ -17,7 +17,7 @@ namespace srv.fiscal.io
         public const string CONNECTION_ID = "ERP-Sisab";
 
         // ###########################################################################
-        public clsErpSisabService(data.fiscal.io.ExtSyst pclsExtSyst, data.fiscal.io.clsTraceService pclsTracer)
+        public clsErpSisabService(data.fiscal.io.ExtSyst pclsExtSyst, util.fiscal.io.clsTraceService pclsTracer)
         {
             varclsExtSyst = pclsExtSyst;
             varclsTracer = pclsTracer;

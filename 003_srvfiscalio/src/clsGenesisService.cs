@@ -13,7 +13,7 @@ namespace srv.fiscal.io
     {
         public const string CONNECTION_NAME = "GENESIS : ERP";
         public const string CONNECTION_ID = "PROC-GENESIS-ERP";
-        public clsGenesisService(data.fiscal.io.ExtSyst pclsExtSyst, data.fiscal.io.clsTraceService pclsTracer)
+        public clsGenesisService(data.fiscal.io.ExtSyst pclsExtSyst, util.fiscal.io.clsTraceService pclsTracer)
         {
             varclsExtSyst = pclsExtSyst;
             varclsTracer = pclsTracer;

@@ -18,7 +18,7 @@ namespace srv.fiscal.io
         /// </summary>
         /// <param name="pclsExtSyst"></param>
         /// <param name="pclsTracer"></param>
-        public clsInforLnService(data.fiscal.io.ExtSyst pclsExtSyst, data.fiscal.io.clsTraceService pclsTracer) 
+        public clsInforLnService(data.fiscal.io.ExtSyst pclsExtSyst, util.fiscal.io.clsTraceService pclsTracer) 
             : base()
         {
             varclsExtSyst = pclsExtSyst;

@@ -11,7 +11,7 @@ namespace srv.fiscal.io
     {
         private data.fiscal.io.Configuration varclsConfig;
         private data.fiscal.io.Channel varclsChannel;
-        private data.fiscal.io.clsTraceService varclsTracer;
+        private util.fiscal.io.clsTraceService varclsTracer;
         protected object varObjLock = new object();
 
         /// <summary>
@@ -19,7 +19,7 @@ namespace srv.fiscal.io
         /// </summary>
         private Api.clsClientService varclsClientService = new Api.clsClientService(null);
 
-        public clsReceiverByQueueBook(data.fiscal.io.Configuration pclsConfig, data.fiscal.io.Channel pclsChannel, data.fiscal.io.clsTraceService pclsTracer)
+        public clsReceiverByQueueBook(data.fiscal.io.Configuration pclsConfig, data.fiscal.io.Channel pclsChannel, util.fiscal.io.clsTraceService pclsTracer)
         {
             this.varclsConfig = pclsConfig;
             this.varclsChannel = pclsChannel;

@@ -17,7 +17,7 @@ namespace srv.fiscal.io
         private data.fiscal.io.clsDataDoc _clsDataDoc = new data.fiscal.io.clsDataDoc();
 
         public clsSenderByOmie(data.fiscal.io.Configuration pclsConfig, data.fiscal.io.Channel pclsChannel,
-                                                                                                     data.fiscal.io.clsTraceService pclsTracer)
+                                                                                                     util.fiscal.io.clsTraceService pclsTracer)
         {
             this.varclsConfig = pclsConfig;
             this.varclsChannel = pclsChannel;

@@ -15,7 +15,7 @@ namespace srv.fiscal.io
         private clsQuestorService varclsWebApiClient = new clsQuestorService();
 
         public clsSenderByQuestor(data.fiscal.io.Configuration pclsConfig, data.fiscal.io.Channel pclsChannel,
-                                                                                                      data.fiscal.io.clsTraceService pclsTracer)
+                                                                                                      util.fiscal.io.clsTraceService pclsTracer)
         {
             this.varclsConfig = pclsConfig;
             this.varclsChannel = pclsChannel;

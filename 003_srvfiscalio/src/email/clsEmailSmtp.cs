@@ -25,7 +25,7 @@ namespace srv.fiscal.io.email
         private static string _ConnString = string.Empty;
         private static Smtp _SmtpClient = null;
 
-        public clsEmailSmtp(data.fiscal.io.Configuration pclsConfig, data.fiscal.io.Channel pclsChannel, data.fiscal.io.clsTraceService pclsTraceService, data.fiscal.io.TaskAction pclsTaskAction, List<data.fiscal.io.ChannelScope> pclsScopeList)
+        public clsEmailSmtp(data.fiscal.io.Configuration pclsConfig, data.fiscal.io.Channel pclsChannel, util.fiscal.io.clsTraceService pclsTraceService, data.fiscal.io.TaskAction pclsTaskAction, List<data.fiscal.io.ChannelScope> pclsScopeList)
         {
             this.varclsConfig = pclsConfig;
             this.varclsChannel = pclsChannel;

@@ -45,7 +45,7 @@ namespace srv.fiscal.io.Connect.Starsoft
         /// <summary>
         /// Construtor da Classe
         /// </summary>
-        public clsStarSoftService(data.fiscal.io.ExtSyst pclsExtSyst, data.fiscal.io.clsTraceService pclsTracer)
+        public clsStarSoftService(data.fiscal.io.ExtSyst pclsExtSyst, util.fiscal.io.clsTraceService pclsTracer)
         {
             this.varclsExtSyst = pclsExtSyst;
             this.varclsTracer = pclsTracer;
