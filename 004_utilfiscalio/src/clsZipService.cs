@@ -64,7 +64,7 @@ namespace util.fiscal.io
                 using (var varOut = File.OpenWrite(varZipFileName))
                 using (var varWriter = WriterFactory.Open(varOut, SharpCompress.Common.ArchiveType.Zip, varWriterOptions))
                 {
-                    Expression<Func<string, bool>> varSearchPattern = null;
+                    Func<string, bool> varSearchPattern = null;
 
                     // Both extensions must be non-empty for either one to match; otherwise only
                     // pExt01 is matched. Matching is a substring test on the lower-cased path, not
