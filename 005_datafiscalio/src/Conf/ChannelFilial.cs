@@ -1,0 +1,18 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace data.fiscal.io
+{
+    /// <summary>
+    /// A branch linked to a channel (channels not marked ForAllCompanies serve only their linked
+    /// branches); Active "X" = link in force.
+    /// </summary>
+    public class ChannelFilial
+    {
+        [Key]
+        public string Channel { get; set; }
+        [Key]
+        public string Filial { get; set; }
+        public string Active { get; set; }
+    }
+}
