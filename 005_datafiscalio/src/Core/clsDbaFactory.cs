@@ -49,6 +49,16 @@ namespace data.fiscal.io
             return Task.FromResult(funcGetClass(funcGetDbaType(), funcGetDbaCStr(), funcGetDbaGuid()));
         }
 
+        /// <summary>
+        /// O banco de um ERP: tipo ExtSyst.DbaType e string de conexão ExtSyst.DbaConStr; o GUID
+        /// é o ID do ExtSyst.
+        /// </summary>
+        public Task<intDatabase> funcGetClassAsync(ExtSyst pclsExtSyst)
+        {
+            if (pclsExtSyst == null) throw new ArgumentNullException(nameof(pclsExtSyst));
+            return Task.FromResult(funcGetClass(pclsExtSyst.DbaType, pclsExtSyst.DbaConStr, pclsExtSyst.ID));
+        }
+
         /// <summary>A classe do provedor do tipo de banco (sem provedor: clsDbaNoProvider, cujo open devolve o erro).</summary>
         public static intDatabase funcGetClass(string pDbaType, string pDbaCStr, string pDbaGuid)
         {
