@@ -70,6 +70,7 @@ namespace data.fiscal.io
                 case "MYSQL": return new clsDbaMySql(pDbaCStr, pDbaGuid);
                 case "SQLSERVER":
                 case "SQLSRVLOC": return new clsDbaSqlServer(varType, pDbaCStr, pDbaGuid);
+                case "FIREBIRD": return new clsDbaFirebird(pDbaCStr, pDbaGuid);
                 case "ODBCCON":
                 case "OLEDCON": return new clsDbaOdbc(varType, pDbaCStr, pDbaGuid);
                 default: return new clsDbaNoProvider(varType, pDbaCStr, pDbaGuid);

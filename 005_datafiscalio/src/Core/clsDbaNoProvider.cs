@@ -7,7 +7,7 @@ using util.fiscal.io;
 namespace data.fiscal.io
 {
     /// <summary>
-    /// Tipo de banco sem provedor neste ambiente (ORACLE, SYBASE, FIREBIRD, SAPHANA ou um tipo
+    /// Tipo de banco sem provedor neste ambiente (ORACLE, SYBASE, SAPHANA ou um tipo
     /// desconhecido): funcOpenAsync devolve o erro, e as outras operações o lançam.
     /// </summary>
     public class clsDbaNoProvider : clsAbsDatabase
@@ -50,7 +50,6 @@ namespace data.fiscal.io
         protected override string funcGetPageClause(int pPageSize, long pStart, bool pHasOrderBy)
         {
             if (clsFunction.IsEqual(_DbaType, "ORACLE", true)) return "OFFSET " + pStart + " ROWS FETCH NEXT " + pPageSize + " ROWS ONLY ";
-            if (clsFunction.IsEqual(_DbaType, "FIREBIRD", true)) return "ROWS " + (pStart + 1) + " TO " + (pStart + pPageSize) + " ";
             if (clsFunction.IsEqual(_DbaType, "SYBASE", true)) return string.Empty;
             return base.funcGetPageClause(pPageSize, pStart, pHasOrderBy);
         }
