@@ -5,14 +5,9 @@ using System.Xml.Serialization;
 using Newtonsoft.Json.Linq;
 
 using util.fiscal.io;
-using util.fiscal.io.areas;
-using util.fiscal.io.lancs;
-using util.fiscal.io.nfes;
 
-using util.fiscal.io.graph;
 
 using srv.fiscal.io.report;
-using static util.fiscal.io.areas.clsCtrlTbPartnerSetup;
 
 namespace srv.fiscal.io {
     /// <summary>

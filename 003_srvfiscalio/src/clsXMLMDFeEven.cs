@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using util.fiscal.io;
-using util.fiscal.io.Excptions;
 using data.fiscal.io;
 
 namespace srv.fiscal.io

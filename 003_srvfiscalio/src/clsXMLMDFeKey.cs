@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using util.fiscal.io;
-using util.fiscal.io.Excptions;
 using data.fiscal.io;
 
 namespace srv.fiscal.io

@@ -20,6 +20,12 @@ namespace util.fiscal.io
         PanelInvoiceOverdueBlock,
         Undefined,
         PanelCertAlert,
-        PanelSqlLite
+        PanelSqlLite,
+        pnlInvoiceAlertIssued,
+        pnlInvoiceAlertDue,
+        pnlInvoiceAlertVencer,
+        pnlInvoiceAlertVencidacom1Dia,
+        pnlInvoiceAlertVencidacom10dias,
+        pnlMissingInvoice
     }
 }

@@ -13,8 +13,6 @@ using CTe.Classes;
 using clsSerialize = DFe.Utils.clsSerializacao;
 using System.Net.NetworkInformation;
 using CTe.Classes.Inutilizacao;
-using util.fiscal.io.TextFileModel;
-using util.fiscal.io.Enumeradores;
 using data.fiscal.io.TextFileModel;
 using NFe.Classes.Informacoes.Identificacao.Tipos;
 using System.Xml.Serialization;
