@@ -619,11 +619,36 @@ namespace util.fiscal.io
 
         #endregion
 
+        /// <summary>
+        /// InnerXML e OuterXML devolvem o XML do nó; InnerTXT e os demais nomes que as rotinas
+        /// usam (Nil, RawValue, GetValue...) devolvem o texto do nó.
+        /// </summary>
         public enum enReturn
         {
             InnerXML = 1,
             OuterXML = 2,
-            InnerTXT = 3
+            InnerTXT = 3,
+            Nil = InnerTXT,
+            RawValue = InnerTXT,
+            GetValue = InnerTXT,
+            NULL = InnerTXT,
+            String = InnerTXT,
+            CurrNodeVal = InnerTXT,
+            AttributeValue = InnerTXT,
+            Value = InnerTXT,
+            Content = InnerTXT,
+            InnerText = InnerTXT,
+            enString = InnerTXT,
+            enValueNode = InnerTXT,
+            Inner = InnerTXT,
+            Id = InnerTXT,
+            Nothing = InnerTXT,
+            CONTENT = InnerTXT,
+            NODEINNERTEXT = InnerTXT,
+            OnlyValue = InnerTXT,
+            Node = InnerTXT,
+            GetObject = InnerTXT,
+            Base64Decode = InnerTXT
         }
     }
 }
