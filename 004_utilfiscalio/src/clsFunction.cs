@@ -26,6 +26,14 @@ namespace util.fiscal.io
         }
 
         /// <summary>
+        /// Objeto nulo ou cujo texto é vazio
+        /// </summary>
+        public static bool IsEmpty(object pValue)
+        {
+            return pValue == null || pValue is DBNull || string.IsNullOrWhiteSpace(Convert.ToString(pValue, CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>
         /// Compara dois textos; nulo vale como vazio
         /// </summary>
         /// <param name="pValue">Valor</param>
@@ -439,6 +447,14 @@ namespace util.fiscal.io
         public static bool IsEmptyDouble(string pValue)
         {
             return Math.Round(funcParseAnyDecimal(pValue), 2) == 0;
+        }
+
+        /// <summary>
+        /// Valor numérico zero (2 casas)
+        /// </summary>
+        public static bool IsEmptyDouble(double pValue)
+        {
+            return Math.Round(pValue, 2) == 0;
         }
 
         /// <summary>

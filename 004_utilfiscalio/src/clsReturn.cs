@@ -34,22 +34,37 @@ namespace util.fiscal.io
         /// </summary>
         public bool UserCancel { get; set; }
 
+        /// <summary>
+        /// Identificador do registro de erro enviado à API (gerado no primeiro envio)
+        /// </summary>
+        public string ApiRefGuid { get; set; }
+
         #region MENSAGENS
 
         /// <summary>
-        /// Há alguma mensagem de erro ("E")
+        /// Há alguma mensagem de erro ("E"). Um valor atribuído vale até a próxima mudança nas mensagens.
         /// </summary>
         public bool HasError
         {
-            get { return funcHasType(enuSeverity.E); }
+            get { return _HasError ?? funcHasType(enuSeverity.E); }
+            set { _HasError = value; }
         }
+        private bool? _HasError;
 
         /// <summary>
-        /// Há alguma mensagem de aviso ("W")
+        /// Há alguma mensagem de aviso ("W"). Um valor atribuído vale até a próxima mudança nas mensagens.
         /// </summary>
         public bool HasWarning
         {
-            get { return funcHasType(enuSeverity.W); }
+            get { return _HasWarning ?? funcHasType(enuSeverity.W); }
+            set { _HasWarning = value; }
+        }
+        private bool? _HasWarning;
+
+        private void funcResetFlags()
+        {
+            _HasError = null;
+            _HasWarning = null;
         }
 
         /// <summary>
@@ -81,6 +96,18 @@ namespace util.fiscal.io
             if (pclsMessage == null) return;
             if (Messages == null) Messages = new List<clsMessage>();
             Messages.Add(pclsMessage);
+            funcResetFlags();
+        }
+
+        /// <summary>
+        /// Insere uma mensagem na posição dada (0 = a primeira)
+        /// </summary>
+        public void AddMessage(int pIndex, clsMessage pclsMessage)
+        {
+            if (pclsMessage == null) return;
+            if (Messages == null) Messages = new List<clsMessage>();
+            Messages.Insert(Math.Max(0, Math.Min(pIndex, Messages.Count)), pclsMessage);
+            funcResetFlags();
         }
 
         /// <summary>
@@ -177,6 +204,7 @@ namespace util.fiscal.io
             {
                 varItem.Type = enuSeverity.W.ToString();
             }
+            funcResetFlags();
         }
 
         /// <summary>
@@ -229,6 +257,17 @@ namespace util.fiscal.io
         public void ClearMessages()
         {
             Messages = new List<clsMessage>();
+            funcResetFlags();
+        }
+
+        /// <summary>
+        /// Remove as mensagens com este código
+        /// </summary>
+        public void ClearMessages(string pNumber)
+        {
+            if (Messages == null) return;
+            Messages.RemoveAll(r => r != null && clsFunction.IsEqual(r.Number, pNumber, true));
+            funcResetFlags();
         }
 
         #endregion
@@ -251,6 +290,16 @@ namespace util.fiscal.io
         public void AddValue(string pName, object pObject)
         {
             AddValue(new clsValue(pName, pObject));
+        }
+
+        /// <summary>
+        /// Adiciona um valor; pReplace = true tira antes os valores de mesmo nome
+        /// </summary>
+        public void AddValue(clsValue pclsValue, bool pReplace)
+        {
+            if (pclsValue == null) return;
+            if (pReplace) ClearValues(pclsValue.Name);
+            AddValue(pclsValue);
         }
 
         private clsValue funcFindValue(string pName)
@@ -298,6 +347,14 @@ namespace util.fiscal.io
         public void ClearValues()
         {
             Values = new List<clsValue>();
+        }
+
+        /// <summary>
+        /// Remove os valores com este nome
+        /// </summary>
+        public void ClearValues(string pName)
+        {
+            ClearValues(new List<string> { pName });
         }
 
         /// <summary>

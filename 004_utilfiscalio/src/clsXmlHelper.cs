@@ -648,7 +648,8 @@ namespace util.fiscal.io
             OnlyValue = InnerTXT,
             Node = InnerTXT,
             GetObject = InnerTXT,
-            Base64Decode = InnerTXT
+            Base64Decode = InnerTXT,
+            Necessario = InnerTXT
         }
     }
 }

@@ -47,7 +47,7 @@ namespace util.fiscal.io
         /// <summary>
         /// Errors are collected in the returned clsReturn, not thrown.
         /// </summary>
-        public clsReturn funcZipFolder(string pFolderSource, string pZipName, string pExt01, string pExt02)
+        public clsReturn funcZipFolder(string pFolderSource, string pZipName, string pExt01, string pExt02 = "")
         {
             clsReturn varclsReturn = new clsReturn();
 

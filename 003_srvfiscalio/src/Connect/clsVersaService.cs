@@ -1,4 +1,5 @@
 using data.fiscal.io;
+using util.fiscal.io;
 using NLog;
 using srv.fiscal.io.Connect.ModelsOfService.VersaModels;
 using System;

@@ -1,4 +1,5 @@
 using data.fiscal.io;
+using util.fiscal.io;
 using HtmlAgilityPack;
 using NFe.Utils.NFe;
 using SharpCompress.Common;

@@ -1,4 +1,5 @@
 using data.fiscal.io;
+using util.fiscal.io;
 using System;
 using System.Linq;
 

@@ -25,7 +25,7 @@ namespace srv.fiscal.io
             return true;
         }
 
-        public clsTotvsRmService(Data.ExtSyst pclsExtSyst, Data.clsTraceService pclsTracer)
+        public clsTotvsRmService(Data.ExtSyst pclsExtSyst, Util.clsTraceService pclsTracer)
         {
             this.varclsExtSyst = pclsExtSyst;
             this.varclsTracer = pclsTracer;
