@@ -1,4 +1,5 @@
 using data.fiscal.io;
+using util.fiscal.io;
 using HtmlAgilityPack;
 using SharpCompress.Common;
 using srv.fiscal.io.Integration;
