@@ -108,11 +108,14 @@ namespace RoboSharp
         /// <summary>
         /// Copies unless the destination has the same size and time stamp (robocopy's "same"
         /// class). /A and /M copy only files with the archive attribute; /M clears it on the
-        /// source after the copy.
+        /// source after the copy. Unix file systems have no archive attribute (Mono reports none),
+        /// so there /A and /M select nothing more and the "same" rule alone keeps unchanged files
+        /// out of the copy.
         /// </summary>
         private void funcCopyFile(FileInfo pSource, string pDestin)
         {
-            bool varArchiveOnly = SelectionOptions.OnlyCopyArchiveFiles || SelectionOptions.OnlyCopyArchiveFilesAndResetArchiveFlag;
+            bool varArchiveOnly = (SelectionOptions.OnlyCopyArchiveFiles || SelectionOptions.OnlyCopyArchiveFilesAndResetArchiveFlag)
+                && Path.DirectorySeparatorChar == '\\';
             if (varArchiveOnly && (pSource.Attributes & FileAttributes.Archive) == 0) return;
 
             FileInfo varDestin = new FileInfo(pDestin);
@@ -143,7 +146,7 @@ namespace RoboSharp
                 }
             }
 
-            if (SelectionOptions.OnlyCopyArchiveFilesAndResetArchiveFlag)
+            if (varArchiveOnly && SelectionOptions.OnlyCopyArchiveFilesAndResetArchiveFlag)
             {
                 try { File.SetAttributes(pSource.FullName, pSource.Attributes & ~FileAttributes.Archive); } catch { }
             }
