@@ -23,6 +23,8 @@ namespace data.fiscal.io
         public string IsAutoCreated { get; set; }
         public string ChannelAdHoc { get; set; }
         public string BatchNum { get; set; }
+        /// <summary>The external system (ExtSyst.ID) the channel serves, if any.</summary>
+        public string ExtSystId { get; set; }
         public string WorkFlowIdent { get; set; }
         public string Trace_Active { get; set; }
         public string NewCleanPathChar { get; set; }

@@ -5,14 +5,13 @@ namespace data.fiscal.io
 {
     /// <summary>
     /// A branch linked to a channel (channels not marked ForAllCompanies serve only their linked
-    /// branches); Active "X" = link in force.
+    /// branches).
     /// </summary>
     public class ChannelFilial
     {
         [Key]
         public string Channel { get; set; }
         [Key]
-        public string Filial { get; set; }
-        public string Active { get; set; }
+        public string FilialId { get; set; }
     }
 }

@@ -53,6 +53,7 @@ namespace data.fiscal.io
         public string BackupType { get; set; }
         public string BackupDestin { get; set; }
         public string BackupFolder { get; set; }
+        public string BackupFrequency { get; set; }
         public string BackupDataSize { get; set; }
         public string BackupTracActive { get; set; }
         public string BackupTracLogger { get; set; }

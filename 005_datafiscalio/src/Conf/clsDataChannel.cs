@@ -28,11 +28,8 @@ namespace data.fiscal.io
         public Task<List<Channel>> funcGetAutoCreatedListAsync() { return funcGetListAsync<Channel>("isautocreated = @X", new { X = "X" }); }
         public Task<List<Channel>> funcGetListByBatchAsync(string pBatchNum) { return funcGetListAsync<Channel>("batchnum = @BatchNum", new { BatchNum = pBatchNum ?? "" }); }
 
-        /// <summary>The channels of an external system (its ID kept in BatchNum is not used: the link is the channel ID of a ChannelSql row of the system).</summary>
-        public Task<List<Channel>> funcGetListByConnectAsync(string pExtSyst)
-        {
-            return funcGetListByFullSqlAsync<Channel>("SELECT c.* FROM channel c WHERE c.id IN (SELECT s.extsyst FROM channelsql s WHERE s.extsyst = @ExtSyst) OR c.questor_ident = @ExtSyst", new { ExtSyst = pExtSyst ?? "" });
-        }
+        /// <summary>The channels tied to an external system (ExtSystId).</summary>
+        public Task<List<Channel>> funcGetListByConnectAsync(string pExtSyst) { return funcGetListAsync<Channel>("extsystid = @ExtSyst", new { ExtSyst = pExtSyst ?? "" }); }
 
         /// <summary>The receiving e-mail channel of the mailbox.</summary>
         public Task<Channel> funcGetChannelByDocEmailChannelsAsync(string pEmail)
@@ -40,10 +37,10 @@ namespace data.fiscal.io
             return funcGetItemAsync<Channel>("proposal = @Proposal AND typeint = @TypeInt AND LOWER(email_userid) = @Email", new { Proposal = "RECEIV", TypeInt = "EMAIL", Email = (pEmail ?? "").Trim().ToLower() });
         }
 
-        /// <summary>A new channel of the proposal (SENDER or RECEIV) as an e-mail channel with IMAP defaults.</summary>
+        /// <summary>A new channel of the proposal (SENDER or RECEIV); the caller fills in the rest.</summary>
         public Channel funcNewChannelAsync(string pProposal)
         {
-            return new Channel { Proposal = pProposal, TypeInt = "EMAIL", Email_Protocol = "IMAP", Email_PortIn = "993", Email_SslIn = "X", IsAutoCreated = "X", DocIn = "X" };
+            return new Channel { Proposal = pProposal };
         }
 
         /// <summary>Nothing is kept between reads, so there is nothing to clear.</summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Threading.Tasks;
 using util.fiscal.io;
 
@@ -9,7 +11,8 @@ namespace data.fiscal.io
     /// <summary>
     /// Named values (table parameter). A global value is shared by every installation on the
     /// database (scope empty); a local one belongs to this installation (scope = machine name).
-    /// Values read are kept in a buffer per database until written again.
+    /// A read takes the value of the scope asked for, else the other scope's. Values read are
+    /// kept in a buffer per database until written again.
     /// </summary>
     public class clsDataParameter : clsAbsEngineer
     {
@@ -31,18 +34,23 @@ namespace data.fiscal.io
         }
 
         /// <summary>
-        /// The value of pStrKey ("" when missing). pUseBuffer takes a value already read;
-        /// pGlobal picks the shared value instead of this installation's; pAddIfMissing stores an
-        /// empty value for a key not yet there, so it can be filled in later.
+        /// The value of pStrKey ("" when missing). pBolForceDbRead reads the database instead of a
+        /// value already read; pGlobal picks the shared value instead of this installation's;
+        /// pAddIfMissing stores an empty value for a key not yet there, so it can be filled in later.
         /// </summary>
-        public async Task<string> funcGetAsync(string pStrKey, bool pUseBuffer = true, bool pGlobal = true, bool pAddIfMissing = true)
+        public async Task<string> funcGetAsync(string pStrKey, bool pBolForceDbRead = false, bool pGlobal = true, bool pAddIfMissing = false)
         {
             string varScope = funcGetScope(pGlobal);
             string varBufferKey = funcGetBufferKey(varScope, pStrKey);
             string varValue;
-            if (pUseBuffer && _ValueBuffer.TryGetValue(varBufferKey, out varValue)) return varValue;
+            if (!pBolForceDbRead && _ValueBuffer.TryGetValue(varBufferKey, out varValue)) return varValue;
 
-            Parameter varItem = await funcGetItemAsync<Parameter>("parscope = @ParScope AND parkey = @ParKey", new { ParScope = varScope, ParKey = pStrKey ?? "" });
+            // The value of the scope asked for, else the one of the other scope: this
+            // installation's value stands before the shared one, and the shared one stands in
+            // for an installation that has none.
+            List<Parameter> varList = await funcGetListAsync<Parameter>("parkey = @ParKey AND parscope IN (@ParScope, @Other)",
+                new { ParKey = pStrKey ?? "", ParScope = varScope, Other = funcGetScope(!pGlobal) });
+            Parameter varItem = varList.FirstOrDefault(r => (r.ParScope ?? "") == varScope) ?? varList.FirstOrDefault();
             if (varItem == null && pAddIfMissing)
             {
                 varItem = new Parameter { ParScope = varScope, ParKey = pStrKey ?? "", ParValue = string.Empty, DtUpdate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz") };
@@ -64,8 +72,11 @@ namespace data.fiscal.io
             Parameter varItem = new Parameter { ParScope = varScope, ParKey = pStrKey ?? "", ParValue = varValue, DtUpdate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz") };
             await funcSaveAsync(varItem);
             string varBufferKey = funcGetBufferKey(varScope, pStrKey);
+            string varOld;
+            // A read of the other scope may have taken this value in its place.
+            _ValueBuffer.TryRemove(funcGetBufferKey(funcGetScope(!pGlobal), pStrKey), out varOld);
             if (pUseBuffer) _ValueBuffer[varBufferKey] = varValue;
-            else { string varOld; _ValueBuffer.TryRemove(varBufferKey, out varOld); }
+            else _ValueBuffer.TryRemove(varBufferKey, out varOld);
             return true;
         }
 
@@ -73,7 +84,7 @@ namespace data.fiscal.io
         public async Task<int> funcAddCounterAsync(string pStrKey, bool pGlobal = true)
         {
             int varCounter;
-            int.TryParse(await funcGetAsync(pStrKey, false, pGlobal, false), NumberStyles.Integer, CultureInfo.InvariantCulture, out varCounter);
+            int.TryParse(await funcGetAsync(pStrKey, true, pGlobal, false), NumberStyles.Integer, CultureInfo.InvariantCulture, out varCounter);
             varCounter += 1;
             await funcSetAsync(pStrKey, varCounter.ToString(CultureInfo.InvariantCulture), pGlobal, false);
             return varCounter;

@@ -127,11 +127,21 @@ namespace data.fiscal.io
             return funcGetItemAsync<TaskAction>("taskid = @TaskId", new { TaskId = pTaskId ?? string.Empty });
         }
 
-        /// <summary>The task of a branch, action, document type and key, channel and machine.</summary>
-        public Task<TaskAction> funcGetItemByKeyAsync(string pFilial, string pAction, string pDocType, string pDocKey, string pChannel, string pMachine)
+        /// <summary>
+        /// The filter of a branch, action, document type and key, and (when not null) channel and
+        /// machine; an empty value matches an empty or null column.
+        /// </summary>
+        private static string funcGetSqlKey(string pChannel, string pMachine)
         {
-            return funcGetItemAsync<TaskAction>(
-                "COALESCE(filial, '') = @Filial AND action = @Action AND COALESCE(doctype, '') = @DocType AND COALESCE(dockey, '') = @DocKey AND COALESCE(channel, '') = @Channel AND COALESCE(machine, '') = @Machine",
+            return "COALESCE(filial, '') = @Filial AND action = @Action AND COALESCE(doctype, '') = @DocType AND COALESCE(dockey, '') = @DocKey"
+                + (pChannel == null ? "" : " AND COALESCE(channel, '') = @Channel")
+                + (pMachine == null ? "" : " AND COALESCE(machine, '') = @Machine");
+        }
+
+        /// <summary>The task of a branch, action, document type and key; channel and machine are compared only when given.</summary>
+        public Task<TaskAction> funcGetItemByKeyAsync(string pFilial, string pAction, string pDocType, string pDocKey, string pChannel = null, string pMachine = null)
+        {
+            return funcGetItemAsync<TaskAction>(funcGetSqlKey(pChannel, pMachine),
                 new { Filial = pFilial ?? "", Action = pAction ?? "", DocType = pDocType ?? "", DocKey = pDocKey ?? "", Channel = pChannel ?? "", Machine = pMachine ?? "" });
         }
 
@@ -184,6 +194,13 @@ namespace data.fiscal.io
                 varItem.Running = "X";
             }
             return varTotal;
+        }
+
+        /// <summary>Deletes the tasks of an action and document type (and key, when given).</summary>
+        public Task<int> funcDeleteAsync(string pAction, string pDocType, string pDocKey = null)
+        {
+            return funcDeleteByWhereAsync<TaskAction>("action = @Action AND COALESCE(doctype, '') = @DocType" + (pDocKey == null ? "" : " AND COALESCE(dockey, '') = @DocKey"),
+                new { Action = pAction ?? "", DocType = pDocType ?? "", DocKey = pDocKey ?? "" });
         }
 
         public Task<int> funcDeleteByChannelAsync(string pChannel)
