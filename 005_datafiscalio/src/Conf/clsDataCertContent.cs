@@ -1,49 +1,62 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 using util.fiscal.io;
 
 namespace data.fiscal.io
 {
     /// <summary>
-    /// The certificate files (table certcontent, content as a binary column).
+    /// The certificate files (table certcontent: serial, password and the PFX bytes as a binary
+    /// column content). The entity carries the content as a stream; the rows are read and written
+    /// through the stored form below.
     /// </summary>
     public class clsDataCertContent : clsAbsEngineer
     {
+        /// <summary>
+        /// The row as stored (table certcontent, named after this class), with the content as
+        /// bytes.
+        /// </summary>
+        public class CertContent
+        {
+            [Key]
+            public string Serial { get; set; }
+            public string Password { get; set; }
+            public byte[] Content { get; set; }
+        }
+
         public clsDataCertContent() : base() { }
         public clsDataCertContent(intDatabase pclsDatabase) : base(pclsDatabase) { }
 
-        private static CertContent funcGetItem(IDictionary<string, object> pRow)
+        private static data.fiscal.io.CertContent funcGetItem(CertContent pRow)
         {
-            Dictionary<string, object> varRow = new Dictionary<string, object>(pRow, StringComparer.OrdinalIgnoreCase);
-            object varContent;
-            varRow.TryGetValue("content", out varContent);
-            byte[] varBytes = varContent as byte[] ?? (varContent is string ? Convert.FromBase64String((string)varContent) : new byte[0]);
-            return new CertContent { Serial = Convert.ToString(varRow["serial"]), Password = varRow.ContainsKey("password") ? Convert.ToString(varRow["password"]) : null, Content = new MemoryStream(varBytes) };
+            if (pRow == null) return null;
+            return new data.fiscal.io.CertContent { Serial = pRow.Serial, Password = pRow.Password, Content = new MemoryStream(pRow.Content ?? new byte[0]) };
         }
 
-        public async Task<CertContent> funcGetItemByKeyAsync(string pSerial)
+        public async Task<data.fiscal.io.CertContent> funcGetItemByKeyAsync(string pSerial)
         {
-            return (await funcGetListByFullSqlAsync<object>("SELECT serial, password, content FROM certcontent WHERE serial = @Serial", new { Serial = pSerial ?? "" }))
-                .Select(r => funcGetItem((IDictionary<string, object>)r)).FirstOrDefault();
+            return funcGetItem(await funcGetItemAsync<CertContent>("serial = @Serial", new { Serial = pSerial ?? "" }));
         }
 
-        public async Task<List<CertContent>> funcGetListAsync()
+        public async Task<List<data.fiscal.io.CertContent>> funcGetListAsync()
         {
-            return (await funcGetListByFullSqlAsync<object>("SELECT serial, password, content FROM certcontent ORDER BY serial")).Select(r => funcGetItem((IDictionary<string, object>)r)).ToList();
+            return (await funcGetListAsync<CertContent>()).Select(funcGetItem).ToList();
         }
 
-        /// <summary>Stores the file of the certificate (replacing the one of the same serial).</summary>
-        public async Task<CertContent> funcInsertAsync(CertContent pclsContent, object pCertificate = null)
+        /// <summary>Stores the file of the certificate (replacing the one of the same serial); pCertificate is not stored here.</summary>
+        public async Task<data.fiscal.io.CertContent> funcInsertAsync(data.fiscal.io.CertContent pclsContent, object pCertificate = null)
         {
             await funcDeleteAsync(pclsContent);
-            await funcRunAsync<int>(null, db => db.funcInsertBinaryAsync("certcontent", "serial", pclsContent.Serial, "password", pclsContent.Password, "content", pclsContent.Content));
+            await funcInsertAsync(new CertContent { Serial = pclsContent.Serial, Password = pclsContent.Password, Content = pclsContent.Content == null ? new byte[0] : pclsContent.Content.ToArray() });
             return pclsContent;
         }
 
-        public Task<int> funcDeleteAsync(CertContent pclsContent) { return funcExecuteSqlAsync("DELETE FROM certcontent WHERE serial = @Serial", new { pclsContent.Serial }); }
+        public Task<int> funcDeleteAsync(data.fiscal.io.CertContent pclsContent)
+        {
+            return funcDeleteByWhereAsync<CertContent>("serial = @Serial", new { Serial = pclsContent?.Serial ?? "" });
+        }
     }
 }

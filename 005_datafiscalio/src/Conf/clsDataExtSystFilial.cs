@@ -16,7 +16,13 @@ namespace data.fiscal.io
         public clsDataExtSystFilial() : base() { }
         public clsDataExtSystFilial(intDatabase pclsDatabase) : base(pclsDatabase) { }
 
-        public Task<ExtSystLinkedFilialView> funcGetItemByKeyAsync(string pExtSyst, string pFilial) { return funcGetItemAsync<ExtSystLinkedFilialView>("extsyst = @ExtSyst AND filial = @Filial", new { ExtSyst = pExtSyst ?? "", Filial = pFilial ?? "" }); }
+        /// <summary>The link of the branch to the system, or null (read from extsystfilial; the view has no table of its own).</summary>
+        public async Task<ExtSystLinkedFilialView> funcGetItemByKeyAsync(string pExtSyst, string pFilial)
+        {
+            List<ExtSystLinkedFilialView> varList = await funcRunAsync(typeof(ExtSystFilial), db => db.funcQueryAsync<ExtSystLinkedFilialView>(
+                "SELECT * FROM extsystfilial WHERE extsyst = @ExtSyst AND filial = @Filial", new { ExtSyst = pExtSyst ?? "", Filial = pFilial ?? "" }));
+            return varList.FirstOrDefault();
+        }
         public Task<List<ExtSystFilial>> funcGetListByFilialAsync(string pFilial) { return funcGetListAsync<ExtSystFilial>("filial = @Filial", new { Filial = pFilial ?? "" }); }
     }
 }

@@ -20,9 +20,11 @@ namespace data.fiscal.io
 
         private async Task<List<FilialView>> funcQueryAsync(string pWhere, object pParams = null)
         {
-            // Both tables are created if they are missing before the join runs.
+            // Both tables are created if they are missing before the join runs (FilialView has no
+            // table of its own).
             await funcGetTotalAsync<FilialOpen>("1 = 0");
-            return await funcGetListByFullSqlAsync<FilialView>(_SqlSelect + (clsFunction.IsEmpty(pWhere) ? "" : " WHERE " + pWhere) + " ORDER BY f.cnpj", pParams);
+            string varSql = _SqlSelect + (clsFunction.IsEmpty(pWhere) ? "" : " WHERE " + pWhere) + " ORDER BY f.cnpj";
+            return await funcRunAsync(typeof(Filial), db => db.funcQueryAsync<FilialView>(varSql, pParams));
         }
 
         /// <summary>The branch of the CNPJ/CPF, or null (pUseBuffer is accepted for the callers; every read goes to the database).</summary>
