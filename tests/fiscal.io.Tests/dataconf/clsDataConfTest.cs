@@ -149,7 +149,7 @@ namespace fiscal.io.Tests.dataconf
         {
             clsDataWebService varData = new clsDataWebService(_clsDatabase);
             await varData.funcInsertAsync(new WebService { ID = "1", SERVIC = "NFeAutorizacao", ESTADO = "35", DOCTYP = "NFe", WBSENV = "1", WBSADR = "https://127.0.0.1/sp/autorizacao" });
-            await varData.funcInsertAsync(new WebService { ID = "2", SERVIC = "NFeAutorizacao", ESTADO = "AN", DOCTYP = "NFe", WBSENV = "1", WBSADR = "https://127.0.0.1/svrs/autorizacao" });
+            await varData.funcInsertAsync(new WebService { ID = "2", SERVIC = "NFeAutorizacao", ESTADO = "91", DOCTYP = "NFe", WBSENV = "1", WBSADR = "https://127.0.0.1/svrs/autorizacao" });
             await varData.funcInsertAsync(new WebService { ID = "3", SERVIC = "NFeAutorizacao", ESTADO = "35", DOCTYP = "NFCe", WBSENV = "1", WBSADR = "https://127.0.0.1/sp/nfce" });
             await varData.funcInsertAsync(new WebService { ID = "4", SERVIC = "NFeAutorizacao", ESTADO = "35", DOCTYP = "NFe", WBSENV = "2", WBSADR = "https://127.0.0.1/sp/homolog" });
 
