@@ -176,6 +176,16 @@ namespace data.fiscal.io
         #endregion
 
         #region WRITE
+        /// <summary>
+        /// Keeps a copy of the task as it is now: clsTaskRunner gives the task it then changes and
+        /// writes, so the copy is what the next funcUpdateAsync compares with.
+        /// </summary>
+        public new void funcSetBuffer(object pclsObject)
+        {
+            TaskAction varclsTask = pclsObject as TaskAction;
+            base.funcSetBuffer(varclsTask != null ? varclsTask.GetClone() : pclsObject);
+        }
+
         /// <summary>Inserts the task; an empty TaskId gets a new one, an empty DtRecord now.</summary>
         public Task<TaskAction> funcInsertAsync(TaskAction pclsTaskAction)
         {

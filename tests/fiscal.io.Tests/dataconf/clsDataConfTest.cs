@@ -85,6 +85,12 @@ namespace fiscal.io.Tests.dataconf
             // Without channel and machine (the delete paths) the machine does not matter.
             Assert.NotNull(await varData.funcGetItemByKeyAsync("11111111000191", "CONSULTA-NSU-FALTANTE", "NFe", "123"));
             Assert.Null(await varData.funcGetItemByKeyAsync("11111111000191", "CONSULTA-NSU-FALTANTE", "NFe", "123", "", "OTHER-PC"));
+
+            // The runner buffers the task, changes it and writes it: the change reaches the database.
+            varData.funcSetBuffer(varTask);
+            varTask.Running = "X";
+            await varData.funcUpdateAsync(varTask);
+            Assert.Equal("X", (await varData.funcGetItemByKeyAsync(varTask.TaskId)).Running);
         }
 
         [Fact]
