@@ -52,12 +52,11 @@ namespace data.fiscal.io
             return funcGetListAsync(returnListChild, true);
         }
 
-        /// <summary>The branches run by a service process: those of its Ident, and for a Server process also those of no process.</summary>
+        /// <summary>The branches given to a service process: by WorkProcIdent for a "Server" process, by WorkProcLocal for a "Local" one.</summary>
         public Task<List<FilialView>> funcGetListByWorkProcAsync(string pSrvType, string pIdent)
         {
-            if (clsFunction.IsEqual(pSrvType, "Server"))
-                return funcQueryAsync("(f.workprocident = @Ident OR f.workprocident IS NULL OR f.workprocident = '')", new { Ident = pIdent ?? "" });
-            return funcQueryAsync("f.workprocident = @Ident", new { Ident = pIdent ?? "" });
+            string varField = clsFunction.IsEqual(pSrvType, "Local") ? "f.workproclocal" : "f.workprocident";
+            return funcQueryAsync(varField + " = @Ident", new { Ident = pIdent ?? "" });
         }
 
         public Task<long> funcGetTotalAsync() { return funcGetTotalAsync<Filial>(); }
