@@ -227,19 +227,19 @@ namespace data.fiscal.io
         public string cLocPrest { get; set; }
         public string cMunNFSeMun { get; set; }
         public string cVerifNFSeMun { get; set; }
-        public string TpSusp { get; set; }
-        public string NProcesso { get; set; }
-        public string TpImunidade { get; set; }
+        public string tpSusp { get; set; }
+        public string nProcesso { get; set; }
+        public string tpImunidade { get; set; }
         public string TotalRet { get; set; }
         public string EmitIM { get; set; }
         public string nNFSeMun { get; set; }
         public string nDpsServ { get; set; }
         public string DtCompet { get; set; }
         public string cLocEmi { get; set; }
-        public string XLocEmi { get; set; }
+        public string xLocEmi { get; set; }
         public string xLocPrest { get; set; }
-        public string CTribMun { get; set; }
-        public string XTribMun { get; set; }
+        public string cTribMun { get; set; }
+        public string xTribMun { get; set; }
         public string DestinIndIE { get; set; }
         public string VPag { get; set; }
         public string ComexAverbStat { get; set; }
@@ -296,9 +296,9 @@ namespace data.fiscal.io
         public string IBSValorTotal { get; set; }
         public string IBSValorCredPres { get; set; }
         public string IBSValorCredPresCondSus { get; set; }
-        public string CIndOp { get; set; }
+        public string cIndOp { get; set; }
         public string RefNFSe { get; set; }
-        public string IndDest { get; set; }
+        public string indDest { get; set; }
         public string IBSCBSDestCNPJ { get; set; }
         public string IBSCBSDestNIF { get; set; }
         public string IBSCBSDestCodNaoNIF { get; set; }

@@ -1,0 +1,19 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace data.fiscal.io
+{
+    /// <summary>
+    /// Objeto pendente de sincronização com a nuvem. Tabela objectsync; chave DsObject + DsObjKey.
+    /// </summary>
+    public class ObjectSync
+    {
+        [Key]
+        public string DsObject { get; set; }
+        [Key]
+        public string DsObjKey { get; set; }
+        public string DsAction { get; set; }
+        public string DsIsXml { get; set; }
+        public string DsUptSql { get; set; }
+        public string DsDate { get; set; }
+    }
+}
