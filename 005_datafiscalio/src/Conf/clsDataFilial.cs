@@ -71,14 +71,15 @@ namespace data.fiscal.io
         public Task<long> funcGetTotalByStateAsync(string pEstado) { return funcGetTotalAsync<Filial>("estado = @Estado", new { Estado = pEstado ?? "" }); }
         public Task<long> funcGetTotalByCertifTypeAsync(string pCertifType) { return funcGetTotalAsync<Filial>("certiftype = @CertifType", new { CertifType = pCertifType ?? "" }); }
 
-        /// <summary>A new branch with the scans of incoming NF-e and CT-e switched on (CNPJ and name from the partner, if given).</summary>
-        public Task<FilialView> funcNewFilialAsync(object pclsPartner = null)
+        /// <summary>A new, not yet saved branch (CNPJ, name and state from the partner, if given); the caller fills in the rest.</summary>
+        public Task<FilialView> funcNewFilialAsync(Partner pclsPartner = null)
         {
-            FilialView varclsFilial = new FilialView { GetNFeAndEvent = "X", GetCTeAndEvent = "X", Environment = "1" };
+            FilialView varclsFilial = new FilialView();
             if (pclsPartner != null)
             {
-                varclsFilial.CNPJ = Convert.ToString(pclsPartner.GetType().GetProperty("ID")?.GetValue(pclsPartner));
-                varclsFilial.Nome = Convert.ToString(pclsPartner.GetType().GetProperty("Nome")?.GetValue(pclsPartner));
+                varclsFilial.CNPJ = pclsPartner.ID;
+                varclsFilial.Nome = pclsPartner.Name;
+                varclsFilial.Estado = pclsPartner.CodUf;
             }
             return Task.FromResult(varclsFilial);
         }
