@@ -55,7 +55,7 @@ namespace srv.fiscal.io.Integration.ApiServer
                     }
                 }
 
-                plugin.fiscal.io.nfe.clsSenderByApiWeb varclsSenderByApiWeb = new plugin.fiscal.io.nfe.clsSenderByApiWeb(varclsConfig, this.varclsChannel, this.varclsTracer);
+                srv.fiscal.io.clsSenderByApiWeb varclsSenderByApiWeb = new srv.fiscal.io.clsSenderByApiWeb(varclsConfig, this.varclsChannel, this.varclsTracer);
 
                 // No row with an existing XML file means the document is reported as not found,
                 // even if rows exist.

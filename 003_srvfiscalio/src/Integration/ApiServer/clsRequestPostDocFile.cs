@@ -2,7 +2,6 @@ namespace srv.fiscal.io.Integration.ApiServer
 {
     using data.fiscal.io;
     using Newtonsoft.Json;
-    using plugin.fiscal.io.nfe;
     using System.Threading.Tasks;
     using util.fiscal.io;
 

@@ -13,7 +13,6 @@ using Newtonsoft.Json;
 using System.Drawing.Imaging;
 using System.IO;
 using plugin.fiscal.io;
-using plugin.fiscal.io.Hub;
 using NFe.Classes;
 using CTe.Classes;
 using FluentFTP;
