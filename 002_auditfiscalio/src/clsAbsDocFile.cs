@@ -326,7 +326,7 @@ namespace audit.fiscal.io
                 {
                     if (clsFunction.IsEqual(grup.StaType, "E"))
                         intTotalErr += clsFunction.funcConvStrToLong(grup.StTotal);
-                    else if (clsFunction.IsEqual(grup.StaType, "E"))
+                    else if (clsFunction.IsEqual(grup.StaType, "W"))
                         intTotalWarn += clsFunction.funcConvStrToLong(grup.StTotal);
                 }
 

@@ -243,7 +243,7 @@ namespace audit.fiscal.io
                         clsFunction.IsEqual(pclsDoc.cStat, "302"))
                     {
                         await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
-                            "DOC-CANC-FISC-INUT", "Inutilizado",
+                            "DOC-DENE-FISC-INUT", "Inutilizado",
                             "Denegado", pFisObjLine, pclsDoc);
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "R"))

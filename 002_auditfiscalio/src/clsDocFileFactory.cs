@@ -3,14 +3,14 @@ namespace audit.fiscal.io
     public class clsDocFileFactory
     {
         /// <summary>
-        /// Anything other than EfdIcmsIpi returns null.
+        /// Anything other than EfdIcmsIpi or EfdPisCofins returns null.
         /// </summary>
         public intDocFile funcGetClass(enDocType pFileType)
         {
             if (pFileType.Equals(enDocType.EfdIcmsIpi))
                 return new clsEfdIcmsIpiSrv();
 
-            if (pFileType.Equals(enDocType.EfdIcmsIpi))
+            if (pFileType.Equals(enDocType.EfdPisCofins))
                 return new clsEfdPisCofinsSrv();
 
             return null;

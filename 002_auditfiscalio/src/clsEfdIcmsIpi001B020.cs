@@ -159,8 +159,8 @@ namespace audit.fiscal.io
                 }
 
                 //Verificando se Data de Emissão do Documento;
-                string varDocValue = clsFunction.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
-                string varFisDoc = clsAuditGeral.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
+                string varDocValue = clsAuditGeral.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
+                string varFisDoc = clsFunction.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
                 if (!clsFunction.IsEqual(varDocValue, varFisDoc))
                 {
                     await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDocValue, varFisDoc, pDocLine, pclsDoc, false);

@@ -128,8 +128,8 @@ namespace audit.fiscal.io
 
                 // Both dates are reduced to yyyy-MM-dd so a time of day in the stored document
                 // does not cause a mismatch.
-                string varDtEmissao = clsFunction.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
-                string varDtEmissaoXml = clsAuditGeral.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
+                string varDtEmissao = clsAuditGeral.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
+                string varDtEmissaoXml = clsFunction.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
                 if (!clsFunction.IsEqual(varDtEmissao, varDtEmissaoXml))
                 {
                     await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtEmissao, varDtEmissaoXml, pDocLine, pclsDoc, false);

@@ -158,8 +158,8 @@ namespace audit.fiscal.io
                 }
 
                 //====================================
-                var varDocDate = clsFunction.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
-                var varXmDate = clsAuditGeral.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
+                var varDocDate = clsAuditGeral.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
+                var varXmDate = clsFunction.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
 
                 //====================================
                 if (!clsFunction.IsEqual(varDocDate, varXmDate))

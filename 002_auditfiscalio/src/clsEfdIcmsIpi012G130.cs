@@ -100,8 +100,8 @@ namespace audit.fiscal.io
                 if (clsFunction.IsEmpty (pclsDoc.HasXml)) { return varclsReturnFunc; }
                 // Both dates are reduced to yyyy-MM-dd so only the calendar day is compared, not
                 // the time of issue.
-                var varLineDate = clsFunction.funcGetDate (pDocLine.DocDate).ToString ("yyyy-MM-dd");
-                var varDocDate = clsAuditGeral.funcGetDate (pclsDoc.DtEmi).ToString ("yyyy-MM-dd");
+                var varLineDate = clsAuditGeral.funcGetDate (pDocLine.DocDate).ToString ("yyyy-MM-dd");
+                var varDocDate = clsFunction.funcGetDate (pclsDoc.DtEmi).ToString ("yyyy-MM-dd");
                 if (!clsFunction.IsEqual (varLineDate, varDocDate))
                 {
                     await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varLineDate, varDocDate, pDocLine, pclsDoc, false);

@@ -40,12 +40,12 @@ namespace audit.fiscal.io
             {
                 DocFiscal varDocFiscal = new DocFiscal();
                 varDocFiscal.DocType = "SPED-PIS-COFINS";
-                // Fields are picked by position in the header line: 1 is layout, 9 is branch, 2 is
+                // Fields are picked by position in the header line: 2 is layout, 9 is branch, 3 is
                 // the original or amended flag, 6 is the period date.
-                varDocFiscal.Layout = clsAuditGeral.funcGetValue(pDocLine, 1);
+                varDocFiscal.Layout = clsAuditGeral.funcGetValue(pDocLine, 2);
                 varDocFiscal.Filial = clsAuditGeral.funcGetValue(pDocLine, 9);
                 varDocFiscal.Filial = clsFunction.funcClearSpecialCaracter(varDocFiscal.Filial);
-                varDocFiscal.Target = clsAuditGeral.funcGetValue(pDocLine, 2);
+                varDocFiscal.Target = clsAuditGeral.funcGetValue(pDocLine, 3);
                 varDocFiscal.DocDate = clsAuditGeral.funcGetValue(pDocLine, 6);
                 // Only year and month are kept, so a header dated on the 15th of March 2024 is
                 // stored as "2024.03".
@@ -79,7 +79,7 @@ namespace audit.fiscal.io
         /// </summary>
         public string funcGetTarget(string pTarget)
         {
-            clsFunction.funcGetValue(pTarget, "");
+            pTarget = clsFunction.funcGetValue(pTarget, "");
 
             if (pTarget.Equals("0"))
             {

@@ -140,10 +140,10 @@ namespace audit.fiscal.io
         if (clsFunction.IsEmpty(pclsDoc.HasXml)) { return varclsReturnFunc; }
 
         //---Verificar a emissão do documento
-        string varDtDocLine = clsFunction.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
+        string varDtDocLine = clsAuditGeral.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
         // Dates are compared only by day, formatted as yyyy-MM-dd, so differences in time of day
         // never raise FISC-ERROR-DTEMIT.
-        string varDtDoc = clsAuditGeral.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
+        string varDtDoc = clsFunction.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
         //---Determinar se os mesmos valores não são iguais
         if (!clsFunction.IsEqual(varDtDocLine, varDtDoc))
         {
@@ -599,8 +599,8 @@ namespace audit.fiscal.io
         if (clsFunction.IsEmpty(pclsDoc.HasXml)) { return varclsReturnFunc; }
 
         //---Verificar a emissão do documento
-        string varDtDocLine = clsFunction.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
-        string varDtDoc = clsAuditGeral.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
+        string varDtDocLine = clsAuditGeral.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
+        string varDtDoc = clsFunction.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
         //---Determinar se os mesmos valores não são iguais
         if (!clsFunction.IsEqual(varDtDocLine, varDtDoc))
         {
