@@ -226,7 +226,7 @@ namespace audit.fiscal.io
         clsSimplesIcms varSimplesIcms = funcSimplesIcmsData(pclsDoc, pclsItemList);
 
         // If the regular ICMS base is empty, the base for another state is used instead.
-        double varDocBaseICMS = !clsFunction.IsEmpty(pclsDoc.BaseICMS) ? pclsDoc.BaseICMS : pclsDoc.BaseICMSOutraUF;
+        string varDocBaseICMS = !clsFunction.IsEmpty(pclsDoc.BaseICMS) ? pclsDoc.BaseICMS : pclsDoc.BaseICMSOutraUF;
         // For a Simples Nacional issuer with no base on the header, the base is taken from the
         // item totals, and a mismatch is reported under its own audit code.
         if (!clsFunction.IsEmpty(pclsDoc.IndSimplesNac) && clsFunction.IsEmptyDouble(varDocBaseICMS)) { varDocBaseICMS = varSimplesIcms.IcmsBase; }
@@ -238,7 +238,7 @@ namespace audit.fiscal.io
         }
 
         //---Verificar o Valor do ICMS
-        double varDocValorICMS = !clsFunction.IsEmpty(pclsDoc.ValorICMS) ? pclsDoc.ValorICMS : pclsDoc.ValorICMSOutraUF;
+        string varDocValorICMS = !clsFunction.IsEmpty(pclsDoc.ValorICMS) ? pclsDoc.ValorICMS : pclsDoc.ValorICMSOutraUF;
         // The ICMS value follows the same fallback order as the base: header value, then other
         // state, then the Simples Nacional item totals.
         if (!clsFunction.IsEmpty(pclsDoc.IndSimplesNac) && clsFunction.IsEmptyDouble(varDocValorICMS)) { varDocValorICMS = varSimplesIcms.IcmsValor; }
