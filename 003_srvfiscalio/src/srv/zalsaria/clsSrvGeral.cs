@@ -12,7 +12,6 @@ using Newtonsoft.Json;
 using System.Drawing.Imaging;
 using System.IO;
 using plugin.fiscal.io;
-using plugin.fiscal.io.Hub;
 using FluentFTP;
 using Newtonsoft.Json.Linq;
 using WinSCP;
