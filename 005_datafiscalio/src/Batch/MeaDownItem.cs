@@ -3,20 +3,18 @@ using System.ComponentModel.DataAnnotations;
 namespace data.fiscal.io
 {
     /// <summary>
-    /// Faixa de medição de downloads (tipo de documento, origem, valor, certificado) ligada a um preço. Tabela meadownitem; chave MdhId + DcType + Source + HasVal + CerType.
+    /// Faixa de medição de downloads (tipo de documento, origem, valor, certificado, varredura) ligada a uma tabela de preços (MdhId). Tabela meadownitem; chave MdiId.
     /// </summary>
     public class MeaDownItem
     {
         [Key]
+        public string MdiId { get; set; }
         public string MdhId { get; set; }
-        [Key]
-        public string DcType { get; set; }
-        [Key]
-        public string Source { get; set; }
-        [Key]
-        public string HasVal { get; set; }
-        [Key]
-        public string CerType { get; set; }
-        public string OnScan { get; set; }
+        public string MdiDcType { get; set; }
+        public string MdiSource { get; set; }
+        public string MdiHasVal { get; set; }
+        public string MdiCertA1 { get; set; }
+        public string MdiCertA3 { get; set; }
+        public string MdiOnScan { get; set; }
     }
 }

@@ -3,12 +3,15 @@ using System.ComponentModel.DataAnnotations;
 namespace data.fiscal.io
 {
     /// <summary>
-    /// Preço por unidade de uma medição. Tabela measureprice; chave MdhId.
+    /// Faixa de preço de uma medição: preço por unidade até a quantidade MepMaxPlan. Tabela measureprice; chave MepId.
     /// </summary>
     public class MeasurePrice
     {
         [Key]
+        public string MepId { get; set; }
+        public string MeaId { get; set; }
         public string MdhId { get; set; }
+        public string MepMaxPlan { get; set; }
         public string MepPriceByUnit { get; set; }
     }
 }

@@ -3,17 +3,21 @@ using System.ComponentModel.DataAnnotations;
 namespace data.fiscal.io
 {
     /// <summary>
-    /// Medição de uso de um objeto. Tabela objectmeasure; chave MeaId + ObmDate.
+    /// Medição de uso de um objeto (plano, realizado, em aberto). Tabela objectmeasure; chave ObmId.
     /// </summary>
     public class ObjectMeasure
     {
         [Key]
+        public string ObmId { get; set; }
+        public string ObmTyp { get; set; }
+        public string ObmKey { get; set; }
+        public string ObmDesc { get; set; }
         public string MeaId { get; set; }
+        public string MeaDesc { get; set; }
+        public string MeaExtId { get; set; }
         public string MeaType { get; set; }
         public string MeaUnit { get; set; }
         public string MeaRata { get; set; }
-        public string ObmTyp { get; set; }
-        [Key]
         public string ObmDate { get; set; }
         public string ObmPlan { get; set; }
         public string ObmReal { get; set; }

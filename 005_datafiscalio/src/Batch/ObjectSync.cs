@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 namespace data.fiscal.io
 {
     /// <summary>
-    /// Objeto pendente de sincronização com a nuvem. Tabela objectsync; chave DsObject + DsObjKey.
+    /// Objeto pendente de envio à nuvem: tipo, chave (JSON) e ação (Insert/Update/Delete). Tabela objectsync; chave DsObject + DsObjKey.
     /// </summary>
     public class ObjectSync
     {

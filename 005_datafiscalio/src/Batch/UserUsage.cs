@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 namespace data.fiscal.io
 {
     /// <summary>
-    /// Uso diário do programa por perfil. Tabela userusage; chave Profile + uuDateDay.
+    /// Uso diário do programa por perfil. Tabela userusage; chave Profile + uuDateDay + uuPointer (a sessão, gerada na inclusão).
     /// </summary>
     public class UserUsage
     {
@@ -13,6 +13,7 @@ namespace data.fiscal.io
         public string uuDateDay { get; set; }
         public string uuDtStart { get; set; }
         public string uuDtEndOf { get; set; }
+        [Key]
         public string uuPointer { get; set; }
     }
 }
