@@ -2241,7 +2241,7 @@ namespace srv.fiscal.io
         }
 
         /// <summary>
-        /// A document with an XML error still counts as valid when MelveRaApi is set.
+        /// A document with an XML error still counts as valid when FisIoApi is set.
         /// </summary>
         public bool funcDocIsValid(data.fiscal.io.Document pDocument)
         {
@@ -2249,7 +2249,7 @@ namespace srv.fiscal.io
             if (util.fiscal.io.clsFunction.IsEmpty(pDocument.XmlError)) { return true; }
 
             //A NFe veio com erros, porém foi interpretada pelo organismo
-            if (!util.fiscal.io.clsFunction.IsEmpty(pDocument.MelveRaApi)) { return true; }
+            if (!util.fiscal.io.clsFunction.IsEmpty(pDocument.FisIoApi)) { return true; }
 
             return false;
         }
@@ -2751,7 +2751,7 @@ namespace srv.fiscal.io
 
                 if (util.fiscal.io.clsFunction.IsEqual(pclsDoc.Canceled, "I")) { varMustExecute = false; }
                 else if (!util.fiscal.io.clsFunction.IsEmpty(pclsDoc.HasXml) && util.fiscal.io.clsFunction.IsEmpty(pclsDoc.XmlError)) { varMustExecute = false; }
-                else if (!util.fiscal.io.clsFunction.IsEmpty(pclsDoc.HasXml) && !util.fiscal.io.clsFunction.IsEmpty(pclsDoc.MelveRaApi)) { varMustExecute = false; }
+                else if (!util.fiscal.io.clsFunction.IsEmpty(pclsDoc.HasXml) && !util.fiscal.io.clsFunction.IsEmpty(pclsDoc.FisIoApi)) { varMustExecute = false; }
                 else if (!util.fiscal.io.clsFunction.IsEqual(pclsFilial.CNPJ, pclsDoc.TomaID) && util.fiscal.io.clsFunction.IsEmpty(pclsDoc.Emitida)) { varMustExecute = false; }
                 else if (util.fiscal.io.clsFunction.IsEmpty(pclsDoc.Emitida) && !util.fiscal.io.clsFunction.IsEmpty(pclsDoc.Canceled)) { varMustExecute = false; }
                 else if (!util.fiscal.io.clsFunction.IsEqual(pclsDoc.DFeSource, "SEFAZ", true) && !pNFeInBot) { varMustExecute = false; }

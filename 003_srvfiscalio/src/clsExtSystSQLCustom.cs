@@ -1,6 +1,4 @@
 using data.fiscal.io;
-using data.fiscal.io.Handler;
-using data.fiscal.io.Models;
 using Newtonsoft.Json;
 using plugin.fiscal.io;
 using srv.fiscal.io.Connect;

@@ -1,5 +1,4 @@
 using data.fiscal.io;
-using data.fiscal.io.Tables;
 using Newtonsoft.Json;
 using NLog;
 using srv.fiscal.io.Connect;

@@ -79,7 +79,7 @@ namespace srv.fiscal.io
                 // Legal validation of the XML runs only for sources other than SEFAZ, or when the
                 // document came through the API. Either the option flag or a channel setting turns
                 // it on.
-                if (!clsFunction.IsEqual(varDFeSource, "SEFAZ", true) || pOptions.ParDalreRaApi)
+                if (!clsFunction.IsEqual(varDFeSource, "SEFAZ", true) || pOptions.ParFiscIoApi)
                 {
                     if (pOptions.ParXmlJurVal)//rotina de fechar tabelao
                     {
@@ -166,7 +166,7 @@ namespace srv.fiscal.io
                     varDocument.HasXml = "X";
                     // Records whether this load came through the API, as converted by
                     // funcConvBoolToStr.
-                    varDocument.MelveRaApi = clsFunction.funcConvBoolToStr(pOptions.ParDalreRaApi);
+                    varDocument.FisIoApi = clsFunction.funcConvBoolToStr(pOptions.ParFiscIoApi);
                     if (clsFunction.IsEmpty(varDocument.Protc) && clsFunction.IsEmpty(varDocument.XmlError))
                     { varDocument.XmlError = "0010"; }
                     // On reload, the original source and load date and time are kept.

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using data.fiscal.io;
-using data.fiscal.io.Models;
 using util.fiscal.io;
 
 
