@@ -168,7 +168,7 @@ namespace srv.fiscal.io
                 // separators.
                 if ( varclsTruck == null )
                 {
-                    varclsTruck = new data.fiscal.Truck();
+                    varclsTruck = new Truck();
                 }
 
                 // Example: plate, model and carrier are joined with " : " separators.

@@ -86,7 +86,7 @@ namespace srv.fiscal.io
 				string varCodPad = varclsDFeCodes.GetCTeLinkedToNFe();
 				// An existing link event for this invoice counts as covered and clears the pending
 				// flags.
-				Document varEventItem = await this.varclsDataEvent.funcGetItemByChaveTpEventoAsync(pDocNFe.Chave, varCodPad);
+				Event varEventItem = await this.varclsDataEvent.funcGetItemByChaveTpEventoAsync(pDocNFe.Chave, varCodPad);
 				if (varEventItem != null)
 				{
 					await this.funcRemoveStatusIntAsync(pDocNFe);
@@ -114,7 +114,7 @@ namespace srv.fiscal.io
 					}
 				}
 				string varCodPad = varclsDFeCodes.GetMDFeLinkedToNFe();
-				Document varEventItem = await this.varclsDataEvent.funcGetItemByChaveTpEventoAsync(pDocNFe.Chave, varCodPad);
+				Event varEventItem = await this.varclsDataEvent.funcGetItemByChaveTpEventoAsync(pDocNFe.Chave, varCodPad);
 				if (varEventItem != null)
 				{
 					await this.funcRemoveStatusIntAsync(pDocNFe);

@@ -16,5 +16,16 @@ namespace data.fiscal.io
         public string MdiCertA1 { get; set; }
         public string MdiCertA3 { get; set; }
         public string MdiOnScan { get; set; }
+
+        /// <summary>Perfil (instalação) dono do registro.</summary>
+        public string Profile { get; set; }
+
+        /// <summary>
+        /// Cópia rasa do registro.
+        /// </summary>
+        public MeaDownItem GetClone()
+        {
+            return (MeaDownItem)this.MemberwiseClone();
+        }
     }
 }

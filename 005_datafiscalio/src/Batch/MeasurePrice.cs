@@ -13,5 +13,16 @@ namespace data.fiscal.io
         public string MdhId { get; set; }
         public string MepMaxPlan { get; set; }
         public string MepPriceByUnit { get; set; }
+
+        /// <summary>Perfil (instalação) dono do registro.</summary>
+        public string Profile { get; set; }
+
+        /// <summary>
+        /// Cópia rasa do registro.
+        /// </summary>
+        public MeasurePrice GetClone()
+        {
+            return (MeasurePrice)this.MemberwiseClone();
+        }
     }
 }

@@ -23,5 +23,16 @@ namespace data.fiscal.io
         public string ObmReal { get; set; }
         public string ObmOpen { get; set; }
         public string ObmRQtd { get; set; }
+
+        /// <summary>Perfil (instalação) dono do registro.</summary>
+        public string Profile { get; set; }
+
+        /// <summary>
+        /// Cópia rasa do registro.
+        /// </summary>
+        public ObjectMeasure GetClone()
+        {
+            return (ObjectMeasure)this.MemberwiseClone();
+        }
     }
 }

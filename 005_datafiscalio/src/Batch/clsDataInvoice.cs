@@ -12,6 +12,8 @@ namespace data.fiscal.io
     {
         public clsDataInvoice() : base() { }
         public clsDataInvoice(intDatabase pclsDatabase) : base(pclsDatabase) { }
+        /// <summary>Com a configuração lida do banco do programa: usa o mesmo banco.</summary>
+        public clsDataInvoice(Configuration pclsConfig) : base() { }
 
         /// <summary>A fatura, ou null.</summary>
         public Task<Invoice> funcGetItemByKeyAsync(string pInvId)
@@ -53,6 +55,8 @@ namespace data.fiscal.io
     {
         public clsDataInvoiceAlert() : base() { }
         public clsDataInvoiceAlert(intDatabase pclsDatabase) : base(pclsDatabase) { }
+        /// <summary>Com a configuração lida do banco do programa: usa o mesmo banco.</summary>
+        public clsDataInvoiceAlert(Configuration pclsConfig) : base() { }
 
         /// <summary>O aviso do tipo (banner) para a fatura, ou null.</summary>
         public Task<InvoiceAlert> funcGetItemByKeyAsync(string pInvId, string pAlertType)

@@ -12,6 +12,8 @@ namespace data.fiscal.io
     {
         public clsDataObjectMeasure() : base() { }
         public clsDataObjectMeasure(intDatabase pclsDatabase) : base(pclsDatabase) { }
+        /// <summary>Com a configuração lida do banco do programa: usa o mesmo banco.</summary>
+        public clsDataObjectMeasure(Configuration pclsConfig) : base() { }
 
         /// <summary>A medição, ou null.</summary>
         public Task<ObjectMeasure> funcGetItemByKeyAsync(string pObmId)
@@ -59,6 +61,8 @@ namespace data.fiscal.io
 
         public clsDataMeasurePrice() : base() { }
         public clsDataMeasurePrice(intDatabase pclsDatabase) : base(pclsDatabase) { }
+        /// <summary>Com a configuração lida do banco do programa: usa o mesmo banco.</summary>
+        public clsDataMeasurePrice(Configuration pclsConfig) : base() { }
 
         /// <summary>Todas as faixas de preço.</summary>
         public Task<List<MeasurePrice>> funcGetListAsync()
@@ -104,6 +108,8 @@ namespace data.fiscal.io
 
         public clsDataMeaDownItem() : base() { }
         public clsDataMeaDownItem(intDatabase pclsDatabase) : base(pclsDatabase) { }
+        /// <summary>Com a configuração lida do banco do programa: usa o mesmo banco.</summary>
+        public clsDataMeaDownItem(Configuration pclsConfig) : base() { }
 
         /// <summary>Todas as faixas.</summary>
         public Task<List<MeaDownItem>> funcGetListAsync()

@@ -9,7 +9,7 @@ namespace data.fiscal.io
     /// Banners de comunicação (tabela mktbanner; chave mbBannerId) e os seus eventos a enviar
     /// (tabela mktbannerevent).
     /// </summary>
-    public class clsDataMktBanner : clsAbsEngineer
+    public class clsDataMktBanner : clsAbsDataAccess<MktBanner>
     {
         public clsDataMktBanner() : base() { }
         public clsDataMktBanner(intDatabase pclsDatabase) : base(pclsDatabase) { }

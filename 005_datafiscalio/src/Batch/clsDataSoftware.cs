@@ -32,6 +32,8 @@ namespace data.fiscal.io
     {
         public clsDataProduct() : base() { }
         public clsDataProduct(intDatabase pclsDatabase) : base(pclsDatabase) { }
+        /// <summary>Com a configuração lida do banco do programa: usa o mesmo banco.</summary>
+        public clsDataProduct(Configuration pclsConfig) : base() { }
 
         /// <summary>O produto, ou null.</summary>
         public Task<Product> funcGetItemByKeyAsync(string pProdId)
@@ -59,6 +61,8 @@ namespace data.fiscal.io
     {
         public clsDataFeature() : base() { }
         public clsDataFeature(intDatabase pclsDatabase) : base(pclsDatabase) { }
+        /// <summary>Com a configuração lida do banco do programa: usa o mesmo banco.</summary>
+        public clsDataFeature(Configuration pclsConfig) : base() { }
 
         /// <summary>A funcionalidade com o identificador externo (por exemplo "MON-FUNC-600"), ou null.</summary>
         public Task<Feature> funcGetItemByExtIdAsync(string pFeatExtId)

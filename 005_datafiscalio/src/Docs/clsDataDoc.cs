@@ -9,7 +9,7 @@ namespace data.fiscal.io
     /// <summary>
     /// Documentos fiscais (tabela document; chave Filial + Chave).
     /// </summary>
-    public class clsDataDoc : clsAbsEngineer
+    public class clsDataDoc : clsAbsDataAccess<Document>
     {
         public clsDataDoc() : base() { }
         public clsDataDoc(intDatabase pclsDatabase) : base(pclsDatabase) { }
