@@ -100,18 +100,24 @@ namespace data.fiscal.io
             return new Dictionary<string, object>(varRow, StringComparer.OrdinalIgnoreCase);
         }
 
-        /// <summary>Insere o objeto do tipo da chave lido do JSON.</summary>
-        public Task<int> funcInsertAsync(object pObjKey, string pContent)
+        /// <summary>O objeto do tipo da chave com os valores do conteúdo (coluna → valor).</summary>
+        private static object funcGetObject(object pObjKey, IDictionary<string, object> pContent)
         {
-            object varObject = JsonConvert.DeserializeObject(pContent ?? "", pObjKey.GetType());
+            return JsonConvert.DeserializeObject(JsonConvert.SerializeObject(pContent ?? new Dictionary<string, object>()), pObjKey.GetType());
+        }
+
+        /// <summary>Insere o objeto do tipo da chave com os valores do conteúdo.</summary>
+        public Task<int> funcInsertAsync(object pObjKey, IDictionary<string, object> pContent)
+        {
+            object varObject = funcGetObject(pObjKey, pContent);
             string varSql = clsObjectBuffer.funcGetInsertSql(pObjKey.GetType());
             return funcRunAsync(pObjKey.GetType(), db => db.funcExecuteNonQueryAsync(varSql, varObject));
         }
 
-        /// <summary>Atualiza a linha da chave com o objeto lido do JSON.</summary>
-        public Task<int> funcUpdateAsync(object pObjKey, string pContent)
+        /// <summary>Atualiza a linha da chave com os valores do conteúdo.</summary>
+        public Task<int> funcUpdateAsync(object pObjKey, IDictionary<string, object> pContent)
         {
-            object varObject = JsonConvert.DeserializeObject(pContent ?? "", pObjKey.GetType());
+            object varObject = funcGetObject(pObjKey, pContent);
             string varSql = clsObjectBuffer.funcGetUpdateSql(pObjKey.GetType());
             return funcRunAsync(pObjKey.GetType(), db => db.funcExecuteNonQueryAsync(varSql, varObject));
         }

@@ -131,6 +131,12 @@ namespace data.fiscal.io
             return varDoc;
         }
 
+        /// <summary>Documento montado a partir da chave de acesso, para a filial informada.</summary>
+        public Document funcGetDocFromKey(FilialView pclsFilial, string pChave)
+        {
+            return funcGetDocFromKey(pclsFilial?.CNPJ, pChave);
+        }
+
         /// <summary>Marca usuário e data/hora da etiqueta (não grava).</summary>
         public Task<Document> funcSetUserAndDateTagAsync(Document pclsDoc)
         {
