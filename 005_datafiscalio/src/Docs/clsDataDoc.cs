@@ -9,7 +9,7 @@ namespace data.fiscal.io
     /// <summary>
     /// Documentos fiscais (tabela document; chave Filial + Chave).
     /// </summary>
-    public class clsDataDoc : clsAbsEngineer
+    public class clsDataDoc : clsAbsDataAccess<Document>
     {
         public clsDataDoc() : base() { }
         public clsDataDoc(intDatabase pclsDatabase) : base(pclsDatabase) { }
@@ -129,6 +129,12 @@ namespace data.fiscal.io
             varDoc.Serie = clsFunction.funcGetDFeSerie(pChave);
             varDoc.Num = clsFunction.funcGetDFeNum(pChave);
             return varDoc;
+        }
+
+        /// <summary>Documento montado a partir da chave de acesso, para a filial informada.</summary>
+        public Document funcGetDocFromKey(FilialView pclsFilial, string pChave)
+        {
+            return funcGetDocFromKey(pclsFilial?.CNPJ, pChave);
         }
 
         /// <summary>Marca usuário e data/hora da etiqueta (não grava).</summary>
