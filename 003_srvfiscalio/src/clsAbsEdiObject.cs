@@ -839,8 +839,14 @@ namespace srv.fiscal.io
 
         #region INTERFACES
 
-        public abstract Task<clsReturn> funcGenerateAsync(FilialView pclsFilial, Channel pclsChannel,
-                                             string pChave, Document pclsDoc, bool pSimulate = false);
+        /// <summary>
+        /// Line classes and the XML value parser generate nothing themselves: an empty result.
+        /// </summary>
+        public virtual Task<clsReturn> funcGenerateAsync(FilialView pclsFilial, Channel pclsChannel,
+                                             string pChave, Document pclsDoc, bool pSimulate = false)
+        {
+            return Task.FromResult(new clsReturn());
+        }
 
 
         #endregion

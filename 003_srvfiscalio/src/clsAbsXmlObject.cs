@@ -38,6 +38,20 @@ namespace srv.fiscal.io
 
         #region Métodos relacionados com a gravação da Mensagem Principal + Eventos + Complementar
 
+        /// <summary>
+        /// Handlers that store only whole XMLs, or only keys, keep this empty answer for the other
+        /// kind of save (nothing done, no error).
+        /// </summary>
+        public async Task<util.fiscal.io.clsReturn> funcSaveXmlObjAsync(clsXmlObjOption pOptions)
+        {
+            return await Task.FromResult(new util.fiscal.io.clsReturn());
+        }
+
+        public async Task<util.fiscal.io.clsReturn> funcSaveDocKeyAsync(clsDocKeyOption pOptions)
+        {
+            return await Task.FromResult(new util.fiscal.io.clsReturn());
+        }
+
         protected async Task<util.fiscal.io.clsReturn> funcSaveXmlObjItemAsync(clsXmlObjOption pOptions, XmlNodeList pclsXmlNodeList, string pDocType)
         {
             util.fiscal.io.clsReturn varclsReturnFunc = new util.fiscal.io.clsReturn();
@@ -2933,11 +2947,14 @@ namespace srv.fiscal.io
 
                 string varTemp = string.Empty;
                 varTemp = _clsHelper.Get(pOptions.ParXmlObject, "infInut", "nNFIni", util.fiscal.io.clsXmlHelper.enReturn.GetValue);
+                // CT-e voiding records (clsXMLCTeInut) carry the range as nCTIni/nCTFin.
+                if (util.fiscal.io.clsFunction.IsEmpty(varTemp)) { varTemp = _clsHelper.Get(pOptions.ParXmlObject, "infInut", "nCTIni", util.fiscal.io.clsXmlHelper.enReturn.GetValue); }
                 // The number bounds drive the loop. When they can't be parsed, or the first bound
                 // exceeds the last, the list comes out empty.
                 int varFirstNumber = util.fiscal.io.clsFunction.funcConvStrToInt(varTemp);
 
                 varTemp = _clsHelper.Get(pOptions.ParXmlObject, "infInut", "nNFFin", util.fiscal.io.clsXmlHelper.enReturn.GetValue);
+                if (util.fiscal.io.clsFunction.IsEmpty(varTemp)) { varTemp = _clsHelper.Get(pOptions.ParXmlObject, "infInut", "nCTFin", util.fiscal.io.clsXmlHelper.enReturn.GetValue); }
                 int varLastNumber = util.fiscal.io.clsFunction.funcConvStrToInt(varTemp);
 
                 #endregion /Preenche a variável first_number e last_number NSe

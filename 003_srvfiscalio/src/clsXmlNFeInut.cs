@@ -8,6 +8,12 @@ namespace srv.fiscal.io
     /// <inheritdoc />
     public class clsXMLNFeInut : clsAbsXmlObject, intXmlObject
     {
+        /// <summary>
+        /// Model prefix of the counters returned (NFeDocOut/NFeDocInb); the CT-e, NFC-e and MDF-e
+        /// handlers reuse this class with their own prefix.
+        /// </summary>
+        protected string _DocPrefix = "NFe";
+
         #region Construtor
 
         /// <summary>
@@ -151,11 +157,11 @@ namespace srv.fiscal.io
                         // other as incoming.
                         if (varDocItem.Chave.Contains(varclsFilial.CNPJ))
                         {
-                            varclsReturnFunc.AddValue(new clsValue("NFeDocOut", "1"));
+                            varclsReturnFunc.AddValue(new clsValue(_DocPrefix + "DocOut", "1"));
                         }
                         else
                         {
-                            varclsReturnFunc.AddValue(new clsValue("NFeDocInb", "1"));
+                            varclsReturnFunc.AddValue(new clsValue(_DocPrefix + "DocInb", "1"));
                         }
 
                         if (pOptions.ParRetObject)

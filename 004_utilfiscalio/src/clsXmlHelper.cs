@@ -620,7 +620,7 @@ namespace util.fiscal.io
         #endregion
 
         /// <summary>
-        /// InnerXML e OuterXML devolvem o XML do nó; InnerTXT e os demais nomes que as rotinas
+        /// InnerXML e OuterXML (e GetObject, o nó inteiro) devolvem o XML do nó; InnerTXT e os demais nomes que as rotinas
         /// usam (Nil, RawValue, GetValue...) devolvem o texto do nó.
         /// </summary>
         public enum enReturn
@@ -647,7 +647,7 @@ namespace util.fiscal.io
             NODEINNERTEXT = InnerTXT,
             OnlyValue = InnerTXT,
             Node = InnerTXT,
-            GetObject = InnerTXT,
+            GetObject = OuterXML,
             Base64Decode = InnerTXT,
             Necessario = InnerTXT
         }
