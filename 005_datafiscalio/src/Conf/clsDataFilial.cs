@@ -20,9 +20,11 @@ namespace data.fiscal.io
 
         private async Task<List<FilialView>> funcQueryAsync(string pWhere, object pParams = null)
         {
-            // Both tables are created if they are missing before the join runs.
+            // Both tables are created if they are missing before the join runs (FilialView has no
+            // table of its own).
             await funcGetTotalAsync<FilialOpen>("1 = 0");
-            return await funcGetListByFullSqlAsync<FilialView>(_SqlSelect + (clsFunction.IsEmpty(pWhere) ? "" : " WHERE " + pWhere) + " ORDER BY f.cnpj", pParams);
+            string varSql = _SqlSelect + (clsFunction.IsEmpty(pWhere) ? "" : " WHERE " + pWhere) + " ORDER BY f.cnpj";
+            return await funcRunAsync(typeof(Filial), db => db.funcQueryAsync<FilialView>(varSql, pParams));
         }
 
         /// <summary>The branch of the CNPJ/CPF, or null (pUseBuffer is accepted for the callers; every read goes to the database).</summary>
@@ -50,12 +52,11 @@ namespace data.fiscal.io
             return funcGetListAsync(returnListChild, true);
         }
 
-        /// <summary>The branches run by a service process: those of its Ident, and for a Server process also those of no process.</summary>
+        /// <summary>The branches given to a service process: by WorkProcIdent for a "Server" process, by WorkProcLocal for a "Local" one.</summary>
         public Task<List<FilialView>> funcGetListByWorkProcAsync(string pSrvType, string pIdent)
         {
-            if (clsFunction.IsEqual(pSrvType, "Server"))
-                return funcQueryAsync("(f.workprocident = @Ident OR f.workprocident IS NULL OR f.workprocident = '')", new { Ident = pIdent ?? "" });
-            return funcQueryAsync("f.workprocident = @Ident", new { Ident = pIdent ?? "" });
+            string varField = clsFunction.IsEqual(pSrvType, "Local") ? "f.workproclocal" : "f.workprocident";
+            return funcQueryAsync(varField + " = @Ident", new { Ident = pIdent ?? "" });
         }
 
         public Task<long> funcGetTotalAsync() { return funcGetTotalAsync<Filial>(); }
@@ -70,14 +71,15 @@ namespace data.fiscal.io
         public Task<long> funcGetTotalByStateAsync(string pEstado) { return funcGetTotalAsync<Filial>("estado = @Estado", new { Estado = pEstado ?? "" }); }
         public Task<long> funcGetTotalByCertifTypeAsync(string pCertifType) { return funcGetTotalAsync<Filial>("certiftype = @CertifType", new { CertifType = pCertifType ?? "" }); }
 
-        /// <summary>A new branch with the scans of incoming NF-e and CT-e switched on (CNPJ and name from the partner, if given).</summary>
-        public Task<FilialView> funcNewFilialAsync(object pclsPartner = null)
+        /// <summary>A new, not yet saved branch (CNPJ, name and state from the partner, if given); the caller fills in the rest.</summary>
+        public Task<FilialView> funcNewFilialAsync(Partner pclsPartner = null)
         {
-            FilialView varclsFilial = new FilialView { GetNFeAndEvent = "X", GetCTeAndEvent = "X", Environment = "1" };
+            FilialView varclsFilial = new FilialView();
             if (pclsPartner != null)
             {
-                varclsFilial.CNPJ = Convert.ToString(pclsPartner.GetType().GetProperty("ID")?.GetValue(pclsPartner));
-                varclsFilial.Nome = Convert.ToString(pclsPartner.GetType().GetProperty("Nome")?.GetValue(pclsPartner));
+                varclsFilial.CNPJ = pclsPartner.ID;
+                varclsFilial.Nome = pclsPartner.Name;
+                varclsFilial.Estado = pclsPartner.CodUf;
             }
             return Task.FromResult(varclsFilial);
         }
