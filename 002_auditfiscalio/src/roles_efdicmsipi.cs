@@ -140,10 +140,10 @@ namespace audit.fiscal.io
         if (clsFunction.IsEmpty(pclsDoc.HasXml)) { return varclsReturnFunc; }
 
         //---Verificar a emissão do documento
-        string varDtDocLine = clsFunction.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
+        string varDtDocLine = clsAuditGeral.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
         // Dates are compared only by day, formatted as yyyy-MM-dd, so differences in time of day
         // never raise FISC-ERROR-DTEMIT.
-        string varDtDoc = clsAuditGeral.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
+        string varDtDoc = clsFunction.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
         //---Determinar se os mesmos valores não são iguais
         if (!clsFunction.IsEqual(varDtDocLine, varDtDoc))
         {
@@ -226,7 +226,7 @@ namespace audit.fiscal.io
         clsSimplesIcms varSimplesIcms = funcSimplesIcmsData(pclsDoc, pclsItemList);
 
         // If the regular ICMS base is empty, the base for another state is used instead.
-        double varDocBaseICMS = !clsFunction.IsEmpty(pclsDoc.BaseICMS) ? pclsDoc.BaseICMS : pclsDoc.BaseICMSOutraUF;
+        string varDocBaseICMS = !clsFunction.IsEmpty(pclsDoc.BaseICMS) ? pclsDoc.BaseICMS : pclsDoc.BaseICMSOutraUF;
         // For a Simples Nacional issuer with no base on the header, the base is taken from the
         // item totals, and a mismatch is reported under its own audit code.
         if (!clsFunction.IsEmpty(pclsDoc.IndSimplesNac) && clsFunction.IsEmptyDouble(varDocBaseICMS)) { varDocBaseICMS = varSimplesIcms.IcmsBase; }
@@ -238,7 +238,7 @@ namespace audit.fiscal.io
         }
 
         //---Verificar o Valor do ICMS
-        double varDocValorICMS = !clsFunction.IsEmpty(pclsDoc.ValorICMS) ? pclsDoc.ValorICMS : pclsDoc.ValorICMSOutraUF;
+        string varDocValorICMS = !clsFunction.IsEmpty(pclsDoc.ValorICMS) ? pclsDoc.ValorICMS : pclsDoc.ValorICMSOutraUF;
         // The ICMS value follows the same fallback order as the base: header value, then other
         // state, then the Simples Nacional item totals.
         if (!clsFunction.IsEmpty(pclsDoc.IndSimplesNac) && clsFunction.IsEmptyDouble(varDocValorICMS)) { varDocValorICMS = varSimplesIcms.IcmsValor; }
@@ -599,8 +599,8 @@ namespace audit.fiscal.io
         if (clsFunction.IsEmpty(pclsDoc.HasXml)) { return varclsReturnFunc; }
 
         //---Verificar a emissão do documento
-        string varDtDocLine = clsFunction.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
-        string varDtDoc = clsAuditGeral.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
+        string varDtDocLine = clsAuditGeral.funcGetDate(pDocLine.DocDate).ToString("yyyy-MM-dd");
+        string varDtDoc = clsFunction.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
         //---Determinar se os mesmos valores não são iguais
         if (!clsFunction.IsEqual(varDtDocLine, varDtDoc))
         {

@@ -1,7 +1,6 @@
 using data.fiscal.io;
 using util.fiscal.io;
 using HtmlAgilityPack;
-using NFe.Utils.NFe;
 using SharpCompress.Common;
 using srv.fiscal.io.Integration;
 using srv.fiscal.io.Janela;

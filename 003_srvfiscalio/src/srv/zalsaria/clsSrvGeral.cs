@@ -1,5 +1,4 @@
 using data.fiscal.io;
-using NFe.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,9 +12,6 @@ using Newtonsoft.Json;
 using System.Drawing.Imaging;
 using System.IO;
 using plugin.fiscal.io;
-using plugin.fiscal.io.Hub;
-using NFe.Classes;
-using CTe.Classes;
 using FluentFTP;
 using Newtonsoft.Json.Linq;
 using WinSCP;
