@@ -39,10 +39,10 @@ namespace data.fiscal.io
             return funcGetListAsync<MktBanner>("", null);
         }
 
-        /// <summary>Os banners que apontam para o banner (como popup ou como o banner anterior).</summary>
+        /// <summary>Os banners que abrem o banner como popup.</summary>
         public Task<List<MktBanner>> funcGetReferencingBannersAsync(string pBannerId)
         {
-            return funcGetListAsync<MktBanner>("mbpopupbannerid = @BannerId OR mbafterlastbanner = @BannerId", new { BannerId = (pBannerId ?? "").Trim() });
+            return funcGetListAsync<MktBanner>("mbpopupbannerid = @BannerId", new { BannerId = (pBannerId ?? "").Trim() });
         }
 
         /// <summary>Os eventos de banners ainda não enviados, na ordem em que ocorreram.</summary>
