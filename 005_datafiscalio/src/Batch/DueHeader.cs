@@ -27,6 +27,7 @@ namespace data.fiscal.io
         public string DataAverb { get; set; }
         public string ConEmbNum { get; set; }
         public string ConEmbData { get; set; }
+        public string ConEmbTipo { get; set; }
         public string DeclaraId { get; set; }
         public string DeclaraName { get; set; }
         public string ExportaId { get; set; }
