@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using util.fiscal.io;
 using data.fiscal.io;
-using srv.fiscal.io.Classes.Services;
-using dfe.fiscal.io.Models;
 
 namespace srv.fiscal.io
 {

@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using util.fiscal.io;
 
 
-using srv.fiscal.io.report;
 
 namespace srv.fiscal.io {
     /// <summary>

@@ -4,7 +4,6 @@ using data.fiscal.io;
 using plugin.fiscal.io;
 using System.Net.Http;
 using System.Net.NetworkInformation;
-using data.fiscal.io.TextFileModel;
 using System.Xml.Serialization;
 namespace srv.fiscal.io.RedisManager
 {

@@ -6,8 +6,6 @@ using NLog;
 using util.fiscal.io;
 using data.fiscal.io;
 
-using srv.fiscal.io.SefazManager;
-using srv.fiscal.io.ServiceBus;
 
 namespace srv.fiscal.io.Scheduler
 {
