@@ -36,7 +36,7 @@ namespace srv.fiscal.io
 
                 // The server model is built from the local row, then gets the user email, the
                 // certificate data and a starting progress of "0".
-                BatchScanModel varclsBatchScanModel = (BatchScanModel)funcCopy<BatchScan, BatchScanModel>(pBatchScan);
+                BatchScanModel varclsBatchScanModel = (BatchScanModel)new clsDataBatchScan().funcCopy<BatchScan, BatchScanModel>(pBatchScan);
                 varclsBatchScanModel.CntEmail = _clsConfig.UserEmail;
                 varclsBatchScanModel.CertContent = pCertContent;
                 varclsBatchScanModel.CertMastKey = pCertMastKey;

@@ -33,7 +33,12 @@ namespace srv.fiscal.io
         /// replaced by the cached one when a shared token is reused.
         /// </summary>
         private string _UserAgent = Guid.NewGuid().ToString().ToUpper();
-        private const string _ComexServerUrl = "https://portalunico.siscomex.gov.br";
+        private const string _ComexServerUrlDefault = "https://portalunico.siscomex.gov.br";
+        /// <summary>
+        /// The portal address: parameter Export-Siscomex-ServerUrl (read at each sign-in, so it can
+        /// point at this machine), else the portal's own address.
+        /// </summary>
+        private static string _ComexServerUrl = _ComexServerUrlDefault;
         private static CultureInfo _CurrentCulture = null;
 
         #endregion
@@ -412,6 +417,9 @@ namespace srv.fiscal.io
                 if (varclsReturnFunc.HasError || varclsReturnFunc.HasWarning)
                     return varclsReturnFunc;
 
+                string varServerUrl = await _clsDataParam.funcGetAsync("Export-Siscomex-ServerUrl");
+                _ComexServerUrl = util.fiscal.io.clsFunction.IsEmpty(varServerUrl) ? _ComexServerUrlDefault : varServerUrl.TrimEnd('/');
+
                 // Obter serial do certificado para o cache
                 string varCertSerialNumber = pclsComexProfile.CertFull.SerialNumber;
 
@@ -436,7 +444,7 @@ namespace srv.fiscal.io
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
-                var varRequest = (HttpWebRequest)WebRequest.Create("https://portalunico.siscomex.gov.br/portal/api/autenticar");
+                var varRequest = (HttpWebRequest)WebRequest.Create(_ComexServerUrl + "/portal/api/autenticar");
 
                 varRequest.ContentType = "application/json;charset=UTF-8";
                 varRequest.Headers.Add("Role-Type", pclsComexProfile.Profile);
@@ -476,6 +484,7 @@ namespace srv.fiscal.io
                 String varStrTipo = " : Falha de Autenticação : ";
                 String varStrMsg = "Siscomex " + varStrTipo + ex.Message;
                 clsMessage varclsMsg = new clsMessage("E", "999", varStrMsg);
+                varclsReturnFunc.AddMessage(varclsMsg);
             }
 
             return varclsReturnFunc;
@@ -576,7 +585,7 @@ namespace srv.fiscal.io
                 if (util.fiscal.io.clsFunction.IsEmpty(pDocKey))
                     return varclsReturnFunc;
 
-                string varDestUrl = "https://portalunico.siscomex.gov.br/due/api/ext/due/?nota-fiscal=" + pDocKey;
+                string varDestUrl = _ComexServerUrl + "/due/api/ext/due/?nota-fiscal=" + pDocKey;
                 varclsReturnFunc = await funcGetDataAsync(varDestUrl);
                 if (varclsReturnFunc.HasError || varclsReturnFunc.UserCancel)
                     return varclsReturnFunc;
@@ -652,7 +661,7 @@ namespace srv.fiscal.io
                 if (util.fiscal.io.clsFunction.Contains(varFeatType, "LOCK"))
                     return varclsReturnFunc;
 
-                string varDestUrl = "https://portalunico.siscomex.gov.br/due/api/due/listar-due-consulta?chaveNfe=" + pDockey;
+                string varDestUrl = _ComexServerUrl + "/due/api/due/listar-due-consulta?chaveNfe=" + pDockey;
 
                 varclsReturnFunc = await funcGetDataAsync(varDestUrl);
                 if (varclsReturnFunc.HasError || varclsReturnFunc.UserCancel)
@@ -715,7 +724,7 @@ namespace srv.fiscal.io
                 if (util.fiscal.io.clsFunction.Contains(varFeatType, "LOCK"))
                     return varclsReturnFunc;
 
-                string varInitUrl = "https://portalunico.siscomex.gov.br/due/api/due/listar-due-consulta?";
+                string varInitUrl = _ComexServerUrl + "/due/api/due/listar-due-consulta?";
                 varInitUrl = varInitUrl + "identDeclarante=" + pclsFilial.CNPJ;
 
                 // The default pointer is written into the branch object here, but it is only
@@ -929,7 +938,7 @@ namespace srv.fiscal.io
                     return varclsReturnFunc;
 
                 var varJObject = new JObject();
-                string varDestUrl = "https://portalunico.siscomex.gov.br/due/api/ext/due/numero-da-due/" + pclsDueModel.numero;
+                string varDestUrl = _ComexServerUrl + "/due/api/ext/due/numero-da-due/" + pclsDueModel.numero;
                 varclsReturnFunc = await funcGetDataAsync(varDestUrl);
                 // The API call is retried once, and only after a 401 has marked the session
                 // disconnected and a new sign-in succeeds.
@@ -1068,7 +1077,7 @@ namespace srv.fiscal.io
                 if (util.fiscal.io.clsFunction.IsEmpty(pclsDueModel.numero))
                     return varclsReturnFunc;
 
-                string varDestUrl = "https://portalunico.siscomex.gov.br/due/api/due/obterDueComItensResumidos?due=" + pclsDueModel.numero;
+                string varDestUrl = _ComexServerUrl + "/due/api/due/obterDueComItensResumidos?due=" + pclsDueModel.numero;
 
                 varclsReturnFunc = await funcGetDataAsync(varDestUrl);
                 if (varclsReturnFunc.HasError)
@@ -1128,7 +1137,7 @@ namespace srv.fiscal.io
                 if (util.fiscal.io.clsFunction.IsEmpty(pLpcoNum))
                     return varclsReturnFunc;
 
-                string varDestDossieUrl = "https://portalunico.siscomex.gov.br/talpco/api/lpco/" + pLpcoNum + "/dossie";
+                string varDestDossieUrl = _ComexServerUrl + "/talpco/api/lpco/" + pLpcoNum + "/dossie";
                 varclsReturnFunc = await funcGetDataAsync(varDestDossieUrl);
                 if (varclsReturnFunc.HasError)
                     return varclsReturnFunc;
@@ -1859,7 +1868,7 @@ namespace srv.fiscal.io
             if (util.fiscal.io.clsFunction.IsEmpty(varSequence))
                 return varCctManifestApiLink;
 
-            varCctManifestApiLink = "https://portalunico.siscomex.gov.br/cct/api/manifestacao/embarque/conhecimento/" + varAno + "/" + varSequence;
+            varCctManifestApiLink = _ComexServerUrl + "/cct/api/manifestacao/embarque/conhecimento/" + varAno + "/" + varSequence;
             return varCctManifestApiLink;
         }
 
@@ -1870,7 +1879,7 @@ namespace srv.fiscal.io
 
             string varCctApiLink = string.Empty;
 
-            varCctApiLink = "https://portalunico.siscomex.gov.br/cct/api/entrega/detalhar?";
+            varCctApiLink = _ComexServerUrl + "/cct/api/entrega/detalhar?";
             varCctApiLink = varCctApiLink + "ano" + "=" + pclsUrlFilter.ano + "&";
             varCctApiLink = varCctApiLink + "id" + "=" + pclsUrlFilter.id + "&";
             varCctApiLink = varCctApiLink + "tipo" + "=" + pclsUrlFilter.tipo;
@@ -1892,7 +1901,7 @@ namespace srv.fiscal.io
                 if (util.fiscal.io.clsFunction.IsEmpty(pLpcoNum))
                     return varclsReturnFunc;
 
-                string varDestUrl = "https://portalunico.siscomex.gov.br/talpco/api/ext/lpco/" + pLpcoNum;
+                string varDestUrl = _ComexServerUrl + "/talpco/api/ext/lpco/" + pLpcoNum;
                 clsReturn varclsRetLpcoApi = await funcGetDataAsync(varDestUrl);
 
                 var varJObject = new JObject();
@@ -1900,7 +1909,7 @@ namespace srv.fiscal.io
                 if (util.fiscal.io.clsFunction.IsEmpty(varLpcoApiJson) == false)
                     varJObject = JObject.Parse(varLpcoApiJson);
 
-                varDestUrl = "https://portalunico.siscomex.gov.br/talpco/api/lpco/" + pLpcoNum + "/resumo";
+                varDestUrl = _ComexServerUrl + "/talpco/api/lpco/" + pLpcoNum + "/resumo";
                 clsReturn varclsRetLpcoSiteResume = await funcGetDataAsync(varDestUrl);
                 if (varclsRetLpcoSiteResume.HasError)
                 {
@@ -1915,7 +1924,7 @@ namespace srv.fiscal.io
                 if (util.fiscal.io.clsFunction.IsEmpty(varLpcoSiteResumeJson) == false)
                     varJObject["siteResumo"] = JObject.Parse(varLpcoSiteResumeJson);
 
-                varDestUrl = "https://portalunico.siscomex.gov.br/talpco/api/lpco/" + pLpcoNum + "/formulario";
+                varDestUrl = _ComexServerUrl + "/talpco/api/lpco/" + pLpcoNum + "/formulario";
                 clsReturn varclsRetLpcoSiteDetails = await funcGetDataAsync(varDestUrl);
                 if (varclsRetLpcoSiteDetails.HasError)
                     varclsReturnFunc.AddRange(varclsRetLpcoSiteDetails);
@@ -1924,7 +1933,7 @@ namespace srv.fiscal.io
                 if (util.fiscal.io.clsFunction.IsEmpty(varLpcoSiteDetailsJson) == false)
                     varJObject["siteDetalhes"] = JObject.Parse(varLpcoSiteDetailsJson);
 
-                varDestUrl = "https://portalunico.siscomex.gov.br/talpco/api/cotasLpco/listar-cotas-lpco?numLpco=" + pLpcoNum;
+                varDestUrl = _ComexServerUrl + "/talpco/api/cotasLpco/listar-cotas-lpco?numLpco=" + pLpcoNum;
                 clsReturn varclsRetLpcoSiteQuote = await funcGetDataAsync(varDestUrl);
                 if (varclsRetLpcoSiteQuote.HasError)
                     varclsReturnFunc.AddRange(varclsRetLpcoSiteQuote);
@@ -1933,7 +1942,7 @@ namespace srv.fiscal.io
                 if (util.fiscal.io.clsFunction.IsEmpty(varStrLpcoQuote) == false)
                     varJObject["siteSaldos"] = JArray.Parse(varStrLpcoQuote);
 
-                varDestUrl = "https://portalunico.siscomex.gov.br/talpco/api/exigencia-lpco/" + pLpcoNum;
+                varDestUrl = _ComexServerUrl + "/talpco/api/exigencia-lpco/" + pLpcoNum;
                 clsReturn varclsRetLpcoExigenciaSite = await funcGetDataAsync(varDestUrl);
                 if (varclsRetLpcoExigenciaSite.HasError)
                     varclsReturnFunc.AddRange(varclsRetLpcoExigenciaSite);
@@ -1942,7 +1951,7 @@ namespace srv.fiscal.io
                 if (util.fiscal.io.clsFunction.IsEmpty(varStrLpcoExigencia) == false)
                     varJObject["siteExigencias"] = JArray.Parse(varStrLpcoExigencia);
 
-                varDestUrl = "https://portalunico.siscomex.gov.br/talpco/api/historico-lpco/" + pLpcoNum;
+                varDestUrl = _ComexServerUrl + "/talpco/api/historico-lpco/" + pLpcoNum;
                 clsReturn varclsRetLpcoEventosDoHistorico = await funcGetDataAsync(varDestUrl);
                 if (varclsRetLpcoEventosDoHistorico.HasError)
                     varclsReturnFunc.AddRange(varclsRetLpcoEventosDoHistorico);
@@ -2875,7 +2884,7 @@ namespace srv.fiscal.io
                 if (util.fiscal.io.clsFunction.IsEmpty(varUrlDossie))
                     return varclsReturnFunc;
 
-                string varDestUrl = "https://portalunico.siscomex.gov.br/" + varUrlDossie;
+                string varDestUrl = _ComexServerUrl + "/" + varUrlDossie;
                 varclsReturnFunc = await funcGetDataAsync(varDestUrl);
                 if (varclsReturnFunc.HasError)
                     return varclsReturnFunc;

@@ -30,7 +30,7 @@ namespace srv.fiscal.io
 
             try
             {
-                Configuration[] varConfigList = await _clsDataConfig.funcGetListAsync();
+                var varConfigList = await _clsDataConfig.funcGetListAsync();
                 foreach (Configuration varclsConfig in varConfigList)
                 {
                     // Without an install id there is no URL to PUT to, and without an e-mail the

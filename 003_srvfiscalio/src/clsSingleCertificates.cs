@@ -620,10 +620,10 @@ namespace srv.fiscal.io
                     catch { return null; }
                 });
 
-                List<clsSrvCertFull> varCertificateList = varTaskCertificate.Result;
+                List<clsSrvCertFull> varCertLoadList = varTaskCertificate.Result;
 
-                if (varCertificateList != null)
-                    varCertList.AddRange(varCertificateList);
+                if (varCertLoadList != null)
+                    varCertList.AddRange(varCertLoadList);
             }
 
             pX509Store.Close();

@@ -1185,7 +1185,7 @@ namespace srv.fiscal.io
                     string varFeatNameH = varFeatName + "_quants";
                     pclsMarket.AddItem(varFeatNameH, varddQtdVlr.Quant);
                     string varFeatNameV = varFeatName + "_values";
-                    pclsMarket.AddItem(varFeatNameV, varddQtdVlr.Value);
+                    pclsMarket.AddItem(varFeatNameV, (double)varddQtdVlr.Value);
                 }
                 varclsReturnFunc.AddValue("Market", pclsMarket);
             }
