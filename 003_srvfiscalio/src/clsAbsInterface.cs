@@ -12,6 +12,7 @@ using System.Security;
 using FluentFTP;
 using NLog;
 using System.Text.RegularExpressions;
+using SharpCompress.Archives;
 
 namespace srv.fiscal.io
 {

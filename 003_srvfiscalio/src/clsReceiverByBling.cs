@@ -28,7 +28,7 @@ namespace srv.fiscal.io {
             clsReturn varclsReturnFunc  = new clsReturn();
             try
             {
-                FilialView varclsFilial = pclsTaskAction.Filial;
+                string varclsFilial = pclsTaskAction.Filial;
 
                 // Channels of another type, or without the receive purpose, end with an empty
                 // result, which counts as success.

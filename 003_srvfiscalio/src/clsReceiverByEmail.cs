@@ -46,7 +46,7 @@ namespace srv.fiscal.io
                 #region obter o client de Email
 
                 varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Email", "--> Obtendo Objeto de Comunicação " + this.varclsChannel.Email_Protocol);
-                intEmailType varclsEmailClient = new clsEmailFactory().funcGetClass(varclsConfig, varclsChannel, varclsTracer, pclsTaskAction);
+                intEmailType varclsEmailClient = new clsEmailFactory().funcGetClass(varclsConfig, varclsChannel, varclsTracer, pclsTaskAction, null);
 
                 #endregion
 

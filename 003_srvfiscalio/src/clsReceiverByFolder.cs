@@ -77,7 +77,7 @@ namespace srv.fiscal.io
                 else
                 {
                     this.varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Diretório", "--> Diretório a Processar : " + varFolderName);
-                    varclsReturn = await funcProcessFolderDataAsync(varFolderName, varFilial);
+                    varclsReturn = await funcProcessFolderDataAsync(varFolderName, varFilial, false);
                 }
 
                 #endregion

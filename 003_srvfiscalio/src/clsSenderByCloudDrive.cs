@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using util.fiscal.io;
-using srv.fiscal.io.Local;
 using srv.fiscal.io.clouddrive;
 using NLog;
 

@@ -47,7 +47,7 @@ namespace srv.fiscal.io
                 varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Email", $"-> Inicio --------------------------------------------------- ", "funcExecuteAsync");
                 varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Email", $"--> Arquivo a Processar : {pFilePath}", "funcExecuteAsync");
                 varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Email", $"--> Obtendo Objeto de Comunicação {varclsChannel.Email_Protocol}", "funcExecuteAsync");
-                var varclsEmailClient = new email.clsEmailFactory().funcGetClass(varclsConfig, varclsChannel, varclsTracer, pclsTaskAction);
+                var varclsEmailClient = new email.clsEmailFactory().funcGetClass(varclsConfig, varclsChannel, varclsTracer, pclsTaskAction, null);
                 var varFileList = new List<string>();
                 var varFileType = string.Empty;
 

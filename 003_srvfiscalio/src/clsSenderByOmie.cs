@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Threading.Tasks;
 using util.fiscal.io;
-using srv.fiscal.io.Local;
 using NLog;
 
 namespace srv.fiscal.io

@@ -7,6 +7,7 @@ using Limilabs.Mail;
 using Limilabs.Mail.MIME;
 using Microsoft.Identity.Client;
 using NLog;
+using LogLevel = NLog.LogLevel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -36,6 +37,17 @@ namespace srv.fiscal.io.email
         protected TaskAction varclsTaskAction;
 
         private clsDataParameter _clsDataParam = new clsDataParameter();
+
+        /// <summary>
+        /// Answers the intEmailType members the channel's protocol does not carry (sending on IMAP/POP3,
+        /// the mailbox on SMTP) with an error.
+        /// </summary>
+        protected Task<clsReturn> funcNotSupportedAsync(string pFunction)
+        {
+            clsReturn varclsReturnFunc = new clsReturn();
+            varclsReturnFunc.AddError($"Protocolo {varclsChannel?.Email_Protocol} não suporta {pFunction}");
+            return Task.FromResult(varclsReturnFunc);
+        }
 
         /// <summary>
         /// Gets a user token for the channel mailbox. With pOnline, an interactive sign-in may

@@ -47,6 +47,13 @@ namespace srv.fiscal.io.email
 
         #region "  [ intEmailType Members ]  "
 
+        /// <summary>
+        /// Sending goes through SMTP; this protocol only reads the mailbox.
+        /// </summary>
+        public Task<clsReturn> funcSendFileAsync(string pFilial, string pFilePath, string pFileType) => funcNotSupportedAsync("funcSendFile");
+        public Task<clsReturn> funcSendFileAsync(string pFilial, List<string> pFileList, string pFileType) => funcNotSupportedAsync("funcSendFile");
+
+
         ///<sumary>
         /// Realiza o teste de conexão com o servidor de e-mail
         ///</sumary>

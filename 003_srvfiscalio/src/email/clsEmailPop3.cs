@@ -29,6 +29,13 @@ namespace srv.fiscal.io.email
             varclsScopeList = pclsScopeList;
         }
 
+        /// <summary>
+        /// Sending goes through SMTP; this protocol only reads the mailbox.
+        /// </summary>
+        public Task<clsReturn> funcSendFileAsync(string pFilial, string pFilePath, string pFileType) => funcNotSupportedAsync("funcSendFile");
+        public Task<clsReturn> funcSendFileAsync(string pFilial, List<string> pFileList, string pFileType) => funcNotSupportedAsync("funcSendFile");
+
+
         public async Task<clsReturn> funcTestConnectionAsync()
         {
             clsReturn varclsReturnFunc = new clsReturn();

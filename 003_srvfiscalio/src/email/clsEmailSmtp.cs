@@ -34,6 +34,14 @@ namespace srv.fiscal.io.email
             this.varclsScopeList = pclsScopeList;
         }
 
+        /// <summary>
+        /// SMTP only sends; the mailbox is read through IMAP or POP3.
+        /// </summary>
+        public Task<clsReturn> funcGetMailListAsync() => funcNotSupportedAsync("funcGetMailList");
+        public Task<clsReturn> funcDeleteEmailAsync(clsMailInfo pclsMailInfo) => funcNotSupportedAsync("funcDeleteEmail");
+        public Task<clsReturn> funcMoveEmailAsync(clsMailInfo pclsMailInfo, string pFolderDestination) => funcNotSupportedAsync("funcMoveEmail");
+        public Task<clsReturn> funcCopyEmailAsync(clsMailInfo pclsMailInfo, string pFolderDestination) => funcNotSupportedAsync("funcCopyEmail");
+
 
         /// <summary>
         /// Sends a short test message to the channel mailbox. On success it closes the connection

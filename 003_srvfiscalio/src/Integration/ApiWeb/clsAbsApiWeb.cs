@@ -59,7 +59,8 @@ namespace srv.fiscal.io.Integration.ApiWeb
             {
                 // Serialized once, outside the loop, so every protocol attempt sends the same
                 // body.
-                string varSerialObject = JsonConvert.SerializeObject(pObject);
+                // An HttpContent (clsOnvioService's multipart upload) is posted as it is.
+                string varSerialObject = pObject is HttpContent ? string.Empty : JsonConvert.SerializeObject(pObject);
                 HttpResponseMessage varHttpResponse = new HttpResponseMessage();
 
                 //-> Testar em cada protocolo pq o servidor de destino pode implementar umm Proto novo
@@ -81,7 +82,7 @@ namespace srv.fiscal.io.Integration.ApiWeb
                         if (varHttpClient == null)
                         { return varclsReturnFunc; }
 
-                        StringContent varHttpContent = new StringContent(varSerialObject, Encoding.UTF8, "application/json");
+                        HttpContent varHttpContent = pObject as HttpContent ?? new StringContent(varSerialObject, Encoding.UTF8, "application/json");
                         varHttpResponse = await varHttpClient.PostAsync(pUrl, varHttpContent);
 
                         //-> Limpar a lista para nao exibir mensagens ruins caso descubra o protocolo que funciona
@@ -138,7 +139,50 @@ namespace srv.fiscal.io.Integration.ApiWeb
         }
 
         //---------------------------------------------------------------------
-        protected async Task<string> funcGetResponseContentAsync(HttpResponseMessage pHttpResponse, bool pDispose)
+        /// <summary>
+        /// GET counterpart of funcApiPostAsync (clsOnvioService calls it): tries each security
+        /// protocol in turn and returns the response as "HttpResponse", or an error with the body
+        /// when the status is not a success.
+        /// </summary>
+        protected async Task<clsReturn> funcApiGetAsync(string pUrl, Dictionary<string, string> pAuthList, string pBearerToken = "")
+        {
+            clsReturn varclsReturnFunc = new clsReturn();
+            try
+            {
+                HttpResponseMessage varHttpResponse = null;
+                foreach (var varclsItem in await clsSrvGeral.funcGetWebProtListAsync(pUrl, true))
+                {
+                    try
+                    {
+                        varclsReturnFunc = await funcGetHttpClientAsync(pUrl, varclsItem, pAuthList, pBearerToken);
+                        if (varclsReturnFunc.HasError)
+                        { return varclsReturnFunc; }
+                        varHttpResponse = await ((HttpClient)varclsReturnFunc.GetObject("HttpClient")).GetAsync(pUrl);
+                        varclsReturnFunc = new clsReturn();
+                        await clsSrvGeral.funcSetWebProtAsync(pUrl, varclsItem);
+                        break;
+                    }
+                    catch (Exception ex)
+                    { varclsReturnFunc.AddError($"Error on funcApiGetAsync to use protocol {varclsItem}.", ex); }
+                }
+                if (varclsReturnFunc.HasError || varHttpResponse == null)
+                { return varclsReturnFunc; }
+
+                if (!varHttpResponse.IsSuccessStatusCode)
+                {
+                    varclsReturnFunc.AddMessage(new clsMessage("E", varHttpResponse.StatusCode.ToString().ToUpper(), $"{varHttpResponse.ReasonPhrase}{Environment.NewLine}{await this.funcGetResponseContentAsync(varHttpResponse, true)}"));
+                    return varclsReturnFunc;
+                }
+                varclsReturnFunc.AddValue(new clsValue("HttpResponse", varHttpResponse));
+            }
+            catch (Exception ex)
+            { varclsReturnFunc.AddException(ex); }
+
+            return varclsReturnFunc;
+        }
+
+        //---------------------------------------------------------------------
+        protected async Task<string> funcGetResponseContentAsync(HttpResponseMessage pHttpResponse, bool pDispose = true)
         {
             string varContent = string.Empty;
 
