@@ -3,8 +3,7 @@ using System;
 namespace srv.fiscal.io
 {
     /// <summary>
-    /// Data of RoboCopyStatusProcessHandler (copy progress during recovery). Nothing raises or
-    /// reads it yet, so it carries no fields beyond EventArgs.
+    /// Carries the progress of a RoboCopy run to RoboCopyStatusProcessHandler subscribers.
     /// </summary>
     public class RoboCopyStatusProcessEventArgs : EventArgs
     {
