@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using data.fiscal.io;
 
 using srv.fiscal.io.Connect;
-using srv.fiscal.io.Document;
 using util.fiscal.io;
 
 namespace srv.fiscal.io

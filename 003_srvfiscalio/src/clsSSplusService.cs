@@ -276,7 +276,7 @@ namespace srv.fiscal.io
                 //
                 // Faz comparação do indice da empresa
 
-                varItensList = varItensList.Where(varEmp => clsFunction.funcConvStrToInt(varEmp.codigo) >= varPointerInt);
+                varItensList = varItensList.Where(varEmp => clsFunction.funcConvStrToInt(varEmp.codigo) >= varPointerInt).ToList();
 
                 foreach (PCMTEMP0 varItem in varItensList)
                 {

@@ -228,7 +228,7 @@ namespace srv.fiscal.io.Connect
                         // moving the marker.
                         if (clsFunction.IsEmpty(varclsExtSyst.ForAllCompanies))
                         {
-                            DataExtSystFilialView? varclsDataExtSyFilial = await _clsDataExtSystFilial.funcGetItemByKeyAsync
+                            ExtSystLinkedFilialView varclsDataExtSyFilial = await _clsDataExtSystFilial.funcGetItemByKeyAsync
                                 (varclsExtSyst.ID, varItem.bdcnpjemp);
                             if (varclsDataExtSyFilial is null)
                                 continue;

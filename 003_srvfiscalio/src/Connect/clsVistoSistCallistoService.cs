@@ -268,7 +268,7 @@ namespace srv.fiscal.io.Connect
                         // external system are imported; the others are skipped silently.
                         if (clsFunction.IsEmpty(varclsExtSyst.ForAllCompanies))
                         {
-                            SystemCompView syscomp = await _clsDataExtSystFilial.funcGetItemByKeyAsync(varclsExtSyst.ID, varItem.cgc);
+                            ExtSystLinkedFilialView syscomp = await _clsDataExtSystFilial.funcGetItemByKeyAsync(varclsExtSyst.ID, varItem.cgc);
                             if (syscomp == null)
                                 continue;
                         }

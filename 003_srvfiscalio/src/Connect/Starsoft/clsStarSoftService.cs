@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using NLog;
-using srv.fiscal.io.Utilility;
 using util.fiscal.io;
 using data.fiscal.io;
 
@@ -130,7 +129,7 @@ namespace srv.fiscal.io.Connect.Starsoft
             }
             catch (Exception exc)
             {
-                varclsTracer.funcTrace(LogLevel.Error, varclsExtSyst, $"Conexão via {_ConType}", @$"-> Erro {exc.Message} - {exc.StackTrace}", funcName: nameof(funcExecuteAsync));
+                varclsTracer.funcTrace(LogLevel.Error, varclsExtSyst, $"Conexão via {_ConType}", @$"-> Erro {exc.Message} - {exc.StackTrace}", pMethod: nameof(funcExecuteAsync));
                 /* Mensagem Ocorrência */
                 string varMessage = $"Erro na Integração via  {_ConType} {exc.Message}";
                 varclsReturnFunc.AddMessage(new util.fiscal.io.clsMessage("E", "9999", varMessage, exc, ""));
@@ -187,7 +186,7 @@ namespace srv.fiscal.io.Connect.Starsoft
             }
             catch (Exception exc)
             {
-                varclsTracer.funcTrace(LogLevel.Error, varclsExtSyst, $"Conexão via {_ConType}", @$"-> Erro {exc.Message} - {exc.StackTrace}", funcName: nameof(funcExecuteAsync));
+                varclsTracer.funcTrace(LogLevel.Error, varclsExtSyst, $"Conexão via {_ConType}", @$"-> Erro {exc.Message} - {exc.StackTrace}", pMethod: nameof(funcExecuteAsync));
                 /* Mensagem Ocorrência */
                 string varMessage = $"Erro na Integração via  {_ConType} {exc.Message}";
                 varclsReturnFunc.AddMessage(new util.fiscal.io.clsMessage("E", "9999", varMessage, exc, ""));
