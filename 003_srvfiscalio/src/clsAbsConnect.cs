@@ -560,8 +560,8 @@ namespace srv.fiscal.io
                 {
                     varclsTracer.funcTrace(LogLevel.Info, varclsExtSyst, LogSource, "--> Sincronize Document Data " + varclsDoc.Filial + "/" + varclsDoc.Chave, "funcProcessDocListAsync");
 
-                    // The buffer is set before the fields change, presumably so the update can
-                    // compare against the previous values.
+                    // The buffer (a copy) is set before the fields change, so the update writes
+                    // the fields that changed.
                     _clsDataDoc.funcSetBuffer(varclsDoc);
 
                     varclsDoc.DcNumFisc = clsFunction.funcGetValue(pModel.DcNumFisc, "");

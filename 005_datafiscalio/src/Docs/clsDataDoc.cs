@@ -159,6 +159,16 @@ namespace data.fiscal.io
             return Task.FromResult(pclsDoc);
         }
 
+        /// <summary>
+        /// Keeps a copy of the document as it is now (as clsDataTaskAction does): the callers give the
+        /// document they then change and write, so the copy is what the next funcUpdateAsync compares with.
+        /// </summary>
+        public new void funcSetBuffer(object pclsObject)
+        {
+            Document varclsDoc = pclsObject as Document;
+            base.funcSetBuffer(varclsDoc != null ? varclsDoc.GetClone() : pclsObject);
+        }
+
         /// <summary>Aplica a etiqueta ao documento e grava (se mudou).</summary>
         public async Task<Document> funcSetTagAsync(Document pclsDoc, string pTagCode)
         {
