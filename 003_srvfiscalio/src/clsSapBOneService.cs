@@ -375,7 +375,7 @@ namespace srv.fiscal.io {
                         // and never for a single-document lookup. Rows that are skipped before
                         // this point are not counted.
                         if (varCounter >= 100 && !clsFunction.IsEmpty(varPointerStr) && pclsDoc == null) {
-                            await funcSetDFeInPointerAsync(pclsFilial.CNPJ + "-" + varTableName.ToUpper());
+                            await funcSetDFePointerAsync(pclsFilial.CNPJ + "-" + varTableName.ToUpper(), varPointerStr);
                             varCounter = 0;
                         }
                         varCounter += 1;

@@ -527,7 +527,7 @@ namespace srv.fiscal.io.Connect
 
             public void Deconstruct(out string tableName, out string saidaColumn, out string emissaoColuna, out string codEmpresaColumn, out string idColumn, out string userIdColumn, out string chaveNfeColumn)
             {
-                tableName =  _TABLE_NAME;
+                tableName = TABLE_SUFIX + _TABLE_NAME;
                 saidaColumn = SAIDA_COLUMN;
                 emissaoColuna = EMISSAO_COLUMN;
                 codEmpresaColumn = COD_EMPRESA_COLUMN;

@@ -522,11 +522,11 @@ namespace srv.fiscal.io.Connect.AuditorNet
                 do
                 {
                     // Company paging resumes after the last CODIGO seen, stored as the filial
-                    // pointer. varPointerStr is updated per row but the SQL keeps the offset too.
+                    // pointer; varPointerStr is updated per row, so each page starts at offset 0.
                     string varPointerSql = string.IsNullOrEmpty(varPointerStr) ? string.Empty : " AND CODIGO > " + varPointerStr;
                     funcSetLog($"funcSyncCompanies -> Gerando query de busca de empresas:");
                     // Only ERP companies with a non-empty CGC are read.
-                    string varSql = pclsDatabase.funcGetSqlPage<GERJURID>("CGC <> ''" + varPointerSql, "CODIGO", 1000, varStart);
+                    string varSql = pclsDatabase.funcGetSqlPage<GERJURID>("CGC <> ''" + varPointerSql, "CODIGO", 1000, 0);
                     funcSetLog($"funcSyncCompanies -> Query gerada: " + varSql);
                     empresas = await pclsDatabase.funcQueryAsync<GERJURID>(varSql);
 
