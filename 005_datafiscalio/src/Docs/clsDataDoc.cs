@@ -63,6 +63,12 @@ namespace data.fiscal.io
             return funcGetListByFullSqlAsync<Document>(pSql);
         }
 
+        /// <summary>Uma página (pPageSize documentos a partir de pStart) do SQL completo sobre a tabela document.</summary>
+        public Task<List<Document>> funcGetListByFullSqlAsync(string pSql, int pPageSize, long pStart)
+        {
+            return funcRunAsync(typeof(Document), db => db.funcQueryAsync<Document>(db.funcGetSqlPage<Document>(null, null, pPageSize, pStart, null, "(" + pSql + ") varPage")));
+        }
+
         /// <summary>
         /// Os documentos de um lançamento externo: número, modelo, emitente, data de emissão e
         /// valor (o bruto ou o líquido).

@@ -150,7 +150,7 @@ namespace srv.fiscal.io
         /// </summary>
         public async Task<clsReturn> funcReloadDocEventStatusAsync(TaskAction pclsTaskAction)
         {
-            List<Document> varDocList = await new clsDataDoc().funcGetListByFullSqlAsync("SELECT * FROM document WHERE filial = '" + clsFunction.funcClearSpecialCaracter(pclsTaskAction.Filial) + "' AND HASXML = 'X'", int.MaxValue, 0);
+            List<Document> varDocList = await new clsDataDoc().funcGetListByFullSqlAsync<Document>("SELECT * FROM document WHERE filial = @Filial AND HASXML = 'X'", new { Filial = pclsTaskAction.Filial });
             return await new clsRebuildService().funcReloadDocsAsync(varDocList, true);
         }
 
@@ -260,7 +260,10 @@ namespace srv.fiscal.io
                     return varclsReturnFunc;
                 }
 
-                varclsReturnFunc = await varclsPlugin.funcExecuteTaskAsync(pclsTaskAction);
+                // The extension runs its task synchronously; its one message becomes the result.
+                plugin.fiscal.io.clsRetFunc varRetFunc = await Task.Run(() => varclsPlugin.funcExecuteTask());
+                if (varRetFunc != null && !clsFunction.IsEmpty(varRetFunc.Type))
+                    varclsReturnFunc.AddMessage(new clsMessage(varRetFunc.Type, varRetFunc.Number, varRetFunc.Message));
             }
             catch (Exception ex) { varclsReturnFunc.AddException(ex); }
 
@@ -370,7 +373,7 @@ namespace srv.fiscal.io
 
             try
             {
-                foreach (string varFolder in new clsFileManager().funcTempFolderList().Where(Directory.Exists))
+                foreach (string varFolder in new clsFileManager().funcTempFolderList(true).Where(Directory.Exists))
                 {
                     foreach (string varFile in Directory.GetFiles(varFolder, "*", SearchOption.AllDirectories))
                     {
