@@ -1422,7 +1422,7 @@ namespace srv.fiscal.io
             return varclsReturn;
         }
 
-        public async Task<data.fiscal.io.Partner> funcSavePartnerAsync(XmlDocument pXmlDoc, string pTagPartner, string pTagEnder)
+        public async Task<data.fiscal.io.Partner> funcSavePartnerAsync(XmlDocument pXmlDoc, string pTagPartner, string pTagEnder = "")
         {
             clsXmlPartnerFactory varclsFactory = new clsXmlPartnerFactory();
             data.fiscal.io.Partner varPartnerResult = null;
@@ -1505,7 +1505,7 @@ namespace srv.fiscal.io
         /// on the directory and retries immediately. A file-in-use error waits 100 ms. Setting the
         /// counter to 999 is what ends the loop after success.
         /// </summary>
-        public async Task<bool> funcSaveBinaryFileDocAsync(data.fiscal.io.FilialView pclsFilial, XmlDocument pXmlDoc, data.fiscal.io.Document pDocument, bool pIsDFe)
+        public async Task<bool> funcSaveBinaryFileDocAsync(data.fiscal.io.FilialView pclsFilial, XmlDocument pXmlDoc, data.fiscal.io.Document pDocument, bool pIsDFe = false)
         {
             string varFilePath = string.Empty;
             int varCounter = 0;
@@ -2847,7 +2847,7 @@ namespace srv.fiscal.io
             return (await _clsScheduler.funcAddTaskToDownloadWithoutManAsync(pclsFilial, pDocKey, pBatchNum));
         }
 
-        public async Task<util.fiscal.io.clsReturn> funcTaskStatusQueryWebServiceAsync(data.fiscal.io.FilialView pclsFilial, Document pclsDoc, string pDFeSource, bool pSystemAct, int pTimes = 3)
+        public async Task<util.fiscal.io.clsReturn> funcTaskStatusQueryWebServiceAsync(data.fiscal.io.FilialView pclsFilial, Document pclsDoc, string pDFeSource, bool pSystemAct = false, int pTimes = 3)
         {
             util.fiscal.io.clsReturn varclsReturnFunc = new util.fiscal.io.clsReturn();
             data.fiscal.io.clsDataParameter varclsDataParameter = new data.fiscal.io.clsDataParameter();

@@ -44,5 +44,9 @@ namespace srv.fiscal.io
         /// Não exige que o emitente seja conhecido.
         /// </summary>
         public bool ParSkipEmit { get; set; }
+        /// <summary>
+        /// Devolve o documento gravado no retorno ("Object").
+        /// </summary>
+        public bool ParRetObject { get; set; }
     }
 }

@@ -20,7 +20,7 @@ namespace srv.fiscal.io
         /// pReload is kept for the whole instance and passed on to the handlers created for related
         /// keys, so they follow the same reload rules.
         /// </summary>
-        public clsXMLCTeDoc (data.fiscal.io.Configuration pclsConfig, bool pReload)
+        public clsXMLCTeDoc (data.fiscal.io.Configuration pclsConfig, bool pReload = false)
         {
             _clsConfig = pclsConfig;
             _Reload = pReload;

@@ -15,7 +15,7 @@ namespace srv.fiscal.io
     public class clsXMLMDFeDoc : clsAbsXmlObject, intXmlObject
     {
         #region DFe
-        public clsXMLMDFeDoc(Configuration pclsConfig, bool pReload)
+        public clsXMLMDFeDoc(Configuration pclsConfig, bool pReload = false)
         {
             _clsConfig = pclsConfig;
             _Reload = pReload;

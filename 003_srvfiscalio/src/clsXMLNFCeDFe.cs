@@ -90,7 +90,7 @@ namespace srv.fiscal.io
                         varDocItem.Emitida = String.Empty;
                     }
 
-                    Boolean varInterface = await this.funcCheckInterfaceDocAsync(varFilialItem, pOptions.ParChannel, varDocItem, sageObjDoc.tagNFSeCTe);
+                    Boolean varInterface = await this.funcCheckInterfaceDocAsync(varFilialItem, pOptions.ParChannel, varDocItem);
                     if (!varInterface)
                     {
                         varclsReturnFunc.AddValue(new clsValue("ProcType", enProcessType.enOutOfEscope));

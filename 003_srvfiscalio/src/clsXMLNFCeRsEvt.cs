@@ -257,7 +257,7 @@ namespace srv.fiscal.io
                 varDocument.tpAmb = _clsHelper.Get(pOptions.ParXmlObject, "resEvento", "tpAmb");
                 // Some layouts carry tpAmb outside resEvento, so the whole document is searched as
                 // a fallback.
-                if (varDocument.tpAmb.funcIsEmpty())
+                if (varDocument.tpAmb.IsEmpty())
                 {
                     varDocument.tpAmb = _clsHelper.Get(pOptions.ParXmlObject, "", "tpAmb");
                 }
@@ -363,7 +363,7 @@ namespace srv.fiscal.io
                     varDocData.Chave = pDocKey;
                     varDocData.HasEvent = "X";
 
-                    if (!pCnpjCpf.funcIsEmpty())
+                    if (!pCnpjCpf.IsEmpty())
                     {
                         varDocData.TomaID = pCnpjCpf;
                     }

@@ -20,7 +20,7 @@ namespace srv.fiscal.io
         clsComexAverbService _clsComexService = new clsComexAverbService();
 
         //#################################################################################
-        public clsXMLNFeDoc(data.fiscal.io.Configuration pclsConfig, bool pReload)
+        public clsXMLNFeDoc(data.fiscal.io.Configuration pclsConfig, bool pReload = false)
         {
             _clsConfig = pclsConfig;
             _Reload = pReload;

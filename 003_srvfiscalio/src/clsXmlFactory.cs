@@ -30,7 +30,7 @@ namespace srv.fiscal.io
         /// <remarks>
         /// Chave pode ser primaria ou externa.
         /// </remarks>
-        public intXmlObject funcGetClassByKey(Configuration pclsConfig, string pDocKey, bool pReload)
+        public intXmlObject funcGetClassByKey(Configuration pclsConfig, string pDocKey, bool pReload = false)
         {
             // Both account checks run before the key is looked at. An overdue invoice or a full
             // storage quota throws even for keys this factory would not handle.
@@ -66,7 +66,7 @@ namespace srv.fiscal.io
         /// <summary>
         /// Carrega objeto com um documento válido.
         /// </summary>
-        public async Task<intXmlObject> funcGetClassAsync(Configuration pclsConfig, XmlDocument pXmlDocument, bool pReload)
+        public async Task<intXmlObject> funcGetClassAsync(Configuration pclsConfig, XmlDocument pXmlDocument, bool pReload = false)
         {
             // The same billing and storage gates as the key-based factory. They are checked before
             // the XML is parsed for its type.
@@ -143,7 +143,7 @@ namespace srv.fiscal.io
         /// <summary>
         /// Retona uma instancia do documento.
         /// </summary>
-        public intXmlObject funcGetDocClass(Configuration pclsConfig, string pModel, bool pReload)
+        public intXmlObject funcGetDocClass(Configuration pclsConfig, string pModel, bool pReload = false)
         {
             // The model string is tested against each family in turn. If more than one predicate
             // matched, the first test wins: NFe before NFCe, before CTe, and so on.
@@ -178,7 +178,7 @@ namespace srv.fiscal.io
         /// <summary>
         /// Retona uma instancia do evento.
         /// </summary>
-        public intXmlObject funcGetEventClass(Configuration pclsConfig, string pModel, bool pReload)
+        public intXmlObject funcGetEventClass(Configuration pclsConfig, string pModel, bool pReload = false)
         {
             // The same order and gates as funcGetDocClass, but this one returns the event handler
             // of each family.

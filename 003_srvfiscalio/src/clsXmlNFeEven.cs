@@ -40,8 +40,8 @@ namespace srv.fiscal.io
                 {
                     return varReturnHead;
                 }
-                Event varEventHeader = varReturnHead.GetObject("Object");
-                List<FilialView> varclsFilialList = varReturnHead.GetObject("ObjFilialList");
+                Event varEventHeader = (Event)varReturnHead.GetObject("Object");
+                List<FilialView> varclsFilialList = (List<FilialView>)varReturnHead.GetObject("ObjFilialList");
                 #endregion " Extraindo os valores do cabeçalho do xml "
                 #region " Validações "
                 // The branch list is checked before the header because funcReadHeaderAsync returns

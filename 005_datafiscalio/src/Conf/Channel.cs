@@ -32,6 +32,10 @@ namespace data.fiscal.io
         public string DocInTagReplc { get; set; }
         public string DocInTagValue { get; set; }
         public string DocInXmlJurVal { get; set; }
+        /// <summary>"X": an incoming XML that fails validation is downloaded again (no manifestation).</summary>
+        public string DocInNoValDown { get; set; }
+        /// <summary>"X": a valid incoming XML gets a status query.</summary>
+        public string DocInValdQuery { get; set; }
         public string DocOut { get; set; }
         public string DocOutOnlyValid { get; set; }
         public string DocOutQuarHours { get; set; }
