@@ -64,6 +64,17 @@ namespace data.fiscal.io
         }
 
         /// <summary>
+        /// Uma página (pPageSize linhas a partir de pStart; 0 = todas) dos documentos lidos por um
+        /// SQL completo sobre a tabela document, na ordem da chave (filial, chave).
+        /// </summary>
+        public Task<List<Document>> funcGetListByFullSqlAsync(string pSql, int pPageSize, long pStart)
+        {
+            if (pPageSize <= 0 && pStart <= 0) return funcGetListByFullSqlAsync<Document>(pSql);
+            return funcRunAsync(typeof(Document), db => db.funcQueryAsync<Document>(
+                db.funcGetSqlPage<Document>("", "filial, chave", pPageSize <= 0 ? int.MaxValue : pPageSize, pStart, typeof(Document), "(" + pSql + ") pagesrc", "*")));
+        }
+
+        /// <summary>
         /// Os documentos de um lançamento externo: número, modelo, emitente, data de emissão e
         /// valor (o bruto ou o líquido).
         /// </summary>

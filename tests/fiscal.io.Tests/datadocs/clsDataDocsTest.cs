@@ -40,6 +40,7 @@ namespace fiscal.io.Tests.datadocs
                 Document varDoc = await varDataDoc.funcGetItemByKeyAsync("11111111000111", _Key);
                 Assert.Equal("10.00", varDoc.Valor);
                 Assert.Null(await varDataDoc.funcGetItemByKeyAsync("33333333000133", _Key));
+                Assert.Equal("22222222000122", Assert.Single(await varDataDoc.funcGetListByFullSqlAsync("SELECT * FROM document WHERE model = '55'", 1, 1)).Filial);
                 Assert.Equal(new[] { "A", "B" }, (await new clsDataDocItem(varDb).funcGetListByChaveAsync(_Key)).Select(r => r.cProd));
                 Assert.Equal(2, (await varDataEvt.funcGetListByChaveAsync(_Key)).Count);
                 Assert.Equal("P2", (await varDataEvt.funcGetItemByChaveTpEventoAsync(_Key, "110110")).Protc);
