@@ -63,6 +63,12 @@ namespace data.fiscal.io
             return funcGetListByFullSqlAsync<Document>(pSql);
         }
 
+        /// <summary>Uma página (pPageSize documentos a partir de pStart) do SQL completo sobre a tabela document.</summary>
+        public Task<List<Document>> funcGetListByFullSqlAsync(string pSql, int pPageSize, long pStart)
+        {
+            return funcRunAsync(typeof(Document), db => db.funcQueryAsync<Document>(db.funcGetSqlPage<Document>(null, null, pPageSize, pStart, null, "(" + pSql + ") varPage")));
+        }
+
         /// <summary>
         /// Uma página (pPageSize linhas a partir de pStart; 0 = todas) dos documentos lidos por um
         /// SQL completo sobre a tabela document, na ordem da chave (filial, chave).
@@ -168,6 +174,16 @@ namespace data.fiscal.io
                 pclsDoc.DocNoteUser = Environment.UserName;
             }
             return Task.FromResult(pclsDoc);
+        }
+
+        /// <summary>
+        /// Keeps a copy of the document as it is now (as clsDataTaskAction does): the callers give the
+        /// document they then change and write, so the copy is what the next funcUpdateAsync compares with.
+        /// </summary>
+        public new void funcSetBuffer(object pclsObject)
+        {
+            Document varclsDoc = pclsObject as Document;
+            base.funcSetBuffer(varclsDoc != null ? varclsDoc.GetClone() : pclsObject);
         }
 
         /// <summary>Aplica a etiqueta ao documento e grava (se mudou).</summary>
