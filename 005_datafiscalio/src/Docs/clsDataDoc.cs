@@ -63,12 +63,6 @@ namespace data.fiscal.io
             return funcGetListByFullSqlAsync<Document>(pSql);
         }
 
-        /// <summary>Uma página (pPageSize documentos a partir de pStart) do SQL completo sobre a tabela document.</summary>
-        public Task<List<Document>> funcGetListByFullSqlAsync(string pSql, int pPageSize, long pStart)
-        {
-            return funcRunAsync(typeof(Document), db => db.funcQueryAsync<Document>(db.funcGetSqlPage<Document>(null, null, pPageSize, pStart, null, "(" + pSql + ") varPage")));
-        }
-
         /// <summary>
         /// Uma página (pPageSize linhas a partir de pStart; 0 = todas) dos documentos lidos por um
         /// SQL completo sobre a tabela document, na ordem da chave (filial, chave).
