@@ -49,5 +49,7 @@ namespace data.fiscal.io
         public string mbStatSentClose { get; set; }
         public string mbStatSentAction { get; set; }
         public string mbStatSentLeadDeal { get; set; }
+        /// <summary>"X" quando o banner não vale para o cliente agora (clsDataMktBanner.funcEvaluateMktIsLockedAsync).</summary>
+        public string mbIsLocked { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -43,6 +44,24 @@ namespace data.fiscal.io
         public Task<List<MktBanner>> funcGetReferencingBannersAsync(string pBannerId)
         {
             return funcGetListAsync<MktBanner>("mbpopupbannerid = @BannerId", new { BannerId = (pBannerId ?? "").Trim() });
+        }
+
+        /// <summary>
+        /// Marca o banner como bloqueado (mbIsLocked = "X") quando não vale para o cliente no dia
+        /// pRefDate: antes de mbStartDate, depois de mbEndDate, ou com lista de planos (mbPlanExt)
+        /// sem nenhum dos planos do cliente (pPayedPlans, separados por vírgula). Grava só se mudou.
+        /// </summary>
+        public async Task<MktBanner> funcEvaluateMktIsLockedAsync(MktBanner pBanner, string pPayedPlans, DateTime pRefDate)
+        {
+            DateTime varDate;
+            bool varLocked = (DateTime.TryParse(pBanner.mbStartDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out varDate) && pRefDate.Date < varDate.Date)
+                || (DateTime.TryParse(pBanner.mbEndDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out varDate) && pRefDate.Date > varDate.Date);
+            string[] varPlans = (pBanner.mbPlanExt ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(r => r.Trim()).Where(r => r.Length > 0).ToArray();
+            if (varPlans.Length > 0 && !(pPayedPlans ?? "").Split(',').Any(r => varPlans.Contains(r.Trim(), StringComparer.OrdinalIgnoreCase))) varLocked = true;
+            string varFlag = varLocked ? "X" : "";
+            if ((pBanner.mbIsLocked ?? "") == varFlag) return pBanner;
+            pBanner.mbIsLocked = varFlag;
+            return await funcUpdateAsync(pBanner);
         }
 
         /// <summary>Os eventos de banners ainda não enviados, na ordem em que ocorreram.</summary>
