@@ -127,7 +127,7 @@ namespace srv.fiscal.io.clouddrive
                         varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via CloudDrive", "-> Definindo o nome do arquivo remoto", "funcSendFileAsync");
                         // Called with a null first argument; it can return several names, and each
                         // is uploaded from the same stream.
-                        var varFileNameList = await clsSrvGeral.funcGetFileNameAsync(null, pFolderDestin, pXmlPath, pFilialId, pFileType);
+                        var varFileNameList = await clsSrvGeral.funcGetFileNameAsync(null, pFolderDestin, pXmlPath, pFilialId, pFileType, null);
                         // Every name after the first reuses a stream already read by the previous
                         // PutAsync, so its content depends on the stream position left by that
                         // call.
@@ -208,7 +208,7 @@ namespace srv.fiscal.io.clouddrive
 
             // The file path, branch and file type feed the expansion; an empty result list makes
             // this method return an empty list, so no upload happens and no error is raised.
-            var varDynPathList = await clsSrvGeral.funcDynValueAsync(varclsChannel, varDestination, pFilePath, "", pFilialId, pFileType);
+            var varDynPathList = await clsSrvGeral.funcDynValueAsync(varclsChannel, varDestination, pFilePath, "", pFilialId, pFileType, null);
             foreach (var varItem in varDynPathList)
             {
                 string varCloudPath = clsFunction.funcFixCloudFolder(varItem);

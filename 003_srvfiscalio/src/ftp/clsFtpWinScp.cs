@@ -539,7 +539,7 @@ namespace srv.fiscal.io.ftp
                 varFolder = clsFunction.funcSubString(varFolder, 0, pos - 1);
             }
             varFolder = varFolder.Replace(@"\", "//");
-            List<string> varListFolder = await clsSrvGeral.funcDynValueAsync(varclsChannel, varFolder, pFilePath, "", pFilialId, pFileType);
+            List<string> varListFolder = await clsSrvGeral.funcDynValueAsync(varclsChannel, varFolder, pFilePath, "", pFilialId, pFileType, null);
             List<string> varFolderList = new List<string>();
             foreach (string strFolder in varListFolder)
             {

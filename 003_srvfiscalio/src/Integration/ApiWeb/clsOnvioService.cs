@@ -316,7 +316,7 @@ namespace srv.fiscal.io.Integration.ApiWeb
 				// exist for this branch before anything is sent.
 				string varDocKey = clsFunction.funcGetDFeKey(varFileName);
 
-				DocView varDocView = await varDataDoc.funcGetItemByKeyAsync(pFilial, varDocKey);
+				Document varDocView = await varDataDoc.funcGetItemByKeyAsync(pFilial, varDocKey);
 
 				if (varDocView == null)
 				{
