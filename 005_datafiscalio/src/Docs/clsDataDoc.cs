@@ -63,6 +63,12 @@ namespace data.fiscal.io
             return funcGetListByFullSqlAsync<Document>(pSql);
         }
 
+        /// <summary>Uma página (pPageSize documentos a partir de pStart) do SQL completo sobre a tabela document.</summary>
+        public Task<List<Document>> funcGetListByFullSqlAsync(string pSql, int pPageSize, long pStart)
+        {
+            return funcRunAsync(typeof(Document), db => db.funcQueryAsync<Document>(db.funcGetSqlPage<Document>(null, null, pPageSize, pStart, null, "(" + pSql + ") varPage")));
+        }
+
         /// <summary>
         /// Os documentos de um lançamento externo: número, modelo, emitente, data de emissão e
         /// valor (o bruto ou o líquido).
@@ -157,6 +163,16 @@ namespace data.fiscal.io
                 pclsDoc.DocNoteUser = Environment.UserName;
             }
             return Task.FromResult(pclsDoc);
+        }
+
+        /// <summary>
+        /// Keeps a copy of the document as it is now (as clsDataTaskAction does): the callers give the
+        /// document they then change and write, so the copy is what the next funcUpdateAsync compares with.
+        /// </summary>
+        public new void funcSetBuffer(object pclsObject)
+        {
+            Document varclsDoc = pclsObject as Document;
+            base.funcSetBuffer(varclsDoc != null ? varclsDoc.GetClone() : pclsObject);
         }
 
         /// <summary>Aplica a etiqueta ao documento e grava (se mudou).</summary>
