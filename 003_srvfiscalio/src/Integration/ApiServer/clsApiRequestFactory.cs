@@ -43,7 +43,7 @@ namespace srv.fiscal.io.Integration.ApiServer
                 if (varHttpRouter.StartsWith("/COMPANY")) { return new clsRequestPostCompany(pclsConfig, pclsChannel, pclsTracer, "/COMPANY"); }
 
             }
-            else if (varHttpMethod.Equals("DEL") || varHttpMethod.Equals("DEL"))
+            else if (varHttpMethod.Equals("DEL") || varHttpMethod.Equals("DELETE"))
             {
                 //////////////////////////////////////////////////////////////////////////////////////////////////////
                 // DEL

@@ -20,7 +20,7 @@ namespace srv.fiscal.io.Integration.ApiServer
         {
             this.varclsConfig = pclsConfig;
             this.varclsChannel = pclsChannel;
-            this.varclsChannel = pclsChannel;
+            this.varclsTracer = pclsTracer;
             this.varHttpRouter = clsFunction.funcGetValue(pHttpRouter, "").ToUpper();
         }
 
