@@ -191,7 +191,9 @@ namespace srv.fiscal.io
             // With no partial mix, the result hangs on the single value GetObject returns. Errors
             // only choose Zalsaria_Com_Erro when no known ProcType matched. Anything else ends in
             // Zalsaria_Invalidos.
-            enProcessType varProcType2 = pclsReturn.GetObject<enProcessType>("ProcType");
+            // A result without ProcType (the save threw) is enNotDefined, not the enum's first value
+            // (enXmlLoaded), so a failed file goes to Zalsaria_Com_Erro instead of being taken as processed.
+            enProcessType varProcType2 = pclsReturn.HasValue("ProcType") ? pclsReturn.GetObject<enProcessType>("ProcType") : enProcessType.enNotDefined;
             if (varHasInValid && varHasValid)
             { return "Zalsaria_Parcialmente"; }
             else

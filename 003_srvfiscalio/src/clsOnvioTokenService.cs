@@ -54,7 +54,7 @@ namespace srv.fiscal.io
                     return varclsReturnFunc;
                 }
                 HttpResponseMessage response = (HttpResponseMessage)varclsReturnFunc.GetObject("HttpResponse");
-                string l_ResponceContent = await funcGetResponseContentAsync(response, trace: true);
+                string l_ResponceContent = await funcGetResponseContentAsync(response, true);
                 // If the body is empty, the deserializer can return null, and that null is then
                 // stored under "Object".
                 clsSrvOnvioModel OnvioModel = Newtonsoft.Json.JsonConvert.DeserializeObject<clsSrvOnvioModel>(l_ResponceContent);
