@@ -67,7 +67,7 @@ namespace srv.fiscal.io
 
 
                 //Tenta carregar os arquivos de documento XML da pasta apropriada
-                intXmlObject varXmlObjectDoc = varXMLFactory.funcGetDocClass(pclsConfig, pclsDoc.Model);
+                intXmlObject varXmlObjectDoc = varXMLFactory.funcGetDocClass(pclsConfig, pclsDoc.Model, true);
 
                 varFileName = await varXmlObjectDoc.funcGetBinaryFileAsync(varclsFilial, pclsDoc.Chave, pclsDoc, "XML");
 
@@ -78,7 +78,7 @@ namespace srv.fiscal.io
 
                     var varXmlDocument = clsXmlHandler.funcGetFile(varFileName);
 
-                    var varFactoryXmlDoc = await varXMLFactory.funcGetClassAsync(pclsConfig, varXmlDocument);
+                    var varFactoryXmlDoc = await varXMLFactory.funcGetClassAsync(pclsConfig, varXmlDocument, false);
 
                     clsXmlObjOption varOption = new clsXmlObjOption
                     {
@@ -97,7 +97,7 @@ namespace srv.fiscal.io
 
 
                 //Tenta carregar os arquivos de evento XML da pasta apropriada
-                intXmlObject varXmlObjectEvt = varXMLFactory.funcGetEventClass(pclsConfig, pclsDoc.Model);
+                intXmlObject varXmlObjectEvt = varXMLFactory.funcGetEventClass(pclsConfig, pclsDoc.Model, true);
 
                 //Carrega os eventos da nota
                 var varEventList = await varclsDataEvent.funcGetListByDocAsync(pclsDoc);
@@ -134,7 +134,7 @@ namespace srv.fiscal.io
 
                     var varXmlDocument = clsXmlHandler.funcGetFile(varFileName);
 
-                    var varFactoryXmlEvent = await varXMLFactory.funcGetClassAsync(pclsConfig, varXmlDocument);
+                    var varFactoryXmlEvent = await varXMLFactory.funcGetClassAsync(pclsConfig, varXmlDocument, false);
 
                     var varOptionFactory = new clsXmlObjOption
                     {

@@ -64,9 +64,9 @@ namespace data.fiscal.io
         }
 
         /// <summary>Uma página (pPageSize documentos a partir de pStart) do SQL completo sobre a tabela document.</summary>
-        public Task<List<Document>> funcGetListByFullSqlAsync(string pSql, int pPageSize, long pStart)
+        public Task<List<Document>> funcGetListByFullSqlAsync(string pSql, long pPageSize, long pStart)
         {
-            return funcRunAsync(typeof(Document), db => db.funcQueryAsync<Document>(db.funcGetSqlPage<Document>(null, null, pPageSize, pStart, null, "(" + pSql + ") varPage")));
+            return funcRunAsync(typeof(Document), db => db.funcQueryAsync<Document>(db.funcGetSqlPage<Document>(null, null, (int)pPageSize, pStart, null, "(" + pSql + ") varPage")));
         }
 
         /// <summary>
