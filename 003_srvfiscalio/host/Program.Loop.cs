@@ -53,6 +53,11 @@ namespace srv.fiscal.io.host
                     {
                         funcLog(pLogger, "Canais de entrada", await new clsChannelManager().funcSyncInboundAsync());
                         funcLog(pLogger, "Tarefas principais", await varclsTaskManager.funcCreateMainTasksAsync(true));
+                        clsDataTaskAction varclsData = new clsDataTaskAction();
+                        foreach (TaskAction varclsTask in await varclsData.funcGetByFilterAsync(varclsData.funcGetSqlPendServer(), "NextRun ASC", 2000, 0))
+                        {
+                            pLogger.Info("Tarefa registrada: " + varclsTask.Action + " " + varclsTask.DocType + " " + varclsTask.Filial + " " + varclsTask.Channel + " (próxima execução: " + varclsTask.NextRun + ")");
+                        }
                         varLastMainTasks = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     }
 

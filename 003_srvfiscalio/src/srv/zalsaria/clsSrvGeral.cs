@@ -3712,7 +3712,8 @@ namespace srv.fiscal.io
 
                 WebClient varWebClient = new WebClient();
                 varWebClient.Proxy = await clsProxyService.funcGetWebProxyAsync();
-                varExternalIpString = varWebClient.DownloadString("http://checkip.dyndns.org/");
+                // The address is the parameter ExternalIp-ServerUrl, or the service the code names.
+                varExternalIpString = varWebClient.DownloadString(clsFunction.funcGetValue(await _clsDataParam.funcGetAsync("ExternalIp-ServerUrl"), "http://checkip.dyndns.org/"));
 
                 var varMatchValue = new System.Text.RegularExpressions.Regex(@"\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}");
 

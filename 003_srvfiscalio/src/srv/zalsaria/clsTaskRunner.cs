@@ -61,6 +61,9 @@ namespace srv.fiscal.io
 
                 varclsReturnFunc = await this.funcExecuteFunctionAsync(pclsTaskAction);
                 varclsReturnFunc = await funcHandleTaskResult(pclsTaskAction, varclsReturnFunc);
+                // Each run and its result go to the trace (logger TaskRunner).
+                _clsTracer?.funcTrace(varclsReturnFunc.HasError ? NLog.LogLevel.Error : NLog.LogLevel.Info, "TaskRunner", pclsTaskAction.Action + " " + pclsTaskAction.DocType + " " + pclsTaskAction.Filial,
+                    clsFunction.funcGetValue(varclsReturnFunc.funcGetAllMessageResult(), "OK") + " (próxima execução: " + clsFunction.funcGetValue(pclsTaskAction.NextRun, "nenhuma") + ")", "funcExecuteAsync");
                 // The handler's values have already been consumed by the result handling, so they
                 // are cleared before the result goes back to the caller.
                 varclsReturnFunc.ClearValues();
