@@ -1777,7 +1777,7 @@ namespace srv.fiscal.io
             return varResult;
         }
 
-        public static async Task<System.Security.Cryptography.X509Certificates.X509Certificate2> funcGetCertificateAsync(FilialView pclsFilial, Boolean pCheckKey, Boolean pCheckPin)
+        public static async Task<System.Security.Cryptography.X509Certificates.X509Certificate2> funcGetCertificateAsync(FilialView pclsFilial, Boolean pCheckKey, Boolean pCheckPin = false)
         {
             return await clsSingleCertificates.Instance.funcGetCertificateAsync(pclsFilial.Certificado, pclsFilial.CNPJ, pCheckKey, pCheckPin);
         }

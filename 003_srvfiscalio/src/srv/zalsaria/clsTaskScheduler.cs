@@ -969,7 +969,7 @@ namespace srv.fiscal.io
         /// <summary>
         /// Overload that passes the branch CNPJ to the string version.
         /// </summary>
-        public async Task<clsReturn> funcAddTaskToDownloadWithoutManAsync(FilialView pclsFilial, string pDocKey, string pBatchNum)
+        public async Task<clsReturn> funcAddTaskToDownloadWithoutManAsync(FilialView pclsFilial, string pDocKey, string pBatchNum = "")
         {
             return await this.funcAddTaskToDownloadWithoutManAsync(pclsFilial.CNPJ, pDocKey, pBatchNum);
         }
@@ -1018,7 +1018,7 @@ namespace srv.fiscal.io
         /// <summary>
         /// Overload that passes the branch CNPJ to the string version.
         /// </summary>
-        public async Task<clsReturn> funcAddTaskStatusQueryWithouManAsync(FilialView pclsFilial, string pDocKey, string pBatchNum)
+        public async Task<clsReturn> funcAddTaskStatusQueryWithouManAsync(FilialView pclsFilial, string pDocKey, string pBatchNum = "")
         {
             return await this.funcAddTaskStatusQueryWithouManAsync(pclsFilial.CNPJ, pDocKey, pBatchNum);
         }
