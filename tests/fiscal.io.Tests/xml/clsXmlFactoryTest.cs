@@ -1,0 +1,147 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Xml;
+using data.fiscal.io;
+using srv.fiscal.io;
+using util.fiscal.io;
+using Xunit;
+
+namespace fiscal.io.Tests.xml
+{
+    /// <summary>
+    /// NF-e, CT-e, MDF-e and NF-e event XMLs identified by clsDFeCodes, read and saved through
+    /// clsXmlFactory into a fresh SQLite database (the program's own, process-wide).
+    /// </summary>
+    [Collection("datadocs-program-dba")]
+    public class clsXmlFactoryTest
+    {
+        private Configuration _clsConfig;
+
+        private async Task funcSetDbaAsync()
+        {
+            string varFolder = Path.Combine(Path.GetTempPath(), "fiscalio-xml-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(varFolder);
+            clsFileManager.BaseFolder = varFolder;
+            clsDbaFactory.funcSetDba("SQLLITE", "Data Source=" + Path.Combine(varFolder, "fiscal.sqlite"), "fiscal", "xml tests", "XML-" + Guid.NewGuid().ToString("N"));
+            // The program's balance computation sets these; an unpaid or full account stops the factory.
+            clsFunction.HasInvoiceLocker = false;
+            clsFunction.HasStorageSpace = true;
+            _clsConfig = new Configuration { DbaFileStore = "FOLDER", DbaFileFolder = Path.Combine(varFolder, "store") };
+            await new clsDataFilial().funcInsertAsync(new FilialView { CNPJ = clsXmlSamples.Emit, Nome = "EMITENTE TESTE LTDA", Estado = "SP" });
+        }
+
+        private async Task<clsReturn> funcSaveAsync(string pXml, clsDFeCodes.enTypeXML pType, Type pHandler)
+        {
+            var varXml = new XmlDocument();
+            varXml.LoadXml(pXml);
+            Assert.Equal(pType, new clsDFeCodes().funcCheckXMLType(varXml));
+            intXmlObject varHandler = await new clsXmlFactory().funcGetClassAsync(_clsConfig, varXml, false);
+            Assert.IsType(pHandler, varHandler);
+            clsReturn varReturn = await varHandler.funcSaveXmlObjAsync(new clsXmlObjOption { ParXmlObject = varXml, ParDFeSource = "Sefaz", ParNotStQuery = true, ParRetObject = true });
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult(true));
+            return varReturn;
+        }
+
+        [Fact]
+        public async Task NFe_ReadAndSaved()
+        {
+            await funcSetDbaAsync();
+            string varKey = clsXmlValidatorTest.NFeKey;
+            clsReturn varReturn = await funcSaveAsync(clsXmlSamples.NFeProc(varKey, "AAAA"), clsDFeCodes.enTypeXML.NFE_DOCUMENT, typeof(clsXMLNFeDoc));
+            Assert.Equal("1", varReturn.GetValue("NFeDocOut"));
+
+            Document varDoc = await new clsDataDoc().funcGetItemByKeyAsync(clsXmlSamples.Emit, varKey);
+            Assert.Equal(clsXmlSamples.Emit, varDoc.EmitID);
+            Assert.Equal(clsXmlSamples.Dest, varDoc.TomaID);
+            Assert.Equal("DESTINATARIO TESTE SA", varDoc.TomaNome);
+            Assert.Equal("X", varDoc.Emitida);
+            Assert.Equal(new[] { "55", "1234", "1", "24", "01", "2024.01.15", "10:30:00" }, new[] { varDoc.Model, varDoc.Num, varDoc.Serie, varDoc.Ano, varDoc.Mes, varDoc.DtEmi, varDoc.HrEmi });
+            Assert.Equal(new[] { "30,00", "3,00", "30,00" }, new[] { varDoc.Valor, varDoc.ValorICMS, varDoc.VlrTotProd });
+            Assert.Equal(new[] { "135240000012345", "100", "AAAA", "X" }, new[] { varDoc.Protc, varDoc.cStat, varDoc.DigVal, varDoc.HasXml });
+            Assert.True(string.IsNullOrEmpty(varDoc.XmlError));
+            Assert.Equal("2024.02.15", varDoc.DVenc);
+
+            var varItens = (await new clsDataDocItem().funcGetListByChaveAsync(varKey)).OrderBy(r => r.nItem).ToList();
+            Assert.Equal(new[] { "0001", "0002" }, varItens.Select(r => r.nItem));
+            Assert.Equal(new[] { "P001", "00", "12,00", "0,41" }, new[] { varItens[0].cProd, varItens[0].ICMSCdCst, varItens[0].ICMSTaxa, varItens[0].PISValor });
+            // the ICMS group name varies with the situation (ICMSSN102 here)
+            Assert.Equal(new[] { "1", "102", "" }, new[] { varItens[1].ICMSOrig, varItens[1].ICMSCSOSN, varItens[1].ICMSTaxa ?? "" });
+
+            var varDup = await new clsDataDocDuplicate().funcGetItemByKeyAsync(varKey, "002");
+            Assert.Equal(new[] { "2024.03.15", "15,00" }, new[] { varDup.dVenc, varDup.vDup });
+        }
+
+        [Fact]
+        public async Task NFe_WithoutProtocol_MarkedInvalid()
+        {
+            await funcSetDbaAsync();
+            string varXml = clsXmlSamples.NFeProc(clsXmlValidatorTest.NFeKey, "AAAA");
+            varXml = varXml.Substring(0, varXml.IndexOf("<protNFe", StringComparison.Ordinal)) + "</nfeProc>";
+            await funcSaveAsync(varXml, clsDFeCodes.enTypeXML.NFE_DOCUMENT, typeof(clsXMLNFeDoc));
+
+            Document varDoc = await new clsDataDoc().funcGetItemByKeyAsync(clsXmlSamples.Emit, clsXmlValidatorTest.NFeKey);
+            Assert.Equal("0010", varDoc.XmlError);
+            Assert.True(string.IsNullOrEmpty(varDoc.Protc));
+        }
+
+        [Fact]
+        public async Task CTe_ReadAndSaved()
+        {
+            await funcSetDbaAsync();
+            clsReturn varReturn = await funcSaveAsync(clsXmlSamples.CTeProc(), clsDFeCodes.enTypeXML.CTE_DOCUMENT, typeof(clsXMLCTeDoc));
+
+            Document varDoc = await new clsDataDoc().funcGetItemByKeyAsync(clsXmlSamples.Emit, clsXmlSamples.CTeKey);
+            Assert.Equal(new[] { "57", "77", "150,00", "135240000000077", "100" }, new[] { varDoc.Model, varDoc.Num, varDoc.Valor, varDoc.Protc, varDoc.cStat });
+            // taker "0": the sender, whose party also sets the freight mode
+            Assert.Equal(clsXmlSamples.Dest, varDoc.TomaID);
+            Assert.Equal("0", varDoc.ModFrete);
+            Assert.Equal(new[] { "SP", "RJ" }, new[] { varDoc.UFIni, varDoc.UFFim });
+            Assert.Equal("0001", Assert.Single(await new clsDataDocItem().funcGetListByChaveAsync(clsXmlSamples.CTeKey)).nItem);
+        }
+
+        [Fact]
+        public async Task MDFe_ReadAndSaved()
+        {
+            await funcSetDbaAsync();
+            await funcSaveAsync(clsXmlSamples.MDFeProc(), clsDFeCodes.enTypeXML.MDFE_DOCUMENT, typeof(clsXMLMDFeDoc));
+
+            Document varDoc = await new clsDataDoc().funcGetItemByKeyAsync(clsXmlSamples.Emit, clsXmlSamples.MDFeKey);
+            Assert.Equal(new[] { "58", "12", "30,00", "958240000000012", "2024.01.17" }, new[] { varDoc.Model, varDoc.Num, varDoc.Valor, varDoc.Protc, varDoc.DtEmi });
+            Assert.Equal(clsXmlSamples.Emit, varDoc.TomaID);
+        }
+
+        [Fact]
+        public async Task NFeEvent_ReadAndSaved()
+        {
+            await funcSetDbaAsync();
+            await funcSaveAsync(clsXmlSamples.NFeEventProc(), clsDFeCodes.enTypeXML.NFE_EVENT, typeof(clsXMLNFeEven));
+
+            Event varEvent = await new clsDataEvent().funcGetItemByKeyAsync(clsXmlValidatorTest.NFeKey, "110111", "1");
+            Assert.Equal(new[] { "135240000012399", "135" }, new[] { varEvent.Protc, varEvent.cStat });
+        }
+
+        [Fact]
+        public void Factory_StopsOnFullStorageOrOverdueInvoice()
+        {
+            var varXml = new XmlDocument();
+            varXml.LoadXml(clsXmlSamples.MDFeProc());
+            bool varLocker = clsFunction.HasInvoiceLocker, varSpace = clsFunction.HasStorageSpace;
+            try
+            {
+                clsFunction.HasInvoiceLocker = false;
+                clsFunction.HasStorageSpace = false;
+                Assert.ThrowsAsync<Exception>(() => new clsXmlFactory().funcGetClassAsync(new Configuration(), varXml, false)).Wait();
+                clsFunction.HasStorageSpace = true;
+                clsFunction.HasInvoiceLocker = true;
+                Assert.Throws<Exception>(() => new clsXmlFactory().funcGetClassByKey(new Configuration(), clsXmlSamples.MDFeKey, false));
+            }
+            finally
+            {
+                clsFunction.HasInvoiceLocker = varLocker;
+                clsFunction.HasStorageSpace = varSpace;
+            }
+        }
+    }
+}
