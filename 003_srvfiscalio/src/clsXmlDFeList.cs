@@ -46,6 +46,7 @@ namespace srv.fiscal.io
 
 					clsMessage varclsMessage = new clsMessage(
 						@"E", @"888", @"Não foi possível ler uma ou mais tags do arquivo XML.", null, string.Empty);
+					varclsReturnFunc.AddMessage(varclsMessage);
 				}
 
 				if (varclsReturnFunc.HasError)
@@ -65,6 +66,7 @@ namespace srv.fiscal.io
 
 					clsMessage varclsMessage = new clsMessage(
 						@"E", @"888", @"Não foi possível ler uma ou mais tags do arquivo XML.", null, string.Empty);
+					varclsReturnFunc.AddMessage(varclsMessage);
 				}
 				else
 				{
