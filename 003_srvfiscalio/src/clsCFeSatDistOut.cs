@@ -463,5 +463,6 @@ namespace srv.fiscal.io
         }
 
         public event EventStatusProcessHandler EventStatusProcess;
+        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { return funcExecuteAsync(pclsTaskAction); }
     }
 }

@@ -15,6 +15,7 @@ namespace srv.fiscal.io
         private clsBalanceService varclsBalcService = new clsBalanceService();
         private EventStatusProcessEventArgs _clsArguments = new EventStatusProcessEventArgs();
         public event EventStatusProcessHandler EventStatusProcess;
+        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { return funcExecuteAsync(pclsTaskAction); }
 
         public clsCTeDistOutGo(FilialView pFilial)
         {

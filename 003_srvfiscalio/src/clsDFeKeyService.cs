@@ -965,7 +965,7 @@ namespace srv.fiscal.io
         data.fiscal.io.Configuration varclsConfig = await new clsDataConfig().funcGetItemByKeyAsync();
 
         clsXmlFactory varclsXmlFactory = new clsXmlFactory();
-        clsXmlService varclsXmlService = varclsXmlFactory.funcGetClassByKey(varclsConfig, pclsObject.DocKey);
+        intXmlObject varclsXmlService = varclsXmlFactory.funcGetClassByKey(varclsConfig, pclsObject.DocKey, false);
         var varRetSaved = await varclsXmlService.funcSaveEventListFromDowSec(pclsObject.DocKey, varEventList, varEvent790700List, pclsBatch.BthId);
         varclsReturnFunc.AddRange(varRetSaved);
       }

@@ -247,7 +247,7 @@ namespace srv.fiscal.io
 			// The transport gets the configured timeout, but the wait below gives up after 30
 			// seconds whatever that timeout is. If the timeout is set above 30 seconds, the extra
 			// time is never waited for.
-			clsSecureTransport varSecTransport = new clsSecureTransport(_Certificado, timeout: pCtx.Timeout);
+			clsSecureTransport varSecTransport = new clsSecureTransport(_Certificado, pTimeout: pCtx.Timeout);
 			Task<clsReturn> varTaskRequest = varSecTransport.funcSendAsync(varSecReq);
 			clsReturn varclsRetTransport;
 			if (!await varTaskRequest.WaitAsync(TimeSpan.FromSeconds(30)))

@@ -424,5 +424,6 @@ namespace srv.fiscal.io
         }
 
         public event EventStatusProcessHandler EventStatusProcess;
+        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { throw new NotSupportedException(); }
     }
 }

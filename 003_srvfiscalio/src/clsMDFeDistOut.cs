@@ -30,6 +30,7 @@ namespace srv.fiscal.io
         }
 
         public event EventStatusProcessHandler EventStatusProcess;
+        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { return funcExecuteAsync(pclsTaskAction); }
 
         protected virtual void OnEventStatusProcess(EventStatusProcessEventArgs e)
         {

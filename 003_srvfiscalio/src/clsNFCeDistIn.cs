@@ -39,6 +39,7 @@ namespace srv.fiscal.io
         #region  --- Imports ---
         
         public event EventStatusProcessHandler EventStatusProcess;
+        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { throw new NotSupportedException(); }
 
         #endregion
     }

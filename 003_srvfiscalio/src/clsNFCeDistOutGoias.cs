@@ -30,6 +30,7 @@ namespace srv.fiscal.io
         #region Functions
 
         public event EventStatusProcessHandler EventStatusProcess;
+        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { return funcExecuteAsync(pclsTaskAction); }
 
 
         public async Task<clsReturn> funcExecuteAsync(TaskAction pclsTaksAction)

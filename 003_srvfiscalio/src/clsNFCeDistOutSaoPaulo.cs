@@ -348,7 +348,7 @@ namespace srv.fiscal.io
 
                 varDocKeyList.Add(varclsDoc.Chave);
 
-                intXmlObject varclsObjectXml = new clsXmlFactory().funcGetClassByKey(varclsConfig, varclsDoc.Chave);
+                intXmlObject varclsObjectXml = new clsXmlFactory().funcGetClassByKey(varclsConfig, varclsDoc.Chave, false);
 
                 if (varclsObjectXml == null)
                 {
@@ -473,6 +473,7 @@ namespace srv.fiscal.io
         }
 
         public event EventStatusProcessHandler EventStatusProcess;
+        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { return funcExecuteAsync(pclsTaskAction); }
 
         #endregion
     }

@@ -125,7 +125,7 @@ namespace srv.fiscal.io
                         return varclsRetProt;
                     }
 
-                    intXmlObject varclsXMLObj = await varXMLFactory.funcGetClassAsync(varclsConfig, varXmlDoc);
+                    intXmlObject varclsXMLObj = await varXMLFactory.funcGetClassAsync(varclsConfig, varXmlDoc, false);
                     if (varclsXMLObj != null)
                     {
                         clsXmlObjOption varOptXmlObj = new clsXmlObjOption

@@ -37,6 +37,7 @@ namespace srv.fiscal.io
         #region ..: Events de Controle do Status :..
 
         public event EventStatusProcessHandler EventStatusProcess;
+        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { throw new NotSupportedException(); }
         #endregion
 
         #region ..: Métodos :..

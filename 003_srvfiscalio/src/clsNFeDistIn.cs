@@ -16,6 +16,7 @@ namespace srv.fiscal.io
     public class clsNFeDistIn : clsAbsDFeService, intDocScan
     {
         public event EventStatusProcessHandler EventStatusProcess;
+        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { throw new NotSupportedException(); }
         string _ScanTitle = "NFes de Entrada";
         clsDFeWebService _clsApiService;
 

@@ -15,6 +15,7 @@ namespace srv.fiscal.io
         #region Delegates and Events
 
         public event EventStatusProcessHandler EventStatusProcess;
+        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { return funcExecuteAsync(pclsTaskAction); }
 
         #endregion
 

@@ -87,7 +87,7 @@ namespace srv.fiscal.io
                 // also reads natOp from it.
                 var varclsConfiguration = await varclsDataConfig.funcGetItemByKeyAsync("");
 
-                intXmlObject varXmlObject = new clsXmlFactory().funcGetDocClass(varclsConfiguration, pDocTransp.Model);
+                intXmlObject varXmlObject = new clsXmlFactory().funcGetDocClass(varclsConfiguration, pDocTransp.Model, false);
 
                 var varclsFilial = await clsSrvGeral.funcGetFilialAsync(pDocTransp.Filial);
                 var varChaveXml = await varXmlObject.funcGetBinaryFileAsync(varclsFilial, pDocTransp.Chave, pDocTransp, "XML");

@@ -1951,7 +1951,7 @@ namespace srv.fiscal.io.DFeData
                 var varXmlDocument = util.fiscal.io.clsXmlHandler.funcGetStr(pHtmlCode);
                 var varclsFactory = new clsXmlFactory();
 
-                intXmlObject varclsHandler = await varclsFactory.funcGetClassAsync(_clsConfig, varXmlDocument);
+                intXmlObject varclsHandler = await varclsFactory.funcGetClassAsync(_clsConfig, varXmlDocument, false);
                 if (varclsHandler == null)
                 {
                     string varMessage1 = @"Handler do XML não encontrado." + funcGetJsonObject(pHtmlCode);

@@ -15,6 +15,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto.Tls;
 using util.fiscal.io;
 using HashAlgorithm = Org.BouncyCastle.Crypto.Tls.HashAlgorithm;
+using CertificateRequest = Org.BouncyCastle.Crypto.Tls.CertificateRequest;
 
 namespace srv.fiscal.io.SecureTransport
 {

@@ -290,7 +290,7 @@ namespace srv.fiscal.io
                 else
                     return varclsReturnFunc;
 
-                intXmlObject varclsDocHandler = (new clsXmlFactory()).funcGetDocClass(varclsConfigItem, varDocModel);
+                intXmlObject varclsDocHandler = (new clsXmlFactory()).funcGetDocClass(varclsConfigItem, varDocModel, false);
                 if (varclsDocHandler == null)
                     return varclsReturnFunc;
 
@@ -486,7 +486,7 @@ namespace srv.fiscal.io
             try
             {
                 Configuration varclsConfigItem = await (new clsDataConfig()).funcGetItemByKeyAsync();
-                intXmlObject varclsDocHandler = (new clsXmlFactory()).funcGetClassByKey(varclsConfigItem, pclsObject.ScDocKey);
+                intXmlObject varclsDocHandler = (new clsXmlFactory()).funcGetClassByKey(varclsConfigItem, pclsObject.ScDocKey, false);
                 if (varclsDocHandler == null)
                     return varclsReturnFunc;
 
