@@ -24,6 +24,8 @@ namespace srv.fiscal.io
         /// </summary>
         protected intXmlObject _XmlObject;
 
+        protected clsDFeCodes _clsDFeCodes = new clsDFeCodes();
+
         #endregion
 
         #region MÉTODOS VIRTUAIS
@@ -124,6 +126,38 @@ namespace srv.fiscal.io
             if (varNode == null)
                 throw new Exception("Elemento " + varRootName + " não encontrado no XML " + pXmlPath);
             return global::DFe.Utils.FuncoesXml.XmlStringParaClasse<T>(varNode.OuterXml);
+        }
+
+        /// <summary>
+        /// The event printed for an event file key "chave-tpEvento-nSeqEvento": its type
+        /// (Cancel, CCe, Suframa, NFeAverbConf, CTeDesSrv, NFeManDest), code, sequence and
+        /// description. Other events are not to be printed (IsToExec false).
+        /// </summary>
+        protected clsEvtAction funcGetEvtAction(string pChave)
+        {
+            string[] varParts = clsFunction.funcGetValue(pChave, "").Split('-');
+            clsEvtAction varclsEvtAction = new clsEvtAction
+            {
+                EvtCode = varParts.Length > 1 ? varParts[1] : string.Empty,
+                EvtSeqc = varParts.Length > 2 ? varParts[2] : string.Empty
+            };
+            string varModel = clsFunction.funcGetDFeModel(clsFunction.funcGetDFeKey(pChave));
+            varclsEvtAction.EvtDesc = _clsDFeCodes.GetEventDesc(varModel, varclsEvtAction.EvtCode);
+
+            if (_clsDFeCodes.IsDocCancel(varclsEvtAction.EvtCode))
+                varclsEvtAction.EvtType = "Cancel";
+            else if (_clsDFeCodes.IsCorrectionLetter(varclsEvtAction.EvtCode))
+                varclsEvtAction.EvtType = "CCe";
+            else if (_clsDFeCodes.IsEventSuframa(varclsEvtAction.EvtCode))
+                varclsEvtAction.EvtType = "Suframa";
+            else if (_clsDFeCodes.IsNFeAverbConfirm(varclsEvtAction.EvtCode))
+                varclsEvtAction.EvtType = "NFeAverbConf";
+            else if (_clsDFeCodes.IsCTeDisagree(varclsEvtAction.EvtCode))
+                varclsEvtAction.EvtType = "CTeDesSrv";
+            else if (_clsDFeCodes.IsEventManifest(varclsEvtAction.EvtCode))
+                varclsEvtAction.EvtType = "NFeManDest";
+            varclsEvtAction.IsToExec = !clsFunction.IsEmpty(varclsEvtAction.EvtType);
+            return varclsEvtAction;
         }
 
         /// <summary>

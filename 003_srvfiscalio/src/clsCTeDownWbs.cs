@@ -149,7 +149,7 @@ namespace srv.fiscal.io
 
             if (varXmlDocFound)
             {
-                clsXMLCTeDoc varclsXmlDocHandler = new clsXMLCTeDoc(varclsConfig);
+                clsXMLCTeDoc varclsXmlDocHandler = new clsXMLCTeDoc(varclsConfig, false);
                 // Records a local event with status 135 so the download shows as completed for
                 // this event.
                 await varclsXmlDocHandler.funcSaveDumnyEventAsync(pEvent, "135", "Download realizado com sucesso", null);

@@ -99,7 +99,7 @@ namespace srv.fiscal.io
             clsDataConfig varclsDataConfig = new clsDataConfig();
             Configuration varConfiguration = await varclsDataConfig.funcGetItemByKeyAsync("", true);
 
-            clsXMLCTeDoc varDocHandler = new clsXMLCTeDoc(varConfiguration);
+            clsXMLCTeDoc varDocHandler = new clsXMLCTeDoc(varConfiguration, false);
 
             // The document status is saved before the events, so an event failure still leaves the
             // status stored.

@@ -130,7 +130,7 @@ namespace srv.fiscal.io
           {
             if (varclsReturnFunc.funcIsNotSyncWithApi())
             {
-              await clsSrvGeral.funcSyncWebDataAsync(pDFeKeyModel.BtdFilial);
+              await clsSrvGeral.funcSyncWebDataAsync(pDFeKeyModel.BtdFilial, true);
               if (varCounter <= 2)
               {
                 continue;
@@ -914,7 +914,7 @@ namespace srv.fiscal.io
         data.fiscal.io.Configuration varclsConfig = await new clsDataConfig().funcGetItemByKeyAsync();
 
         clsXmlFactory varclsXmlFactory = new clsXmlFactory();
-        intXmlObject varclsIntXmlObject = await varclsXmlFactory.funcGetClassAsync(varclsConfig, varclsXmlDoc);
+        intXmlObject varclsIntXmlObject = await varclsXmlFactory.funcGetClassAsync(varclsConfig, varclsXmlDoc, false);
 
         clsXmlObjOption varclsXmlObjOption = new clsXmlObjOption { ParXmlObject = varclsXmlDoc, ParXmlJurVal = varParXmlJurVal, ParDFeSource = "Sefaz", ParBatchNum = pclsBatch.BthId, ParNotStQuery = true, ParFiscIoApi = true };
         var varRetSave = await varclsIntXmlObject.funcSaveXmlObjAsync(varclsXmlObjOption);
@@ -974,6 +974,21 @@ namespace srv.fiscal.io
         varclsReturnFunc.AddMessage(new clsMessage("E", "9999", E.Message, E));
       }
       return varclsReturnFunc;
+    }
+
+    /// <summary>
+    /// Gives default(T) on malformed JSON instead of throwing (as the other API clients do).
+    /// </summary>
+    private T funcGetObject<T>(string pObjJson)
+    {
+      try
+      {
+        return JsonConvert.DeserializeObject<T>(pObjJson);
+      }
+      catch (Exception)
+      {
+        return default(T);
+      }
     }
   }
 }

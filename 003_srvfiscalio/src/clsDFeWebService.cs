@@ -622,7 +622,7 @@ namespace srv.fiscal.io
 		/// <param name="pZipFormat"></param>
 		/// <param name="pRetObject"></param>
 		/// <returns></returns>
-		public async Task<clsReturn> funcProcessNodeListAsync(clsReturn pclsReturnFunc, XmlNodeList pXmlNodeList, bool pZipFormat, bool pRetObject, string pDFeSource, string pBatchNum, string pAgent)
+		public async Task<clsReturn> funcProcessNodeListAsync(clsReturn pclsReturnFunc, XmlNodeList pXmlNodeList, bool pZipFormat, bool pRetObject, string pDFeSource, string pBatchNum, string pAgent = "")
 		{
 			try
 			{

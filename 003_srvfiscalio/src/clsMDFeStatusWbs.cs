@@ -115,7 +115,7 @@ namespace srv.fiscal.io
             //
             //--Salva informações de status do documento
             Configuration varclsConfig = await new clsDataConfig().funcGetItemByKeyAsync("", true);
-            clsXMLMDFeDoc varDocHandler = new clsXMLMDFeDoc(varclsConfig);
+            clsXMLMDFeDoc varDocHandler = new clsXMLMDFeDoc(varclsConfig, false);
             clsReturn varclsReturnStatus = await varDocHandler.funcSaveDocStatusAsync(pEvent.Chave, pDocResponse);
             if (varclsReturnStatus.HasError)
             {

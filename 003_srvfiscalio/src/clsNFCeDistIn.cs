@@ -39,7 +39,7 @@ namespace srv.fiscal.io
         #region  --- Imports ---
         
         public event EventStatusProcessHandler EventStatusProcess;
-        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { throw new NotSupportedException(); }
+        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { throw new System.NotSupportedException(); }
 
         #endregion
     }

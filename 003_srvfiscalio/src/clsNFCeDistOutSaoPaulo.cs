@@ -401,7 +401,7 @@ namespace srv.fiscal.io
                     return varclsReturnFunc;
                 }
 
-                Event varclsEvt = await _clsEventTemplate.GetAsync(_Filial, pclsDoc.Chave, enEvent.DownloadXmlWbs);
+                Event varclsEvt = await _clsEventTemplate.GetAsync(_Filial, pclsDoc.Chave, enEvent.DownloadXmlWbs, string.Empty);
 
                 varclsReturnFunc = await _clsEvtFactory.funcGetClass(pclsDoc.Model, _Filial, varclsEvt).funcExecuteAsync("", pBatchNum);
                 // Only on failure is a retry task added through the national web service.

@@ -192,7 +192,7 @@ namespace srv.fiscal.io
 
             if (varXmlDocFound)
             {
-                clsXMLNFeDoc varDocHandler = new clsXMLNFeDoc(varclsConfig);
+                clsXMLNFeDoc varDocHandler = new clsXMLNFeDoc(varclsConfig, false);
                 // Records a success event with status "135" against the requesting event.
                 await varDocHandler.funcSaveDumnyEventAsync(pEvent, "135", "Download realizado com sucesso");
             }

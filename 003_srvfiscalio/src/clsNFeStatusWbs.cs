@@ -125,7 +125,7 @@ namespace srv.fiscal.io
             // The configuration is read here directly instead of through funcGetConfigAsync as in
             // the download.
             Configuration varclsConfig = await new clsDataConfig().funcGetItemByKeyAsync("", true);
-            clsXMLNFeDoc varDocHandler = new clsXMLNFeDoc(varclsConfig);
+            clsXMLNFeDoc varDocHandler = new clsXMLNFeDoc(varclsConfig, false);
 
             clsReturn varclsStatusReturn = await varDocHandler.funcSaveDocStatusAsync(pEvent.Chave, pDocResponse);
 

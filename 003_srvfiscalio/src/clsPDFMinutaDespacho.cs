@@ -122,7 +122,7 @@ namespace srv.fiscal.io
                     if (varDestinItem == null)
                     {
                         varDestinItem = new ModelNFeDestin();
-                        varDestinItem.DestinPartner = await clsSrvGeral.funcGetNFePartnerDestinAsync(varclsDocItem);
+                        varDestinItem.DestinPartner = await clsSrvGeral.funcGetNFePartnerDestinAsync(varclsDocItem, null);
                         varclsDocReport.DestinList.Add(varDestinItem);
                     }
 

@@ -3,7 +3,6 @@ using util.fiscal.io;
 using HtmlAgilityPack;
 using SharpCompress.Common;
 using srv.fiscal.io.Integration;
-using srv.fiscal.io.Janela;
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -588,7 +588,7 @@ namespace srv.fiscal.io
         /// 	<clsReturn varclsReturnFunc = await funcSetCertificateAsync ( _Filial, false );>
         /// </code>
         /// </example>
-        protected async Task<clsReturn> funcSetCertificateAsync(FilialView pclsFilial, bool pOnBase, bool pIsCertSpec = false)
+        protected async Task<clsReturn> funcSetCertificateAsync(FilialView pclsFilial, bool pOnBase = false, bool pIsCertSpec = false)
         {
             clsReturn varclsReturnFunc = new clsReturn();
             clsDataCertContent varclsDataCertContent = new clsDataCertContent();
