@@ -19,13 +19,13 @@ namespace srv.fiscal.io
     /// </summary>
     public class clsWebRequest
     {
-        private X509Certificate2 _Certificate;
+        private X509Certificate _Certificate;
         private IWebProxy _Proxy;
         private int _TimeoutMs;
 
         public string UserAgent { get; set; } = "Mozilla/5.0 (Windows NT 10.0; Win64; x64)";
 
-        public clsWebRequest(X509Certificate2 pCertificate, double pTimeoutSeconds, IWebProxy pProxy = null)
+        public clsWebRequest(X509Certificate pCertificate, double pTimeoutSeconds, IWebProxy pProxy = null)
         {
             _Certificate = pCertificate;
             _TimeoutMs = (int)(pTimeoutSeconds * 1000);
@@ -36,16 +36,16 @@ namespace srv.fiscal.io
 
         public Task<clsReturn> funcGetAsync(string pUrl, CookieContainer pCookie = null, bool pAllowRedirect = true)
         {
-            return funcSendAsync("GET", pUrl, pCookie, pAllowRedirect, null);
+            return funcSendAsync("GET", pUrl, pCookie, pAllowRedirect, null, null);
         }
 
-        /// <summary>Posts pPostData (application/x-www-form-urlencoded).</summary>
-        public Task<clsReturn> funcPostAsync(string pUrl, CookieContainer pCookie, bool pAllowRedirect, string pPostData)
+        /// <summary>Posts pPostData (application/x-www-form-urlencoded); pReferer, when given, is sent as the Referer.</summary>
+        public Task<clsReturn> funcPostAsync(string pUrl, CookieContainer pCookie, bool pAllowRedirect, string pPostData, string pReferer = "")
         {
-            return funcSendAsync("POST", pUrl, pCookie, pAllowRedirect, pPostData ?? "");
+            return funcSendAsync("POST", pUrl, pCookie, pAllowRedirect, pPostData ?? "", pReferer);
         }
 
-        private async Task<clsReturn> funcSendAsync(string pMethod, string pUrl, CookieContainer pCookie, bool pAllowRedirect, string pPostData)
+        private async Task<clsReturn> funcSendAsync(string pMethod, string pUrl, CookieContainer pCookie, bool pAllowRedirect, string pPostData, string pReferer)
         {
             clsReturn varclsReturnFunc = new clsReturn();
             CookieContainer varCookie = pCookie ?? new CookieContainer();
@@ -65,6 +65,8 @@ namespace srv.fiscal.io
                 }
                 if (_Proxy != null)
                     varRequest.Proxy = _Proxy;
+                if (!clsFunction.IsEmpty(pReferer))
+                    varRequest.Referer = pReferer;
                 if (_Certificate != null)
                     varRequest.ClientCertificates.Add(_Certificate);
 
@@ -142,11 +144,11 @@ namespace srv.fiscal.io
 
         /// <summary>
         /// The page's form state as url-encoded "name=value" pairs: the hidden inputs (view state
-        /// and the like), with pWithFields also the filled fields (text, checked boxes and radios,
-        /// selected options, text areas), with pWithSubmit also the submit buttons. The postback
-        /// target and argument are left for the caller to add.
+        /// and the like), with pWithFields also the filled fields (text, selected options, text
+        /// areas), with pWithChecked also the checked boxes and radios. Buttons, the postback
+        /// target and its argument are left for the caller to add.
         /// </summary>
-        public string funcGetPostData(string pHtmlCode, bool pWithSubmit = false, bool pWithFields = true)
+        public string funcGetPostData(string pHtmlCode, bool pWithFields = true, bool pWithChecked = true)
         {
             HtmlDocument varHtmlDoc = funcGetHtmlDoc(pHtmlCode);
             StringBuilder varSb = new StringBuilder();
@@ -164,10 +166,12 @@ namespace srv.fiscal.io
                 string varType = varNode.GetAttributeValue("type", "text").ToLowerInvariant();
                 if (varNode.Name == "input" && varType == "hidden")
                     funcAdd(varName, varNode.GetAttributeValue("value", ""));
-                else if (varNode.Name == "input" && (varType == "submit" || varType == "button" || varType == "image"))
+                else if (varNode.Name == "input" && (varType == "submit" || varType == "button" || varType == "image" || varType == "file" || varType == "reset"))
+                    continue;
+                else if (varType == "checkbox" || varType == "radio")
                 {
-                    if (pWithSubmit && varType == "submit")
-                        funcAdd(varName, varNode.GetAttributeValue("value", ""));
+                    if (pWithChecked && varNode.Attributes["checked"] != null)
+                        funcAdd(varName, varNode.GetAttributeValue("value", "on"));
                 }
                 else if (!pWithFields)
                     continue;
@@ -180,12 +184,7 @@ namespace srv.fiscal.io
                 }
                 else if (varNode.Name == "textarea")
                     funcAdd(varName, varNode.InnerText);
-                else if (varType == "checkbox" || varType == "radio")
-                {
-                    if (varNode.Attributes["checked"] != null)
-                        funcAdd(varName, varNode.GetAttributeValue("value", "on"));
-                }
-                else if (varType != "file" && varType != "reset")
+                else
                     funcAdd(varName, varNode.GetAttributeValue("value", ""));
             }
             return varSb.ToString();
