@@ -38,6 +38,20 @@ namespace srv.fiscal.io
 
         #region Métodos relacionados com a gravação da Mensagem Principal + Eventos + Complementar
 
+        /// <summary>
+        /// Handlers that store only whole XMLs, or only keys, keep this empty answer for the other
+        /// kind of save (nothing done, no error).
+        /// </summary>
+        public async Task<util.fiscal.io.clsReturn> funcSaveXmlObjAsync(clsXmlObjOption pOptions)
+        {
+            return await Task.FromResult(new util.fiscal.io.clsReturn());
+        }
+
+        public async Task<util.fiscal.io.clsReturn> funcSaveDocKeyAsync(clsDocKeyOption pOptions)
+        {
+            return await Task.FromResult(new util.fiscal.io.clsReturn());
+        }
+
         protected async Task<util.fiscal.io.clsReturn> funcSaveXmlObjItemAsync(clsXmlObjOption pOptions, XmlNodeList pclsXmlNodeList, string pDocType)
         {
             util.fiscal.io.clsReturn varclsReturnFunc = new util.fiscal.io.clsReturn();
@@ -1408,7 +1422,7 @@ namespace srv.fiscal.io
             return varclsReturn;
         }
 
-        public async Task<data.fiscal.io.Partner> funcSavePartnerAsync(XmlDocument pXmlDoc, string pTagPartner, string pTagEnder)
+        public async Task<data.fiscal.io.Partner> funcSavePartnerAsync(XmlDocument pXmlDoc, string pTagPartner, string pTagEnder = "")
         {
             clsXmlPartnerFactory varclsFactory = new clsXmlPartnerFactory();
             data.fiscal.io.Partner varPartnerResult = null;
@@ -1491,7 +1505,7 @@ namespace srv.fiscal.io
         /// on the directory and retries immediately. A file-in-use error waits 100 ms. Setting the
         /// counter to 999 is what ends the loop after success.
         /// </summary>
-        public async Task<bool> funcSaveBinaryFileDocAsync(data.fiscal.io.FilialView pclsFilial, XmlDocument pXmlDoc, data.fiscal.io.Document pDocument, bool pIsDFe)
+        public async Task<bool> funcSaveBinaryFileDocAsync(data.fiscal.io.FilialView pclsFilial, XmlDocument pXmlDoc, data.fiscal.io.Document pDocument, bool pIsDFe = false)
         {
             string varFilePath = string.Empty;
             int varCounter = 0;
@@ -2833,7 +2847,7 @@ namespace srv.fiscal.io
             return (await _clsScheduler.funcAddTaskToDownloadWithoutManAsync(pclsFilial, pDocKey, pBatchNum));
         }
 
-        public async Task<util.fiscal.io.clsReturn> funcTaskStatusQueryWebServiceAsync(data.fiscal.io.FilialView pclsFilial, Document pclsDoc, string pDFeSource, bool pSystemAct, int pTimes = 3)
+        public async Task<util.fiscal.io.clsReturn> funcTaskStatusQueryWebServiceAsync(data.fiscal.io.FilialView pclsFilial, Document pclsDoc, string pDFeSource, bool pSystemAct = false, int pTimes = 3)
         {
             util.fiscal.io.clsReturn varclsReturnFunc = new util.fiscal.io.clsReturn();
             data.fiscal.io.clsDataParameter varclsDataParameter = new data.fiscal.io.clsDataParameter();
@@ -2933,11 +2947,14 @@ namespace srv.fiscal.io
 
                 string varTemp = string.Empty;
                 varTemp = _clsHelper.Get(pOptions.ParXmlObject, "infInut", "nNFIni", util.fiscal.io.clsXmlHelper.enReturn.GetValue);
+                // CT-e voiding records (clsXMLCTeInut) carry the range as nCTIni/nCTFin.
+                if (util.fiscal.io.clsFunction.IsEmpty(varTemp)) { varTemp = _clsHelper.Get(pOptions.ParXmlObject, "infInut", "nCTIni", util.fiscal.io.clsXmlHelper.enReturn.GetValue); }
                 // The number bounds drive the loop. When they can't be parsed, or the first bound
                 // exceeds the last, the list comes out empty.
                 int varFirstNumber = util.fiscal.io.clsFunction.funcConvStrToInt(varTemp);
 
                 varTemp = _clsHelper.Get(pOptions.ParXmlObject, "infInut", "nNFFin", util.fiscal.io.clsXmlHelper.enReturn.GetValue);
+                if (util.fiscal.io.clsFunction.IsEmpty(varTemp)) { varTemp = _clsHelper.Get(pOptions.ParXmlObject, "infInut", "nCTFin", util.fiscal.io.clsXmlHelper.enReturn.GetValue); }
                 int varLastNumber = util.fiscal.io.clsFunction.funcConvStrToInt(varTemp);
 
                 #endregion /Preenche a variável first_number e last_number NSe

@@ -67,11 +67,11 @@ namespace data.fiscal.io
         /// Uma página (pPageSize linhas a partir de pStart; 0 = todas) dos documentos lidos por um
         /// SQL completo sobre a tabela document, na ordem da chave (filial, chave).
         /// </summary>
-        public Task<List<Document>> funcGetListByFullSqlAsync(string pSql, int pPageSize, long pStart)
+        public Task<List<Document>> funcGetListByFullSqlAsync(string pSql, long pPageSize, long pStart)
         {
             if (pPageSize <= 0 && pStart <= 0) return funcGetListByFullSqlAsync<Document>(pSql);
             return funcRunAsync(typeof(Document), db => db.funcQueryAsync<Document>(
-                db.funcGetSqlPage<Document>("", "filial, chave", pPageSize <= 0 ? int.MaxValue : pPageSize, pStart, typeof(Document), "(" + pSql + ") pagesrc", "*")));
+                db.funcGetSqlPage<Document>("", "filial, chave", pPageSize <= 0 || pPageSize > int.MaxValue ? int.MaxValue : (int)pPageSize, pStart, typeof(Document), "(" + pSql + ") pagesrc", "*")));
         }
 
         /// <summary>
