@@ -170,6 +170,7 @@ namespace srv.fiscal.io
 					// an earlier attempt.
 					varclsReturnFunc.Clear();
 					varclsReturnFunc.AddRange(varclsLocalAttempt.Result);
+					varclsReturnFunc.AddRange(varclsLocalAttempt.Result.Values); // AddRange(clsReturn) carries messages only; DocResponse is a value
 					return varclsReturnFunc;
 				}
 				varclsReturnFunc.AddRange(varclsLocalAttempt.Result.Messages);
@@ -247,7 +248,7 @@ namespace srv.fiscal.io
 			// The transport gets the configured timeout, but the wait below gives up after 30
 			// seconds whatever that timeout is. If the timeout is set above 30 seconds, the extra
 			// time is never waited for.
-			clsSecureTransport varSecTransport = new clsSecureTransport(_Certificado, timeout: pCtx.Timeout);
+			clsSecureTransport varSecTransport = new clsSecureTransport(_Certificado, pTimeout: pCtx.Timeout);
 			Task<clsReturn> varTaskRequest = varSecTransport.funcSendAsync(varSecReq);
 			clsReturn varclsRetTransport;
 			if (!await varTaskRequest.WaitAsync(TimeSpan.FromSeconds(30)))
@@ -622,7 +623,7 @@ namespace srv.fiscal.io
 		/// <param name="pZipFormat"></param>
 		/// <param name="pRetObject"></param>
 		/// <returns></returns>
-		public async Task<clsReturn> funcProcessNodeListAsync(clsReturn pclsReturnFunc, XmlNodeList pXmlNodeList, bool pZipFormat, bool pRetObject, string pDFeSource, string pBatchNum, string pAgent)
+		public async Task<clsReturn> funcProcessNodeListAsync(clsReturn pclsReturnFunc, XmlNodeList pXmlNodeList, bool pZipFormat, bool pRetObject, string pDFeSource, string pBatchNum, string pAgent = "")
 		{
 			try
 			{
@@ -636,6 +637,7 @@ namespace srv.fiscal.io
 				{
 					var varclsReturnNodeItem = await funcProcessNodeItemAsync(varXmlNode, pZipFormat, pRetObject, pDFeSource, pBatchNum, pAgent);
 					pclsReturnFunc.AddRange(varclsReturnNodeItem);
+					pclsReturnFunc.AddRange(varclsReturnNodeItem.Values); // the NSU of each saved item is read by the callers
 				};
 
 			}

@@ -348,7 +348,7 @@ namespace srv.fiscal.io
 
                 varDocKeyList.Add(varclsDoc.Chave);
 
-                intXmlObject varclsObjectXml = new clsXmlFactory().funcGetClassByKey(varclsConfig, varclsDoc.Chave);
+                intXmlObject varclsObjectXml = new clsXmlFactory().funcGetClassByKey(varclsConfig, varclsDoc.Chave, false);
 
                 if (varclsObjectXml == null)
                 {
@@ -401,7 +401,7 @@ namespace srv.fiscal.io
                     return varclsReturnFunc;
                 }
 
-                Event varclsEvt = await _clsEventTemplate.GetAsync(_Filial, pclsDoc.Chave, enEvent.DownloadXmlWbs);
+                Event varclsEvt = await _clsEventTemplate.GetAsync(_Filial, pclsDoc.Chave, enEvent.DownloadXmlWbs, string.Empty);
 
                 varclsReturnFunc = await _clsEvtFactory.funcGetClass(pclsDoc.Model, _Filial, varclsEvt).funcExecuteAsync("", pBatchNum);
                 // Only on failure is a retry task added through the national web service.
@@ -473,6 +473,7 @@ namespace srv.fiscal.io
         }
 
         public event EventStatusProcessHandler EventStatusProcess;
+        public Task<clsReturn> funcDFeOutScanAsync(TaskAction pclsTaskAction) { return funcExecuteAsync(pclsTaskAction); }
 
         #endregion
     }

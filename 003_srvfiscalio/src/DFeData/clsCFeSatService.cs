@@ -3,7 +3,6 @@ using util.fiscal.io;
 using HtmlAgilityPack;
 using SharpCompress.Common;
 using srv.fiscal.io.Integration;
-using srv.fiscal.io.Janela;
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -1951,7 +1950,7 @@ namespace srv.fiscal.io.DFeData
                 var varXmlDocument = util.fiscal.io.clsXmlHandler.funcGetStr(pHtmlCode);
                 var varclsFactory = new clsXmlFactory();
 
-                intXmlObject varclsHandler = await varclsFactory.funcGetClassAsync(_clsConfig, varXmlDocument);
+                intXmlObject varclsHandler = await varclsFactory.funcGetClassAsync(_clsConfig, varXmlDocument, false);
                 if (varclsHandler == null)
                 {
                     string varMessage1 = @"Handler do XML não encontrado." + funcGetJsonObject(pHtmlCode);
