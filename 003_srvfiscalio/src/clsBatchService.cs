@@ -64,7 +64,7 @@ namespace srv.fiscal.io
             try
             {
                 Configuration varclsConfig = await varclsDataConfig.funcGetItemByKeyAsync();
-                System.Security.Cryptography.X509Certificates.X509Certificate2 varclsCert = await clsSrvGeral.funcGetCertificateAsync(pclsFilial, false);
+                System.Security.Cryptography.X509Certificates.X509Certificate2 varclsCert = await clsSrvGeral.funcGetCertificateAsync(pclsFilial, false, false);
                 string varCertType = string.Empty;
                 if (varclsCert != null)
                 {

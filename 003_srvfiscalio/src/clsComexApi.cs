@@ -690,7 +690,7 @@ namespace srv.fiscal.io
 
                     // Only the result of the last scheduled task is kept, so an error from an
                     // earlier one is overwritten.
-                    varclsReturnFunc = await _clsScheduler.funcAddTaskStatusQueryWithouManAsync(pclsFilial, pDockey);
+                    varclsReturnFunc = await _clsScheduler.funcAddTaskStatusQueryWithouManAsync(pclsFilial, pDockey, string.Empty);
                 }
 
                 varclsReturnFunc.ActionDone = true;
@@ -2347,11 +2347,11 @@ namespace srv.fiscal.io
                     var varclsDocItem = varDocList.FirstOrDefault(r => util.fiscal.io.clsFunction.IsEqual(r.Filial, pclsFilial.CNPJ) && util.fiscal.io.clsFunction.IsEqual(r.Chave, varDocKey));
                     if (varclsDocItem == null)
                     {
-                        varclsRetItem = await _clsScheduler.funcAddTaskToDownloadWithoutManAsync(pclsFilial, varDocKey);
+                        varclsRetItem = await _clsScheduler.funcAddTaskToDownloadWithoutManAsync(pclsFilial, varDocKey, string.Empty);
                     }
                     else if (util.fiscal.io.clsFunction.IsEmpty(varclsDocItem.HasXml) || !util.fiscal.io.clsFunction.IsEmpty(varclsDocItem.XmlError))
                     {
-                        varclsRetItem = await _clsScheduler.funcAddTaskToDownloadWithoutManAsync(pclsFilial, varDocKey);
+                        varclsRetItem = await _clsScheduler.funcAddTaskToDownloadWithoutManAsync(pclsFilial, varDocKey, string.Empty);
                     }
                 }
                 finally

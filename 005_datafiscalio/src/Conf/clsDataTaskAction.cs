@@ -168,10 +168,16 @@ namespace data.fiscal.io
             return funcGetListByFullSqlAsync<TaskAction>(pSql);
         }
 
-        /// <summary>How many tasks belong to a batch.</summary>
-        public Task<long> funcGetTotalAsync(string pBatchNum)
+        /// <summary>
+        /// The totals of a batch's tasks (clsBatchService reads them as it reads the batch items):
+        /// all, pending (not finished), running, with error and finished.
+        /// </summary>
+        public async Task<AbsBatchDFe.clsStatus> funcGetTotalAsync(string pBatchNum)
         {
-            return funcGetTotalAsync<TaskAction>("batchnum = @BatchNum", new { BatchNum = pBatchNum ?? "" });
+            List<TaskAction> varList = await funcGetListAsync<TaskAction>("batchnum = @BatchNum", new { BatchNum = pBatchNum ?? "" });
+            return new AbsBatchDFe.clsStatus { TotGeral = varList.Count, TotPendt = varList.Count(r => string.IsNullOrEmpty(r.Finished)),
+                TotRunnr = varList.Count(r => !string.IsNullOrEmpty(r.Running)), TotError = varList.Count(r => !string.IsNullOrEmpty(r.HasError)),
+                TotFinis = varList.Count(r => !string.IsNullOrEmpty(r.Finished)) };
         }
         #endregion
 
