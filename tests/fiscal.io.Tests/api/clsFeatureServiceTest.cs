@@ -13,7 +13,8 @@ namespace fiscal.io.Tests.api
     /// Feature table of a temporary SQLite database: what is not registered or has no type is
     /// locked; only an admin session sees every feature as paid.
     /// </summary>
-    [Collection("api-dba")]
+    // Shares the collection of the other tests that set the program database (clsDbaFactory is static).
+    [Collection("datadocs-program-dba")]
     public class clsFeatureServiceTest : IDisposable
     {
         private readonly string _DbaFile = Path.Combine(Path.GetTempPath(), "fiscalio-feat-" + Guid.NewGuid().ToString("N") + ".sqlite");

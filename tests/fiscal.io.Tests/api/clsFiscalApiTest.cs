@@ -16,7 +16,8 @@ namespace fiscal.io.Tests.api
     /// FiscalApi-Url (here a listener of the test on 127.0.0.1), and fail with an error when
     /// nothing answers there.
     /// </summary>
-    [Collection("api-dba")]
+    // Shares the collection of the other tests that set the program database (clsDbaFactory is static).
+    [Collection("datadocs-program-dba")]
     public class clsFiscalApiTest : IDisposable
     {
         private readonly string _DbaFile = Path.Combine(Path.GetTempPath(), "fiscalio-api-" + Guid.NewGuid().ToString("N") + ".sqlite");

@@ -13,7 +13,8 @@ namespace fiscal.io.Tests.api
     /// a temporary SQLite database with a few documents: it counts and sums the documents of the
     /// registered branches that carry a cancellation event, of the models the user's group may view.
     /// </summary>
-    [Collection("api-dba")]
+    // Shares the collection of the other tests that set the program database (clsDbaFactory is static).
+    [Collection("datadocs-program-dba")]
     public class clsTabDataSqlTest : IDisposable
     {
         private readonly string _DbaFile = Path.Combine(Path.GetTempPath(), "fiscalio-tab-" + Guid.NewGuid().ToString("N") + ".sqlite");
