@@ -1,0 +1,117 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using data.fiscal.io;
+using srv.fiscal.io;
+using util.fiscal.io;
+using Xunit;
+
+namespace fiscal.io.Tests.erp
+{
+    /// <summary>
+    /// The CONEXÃO job (clsConnectFactory -> intConnectType.funcExecuteAsync) against a real ERP
+    /// database (PostgreSQL / MariaDB from .ci/run), writing into a temporary SQLite program
+    /// database: the companies and the booking facts of the documents.
+    /// </summary>
+    [Collection("ProgramDatabase")]
+    public class clsConnectTest : IDisposable
+    {
+        private const string CNPJ = "11222333000181";
+        private const string CHAVE = "35240311222333000181550010000001231000001234";
+        private readonly string _DbaFile = Path.Combine(Path.GetTempPath(), "fiscalio-erp-" + Guid.NewGuid().ToString("N") + ".sqlite");
+        private readonly string _ExtSystId = "ERP-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        private readonly CultureInfo _Culture = CultureInfo.CurrentCulture;
+
+        public clsConnectTest()
+        {
+            // the product's machines run in pt-BR: the connectors read dates as that culture writes them
+            CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
+            clsDbaFactory.funcSetDba("SQLLITE", "Data Source=" + _DbaFile, "erp", "erp", "ERP-" + Guid.NewGuid().ToString("N"));
+        }
+
+        public void Dispose()
+        {
+            CultureInfo.CurrentCulture = _Culture;
+            clsDbaFactory.funcSetDba("", "");
+            try { File.Delete(_DbaFile); } catch (IOException) { }
+        }
+
+        /// <summary>The ERP database of the test (the connection string .ci/run exports), with the given statements run.</summary>
+        private static async Task<string> funcSetErpAsync(string pDbaType, params string[] pSqlList)
+        {
+            string varEnv = pDbaType == "POSTGRESQL" ? "FISCALIO_TEST_PGSQL" : "FISCALIO_TEST_MYSQL";
+            string varCStr = Environment.GetEnvironmentVariable(varEnv);
+            Assert.False(string.IsNullOrEmpty(varCStr), varEnv + " is not set (.ci/run sets it after starting the server)");
+            using (intDatabase varclsDatabase = clsDbaFactory.funcGetClass(pDbaType, varCStr, "ERP"))
+            {
+                foreach (string varSql in pSqlList) await varclsDatabase.funcExecuteNonQueryAsync(varSql);
+            }
+            return varCStr;
+        }
+
+        /// <summary>An open branch and a document of it waiting for the ERP's booking facts.</summary>
+        private static async Task funcSetProgramAsync(string pExtIdent)
+        {
+            await new clsDataFilial().funcInsertAsync(new FilialView { CNPJ = CNPJ, Nome = "Loja", ExtIdent = pExtIdent });
+            await new clsDataFilialOpen().funcInsertAsync(new FilialOpen { Filial = CNPJ });
+            await new clsDataDoc().funcInsertAsync(new Document { Filial = CNPJ, Chave = CHAVE });
+        }
+
+        private static void funcAssertOk(clsReturn pclsReturn)
+        {
+            Assert.False(pclsReturn.HasError, pclsReturn.funcGetAllMessageResult(true));
+        }
+
+        [Fact]
+        public async Task SqlCustom_ImportsCompanyAndBooksInboundDocumentFromPostgres()
+        {
+            string varDate = DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd");
+            string varCStr = await funcSetErpAsync("POSTGRESQL",
+                "DROP TABLE IF EXISTS erp_empresas", "DROP TABLE IF EXISTS erp_entradas",
+                "CREATE TABLE erp_empresas (codigo int, ident varchar(20), nome varchar(60), estuf char(2), ativo boolean)",
+                "CREATE TABLE erp_entradas (filial int, dockey varchar(60), docnum varchar(20), dtdigi date, dtlanc date, usuario varchar(20))",
+                "INSERT INTO erp_empresas VALUES (7, '11.222.333/0001-81', 'Loja ERP', 'SP', true)",
+                "INSERT INTO erp_entradas VALUES (7, '" + CHAVE + "', '123', '" + varDate + "', '" + varDate + "', 'maria')",
+                "INSERT INTO erp_entradas VALUES (8, '" + CHAVE + "', '999', '" + varDate + "', '" + varDate + "', 'outra')");
+            await funcSetProgramAsync("");
+            clsDataChannelSql varclsDataSql = new clsDataChannelSql();
+            await varclsDataSql.funcInsertAsync(new ChannelSql { ExtSyst = _ExtSystId, Tipo = "por Empresa", Pointer = "codigo", SqlStr = "SELECT codigo, ident, nome, estuf, ativo FROM erp_empresas" });
+            await varclsDataSql.funcInsertAsync(new ChannelSql { ExtSyst = _ExtSystId, Tipo = "Emitidos por Terceiro", Pointer = "dtdigi", SqlStr = "SELECT filial, dockey, docnum, dtdigi, dtlanc, usuario FROM erp_entradas" });
+            ExtSyst varclsExtSyst = new ExtSyst { ID = _ExtSystId, Name = "ERP", SysType = "PROC-FISCAL-SQL-CUSTOM", DbaType = "POSTGRESQL", DbaConStr = varCStr, ForAllCompanies = "X", DFeDocIn = "X" };
+
+            intConnectType varclsConnect = new clsConnectFactory().funcGetClass(varclsExtSyst, new clsTraceService());
+            funcAssertOk(await varclsConnect.funcExecuteAsync());
+
+            // the company code became the branch's ERP identifier, and the branch's row (filial 7) booked the document
+            Assert.Equal("7", (await new clsDataFilial().funcGetItemByKeyAsync(CNPJ, false)).ExtIdent);
+            Document varclsDoc = await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, CHAVE);
+            string varFiscDate = varDate.Replace("-", ".");
+            Assert.Equal(new[] { "123", varFiscDate, varFiscDate, "maria" }, new[] { varclsDoc.DcNumFisc, varclsDoc.DtRegFisc, varclsDoc.DtEntFisc, varclsDoc.UsRegFisc });
+            Assert.Equal(varDate, await new clsDataParameter().funcGetAsync("EXTSYS-" + _ExtSystId + "-POINTER-DOC-TABLE-" + CNPJ + "-ENTRADAS", false, true, false));
+        }
+
+        [Fact]
+        public async Task Protheus_ReadsCompanyTableNamedFromExtIdentOnMariaDb()
+        {
+            string varDate = DateTime.Today.AddDays(-5).ToString("yyyyMMdd");
+            string varCStr = await funcSetErpAsync("MYSQL",
+                "DROP TABLE IF EXISTS sf1010",
+                "CREATE TABLE sf1010 (r_e_c_n_o_ bigint, f1_filial varchar(4), f1_chvnfe varchar(44), f1_dtdigit varchar(8), f1_dtlanc varchar(8), f1_status varchar(1), d_e_l_e_t_ varchar(1))",
+                "INSERT INTO sf1010 VALUES (41, '01', '" + CHAVE + "', '" + varDate + "', '" + varDate + "', 'A', '')",
+                "INSERT INTO sf1010 VALUES (42, '01', '" + CHAVE + "', '" + varDate + "', '" + varDate + "', 'A', '*')");
+            await funcSetProgramAsync("0101");
+            ExtSyst varclsExtSyst = new ExtSyst { ID = _ExtSystId, Name = "Protheus", SysType = "PROC-TOTVS-PROTHEUS", DbaType = "MYSQL", DbaConStr = varCStr, ForAllCompanies = "X", DFeDocIn = "X" };
+
+            intConnectType varclsConnect = new clsConnectFactory().funcGetClass(varclsExtSyst, new clsTraceService());
+            funcAssertOk(await varclsConnect.funcExecuteAsync());
+
+            // the page SQL named table sf1010 (company "01" of ExtIdent "0101") and the column list; the deleted row is left out
+            Document varclsDoc = await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, CHAVE);
+            Assert.Equal("41", varclsDoc.DcNumFisc);
+            Assert.False(string.IsNullOrEmpty(varclsDoc.DtRegFisc));
+        }
+    }
+}
