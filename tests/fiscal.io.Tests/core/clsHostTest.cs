@@ -47,7 +47,7 @@ namespace fiscal.io.Tests.core
             Assert.NotNull(varclsClear);
             Assert.False(string.IsNullOrEmpty(varclsClear.LastRun));
             Assert.NotNull((await varclsData.funcGetListByActionDocTypeChannelAsync("REINDEX", "DATABASE", "")).FirstOrDefault());
-            Assert.NotNull((await varclsData.funcGetListByActionDocTypeChannelAsync("CALCULATE", "DATABASE", "")).FirstOrDefault());
+            Assert.NotNull((await varclsData.funcGetListByActionDocTypeChannelAsync("FIX-DATA-TABLE-DOC-04", "FIX-DATA-TABLE-DOC-04", "")).FirstOrDefault());
         }
     }
 }

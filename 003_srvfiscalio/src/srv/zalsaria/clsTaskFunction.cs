@@ -506,6 +506,8 @@ namespace srv.fiscal.io
             {
                 using (intDatabase varclsDatabase = await new clsDbaFactory().funcGetClassAsync())
                 {
+                    // A new database has no scanouthead table yet: it is created first, as every data class does.
+                    if (varclsDatabase is clsAbsDatabase varclsAbsDatabase) { await varclsAbsDatabase.funcCheckTableAsync(typeof(ScanOutHead)); }
                     await varclsDatabase.funcExecuteNonQueryAsync("DELETE FROM scanouthead WHERE filial IS NULL OR filial = ''");
                     varclsReturnFunc.ActionDone = true;
                 }

@@ -2128,8 +2128,8 @@ namespace srv.fiscal.io
                 {
                     string varDbaType = varDataBase.funcGetDbaType();
 
-                    // The connection string is compared in upper case, so the Contains checks
-                    // below see "EXPRESS" in any case.
+                    // The connection string is compared in upper case, so the Contains check
+                    // below sees "EXPRESS" in any case.
                     string varTypeStr = varclsFactory.funcGetDbaCStr().ToUpper();
 
                     if (clsFunction.IsEqual(varDbaType, "SQLSRVLOC"))
@@ -2140,7 +2140,7 @@ namespace srv.fiscal.io
                     {
                         varMustCreate = true;
                     }
-                    else if (clsFunction.Contains(varTypeStr, "SQLLITE"))
+                    else if (clsFunction.IsEqual(varDbaType, "SQLLITE"))
                     {
                         varMustCreate = true;
                     }
