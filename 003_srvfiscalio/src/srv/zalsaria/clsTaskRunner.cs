@@ -93,10 +93,10 @@ namespace srv.fiscal.io
             {
                 try
                 {
-                    // Values carrying document objects are dropped before the flags are read. A
-                    // failure here is ignored except in admin mode, where it propagates to the
-                    // outer catch.
-                    pclsReturnData.Values.RemoveAll(r => r.ObjDoc != null);
+                    // Values carrying document objects are dropped before the flags are read (a text
+                    // value is kept in ObjDoc too, so text values stay). A failure here is ignored
+                    // except in admin mode, where it propagates to the outer catch.
+                    pclsReturnData.Values.RemoveAll(r => r.ObjDoc != null && !(r.ObjDoc is string));
                 }
                 catch { if (clsFunction.IsAdmin) throw; }
 
