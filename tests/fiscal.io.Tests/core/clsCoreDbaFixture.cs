@@ -9,7 +9,7 @@ namespace fiscal.io.Tests.core
     /// <summary>
     /// The runner and the host use the program's own database (clsDbaFactory) and folders
     /// (clsFileManager.BaseFolder), both process-wide: the core tests set them to a fresh SQLite
-    /// file and folder and run one at a time.
+    /// file and folder and run one at a time, after the tests that run in parallel.
     /// </summary>
     public class clsCoreDbaFixture : IDisposable
     {
@@ -31,7 +31,7 @@ namespace fiscal.io.Tests.core
         }
     }
 
-    [CollectionDefinition("core")]
+    [CollectionDefinition("core", DisableParallelization = true)]
     public class clsCoreCollection : ICollectionFixture<clsCoreDbaFixture>
     {
     }
