@@ -61,6 +61,14 @@ namespace util.fiscal.io
         }
 
         /// <summary>
+        /// O valor é igual a algum dos quatro textos
+        /// </summary>
+        public static bool IsEqual(this string pValue, string pCompare1, string pCompare2, string pCompare3, string pCompare4, bool nCompare = true)
+        {
+            return IsEqual(pValue, pCompare1, pCompare2, pCompare3, nCompare) || IsEqual(pValue, pCompare4, nCompare);
+        }
+
+        /// <summary>
         /// O texto contém o trecho; nulo vale como vazio e trecho vazio não é encontrado
         /// </summary>
         /// <param name="pValue">Texto</param>
