@@ -2,82 +2,65 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using Limilabs.Client.IMAP;
-using Limilabs.Client.SMTP;
-using Limilabs.Mail;
-using Limilabs.Mail.Headers;
-using Limilabs.Mail.MIME;
+using System.Threading.Tasks;
+using data.fiscal.io;
+using srv.fiscal.io.email;
+using util.fiscal.io;
 using Xunit;
 
 namespace fiscal.io.Tests.channels
 {
     /// <summary>
-    /// The Limilabs Mail stand-in against the real postfix/dovecot on 127.0.0.1, called the way
-    /// clsEmailSmtp sends files and clsEmailImap lists, reads and moves mail (srv email classes do
-    /// not compile yet in this session).
+    /// The e-mail channel classes against the real postfix/dovecot on 127.0.0.1: clsEmailSmtp sends a
+    /// file as an attachment, clsEmailImap lists the mailbox, finds it and moves it out of INBOX.
     /// </summary>
-    public class MailStandInTest
+    [Collection("datadocs-program-dba")]
+    public class clsEmailChannelTest
     {
         [Fact]
-        public void SmtpSendsAnAttachmentThatImapReadsAndMoves()
+        public async Task SmtpSendsTheFile_ImapListsAndMovesIt()
         {
+            clsTestServer.funcUseTempProgram();
             string varUser = clsTestServer.funcGet("FISCALIO_TEST_MAIL_USER");
-            string varPassword = clsTestServer.funcGet("FISCALIO_TEST_MAIL_PASSWORD");
-            string varSubject = "Fiscal.io - Arquivo XML " + Guid.NewGuid().ToString("N");
+            Channel varChannel = new Channel
+            {
+                ID = Guid.NewGuid().ToString("N"),
+                Email_ServerOut = clsTestServer.funcGet("FISCALIO_TEST_SMTP_HOST"),
+                Email_PortOut = clsTestServer.funcGet("FISCALIO_TEST_SMTP_PORT"),
+                Email_ServerIn = clsTestServer.funcGet("FISCALIO_TEST_IMAP_HOST"),
+                Email_PortIn = clsTestServer.funcGet("FISCALIO_TEST_IMAP_PORT"),
+                Email_UserId = varUser,
+                Email_Password = clsTestServer.funcGet("FISCALIO_TEST_MAIL_PASSWORD"),
+                Email_MailBox = varUser,
+                Email_Subject = Guid.NewGuid().ToString("N"),
+            };
             string varFilePath = Path.Combine(Path.GetTempPath(), "NFe" + Guid.NewGuid().ToString("N") + ".xml");
             File.WriteAllText(varFilePath, "<nfeProc><NFe/></nfeProc>");
 
-            // clsEmailSmtp: connect without SSL/TLS, log in, build the message and send it.
-            Smtp varSmtp = new Smtp();
-            varSmtp.Connect(clsTestServer.funcGet("FISCALIO_TEST_SMTP_HOST"), clsTestServer.funcGetPort("FISCALIO_TEST_SMTP_PORT"));
-            varSmtp.UseBestLogin(varUser, varPassword);
-            varSmtp.Configuration.AllowPartialSending = true;
-            MailBuilder varMailBuilder = new MailBuilder();
-            varMailBuilder.Subject = varSubject;
-            varMailBuilder.Text = "Arquivo(s) enviado(s) pelo Fiscal.io Monitor.";
-            varMailBuilder.AddAttachment(varFilePath);
-            varMailBuilder.From.Add(new MailBox(varUser));
-            varMailBuilder.To.Add(new MailBox(varUser));
-            varSmtp.SendMessage(varMailBuilder.Create());
-            varSmtp.Close();
-            Assert.False(varSmtp.Connected);
+            varChannel.Email_Protocol = "SMTP";
+            intEmailType varSmtp = new clsEmailFactory().funcGetClass(new Configuration(), varChannel, new clsTraceService(), new TaskAction(), null);
+            Assert.IsType<clsEmailSmtp>(varSmtp);
+            clsReturn varReturn = await varSmtp.funcSendFileAsync("", varFilePath, "XML");
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
 
-            // clsEmailImap: select INBOX, read every message in full, find ours.
-            Imap varImap = new Imap();
-            varImap.Connect(clsTestServer.funcGet("FISCALIO_TEST_IMAP_HOST"), clsTestServer.funcGetPort("FISCALIO_TEST_IMAP_PORT"));
-            varImap.UseBestLogin(varUser, varPassword);
-            long varUid = 0;
-            IMail varEmail = null;
-            for (int varTry = 0; varTry < 40 && varEmail == null; varTry++)
+            varChannel.Email_Protocol = "IMAP";
+            intEmailType varImap = new clsEmailFactory().funcGetClass(new Configuration(), varChannel, new clsTraceService(), new TaskAction(), null);
+            clsMailInfo varMailInfo = null;
+            for (int varTry = 0; varTry < 40 && varMailInfo == null; varTry++)
             {
-                varImap.SelectInbox();
-                foreach (long varUidKey in varImap.GetAll())
-                {
-                    IMail varItem = new MailBuilder().CreateFromEml(varImap.GetMessageByUID(varUidKey));
-                    if (varItem.Subject == varSubject) { varUid = varUidKey; varEmail = varItem; }
-                }
-                if (varEmail == null) Thread.Sleep(250);
+                varReturn = await varImap.funcGetMailListAsync();
+                Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+                varMailInfo = varReturn.GetObject<List<clsMailInfo>>("Object").FirstOrDefault(r => r.Email.Subject == "Fiscal.io - " + varChannel.Email_Subject);
+                if (varMailInfo == null) await Task.Delay(250);
             }
-            Assert.NotNull(varEmail);
-            MimeData varAttached = Assert.Single(varEmail.Attachments);
-            Assert.Equal(Path.GetFileName(varFilePath), varAttached.FileName);
-            Assert.Equal(new FileInfo(varFilePath).Length, varAttached.Size);
-            Assert.Equal(File.ReadAllText(varFilePath), new StreamReader(varAttached.GetMemoryStream()).ReadToEnd());
+            Assert.NotNull(varMailInfo);
+            Assert.Equal(Path.GetFileName(varFilePath), Assert.Single(varMailInfo.Email.Attachments).FileName);
 
-            // clsAbsEmail.funcGetMailFolder / clsEmailImap.funcMoveEmailAsync: find or create the
-            // folder, then move the message there out of INBOX.
-            List<FolderInfo> varList = varImap.GetFolders();
-            FolderInfo varFolderInfo = varList.FirstOrDefault(r => r.Name.Equals("Inbox.Processados", StringComparison.OrdinalIgnoreCase));
-            if (varFolderInfo == null)
-            {
-                varImap.CreateFolder("Inbox.Processados");
-                varFolderInfo = varImap.GetFolders().First(r => r.Name.Equals("Inbox.Processados", StringComparison.OrdinalIgnoreCase));
-            }
-            varImap.SelectInbox();
-            varImap.MoveByUID(varUid, varFolderInfo);
-            Assert.DoesNotContain(varUid, varImap.GetAll());
-            varImap.Close();
+            varReturn = await varImap.funcMoveEmailAsync(varMailInfo, "Processados");
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            varReturn = await varImap.funcGetMailListAsync();
+            Assert.DoesNotContain(varReturn.GetObject<List<clsMailInfo>>("Object"), r => r.Uid == varMailInfo.Uid);
+            await varImap.funcCloseConnectionAsync();
             File.Delete(varFilePath);
         }
     }

@@ -1,64 +1,64 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using WinSCP;
+using System.Threading.Tasks;
+using data.fiscal.io;
+using srv.fiscal.io.ftp;
+using util.fiscal.io;
 using Xunit;
 
 namespace fiscal.io.Tests.channels
 {
     /// <summary>
-    /// The WinSCP stand-in against the real OpenSSH SFTP server on 127.0.0.1, called the way
-    /// clsFtpWinScp connects, sends, lists, receives, moves and deletes (srv ftp classes do not
-    /// compile yet in this session).
+    /// clsFtpWinScp (channel protocol WCP-SFTP) against the real OpenSSH SFTP server on 127.0.0.1:
+    /// upload, list, download, move into Processados and delete.
     /// </summary>
-    public class WinScpStandInTest
+    [Collection("datadocs-program-dba")]
+    public class clsFtpWinScpChannelTest
     {
         [Fact]
-        public void SftpUploadsListsDownloadsMovesAndRemoves()
+        public async Task SftpChannel_SendsListsReceivesMovesAndDeletes()
         {
-            SessionOptions varSessionOptions = new SessionOptions();
-            varSessionOptions.Protocol = Protocol.Sftp;
-            varSessionOptions.HostName = clsTestServer.funcGet("FISCALIO_TEST_SFTP_HOST");
-            varSessionOptions.PortNumber = clsTestServer.funcGetPort("FISCALIO_TEST_SFTP_PORT");
-            varSessionOptions.UserName = clsTestServer.funcGet("FISCALIO_TEST_SFTP_USER");
-            varSessionOptions.Password = clsTestServer.funcGet("FISCALIO_TEST_SFTP_PASSWORD");
-            varSessionOptions.FtpSecure = FtpSecure.None;
+            clsTestServer.funcUseTempProgram();
+            string varUser = clsTestServer.funcGet("FISCALIO_TEST_SFTP_USER");
+            Channel varChannel = new Channel
+            {
+                ID = Guid.NewGuid().ToString("N"),
+                Ftp_Protocol = "WCP-SFTP",
+                Ftp_Server = clsTestServer.funcGet("FISCALIO_TEST_SFTP_HOST"),
+                Ftp_Port = clsTestServer.funcGet("FISCALIO_TEST_SFTP_PORT"),
+                Ftp_UserId = varUser,
+                Ftp_Password = clsTestServer.funcGet("FISCALIO_TEST_SFTP_PASSWORD"),
+            };
+            intFtpType varFtp = new clsFtpFactory().funcGetClass(new Configuration(), varChannel, new clsTraceService());
+            Assert.IsType<clsFtpWinScp>(varFtp);
 
-            Session varSession = new Session();
-            // Without the scanned host key the session refuses to open, as WinSCP does.
-            Assert.Throws<ArgumentException>(() => varSession.Open(varSessionOptions));
-            varSessionOptions.SshHostKeyFingerprint = varSession.ScanFingerprint(varSessionOptions, "SHA-256");
-            varSession.Open(varSessionOptions);
-            Assert.True(varSession.Opened);
-
-            string varFolder = "/home/" + varSessionOptions.UserName + "/in" + Guid.NewGuid().ToString("N");
+            string varFolder = "/home/" + varUser;
             string varLocalFile = Path.Combine(Path.GetTempPath(), "NFe" + Guid.NewGuid().ToString("N") + ".xml");
             File.WriteAllText(varLocalFile, "<nfeProc><NFe/></nfeProc>");
             string varName = Path.GetFileName(varLocalFile);
 
-            Assert.False(varSession.FileExists(varFolder + "/"));
-            varSession.CreateDirectory(varFolder + "/");
-            varSession.CreateDirectory(varFolder + "/sub/");
-            varSession.PutFiles(varLocalFile, varFolder + "/" + varName, false, new TransferOptions { OverwriteMode = OverwriteMode.Overwrite });
-            varSession.PutFiles(varLocalFile, varFolder + "/sub/" + varName, false, new TransferOptions { OverwriteMode = OverwriteMode.Overwrite });
-
-            // AllDirectories lists the files of subfolders too, by name only.
-            Assert.Equal(new[] { varName, varName }, varSession.EnumerateRemoteFiles(varFolder, string.Empty, EnumerationOptions.AllDirectories).Select(f => f.Name).ToArray());
+            clsReturn varReturn = await varFtp.funcSendFileAsync(varFolder, varLocalFile, varLocalFile, "", "XML");
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            varReturn = await varFtp.funcGetFileListAsync(varFolder);
+            Assert.Contains(varName, varReturn.GetObject<List<string>>("Object"));
 
             string varLocalDir = Path.Combine(Path.GetTempPath(), "ftp" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(varLocalDir);
-            varSession.GetFileToDirectory(varFolder + "/" + varName, varLocalDir, false, new TransferOptions { OverwriteMode = OverwriteMode.Overwrite });
+            varReturn = await varFtp.funcReceiveFileAsync(varFolder, Path.Combine(varLocalDir, varName));
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
             Assert.Equal(File.ReadAllText(varLocalFile), File.ReadAllText(Path.Combine(varLocalDir, varName)));
 
-            varSession.CreateDirectory(varFolder + "/Processados");
-            varSession.MoveFile(varFolder + "/" + varName, varFolder + "/Processados/" + varName);
-            Assert.False(varSession.FileExists(varFolder + "/" + varName));
-            Assert.True(varSession.FileExists(varFolder + "/Processados/" + varName));
-
-            varSession.RemoveFile(varFolder);
-            Assert.False(varSession.FileExists(varFolder));
-            varSession.Close();
-            Assert.False(varSession.Opened);
+            // The move lands in the folder's Processados, which the listing (all subfolders) still sees;
+            // deleting it there empties both.
+            varReturn = await varFtp.funcMoveFileAsync(varFolder, varName, "Processados");
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            varReturn = await varFtp.funcDeleteFileAsync(varFolder, varName);
+            Assert.True(varReturn.HasError);
+            varReturn = await varFtp.funcDeleteFileAsync(varFolder + "/Processados", varName);
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            varReturn = await varFtp.funcGetFileListAsync(varFolder);
+            Assert.DoesNotContain(varName, varReturn.GetObject<List<string>>("Object"));
             File.Delete(varLocalFile);
             Directory.Delete(varLocalDir, true);
         }

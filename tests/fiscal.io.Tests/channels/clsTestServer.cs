@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using data.fiscal.io;
 using Xunit;
 
 namespace fiscal.io.Tests.channels
@@ -19,6 +21,19 @@ namespace fiscal.io.Tests.channels
         internal static int funcGetPort(string pName)
         {
             return int.Parse(funcGet(pName));
+        }
+
+        /// <summary>
+        /// Points the program at a fresh SQLite database and a fresh work folder (both temporary);
+        /// returns the work folder.
+        /// </summary>
+        internal static string funcUseTempProgram()
+        {
+            string varFolder = Path.Combine(Path.GetTempPath(), "fiscalio-channels-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(varFolder);
+            clsDbaFactory.funcSetDba("SQLLITE", "Data Source=" + Path.Combine(varFolder, "program.sqlite"), "", "", "CHAN-" + Guid.NewGuid().ToString("N"));
+            global::util.fiscal.io.clsFileManager.BaseFolder = Path.Combine(varFolder, "work");
+            return varFolder;
         }
     }
 }
