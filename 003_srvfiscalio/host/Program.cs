@@ -42,6 +42,7 @@ namespace srv.fiscal.io.host
             clsDbaFactory varclsDbaFactory = new clsDbaFactory();
             varLogger.Info("Início: banco " + varclsDbaFactory.funcGetDbaType() + " " + varclsDbaFactory.funcGetDbaName() + ", pastas em " + clsFileManager.BaseFolder);
 
+            int varExitCode = 0;
             using (CancellationTokenSource varCancel = new CancellationTokenSource())
             {
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; varCancel.Cancel(); };
@@ -53,11 +54,12 @@ namespace srv.fiscal.io.host
 
                 try { _TaskLoop.Wait(); }
                 catch (AggregateException ex) when (ex.InnerException is OperationCanceledException) { }
+                catch (AggregateException ex) { varLogger.Error(ex.InnerException, "Erro: " + ex.InnerException.Message); varExitCode = 1; }
             }
 
             varLogger.Info("Fim.");
             LogManager.Shutdown();
-            return 0;
+            return varExitCode;
         }
 
         /// <summary>
