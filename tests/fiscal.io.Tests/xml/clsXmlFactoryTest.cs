@@ -123,6 +123,19 @@ namespace fiscal.io.Tests.xml
         }
 
         [Fact]
+        public async Task CTeInutilization_OneVoidedDocumentPerNumber()
+        {
+            await funcSetDbaAsync();
+            clsReturn varReturn = await funcSaveAsync(clsXmlSamples.CTeInutProc(), clsDFeCodes.enTypeXML.CTE_INUT, typeof(clsXMLCTeInut));
+            Assert.Equal(2, varReturn.Values.Count(r => r.Name == "CTeDocOut"));
+
+            var varDocs = (await new clsDataDoc().funcGetListByFullSqlAsync("SELECT * FROM document WHERE model = '57'")).OrderBy(r => r.Num).ToList();
+            Assert.Equal(new[] { "5", "6" }, varDocs.Select(r => r.Num));
+            Assert.All(varDocs, r => Assert.Equal(new[] { "102", "135240000000099", "X" }, new[] { r.cStat, r.Protc, r.Emitida }));
+            Assert.All(varDocs, r => Assert.True(new clsDFeNumService().funcIsDigitOk(r.Chave)));
+        }
+
+        [Fact]
         public void Factory_StopsOnFullStorageOrOverdueInvoice()
         {
             var varXml = new XmlDocument();

@@ -58,6 +58,16 @@ namespace fiscal.io.Tests.xml
                 + "<cStat>100</cStat><xMotivo>Autorizado o uso do MDF-e</xMotivo></infProt></protMDFe></mdfeProc>";
         }
 
+        /// <summary>Voiding of CT-e numbers 5 to 6 of series 1, with its registration.</summary>
+        public static string CTeInutProc()
+        {
+            return "<procInutCTe xmlns=\"http://www.portalfiscal.inf.br/cte\" versao=\"4.00\"><inutCTe versao=\"4.00\"><infInut Id=\"ID351234567800019557001000000005000000006\">"
+                + "<tpAmb>2</tpAmb><xServ>INUTILIZAR</xServ><cUF>35</cUF><ano>24</ano><CNPJ>" + Emit + "</CNPJ><mod>57</mod><serie>1</serie><nCTIni>5</nCTIni><nCTFin>6</nCTFin>"
+                + "<xJust>Falha no sistema emissor</xJust></infInut></inutCTe><retInutCTe versao=\"4.00\"><infInut><tpAmb>2</tpAmb><cUF>35</cUF><cStat>102</cStat>"
+                + "<xMotivo>Inutilizacao de numero homologado</xMotivo><ano>24</ano><CNPJ>" + Emit + "</CNPJ><mod>57</mod><serie>1</serie><nCTIni>5</nCTIni><nCTFin>6</nCTFin>"
+                + "<dhRecbto>2024-01-20T10:00:00-03:00</dhRecbto><nProt>135240000000099</nProt></infInut></retInutCTe></procInutCTe>";
+        }
+
         /// <summary>Cancellation (110111) of the NF-e, with its registration.</summary>
         public static string NFeEventProc()
         {
