@@ -15,7 +15,7 @@ namespace fiscal.io.Tests.erp
     /// database (PostgreSQL / MariaDB from .ci/run), writing into a temporary SQLite program
     /// database: the companies and the booking facts of the documents.
     /// </summary>
-    [Collection("ProgramDatabase")]
+    [Collection("datadocs-program-dba")]
     public class clsConnectTest : IDisposable
     {
         private const string CNPJ = "11222333000181";
