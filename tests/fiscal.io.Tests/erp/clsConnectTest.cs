@@ -11,7 +11,7 @@ using Xunit;
 namespace fiscal.io.Tests.erp
 {
     /// <summary>
-    /// The CONEXÃO job (clsConnectFactory -> intConnectType.funcExecuteAsync) against a real ERP
+    /// The CONEXÃO job (clsTaskFunction -> clsConnectFactory -> intConnectType.funcExecuteAsync) against a real ERP
     /// database (PostgreSQL / MariaDB from .ci/run), writing into a temporary SQLite program
     /// database: the companies and the booking facts of the documents.
     /// </summary>
@@ -80,10 +80,10 @@ namespace fiscal.io.Tests.erp
             clsDataChannelSql varclsDataSql = new clsDataChannelSql();
             await varclsDataSql.funcInsertAsync(new ChannelSql { ExtSyst = _ExtSystId, Tipo = "por Empresa", Pointer = "codigo", SqlStr = "SELECT codigo, ident, nome, estuf, ativo FROM erp_empresas" });
             await varclsDataSql.funcInsertAsync(new ChannelSql { ExtSyst = _ExtSystId, Tipo = "Emitidos por Terceiro", Pointer = "dtdigi", SqlStr = "SELECT filial, dockey, docnum, dtdigi, dtlanc, usuario FROM erp_entradas" });
-            ExtSyst varclsExtSyst = new ExtSyst { ID = _ExtSystId, Name = "ERP", SysType = "PROC-FISCAL-SQL-CUSTOM", DbaType = "POSTGRESQL", DbaConStr = varCStr, ForAllCompanies = "X", DFeDocIn = "X" };
+            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "ERP", SysType = "PROC-FISCAL-SQL-CUSTOM", DbaType = "POSTGRESQL", DbaConStr = varCStr, ForAllCompanies = "X", DFeDocIn = "X" });
 
-            intConnectType varclsConnect = new clsConnectFactory().funcGetClass(varclsExtSyst, new clsTraceService());
-            funcAssertOk(await varclsConnect.funcExecuteAsync());
+            // the CONEXÃO task names the ExtSyst in its Channel
+            funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
 
             // the company code became the branch's ERP identifier, and the branch's row (filial 7) booked the document
             Assert.Equal("7", (await new clsDataFilial().funcGetItemByKeyAsync(CNPJ, false)).ExtIdent);
