@@ -417,7 +417,7 @@ namespace srv.fiscal.io
                 // returns.
                 if (clsSrvGeral.funcIsWarningPrestServ(varclsReturnFunc))
                 {
-                    pclsEvent.tpEvento = "Prestação do Serviço em Desacordo";
+                    pclsEvent.tpEvento = "610110";
 
                     varclsHandler = varclsFactory.funcGetClass(pclsDoc.Model, varclsFilial, pclsEvent, "");
                     varclsReturnFunc = await varclsHandler.funcExecuteAsync("", "");

@@ -165,9 +165,7 @@ namespace srv.fiscal.io
                 //
                 //-- pega a raiz do xml para montar o body
                 System.Xml.XmlElement varEletmp = varDocRequest.CreateElement("consSitMDFe");
-                // The namespace uses "MDFe" in upper case, unlike the lower-case one in the
-                // download request; namespace matching is case-sensitive.
-                varEletmp.SetAttribute("xmlns", "http://www.portalfiscal.inf.br/MDFe");
+                varEletmp.SetAttribute("xmlns", "http://www.portalfiscal.inf.br/mdfe");
                 varEletmp.SetAttribute("versao", pclsWebService.WBSVRS);
                 varXmlNode2a.AppendChild(varEletmp);
                 //--Trata consSitMDFe

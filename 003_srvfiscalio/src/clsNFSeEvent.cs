@@ -41,7 +41,7 @@ namespace srv.fiscal.io
 
             _clsApiService = new clsNFSeWebService(_Filial, _Certificado);
 
-            var varclsReturnWS = await _clsApiService.funcGetWebServiceAsync("NFSeEventNacional", ((Filial)_Filial).Estado, "NFe");
+            var varclsReturnWS = await _clsApiService.funcGetWebServiceAsync("NFSeEventNacional", ((Filial)_Filial).Estado, "NFSe");
             if (varclsReturnWS.HasMessage())
                 return varclsReturnWS;
 

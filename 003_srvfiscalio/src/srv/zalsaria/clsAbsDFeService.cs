@@ -282,7 +282,7 @@ namespace srv.fiscal.io
                     varDocTag = "mdfe";
                     varDocType = "MDFe";
                 }
-                else if (clsFunction.funcIsMDFe(varDocModel))
+                else if (clsFunction.funcIsNFSe(varDocModel))
                 {
                     varDocTag = "nfse";
                     varDocType = "NFSe";
