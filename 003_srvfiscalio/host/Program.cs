@@ -46,8 +46,9 @@ namespace srv.fiscal.io.host
             using (CancellationTokenSource varCancel = new CancellationTokenSource())
             {
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; varCancel.Cancel(); };
-                // SIGTERM under Mono (systemd, kill) ends the loop as Ctrl+C does.
-                Thread varSigTerm = new Thread(() => { if (new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGTERM).WaitOne()) varCancel.Cancel(); }) { IsBackground = true };
+                // SIGTERM (systemd, kill) and SIGINT (Ctrl+C where Mono's console raises no
+                // CancelKeyPress, as with the output sent to a file) end the loop under Mono.
+                Thread varSigTerm = new Thread(() => { Mono.Unix.UnixSignal.WaitAny(new[] { new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGTERM), new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGINT) }); varCancel.Cancel(); }) { IsBackground = true };
                 if (Type.GetType("Mono.Runtime") != null) varSigTerm.Start();
 
                 funcStartLoop(varLogger, funcGetArg(varArgs, "WORKPROC"), varCancel.Token);
