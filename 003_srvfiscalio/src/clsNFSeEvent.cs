@@ -52,7 +52,7 @@ namespace srv.fiscal.io
             if (varclsReturnFunc.HasError)
                 return varclsReturnFunc;
 
-            string varDocRequest = varclsReturnFunc.GetValue("DocRequest");
+            string varDocRequest = varclsReturnJ.GetValue("DocRequest");
 
             // The event endpoint is keyed by the invoice access key, so Chave must be filled
             // before the run.
