@@ -105,7 +105,7 @@ namespace srv.fiscal.io
                     }
                 }
 
-                varclsReturnFunc = await varclsDatabase.funcCloseAsync();
+                varclsReturnFunc.AddRange(await varclsDatabase.funcCloseAsync());
             }
             catch (Exception pErro)
             {
@@ -161,7 +161,7 @@ namespace srv.fiscal.io
                     varclsReturnFunc.AddRange(await funcGetOutBoundAsync(varclsDatabase, varFilialList, null));
                 }
 
-                varclsReturnFunc = await varclsDatabase.funcCloseAsync();
+                varclsReturnFunc.AddRange(await varclsDatabase.funcCloseAsync());
             }
             catch (Exception pErro)
             {

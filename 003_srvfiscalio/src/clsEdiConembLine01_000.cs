@@ -32,12 +32,11 @@ namespace srv.fiscal.io
                 varFileLine.Append("000");
                 varFileLine.Append(clsFunction.funcSubString(clsFunction.funcClearSpecialCaracter(pclsDocument.EmitNome), 0, 35).PadRight(35, ' '));
                 varFileLine.Append(clsFunction.funcSubString(clsFunction.funcClearSpecialCaracter(pclsDocument.TomaNome), 0, 35).PadRight(35, ' '));
-                // "hh" is the 12-hour clock, so morning and afternoon times give the same value.
                 varFileLine.Append(DateTime.Now.ToString("ddMMyy"));
-                varFileLine.Append(DateTime.Now.ToString("hhmm"));
+                varFileLine.Append(DateTime.Now.ToString("HHmm"));
                 // The interchange ID comes from the current time, so two files made within the
                 // same minute share it.
-                varFileLine.Append($"CON{DateTime.Now:ddMMhhmm}1");
+                varFileLine.Append($"CON{DateTime.Now:ddMMHHmm}1");
                 // 3 + 35 + 35 + 6 + 4 + 12 + 585 gives a fixed width of 680 characters.
                 varFileLine.Append(' ', 585);
 

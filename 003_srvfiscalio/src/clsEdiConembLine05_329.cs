@@ -112,7 +112,7 @@ namespace srv.fiscal.io
                 varFileLine.Append(clsFunction.funcSubString(varCampValue07, 0, 44).PadRight(44, ' '));
 
                 // Campo reservado
-                varFileLine.Append(' ', 167);
+                varFileLine.Append(' ', 500);
 
                 // Retorna o arquivo gerado
                 varclsReturnFunc.AddValue(new clsValue("LINE", varFileLine));

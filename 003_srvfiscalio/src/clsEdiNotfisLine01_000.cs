@@ -39,10 +39,10 @@ namespace srv.fiscal.io {
                 varsbLineContent.Append(DateTime.Now.ToString("ddMMyy"));
 
                 // 04. Hora geração do EDI-NOTFIS
-                varsbLineContent.Append(DateTime.Now.ToString("hhmm"));
+                varsbLineContent.Append(DateTime.Now.ToString("HHmm"));
 
                 // 05. Sequencial da resposta
-                varsbLineContent.Append("NOT" + DateTime.Now.ToString("ddMMhhmm") + "1");
+                varsbLineContent.Append("NOT" + DateTime.Now.ToString("ddMMHHmm") + "1");
 
                 // OK / COMPLETAR ATÉ TAMANHO DA LINHA
                 varsbLineContent.Append(' ', 145);

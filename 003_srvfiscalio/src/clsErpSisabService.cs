@@ -159,7 +159,7 @@ namespace srv.fiscal.io
                     }
                 }
 
-                varclsReturnFunc = await varclsDatabase.funcCloseAsync() as util.fiscal.io.clsReturn;
+                varclsReturnFunc.AddRange(await varclsDatabase.funcCloseAsync());
             }
             catch (Exception ex)
             {
@@ -221,7 +221,7 @@ namespace srv.fiscal.io
                     varclsReturnFunc.AddRange(varclsReturnAux);
                 }
 
-                varclsReturnFunc = await varclsDatabase.funcCloseAsync() as util.fiscal.io.clsReturn;
+                varclsReturnFunc.AddRange(await varclsDatabase.funcCloseAsync());
             }
             catch (Exception ex)
             {

@@ -113,5 +113,18 @@ namespace fiscal.io.Tests.erp
             Assert.Equal("41", varclsDoc.DcNumFisc);
             Assert.False(string.IsNullOrEmpty(varclsDoc.DtRegFisc));
         }
+        [Theory]
+        [InlineData("ERP-Sisab")]
+        [InlineData("ERP-90-COMPOR")]
+        public async Task QueryErrorOfTheErpReachesTheTaskResult(string pSysType)
+        {
+            // an ERP database without the connector's tables: every query fails, and the CONEXÃO task says so
+            string varCStr = await funcSetErpAsync("POSTGRESQL");
+            await funcSetProgramAsync("7");
+            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "ERP", SysType = pSysType, DbaType = "POSTGRESQL", DbaConStr = varCStr, ForAllCompanies = "X", DFeDocIn = "X", DFeDocOut = "X" });
+
+            clsReturn varclsReturn = await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId);
+            Assert.True(varclsReturn.HasError, varclsReturn.funcGetAllMessageResult(true));
+        }
     }
 }

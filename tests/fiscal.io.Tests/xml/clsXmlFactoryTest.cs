@@ -136,6 +136,34 @@ namespace fiscal.io.Tests.xml
         }
 
         [Fact]
+        public async Task Edi_HeaderHourIs24HourAndConembRecordsAre680Wide()
+        {
+            await funcSetDbaAsync();
+            await funcSaveAsync(clsXmlSamples.CTeProc(), clsDFeCodes.enTypeXML.CTE_DOCUMENT, typeof(clsXMLCTeDoc));
+            await funcSaveAsync(clsXmlSamples.NFeProc(clsXmlValidatorTest.NFeKey, "AAAA"), clsDFeCodes.enTypeXML.NFE_DOCUMENT, typeof(clsXMLNFeDoc));
+            FilialView varclsFilial = await new clsDataFilial().funcGetItemByKeyAsync(clsXmlSamples.Emit, false);
+            string varBefore = DateTime.Now.ToString("HHmm");
+            var varLines = new System.Collections.Generic.List<string>();
+            foreach (string varKey in new[] { clsXmlSamples.CTeKey, clsXmlValidatorTest.NFeKey })
+            {
+                intXmlObject varHandler = new clsXmlFactory().funcGetClassByKey(_clsConfig, varKey, false);
+                intEdiObject varEdi = new clsEdiFactory().funcGetDocClass(_clsConfig, varHandler, clsFunction.funcGetDFeModel(varKey));
+                clsReturn varReturn = await varEdi.funcGenerateAsync(varclsFilial, null, varKey, null, true);
+                Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult(true));
+                varLines.AddRange(((string)varReturn.GetObject("CONTENT")).Split(new[] { Environment.NewLine }, StringSplitOptions.None));
+            }
+            string varAfter = DateTime.Now.ToString("HHmm");
+
+            // CONEMB: 000, 320, 321, 322 (its width follows its 40 references), 329, 323; the fixed records 680 wide;
+            // the 000 hour (after 3+35+35+6) on the 24-hour clock
+            Assert.All(varLines.Take(6).Where(r => !r.StartsWith("322")), r => Assert.Equal(680, r.Length));
+            Assert.Contains(varLines[0].Substring(79, 4), new[] { varBefore, varAfter });
+            // NOTFIS 000: the same hour field after the two names and the date
+            Assert.StartsWith("000", varLines[6]);
+            Assert.Contains(varLines[6].Substring(79, 4), new[] { varBefore, varAfter });
+        }
+
+        [Fact]
         public void Factory_StopsOnFullStorageOrOverdueInvoice()
         {
             var varXml = new XmlDocument();
