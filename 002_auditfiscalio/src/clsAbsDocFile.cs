@@ -41,20 +41,24 @@ namespace audit.fiscal.io
                 Configuration varclsConfig = await new clsDataConfig().funcGetItemByKeyAsync("", true);
 
 
+                // The EFD-Contribuições 0000 line has two more fields before the name (name 8,
+                // CNPJ 9, UF 10, no CPF nor IE) than the EFD ICMS/IPI one.
+                bool varIsPisCofins = this is clsEfdPisCofinsSrv;
+
                 // Pega o nome do fantasia
-                varclsPartner.ID = clsAuditGeral.funcGetValue(pDocLine, 7);
+                varclsPartner.ID = clsAuditGeral.funcGetValue(pDocLine, varIsPisCofins ? 9 : 7);
                 // Field 7 is the ID; when it is empty, field 8 is used instead.
                 if (clsFunction.IsEmpty(varclsPartner.ID))
                     varclsPartner.ID = clsAuditGeral.funcGetValue(pDocLine, 8);
 
-                varclsPartner.Name = clsAuditGeral.funcGetValue(pDocLine, 6);
+                varclsPartner.Name = clsAuditGeral.funcGetValue(pDocLine, varIsPisCofins ? 8 : 6);
                 // The name read from field 6 is passed through with the ID, and the result also
                 // becomes the trade name.
                 varclsPartner.Name = clsFunction.funcGetFilialName(varclsPartner.ID, varclsPartner.Name);
                 varclsPartner.NmFant = varclsPartner.Name;
 
-                varclsPartner.CodUf = clsAuditGeral.funcGetValue(pDocLine, 9);
-                varclsPartner.IEAtual = clsAuditGeral.funcGetValue(pDocLine, 10);
+                varclsPartner.CodUf = clsAuditGeral.funcGetValue(pDocLine, varIsPisCofins ? 10 : 9);
+                varclsPartner.IEAtual = varIsPisCofins ? "" : clsAuditGeral.funcGetValue(pDocLine, 10);
                 varclsPartner.CodMun = clsAuditGeral.funcGetValue(pDocLine, 11);
 
                 List<Partner> varPartObjctList = new List<Partner>() { varclsPartner };

@@ -488,8 +488,29 @@ namespace data.fiscal.io
             if (varItem.FieldList.Count > 0)
             {
                 await funcExecuteNonQueryAsync(funcGetCreateTableSql(varItem));
+                await funcLoadTableDataAsync(varItem);
             }
             _TableChecked[varKey] = true;
+        }
+
+        /// <summary>
+        /// Os dados que o programa traz para a tabela (recurso TableData/&lt;tabela&gt;.csv: nomes das
+        /// colunas na primeira linha, campos separados por ";"), gravados quando a tabela está vazia.
+        /// </summary>
+        private async Task funcLoadTableDataAsync(ObjItemBuffer pItem)
+        {
+            using (Stream varStream = typeof(clsAbsDatabase).Assembly.GetManifestResourceStream("data.fiscal.io.TableData." + pItem.TableName + ".csv"))
+            {
+                if (varStream == null || Convert.ToInt64(await funcEscalarAsync("SELECT COUNT(*) FROM " + pItem.TableName)) > 0) return;
+                string[] varLines = new StreamReader(varStream, System.Text.Encoding.UTF8).ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] varColumns = varLines[0].Split(';');
+                string varSql = "INSERT INTO " + pItem.TableName + " (" + string.Join(", ", varColumns.Select(r => r.ToLower())) + ") VALUES (" + string.Join(", ", varColumns.Select(r => "@" + r)) + ")";
+                foreach (string varLine in varLines.Skip(1))
+                {
+                    string[] varValues = varLine.Split(';');
+                    await funcExecuteNonQueryAsync(varSql, varColumns.Select((r, i) => new { r, i }).ToDictionary(r => r.r, r => (object)varValues[r.i]));
+                }
+            }
         }
         #endregion
     }
