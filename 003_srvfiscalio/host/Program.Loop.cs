@@ -51,13 +51,7 @@ namespace srv.fiscal.io.host
                 {
                     if (clsSrvGeral.funcIsTimeToSyncWorkLoad(varLastMainTasks))
                     {
-                        funcLog(pLogger, "Canais de entrada", await new clsChannelManager().funcSyncInboundAsync());
-                        funcLog(pLogger, "Tarefas principais", await varclsTaskManager.funcCreateMainTasksAsync(true));
-                        clsDataTaskAction varclsData = new clsDataTaskAction();
-                        foreach (TaskAction varclsTask in await varclsData.funcGetByFilterAsync(varclsData.funcGetSqlPendServer(), "NextRun ASC", 2000, 0))
-                        {
-                            pLogger.Info("Tarefa registrada: " + varclsTask.Action + " " + varclsTask.DocType + " " + varclsTask.Filial + " " + varclsTask.Channel + " (próxima execução: " + varclsTask.NextRun + ")");
-                        }
+                        await funcSyncMainTasksAsync(pLogger, pWorkProc, varclsTaskManager);
                         varLastMainTasks = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     }
 
@@ -84,6 +78,61 @@ namespace srv.fiscal.io.host
                 try { await Task.Delay(TimeSpan.FromSeconds(LoopSeconds), pCancel); }
                 catch (TaskCanceledException) { }
             }
+        }
+
+        /// <summary>
+        /// The main-task sync: this process's work process and its companies, the inbound channel
+        /// tasks, the plug-ins stored in the database unpacked into Plugins/ (their EXTENSION
+        /// tasks follow from that list), the main tasks, and the list of the registered tasks.
+        /// </summary>
+        public static async Task funcSyncMainTasksAsync(ILogger pLogger, string pWorkProc, clsTaskManager pclsTaskManager)
+        {
+            funcLog(pLogger, "Processo de trabalho", await funcSetWorkProcAsync(pWorkProc));
+            funcLog(pLogger, "Canais de entrada", await new clsChannelManager().funcSyncInboundAsync());
+            funcLog(pLogger, "Extensões", await new clsPluginService().funcSyncAsync());
+            funcLog(pLogger, "Tarefas principais", await pclsTaskManager.funcCreateMainTasksAsync(true));
+            clsDataTaskAction varclsData = new clsDataTaskAction();
+            foreach (TaskAction varclsTask in await varclsData.funcGetByFilterAsync(varclsData.funcGetSqlPendServer(), "NextRun ASC", 2000, 0))
+            {
+                pLogger.Info("Tarefa registrada: " + varclsTask.Action + " " + varclsTask.DocType + " " + varclsTask.Filial + " " + varclsTask.Channel + " (próxima execução: " + varclsTask.NextRun + ")");
+            }
+        }
+
+        /// <summary>
+        /// The workproc row of type Server named pWorkProc on this machine: registered where there
+        /// is none, numbered as the code numbers work processes (funcGetNextAsync), and moved to this
+        /// machine where it names another; then each company with no existing work process gets one
+        /// (funcDefineWorkProcAsync). A local database has no fiscal server (funcInstall refuses it)
+        /// and a process named by no /WORKPROC= serves every company.
+        /// </summary>
+        private static async Task<clsReturn> funcSetWorkProcAsync(string pWorkProc)
+        {
+            clsReturn varclsReturn = new clsReturn();
+            clsWorkProcService varclsWorkProcService = new clsWorkProcService();
+            clsDataWorkProc varclsDataWorkProc = new clsDataWorkProc();
+            if (clsFunction.IsEmpty(pWorkProc) || new clsDbaFactory().funcIsLocalDba()) return varclsReturn;
+
+            WorkProc varclsWorkProc = (await varclsDataWorkProc.funcGetListByTypeAsync("Server")).FirstOrDefault(r => clsFunction.IsEqual(r.Name, pWorkProc, true));
+            if (varclsWorkProc == null)
+            {
+                varclsWorkProc = new WorkProc { Ident = await varclsWorkProcService.funcGetNextAsync("Server"), Name = pWorkProc, SrvType = "Server", SrvName = Environment.MachineName, SrvAddr = clsFunction.funcGetInternalIp() };
+                await varclsDataWorkProc.funcInsertAsync(varclsWorkProc);
+                varclsReturn.AddMessage(new clsMessage("S", "0000", "Registrado " + varclsWorkProc.Name + " (" + varclsWorkProc.Ident + ") em " + varclsWorkProc.SrvName));
+            }
+            else if (!varclsWorkProcService.funcIsCurrentMachine(varclsWorkProc))
+            {
+                WorkProc varclsOld = varclsWorkProc.GetClone();
+                varclsWorkProc.SrvName = Environment.MachineName;
+                varclsWorkProc.SrvAddr = clsFunction.funcGetInternalIp();
+                await varclsDataWorkProc.funcUpdateAsync(varclsWorkProc, varclsOld);
+            }
+            await varclsWorkProcService.funcResetBufferAsync();
+
+            foreach (FilialView varclsFilial in await new clsDataFilial().funcGetListAsync())
+            {
+                await varclsWorkProcService.funcDefineWorkProcAsync("Server", varclsFilial);
+            }
+            return varclsReturn;
         }
 
         /// <summary>

@@ -4,9 +4,9 @@ using System.ComponentModel.DataAnnotations;
 namespace data.fiscal.io
 {
     /// <summary>
-    /// A service process (key Ident): SrvType "Server" or "Local", the Windows service name SrvName on
-    /// machine SrvAddr, its last status (StatCode/StatDesc) and the dates of the last stop/pause
-    /// checks.
+    /// A service process (key Ident): SrvType "Server" or "Local", the service name Name on the
+    /// machine SrvName (internal address SrvAddr), its last status (StatCode/StatDesc) and the dates
+    /// of the last stop/pause checks.
     /// </summary>
     public class WorkProc
     {

@@ -19,7 +19,8 @@ namespace data.fiscal.io
         public Task<List<WorkProc>> funcGetListByTypeAsync(string pSrvType) { return funcGetListAsync<WorkProc>("srvtype = @SrvType", new { SrvType = pSrvType ?? "" }); }
         public async Task<bool> funcExistAsync(string pIdent) { return await funcGetTotalAsync<WorkProc>("ident = @Ident", new { Ident = pIdent ?? "" }) > 0; }
         public Task<long> funcGetTotalByTypeAsync(string pSrvType) { return funcGetTotalAsync<WorkProc>("srvtype = @SrvType", new { SrvType = pSrvType ?? "" }); }
-        public Task<long> funcGetTotalByServerAsync(string pSrvType, string pServerName) { return funcGetTotalAsync<WorkProc>("srvtype = @SrvType AND srvaddr = @SrvAddr", new { SrvType = pSrvType ?? "", SrvAddr = pServerName ?? "" }); }
+        /// <summary>The processes of the type on the machine named pServerName (SrvName).</summary>
+        public Task<long> funcGetTotalByServerAsync(string pSrvType, string pServerName) { return funcGetTotalAsync<WorkProc>("srvtype = @SrvType AND srvname = @SrvName", new { SrvType = pSrvType ?? "", SrvName = pServerName ?? "" }); }
 
         /// <summary>Writes only the columns that differ from the process as read (pclsOld).</summary>
         public async Task<WorkProc> funcUpdateAsync(WorkProc pclsWorkProc, WorkProc pclsOld)

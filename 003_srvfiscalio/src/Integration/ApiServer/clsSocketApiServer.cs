@@ -75,7 +75,7 @@ namespace srv.fiscal.io.Integration.ApiServer
                 varSocketServer.Bind(varipEndPoint);
                 varSocketServer.Listen(100);
 
-                varThreadList = new Thread(funcStartListener);
+                varThreadList = new Thread(funcStartListener) { IsBackground = true };
                 varThreadList.Start();
 
                 varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Api Socket", "-> Fiscal.io Socket Server iniciado com sucesso.", "funcStartServerAsync");

@@ -62,7 +62,7 @@ namespace srv.fiscal.io.Integration.ApiServer
 
                 varHttpServer.Start();
 
-                varThreadList = new Thread(funcStartListener);
+                varThreadList = new Thread(funcStartListener) { IsBackground = true };
                 varThreadList.Start();
 
                 this.varclsTracer.funcTrace(NLog.LogLevel.Info, this.varclsChannel, CONST_TIPOINTEGRACAO, "-> Fiscal.io Http Server iniciado com sucesso.", "funcStartServerAsync");
