@@ -30,9 +30,9 @@ namespace srv.fiscal.io.host
 
         /// <summary>
         /// What the running service does: the parallel-process and scan-timer settings, the
-        /// inbound channel tasks and the main tasks, then, until cancelled, the due tasks of each
-        /// company this process serves and of no company, and the guardian check. The main tasks
-        /// are registered again when the work load is due (clsSrvGeral.funcIsTimeToSyncWorkLoad).
+        /// main-task sync (funcSyncMainTasksAsync), then, until cancelled, the due tasks of each
+        /// company this process serves and of no company, and the guardian check. The sync runs
+        /// again when the work load is due (clsSrvGeral.funcIsTimeToSyncWorkLoad).
         /// </summary>
         public static async Task funcRunAsync(ILogger pLogger, string pWorkProc, CancellationToken pCancel)
         {
