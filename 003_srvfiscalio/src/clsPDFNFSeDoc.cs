@@ -43,7 +43,9 @@ namespace srv.fiscal.io
                 if (!File.Exists(varPDFPath))
                 {
                     var DANFSE = new clsNFSeDownPdf(pclsFilial, _XmlObject);
-                    await DANFSE.funcGenerateDANFSeAsync(pChave);
+                    varclsReturnFunc = await DANFSE.funcGenerateDANFSeAsync(pChave);
+                    if (varclsReturnFunc.HasError)
+                        return varclsReturnFunc;
 
                     varPDFPath = await _XmlObject.funcGetBinaryFileAsync(pclsFilial, pChave, pclsDoc, "PDF"); 
                 }
