@@ -17,19 +17,23 @@ namespace fiscal.io.Tests.pdf
     public class clsPdfResourcesTest : IDisposable
     {
         private const string NFeKey = "35240112345678000195550010000012341000012345";
-        private const string NFSeKey = "35503082212345678000195000000000001024011234567891";
+        private const string NFSeKey = "35503082212345678000195000000000001024019876543211";
         private readonly string _DbaFile = Path.Combine(Path.GetTempPath(), "fiscalio-pdf-" + Guid.NewGuid().ToString("N") + ".sqlite");
         private readonly FilialView _clsFilial = new FilialView { CNPJ = "98765432000110", Nome = "DESTINATARIO TESTE SA" };
         private readonly Configuration _clsConfig = new Configuration();
+        private readonly string _BaseFolder = clsFileManager.BaseFolder;
 
         public clsPdfResourcesTest()
         {
             clsDbaFactory.funcSetDba("SQLLITE", "Data Source=" + _DbaFile, "", "", "PDF-" + Guid.NewGuid().ToString("N"));
+            clsFileManager.BaseFolder = Path.Combine(Path.GetTempPath(), "fiscalio-pdf-" + Guid.NewGuid().ToString("N"));
         }
 
         public void Dispose()
         {
             clsDbaFactory.funcSetDba("", "");
+            try { Directory.Delete(clsFileManager.BaseFolder, true); } catch (IOException) { }
+            clsFileManager.BaseFolder = _BaseFolder;
             try { File.Delete(_DbaFile); } catch (IOException) { }
         }
 
@@ -89,8 +93,6 @@ namespace fiscal.io.Tests.pdf
         public async Task Danfse_WithoutStoredXml_IsAnError()
         {
             intPdfObject varclsPdf = new clsPdfFactory().funcGetDocClass(new clsXMLNFSeDoc(_clsConfig, false), "95");
-            File.Delete(clsDataGeral.funcGetFilePath(_clsConfig, _clsFilial, NFSeKey, false, "XML"));
-            File.Delete(varclsPdf.funcGetFilePath(_clsFilial, NFSeKey));
 
             clsReturn varclsReturn = await varclsPdf.funcGenerateAsync(_clsFilial, NFSeKey, null);
 
