@@ -23,7 +23,7 @@ namespace fiscal.io.Tests.dfe
     [Collection("datadocs-program-dba")]
     public class clsSefazWSTest : IDisposable
     {
-        private const string Cnpj = "98765432000198";
+        private const string Cnpj = "11444777000161";
         private const string NFSeKey = "35503082212345678000195000000000001024011234567891";
         private readonly string _Dir = Path.Combine(Path.GetTempPath(), "fiscalio-sefazws-" + Guid.NewGuid().ToString("N"));
         private readonly string _Sefaz;
@@ -224,7 +224,7 @@ namespace fiscal.io.Tests.dfe
         [Fact]
         public async Task ScanDocsSaida_Goias_StoresTheIssuedKeys()
         {
-            const string varKey = "52241298765432000198550010000012341000012345";
+            const string varKey = "52241211444777000161550010000012341000012346";
             funcWrite("nfe.xml", clsXmlSamples.NFeProc(varKey, "AAAA").Replace(clsXmlSamples.Emit, Cnpj).Replace("<dhEmi>2024-01-15", "<dhEmi>" + DateTime.Today.ToString("yyyy-MM-dd")));
             await funcSetupAsync("52");
             // A paying installation: its feature, its synced ids and its credits, as the cloud sync writes them.
