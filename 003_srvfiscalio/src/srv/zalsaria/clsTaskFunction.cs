@@ -414,28 +414,49 @@ namespace srv.fiscal.io
 
         #region Siscomex
 
+        // Each task signs in to the portal first, as funcConnectAsync does (company certificate; the
+        // portal address comes from Export-Siscomex-ServerUrl), so no request leaves without a session.
         public async Task<clsReturn> funcSiscomexGetNFeDataAsync(TaskAction pclsTaskAction)
         {
             FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-            return await new clsComexApi(pclsTaskAction).funcGetDataByDocKeyLinkAsync(varclsFilial, pclsTaskAction.DocKey);
+            clsComexApi varclsComexApi = new clsComexApi(pclsTaskAction);
+            clsReturn varclsReturnFunc = await varclsComexApi.funcConnectAsync(varclsFilial);
+            if (!varclsComexApi.IsConnected) { return varclsReturnFunc; }
+
+            // The DU-Es the portal links to the NF-e are then read and stored one by one.
+            varclsReturnFunc = await varclsComexApi.funcGetDataByDocKeyLinkAsync(varclsFilial, pclsTaskAction.DocKey);
+            foreach (clsComexApi.clsDueObject varclsDue in varclsReturnFunc.GetObject<List<clsComexApi.clsDueObject>>("Object") ?? new List<clsComexApi.clsDueObject>())
+            {
+                varclsReturnFunc.AddRange(await varclsComexApi.funcGetDataByDueKeyLinkAsync(varclsDue.Filial, varclsDue.DueNum, true, false));
+            }
+            return varclsReturnFunc;
         }
 
         public async Task<clsReturn> funcSiscomexGetDueDataAsync(TaskAction pclsTaskAction)
         {
             FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-            return await new clsComexApi(pclsTaskAction).funcGetDataByDueKeyLinkAsync(varclsFilial, pclsTaskAction.DocKey, true, false);
+            clsComexApi varclsComexApi = new clsComexApi(pclsTaskAction);
+            clsReturn varclsReturnFunc = await varclsComexApi.funcConnectAsync(varclsFilial);
+            if (!varclsComexApi.IsConnected) { return varclsReturnFunc; }
+            return await varclsComexApi.funcGetDataByDueKeyLinkAsync(varclsFilial, pclsTaskAction.DocKey, true, false);
         }
 
         public async Task<clsReturn> funcSiscomexGetDueRangeScanAsync(TaskAction pclsTaskAction)
         {
             FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-            return await new clsComexApi(pclsTaskAction).funcGetDataByDueRangeScanAsync(varclsFilial, true);
+            clsComexApi varclsComexApi = new clsComexApi(pclsTaskAction);
+            clsReturn varclsReturnFunc = await varclsComexApi.funcConnectAsync(varclsFilial);
+            if (!varclsComexApi.IsConnected) { return varclsReturnFunc; }
+            return await varclsComexApi.funcGetDataByDueRangeScanAsync(varclsFilial, true);
         }
 
         public async Task<clsReturn> funcSiscomexGetNFeDueListAsync(TaskAction pclsTaskAction)
         {
             FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-            return await new clsComexApi(pclsTaskAction).funcGetDataByNFeDueListScanAsync(varclsFilial, pclsTaskAction.DocKey, true);
+            clsComexApi varclsComexApi = new clsComexApi(pclsTaskAction);
+            clsReturn varclsReturnFunc = await varclsComexApi.funcConnectAsync(varclsFilial);
+            if (!varclsComexApi.IsConnected) { return varclsReturnFunc; }
+            return await varclsComexApi.funcGetDataByNFeDueListScanAsync(varclsFilial, pclsTaskAction.DocKey, true);
         }
 
         #endregion
