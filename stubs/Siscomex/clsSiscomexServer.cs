@@ -89,11 +89,15 @@ namespace Siscomex
             }
             Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + pContext.Request.HttpMethod + " " + pContext.Request.Url.PathAndQuery + " -> " + varStatus);
             byte[] varBytes = Encoding.UTF8.GetBytes(varBody ?? "");
-            pContext.Response.StatusCode = varStatus;
-            pContext.Response.ContentType = "application/json;charset=UTF-8";
-            pContext.Response.ContentLength64 = varBytes.Length;
-            pContext.Response.OutputStream.Write(varBytes, 0, varBytes.Length);
-            pContext.Response.Close();
+            try
+            {
+                pContext.Response.StatusCode = varStatus;
+                pContext.Response.ContentType = "application/json;charset=UTF-8";
+                pContext.Response.ContentLength64 = varBytes.Length;
+                pContext.Response.OutputStream.Write(varBytes, 0, varBytes.Length);
+                pContext.Response.Close();
+            }
+            catch (Exception) { } // the client went away, or Mono already answered (411 on a POST without Content-Length)
         }
 
         private static string funcError(string pMessage)
@@ -194,7 +198,14 @@ namespace Siscomex
             if (string.IsNullOrEmpty(pName) || pName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
                 return null;
             string varFile = Path.Combine(_DataFolder, pKind, pName + ".json");
-            return File.Exists(varFile) ? JObject.Parse(File.ReadAllText(varFile, Encoding.UTF8)) : null;
+            return File.Exists(varFile) ? funcParse(varFile) : null;
+        }
+
+        /// <summary>A data file as written: dates stay the text they are (the offset of each is kept).</summary>
+        private static JObject funcParse(string pFile)
+        {
+            using (var varReader = new Newtonsoft.Json.JsonTextReader(new StringReader(File.ReadAllText(pFile, Encoding.UTF8))) { DateParseHandling = Newtonsoft.Json.DateParseHandling.None })
+                return JObject.Load(varReader);
         }
 
         private JObject funcReadDue(string pNumero)
@@ -207,7 +218,7 @@ namespace Siscomex
             string varFolder = Path.Combine(_DataFolder, "due");
             if (!Directory.Exists(varFolder))
                 return new JObject[0];
-            return Directory.GetFiles(varFolder, "*.json").OrderBy(r => r).Select(r => JObject.Parse(File.ReadAllText(r, Encoding.UTF8)));
+            return Directory.GetFiles(varFolder, "*.json").OrderBy(r => r).Select(r => funcParse(r));
         }
 
         private static IEnumerable<JObject> funcItems(JObject pDue)
@@ -546,7 +557,7 @@ namespace Siscomex
             if (!Directory.Exists(varFolder))
                 return null;
             JObject varEntrega = Directory.GetFiles(varFolder, pAno + "-*.json")
-                .Select(r => JObject.Parse(File.ReadAllText(r, Encoding.UTF8))["entrega"] as JObject)
+                .Select(r => funcParse(r)["entrega"] as JObject)
                 .FirstOrDefault(r => r != null && (string)r["id"] == pId && (string)r["tipo"] == pTipo);
             if (varEntrega == null)
                 return null;
