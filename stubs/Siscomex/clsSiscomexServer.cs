@@ -22,10 +22,12 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -34,12 +36,24 @@ namespace Siscomex
 {
     public class clsSiscomexServer : IDisposable
     {
-        private readonly HttpListener _Listener = new HttpListener();
+        // A plain TcpListener, not HttpListener: the sign-in is a POST with no body and no Content-Length
+        // (valid HTTP/1.1, and what HttpWebRequest sends under Mono), which Mono's HttpListener refuses (411).
+        private readonly TcpListener _Listener;
         private readonly string _DataFolder;
         private readonly ConcurrentDictionary<string, string[]> _Tokens = new ConcurrentDictionary<string, string[]>();
-        private Thread _Thread;
 
         public string Address { get; private set; }
+
+        /// <summary>One request: method, path, query and headers (names in any case).</summary>
+        private class clsRequest
+        {
+            public string Method;
+            public string Path;
+            public string PathAndQuery;
+            public NameValueCollection Query;
+            public NameValueCollection Headers = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
+            public NameValueCollection Answer = new NameValueCollection();
+        }
 
         public clsSiscomexServer(string pAddress, string pDataFolder)
         {
@@ -48,56 +62,77 @@ namespace Siscomex
                 throw new ArgumentException("only 127.0.0.1: " + pAddress);
             Address = varUri.GetLeftPart(UriPartial.Authority);
             _DataFolder = pDataFolder;
-            _Listener.Prefixes.Add(Address + "/");
+            _Listener = new TcpListener(IPAddress.Loopback, varUri.Port);
         }
 
         public void Start()
         {
             _Listener.Start();
-            _Thread = new Thread(funcLoop) { IsBackground = true };
-            _Thread.Start();
+            new Thread(funcLoop) { IsBackground = true }.Start();
         }
 
         public void Dispose()
         {
-            try { _Listener.Close(); } catch (ObjectDisposedException) { }
+            _Listener.Stop();
         }
 
         private void funcLoop()
         {
-            while (_Listener.IsListening)
+            while (true)
             {
-                HttpListenerContext varContext;
-                try { varContext = _Listener.GetContext(); }
+                TcpClient varClient;
+                try { varClient = _Listener.AcceptTcpClient(); }
                 catch (Exception) { return; }
-                ThreadPool.QueueUserWorkItem(r => funcAnswer(varContext));
+                ThreadPool.QueueUserWorkItem(r => funcAnswer(varClient));
             }
         }
 
-        private void funcAnswer(HttpListenerContext pContext)
+        private static string funcReadLine(Stream pStream)
         {
-            int varStatus = 200;
-            string varBody;
-            try
+            StringBuilder varLine = new StringBuilder();
+            int varByte;
+            while ((varByte = pStream.ReadByte()) >= 0 && varByte != '\n')
+                varLine.Append((char)varByte);
+            return varLine.ToString().TrimEnd('\r');
+        }
+
+        private void funcAnswer(TcpClient pClient)
+        {
+            using (pClient)
+            using (NetworkStream varStream = pClient.GetStream())
             {
-                varBody = funcRoute(pContext.Request, pContext.Response, ref varStatus);
+                try
+                {
+                    string[] varFirst = funcReadLine(varStream).Split(' ');
+                    if (varFirst.Length < 2)
+                        return;
+                    clsRequest varRequest = new clsRequest { Method = varFirst[0], PathAndQuery = varFirst[1] };
+                    for (string varLine = funcReadLine(varStream); varLine.Length > 0; varLine = funcReadLine(varStream))
+                        varRequest.Headers.Add(varLine.Substring(0, Math.Max(0, varLine.IndexOf(':'))).Trim(), varLine.Substring(varLine.IndexOf(':') + 1).Trim());
+                    int varLength;
+                    int.TryParse(varRequest.Headers["Content-Length"], out varLength);
+                    for (int varRead = 0; varRead < varLength && varStream.ReadByte() >= 0; varRead++) { }
+                    Uri varUri = new Uri(Address + varRequest.PathAndQuery);
+                    varRequest.Path = varUri.AbsolutePath.TrimEnd('/');
+                    varRequest.Query = System.Web.HttpUtility.ParseQueryString(varUri.Query);
+
+                    int varStatus = 200;
+                    string varBody;
+                    try { varBody = funcRoute(varRequest, ref varStatus); }
+                    catch (Exception ex) { varStatus = 500; varBody = funcError(ex.Message); }
+                    Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + varRequest.Method + " " + varRequest.PathAndQuery + " -> " + varStatus);
+
+                    byte[] varBytes = Encoding.UTF8.GetBytes(varBody ?? "");
+                    StringBuilder varHead = new StringBuilder("HTTP/1.1 " + varStatus + " " + (varStatus == 200 ? "OK" : "Error") + "\r\n");
+                    foreach (string varName in varRequest.Answer)
+                        varHead.Append(varName + ": " + varRequest.Answer[varName] + "\r\n");
+                    varHead.Append("Content-Type: application/json;charset=UTF-8\r\nContent-Length: " + varBytes.Length + "\r\nConnection: close\r\n\r\n");
+                    byte[] varHeadBytes = Encoding.ASCII.GetBytes(varHead.ToString());
+                    varStream.Write(varHeadBytes, 0, varHeadBytes.Length);
+                    varStream.Write(varBytes, 0, varBytes.Length);
+                }
+                catch (IOException) { } // the client went away
             }
-            catch (Exception ex)
-            {
-                varStatus = 500;
-                varBody = funcError(ex.Message);
-            }
-            Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + pContext.Request.HttpMethod + " " + pContext.Request.Url.PathAndQuery + " -> " + varStatus);
-            byte[] varBytes = Encoding.UTF8.GetBytes(varBody ?? "");
-            try
-            {
-                pContext.Response.StatusCode = varStatus;
-                pContext.Response.ContentType = "application/json;charset=UTF-8";
-                pContext.Response.ContentLength64 = varBytes.Length;
-                pContext.Response.OutputStream.Write(varBytes, 0, varBytes.Length);
-                pContext.Response.Close();
-            }
-            catch (Exception) { } // the client went away, or Mono already answered (411 on a POST without Content-Length)
         }
 
         private static string funcError(string pMessage)
@@ -105,13 +140,13 @@ namespace Siscomex
             return new JObject { ["message"] = pMessage, ["code"] = "STUB", ["severity"] = "ERROR" }.ToString();
         }
 
-        private string funcRoute(HttpListenerRequest pRequest, HttpListenerResponse pResponse, ref int pStatus)
+        private string funcRoute(clsRequest pRequest, ref int pStatus)
         {
-            string varPath = pRequest.Url.AbsolutePath.TrimEnd('/');
+            string varPath = pRequest.Path;
             string[] varParts = varPath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 
-            if (varPath == "/portal/api/autenticar" && pRequest.HttpMethod == "POST")
-                return funcSignIn(pRequest, pResponse, ref pStatus);
+            if (varPath == "/portal/api/autenticar" && pRequest.Method == "POST")
+                return funcSignIn(pRequest, ref pStatus);
 
             if (!funcHasSession(pRequest))
             {
@@ -121,13 +156,13 @@ namespace Siscomex
 
             JToken varAnswer = null;
             if (varPath == "/due/api/ext/due")
-                varAnswer = funcDueLinksByNFe(pRequest.QueryString["nota-fiscal"]);
+                varAnswer = funcDueLinksByNFe(pRequest.Query["nota-fiscal"]);
             else if (varPath.StartsWith("/due/api/ext/due/numero-da-due/"))
                 varAnswer = funcDueApi(funcReadDue(varParts.Last()));
             else if (varPath == "/due/api/due/listar-due-consulta")
-                varAnswer = funcDueList(pRequest.QueryString);
+                varAnswer = funcDueList(pRequest.Query);
             else if (varPath == "/due/api/due/obterDueComItensResumidos")
-                varAnswer = funcDueSite(funcReadDue(pRequest.QueryString["due"]));
+                varAnswer = funcDueSite(funcReadDue(pRequest.Query["due"]));
             else if (varPath.StartsWith("/talpco/api/ext/lpco/"))
                 varAnswer = funcLpcoApi(funcRead("lpco", varParts.Last()));
             else if (varPath.StartsWith("/talpco/api/lpco/") && varParts.Length == 5 && varParts[4] == "resumo")
@@ -135,7 +170,7 @@ namespace Siscomex
             else if (varPath.StartsWith("/talpco/api/lpco/") && varParts.Length == 5 && varParts[4] == "formulario")
                 varAnswer = funcLpcoFormulario(funcRead("lpco", varParts[3]));
             else if (varPath == "/talpco/api/cotasLpco/listar-cotas-lpco")
-                varAnswer = funcLpcoCotas(funcRead("lpco", pRequest.QueryString["numLpco"]));
+                varAnswer = funcLpcoCotas(funcRead("lpco", pRequest.Query["numLpco"]));
             else if (varPath.StartsWith("/talpco/api/exigencia-lpco/"))
                 varAnswer = funcRead("lpco", varParts.Last())?["exigencias"] ?? new JArray();
             else if (varPath.StartsWith("/talpco/api/historico-lpco/"))
@@ -143,7 +178,7 @@ namespace Siscomex
             else if (varPath.StartsWith("/cct/api/manifestacao/embarque/conhecimento/") && varParts.Length == 7)
                 varAnswer = funcCctManifesto(varParts[5], varParts[6]);
             else if (varPath == "/cct/api/entrega/detalhar")
-                varAnswer = funcCctEntrega(pRequest.QueryString["ano"], pRequest.QueryString["id"], pRequest.QueryString["tipo"]);
+                varAnswer = funcCctEntrega(pRequest.Query["ano"], pRequest.Query["id"], pRequest.Query["tipo"]);
             else
             {
                 pStatus = 404;
@@ -153,14 +188,14 @@ namespace Siscomex
             if (varAnswer == null)
             {
                 pStatus = 404;
-                return funcError("Não encontrado: " + pRequest.Url.PathAndQuery);
+                return funcError("Não encontrado: " + pRequest.PathAndQuery);
             }
             return varAnswer.ToString();
         }
 
         #region Session
 
-        private string funcSignIn(HttpListenerRequest pRequest, HttpListenerResponse pResponse, ref int pStatus)
+        private string funcSignIn(clsRequest pRequest, ref int pStatus)
         {
             if (string.IsNullOrEmpty(pRequest.Headers["Role-Type"]))
             {
@@ -171,13 +206,15 @@ namespace Siscomex
             string varCsrf = Guid.NewGuid().ToString("N");
             long varExpiration = DateTimeOffset.UtcNow.AddMinutes(60).ToUnixTimeMilliseconds();
             _Tokens[varToken] = new[] { varCsrf, varExpiration.ToString(), pRequest.Headers["Role-Type"] };
-            pResponse.Headers["Set-Token"] = varToken;
-            pResponse.Headers["X-CSRF-Token"] = varCsrf;
-            pResponse.Headers["X-CSRF-Expiration"] = varExpiration.ToString();
+            pRequest.Answer["Set-Token"] = varToken;
+            pRequest.Answer["X-CSRF-Token"] = varCsrf;
+            pRequest.Answer["X-CSRF-Expiration"] = varExpiration.ToString();
             return "";
         }
 
-        private bool funcHasSession(HttpListenerRequest pRequest)
+        /// <summary>A token this portal issued and has not expired, in Authorization and in the JWTPCMX_USR
+        /// cookie, with its CSRF token.</summary>
+        private bool funcHasSession(clsRequest pRequest)
         {
             string varToken = pRequest.Headers["Authorization"] ?? "";
             string[] varSession;
@@ -185,8 +222,8 @@ namespace Siscomex
                 return false;
             if (long.Parse(varSession[1]) < DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())
                 return false;
-            Cookie varCookie = pRequest.Cookies["JWTPCMX_USR"];
-            return pRequest.Headers["X-CSRF-Token"] == varSession[0] && varCookie != null && varCookie.Value == varToken;
+            string varCookie = (pRequest.Headers["Cookie"] ?? "").Split(';').Select(r => r.Trim()).FirstOrDefault(r => r.StartsWith("JWTPCMX_USR="));
+            return pRequest.Headers["X-CSRF-Token"] == varSession[0] && varCookie == "JWTPCMX_USR=" + varToken;
         }
 
         #endregion
@@ -274,7 +311,7 @@ namespace Siscomex
 
         /// <summary>GET /due/api/due/listar-due-consulta: by chaveNfe, or by identDeclarante and the creation
         /// period periodoInicial..periodoFinal (yyyyMMdd, both days included).</summary>
-        private JToken funcDueList(System.Collections.Specialized.NameValueCollection pQuery)
+        private JToken funcDueList(NameValueCollection pQuery)
         {
             IEnumerable<JObject> varList = funcAllDue();
             if (!string.IsNullOrEmpty(pQuery["chaveNfe"]))
