@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -54,7 +53,6 @@ namespace fiscal.io.Tests.erp
 
         public clsComexTaskTest()
         {
-            CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
             Directory.CreateDirectory(_Folder);
             clsFileManager.BaseFolder = _Folder;
             clsDbaFactory.funcSetDba("SQLLITE", "Data Source=" + Path.Combine(_Folder, "fiscal.sqlite"), "comex", "comex", "COMEX-" + Guid.NewGuid().ToString("N"));
