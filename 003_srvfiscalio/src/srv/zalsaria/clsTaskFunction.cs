@@ -414,49 +414,46 @@ namespace srv.fiscal.io
 
         #region Siscomex
 
-        // Each task signs in to the portal first, as funcConnectAsync does (company certificate; the
-        // portal address comes from Export-Siscomex-ServerUrl), so no request leaves without a session.
         public async Task<clsReturn> funcSiscomexGetNFeDataAsync(TaskAction pclsTaskAction)
         {
-            FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-            clsComexApi varclsComexApi = new clsComexApi(pclsTaskAction);
-            clsReturn varclsReturnFunc = await varclsComexApi.funcConnectAsync(varclsFilial);
-            if (!varclsComexApi.IsConnected) { return varclsReturnFunc; }
-
-            // The DU-Es the portal links to the NF-e are then read and stored one by one.
-            varclsReturnFunc = await varclsComexApi.funcGetDataByDocKeyLinkAsync(varclsFilial, pclsTaskAction.DocKey);
-            foreach (clsComexApi.clsDueObject varclsDue in varclsReturnFunc.GetObject<List<clsComexApi.clsDueObject>>("Object") ?? new List<clsComexApi.clsDueObject>())
+            return await funcSiscomexAsync(pclsTaskAction, async (varclsComexApi, varclsFilial) =>
             {
-                varclsReturnFunc.AddRange(await varclsComexApi.funcGetDataByDueKeyLinkAsync(varclsDue.Filial, varclsDue.DueNum, true, false));
-            }
-            return varclsReturnFunc;
+                // The DU-Es the portal links to the NF-e are then read and stored one by one.
+                clsReturn varclsReturnFunc = await varclsComexApi.funcGetDataByDocKeyLinkAsync(varclsFilial, pclsTaskAction.DocKey);
+                foreach (clsComexApi.clsDueObject varclsDue in varclsReturnFunc.GetObject<List<clsComexApi.clsDueObject>>("Object") ?? new List<clsComexApi.clsDueObject>())
+                {
+                    varclsReturnFunc.AddRange(await varclsComexApi.funcGetDataByDueKeyLinkAsync(varclsDue.Filial, varclsDue.DueNum, true, false));
+                }
+                return varclsReturnFunc;
+            });
         }
 
         public async Task<clsReturn> funcSiscomexGetDueDataAsync(TaskAction pclsTaskAction)
         {
-            FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-            clsComexApi varclsComexApi = new clsComexApi(pclsTaskAction);
-            clsReturn varclsReturnFunc = await varclsComexApi.funcConnectAsync(varclsFilial);
-            if (!varclsComexApi.IsConnected) { return varclsReturnFunc; }
-            return await varclsComexApi.funcGetDataByDueKeyLinkAsync(varclsFilial, pclsTaskAction.DocKey, true, false);
+            return await funcSiscomexAsync(pclsTaskAction, (varclsComexApi, varclsFilial) => varclsComexApi.funcGetDataByDueKeyLinkAsync(varclsFilial, pclsTaskAction.DocKey, true, false));
         }
 
         public async Task<clsReturn> funcSiscomexGetDueRangeScanAsync(TaskAction pclsTaskAction)
         {
-            FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-            clsComexApi varclsComexApi = new clsComexApi(pclsTaskAction);
-            clsReturn varclsReturnFunc = await varclsComexApi.funcConnectAsync(varclsFilial);
-            if (!varclsComexApi.IsConnected) { return varclsReturnFunc; }
-            return await varclsComexApi.funcGetDataByDueRangeScanAsync(varclsFilial, true);
+            return await funcSiscomexAsync(pclsTaskAction, (varclsComexApi, varclsFilial) => varclsComexApi.funcGetDataByDueRangeScanAsync(varclsFilial, true));
         }
 
         public async Task<clsReturn> funcSiscomexGetNFeDueListAsync(TaskAction pclsTaskAction)
+        {
+            return await funcSiscomexAsync(pclsTaskAction, (varclsComexApi, varclsFilial) => varclsComexApi.funcGetDataByNFeDueListScanAsync(varclsFilial, pclsTaskAction.DocKey, true));
+        }
+
+        /// <summary>
+        /// Each task signs in to the portal first, as funcConnectAsync does (the company's certificate;
+        /// the portal address from Export-Siscomex-ServerUrl), so no request leaves without a session.
+        /// </summary>
+        private async Task<clsReturn> funcSiscomexAsync(TaskAction pclsTaskAction, Func<clsComexApi, FilialView, Task<clsReturn>> pWork)
         {
             FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
             clsComexApi varclsComexApi = new clsComexApi(pclsTaskAction);
             clsReturn varclsReturnFunc = await varclsComexApi.funcConnectAsync(varclsFilial);
             if (!varclsComexApi.IsConnected) { return varclsReturnFunc; }
-            return await varclsComexApi.funcGetDataByNFeDueListScanAsync(varclsFilial, pclsTaskAction.DocKey, true);
+            return await pWork(varclsComexApi, varclsFilial);
         }
 
         #endregion
