@@ -33,6 +33,8 @@ namespace data.fiscal.io
         // Propriedades de cada tipo por nome, sem distinção de maiúsculas.
         private static ConcurrentDictionary<Type, Dictionary<string, PropertyInfo>> _PropertyList = new ConcurrentDictionary<Type, Dictionary<string, PropertyInfo>>();
         private static readonly Regex _ParamRegex = new Regex(@"(?<![@\w])@(\w+)", RegexOptions.Compiled);
+        // A tabela do INSERT (também INSERT OR IGNORE / INSERT IGNORE).
+        private static readonly Regex _InsertRegex = new Regex(@"^\s*INSERT\s+(?:OR\s+IGNORE\s+|IGNORE\s+)?INTO\s+(\w+)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         /// <summary>Formato das datas gravadas em colunas de texto.</summary>
         public const string DateFormat = "yyyy-MM-dd HH:mm:ss";
         #endregion
@@ -349,6 +351,8 @@ namespace data.fiscal.io
                 : (pItemList is string || pItemList is IDictionary<string, object>) ? new List<object> { pItemList }
                 : pItemList.Cast<object>().ToList();
             int varTotal = 0;
+            Match varInsert = _InsertRegex.Match(pSql ?? "");
+            if (varInsert.Success) await funcCheckTableAsync(clsDataGeral.funcGetType(varInsert.Groups[1].Value));
             DbConnection varConnection = await funcGetOpenConnectionAsync();
             using (DbTransaction varTransaction = varConnection.BeginTransaction())
             {
@@ -430,7 +434,7 @@ namespace data.fiscal.io
 
         /// <summary>
         /// INSERT de uma linha: os pares (campo, valor) e o último par com o conteúdo binário
-        /// (Stream ou byte[]).
+        /// (Stream ou byte[]). Chave já gravada: nada é inserido e volta 0.
         /// </summary>
         public async Task<int> funcInsertBinaryAsync(string pTableName, params object[] pFieldValueList)
         {
@@ -446,7 +450,15 @@ namespace data.fiscal.io
             }
             string varSql = "INSERT INTO " + pTableName.ToLower() + " (" + string.Join(", ", varFields)
                 + ") VALUES (" + string.Join(", ", varFields.Select(r => "@p" + r)) + ")";
-            return await funcExecuteNonQueryAsync(varSql, varParams);
+            await funcCheckTableAsync(clsDataGeral.funcGetType(pTableName));
+            try
+            {
+                return await funcExecuteNonQueryAsync(varSql, varParams);
+            }
+            catch (Exception ex) when (clsFunction.funcIsDuplicKey(ex.Message))
+            {
+                return 0;
+            }
         }
 
         /// <summary>UPDATE da coluna binária da linha de chave pKeyValue.</summary>
@@ -479,9 +491,13 @@ namespace data.fiscal.io
             return _DbaType + "|" + _ConnectionString + "|";
         }
 
-        /// <summary>Cria a tabela da entidade se ela falta (uma vez por tabela por processo).</summary>
+        /// <summary>
+        /// Cria a tabela da entidade se ela falta (uma vez por tabela por processo e banco: o do
+        /// programa ou outro, como o de destino de uma migração). Sem tipo, nada faz.
+        /// </summary>
         public async Task funcCheckTableAsync(Type pType)
         {
+            if (pType == null) return;
             ObjItemBuffer varItem = clsObjectBuffer.funcGet(pType);
             string varKey = funcGetTableKeyPrefix() + varItem.TableName;
             if (_TableChecked.ContainsKey(varKey)) return;

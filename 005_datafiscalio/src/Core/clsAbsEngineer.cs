@@ -178,7 +178,8 @@ namespace data.fiscal.io
         #region WRITE
         /// <summary>
         /// Insere a entidade. Uma chave identidade ([DatabaseGenerated(Identity)]) é preenchida
-        /// pelo banco e escrita de volta no objeto. Erros são lançados.
+        /// pelo banco e escrita de volta no objeto. Se a chave já está gravada, a linha é
+        /// atualizada (quem chama insere sem procurar antes). Outros erros são lançados.
         /// </summary>
         public Task<T> funcInsertAsync<T>(T pclsObject)
         {
@@ -195,7 +196,15 @@ namespace data.fiscal.io
                 }
                 else
                 {
-                    await db.funcExecuteNonQueryAsync(varSql, pclsObject);
+                    try
+                    {
+                        await db.funcExecuteNonQueryAsync(varSql, pclsObject);
+                    }
+                    catch (Exception ex) when (varItem.KeyList.Count > 0 && clsFunction.funcIsDuplicKey(ex.Message))
+                    {
+                        string varSqlUpdate = clsObjectBuffer.funcGetUpdateSql(varItem, varItem.FieldList.Where(r => !r.IsKey).ToList());
+                        if (!clsFunction.IsEmpty(varSqlUpdate)) await db.funcExecuteNonQueryAsync(varSqlUpdate, pclsObject);
+                    }
                 }
                 return pclsObject;
             });
