@@ -503,7 +503,14 @@ namespace data.fiscal.io
             if (_TableChecked.ContainsKey(varKey)) return;
             if (varItem.FieldList.Count > 0)
             {
-                await funcExecuteNonQueryAsync(funcGetCreateTableSql(varItem));
+                try
+                {
+                    await funcExecuteNonQueryAsync(funcGetCreateTableSql(varItem));
+                }
+                // Outra conexão criou a mesma tabela ao mesmo tempo (PostgreSQL: pg_type_typname_nsp_index).
+                catch (Exception ex) when (clsFunction.funcIsDuplicKey(ex.Message) || clsFunction.Contains(ex.Message, "already exists", true))
+                {
+                }
             }
             _TableChecked[varKey] = true;
         }
