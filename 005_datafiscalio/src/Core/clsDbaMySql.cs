@@ -27,8 +27,8 @@ namespace data.fiscal.io
             if (varType == typeof(byte[])) return "LONGBLOB";
             if (varType == typeof(double) || varType == typeof(float)) return "DOUBLE";
             if (varType == typeof(decimal)) return "DECIMAL(30,10)";
-            // Coluna de chave precisa de tamanho para o índice.
-            if (varType == typeof(string) || varType == typeof(DateTime) || varType == typeof(Guid)) return pField.IsKey ? "VARCHAR(190)" : "LONGTEXT";
+            // Coluna de chave precisa de tamanho para o índice; a chave inteira cabe nos 3072 bytes (utf8mb4) do InnoDB.
+            if (varType == typeof(string) || varType == typeof(DateTime) || varType == typeof(Guid)) return pField.IsKey ? "VARCHAR(" + Math.Min(190, 768 / clsObjectBuffer.funcGet(pField.Property.ReflectedType).KeyList.Count) + ")" : "LONGTEXT";
             return "BIGINT";
         }
 

@@ -47,6 +47,10 @@ namespace fiscal.io.Tests.data
                 await varDataFisc.funcInsertAsync(new DocFiscLink { DocFisc = varId, DocKey = "NFE", DocPart = "C100", DocStat = "00" });
                 await varDataFisc.funcInsertAsync(new DocFiscLink { DocFisc = varId, DocKey = "NFE", DocPart = "C100", DocStat = "02" });
                 Assert.Equal("02", Assert.Single(await varDataFisc.funcGetListAsync<DocFiscLink>("docfisc = @DocFisc", new { DocFisc = varId })).DocStat);
+                // docaudit of a second audit (five key columns: on MariaDB the key fits the index)
+                var varDataAudit = new clsDataDocAudit(varDba);
+                for (int i = 0; i < 2; i++) await varDataAudit.funcInsertAsync(new DocAudit { DocId = varId, DocPart = "C100", AudRole = "DOC-DUPLIC-CURRENT", DocKey = "NFE", LinePos = "4", StaType = "W" });
+                Assert.Equal(1, await varDataAudit.funcGetTotalAsync<DocAudit>("docid = @DocId", new { DocId = varId }));
 
                 // a binary insert of a stored name gives 0 (the folder migration then updates)
                 Assert.Equal(1, await varDba.funcInsertBinaryAsync("docbinary", "docname", varId, "content", new byte[] { 1 }));
