@@ -7,6 +7,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using data.fiscal.io;
 using util.fiscal.io;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X509;
 
 namespace srv.fiscal.io
 {
@@ -310,6 +312,25 @@ namespace srv.fiscal.io
 
 
 
+        /// <summary>
+        /// Texto da extensão na forma do Windows, que as leituras acima procuram: o nome alternativo
+        /// como "Other Name:2.16.76.1.3.3=04 0e 31 ...", "RFC822 Name=..." e as políticas como
+        /// "Certificate Policy:Policy Identifier=2.16.76.1.2.1.x". O Mono formata o otherName como
+        /// "Unknown (160)=..." e as políticas em hexa, então estas duas são lidas do RawData.
+        /// </summary>
+        private string funcFormat(System.Security.Cryptography.X509Certificates.X509Extension pExtension)
+        {
+            if (pExtension.Oid.Value == "2.5.29.17")
+                return string.Join(", ", GeneralNames.GetInstance(Asn1Object.FromByteArray(pExtension.RawData)).GetNames().Select(r =>
+                    r.TagNo == GeneralName.OtherName ? "Other Name:" + Asn1Sequence.GetInstance(r.Name)[0] + "=" + BitConverter.ToString(Asn1TaggedObject.GetInstance(Asn1Sequence.GetInstance(r.Name)[1]).GetObject().GetEncoded()).Replace("-", " ")
+                    : r.TagNo == GeneralName.Rfc822Name ? "RFC822 Name=" + r.Name : r.ToString()));
+
+            if (pExtension.Oid.Value == "2.5.29.32")
+                return string.Join(", ", CertificatePolicies.GetInstance(Asn1Object.FromByteArray(pExtension.RawData)).GetPolicyInformation().Select(r => "Certificate Policy:Policy Identifier=" + r.PolicyIdentifier.Id));
+
+            return pExtension.Format(false);
+        }
+
         public string funcGetCNPJ(X509Certificate2 Cert)
         {
 
@@ -318,7 +339,7 @@ namespace srv.fiscal.io
             var varX509Extension = Cert.Extensions["2.5.29.17"];
             if (varX509Extension == null)
                 return string.Empty;
-            var varIdent = varX509Extension.Format(false);
+            var varIdent = funcFormat(varX509Extension);
             if (!string.IsNullOrEmpty(varIdent) && varIdent.Contains("2.16.76.1.3.3"))
             {
                 //cnpj 
@@ -387,7 +408,7 @@ namespace srv.fiscal.io
             if (varX509Extension == null)
                 return string.Empty;
 
-            var varIdent = varX509Extension.Format(false);
+            var varIdent = funcFormat(varX509Extension);
             if (!string.IsNullOrEmpty(varIdent) && varIdent.Contains("2.16.76.1.3.1"))
             {
                 // Same parsing as the CNPJ, but for OID 2.16.76.1.3.1, and it needs exactly 11
@@ -466,7 +487,7 @@ namespace srv.fiscal.io
             var varX509Extension = pCert.Extensions["2.5.29.17"];
             if (varX509Extension == null)
                 return;
-            var varIdent = varX509Extension.Format(false);
+            var varIdent = funcFormat(varX509Extension);
 
             // The presence of the CNPJ OID decides between company and individual parsing. Only
             // one of ECNPJ or ECPF is filled.
@@ -500,7 +521,7 @@ namespace srv.fiscal.io
             var varX509Extension = pCert.Extensions["2.5.29.17"];
             if (varX509Extension == null)
                 return;
-            var varIdent = varX509Extension.Format(false);
+            var varIdent = funcFormat(varX509Extension);
             Email = funcGetValue02(varIdent, "RFC822=");
             // Format output may label the e-mail either "RFC822" or "RFC822 Name", so both
             // spellings are tried.
@@ -538,7 +559,7 @@ namespace srv.fiscal.io
             TipoCert = ETipoCertificado.Indefinido;
             while (varX509ExtensionEnumerator.MoveNext())
             {
-                var varIdent = varX509ExtensionEnumerator.Current.Format(false);
+                var varIdent = funcFormat(varX509ExtensionEnumerator.Current);
                 //Verifica se o Certificado é do tipo A1 de acordo com as (OIDs da Serasa)
                 if (CertificadoTipoA1(varIdent))
                 {

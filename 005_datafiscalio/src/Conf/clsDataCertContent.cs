@@ -46,11 +46,16 @@ namespace data.fiscal.io
             return (await funcGetListAsync<CertContent>()).Select(funcGetItem).ToList();
         }
 
-        /// <summary>Stores the file of the certificate (replacing the one of the same serial); pCertificate is not stored here.</summary>
+        /// <summary>Stores the file of the certificate and, when given, its certificate row (each replacing the one of the same serial).</summary>
         public async Task<data.fiscal.io.CertContent> funcInsertAsync(data.fiscal.io.CertContent pclsContent, object pCertificate = null)
         {
             await funcDeleteAsync(pclsContent);
             await funcInsertAsync(new CertContent { Serial = pclsContent.Serial, Password = pclsContent.Password, Content = pclsContent.Content == null ? new byte[0] : pclsContent.Content.ToArray() });
+            if (pCertificate is Certificate varclsCertificate)
+            {
+                await funcDeleteByWhereAsync<Certificate>("crtserial = @Serial", new { Serial = varclsCertificate.CrtSerial ?? "" });
+                await funcInsertAsync(varclsCertificate);
+            }
             return pclsContent;
         }
 

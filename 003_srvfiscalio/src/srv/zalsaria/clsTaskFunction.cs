@@ -121,7 +121,8 @@ namespace srv.fiscal.io
         }
 
         /// <summary>
-        /// A model the factory has no scan class for leaves the result empty.
+        /// The task carries the type name ("NFe"); the factory tests the model ("55"). A model the
+        /// factory has no scan class for leaves the result empty.
         /// </summary>
         private async Task<clsReturn> funcDocScanAsync(TaskAction pclsTaskAction, bool pOut)
         {
@@ -130,7 +131,7 @@ namespace srv.fiscal.io
             try
             {
                 FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-                intDocScan varclsScan = await new clsDocScanFactory().funcGetClassAsync(pclsTaskAction.DocType, varclsFilial, pOut);
+                intDocScan varclsScan = await new clsDocScanFactory().funcGetClassAsync(clsFunction.funcGetDocModel(pclsTaskAction.DocType), varclsFilial, pOut);
                 if (varclsScan == null) { return varclsReturnFunc; }
 
                 varclsReturnFunc = pOut ? await varclsScan.funcDFeOutScanAsync(pclsTaskAction) : await varclsScan.funcExecuteAsync(pclsTaskAction);
