@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using data.fiscal.io;
@@ -46,23 +43,14 @@ namespace fiscal.io.Tests.dfe
         {
             string varFolder = channels.clsTestServer.funcUseTempProgram();
             byte[] varPfx = funcMakePfx(varFolder);
-            TcpListener varFree = new TcpListener(IPAddress.Loopback, 0);
-            varFree.Start();
-            int varPort = ((IPEndPoint)varFree.LocalEndpoint).Port;
-            varFree.Stop();
-            Channel varChannel = new Channel { ID = Guid.NewGuid().ToString("N"), HttpSrvIn_IPAddress = Environment.MachineName, HttpSrvIn_Port = varPort.ToString() };
-            Assert.False((await new clsWebApiServer().funcStartServerAsync(new clsTraceService(), varChannel)).HasError);
-
+            // The route the program's HTTP API hands POST /CERTIFICATE to (clsWebApiServer keeps one
+            // listener per process, so another test's may hold it).
             string varJson = JsonConvert.SerializeObject(new { GZipCert = clsCompress.funcZipBytesToString(varPfx), Password = "1234" });
-            string varSerial;
-            using (HttpClient varClient = new HttpClient())
-            {
-                HttpResponseMessage varResponse = await varClient.PostAsync("http://127.0.0.1:" + varPort + "/CERTIFICATE", new StringContent(varJson));
-                string varAnswer = await varResponse.Content.ReadAsStringAsync();
-                Assert.True(varResponse.IsSuccessStatusCode, varAnswer);
-                varSerial = new X509Certificate2(varPfx, "1234").SerialNumber;
-                Assert.Contains(varSerial, varAnswer);
-            }
+            intApiRequestData varRoute = new clsApiRequestFactory().funcGetClass(null, new Channel(), new clsTraceService(), "POST", "/CERTIFICATE");
+            clsReturn varclsPost = await varRoute.funcExecuteAsync("/CERTIFICATE", varJson);
+            Assert.False(varclsPost.HasError, varclsPost.FirstErrorMessage());
+            string varSerial = new X509Certificate2(varPfx, "1234").SerialNumber;
+            Assert.Contains(varSerial, varclsPost.GetValue("Object"));
 
             X509Certificate2 varCert = await clsSrvGeral.funcGetCertificateAsync(new FilialView { CNPJ = consCNPJ, Certificado = varSerial }, true, true);
             Assert.NotNull(varCert);
