@@ -258,6 +258,7 @@ namespace SefazWS
             string varStat = "135", varMotivo = "Evento registrado e vinculado a " + funcDocName(pFamily);
             string varSigError = clsSefazData.funcCheckSignature(pEvento);
             clsHeldItem varDoc = clsSefazData.funcGetDoc(pList, pFamily, varKey);
+            bool varWasWhole = varDoc == null || clsSefazData.funcMayGetWhole(pList, varDoc, varAuthor);
             if (varSigError != null) { varStat = "297"; varMotivo = "Rejeição: " + varSigError; }
             else if (varDoc == null) { varStat = pFamily == "nfe" ? "494" : "217"; varMotivo = "Rejeição: Chave de Acesso inexistente"; }
             else if (clsSefazData.funcGetEvents(pList, pFamily, varKey).Any(r => r.TpEvento == varTp && r.Seq == varSeq)) { varStat = "573"; varMotivo = "Rejeição: Duplicidade de evento"; }
@@ -286,7 +287,7 @@ namespace SefazWS
                 varProcRoot.AppendChild(varProc.ImportNode(varRetEvt, true));
                 string varFile = "evt-" + pFamily + "-" + varKey + "-" + varTp + "-" + varSeq + ".xml";
                 _Data.funcSave(varFile, varProc.OuterXml);
-                if (pFamily == "nfe" && varTp.StartsWith("2102") && varDoc.Emit != varAuthor)
+                if (pFamily == "nfe" && varTp.StartsWith("2102") && !varWasWhole)
                     _Data.funcRedeliver(_Data.funcLoad(), "nfe", varAuthor, varDoc.File);
             }
             Console.WriteLine("  evento " + varTp + " " + varKey + " -> " + varStat);
