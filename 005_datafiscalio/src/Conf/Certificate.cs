@@ -20,5 +20,6 @@ namespace data.fiscal.io
         public string CrtDtEndOf { get; set; }
         public string CrtMastKey { get; set; }
         public string CrtContent { get; set; }
+        public string Synced { get; set; }
     }
 }

@@ -104,5 +104,6 @@ namespace data.fiscal.io
         public string ComexCertSerial { get; set; }
         public string ComexCertType { get; set; }
         public string ComexEmailAlert { get; set; }
+        public string Synced { get; set; }
     }
 }

@@ -15,5 +15,6 @@ namespace data.fiscal.io
         public string ParKey { get; set; }
         public string ParValue { get; set; }
         public string DtUpdate { get; set; }
+        public string Synced { get; set; }
     }
 }

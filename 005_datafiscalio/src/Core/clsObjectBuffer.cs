@@ -119,7 +119,7 @@ namespace data.fiscal.io
 
         private static ObjItemBuffer funcBuild(Type pType)
         {
-            ObjItemBuffer varItem = new ObjItemBuffer { ObjType = pType, TableName = pType.Name.ToLower() };
+            ObjItemBuffer varItem = new ObjItemBuffer { ObjType = pType, TableName = (pType.Name.EndsWith("View") && pType.BaseType != typeof(object) ? pType.BaseType : pType).Name.ToLower() };
             enStorageType varStorageType;
             varItem.StorageType = (_StorageTypeList.TryGetValue(pType.Name, out varStorageType) ? varStorageType : enStorageType.Internal).ToString();
 

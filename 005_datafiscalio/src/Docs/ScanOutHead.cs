@@ -13,5 +13,6 @@ namespace data.fiscal.io
         public string Chave { get; set; }
         public string Model { get; set; }
         public string DocState { get; set; }
+        public string Synced { get; set; }
     }
 }
