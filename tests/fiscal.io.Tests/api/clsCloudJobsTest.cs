@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using data.fiscal.io;
+using srv.fiscal.io;
+using stubs.FiscalApi;
+using stubs.S3;
+using util.fiscal.io;
+using Xunit;
+
+namespace fiscal.io.Tests.api
+{
+    /// <summary>
+    /// The jobs of the product's cloud API, each run through clsTaskRunner on a fresh SQLite
+    /// database against the stand-ins (stubs/FiscalApi, stubs/S3) started here on free ports.
+    /// </summary>
+    [Collection("datadocs-program-dba")]
+    public class clsCloudJobsTest : IDisposable
+    {
+        private const string consCnpj = "98765432000110";
+        private const string consKey = "35240112345678000195550010000012341000012345";
+        private readonly string _Folder = Path.Combine(Path.GetTempPath(), "fio-cloud-" + Guid.NewGuid().ToString("N"));
+        private readonly clsFiscalApiServer _clsApi;
+        private readonly clsS3Server _clsS3;
+
+        public clsCloudJobsTest()
+        {
+            string varApi = "http://127.0.0.1:" + funcFreePort() + "/", varS3 = "http://127.0.0.1:" + funcFreePort();
+            funcWrite("api/dfe/" + consCnpj + "/nfeProc.xml", File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pdf", "data", "nfeProc.xml")));
+            funcWrite("api/storage/INS-T.json", "{\"InsAwsAccKey\":\"K\",\"InsAwsAccPwd\":\"P\",\"InsAwsBucket\":\"backup\",\"InsAwsServiceUrl\":\"" + varS3 + "\"}");
+            Directory.CreateDirectory(Path.Combine(_Folder, "s3", "backup"));
+            clsFileManager.BaseFolder = Path.Combine(_Folder, "work");
+            clsDbaFactory.funcSetDba("SQLLITE", "Data Source=" + Path.Combine(_Folder, "fiscal.sqlite"), "", "", "CLOUD-" + Guid.NewGuid().ToString("N"));
+            (_clsApi = new clsFiscalApiServer(varApi, Path.Combine(_Folder, "api"))).Start();
+            (_clsS3 = new clsS3Server(varS3, Path.Combine(_Folder, "s3"))).Start();
+
+            new clsDataParameter().funcSetAsync(clsFiscalApi.consApiUrlParam, varApi).Wait();
+            Configuration varclsConfig = new clsDataConfig().funcGetItemByKeyAsync("", true).Result;
+            varclsConfig.InstallId = "INS-T";
+            varclsConfig.ContactId = "CNT-T";
+            varclsConfig.UserEmail = "fiscal@cloud.test";
+            new clsDataConfig().funcUpdateAsync(varclsConfig).Wait();
+            new clsDataFilial().funcInsertAsync(new FilialView { CNPJ = consCnpj, Nome = "DESTINATARIO", Estado = "35", Environment = "1" }).Wait();
+            // Storage balance (clsFunction.HasStorageSpace), as the host computes it at its start.
+            new clsBalanceService().funcGetBalanceAsync(clsBalanceService.consMetStorageOpen).Wait();
+        }
+
+        public void Dispose()
+        {
+            _clsApi.Dispose();
+            _clsS3.Dispose();
+            clsDbaFactory.funcSetDba("", "");
+            try { Directory.Delete(_Folder, true); } catch (IOException) { }
+        }
+
+        private static int funcFreePort()
+        {
+            TcpListener varListener = new TcpListener(IPAddress.Loopback, 0);
+            varListener.Start();
+            int varPort = ((IPEndPoint)varListener.LocalEndpoint).Port;
+            varListener.Stop();
+            return varPort;
+        }
+
+        private void funcWrite(string pPath, string pText)
+        {
+            string varFile = Path.Combine(_Folder, pPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(varFile));
+            File.WriteAllText(varFile, pText);
+        }
+
+        private static async Task<clsReturn> funcRunAsync(TaskAction pclsTask)
+        {
+            pclsTask.TaskId = Guid.NewGuid().ToString("N");
+            pclsTask.NextRun = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-ddTHH:mm:sszzz");
+            await new clsDataTaskAction().funcInsertAsync(pclsTask);
+            Configuration varclsConfig = await new clsDataConfig().funcGetItemByKeyAsync("", true);
+            return await new clsTaskRunner(varclsConfig, new clsTraceService()).funcExecuteAsync(pclsTask);
+        }
+
+        private static async Task<bool> funcHasXmlAsync()
+        {
+            Document varclsDoc = await new clsDataDoc().funcGetItemByKeyAsync(consCnpj, consKey);
+            return varclsDoc != null && varclsDoc.HasXml == "X";
+        }
+
+        [Fact]
+        public async Task PastScan_StoresTheDocumentsOfThePaidBatchScan()
+        {
+            funcWrite("api/batchscan/BTS-T", consCnpj);
+            await new clsDataBatchScan().funcInsertAsync(new BatchScan { BtsId = "BTS-T", BtsComIdnt = consCnpj, BtsDocType = "NFe", BtsStCode = "PAYMENT-DONE" });
+
+            clsReturn varclsReturn = await funcRunAsync(new TaskAction { Action = "BAIXA-DOCS-PASSADO", DocType = "NFe", DocKey = "BTS-T", Filial = consCnpj });
+
+            Assert.False(varclsReturn.HasError, varclsReturn.funcGetAllMessageResult());
+            Assert.True(await funcHasXmlAsync());
+            Assert.Equal("100", (await new clsDataBatchScan().funcGetItemByKeyAsync("BTS-T")).BtsDownPerc);
+        }
+
+        [Fact]
+        public async Task BatchRequestAndResponse_StoreTheDocumentOfTheKey()
+        {
+            await new clsTaskScheduler().funcAddTaskToDownloadWithoutManAsync(consCnpj, consKey, "");
+            BatchHead varclsBatch = (await new clsDataBatchHead().funcGetListOpenAsync(clsDataBatchHead.enApiServer.Fiscal)).Single();
+
+            clsReturn varclsRequest = await funcRunAsync(new TaskAction { Action = "BATCH-REQUEST-DATA", DocKey = varclsBatch.BthId, Filial = consCnpj });
+            Assert.False(await funcHasXmlAsync());
+            clsReturn varclsResponse = await funcRunAsync(new TaskAction { Action = "BATCH-RESPONSE-DATA", DocKey = varclsBatch.BthId, Filial = consCnpj });
+
+            Assert.False(varclsRequest.HasError, varclsRequest.funcGetAllMessageResult());
+            Assert.False(varclsResponse.HasError, varclsResponse.funcGetAllMessageResult());
+            Assert.True(await funcHasXmlAsync());
+        }
+
+        [Fact]
+        public async Task CloudSyncObject_PostsTheQueueAndAppliesTheItems()
+        {
+            await new clsDataGeneric().funcAddSyncAsync(new Parameter { ParScope = "", ParKey = clsFiscalApi.consApiUrlParam }, enSyncType.Insert);
+            funcWrite("api/datasync/items/1.json", "{\"Action\":\"Insert\",\"Object\":\"WebService\",\"ObjKey\":\"{\\\"ID\\\":\\\"WS-T\\\"}\",\"Content\":{\"ID\":\"WS-T\",\"WBSADR\":\"http://127.0.0.1:1/ws\"}}");
+
+            clsReturn varclsReturn = await funcRunAsync(new TaskAction { Action = "CLOUDSYNC", DocType = "OBJECT", DocKey = "DATA-ITEM" });
+
+            Assert.False(varclsReturn.HasError, varclsReturn.funcGetAllMessageResult());
+            Assert.Contains(clsFiscalApi.consApiUrlParam, File.ReadAllText(Directory.GetFiles(Path.Combine(_Folder, "api", "datasync", "posted")).Single()));
+            var varParam = (IDictionary<string, object>)await new clsDataGeneric().funcGetItemAsync(new Parameter { ParScope = "", ParKey = clsFiscalApi.consApiUrlParam });
+            Assert.Equal("X", varParam["synced"]);
+            var varWebService = (IDictionary<string, object>)await new clsDataGeneric().funcGetItemAsync(new WebService { ID = "WS-T" });
+            Assert.Equal("http://127.0.0.1:1/ws", varWebService["wbsadr"]);
+        }
+
+        [Fact]
+        public async Task CloudSyncDatabase_PutsTheBackupIntoTheBucket()
+        {
+            Configuration varclsConfig = await new clsDataConfig().funcGetItemByKeyAsync("", true);
+            varclsConfig.BackupActive = "X";
+            varclsConfig.BackupDestin = "CLOUD";
+            await new clsDataConfig().funcUpdateAsync(varclsConfig);
+            string varSync = new clsFileManager().funcGetCloudSyncFolder();
+            Directory.CreateDirectory(Path.Combine(varSync, "Database"));
+            File.WriteAllText(Path.Combine(varSync, "Database", "fiscal_1.bkp"), "backup");
+
+            clsReturn varclsReturn = await funcRunAsync(new TaskAction { Action = "CLOUDSYNC", DocType = "DATABASE", DocKey = "USERDATA" });
+
+            Assert.False(varclsReturn.HasError, varclsReturn.funcGetAllMessageResult());
+            Assert.Single(Directory.GetFiles(Path.Combine(_Folder, "s3", "backup", varclsConfig.ID, "Database"), "Database_*.zip"));
+        }
+
+        [Fact]
+        public async Task SoftwareLicense_IsRefusedAndTheFeaturesStayLocked()
+        {
+            clsReturn varclsReturn = await funcRunAsync(new TaskAction { Action = "SOFTWARE", DocType = "LICENSE", DocKey = "LICENSE" });
+
+            Assert.True(varclsReturn.HasError);
+            Assert.Equal("LOCK", await new clsFeatureService().funcGetFeatTypeAsync("MON-FUNC-540"));
+        }
+    }
+}
