@@ -1,7 +1,7 @@
 // Stand-in for the product's own cloud API (the base address of the parameter FiscalApi-Url).
 // Only the routes the service calls, answered from the data folder:
 //   dfe/<CNPJ>/*.xml        documents addressed to the company (batch scan, key lists)
-//   dfeout/<CNPJ>/*.xml     documents the company issued (outbound list and scan)
+//   dfeout/<CNPJ>/*.xml     documents the company issued (outbound list; the scan hands them to datasync)
 //   batchscan/<BtsId>       the CNPJ of a paid batch scan (first line)
 //   dfekey/<BthGuid>.json   the keys posted for a batch and whether each result was received
 //   datasync/items/*.json   items handed out to every installation; datasync/posted/ keeps what is posted
@@ -247,9 +247,21 @@ namespace stubs.FiscalApi
             return 200;
         }
 
+        // The scan of the company's issued documents: each one found becomes a ScanOutHead item
+        // of datasync (datasync/items/scanout-<CNPJ>-<DocType>.json), which the installation takes
+        // with its object sync before it reads the outbound list.
         private int funcOutScan(string pCnpj, string pDocType, out string pOut)
         {
-            pOut = JsonConvert.SerializeObject(new { ScFilial = pCnpj, ScDocType = pDocType, ScTotal = funcOutDocs(pCnpj, pDocType).Count });
+            List<string> varKeys = funcOutDocs(pCnpj, pDocType).Select(funcGetKey).ToList();
+            JArray varItems = new JArray(varKeys.Select(k => new JObject
+            {
+                ["Action"] = "Insert", ["Object"] = "ScanOutHead", ["ObjKey"] = new JObject { ["Filial"] = pCnpj, ["Chave"] = k }.ToString(Formatting.None),
+                ["Content"] = new JObject { ["Filial"] = pCnpj, ["Chave"] = k, ["Model"] = k.Substring(20, 2), ["DocState"] = k.Substring(0, 2) }
+            }));
+            string varDir = Path.Combine(_Folder, "datasync", "items");
+            Directory.CreateDirectory(varDir);
+            lock (_Lock) { File.WriteAllText(Path.Combine(varDir, "scanout-" + pCnpj + "-" + pDocType + ".json"), varItems.ToString()); }
+            pOut = JsonConvert.SerializeObject(new { ScFilial = pCnpj, ScDocType = pDocType, ScTotal = varKeys.Count });
             return 200;
         }
 

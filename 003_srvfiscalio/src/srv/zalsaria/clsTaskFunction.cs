@@ -133,7 +133,10 @@ namespace srv.fiscal.io
                 intDocScan varclsScan = await new clsDocScanFactory().funcGetClassAsync(pclsTaskAction.DocType, varclsFilial, pOut);
                 if (varclsScan == null) { return varclsReturnFunc; }
 
-                varclsReturnFunc = pOut ? await varclsScan.funcDFeOutScanAsync(pclsTaskAction) : await varclsScan.funcExecuteAsync(pclsTaskAction);
+                // pOut only chooses the outbound class: its funcExecuteAsync (with the task) is the
+                // outgoing scan that reads and stores the keys the server found; the server's own
+                // scan is asked by the licence sync (clsDFeDistOutService.funcSyncAsync).
+                varclsReturnFunc = await varclsScan.funcExecuteAsync(pclsTaskAction);
             }
             catch (Exception ex) { varclsReturnFunc.AddException(ex); }
 
