@@ -29,6 +29,7 @@ namespace data.fiscal.io
         protected DbConnection _Connection;
 
         // Tabelas de entidades já criadas (ou já vistas) neste processo, por banco.
+        private static readonly System.Threading.SemaphoreSlim _TableLock = new System.Threading.SemaphoreSlim(1, 1);
         private static ConcurrentDictionary<string, bool> _TableChecked = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         // Propriedades de cada tipo por nome, sem distinção de maiúsculas.
         private static ConcurrentDictionary<Type, Dictionary<string, PropertyInfo>> _PropertyList = new ConcurrentDictionary<Type, Dictionary<string, PropertyInfo>>();
@@ -485,11 +486,19 @@ namespace data.fiscal.io
             ObjItemBuffer varItem = clsObjectBuffer.funcGet(pType);
             string varKey = funcGetTableKeyPrefix() + varItem.TableName;
             if (_TableChecked.ContainsKey(varKey)) return;
-            if (varItem.FieldList.Count > 0)
+            // One creation at a time: parallel saves racing on the same CREATE TABLE IF NOT EXISTS
+            // fail on PostgreSQL (duplicate key in pg_type).
+            await _TableLock.WaitAsync();
+            try
             {
-                await funcExecuteNonQueryAsync(funcGetCreateTableSql(varItem));
+                if (_TableChecked.ContainsKey(varKey)) return;
+                if (varItem.FieldList.Count > 0)
+                {
+                    await funcExecuteNonQueryAsync(funcGetCreateTableSql(varItem));
+                }
+                _TableChecked[varKey] = true;
             }
-            _TableChecked[varKey] = true;
+            finally { _TableLock.Release(); }
         }
         #endregion
     }
