@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,9 +8,11 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using data.fiscal.io;
 using srv.fiscal.io;
+using srv.fiscal.io.Integration.ApiServer;
 using stubs.FiscalApi;
 using stubs.S3;
 using util.fiscal.io;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace fiscal.io.Tests.api
@@ -156,6 +159,28 @@ namespace fiscal.io.Tests.api
 
             Assert.True(varclsReturn.HasError);
             Assert.Equal("LOCK", await new clsFeatureService().funcGetFeatTypeAsync("MON-FUNC-540"));
+        }
+        [Fact]
+        public async Task ScanDocsSaida_StoresTheIssuedDocumentsOfAPayingInstallation()
+        {
+            const string consEmit = "12345678000195";
+            funcWrite("api/dfeout/" + consEmit + "/nfeProc.xml", File.ReadAllText(Path.Combine(_Folder, "api", "dfe", consCnpj, "nfeProc.xml")));
+            // The company's A1 (README), entered through the route of POST /CERTIFICATE.
+            foreach (string varCmd in new[] { "req -x509 -newkey rsa:2048 -nodes -keyout a1.key -out a1.crt -days 30 -subj /CN=EMITENTE:" + consEmit + " -addext subjectAltName=otherName:2.16.76.1.3.3;PRINTABLESTRING:" + consEmit + " -addext certificatePolicies=2.16.76.1.2.1.51",
+                "pkcs12 -export -in a1.crt -inkey a1.key -out a1.pfx -passout pass:1234 -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1" })
+                using (Process varProc = Process.Start(new ProcessStartInfo("openssl", varCmd) { WorkingDirectory = _Folder, UseShellExecute = false, RedirectStandardError = true })) { varProc.StandardError.ReadToEnd(); varProc.WaitForExit(); }
+            string varJson = JsonConvert.SerializeObject(new { GZipCert = clsCompress.funcZipBytesToString(File.ReadAllBytes(Path.Combine(_Folder, "a1.pfx"))), Password = "1234" });
+            clsReturn varclsCert = await new clsApiRequestFactory().funcGetClass(null, new Channel(), new clsTraceService(), "POST", "/CERTIFICATE").funcExecuteAsync("/CERTIFICATE", varJson);
+            string varSerial = JsonConvert.DeserializeObject<Dictionary<string, string>>(varclsCert.GetValue("Object"))["Serial"];
+            await new clsDataFilial().funcInsertAsync(new FilialView { CNPJ = consEmit, Nome = "EMITENTE", Estado = "35", Environment = "1", Certificado = varSerial, CertifType = "A1", GetNFeOutAndEvent = "X" });
+            // What a paying installation holds after its licence sync and object sync.
+            await new clsDataFeature((Configuration)null).funcInsertAsync(new Feature { FeatId = "540", FeatExtId = "MON-FUNC-540", FeatType = "PAYED" });
+            await new clsDataGeneric().funcInsertAsync(new ScanOutHead { Filial = consEmit, Chave = consKey }, new Dictionary<string, object> { { "Filial", consEmit }, { "Chave", consKey }, { "Model", "55" }, { "DocState", "35" } });
+
+            clsReturn varclsReturn = await funcRunAsync(new TaskAction { Action = "SCAN-DOCS-SAIDA", DocType = "NFe", DocKey = consEmit, Filial = consEmit });
+
+            Assert.False(varclsReturn.HasError, varclsReturn.funcGetAllMessageResult());
+            Assert.Equal("X", (await new clsDataDoc().funcGetItemByKeyAsync(consEmit, consKey)).Emitida);
         }
     }
 }
