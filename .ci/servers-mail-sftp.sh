@@ -1,12 +1,13 @@
 #!/usr/bin/env bash
 # Sourced by .ci/run (block "# servers: mail and sftp"): installs and starts the mail and SFTP servers
 # the channel tests use, on 127.0.0.1 only, and exports their addresses for the tests.
-apt-get install -y -qq postfix dovecot-imapd dovecot-pop3d dovecot-lmtpd openssh-server >/dev/null
+apt-get install -y -qq postfix dovecot-imapd dovecot-pop3d dovecot-lmtpd openssh-server vsftpd >/dev/null
 export FISCALIO_TEST_MAIL_USER=fiscal@fiscal.test FISCALIO_TEST_MAIL_PASSWORD=fiscal-mail-pw
 export FISCALIO_TEST_SMTP_HOST=127.0.0.1 FISCALIO_TEST_SMTP_PORT=10025
 export FISCALIO_TEST_IMAP_HOST=127.0.0.1 FISCALIO_TEST_IMAP_PORT=10143
 export FISCALIO_TEST_SFTP_HOST=127.0.0.1 FISCALIO_TEST_SFTP_PORT=10022
 export FISCALIO_TEST_SFTP_USER=fiscalsftp FISCALIO_TEST_SFTP_PASSWORD=fiscal-sftp-pw
+export FISCALIO_TEST_FTP_HOST=127.0.0.1 FISCALIO_TEST_FTP_PORT=10021 FISCALIO_TEST_POP3_PORT=10110
 mkdir -p /etc/fiscalio-test /var/lib/fiscalio-mail
 id vmail >/dev/null 2>&1 || useradd -r -d /var/lib/fiscalio-mail -s /usr/sbin/nologin vmail
 chown vmail:vmail /var/lib/fiscalio-mail
@@ -89,3 +90,20 @@ Subsystem sftp internal-sftp
 CONF
 [ -f /run/fiscalio-sshd.pid ] && kill "$(cat /run/fiscalio-sshd.pid)" 2>/dev/null || true
 /usr/sbin/sshd -f /etc/fiscalio-test/sshd_config
+# vsftpd: plain FTP for the same user (its home folder), passive ports 10030-10039
+cat > /etc/fiscalio-test/vsftpd.conf <<CONF
+listen=YES
+listen_address=127.0.0.1
+listen_port=10021
+anonymous_enable=NO
+local_enable=YES
+write_enable=YES
+seccomp_sandbox=NO
+pasv_min_port=10030
+pasv_max_port=10039
+secure_chroot_dir=/var/run/vsftpd/empty
+pam_service_name=vsftpd
+CONF
+mkdir -p /var/run/vsftpd/empty
+[ -f /run/fiscalio-vsftpd.pid ] && kill "$(cat /run/fiscalio-vsftpd.pid)" 2>/dev/null || true
+/usr/sbin/vsftpd /etc/fiscalio-test/vsftpd.conf & echo $! > /run/fiscalio-vsftpd.pid

@@ -14,7 +14,7 @@ namespace srv.fiscal.io
 
         /// <summary>
         /// Returns null when no pair matches, including the pairs that have no receiver or no
-        /// sender here (such as RECEIV with PLUGIN or QUESTOR, SENDER with MLIVRE or BLING), so
+        /// sender here (such as RECEIV with QUESTOR, SENDER with MLIVRE or BLING), so
         /// callers must check for null before use.
         /// </summary>
         public intInterfaceType funcGetClass(Configuration pclsConfig, Channel pclsChannel, clsTraceService pclsTracer)
@@ -86,6 +86,11 @@ namespace srv.fiscal.io
             if ((clsFunction.IsEqual(lstrProposal, "SENDER")) && (clsFunction.IsEqual(lstrTypeInt, "PLUGIN")))
             {
                 return new clsSenderByPlugin(pclsConfig, pclsChannel, pclsTracer);
+            }
+
+            if ((clsFunction.IsEqual(lstrProposal, "RECEIV")) && (clsFunction.IsEqual(lstrTypeInt, "PLUGIN")))
+            {
+                return new clsReceiverByPlugin(pclsConfig, pclsChannel, pclsTracer);
             }
 
             if ((clsFunction.IsEqual(lstrProposal, "SENDER")) && (clsFunction.IsEqual(lstrTypeInt, "QUESTOR")))

@@ -665,7 +665,7 @@ namespace srv.fiscal.io
                 // Whitespace is preserved so the document stays byte-for-byte as received.
                 // Altering it could invalidate any signatures inside the document.
                 varclsDocXml.PreserveWhitespace = true;
-                varclsDocXml.Load(pXmlContent);
+                varclsDocXml.LoadXml(pXmlContent);
 
                 //Processa o XML passado, mas mantem basicamente tudo na estrutura de monitormento
                 clsXmlFactory varclsFactoryXml = new clsXmlFactory();
