@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using data.fiscal.io;
+using srv.fiscal.io;
+using util.fiscal.io;
+using Xunit;
+
+namespace fiscal.io.Tests.channels
+{
+    /// <summary>
+    /// An FTP channel against the vsftpd on 127.0.0.1: the sender uploads the document's XML into a
+    /// folder of its own, the receiver reads that folder, saves the document and moves the file on
+    /// the server into Zalsaria_Processados.
+    /// </summary>
+    [Collection("datadocs-program-dba")]
+    public class clsFtpChannelTest
+    {
+        private const string _Key = "35240112345678000195550010000012341000012345";
+
+        [Fact]
+        public async Task FtpChannel_SendsTheXml_AndReceivesItIntoTheDatabase()
+        {
+            string varWork = clsTestServer.funcUseTempProgram();
+            await new clsDataFilial().funcInsertAsync(new FilialView { CNPJ = "98765432000110", Nome = "DESTINATARIO TESTE SA" });
+            string varXml = Path.Combine(varWork, _Key + ".xml");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "pdf", "data", "nfeProc.xml"), varXml);
+            string varFolder = "/home/" + clsTestServer.funcGet("FISCALIO_TEST_SFTP_USER") + "/ftp" + Guid.NewGuid().ToString("N");
+            Channel varChannel = new Channel
+            {
+                ID = Guid.NewGuid().ToString("N"), Proposal = "SENDER", TypeInt = "FTP", Ftp_Protocol = "FTP",
+                Ftp_Server = clsTestServer.funcGet("FISCALIO_TEST_FTP_HOST"), Ftp_Port = clsTestServer.funcGet("FISCALIO_TEST_FTP_PORT"),
+                Ftp_UserId = clsTestServer.funcGet("FISCALIO_TEST_SFTP_USER"), Ftp_Password = clsTestServer.funcGet("FISCALIO_TEST_SFTP_PASSWORD"),
+                Ftp_FolderOut = varFolder, Ftp_FolderIn = varFolder, Ftp_ActionIn = "MOVE", DocOutFisXmlFile = "X", ForAllCompanies = "X", DocIn = "X", NFeDoc = "X",
+            };
+            using (FluentFTP.FtpClient varFtp = new FluentFTP.FtpClient(varChannel.Ftp_Server, int.Parse(varChannel.Ftp_Port), varChannel.Ftp_UserId, varChannel.Ftp_Password)) { varFtp.CreateDirectory(varFolder); }
+            clsReturn varReturn = await new clsInterfaceFactory().funcGetClass(new Configuration(), varChannel, new clsTraceService()).funcExecuteAsync(new TaskAction { Filial = "" }, varXml);
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+
+            varChannel.Proposal = "RECEIV";
+            intInterfaceType varReceive = new clsInterfaceFactory().funcGetClass(new Configuration(), varChannel, new clsTraceService());
+            Assert.IsType<clsReceiverByFtp>(varReceive);
+            clsFunction.HasStorageSpace = true;
+            try
+            {
+                varReturn = await varReceive.funcExecuteAsync(new TaskAction { DocType = "FTP-ENTRADA", Filial = "" }, "");
+            }
+            finally
+            {
+                clsFunction.HasStorageSpace = false;
+            }
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
+        }
+    }
+}
