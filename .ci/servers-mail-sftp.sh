@@ -8,10 +8,11 @@ export FISCALIO_TEST_IMAP_HOST=127.0.0.1 FISCALIO_TEST_IMAP_PORT=10143
 export FISCALIO_TEST_SFTP_HOST=127.0.0.1 FISCALIO_TEST_SFTP_PORT=10022
 export FISCALIO_TEST_SFTP_USER=fiscalsftp FISCALIO_TEST_SFTP_PASSWORD=fiscal-sftp-pw
 export FISCALIO_TEST_FTP_HOST=127.0.0.1 FISCALIO_TEST_FTP_PORT=10021 FISCALIO_TEST_POP3_PORT=10110
+export FISCALIO_TEST_POP3_USER=fiscalpop@fiscal.test
 mkdir -p /etc/fiscalio-test /var/lib/fiscalio-mail
 id vmail >/dev/null 2>&1 || useradd -r -d /var/lib/fiscalio-mail -s /usr/sbin/nologin vmail
 chown vmail:vmail /var/lib/fiscalio-mail
-echo "$FISCALIO_TEST_MAIL_USER:{PLAIN}$FISCALIO_TEST_MAIL_PASSWORD" > /etc/fiscalio-test/mail-users
+printf "%s\n" "$FISCALIO_TEST_MAIL_USER:{PLAIN}$FISCALIO_TEST_MAIL_PASSWORD" "$FISCALIO_TEST_POP3_USER:{PLAIN}$FISCALIO_TEST_MAIL_PASSWORD" > /etc/fiscalio-test/mail-users
 cat > /etc/fiscalio-test/dovecot.conf <<CONF
 base_dir = /run/fiscalio-dovecot
 listen = 127.0.0.1
