@@ -25,7 +25,8 @@ namespace fiscal.io.Tests.channels
             varFree.Start();
             int varPort = ((IPEndPoint)varFree.LocalEndpoint).Port;
             varFree.Stop();
-            Channel varChannel = new Channel { ID = Guid.NewGuid().ToString("N"), HttpSrvIn_IPAddress = Environment.MachineName, HttpSrvIn_Port = varPort.ToString() };
+            // The listener is one per process; its channel also takes in the documents of clsApiSenderChannelTest.
+            Channel varChannel = new Channel { ID = Guid.NewGuid().ToString("N"), HttpSrvIn_IPAddress = Environment.MachineName, HttpSrvIn_Port = varPort.ToString(), ForAllCompanies = "X", DocIn = "X", NFeDoc = "X" };
 
             clsReturn varReturn = await new clsWebApiServer().funcStartServerAsync(new clsTraceService(), varChannel);
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());

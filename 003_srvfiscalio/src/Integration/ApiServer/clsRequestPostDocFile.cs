@@ -40,9 +40,10 @@ namespace srv.fiscal.io.Integration.ApiServer
                     return varclsReturnFunc;
                 }
 
-                // GzipXml is expected to hold compressed XML text; a null model or bad payload
-                // throws here and is reported with code 9999.
-                string varXmlContent = clsCompress.funcUnzipText(varclsObject.GzipXml);
+                // GzipXml (or ObjGzip, as the program's own web-API and socket senders post it) is
+                // expected to hold compressed XML text; a null model or bad payload throws here and
+                // is reported with code 9999.
+                string varXmlContent = clsCompress.funcUnzipText(clsFunction.IsEmpty(varclsObject.GzipXml) ? varclsObject.ObjGzip : varclsObject.GzipXml);
                 System.Xml.XmlDocument varXmlDocument = clsXmlHandler.funcGetStr(varXmlContent);
 
                 clsXmlFactory varclsXmlFactory = new clsXmlFactory();
@@ -92,6 +93,7 @@ namespace srv.fiscal.io.Integration.ApiServer
     public class clsApiPostDocItemModel
     {
         public string GzipXml { get; set; }
+        public string ObjGzip { get; set; }
         public string Socket { get; set; }
 
         public clsApiPostDocItemModel()

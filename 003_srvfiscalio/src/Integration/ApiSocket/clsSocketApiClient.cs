@@ -34,6 +34,7 @@ namespace srv.fiscal.io.Integration.ApiSocket
                     ObjType = pFileType,
                     ObjKey = varObjKey,
                     ObjGzip = varObjGzip,
+                    Socket = "/POST/XML",
                 };
 
                 varclsReturnFunc = funcApiPost(pclsChannel.SockSrvOut_IPAddress, pclsChannel.SockSrvOut_Port, varclsApiDocSender);

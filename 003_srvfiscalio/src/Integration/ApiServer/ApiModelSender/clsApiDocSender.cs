@@ -10,6 +10,7 @@ namespace srv.fiscal.io.Integration.ApiServer.ApiModelSender
         public string ObjKey { get; set; }
         public string ObjType { get; set; }
         public string ObjGzip { get; set; }
+        public string Socket { get; set; }
 
         public clsApiDocSender()
         { }

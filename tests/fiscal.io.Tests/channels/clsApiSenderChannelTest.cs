@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
+using data.fiscal.io;
+using srv.fiscal.io;
+using srv.fiscal.io.Integration.ApiServer;
+using util.fiscal.io;
+using Xunit;
+
+namespace fiscal.io.Tests.channels
+{
+    /// <summary>
+    /// The web-API and socket senders deliver the document's XML into the program's own API (an
+    /// APIWEB / APISOC receiving channel of this machine), which stores it.
+    /// </summary>
+    [Collection("datadocs-program-dba")]
+    public class clsApiSenderChannelTest
+    {
+        private const string _Key = "35240112345678000195550010000012341000012345";
+
+        private static int funcFreePort()
+        {
+            TcpListener varFree = new TcpListener(IPAddress.Loopback, 0);
+            varFree.Start();
+            int varPort = ((IPEndPoint)varFree.LocalEndpoint).Port;
+            varFree.Stop();
+            return varPort;
+        }
+
+        private static async Task<string> funcNewProgramAsync()
+        {
+            string varWork = clsTestServer.funcUseTempProgram();
+            await new clsDataFilial().funcInsertAsync(new FilialView { CNPJ = "98765432000110", Nome = "DESTINATARIO TESTE SA" });
+            string varXml = Path.Combine(varWork, _Key + ".xml");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "pdf", "data", "nfeProc.xml"), varXml);
+            return varXml;
+        }
+
+        private static Channel funcNewChannel(string pProposal, string pTypeInt)
+        {
+            return new Channel { ID = Guid.NewGuid().ToString("N"), Proposal = pProposal, TypeInt = pTypeInt, DocOutFisXmlFile = "X", ForAllCompanies = "X", DocIn = "X", NFeDoc = "X" };
+        }
+
+        [Fact]
+        public async Task WebApiSender_PostsTheXmlIntoTheProgramsOwnApi()
+        {
+            string varXml = await funcNewProgramAsync();
+            Channel varServer = funcNewChannel("RECEIV", "APIWEB");
+            varServer.HttpSrvIn_IPAddress = Environment.MachineName;
+            varServer.HttpSrvIn_Port = funcFreePort().ToString();
+            Assert.False((await new clsInterfaceFactory().funcGetClass(new Configuration(), varServer, new clsTraceService()).funcExecuteAsync(new TaskAction(), "")).HasError);
+            // The listener is one per process: when another test started it, its port is used.
+            HttpListener varListener = (HttpListener)typeof(clsWebApiServer).GetField("varHttpServer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            string varPort = varListener.Prefixes.First().Split(':').Last().TrimEnd('/');
+
+            Channel varSender = funcNewChannel("SENDER", "APIWEB");
+            varSender.HttpSrvOut_Address = "http://127.0.0.1:" + varPort + "/XML";
+            clsFunction.HasStorageSpace = true;
+            clsReturn varReturn;
+            try
+            {
+                varReturn = await new clsInterfaceFactory().funcGetClass(new Configuration(), varSender, new clsTraceService()).funcExecuteAsync(new TaskAction { Filial = "" }, varXml);
+            }
+            finally
+            {
+                clsFunction.HasStorageSpace = false;
+            }
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
+        }
+
+        [Fact]
+        public async Task SocketSender_SendsTheXmlIntoTheProgramsOwnSocketApi()
+        {
+            string varXml = await funcNewProgramAsync();
+            Channel varServer = funcNewChannel("RECEIV", "APISOC");
+            varServer.SockSrvIn_IPAddress = Environment.MachineName;
+            varServer.SockSrvIn_Port = funcFreePort().ToString();
+            Assert.False((await new clsInterfaceFactory().funcGetClass(new Configuration(), varServer, new clsTraceService()).funcExecuteAsync(new TaskAction(), "")).HasError);
+
+            Channel varSender = funcNewChannel("SENDER", "APISOC");
+            varSender.SockSrvOut_IPAddress = Environment.MachineName;
+            varSender.SockSrvOut_Port = varServer.SockSrvIn_Port;
+            clsFunction.HasStorageSpace = true;
+            clsReturn varReturn;
+            try
+            {
+                varReturn = await new clsInterfaceFactory().funcGetClass(new Configuration(), varSender, new clsTraceService()).funcExecuteAsync(new TaskAction { Filial = "" }, varXml);
+            }
+            finally
+            {
+                clsFunction.HasStorageSpace = false;
+            }
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
+        }
+    }
+}
