@@ -65,21 +65,43 @@ namespace data.fiscal.io
         public clsDataEstado(intDatabase pclsDatabase) : base(pclsDatabase) { }
 
         /// <summary>O estado com o código IBGE, ou null.</summary>
-        public Task<Estado> funcGetItemByKeyAsync(string pCode)
+        public async Task<Estado> funcGetItemByKeyAsync(string pCode)
         {
-            return funcGetItemAsync<Estado>("code = @Code", new { Code = (pCode ?? "").Trim() });
+            await funcLoadAsync();
+            return await funcGetItemAsync<Estado>("code = @Code", new { Code = (pCode ?? "").Trim() });
         }
 
         /// <summary>O estado com a sigla (sem distinção de maiúsculas), ou null.</summary>
-        public Task<Estado> funcGetItemBySiglaAsync(string pSigla)
+        public async Task<Estado> funcGetItemBySiglaAsync(string pSigla)
         {
-            return funcGetItemAsync<Estado>("UPPER(sigla) = @Sigla", new { Sigla = (pSigla ?? "").Trim().ToUpper() });
+            await funcLoadAsync();
+            return await funcGetItemAsync<Estado>("UPPER(sigla) = @Sigla", new { Sigla = (pSigla ?? "").Trim().ToUpper() });
         }
 
         /// <summary>Todos os estados.</summary>
-        public Task<List<Estado>> funcGetListAsync()
+        public async Task<List<Estado>> funcGetListAsync()
         {
-            return funcGetListAsync<Estado>("", null);
+            await funcLoadAsync();
+            return await funcGetListAsync<Estado>("", null);
+        }
+
+        /// <summary>
+        /// Uma tabela estado vazia recebe os estados do arquivo Estado.txt deste assembly (uma linha
+        /// "código IBGE;sigla;nome" por estado).
+        /// </summary>
+        private async Task funcLoadAsync()
+        {
+            if (await funcGetTotalAsync<Estado>() > 0) return;
+            using (System.IO.StreamReader varReader = new System.IO.StreamReader(typeof(Estado).Assembly.GetManifestResourceStream("data.fiscal.io.Estado.txt")))
+            {
+                List<Estado> varList = new List<Estado>();
+                for (string varLine = varReader.ReadLine(); !string.IsNullOrWhiteSpace(varLine); varLine = varReader.ReadLine())
+                {
+                    string[] varPart = varLine.Split(';');
+                    varList.Add(new Estado { Code = varPart[0], Sigla = varPart[1], Nome = varPart[2] });
+                }
+                await funcInsertByListAsync(varList);
+            }
         }
     }
 

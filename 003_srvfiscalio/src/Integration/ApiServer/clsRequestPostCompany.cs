@@ -63,7 +63,7 @@ namespace srv.fiscal.io.Integration.ApiServer
 
                 varclsFilial.Nome = varclsObject.Nome;
 
-                Estado varStateFilial = await new clsDataEstado().funcGetItemByKeyAsync(varclsObject.Estado);
+                Estado varStateFilial = await new clsDataEstado().funcGetItemByKeyAsync(varclsObject.Estado) ?? await new clsDataEstado().funcGetItemBySiglaAsync(varclsObject.Estado);
 
                 if (varStateFilial == null)
                 {
