@@ -37,9 +37,10 @@ namespace srv.fiscal.io.Integration.ApiServer
 
                 var varChannelFilial1 = (await this.varclsDataChannelFilial.funcGetListByFilialAsync(varDocParameter)).FirstOrDefault();
 
-                if (varChannelFilial1 != null)
+                // A channel for all companies reaches every company, as a channelfilial link reaches one.
+                if (varChannelFilial1 != null || !clsFunction.IsEmpty(this.varclsChannel?.ForAllCompanies))
                 {
-                    FilialView varChannelFilial2 = await this.varclsDataFilial.funcGetItemByKeyAsync(varChannelFilial1?.FilialId);
+                    FilialView varChannelFilial2 = await this.varclsDataFilial.funcGetItemByKeyAsync(varChannelFilial1?.FilialId ?? varDocParameter);
 
                     this.varChannelFilial = varChannelFilial2;
                 }

@@ -139,7 +139,7 @@ namespace srv.fiscal.io.Integration.ApiServer
                 if (clsSrvGeral.funcIsWarningPrestServ(varclsReturnFunc))
                 {
                     varclsReturnFunc = new clsReturn();
-                    varclsEvent.tpEvento = "Prestação do Serviço em Desacordo";
+                    varclsEvent.tpEvento = "610110";
                     varclsDocEvent = varclsFactory.funcGetClass(varclsDocument.Model, varclsFilial, varclsEvent, "");
                     varclsReturnFunc = await varclsDocEvent.funcExecuteAsync("", "");
                 }

@@ -93,7 +93,8 @@ namespace srv.fiscal.io.Integration.ApiSocket
                 varSocketClient.Shutdown(SocketShutdown.Both);
                 varSocketClient.Close();
 
-                if (varResponse.Equals("ERR"))
+                // The program's own socket API answers an error with its clsReturn as JSON (first message "E")
+                if (varResponse.Equals("ERR") || varResponse.StartsWith("{\"Messages\":[{\"Type\":\"E\""))
                 {
                     varclsReturnFunc.AddMessage(new clsMessage("E", "9999", varResponse));
                     return varclsReturnFunc;
