@@ -83,6 +83,9 @@ namespace srv.fiscal.io.Integration.ApiWeb
                     _clsSrvQuestorModel = varclsReturnFunc.GetObject<clsSrvQuestorModel>("Object");
                 }
 
+                if (_clsSrvQuestorModel == null)
+                { varclsReturnFunc.AddError("Token do Questor não obtido (v1/questor/token do Fiscal.io)."); }
+
                 if (varclsReturnFunc.HasError)
                 { return varclsReturnFunc; }
 
