@@ -165,6 +165,10 @@ namespace srv.fiscal.io
 
                     #endregion
                 }
+                // A POP3 session sees the mailbox as it was at login: the connection is closed after
+                // the last (empty) round too, so the next run logs in again and sees new mail.
+                if (util.fiscal.io.clsFunction.IsEqual(varclsChannel.Email_Protocol, "POP3"))
+                    varclsReturnFunc.AddRange(await pclsEmailClient.funcCloseConnectionAsync());
                 varExitLoop = false;
                 #endregion
             }
