@@ -121,7 +121,8 @@ namespace srv.fiscal.io
         }
 
         /// <summary>
-        /// A model the factory has no scan class for leaves the result empty.
+        /// The task carries the type name ("NFe"); the factory tests the model ("55"). A model the
+        /// factory has no scan class for leaves the result empty.
         /// </summary>
         private async Task<clsReturn> funcDocScanAsync(TaskAction pclsTaskAction, bool pOut)
         {
@@ -130,10 +131,13 @@ namespace srv.fiscal.io
             try
             {
                 FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-                intDocScan varclsScan = await new clsDocScanFactory().funcGetClassAsync(pclsTaskAction.DocType, varclsFilial, pOut);
+                intDocScan varclsScan = await new clsDocScanFactory().funcGetClassAsync(clsFunction.funcGetDocModel(pclsTaskAction.DocType), varclsFilial, pOut);
                 if (varclsScan == null) { return varclsReturnFunc; }
 
-                varclsReturnFunc = pOut ? await varclsScan.funcDFeOutScanAsync(pclsTaskAction) : await varclsScan.funcExecuteAsync(pclsTaskAction);
+                // pOut only chooses the outbound class: its funcExecuteAsync (with the task) is the
+                // outgoing scan that reads and stores the keys the server found; the server's own
+                // scan is asked by the licence sync (clsDFeDistOutService.funcSyncAsync).
+                varclsReturnFunc = await varclsScan.funcExecuteAsync(pclsTaskAction);
             }
             catch (Exception ex) { varclsReturnFunc.AddException(ex); }
 
@@ -416,26 +420,44 @@ namespace srv.fiscal.io
 
         public async Task<clsReturn> funcSiscomexGetNFeDataAsync(TaskAction pclsTaskAction)
         {
-            FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-            return await new clsComexApi(pclsTaskAction).funcGetDataByDocKeyLinkAsync(varclsFilial, pclsTaskAction.DocKey);
+            return await funcSiscomexAsync(pclsTaskAction, async (varclsComexApi, varclsFilial) =>
+            {
+                // The DU-Es the portal links to the NF-e are then read and stored one by one.
+                clsReturn varclsReturnFunc = await varclsComexApi.funcGetDataByDocKeyLinkAsync(varclsFilial, pclsTaskAction.DocKey);
+                foreach (clsComexApi.clsDueObject varclsDue in varclsReturnFunc.GetObject<List<clsComexApi.clsDueObject>>("Object") ?? new List<clsComexApi.clsDueObject>())
+                {
+                    varclsReturnFunc.AddRange(await varclsComexApi.funcGetDataByDueKeyLinkAsync(varclsDue.Filial, varclsDue.DueNum, true, false));
+                }
+                return varclsReturnFunc;
+            });
         }
 
         public async Task<clsReturn> funcSiscomexGetDueDataAsync(TaskAction pclsTaskAction)
         {
-            FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-            return await new clsComexApi(pclsTaskAction).funcGetDataByDueKeyLinkAsync(varclsFilial, pclsTaskAction.DocKey, true, false);
+            return await funcSiscomexAsync(pclsTaskAction, (varclsComexApi, varclsFilial) => varclsComexApi.funcGetDataByDueKeyLinkAsync(varclsFilial, pclsTaskAction.DocKey, true, false));
         }
 
         public async Task<clsReturn> funcSiscomexGetDueRangeScanAsync(TaskAction pclsTaskAction)
         {
-            FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-            return await new clsComexApi(pclsTaskAction).funcGetDataByDueRangeScanAsync(varclsFilial, true);
+            return await funcSiscomexAsync(pclsTaskAction, (varclsComexApi, varclsFilial) => varclsComexApi.funcGetDataByDueRangeScanAsync(varclsFilial, true));
         }
 
         public async Task<clsReturn> funcSiscomexGetNFeDueListAsync(TaskAction pclsTaskAction)
         {
+            return await funcSiscomexAsync(pclsTaskAction, (varclsComexApi, varclsFilial) => varclsComexApi.funcGetDataByNFeDueListScanAsync(varclsFilial, pclsTaskAction.DocKey, true));
+        }
+
+        /// <summary>
+        /// Each task signs in to the portal first, as funcConnectAsync does (the company's certificate;
+        /// the portal address from Export-Siscomex-ServerUrl), so no request leaves without a session.
+        /// </summary>
+        private async Task<clsReturn> funcSiscomexAsync(TaskAction pclsTaskAction, Func<clsComexApi, FilialView, Task<clsReturn>> pWork)
+        {
             FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(pclsTaskAction.Filial, false);
-            return await new clsComexApi(pclsTaskAction).funcGetDataByNFeDueListScanAsync(varclsFilial, pclsTaskAction.DocKey, true);
+            clsComexApi varclsComexApi = new clsComexApi(pclsTaskAction);
+            clsReturn varclsReturnFunc = await varclsComexApi.funcConnectAsync(varclsFilial);
+            if (!varclsComexApi.IsConnected) { return varclsReturnFunc; }
+            return await pWork(varclsComexApi, varclsFilial);
         }
 
         #endregion
