@@ -16,6 +16,9 @@ namespace fiscal.io.Tests.util
         public void Trace_WritesOneFilePerLoggerOnlyForActiveChannels()
         {
             clsFileManager.BaseFolder = Path.Combine(Path.GetTempPath(), "fio" + Path.GetRandomFileName());
+            // the Tracer folder is fixed when a process first configures the logging: start from none, as a new process does
+            NLog.LogManager.Configuration = null;
+            typeof(clsTraceService).GetField("_Configured", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             var varTracer = new clsTraceService();
 
             varTracer.funcTrace(NLog.LogLevel.Info, new Channel { ID = "CH01", Trace_Active = "X" }, "Integração via Ftp", "-> enviado", "funcSendAsync");
