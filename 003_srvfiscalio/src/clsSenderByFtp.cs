@@ -62,7 +62,7 @@ namespace srv.fiscal.io
                     varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "--> Enviando arquivo XML para transmissão", "funcExecuteAsync");
 
                     // For XML the source file itself is uploaded; for the other types the original
-                    // XML path is still passed second, so the remote name can be derived from it.
+                    // XML path is still passed second, for the folder tags; the name comes from the file sent.
                     clsReturn varResultFtpSendFile = await varclsFtpClient.funcSendFileAsync(varclsChannel.Ftp_FolderOut, pFilePath, pFilePath, varFilialId, "XML");
 
                     if (varResultFtpSendFile.HasError)

@@ -658,7 +658,7 @@ namespace srv.fiscal.io.ftp
                         varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "-> Definindo o nome do arquivo remoto", "funcSendFileAsync");
                         // Names come from the document data, so one source file can be stored
                         // under several names.
-                        List<string> vetFileName = await clsSrvGeral.funcGetFileNameAsync(null, pFtpDirectory, pXmlPath, pFilialId, pFileType, null);
+                        List<string> vetFileName = await clsSrvGeral.funcGetFileNameAsync(null, pFtpDirectory, pFilePath, pFilialId, pFileType, null);
 
                         // Enviando os arquivos necessarios
                         foreach (var pFileName in vetFileName)

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using data.fiscal.io;
 using srv.fiscal.io;
+using srv.fiscal.io.ftp;
 using util.fiscal.io;
 using Xunit;
 
@@ -51,6 +53,34 @@ namespace fiscal.io.Tests.channels
             }
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
             Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
+        }
+
+        [Fact]
+        public async Task FtpAndSftpSenders_NameThePdfAfterItself_BesideTheXml()
+        {
+            string varWork = clsTestServer.funcUseTempProgram();
+            string varXml = Path.Combine(varWork, _Key + ".xml"), varPdf = Path.Combine(varWork, _Key + ".pdf");
+            File.WriteAllText(varXml, "<nfeProc/>");
+            File.WriteAllText(varPdf, "%PDF-1.4");
+            foreach (string varProtocol in new[] { "FTP", "SSH" })
+            {
+                string varFolder = "/home/" + clsTestServer.funcGet("FISCALIO_TEST_SFTP_USER") + "/pdf" + Guid.NewGuid().ToString("N");
+                Channel varChannel = new Channel
+                {
+                    ID = Guid.NewGuid().ToString("N"), Ftp_Protocol = varProtocol, Ftp_Server = clsTestServer.funcGet("FISCALIO_TEST_FTP_HOST"),
+                    Ftp_Port = clsTestServer.funcGet(varProtocol == "FTP" ? "FISCALIO_TEST_FTP_PORT" : "FISCALIO_TEST_SFTP_PORT"),
+                    Ftp_UserId = clsTestServer.funcGet("FISCALIO_TEST_SFTP_USER"), Ftp_Password = clsTestServer.funcGet("FISCALIO_TEST_SFTP_PASSWORD"),
+                };
+                using (FluentFTP.FtpClient varFtp = new FluentFTP.FtpClient(varChannel.Ftp_Server, int.Parse(clsTestServer.funcGet("FISCALIO_TEST_FTP_PORT")), varChannel.Ftp_UserId, varChannel.Ftp_Password)) { varFtp.CreateDirectory(varFolder); }
+                intFtpType varFtpType = new clsFtpFactory().funcGetClass(new Configuration(), varChannel, new clsTraceService());
+
+                // as clsSenderByFtp sends a document: the XML, then its PDF with the XML's path beside it
+                Assert.False((await varFtpType.funcSendFileAsync(varFolder, varXml, varXml, "", "XML")).HasError);
+                Assert.False((await varFtpType.funcSendFileAsync(varFolder, varXml, varPdf, "", "PDF")).HasError);
+                List<string> varNames = (await varFtpType.funcGetFileListAsync(varFolder)).GetObject<List<string>>("Object");
+                Assert.Contains(_Key + ".xml", varNames);
+                Assert.Contains(_Key + ".pdf", varNames);
+            }
         }
     }
 }
