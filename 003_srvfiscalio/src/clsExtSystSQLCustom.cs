@@ -409,12 +409,13 @@ namespace srv.fiscal.io
             string varSqlSelect = idColumn ?? "";
 
             string varLastSeq = pPointerStr;
+            int varPage = 0;
 
             bool varDone = false;
 
             while (!varDone)
             {
-                string varstrFilter = funcGetFilterByPointer(idColumn, varLastSeq, pChannelSQL, true);
+                string varstrFilter = funcGetFilterByPointer(idColumn, pPointerStr, pChannelSQL, true);
 
                 if (varIsSqlSelect)
                 {
@@ -435,10 +436,9 @@ namespace srv.fiscal.io
                         varstrFilterSql = varstrFilter ?? "";
                     }
 
-                    // The saved pointer is passed both to the ">=" filter and, converted to an
-                    // integer, as the page argument.
+                    // The saved pointer is the ">=" filter of the run; the offset is the page start.
                     pstrSQL = varclsDatabase.funcGetSqlPage<object>(varstrFilterSql, idColumn, limit,
-                                                     clsFunction.funcConvStrToInt(varLastSeq),
+                                                     varPage * limit,
                                                      null, "#null#", varSqlSelect);
 
                     // Removes the placeholder table so that the FROM inside the configured select
@@ -447,7 +447,7 @@ namespace srv.fiscal.io
                 }
                 else
                 {
-                    pstrSQL = varclsDatabase.funcGetSqlPage<object>(varstrFilter, idColumn, limit, 0, null,
+                    pstrSQL = varclsDatabase.funcGetSqlPage<object>(varstrFilter, idColumn, limit, varPage * limit, null,
                                                      originalSql, varSqlSelect);
                 }
 
@@ -472,6 +472,7 @@ namespace srv.fiscal.io
                 // funProcessDocList returns the code of the last company it saved, or the current
                 // pointer if none was saved.
                 varLastSeq = await funProcessDocList(varDocList, pChannelSQL, varclsDatabase, varLastSeq, testConection);
+                varPage++;
 
                 if (varDocList.Count() < limit)
                 {

@@ -94,6 +94,22 @@ namespace fiscal.io.Tests.erp
         }
 
         [Fact]
+        public async Task SqlCustom_ImportsCompanyAddedAfterTheFirstSync()
+        {
+            string varCStr = await funcSetErpAsync("POSTGRESQL", "DROP TABLE IF EXISTS erp_empresas",
+                "CREATE TABLE erp_empresas (codigo int, ident varchar(20), nome varchar(60), estuf char(2), ativo boolean)",
+                "INSERT INTO erp_empresas VALUES (4, '11.222.333/0001-81', 'Loja ERP', 'SP', true)");
+            await new clsDataChannelSql().funcInsertAsync(new ChannelSql { ExtSyst = _ExtSystId, Tipo = "por Empresa", Pointer = "codigo", SqlStr = "SELECT codigo, ident, nome, estuf, ativo FROM erp_empresas" });
+            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "ERP", SysType = "PROC-FISCAL-SQL-CUSTOM", DbaType = "POSTGRESQL", DbaConStr = varCStr, ForAllCompanies = "X", DFeFilial = "X" });
+            funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
+
+            // the first sync saved pointer 4; the company added after it is read from there
+            await funcSetErpAsync("POSTGRESQL", "INSERT INTO erp_empresas VALUES (5, '44.555.666/0001-81', 'Filial Nova', 'SP', true)");
+            funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
+            Assert.Equal("5", (await new clsDataFilial().funcGetItemByKeyAsync("44555666000181", false))?.ExtIdent);
+        }
+
+        [Fact]
         public async Task Protheus_ReadsCompanyTableNamedFromExtIdentOnMariaDb()
         {
             string varDate = DateTime.Today.AddDays(-5).ToString("yyyyMMdd");
