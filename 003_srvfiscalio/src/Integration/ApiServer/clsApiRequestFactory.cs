@@ -49,7 +49,7 @@ namespace srv.fiscal.io.Integration.ApiServer
                 // DEL
                 //////////////////////////////////////////////////////////////////////////////////////////////////////
                 if (varHttpRouter.StartsWith("/DOC/TAG")) { return new clsRequestPostDocTag(pclsConfig, pclsChannel, pclsTracer, "/DOC/TAG"); }
-                if (varHttpRouter.StartsWith("/CERTFICATE")) { return new clsRequestPostCertItem(pclsConfig, pclsChannel, pclsTracer, "/CERTFICATE"); }
+                if (varHttpRouter.StartsWith("/CERTIFICATE")) { return new clsRequestPostCertItem(pclsConfig, pclsChannel, pclsTracer, "/CERTIFICATE"); }
                 if (varHttpRouter.StartsWith("/COMPANY")) { return new clsRequestPostCompany(pclsConfig, pclsChannel, pclsTracer, "/COMPANY"); }
             }
 
@@ -80,7 +80,7 @@ namespace srv.fiscal.io.Integration.ApiServer
             if (pRequest.Contains("/POST/DOC/TAG")) { return new clsRequestPostDocTag(pclsConfig, pclsChannel, pclsTracer, "/POST/DOC/TAG"); }
             if (pRequest.Contains("/POST/XML")) { return new clsRequestPostDocFile(pclsConfig, pclsChannel, pclsTracer, "/POST/XML"); }
             if (pRequest.Contains("/POST/EVENT")) { return new clsRequestPostEvtItem(pclsConfig, pclsChannel, pclsTracer, "/POST/EVENT"); }
-            if (pRequest.Contains("/POST/CERTFICATE")) { return new clsRequestPostCertItem(pclsConfig, pclsChannel, pclsTracer, "/POST/CERTFICATE"); }
+            if (pRequest.Contains("/POST/CERTIFICATE")) { return new clsRequestPostCertItem(pclsConfig, pclsChannel, pclsTracer, "/POST/CERTIFICATE"); }
             if (pRequest.Contains("/POST/COMPANY")) { return new clsRequestPostCompany(pclsConfig, pclsChannel, pclsTracer, "/POST/COMPANY"); }
 
             return null;
