@@ -56,7 +56,7 @@ namespace audit.fiscal.io.example
 
             clsSpedComex varclsComex = new clsSpedComex();
             varclsReturn = await varclsComex.funcGetDataAsync(pSpedFile);
-            if (funcShow("Leitura do SPED Comex", varclsReturn)) return false;
+            if (funcShow("Leitura do SPED Comex", varclsReturn) || varclsReturn.HasWarning) return false;
             varclsReturn = await varclsComex.funcSetDataAsync(pSpedFile, varclsReturn.GetObject<model.audit.fiscal.io.Comex.clsBlockLine0000>("Object"));
             if (funcShow("Bloco Comex", varclsReturn)) return false;
             if (!clsFunction.IsEmpty(varclsReturn.GetValue("DocFilePath"))) Console.WriteLine("Bloco Comex gravado em " + varclsReturn.GetValue("DocFilePath"));
