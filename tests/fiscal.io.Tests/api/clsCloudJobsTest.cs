@@ -81,8 +81,21 @@ namespace fiscal.io.Tests.api
             pclsTask.TaskId = Guid.NewGuid().ToString("N");
             pclsTask.NextRun = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-ddTHH:mm:sszzz");
             await new clsDataTaskAction().funcInsertAsync(pclsTask);
+            return await funcRunStoredAsync(pclsTask);
+        }
+
+        private static async Task<clsReturn> funcRunStoredAsync(TaskAction pclsTask)
+        {
             Configuration varclsConfig = await new clsDataConfig().funcGetItemByKeyAsync("", true);
             return await new clsTaskRunner(varclsConfig, new clsTraceService()).funcExecuteAsync(pclsTask);
+        }
+
+        /// <summary>The task the code planned for the batch (none planned fails the test).</summary>
+        private static async Task<clsReturn> funcRunPlannedAsync(string pAction, BatchHead pclsBatch)
+        {
+            TaskAction varclsTask = await new clsDataTaskAction().funcGetItemByKeyAsync(pclsBatch.BthFilial, pAction, pclsBatch.BthAction, pclsBatch.BthId);
+            Assert.True(varclsTask != null, pAction + " não planejada");
+            return await funcRunStoredAsync(varclsTask);
         }
 
         private static async Task<bool> funcHasXmlAsync()
@@ -110,9 +123,10 @@ namespace fiscal.io.Tests.api
             await new clsTaskScheduler().funcAddTaskToDownloadWithoutManAsync(consCnpj, consKey, "");
             BatchHead varclsBatch = (await new clsDataBatchHead().funcGetListOpenAsync(clsDataBatchHead.enApiServer.Fiscal)).Single();
 
-            clsReturn varclsRequest = await funcRunAsync(new TaskAction { Action = "BATCH-REQUEST-DATA", DocKey = varclsBatch.BthId, Filial = consCnpj });
+            // The planned request posts the keys and plans the response, which stores the document.
+            clsReturn varclsRequest = await funcRunPlannedAsync("BATCH-REQUEST-DATA", varclsBatch);
             Assert.False(await funcHasXmlAsync());
-            clsReturn varclsResponse = await funcRunAsync(new TaskAction { Action = "BATCH-RESPONSE-DATA", DocKey = varclsBatch.BthId, Filial = consCnpj });
+            clsReturn varclsResponse = await funcRunPlannedAsync("BATCH-RESPONSE-DATA", varclsBatch);
 
             Assert.False(varclsRequest.HasError, varclsRequest.funcGetAllMessageResult());
             Assert.False(varclsResponse.HasError, varclsResponse.funcGetAllMessageResult());

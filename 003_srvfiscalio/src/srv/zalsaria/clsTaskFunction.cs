@@ -403,7 +403,10 @@ namespace srv.fiscal.io
             BatchHead varclsBatch = await new clsDataBatchHead().funcGetItemByKeyAsync(pclsTaskAction.DocKey);
             if (varclsBatch == null) { return funcTaskDelete("Lote não encontrado : " + pclsTaskAction.DocKey); }
 
-            return await _clsBatchService.funcPostBatchAsync(varclsBatch, new clsDFeKeyService(), true);
+            // Once posted, the results are collected by the batch's response task.
+            clsReturn varclsReturnFunc = await _clsBatchService.funcPostBatchAsync(varclsBatch, new clsDFeKeyService(), true);
+            if (!varclsReturnFunc.HasError) { varclsReturnFunc.AddRange(await _clsBatchService.funcPlanTaskResponseAsync(varclsBatch)); }
+            return varclsReturnFunc;
         }
 
         public async Task<clsReturn> funcBatchWorkResponseXmlAsync(TaskAction pclsTaskAction)
