@@ -82,13 +82,16 @@ namespace srv.fiscal.io.host
 
         /// <summary>
         /// The main-task sync: this process's work process and its companies, the inbound channel
-        /// tasks, the plug-ins stored in the database unpacked into Plugins/ (their EXTENSION
-        /// tasks follow from that list), the main tasks, and the list of the registered tasks.
+        /// tasks, the CONEXÃO task of each external system, the plug-ins stored in the database
+        /// unpacked into Plugins/ (their EXTENSION tasks follow from that list), the main tasks, and
+        /// the list of the registered tasks.
         /// </summary>
         public static async Task funcSyncMainTasksAsync(ILogger pLogger, string pWorkProc, clsTaskManager pclsTaskManager)
         {
             funcLog(pLogger, "Processo de trabalho", await funcSetWorkProcAsync(pWorkProc));
             funcLog(pLogger, "Canais de entrada", await new clsChannelManager().funcSyncInboundAsync());
+            foreach (ExtSyst varclsExtSyst in await new clsDataExtSyst().funcGetListAsync())
+                funcLog(pLogger, "Sistema externo " + varclsExtSyst.ID, await new clsTaskScheduler().funcScheduleConnectivityAsync(varclsExtSyst));
             funcLog(pLogger, "Extensões", await new clsPluginService().funcSyncAsync());
             funcLog(pLogger, "Tarefas principais", await pclsTaskManager.funcCreateMainTasksAsync(true));
             clsDataTaskAction varclsData = new clsDataTaskAction();
