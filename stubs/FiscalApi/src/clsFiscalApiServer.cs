@@ -5,6 +5,7 @@
 //   batchscan/<BtsId>       the CNPJ of a paid batch scan (first line)
 //   dfekey/<BthGuid>.json   the keys posted for a batch and whether each result was received
 //   datasync/items/*.json   items handed out to every installation; datasync/posted/ keeps what is posted
+//   dfedistin/posted/       keeps the scan records an installation posts (v1/dfedistin/scaninst)
 //   storage/<InsId>.json    the S3 access of an installation (sent encrypted with clsSecurity)
 // The licence, trial and account routes always refuse; no route grants a feature.
 using Newtonsoft.Json;
@@ -96,6 +97,8 @@ namespace stubs.FiscalApi
                 return funcOutScan(pSeg[5], pSeg[6], out pOut);
             if (!varGet && varRoute == "datasync/list")
                 return funcSyncPost(pIn, out pOut);
+            if (!varGet && varRoute == "dfedistin/scaninst")
+                return funcScanInstPost(pIn, out pOut);
             if (varGet && varRoute == "datasync/list" && pSeg.Length == 6)
                 return funcSyncGet(pSeg[5], out pOut);
             if (varGet && varRoute == "storage/install03" && pSeg.Length == 4)
@@ -265,13 +268,27 @@ namespace stubs.FiscalApi
             return 200;
         }
 
+        private void funcKeepPosted(string pSub, JObject pModel)
+        {
+            string varDir = Path.Combine(_Folder, pSub, "posted");
+            Directory.CreateDirectory(varDir);
+            lock (_Lock) { File.WriteAllText(Path.Combine(varDir, DateTime.Now.ToString("yyyyMMddHHmmssfff") + "-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".json"), pModel.ToString()); }
+        }
+
         private int funcSyncPost(string pIn, out string pOut)
         {
             JObject varModel = JObject.Parse(pIn);
-            string varDir = Path.Combine(_Folder, "datasync", "posted");
-            Directory.CreateDirectory(varDir);
-            lock (_Lock) { File.WriteAllText(Path.Combine(varDir, DateTime.Now.ToString("yyyyMMddHHmmssfff") + "-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".json"), varModel.ToString()); }
+            funcKeepPosted("datasync", varModel);
             pOut = JsonConvert.SerializeObject(new { Total = ((JArray)varModel["ItemList"])?.Count ?? 0 });
+            return 200;
+        }
+
+        // The record of a scan (CNPJ, DocType, InstId, NsuPoint, LastScan, LastStat, Message); the
+        // caller reads only the status.
+        private int funcScanInstPost(string pIn, out string pOut)
+        {
+            funcKeepPosted("dfedistin", JObject.Parse(pIn));
+            pOut = "";
             return 200;
         }
 
