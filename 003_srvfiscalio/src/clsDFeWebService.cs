@@ -170,7 +170,6 @@ namespace srv.fiscal.io
 					// an earlier attempt.
 					varclsReturnFunc.Clear();
 					varclsReturnFunc.AddRange(varclsLocalAttempt.Result);
-					varclsReturnFunc.AddRange(varclsLocalAttempt.Result.Values); // AddRange(clsReturn) carries messages only; DocResponse is a value
 					return varclsReturnFunc;
 				}
 				varclsReturnFunc.AddRange(varclsLocalAttempt.Result.Messages);
@@ -637,7 +636,6 @@ namespace srv.fiscal.io
 				{
 					var varclsReturnNodeItem = await funcProcessNodeItemAsync(varXmlNode, pZipFormat, pRetObject, pDFeSource, pBatchNum, pAgent);
 					pclsReturnFunc.AddRange(varclsReturnNodeItem);
-					pclsReturnFunc.AddRange(varclsReturnNodeItem.Values); // the NSU of each saved item is read by the callers
 				};
 
 			}

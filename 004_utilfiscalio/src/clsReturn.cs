@@ -168,12 +168,13 @@ namespace util.fiscal.io
         }
 
         /// <summary>
-        /// Copia as mensagens de outro retorno (os valores não são copiados)
+        /// Copia as mensagens e os valores de outro retorno (os valores vão depois dos já presentes)
         /// </summary>
         public void AddRange(clsReturn pclsReturn)
         {
             if (pclsReturn == null) return;
             AddRange(pclsReturn.Messages);
+            AddRange(pclsReturn.Values);
         }
 
         /// <summary>

@@ -463,7 +463,6 @@ namespace srv.fiscal.io
                     // Retornar sucesso com informação.
                     clsReturn varclsErrorReturn = await funcProcessNodeItemAsync(varXmlNode, pZipFormat, pRetObject, pDFeSource, pBatchNum);
                     pclsReturnFunc.AddRange(varclsErrorReturn);
-                    pclsReturnFunc.AddRange(varclsErrorReturn.Values); // AddRange(clsReturn) carries messages only; the NSU values give ultNSU
                 }
             }
             catch (Exception exFunc)
