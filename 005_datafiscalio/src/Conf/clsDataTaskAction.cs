@@ -192,22 +192,25 @@ namespace data.fiscal.io
             base.funcSetBuffer(varclsTask != null ? varclsTask.GetClone() : pclsObject);
         }
 
-        /// <summary>Inserts the task; an empty TaskId gets a new one, an empty DtRecord now.</summary>
+        /// <summary>Inserts the task; an empty TaskId gets a new one, an empty DtRecord and NextRun now (due at once).</summary>
         public Task<TaskAction> funcInsertAsync(TaskAction pclsTaskAction)
         {
             if (clsFunction.IsEmpty(pclsTaskAction.TaskId)) pclsTaskAction.TaskId = Guid.NewGuid().ToString().ToUpper();
             if (clsFunction.IsEmpty(pclsTaskAction.DtRecord)) pclsTaskAction.DtRecord = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
+            if (clsFunction.IsEmpty(pclsTaskAction.NextRun)) pclsTaskAction.NextRun = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
             return funcInsertAsync<TaskAction>(pclsTaskAction);
         }
 
-        /// <summary>Marks the tasks as running, in the database and on the objects.</summary>
+        /// <summary>
+        /// Marks the tasks as running in the database only: the objects keep their Running, so
+        /// clsTaskRunner still writes the start of each run (Running, and HasError/Message cleared).
+        /// </summary>
         public async Task<int> funcSetAsRunningAsync(List<TaskAction> pTaskActionList)
         {
             int varTotal = 0;
             foreach (TaskAction varItem in pTaskActionList ?? new List<TaskAction>())
             {
                 varTotal += await funcExecuteSqlAsync<TaskAction>("UPDATE taskaction SET running = 'X' WHERE taskid = @TaskId", new { varItem.TaskId });
-                varItem.Running = "X";
             }
             return varTotal;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -90,6 +91,44 @@ namespace fiscal.io.Tests.core
             Assert.Equal("7", varclsRow.Counter);
             double varMinutes = clsFunction.funcGetDateTime(varclsRow.NextRun).Subtract(DateTime.Now).TotalMinutes;
             Assert.InRange(varMinutes, 28, 31);
+        }
+
+        /// <summary>
+        /// A task that failed and then runs well through clsTaskManager (which marks it running first) keeps no error.
+        /// </summary>
+        [Fact]
+        public async Task Error_ClearedByTheNextRunThatGoesWell()
+        {
+            var (_, varclsRow) = await funcRunAsync(new TaskAction { Action = "TAREFA-CUSTOMIZADA", CmdStr = "false", WaitMint = "5", Times = "99", NextAction = "FINISH" });
+            Assert.Equal("X", varclsRow.HasError);
+            varclsRow.CmdStr = "true";
+            varclsRow.NextRun = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-ddTHH:mm:sszzz");
+            await new clsDataTaskAction().funcUpdateAsync(varclsRow);
+
+            Configuration varclsConfig = await new clsDataConfig().funcGetItemByKeyAsync("", true);
+            await new clsTaskManager(new clsTraceService()).funcExecuteTaskListAsync(varclsConfig, new List<TaskAction> { varclsRow }, 1);
+
+            varclsRow = await new clsDataTaskAction().funcGetItemByKeyAsync(varclsRow.TaskId);
+            Assert.Equal("X", varclsRow.Finished);
+            Assert.True(clsFunction.IsEmpty(varclsRow.HasError) && clsFunction.IsEmpty(varclsRow.Message), varclsRow.Message);
+        }
+
+        /// <summary>
+        /// A ONETIME custom task, saved as the scheduler saves it, is due at once: the due tasks run it once and it ends finished.
+        /// </summary>
+        [Fact]
+        public async Task OneTime_CustomTaskRunsOnceAndIsFinished()
+        {
+            string varKey = Guid.NewGuid().ToString("N");
+            string varFlag = Path.Combine(Path.GetTempPath(), varKey);
+            await new clsTaskScheduler().funcAddTaskCustomAsync(new TaskAction { DocType = "CUSTOM", DocKey = varKey, FreqType = "ONETIME", CmdStr = "touch " + varFlag });
+
+            await new clsTaskManager(new clsTraceService()).funcExecuteByServerAsync("TAREFA-CUSTOMIZADA", "CUSTOM", varKey);
+
+            TaskAction varclsRow = await new clsDataTaskAction().funcGetItemByKeyAsync("", "TAREFA-CUSTOMIZADA", "CUSTOM", varKey);
+            Assert.True(File.Exists(varFlag));
+            Assert.Equal("X", varclsRow.Finished);
+            File.Delete(varFlag);
         }
 
         [Fact]
