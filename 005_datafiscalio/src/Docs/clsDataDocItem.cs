@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
+using util.fiscal.io;
 
 namespace data.fiscal.io
 {
@@ -11,10 +13,10 @@ namespace data.fiscal.io
         public clsDataDocItem() : base("chave") { }
         public clsDataDocItem(intDatabase pclsDatabase) : base("chave", pclsDatabase) { }
 
-        /// <summary>O item do documento, ou null.</summary>
-        public Task<DocItem> funcGetItemByKeyAsync(string pChave, string pItem)
+        /// <summary>O item do documento, ou null; o número do item é comparado como número ("001" = "0001").</summary>
+        public async Task<DocItem> funcGetItemByKeyAsync(string pChave, string pItem)
         {
-            return funcGetItemAsync<DocItem>("chave = @Chave AND nitem = @Item", new { Chave = pChave ?? "", Item = pItem ?? "" });
+            return (await funcGetListByChaveAsync(pChave)).FirstOrDefault(r => clsFunction.IsEqualInt(r.nItem, pItem));
         }
 
         /// <summary>Os itens do documento, na ordem do número do item.</summary>

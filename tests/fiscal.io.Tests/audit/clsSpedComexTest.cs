@@ -13,7 +13,8 @@ namespace fiscal.io.Tests.audit
     /// <summary>
     /// clsSpedComex on a small SPED ICMS/IPI file: read into the Comex block tree, and written back
     /// with the export block (1100/1105) built from the DU-E and invoices stored in a fresh SQLite
-    /// program database (the encoding found is kept there too).
+    /// program database (the encoding found is kept there too). The DU-E item number is stored as
+    /// clsComexApi stores it ("001"), the NF-e item as the XML readers store it ("0001").
     /// </summary>
     [Collection("datadocs-program-dba")]
     public class clsSpedComexTest
@@ -105,9 +106,9 @@ namespace fiscal.io.Tests.audit
             await new clsDataParameter().funcSetAsync("Exp-Dir-NFe-Mae-Cfop-List", "7101;7102", true);
             await new clsDataDueHeader().funcInsertAsync(new DueHeader { Filial = _Cnpj, Num = "24BR0000001", DataDue = "2024.05.10", DataAverb = "2024.05.20", NatOper = "0",
                 ConEmbNum = "CE1", ConEmbData = "2024.05.12", ConEmbTipo = "01", PaisDest = "249" });
-            await new clsDataDueItem().funcInsertAsync(new DueItem { Filial = _Cnpj, Num = "24BR0000001", Item = "1", ExpNFe = _Key, ExpNFeItem = "1", ExpNFeItemCfop = "7101" });
+            await new clsDataDueItem().funcInsertAsync(new DueItem { Filial = _Cnpj, Num = "24BR0000001", Item = "1", ExpNFe = _Key, ExpNFeItem = "001", ExpNFeItemCfop = "7101" });
             await new clsDataDoc().funcInsertAsync(new Document { Filial = _Cnpj, Chave = _Key, Model = "55", Serie = "1", Num = "123", DtEmi = "2024.05.15" });
-            await new clsDataDocItem().funcInsertRangeAsync(new[] { new DocItem { Chave = _Key, nItem = "1", cProd = "PROD2", xProd = "PRODUTO 2", uCom = "KG", NCM = "84713019" } });
+            await new clsDataDocItem().funcInsertRangeAsync(new[] { new DocItem { Chave = _Key, nItem = "0001", cProd = "PROD2", xProd = "PRODUTO 2", uCom = "KG", NCM = "84713019" } });
             var varComex = new clsSpedComex();
             var varTree = (await varComex.funcGetDataAsync(varFile)).GetObject<clsBlockLine0000>("Object");
 
