@@ -321,8 +321,8 @@ namespace srv.fiscal.io
           // every page so that the next request uses the value advanced by the save.
           int varLstNsu = clsFunction.funcConvStrToInt(pclsBatch.BthLstNsu);
           clsReturn varclsReturn = await funcGetFromListAsync(pclsBatch, varLstNsu);
-          // Only errors are copied from each page's result, so the loop's result carries no
-          // TotalList or ActionDone values.
+          // A page's result is merged only when it has errors, so the loop's result carries no
+          // TotalList of the pages that went well (and ActionDone is never merged).
           if (varclsReturn.HasError)
           {
             varclsReturnFunc.AddRange(varclsReturn);
