@@ -114,18 +114,20 @@ namespace Limilabs.Client
 
         /// <summary>
         /// A refusal by the server (a NO/BAD/-ERR/5xx answer or a failed login) is thrown as
-        /// ServerException, as Mail.dll does; other errors pass unchanged.
+        /// ServerException, as Mail.dll does; other errors pass unchanged. The program shares one
+        /// client between threads (the parallel send tasks of clsEmailSmtp), so the calls on a
+        /// client run one at a time, under MailKit's SyncRoot (its clients are not thread-safe).
         /// </summary>
-        internal static void funcRun(Action pAction)
+        internal void funcRun(Action pAction)
         {
             funcRun<object>(() => { pAction(); return null; });
         }
 
-        internal static T funcRun<T>(Func<T> pFunc)
+        internal T funcRun<T>(Func<T> pFunc)
         {
             try
             {
-                return pFunc();
+                lock (funcGetService().SyncRoot) return pFunc();
             }
             catch (CommandException ex)
             {
