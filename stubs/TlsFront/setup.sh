@@ -5,7 +5,7 @@
 # - a local certificate authority, made here once, that the system and Mono trust
 #   (ca-certificates-mono: update-ca-certificates runs cert-sync);
 # - a TLS front (nginx) on 127.0.0.1:443 for those names, passing each request on by plain HTTP, with
-#   its Host header, to the replacement that serves the name.
+#   the name in X-Forwarded-Host, to the replacement that serves the name.
 # Run as root: bash stubs/TlsFront/setup.sh   (again at any time: it makes what is missing and restarts the front)
 set -euo pipefail
 APIS=${FISCALIO_CHANNELAPIS_PORT:-18701}   # stubs/ChannelApis: Omie, Bling, Mercado Livre, Questor
@@ -38,7 +38,7 @@ fi
   echo "http { access_log $DIR/access.log; client_max_body_size 200m; proxy_buffering off; map \$host \$backend {"
   for h in "${!HOSTS[@]}"; do echo "  $h 127.0.0.1:${HOSTS[$h]};"; done
   echo "} server { listen 127.0.0.1:443 ssl; ssl_certificate $DIR/front.crt; ssl_certificate_key $DIR/front.key;"
-  echo "  location / { proxy_pass http://\$backend; proxy_set_header Host \$host; proxy_http_version 1.1; } } }"
+  echo "  location / { proxy_pass http://\$backend; proxy_set_header X-Forwarded-Host \$host; proxy_http_version 1.1; } } }"
 } > "$DIR/nginx.conf"
 [ -f "$DIR/nginx.pid" ] && kill "$(cat "$DIR/nginx.pid")" 2>/dev/null && sleep 1 || true
 nginx -c "$DIR/nginx.conf"
