@@ -15,7 +15,7 @@ declare -A HOSTS=([app.omie.com.br]=$APIS [api.bling.com.br]=$APIS [www.bling.co
 DIR=/etc/fiscalio-test/tls
 export DEBIAN_FRONTEND=noninteractive
 command -v nginx >/dev/null && [ -x /etc/ca-certificates/update.d/mono-keystore ] \
-  || apt-get install -y -qq nginx-light ca-certificates ca-certificates-mono openssl >/dev/null
+  || apt-get install -y -qq nginx ca-certificates ca-certificates-mono openssl >/dev/null
 mkdir -p "$DIR"
 for h in "${!HOSTS[@]}"; do
   grep -qE "^127\.0\.0\.1[[:space:]].*[[:space:]]$h([[:space:]]|\$)" /etc/hosts || echo "127.0.0.1 $h" >> /etc/hosts
