@@ -420,14 +420,23 @@ namespace audit.fiscal.io
         model.audit.fiscal.io.Comex.clsBlockLine9900 varLine9900Item0150 = pclsObject.Line9900List.FirstOrDefault(
           r => clsFunction.IsEqual(r.REG, "9900") &&
             clsFunction.IsEqual(r.REG_BLC, "0150"));
-        // This assumes the file already has 9900 counters for 0150, 0200 and 9900; a missing one
-        // yields null and the access throws.
+        // This assumes the file already has 9900 counters for 0150 and 9900; a missing one yields
+        // null and the access throws.
         long varLine9900_0150 = clsFunction.funcConvStrToLong(varLine9900Item0150.QTD_REG_BLC);
         varLine9900Item0150.QTD_REG_BLC = (varLine9900_0150 + varLines0150).ToString();
 
         model.audit.fiscal.io.Comex.clsBlockLine9900 varLine9900Item0200 = pclsObject.Line9900List.FirstOrDefault(
           r => clsFunction.IsEqual(r.REG, "9900") &&
             clsFunction.IsEqual(r.REG_BLC, "0200"));
+        // A file with no 0200 line has no 0200 counter: it goes after the counters of the records
+        // before 0200 and, like the counters above, adds one line to block 9.
+        if (varLine9900Item0200 == null)
+        {
+          varLine9900Item0200 = new model.audit.fiscal.io.Comex.clsBlockLine9900() { REG = "9900", REG_BLC = "0200", QTD_REG_BLC = "0" };
+          pclsObject.Line9900List.Insert(pclsObject.Line9900List.FindLastIndex(
+            r => string.CompareOrdinal(r.REG_BLC, "0200") < 0) + 1, varLine9900Item0200);
+          varLine9ZZZ += 1;
+        }
         long varLine9900_0200 = clsFunction.funcConvStrToLong(varLine9900Item0200.QTD_REG_BLC);
         varLine9900Item0200.QTD_REG_BLC = (varLine9900_0200 + varLines0200).ToString();
 
@@ -821,6 +830,15 @@ namespace audit.fiscal.io
             if (!clsFunction.IsEmpty(varFileBlock))
             { 
               varLineWriter = varLineReader;
+
+              // A file with no 0200 line gets the added ones before its first block 0 record that
+              // follows 0200 (0300 to 0990).
+              if (!varLine0200Done && varFileBlock.StartsWith("0") &&
+                string.CompareOrdinal(varFileBlock, "0200") > 0 && pclsObject.Line0200List.Count > 0)
+              {
+                await varFileWriter.WriteLineAsync(funcGetDataFromList(pclsObject.Line0200List));
+                varLine0200Done = true;
+              }
 
               if (clsFunction.IsEqual(varFileBlock, "0150"))
               {

@@ -27,7 +27,7 @@ namespace model.audit.fiscal.io.Comex
         public string IND_ATIV { get; set; }
 
         public List<clsBlockLine0150> Line0150List;
-        public List<clsBlockLine0200> Line0200List;
+        public List<clsBlockLine0200> Line0200List = new List<clsBlockLine0200>();
         public clsBlockLine0990 Line0990Item;
         public clsBlockLine1001 Line1001Item;
         public clsBlockLine1990 Line1990Item;

@@ -99,16 +99,22 @@ namespace fiscal.io.Tests.audit
             Assert.Null(varReturn.GetObject<clsBlockLine0000>("Object"));
         }
 
-        [Fact]
-        public async Task SetData_ExportBlockWrittenInFieldOrder_CountsRaised()
+        /// <summary>The DU-E of the company, its item on the export NF-e and the NF-e with its item (a product not in 0200).</summary>
+        private static async Task funcSetExportAsync()
         {
-            string varFile = await funcSetDbaAsync();
             await new clsDataParameter().funcSetAsync("Exp-Dir-NFe-Mae-Cfop-List", "7101;7102", true);
             await new clsDataDueHeader().funcInsertAsync(new DueHeader { Filial = _Cnpj, Num = "24BR0000001", DataDue = "2024.05.10", DataAverb = "2024.05.20", NatOper = "0",
                 ConEmbNum = "CE1", ConEmbData = "2024.05.12", ConEmbTipo = "01", PaisDest = "249" });
             await new clsDataDueItem().funcInsertAsync(new DueItem { Filial = _Cnpj, Num = "24BR0000001", Item = "1", ExpNFe = _Key, ExpNFeItem = "001", ExpNFeItemCfop = "7101" });
             await new clsDataDoc().funcInsertAsync(new Document { Filial = _Cnpj, Chave = _Key, Model = "55", Serie = "1", Num = "123", DtEmi = "2024.05.15" });
             await new clsDataDocItem().funcInsertRangeAsync(new[] { new DocItem { Chave = _Key, nItem = "0001", cProd = "PROD2", xProd = "PRODUTO 2", uCom = "KG", NCM = "84713019" } });
+        }
+
+        [Fact]
+        public async Task SetData_ExportBlockWrittenInFieldOrder_CountsRaised()
+        {
+            string varFile = await funcSetDbaAsync();
+            await funcSetExportAsync();
             var varComex = new clsSpedComex();
             var varTree = (await varComex.funcGetDataAsync(varFile)).GetObject<clsBlockLine0000>("Object");
 
@@ -134,6 +140,25 @@ namespace fiscal.io.Tests.audit
             Assert.Equal(new[] { "|9900|1010|1|", "|9900|1100|1|", "|9900|1105|1|", "|9900|1990|1|" }, varLines.Skip(20).Take(4));
             Assert.Equal(new[] { "|9900|9900|15|", "|9900|9990|1|", "|9900|9999|1|", "|9990|18|", "|9999|30|" }, varLines.Skip(25));
             Assert.Equal(30, varLines.Length);
+        }
+
+        [Fact]
+        public async Task SetData_FileWithNo0200_ProductWrittenBefore0990_CountsRaised()
+        {
+            string varFile = await funcSetDbaAsync();
+            File.WriteAllLines(varFile, _SpedLines.Where(r => !r.StartsWith("|0200|") && r != "|9900|0200|1|").Select(r => r.Replace("|0990|6|", "|0990|5|")
+                .Replace("|9900|9900|13|", "|9900|9900|12|").Replace("|9990|16|", "|9990|15|").Replace("|9999|25|", "|9999|23|")));
+            await funcSetExportAsync();
+            var varComex = new clsSpedComex();
+
+            clsReturn varReturn = await varComex.funcSetDataAsync(varFile, (await varComex.funcGetDataAsync(varFile)).GetObject<clsBlockLine0000>("Object"));
+
+            Assert.False(varReturn.HasMessage(), varReturn.funcGetAllMessageResult(true));
+            string[] varLines = File.ReadAllLines(varReturn.GetValue("DocFilePath"));
+            Assert.Equal(new[] { "|0175|01052024|03|NOME ANTIGO|", "|0200|PROD2|PRODUTO 2|||KG|04|84713019||||||", "|0990|6|", "|1001|0|" }, varLines.Skip(3).Take(4));
+            Assert.Equal(new[] { "|1100|2|24BR0000001|10052024|0|||CE1|12052024|20052024|01|249|", "|1105|55|1|123|" + _Key + "|15052024|PROD2|", "|1990|5|" }, varLines.Skip(8).Take(3));
+            Assert.Equal(new[] { "|9900|0175|1|", "|9900|0200|1|", "|9900|0990|1|" }, varLines.Skip(15).Take(3));
+            Assert.Equal(new[] { "|9900|9900|15|", "|9900|9990|1|", "|9900|9999|1|", "|9990|18|", "|9999|29|" }, varLines.Skip(24));
         }
     }
 }
