@@ -7,6 +7,8 @@
 //   datasync/items/*.json   items handed out to every installation; datasync/posted/ keeps what is posted
 //   dfedistin/posted/       keeps the scan records an installation posts (v1/dfedistin/scaninst)
 //   storage/<InsId>.json    the S3 access of an installation (sent encrypted with clsSecurity)
+//   authtoken/<Guid>.json   a channel's access (Guid = the channel id) that v1/authtoken/getitem|newtoken/<Guid> answers
+//                           (AuthTokenResponseModel; ClientUserId and TokenAccess sent encrypted, as the channel row keeps them)
 // The licence, trial and account routes always refuse; no route grants a feature.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -103,6 +105,8 @@ namespace stubs.FiscalApi
                 return funcSyncGet(pSeg[5], out pOut);
             if (varGet && varRoute == "storage/install03" && pSeg.Length == 4)
                 return funcStorage(pSeg[3], out pOut);
+            if (varGet && (varRoute == "authtoken/getitem" || varRoute == "authtoken/newtoken") && pSeg.Length == 4)
+                return funcAuthToken(pSeg[3], out pOut);
             return 404;
         }
 
@@ -320,6 +324,18 @@ namespace stubs.FiscalApi
             foreach (string varField in new[] { "InsAwsAccKey", "InsAwsAccPwd", "InsAwsBucket" })
                 varModel[varField] = varclsSecurity.funcEncryptTextSymetric((string)varModel[varField]);
             varModel["InsId"] = pInsId;
+            pOut = varModel.ToString();
+            return 200;
+        }
+
+        private int funcAuthToken(string pGuid, out string pOut)
+        {
+            pOut = "";
+            string varFile = Path.Combine(_Folder, "authtoken", Path.GetFileName(pGuid) + ".json");
+            if (!File.Exists(varFile)) return 404;
+            JObject varModel = JObject.Parse(File.ReadAllText(varFile));
+            foreach (string varField in new[] { "ClientUserId", "TokenAccess" })
+                varModel[varField] = new clsSecurity().funcEncryptTextSymetric((string)varModel[varField]);
             pOut = varModel.ToString();
             return 200;
         }
