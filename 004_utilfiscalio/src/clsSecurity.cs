@@ -20,7 +20,7 @@ namespace util.fiscal.io
 
         private static Aes funcGetAes()
         {
-            if (_Key == null)
+            lock (_Salt) if (_Key == null)
             {
                 using (var varDerive = new Rfc2898DeriveBytes(consPassPhrase, _Salt, 10000))
                 {
