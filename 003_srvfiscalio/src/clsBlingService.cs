@@ -274,9 +274,9 @@ namespace srv.fiscal.io
                         }
 
                         #region "Repetir pedido ate 5 vezes se dada unathorized"
-                        // A 401 asks for a new token and repeats. The check on varCounter is
-                        // always true at this point; the while condition is what ends the retries.
-                        if (clsFunction.IsEqual(varStatusCode, "UNAUTHORIZED") && varCounter <= 5)
+                        // A 401 asks for a new token and repeats; the fifth 401 is returned below
+                        // as the service's refusal.
+                        if (clsFunction.IsEqual(varStatusCode, "UNAUTHORIZED") && varCounter < 5)
                         {
                             varCounter = varCounter + 1;
                             varGetNewToken = true;

@@ -244,9 +244,9 @@ namespace srv.fiscal.io
                             varclsReturnFunc.AddMessage(new clsMessage("S", varStatusCode, varStatusDescription, null, ""));
                             return varclsReturnFunc;
                         }
-                        // On 401 the loop goes around again with a token refresh. After five
-                        // passes it falls out and returns with no Response value.
-                        if (clsFunction.IsEqual(varStatusCode, "UNAUTHORIZED") && varCounter <= 5)
+                        // On 401 the loop goes around again with a token refresh; the fifth 401
+                        // is returned below as the service's refusal.
+                        if (clsFunction.IsEqual(varStatusCode, "UNAUTHORIZED") && varCounter < 5)
                         {
                             varClsTrace.funcTrace(NLog.LogLevel.Info, pclsChannel, "Integração via Mercado Livre", "-> Status Code: " + varStatusCode + " Message: " + varHttpResponse.ReasonPhrase, "funcApiGetAsync");
                             varCounter += 1;
