@@ -7,6 +7,7 @@
 //   datasync/items/*.json   items handed out to every installation; datasync/posted/ keeps what is posted
 //   dfedistin/posted/       keeps the scan records an installation posts (v1/dfedistin/scaninst)
 //   storage/<InsId>.json    the S3 access of an installation (sent encrypted with clsSecurity)
+//   questor/<InsId>.json    the Questor SYN token of an installation, {"Token": "..."} (v1/questor/token/{InsId}/{ContactId})
 // The licence, trial and account routes always refuse; no route grants a feature.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -103,6 +104,8 @@ namespace stubs.FiscalApi
                 return funcSyncGet(pSeg[5], out pOut);
             if (varGet && varRoute == "storage/install03" && pSeg.Length == 4)
                 return funcStorage(pSeg[3], out pOut);
+            if (varGet && varRoute == "questor/token" && pSeg.Length == 5 && File.Exists(Path.Combine(_Folder, "questor", pSeg[3] + ".json")))
+            { pOut = File.ReadAllText(Path.Combine(_Folder, "questor", pSeg[3] + ".json")); return 200; }
             return 404;
         }
 
