@@ -253,7 +253,7 @@ namespace srv.fiscal.io
                          .Replace("&#124;", "|");
     }
     /// <summary>
-    /// Model 55 goes to nfe, 67 and 69 to cte, 65 to nfce, 59 to sat. Anything else gives an empty
+    /// Model 55 goes to nfe, 57, 67 and 69 to cte, 65 to nfce, 59 to sat. Anything else gives an empty
     /// string.
     /// </summary>
     private string funcGetUrlToDFe(string pDocModel)
@@ -262,7 +262,7 @@ namespace srv.fiscal.io
       {
         return "https://app.omie.com.br/api/v1/produtos/nfe/";
       }
-      else if (clsFunction.IsEqual(pDocModel, "67", "69", false))
+      else if (clsFunction.IsEqual(pDocModel, "57", "67", "69", false))
       {
         return "https://app.omie.com.br/api/v1/produtos/cte/";
       }
@@ -289,7 +289,7 @@ namespace srv.fiscal.io
       {
         return "ImportarNFe";
       }
-      else if (clsFunction.IsEqual(pDocModel, "67", "69", false))
+      else if (clsFunction.IsEqual(pDocModel, "57", "67", "69", false))
       {
         return "ImportarCTe";
       }
@@ -379,7 +379,7 @@ namespace srv.fiscal.io
         varclsData.lNaoIncluirProduto = false;
         varclsRoot.param.Add(varclsData);
       }
-      else if (clsFunction.IsEqual(pclsDoc.Model, "67", "69", false))
+      else if (clsFunction.IsEqual(pclsDoc.Model, "57", "67", "69", false))
       {
         var varclsData = new clsOmiePostCTeModel();
         varclsData.cAppNome = _constAppNome;
