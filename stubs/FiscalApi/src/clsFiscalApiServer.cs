@@ -9,6 +9,7 @@
 //   storage/<InsId>.json    the S3 access of an installation (sent encrypted with clsSecurity)
 //   authtoken/<Guid>.json   a channel's access (Guid = the channel id) that v1/authtoken/getitem|newtoken/<Guid> answers
 //                           (AuthTokenResponseModel; ClientUserId and TokenAccess sent encrypted, as the channel row keeps them)
+//   questor/<InsId>.json    the Questor SYN token of an installation, {"Token": "..."} (v1/questor/token/{InsId}/{ContactId})
 // The licence, trial and account routes always refuse; no route grants a feature.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -107,6 +108,8 @@ namespace stubs.FiscalApi
                 return funcStorage(pSeg[3], out pOut);
             if (varGet && (varRoute == "authtoken/getitem" || varRoute == "authtoken/newtoken") && pSeg.Length == 4)
                 return funcAuthToken(pSeg[3], out pOut);
+            if (varGet && varRoute == "questor/token" && pSeg.Length == 5 && File.Exists(Path.Combine(_Folder, "questor", pSeg[3] + ".json")))
+            { pOut = File.ReadAllText(Path.Combine(_Folder, "questor", pSeg[3] + ".json")); return 200; }
             return 404;
         }
 
