@@ -126,8 +126,8 @@ namespace srv.fiscal.io.clouddrive
 
                         varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via CloudDrive", "-> Definindo o nome do arquivo remoto", "funcSendFileAsync");
                         // Called with a null first argument; it can return several names, and each
-                        // is uploaded from the same stream.
-                        var varFileNameList = await clsSrvGeral.funcGetFileNameAsync(null, pFolderDestin, pXmlPath, pFilialId, pFileType, null);
+                        // is uploaded from the same stream. The name comes from the file sent.
+                        var varFileNameList = await clsSrvGeral.funcGetFileNameAsync(null, pFolderDestin, pFilePath, pFilialId, pFileType, null);
                         // Every name after the first reuses a stream already read by the previous
                         // PutAsync, so its content depends on the stream position left by that
                         // call.

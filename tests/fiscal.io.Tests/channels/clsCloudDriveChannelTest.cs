@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using data.fiscal.io;
+using srv.fiscal.io;
+using srv.fiscal.io.clouddrive;
+using stubs.GraphDrive;
+using util.fiscal.io;
+using Xunit;
+
+namespace fiscal.io.Tests.channels
+{
+    /// <summary>
+    /// Cloud-drive channels against the Graph stand-in (stubs/GraphDrive on 127.0.0.1:18702, reached
+    /// as https://graph.microsoft.com through stubs/TlsFront), signed in by the token cache the
+    /// desktop program would have left in the parameter table.
+    /// </summary>
+    [Collection("datadocs-program-dba")]
+    public class clsCloudDriveChannelTest
+    {
+        private const string _Key = "35240112345678000195550010000012341000012345";
+
+        private static async Task<Channel> funcSignedInChannelAsync(string pGraph, string pProposal)
+        {
+            Channel varChannel = new Channel { ID = Guid.NewGuid().ToString("N"), Proposal = pProposal, TypeInt = "CDRIVE", CloudDriveClientId = Guid.NewGuid().ToString(), CloudDriveUserIdent = "fiscal@example.com",
+                CloudDriveFolderIn = "entrada", CloudDriveActionIn = "MOVE", ForAllCompanies = "X", DocIn = "X", NFeDoc = "X" };
+            await new clsDataParameter().funcSetAsync(varChannel.ID + "-OAuth20TokenCache", clsTokenCache.funcMake(pGraph, varChannel.CloudDriveClientId, varChannel.CloudDriveUserIdent, "", "Files.ReadWrite.All", 60));
+            return varChannel;
+        }
+
+        [Fact]
+        public async Task CloudDriveSender_NamesThePdfAfterItself_BesideTheXml()
+        {
+            string varWork = clsTestServer.funcUseTempProgram(), varGraph = Path.Combine(varWork, "graph");
+            string varXml = Path.Combine(varWork, _Key + ".xml"), varPdf = Path.Combine(varWork, _Key + ".pdf");
+            File.WriteAllText(varXml, "<nfeProc/>");
+            File.WriteAllText(varPdf, "%PDF-1.4");
+            intCloudDriveType varDrive = new clsCloudDriveFactory().funcGetClass(new Configuration(), await funcSignedInChannelAsync(varGraph, "SENDER"), new clsTraceService(), new TaskAction(), null);
+            using (clsGraphDriveServer varServer = new clsGraphDriveServer("http://127.0.0.1:18702/", varGraph))
+            {
+                varServer.Start();
+                // as clsSenderByCloudDrive sends a document: the XML, then its PDF with the XML's path beside it
+                clsReturn varReturn = await varDrive.funcSendFileAsync("saida", varXml, varXml, "", "XML");
+                Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+                Assert.False((await varDrive.funcSendFileAsync("saida", varXml, varPdf, "", "PDF")).HasError);
+            }
+            Assert.Equal("<nfeProc/>", File.ReadAllText(Path.Combine(varGraph, "drive", "saida", _Key + ".xml")));
+            Assert.Equal("%PDF-1.4", File.ReadAllText(Path.Combine(varGraph, "drive", "saida", _Key + ".pdf")));
+        }
+    }
+}
