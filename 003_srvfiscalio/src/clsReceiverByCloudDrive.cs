@@ -66,7 +66,7 @@ namespace srv.fiscal.io {
         
         /// <summary>
         /// Re-lists the folder until it comes back empty, because each processed file is moved or
-        /// deleted out of it. A file that is left in place keeps the loop running.
+        /// deleted out of it. A file that could not be moved or deleted ends the loop with the error.
         /// </summary>
         private async Task<clsReturn> funcProcessMainFolderAsync(intCloudDriveType pclsCloudClient, string pFolderPath)
         {
@@ -206,30 +206,30 @@ namespace srv.fiscal.io {
 
                 if(varFolderToMove.IsEqual("Zalsaria_Processados", true)) {
                     if(varActionIn.IsEqual("DELE", true)) {
-                        await pclsCloudClient.funcDeleteFileAsync(pDriveItem);
+                        varclsReturnFunc.AddRange(await pclsCloudClient.funcDeleteFileAsync(pDriveItem));
                     }
                     else {
-                        await pclsCloudClient.funcMoveFileAsync(pDriveItem, varFolderToMove);
+                        varclsReturnFunc.AddRange(await pclsCloudClient.funcMoveFileAsync(pDriveItem, varFolderToMove));
                     }
                 }
                 else if(!varFolderToMove.IsEmpty()) {
-                    await pclsCloudClient.funcMoveFileAsync(pDriveItem, varFolderToMove);
+                    varclsReturnFunc.AddRange(await pclsCloudClient.funcMoveFileAsync(pDriveItem, varFolderToMove));
                 }
                 else {
                     // Acao na Origem
                     if(varActionIn.IsEqual("DELE", true)) {
-                        await pclsCloudClient.funcDeleteFileAsync(pDriveItem);
+                        varclsReturnFunc.AddRange(await pclsCloudClient.funcDeleteFileAsync(pDriveItem));
                     }
 
                     // Se houver erro, manda para para a pasta
                     else {
                         if(varclsReturnFunc.HasError) {
-                            await pclsCloudClient.funcMoveFileAsync(pDriveItem, "Zalsaria_Com_Erro");
+                            varclsReturnFunc.AddRange(await pclsCloudClient.funcMoveFileAsync(pDriveItem, "Zalsaria_Com_Erro"));
                         }
 
                         // Invalido, manda para a pasta ZALSARIA_Invalidos
                         else {
-                            await pclsCloudClient.funcMoveFileAsync(pDriveItem, "Zalsaria_Invalidos");
+                            varclsReturnFunc.AddRange(await pclsCloudClient.funcMoveFileAsync(pDriveItem, "Zalsaria_Invalidos"));
                         } 
                     }
                 }

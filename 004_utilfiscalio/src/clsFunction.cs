@@ -855,11 +855,13 @@ namespace util.fiscal.io
         }
 
         /// <summary>
-        /// Pasta da nuvem com "/", sem barras repetidas e sem "/" no início e no fim
+        /// Pasta da nuvem com "/", sem barras repetidas e sem "/" no início e no fim; um caminho da
+        /// API ("/drive/root:/Pasta%20A", o parentReference.path do Graph) vira a pasta após o ":"
         /// </summary>
         public static string funcFixCloudFolder(string pFolder)
         {
             string varFolder = (pFolder ?? "").Trim().Replace('\\', '/');
+            if (varFolder.TrimStart('/').StartsWith("drive/root:")) varFolder = Uri.UnescapeDataString(varFolder.Substring(varFolder.IndexOf(':') + 1));
             while (varFolder.Contains("//")) varFolder = varFolder.Replace("//", "/");
             return varFolder.Trim('/');
         }

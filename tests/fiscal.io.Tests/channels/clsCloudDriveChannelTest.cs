@@ -47,5 +47,37 @@ namespace fiscal.io.Tests.channels
             Assert.Equal("<nfeProc/>", File.ReadAllText(Path.Combine(varGraph, "drive", "saida", _Key + ".xml")));
             Assert.Equal("%PDF-1.4", File.ReadAllText(Path.Combine(varGraph, "drive", "saida", _Key + ".pdf")));
         }
+
+        [Fact]
+        public async Task CloudDriveReceiver_StoresTheXml_MovesItIntoProcessados_AndEndsOnAFileItCannotMove()
+        {
+            string varWork = clsTestServer.funcUseTempProgram(), varGraph = Path.Combine(varWork, "graph");
+            await new clsDataFilial().funcInsertAsync(new FilialView { CNPJ = "98765432000110", Nome = "DESTINATARIO TESTE SA" });
+            Directory.CreateDirectory(Path.Combine(varGraph, "drive", "entrada"));
+            intInterfaceType varReceive = new clsInterfaceFactory().funcGetClass(new Configuration(), await funcSignedInChannelAsync(varGraph, "RECEIV"), new clsTraceService());
+            clsFunction.HasStorageSpace = true;
+            try
+            {
+                using (clsGraphDriveServer varServer = new clsGraphDriveServer("http://127.0.0.1:18702/", varGraph))
+                {
+                    varServer.Start();
+                    for (int i = 0; i < 2; i++)
+                    {
+                        File.Copy(Path.Combine(AppContext.BaseDirectory, "pdf", "data", "nfeProc.xml"), Path.Combine(varGraph, "drive", "entrada", _Key + ".xml"));
+                        Task<clsReturn> varRun = varReceive.funcExecuteAsync(new TaskAction { DocType = "CDRIVE-ENTRADA", Filial = "" }, "");
+                        Assert.Same(varRun, await Task.WhenAny(varRun, Task.Delay(60000)));
+                        // the second time the name is already in Zalsaria_Processados: the drive refuses the move (409), the run ends with it
+                        if (i == 0) Assert.False(varRun.Result.HasError, varRun.Result.funcGetAllMessageResult());
+                        else Assert.Contains("409", varRun.Result.funcGetAllMessageResult());
+                    }
+                }
+            }
+            finally
+            {
+                clsFunction.HasStorageSpace = false;
+            }
+            Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
+            Assert.True(File.Exists(Path.Combine(varGraph, "drive", "entrada", "Zalsaria_Processados", _Key + ".xml")));
+        }
     }
 }
