@@ -854,10 +854,10 @@ namespace srv.fiscal.io.clouddrive
             //--> Obtendo a string de conexão
             varHost += clsFunction.funcGetValue(varclsChannel.Email_ServerIn, "");
             varHost += clsFunction.funcGetValue(varclsChannel.Email_PortIn, "");
-            varHost += clsFunction.funcGetValue(varclsChannel.Email_UserId, "");
+            varHost += clsFunction.funcGetValue(varclsChannel.CloudDriveUserIdent, "");
             varHost += clsFunction.funcGetValue(varclsChannel.UrlEndpoint, "");
-            varHost += clsFunction.funcGetValue(varclsChannel.TenantId, "");
-            varHost += clsFunction.funcGetValue(varclsChannel.ClientId, "");
+            varHost += clsFunction.funcGetValue(varclsChannel.CloudDriveTenantId, "");
+            varHost += clsFunction.funcGetValue(varclsChannel.CloudDriveClientId, "");
 
             return varHost;
         }

@@ -79,5 +79,21 @@ namespace fiscal.io.Tests.channels
             Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
             Assert.True(File.Exists(Path.Combine(varGraph, "drive", "entrada", "Zalsaria_Processados", _Key + ".xml")));
         }
+
+        [Fact]
+        public async Task CloudDriveChannelWithoutTokenCache_IsNotSignedIn_AfterAnotherChannelsConnection()
+        {
+            string varWork = clsTestServer.funcUseTempProgram(), varGraph = Path.Combine(varWork, "graph");
+            Channel varSignedIn = await funcSignedInChannelAsync(varGraph, "RECEIV");
+            Directory.CreateDirectory(Path.Combine(varGraph, "drive", "entrada"));
+            Channel varOther = new Channel { ID = Guid.NewGuid().ToString("N"), Proposal = "RECEIV", TypeInt = "CDRIVE", CloudDriveClientId = Guid.NewGuid().ToString(), CloudDriveUserIdent = "outro@example.com" };
+            using (clsGraphDriveServer varServer = new clsGraphDriveServer("http://127.0.0.1:18702/", varGraph))
+            {
+                varServer.Start();
+                Assert.False((await new clsCloudDriveFactory().funcGetClass(new Configuration(), varSignedIn, new clsTraceService(), new TaskAction(), null).funcGetFolderListAsync("entrada")).HasError);
+                clsReturn varReturn = await new clsCloudDriveFactory().funcGetClass(new Configuration(), varOther, new clsTraceService(), new TaskAction(), null).funcGetFolderListAsync("entrada");
+                Assert.Contains("Email não autenticado", varReturn.funcGetAllMessageResult());
+            }
+        }
     }
 }
