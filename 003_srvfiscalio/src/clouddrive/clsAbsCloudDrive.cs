@@ -33,6 +33,7 @@ namespace srv.fiscal.io.clouddrive
         private static string _OAuth20UserName = string.Empty;
         private static string _OAuth20UserToken = string.Empty;
         private static SemaphoreSlim _semaphore = new SemaphoreSlim(1, 1);
+        private static SemaphoreSlim _semaphoreFolder = new SemaphoreSlim(1, 1);
 
 
         protected async Task<clsReturn> funcGetOAuth20UserDataAsync(bool pUseBuffer, bool pOnline)
@@ -201,6 +202,7 @@ namespace srv.fiscal.io.clouddrive
 
             try
             {
+                await _semaphoreFolder.WaitAsync();
                 string varCacheKey = varclsChannel.ID + "-" + pFolder;
                 varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via CloudDrive", "--> Procurando pasta [" + pFolder + "]", "funcGetCloudFolderAsync");
 
@@ -257,6 +259,7 @@ namespace srv.fiscal.io.clouddrive
             }
             finally
             {
+                _semaphoreFolder.Release();
                 varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via CloudDrive", "-> Fim de Processamento : funcGetMailFolder", "funcGetCloudFolderAsync");
             }
 

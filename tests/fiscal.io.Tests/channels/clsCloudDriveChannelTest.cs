@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using data.fiscal.io;
 using srv.fiscal.io;
@@ -46,6 +47,22 @@ namespace fiscal.io.Tests.channels
             }
             Assert.Equal("<nfeProc/>", File.ReadAllText(Path.Combine(varGraph, "drive", "saida", _Key + ".xml")));
             Assert.Equal("%PDF-1.4", File.ReadAllText(Path.Combine(varGraph, "drive", "saida", _Key + ".pdf")));
+        }
+
+        [Fact]
+        public async Task CloudDriveSenders_InParallel_MakeTheirFolderOnce()
+        {
+            string varWork = clsTestServer.funcUseTempProgram(), varGraph = Path.Combine(varWork, "graph");
+            string varXml = Path.Combine(varWork, _Key + ".xml");
+            File.WriteAllText(varXml, "<nfeProc/>");
+            Channel varChannel = await funcSignedInChannelAsync(varGraph, "SENDER");
+            using (clsGraphDriveServer varServer = new clsGraphDriveServer("http://127.0.0.1:18702/", varGraph))
+            {
+                varServer.Start();
+                // as the SAIDA tasks of several documents run at once, each with its own client
+                await Task.WhenAll(Enumerable.Range(0, 8).Select(i => new clsCloudDriveFactory().funcGetClass(new Configuration(), varChannel, new clsTraceService(), new TaskAction(), null).funcSendFileAsync("saida", varXml, varXml, "", "XML")));
+            }
+            Assert.Equal(new[] { "saida" }, Directory.GetDirectories(Path.Combine(varGraph, "drive")).Select(Path.GetFileName));
         }
 
         [Fact]
