@@ -680,8 +680,8 @@ namespace srv.fiscal.io
 
         private BatchHead funcSetStatus(BatchHead pclsBatchHead, AbsBatchDFe.clsStatus pclsTotal)
         {
-            // BthPerc is text such as "99.5"; how clsFunction.funcConvStrToInt treats the decimal
-            // decides whether a nearly done batch reaches 100 here.
+            // BthPerc is written in the thread's culture ("99.5" or "33,33"); funcConvStrToInt reads
+            // either and truncates, so a nearly done batch stays below 100 here.
             int varBthPerc = clsFunction.funcConvStrToInt(pclsBatchHead.BthPerc);
             // A STOPPED batch keeps its status whatever the totals say.
             if (clsFunction.IsEqual(pclsBatchHead.BthStatus, "STOPPED")) { return pclsBatchHead; }

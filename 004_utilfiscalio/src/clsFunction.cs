@@ -391,11 +391,11 @@ namespace util.fiscal.io
         }
 
         /// <summary>
-        /// Texto para int; decimais são truncados ("99.5" -> 99); inválido = 0
+        /// Texto para int, com decimal em ponto ou vírgula; decimais são truncados ("99.5" -> 99, "33,33" -> 33); inválido = 0
         /// </summary>
         public static int funcConvStrToInt(string pValue)
         {
-            try { return (int)decimal.Truncate(funcParseDecimal(pValue, true)); }
+            try { return (int)decimal.Truncate(funcParseAnyDecimal(pValue)); }
             catch (OverflowException) { return 0; }
         }
 

@@ -104,5 +104,12 @@ namespace fiscal.io.Tests.util
             Assert.Equal("X", clsFunction.funcConvBoolToStr(true));
             Assert.True(clsFunction.funcConvStrToBool("X"));
         }
+
+        [Fact]
+        public void ConvStrToInt_ReadsABatchPercentWrittenInPtBr()
+        {
+            // clsBatchService.funcCalcPercent writes BthPerc in the thread's culture: one of three items is "33,33".
+            Assert.Equal(33, clsFunction.funcConvStrToInt(33.33.ToString(System.Globalization.CultureInfo.GetCultureInfo("pt-BR"))));
+        }
     }
 }
