@@ -1,6 +1,7 @@
 // Stand-in for the product's own cloud API (the base address of the parameter FiscalApi-Url).
 // Only the routes the service calls, answered from the data folder:
 //   dfe/<CNPJ>/*.xml        documents addressed to the company (batch scan, key lists)
+//   dfe/<CNPJ>/<key>.pending  a key the cloud is still looking for: left out of the batch's answer until its document is there
 //   dfeout/<CNPJ>/*.xml     documents the company issued (outbound list; the scan hands them to datasync)
 //   batchscan/<BtsId>       the CNPJ of a paid batch scan (first line)
 //   dfekey/<BthGuid>.json   the keys posted for a batch and whether each result was received
@@ -195,6 +196,7 @@ namespace stubs.FiscalApi
             {
                 string varKey = (string)varItem["DocKey"];
                 string varXml = varDocs.FirstOrDefault(r => funcGetKey(r) == varKey);
+                if (varXml == null && File.Exists(Path.Combine(_Folder, "dfe", (string)varBatch["BtdFilial"], varKey + ".pending"))) continue;
                 varList.Add(new JObject
                 {
                     ["TaskId"] = varItem["TaskId"], ["BtdGuid"] = pGuid, ["DocKey"] = varKey, ["TaskNsu"] = varItem["TaskNsu"].ToString(),

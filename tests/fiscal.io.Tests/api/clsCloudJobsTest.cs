@@ -122,15 +122,23 @@ namespace fiscal.io.Tests.api
         {
             await new clsTaskScheduler().funcAddTaskToDownloadWithoutManAsync(consCnpj, consKey, "");
             BatchHead varclsBatch = (await new clsDataBatchHead().funcGetListOpenAsync(clsDataBatchHead.enApiServer.Fiscal)).Single();
+            // The cloud answers the key after the first read.
+            string varDoc = Path.Combine(_Folder, "api", "dfe", consCnpj, "nfeProc.xml");
+            File.Move(varDoc, varDoc + ".later");
+            funcWrite("api/dfe/" + consCnpj + "/" + consKey + ".pending", "");
 
-            // The planned request posts the keys and plans the response, which stores the document.
+            // The planned request posts the keys and plans the response, which reads again until every key is answered.
             clsReturn varclsRequest = await funcRunPlannedAsync("BATCH-REQUEST-DATA", varclsBatch);
-            Assert.False(await funcHasXmlAsync());
             clsReturn varclsResponse = await funcRunPlannedAsync("BATCH-RESPONSE-DATA", varclsBatch);
+            Assert.False(await funcHasXmlAsync());
+            File.Move(varDoc + ".later", varDoc);
+            clsReturn varclsLater = await funcRunPlannedAsync("BATCH-RESPONSE-DATA", varclsBatch);
 
             Assert.False(varclsRequest.HasError, varclsRequest.funcGetAllMessageResult());
             Assert.False(varclsResponse.HasError, varclsResponse.funcGetAllMessageResult());
+            Assert.False(varclsLater.HasError, varclsLater.funcGetAllMessageResult());
             Assert.True(await funcHasXmlAsync());
+            Assert.Null(await new clsDataTaskAction().funcGetItemByKeyAsync(consCnpj, "BATCH-RESPONSE-DATA", varclsBatch.BthAction, varclsBatch.BthId));
         }
 
         [Fact]

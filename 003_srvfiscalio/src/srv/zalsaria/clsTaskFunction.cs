@@ -414,7 +414,10 @@ namespace srv.fiscal.io
             BatchHead varclsBatch = await new clsDataBatchHead().funcGetItemByKeyAsync(pclsTaskAction.DocKey);
             if (varclsBatch == null) { return funcTaskDelete("Lote não encontrado : " + pclsTaskAction.DocKey); }
 
-            return await new clsDFeKeyService().funcGetFromListAsync(varclsBatch);
+            // Until every item is answered the task waits (WaitMint) and reads again, up to its Times.
+            clsReturn varclsReturnFunc = await new clsDFeKeyService().funcGetFromListAsync(varclsBatch);
+            if ((await new clsDataBatchHead().funcGetItemByKeyAsync(varclsBatch.BthId))?.IsFinished() == false) { varclsReturnFunc.AddValue("TASK_WAITIM", "X"); }
+            return varclsReturnFunc;
         }
 
         #endregion
