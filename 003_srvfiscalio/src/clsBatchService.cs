@@ -19,6 +19,8 @@ namespace srv.fiscal.io
         private clsDataChannel varclsDataChannel = new clsDataChannel();
         private static readonly System.Threading.SemaphoreSlim
                                 varSemaphore = new System.Threading.SemaphoreSlim(1, 1);
+        private static readonly System.Threading.SemaphoreSlim
+                                varSemaphoreHead = new System.Threading.SemaphoreSlim(1, 1);
 
         /// <summary>
         /// Recomputes progress for every open synchronous batch and deletes batches whose item
@@ -775,6 +777,15 @@ namespace srv.fiscal.io
         }
 
         public async Task<BatchHead> funcGetBatchHeadAsync(string pclsFilial, string pAction, string pBatchKey, bool pSystemIfNotFound)
+        {
+            // One caller at a time from the parameter lookup to the insert and the parameter
+            // write, so the tasks run in parallel by clsTaskManager join one head.
+            await varSemaphoreHead.WaitAsync();
+            try { return await funcGetBatchHeadOneAsync(pclsFilial, pAction, pBatchKey, pSystemIfNotFound); }
+            finally { varSemaphoreHead.Release(); }
+        }
+
+        private async Task<BatchHead> funcGetBatchHeadOneAsync(string pclsFilial, string pAction, string pBatchKey, bool pSystemIfNotFound)
         {
             Configuration varclsConfig = await varclsDataConfig.funcGetItemByKeyAsync();
             BatchHead varclsBatchHead = new BatchHead();

@@ -118,9 +118,14 @@ namespace fiscal.io.Tests.api
         }
 
         [Fact]
-        public async Task BatchRequestAndResponse_StoreTheDocumentOfTheKey()
+        public async Task KeysAddedAtOnce_MakeOneBatch_WhoseResponseReadsUntilEveryKeyIsAnswered()
         {
-            await new clsTaskScheduler().funcAddTaskToDownloadWithoutManAsync(consCnpj, consKey, "");
+            // Keys added at once (clsTaskManager runs due tasks in parallel) join one batch.
+            var varGate = new System.Threading.ManualResetEventSlim();
+            Task[] varAdds = Enumerable.Range(0, 5).Select(i => i == 0 ? consKey : consKey.Substring(0, 42) + i.ToString("D2"))
+                .Select(k => Task.Run(() => { varGate.Wait(); return new clsTaskScheduler().funcAddTaskToDownloadWithoutManAsync(consCnpj, k, ""); })).ToArray();
+            varGate.Set();
+            await Task.WhenAll(varAdds);
             BatchHead varclsBatch = (await new clsDataBatchHead().funcGetListOpenAsync(clsDataBatchHead.enApiServer.Fiscal)).Single();
             // The cloud answers the key after the first read.
             string varDoc = Path.Combine(_Folder, "api", "dfe", consCnpj, "nfeProc.xml");
