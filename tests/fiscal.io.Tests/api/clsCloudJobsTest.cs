@@ -118,19 +118,32 @@ namespace fiscal.io.Tests.api
         }
 
         [Fact]
-        public async Task BatchRequestAndResponse_StoreTheDocumentOfTheKey()
+        public async Task KeysAddedAtOnce_MakeOneBatch_WhoseResponseReadsUntilEveryKeyIsAnswered()
         {
-            await new clsTaskScheduler().funcAddTaskToDownloadWithoutManAsync(consCnpj, consKey, "");
+            // Keys added at once (clsTaskManager runs due tasks in parallel) join one batch.
+            var varGate = new System.Threading.ManualResetEventSlim();
+            Task[] varAdds = Enumerable.Range(0, 5).Select(i => i == 0 ? consKey : consKey.Substring(0, 42) + i.ToString("D2"))
+                .Select(k => Task.Run(() => { varGate.Wait(); return new clsTaskScheduler().funcAddTaskToDownloadWithoutManAsync(consCnpj, k, ""); })).ToArray();
+            varGate.Set();
+            await Task.WhenAll(varAdds);
             BatchHead varclsBatch = (await new clsDataBatchHead().funcGetListOpenAsync(clsDataBatchHead.enApiServer.Fiscal)).Single();
+            // The cloud answers the key after the first read.
+            string varDoc = Path.Combine(_Folder, "api", "dfe", consCnpj, "nfeProc.xml");
+            File.Move(varDoc, varDoc + ".later");
+            funcWrite("api/dfe/" + consCnpj + "/" + consKey + ".pending", "");
 
-            // The planned request posts the keys and plans the response, which stores the document.
+            // The planned request posts the keys and plans the response, which reads again until every key is answered.
             clsReturn varclsRequest = await funcRunPlannedAsync("BATCH-REQUEST-DATA", varclsBatch);
-            Assert.False(await funcHasXmlAsync());
             clsReturn varclsResponse = await funcRunPlannedAsync("BATCH-RESPONSE-DATA", varclsBatch);
+            Assert.False(await funcHasXmlAsync());
+            File.Move(varDoc + ".later", varDoc);
+            clsReturn varclsLater = await funcRunPlannedAsync("BATCH-RESPONSE-DATA", varclsBatch);
 
             Assert.False(varclsRequest.HasError, varclsRequest.funcGetAllMessageResult());
             Assert.False(varclsResponse.HasError, varclsResponse.funcGetAllMessageResult());
+            Assert.False(varclsLater.HasError, varclsLater.funcGetAllMessageResult());
             Assert.True(await funcHasXmlAsync());
+            Assert.Null(await new clsDataTaskAction().funcGetItemByKeyAsync(consCnpj, "BATCH-RESPONSE-DATA", varclsBatch.BthAction, varclsBatch.BthId));
         }
 
         [Fact]
