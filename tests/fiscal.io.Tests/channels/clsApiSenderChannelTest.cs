@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -15,12 +16,14 @@ namespace fiscal.io.Tests.channels
 {
     /// <summary>
     /// The web-API and socket senders deliver the document's XML into the program's own API (an
-    /// APIWEB / APISOC receiving channel of this machine), which stores it.
+    /// APIWEB / APISOC receiving channel of this machine), which stores it; asked then for the EDI
+    /// Conemb of this NF-e, the API answers with the handler's warning (a return with no "Object").
     /// </summary>
     [Collection("datadocs-program-dba")]
     public class clsApiSenderChannelTest
     {
         private const string _Key = "35240112345678000195550010000012341000012345";
+        private const string _Warning = "EDI Conemb deve ser gerado a partir de XML de CTe.";
 
         private static int funcFreePort()
         {
@@ -46,7 +49,7 @@ namespace fiscal.io.Tests.channels
         }
 
         [Fact]
-        public async Task WebApiSender_PostsTheXmlIntoTheProgramsOwnApi()
+        public async Task WebApiSender_PostsTheXmlIntoTheProgramsOwnApi_WhichAnswersItsEdiConembWithTheWarning()
         {
             string varXml = await funcNewProgramAsync();
             Channel varServer = funcNewChannel("RECEIV", "APIWEB");
@@ -61,9 +64,11 @@ namespace fiscal.io.Tests.channels
             varSender.HttpSrvOut_Address = "http://127.0.0.1:" + varPort + "/XML";
             clsFunction.HasStorageSpace = true;
             clsReturn varReturn;
+            HttpResponseMessage varResponse;
             try
             {
                 varReturn = await new clsInterfaceFactory().funcGetClass(new Configuration(), varSender, new clsTraceService()).funcExecuteAsync(new TaskAction { Filial = "" }, varXml);
+                varResponse = await new HttpClient { Timeout = TimeSpan.FromSeconds(30) }.GetAsync("http://127.0.0.1:" + varPort + "/DOC/EDICONEMB/" + _Key);
             }
             finally
             {
@@ -71,10 +76,12 @@ namespace fiscal.io.Tests.channels
             }
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
             Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
+            Assert.Equal(HttpStatusCode.BadRequest, varResponse.StatusCode);
+            Assert.Contains(_Warning, await varResponse.Content.ReadAsStringAsync());
         }
 
         [Fact]
-        public async Task SocketSender_SendsTheXmlIntoTheProgramsOwnSocketApi()
+        public async Task SocketSender_SendsTheXmlIntoTheProgramsOwnSocketApi_WhichAnswersItsEdiConembWithTheWarning()
         {
             string varXml = await funcNewProgramAsync();
             Channel varServer = funcNewChannel("RECEIV", "APISOC");
@@ -87,9 +94,17 @@ namespace fiscal.io.Tests.channels
             varSender.SockSrvOut_Port = varServer.SockSrvIn_Port;
             clsFunction.HasStorageSpace = true;
             clsReturn varReturn;
+            string varAnswer;
             try
             {
                 varReturn = await new clsInterfaceFactory().funcGetClass(new Configuration(), varSender, new clsTraceService()).funcExecuteAsync(new TaskAction { Filial = "" }, varXml);
+                using (TcpClient varClient = new TcpClient(AddressFamily.InterNetwork) { ReceiveTimeout = 30000 })
+                {
+                    varClient.Connect(Dns.GetHostEntry(Environment.MachineName).AddressList.Last(r => r.AddressFamily == AddressFamily.InterNetwork), int.Parse(varServer.SockSrvIn_Port));
+                    byte[] varRequest = System.Text.Encoding.ASCII.GetBytes("/GET/DOC/EDICONEMB/" + _Key);
+                    varClient.GetStream().Write(varRequest, 0, varRequest.Length);
+                    varAnswer = new StreamReader(varClient.GetStream()).ReadToEnd();
+                }
             }
             finally
             {
@@ -97,6 +112,7 @@ namespace fiscal.io.Tests.channels
             }
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
             Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
+            Assert.Contains(_Warning, varAnswer);
         }
     }
 }

@@ -178,7 +178,7 @@ namespace srv.fiscal.io.Integration.ApiServer
 
                 string varResponse = string.Empty;
 
-                if (varclsReturnFunc.HasError)
+                if (varclsReturnFunc.HasError || !varclsReturnFunc.HasValue("Object"))
                 {
                     varResponse = JsonConvert.SerializeObject(varclsReturnFunc);
                 }

@@ -118,12 +118,12 @@ namespace srv.fiscal.io.Integration.ApiServer
                 // prepara o conteúdo da resposta colocando em um formato legível que nesse caso é um json
                 string varContentResponse = string.Empty;
 
-                if (varclsReturnFunc.HasError)
+                if (varclsReturnFunc.HasError || !varclsReturnFunc.HasValue("Object"))
                 {
                     varContentResponse = JsonConvert.SerializeObject(varclsReturnFunc);
                     
                     response.StatusCode = (int)System.Net.HttpStatusCode.BadRequest;
-                    response.StatusDescription = varclsReturnFunc.FirstErrorMessage();
+                    response.StatusDescription = varclsReturnFunc.FirstErrorMessage() ?? varclsReturnFunc.FirstMessage();
                 }
                 else
                 {
