@@ -441,7 +441,7 @@ namespace srv.fiscal.io.ftp
         }
 
         /// <summary>
-        /// Lists the names in a remote folder with the same three-attempt loop.
+        /// Lists the file names in a remote folder with the same three-attempt loop.
         /// </summary>
         public async Task<clsReturn> funcGetFileListAsync(string pFtpDirectory)
         {
@@ -505,7 +505,7 @@ namespace srv.fiscal.io.ftp
 
         #region PRIVATE METHODS
         /// <summary>
-        /// Returns the entry names of pFtpDirectory in the value "Object" as a List&lt;string&gt;,
+        /// Returns the file names of pFtpDirectory in the value "Object" as a List&lt;string&gt;,
         /// in server order.
         /// </summary>
         private async Task<clsReturn> funcGetFileListAsync(SftpClient pFtpClient, string pFtpDirectory)
@@ -528,9 +528,8 @@ namespace srv.fiscal.io.ftp
                 // Listando os arquivos
                 foreach (SftpFile varftpfile in varFileList)
                 {
-                    // All entries returned by ListDirectory are added with no filtering, so these
-                    // can include "." and ".." and subfolders as well as files.
-                    varVetFileList.Add(varftpfile.Name);
+                    if (varftpfile.IsRegularFile)
+                        varVetFileList.Add(varftpfile.Name);
                 }
 
                 varclsReturnFunc.AddValue(new clsValue("Object", varVetFileList));

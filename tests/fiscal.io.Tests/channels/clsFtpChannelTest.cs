@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using data.fiscal.io;
 using srv.fiscal.io;
@@ -56,7 +57,7 @@ namespace fiscal.io.Tests.channels
         }
 
         [Fact]
-        public async Task FtpAndSftpSenders_NameThePdfAfterItself_BesideTheXml()
+        public async Task FtpAndSftpSenders_NameThePdfAfterItself_BesideTheXml_AndTheListingHasTheFilesOnly()
         {
             string varWork = clsTestServer.funcUseTempProgram();
             string varXml = Path.Combine(varWork, _Key + ".xml"), varPdf = Path.Combine(varWork, _Key + ".pdf");
@@ -71,15 +72,15 @@ namespace fiscal.io.Tests.channels
                     Ftp_Port = clsTestServer.funcGet(varProtocol == "FTP" ? "FISCALIO_TEST_FTP_PORT" : "FISCALIO_TEST_SFTP_PORT"),
                     Ftp_UserId = clsTestServer.funcGet("FISCALIO_TEST_SFTP_USER"), Ftp_Password = clsTestServer.funcGet("FISCALIO_TEST_SFTP_PASSWORD"),
                 };
-                using (FluentFTP.FtpClient varFtp = new FluentFTP.FtpClient(varChannel.Ftp_Server, int.Parse(clsTestServer.funcGet("FISCALIO_TEST_FTP_PORT")), varChannel.Ftp_UserId, varChannel.Ftp_Password)) { varFtp.CreateDirectory(varFolder); }
+                using (FluentFTP.FtpClient varFtp = new FluentFTP.FtpClient(varChannel.Ftp_Server, int.Parse(clsTestServer.funcGet("FISCALIO_TEST_FTP_PORT")), varChannel.Ftp_UserId, varChannel.Ftp_Password)) { varFtp.CreateDirectory(varFolder + "/Zalsaria_Processados"); }
                 intFtpType varFtpType = new clsFtpFactory().funcGetClass(new Configuration(), varChannel, new clsTraceService());
 
                 // as clsSenderByFtp sends a document: the XML, then its PDF with the XML's path beside it
                 Assert.False((await varFtpType.funcSendFileAsync(varFolder, varXml, varXml, "", "XML")).HasError);
                 Assert.False((await varFtpType.funcSendFileAsync(varFolder, varXml, varPdf, "", "PDF")).HasError);
                 List<string> varNames = (await varFtpType.funcGetFileListAsync(varFolder)).GetObject<List<string>>("Object");
-                Assert.Contains(_Key + ".xml", varNames);
-                Assert.Contains(_Key + ".pdf", varNames);
+                // the files only: not the result folder beside them (nor "." and "..")
+                Assert.Equal(new[] { _Key + ".pdf", _Key + ".xml" }, varNames.OrderBy(n => n));
             }
         }
     }
