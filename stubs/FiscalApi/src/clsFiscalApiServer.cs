@@ -4,7 +4,7 @@
 //   dfe/<CNPJ>/<key>.pending  a key the cloud is still looking for: left out of the batch's answer until its document is there
 //   dfeout/<CNPJ>/*.xml     documents the company issued (outbound list; the scan hands them to datasync)
 //   batchscan/<BtsId>       the CNPJ of a paid batch scan (first line)
-//   dfekey/<BthGuid>.json   the keys posted for a batch and whether each result was received
+//   dfekey/<BthGuid>.json   the keys posted for a batch (the post answers the task of each key, RUNNING) and whether each result was received
 //   datasync/items/*.json   items handed out to every installation; datasync/posted/ keeps what is posted
 //   dfedistin/posted/       keeps the scan records an installation posts (v1/dfedistin/scaninst)
 //   storage/<InsId>.json    the S3 access of an installation (sent encrypted with clsSecurity)
@@ -168,11 +168,13 @@ namespace stubs.FiscalApi
             File.WriteAllText(funcKeyFile(pGuid), pBatch.ToString());
         }
 
-        // The keys are queued for the batch; their results are read through dfekey/data/batch.
+        // The keys are queued for the batch and answered with the task made for each (RUNNING);
+        // their results are read through dfekey/data/batch.
         private int funcKeyPost(string pIn, out string pOut)
         {
             JObject varModel = JObject.Parse(pIn);
             string varGuid = (string)varModel["BtdGuid"];
+            var varList = new JArray();
             lock (_Lock)
             {
                 JObject varBatch = funcKeyLoad(varGuid) ?? new JObject { ["BtdFilial"] = varModel["BtdFilial"], ["Items"] = new JArray() };
@@ -181,12 +183,13 @@ namespace stubs.FiscalApi
                 {
                     string varDocKey = (string)varKey["BtiDocKey"];
                     JToken varItem = varItems.FirstOrDefault(r => (string)r["DocKey"] == varDocKey);
-                    if (varItem != null) { varItem["Received"] = false; continue; }
-                    varItems.Add(new JObject { ["DocKey"] = varDocKey, ["TaskNsu"] = varItems.Count + 1, ["TaskId"] = varGuid + "-" + (varItems.Count + 1), ["Received"] = false });
+                    if (varItem != null) { varItem["Received"] = false; }
+                    else { varItems.Add(varItem = new JObject { ["DocKey"] = varDocKey, ["TaskNsu"] = varItems.Count + 1, ["TaskId"] = varGuid + "-" + (varItems.Count + 1), ["Received"] = false }); }
+                    varList.Add(new JObject { ["TaskId"] = varItem["TaskId"], ["BtdGuid"] = varGuid, ["DocKey"] = varDocKey, ["TaskNsu"] = varItem["TaskNsu"].ToString(), ["Status"] = "RUNNING", ["Message"] = "Tarefa criada" });
                 }
                 funcKeySave(varGuid, varBatch);
             }
-            pOut = "[]";
+            pOut = varList.ToString();
             return 200;
         }
 

@@ -98,6 +98,26 @@ namespace fiscal.io.Tests.api
             return await funcRunStoredAsync(varclsTask);
         }
 
+        /// <summary>The company's A1 (README), entered through the route of POST /CERTIFICATE; answers its serial.</summary>
+        private async Task<string> funcPostA1Async(string pCnpj)
+        {
+            foreach (string varCmd in new[] { "req -x509 -newkey rsa:2048 -nodes -keyout a1.key -out a1.crt -days 30 -subj /CN=EMPRESA:" + pCnpj + " -addext subjectAltName=otherName:2.16.76.1.3.3;PRINTABLESTRING:" + pCnpj + " -addext certificatePolicies=2.16.76.1.2.1.51",
+                "pkcs12 -export -in a1.crt -inkey a1.key -out a1.pfx -passout pass:1234 -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1" })
+                using (Process varProc = Process.Start(new ProcessStartInfo("openssl", varCmd) { WorkingDirectory = _Folder, UseShellExecute = false, RedirectStandardError = true })) { varProc.StandardError.ReadToEnd(); varProc.WaitForExit(); }
+            string varJson = JsonConvert.SerializeObject(new { GZipCert = clsCompress.funcZipBytesToString(File.ReadAllBytes(Path.Combine(_Folder, "a1.pfx"))), Password = "1234" });
+            clsReturn varclsCert = await new clsApiRequestFactory().funcGetClass(null, new Channel(), new clsTraceService(), "POST", "/CERTIFICATE").funcExecuteAsync("/CERTIFICATE", varJson);
+            return JsonConvert.DeserializeObject<Dictionary<string, string>>(varclsCert.GetValue("Object"))["Serial"];
+        }
+
+        /// <summary>The recipient company gets its A1, as the README's company has.</summary>
+        private async Task funcSetA1Async()
+        {
+            FilialView varclsFilial = await new clsDataFilial().funcGetItemByKeyAsync(consCnpj);
+            varclsFilial.Certificado = await funcPostA1Async(consCnpj);
+            varclsFilial.CertifType = "A1";
+            await new clsDataFilial().funcUpdateAsync(varclsFilial);
+        }
+
         private static async Task<bool> funcHasXmlAsync()
         {
             Document varclsDoc = await new clsDataDoc().funcGetItemByKeyAsync(consCnpj, consKey);
@@ -120,6 +140,7 @@ namespace fiscal.io.Tests.api
         [Fact]
         public async Task KeysAddedAtOnce_MakeOneBatch_WhoseResponseReadsUntilEveryKeyIsAnswered()
         {
+            await funcSetA1Async();
             // Keys added at once (clsTaskManager runs due tasks in parallel) join one batch.
             var varGate = new System.Threading.ManualResetEventSlim();
             Task[] varAdds = Enumerable.Range(0, 5).Select(i => i == 0 ? consKey : consKey.Substring(0, 42) + i.ToString("D2"))
@@ -144,6 +165,24 @@ namespace fiscal.io.Tests.api
             Assert.False(varclsLater.HasError, varclsLater.funcGetAllMessageResult());
             Assert.True(await funcHasXmlAsync());
             Assert.Null(await new clsDataTaskAction().funcGetItemByKeyAsync(consCnpj, "BATCH-RESPONSE-DATA", varclsBatch.BthAction, varclsBatch.BthId));
+        }
+
+        [Fact]
+        public async Task BatchOfSevenKeys_IsPostedInOneRequestRun()
+        {
+            await funcSetA1Async();
+            foreach (string varKey in Enumerable.Range(1, 7).Select(i => consKey.Substring(0, 42) + i.ToString("D2")))
+                await new clsTaskScheduler().funcAddTaskStatusQueryWithouManAsync(consCnpj, varKey, "");
+            BatchHead varclsBatch = (await new clsDataBatchHead().funcGetListOpenAsync(clsDataBatchHead.enApiServer.Fiscal)).Single();
+
+            clsReturn varclsRequest = await funcRunPlannedAsync("BATCH-REQUEST-DATA", varclsBatch);
+
+            // Pages of 5 and 2: every key leaves PLANNED with the task the cloud made for it.
+            Assert.False(varclsRequest.HasError, varclsRequest.funcGetAllMessageResult());
+            List<BatchItem> varclsItems = await new clsDataBatchItem().funcGetListByBatchAsync(varclsBatch.BthId);
+            Assert.Equal(7, varclsItems.Count);
+            Assert.All(varclsItems, r => Assert.Equal("RUNNING", r.BtiStatus));
+            Assert.Equal(7, varclsItems.Select(r => r.BtiTaskId).Distinct().Count());
         }
 
         [Fact]
@@ -192,14 +231,7 @@ namespace fiscal.io.Tests.api
         {
             const string consEmit = "12345678000195";
             funcWrite("api/dfeout/" + consEmit + "/nfeProc.xml", File.ReadAllText(Path.Combine(_Folder, "api", "dfe", consCnpj, "nfeProc.xml")));
-            // The company's A1 (README), entered through the route of POST /CERTIFICATE.
-            foreach (string varCmd in new[] { "req -x509 -newkey rsa:2048 -nodes -keyout a1.key -out a1.crt -days 30 -subj /CN=EMITENTE:" + consEmit + " -addext subjectAltName=otherName:2.16.76.1.3.3;PRINTABLESTRING:" + consEmit + " -addext certificatePolicies=2.16.76.1.2.1.51",
-                "pkcs12 -export -in a1.crt -inkey a1.key -out a1.pfx -passout pass:1234 -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1" })
-                using (Process varProc = Process.Start(new ProcessStartInfo("openssl", varCmd) { WorkingDirectory = _Folder, UseShellExecute = false, RedirectStandardError = true })) { varProc.StandardError.ReadToEnd(); varProc.WaitForExit(); }
-            string varJson = JsonConvert.SerializeObject(new { GZipCert = clsCompress.funcZipBytesToString(File.ReadAllBytes(Path.Combine(_Folder, "a1.pfx"))), Password = "1234" });
-            clsReturn varclsCert = await new clsApiRequestFactory().funcGetClass(null, new Channel(), new clsTraceService(), "POST", "/CERTIFICATE").funcExecuteAsync("/CERTIFICATE", varJson);
-            string varSerial = JsonConvert.DeserializeObject<Dictionary<string, string>>(varclsCert.GetValue("Object"))["Serial"];
-            await new clsDataFilial().funcInsertAsync(new FilialView { CNPJ = consEmit, Nome = "EMITENTE", Estado = "35", Environment = "1", Certificado = varSerial, CertifType = "A1", GetNFeOutAndEvent = "X" });
+            await new clsDataFilial().funcInsertAsync(new FilialView { CNPJ = consEmit, Nome = "EMITENTE", Estado = "35", Environment = "1", Certificado = await funcPostA1Async(consEmit), CertifType = "A1", GetNFeOutAndEvent = "X" });
             // What a paying installation holds after its licence sync and object sync.
             await new clsDataFeature((Configuration)null).funcInsertAsync(new Feature { FeatId = "540", FeatExtId = "MON-FUNC-540", FeatType = "PAYED" });
             await new clsDataGeneric().funcInsertAsync(new ScanOutHead { Filial = consEmit, Chave = consKey }, new Dictionary<string, object> { { "Filial", consEmit }, { "Chave", consKey }, { "Model", "55" }, { "DocState", "35" } });
