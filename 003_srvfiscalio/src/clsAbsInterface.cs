@@ -246,7 +246,8 @@ namespace srv.fiscal.io
 
         /// <summary>
         /// Builds the PDF for one XML and returns its path as "PDF-FILE". Names with a hyphen are
-        /// treated as events and use the event XML and PDF classes.
+        /// treated as events and use the event XML and PDF classes. The file stays locked for this
+        /// instance until funcReleasePdfFile, so the caller sends it before another task rebuilds it.
         /// </summary>
         public async Task<clsReturn> funcGetPdfFileNameAsync(String pXmlSource, String pFilialId)
         {
@@ -289,6 +290,7 @@ namespace srv.fiscal.io
                 }
 
                 // 8 - Gerar o PDF do arquivo
+                _PdfFileLock = await clsAbsPdfObject.funcLockFileAsync(varclsPdfObject.funcGetFilePath(varclsFilial, varFileName));
                 try
                 {
                     varclsReturnFunc = await varclsPdfObject.funcGenerateAsync(varclsFilial, varFileName, null);
@@ -311,6 +313,14 @@ namespace srv.fiscal.io
                 varclsReturnFunc.AddException(e);
             }
             return varclsReturnFunc;
+        }
+
+        private SemaphoreSlim _PdfFileLock = null;
+
+        public void funcReleasePdfFile()
+        {
+            _PdfFileLock?.Release();
+            _PdfFileLock = null;
         }
 
         /// <summary>

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Serialization;
@@ -59,6 +61,19 @@ namespace srv.fiscal.io
         {
             string varCNPJ = clsFunction.funcGetValue(pclsFilial?.CNPJ, clsDataGeral.funcGetFilialDummnyIdnt());
             return clsFunction.funcFixFilePath(new clsFileManager().funcGetFolderPath(varCNPJ) + @"\" + pChave + ".pdf");
+        }
+
+        /// <summary>
+        /// One lock per PDF file: the send tasks of a document run side by side and each rebuilds
+        /// the same file, so a task holds it from the generation until it has sent the file.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, SemaphoreSlim> _FileLockList = new ConcurrentDictionary<string, SemaphoreSlim>();
+
+        public static async Task<SemaphoreSlim> funcLockFileAsync(string pFilePath)
+        {
+            SemaphoreSlim varLock = _FileLockList.GetOrAdd(pFilePath, r => new SemaphoreSlim(1, 1));
+            await varLock.WaitAsync();
+            return varLock;
         }
 
         public bool funcPdfExist(FilialView pclsFilial, string pChave)

@@ -78,6 +78,7 @@ namespace srv.fiscal.io
             }
             finally
             {
+                funcReleasePdfFile();
                 varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Api Socket", "-> Fim ------------------------------------------------------- ", "funcExecuteAsync");
             }
             return varclsReturnFunc;

@@ -212,6 +212,7 @@ namespace srv.fiscal.io
             }
             finally
             {
+                funcReleasePdfFile();
                 varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Api Web", $"-> Fim ------------------------------------------------------- ", "funcExecuteAsync");
             }
             return varclsReturnFunc;

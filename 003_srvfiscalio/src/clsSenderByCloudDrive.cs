@@ -204,6 +204,7 @@ namespace srv.fiscal.io
             }
             finally
             {
+                funcReleasePdfFile();
                 // Logged on every exit after the try is entered, including the early returns for
                 // an inactive or incomplete channel.
                 this.varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via CloudDrive", $"-> Fim ------------------------------------------------------- ", "funcExecuteAsync");

@@ -176,6 +176,7 @@ namespace srv.fiscal.io
             }
             finally
             {
+                funcReleasePdfFile();
                 varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Email", $"-> Fim ------------------------------------------------------- ", "funcExecuteAsync");
             }
             return varclsReturnFunc;

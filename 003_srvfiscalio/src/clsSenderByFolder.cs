@@ -293,6 +293,7 @@ namespace srv.fiscal.io
             }
             finally
             {
+                funcReleasePdfFile();
                 if (varNetworkService != null)
                 {
                     varNetworkService.Dispose();

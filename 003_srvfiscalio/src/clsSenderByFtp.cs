@@ -219,6 +219,7 @@ namespace srv.fiscal.io
             }
             finally
             {
+                funcReleasePdfFile();
                 varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "-> Fim ------------------------------------------------------- ", "funcExecuteAsync");
             }
 

@@ -96,6 +96,7 @@ namespace srv.fiscal.io.Integration.ApiServer
                     {
                         varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Api Web", "-> Aviso : " + varclsReturnFunc.funcGetMessageResult(), "funcExecuteAsync");
                     }
+                    varclsSenderByApiWeb.funcReleasePdfFile();
                 }
                 else if (varHttpRouter.Contains("EDINOTFIS"))
                 {
