@@ -652,7 +652,7 @@ namespace srv.fiscal.io.ftp
                     varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "-> Lendo conteúdo do arquivo a transmitir", "funcSendFileAsync");
                     // The file is opened once per folder and rewound for each name, so every
                     // upload sends the full content.
-                    using (FileStream varSourceStream = new FileStream(pFilePath, FileMode.Open))
+                    using (FileStream varSourceStream = new FileStream(pFilePath, FileMode.Open, FileAccess.Read))
                     {
                         // Nome arquivo ja formatado
                         varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "-> Definindo o nome do arquivo remoto", "funcSendFileAsync");
