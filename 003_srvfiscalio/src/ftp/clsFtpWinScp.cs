@@ -352,7 +352,7 @@ namespace srv.fiscal.io.ftp
                 varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "-> Início de Processamento : funcGetFileListAsync", "funcGetFileListAsync");
                 varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "-> Listando arquivos do diretório :" + pFtpDirectory, "funcGetFileListAsync");
                 List<string> varFileList = new List<string>();
-                foreach (RemoteFileInfo fileInfo in pFtpClient.EnumerateRemoteFiles(pFtpDirectory, string.Empty, EnumerationOptions.AllDirectories))
+                foreach (RemoteFileInfo fileInfo in pFtpClient.EnumerateRemoteFiles(pFtpDirectory, string.Empty, EnumerationOptions.None))
                 {
                     varFileList.Add(fileInfo.Name);
                 }

@@ -49,16 +49,16 @@ namespace fiscal.io.Tests.channels
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
             Assert.Equal(File.ReadAllText(varLocalFile), File.ReadAllText(Path.Combine(varLocalDir, varName)));
 
-            // The move lands in the folder's Processados, which the listing (all subfolders) still sees;
-            // deleting it there empties both.
+            // The move lands in the folder's Processados, which the listing (the folder's files only)
+            // no longer sees; the file is deleted there, not in the folder.
             varReturn = await varFtp.funcMoveFileAsync(varFolder, varName, "Processados");
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            varReturn = await varFtp.funcGetFileListAsync(varFolder);
+            Assert.DoesNotContain(varName, varReturn.GetObject<List<string>>("Object"));
             varReturn = await varFtp.funcDeleteFileAsync(varFolder, varName);
             Assert.True(varReturn.HasError);
             varReturn = await varFtp.funcDeleteFileAsync(varFolder + "/Processados", varName);
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
-            varReturn = await varFtp.funcGetFileListAsync(varFolder);
-            Assert.DoesNotContain(varName, varReturn.GetObject<List<string>>("Object"));
             File.Delete(varLocalFile);
             Directory.Delete(varLocalDir, true);
         }
