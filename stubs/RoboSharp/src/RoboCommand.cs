@@ -1,11 +1,14 @@
 // Stand-in for RoboSharp.RoboCommand (RoboSharp drives Windows robocopy.exe, which does not exist
 // here). The copy is done in process, with robocopy's rules for the options the callers set:
 // /S or /E, /XF, /XD, /A, /M, /R, /W, /LOG, /LOG+, /V, /FP, /TS. /J (unbuffered I/O) changes
-// nothing here.
+// nothing here. Unix files have no archive attribute: there the stand-in keeps it itself, outside
+// the copied folders (see funcHasArchiveFlag).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -108,15 +111,12 @@ namespace RoboSharp
         /// <summary>
         /// Copies unless the destination has the same size and time stamp (robocopy's "same"
         /// class). /A and /M copy only files with the archive attribute; /M clears it on the
-        /// source after the copy. Unix file systems have no archive attribute (Mono reports none),
-        /// so there /A and /M select nothing more and the "same" rule alone keeps unchanged files
-        /// out of the copy.
+        /// source after the copy.
         /// </summary>
         private void funcCopyFile(FileInfo pSource, string pDestin)
         {
-            bool varArchiveOnly = (SelectionOptions.OnlyCopyArchiveFiles || SelectionOptions.OnlyCopyArchiveFilesAndResetArchiveFlag)
-                && Path.DirectorySeparatorChar == '\\';
-            if (varArchiveOnly && (pSource.Attributes & FileAttributes.Archive) == 0) return;
+            bool varArchiveOnly = SelectionOptions.OnlyCopyArchiveFiles || SelectionOptions.OnlyCopyArchiveFilesAndResetArchiveFlag;
+            if (varArchiveOnly && !funcHasArchiveFlag(pSource)) return;
 
             FileInfo varDestin = new FileInfo(pDestin);
             if (varDestin.Exists && varDestin.Length == pSource.Length && varDestin.LastWriteTimeUtc == pSource.LastWriteTimeUtc)
@@ -146,14 +146,49 @@ namespace RoboSharp
                 }
             }
 
-            if (varArchiveOnly && SelectionOptions.OnlyCopyArchiveFilesAndResetArchiveFlag)
+            if (SelectionOptions.OnlyCopyArchiveFilesAndResetArchiveFlag)
             {
-                try { File.SetAttributes(pSource.FullName, pSource.Attributes & ~FileAttributes.Archive); } catch { }
+                try { funcResetArchiveFlag(pSource); } catch { }
             }
 
             funcLog(varClass, pSource);
             string varName = LoggingOptions.IncludeFullPathNames ? pSource.FullName : pSource.Name;
             OnFileProcessed?.Invoke(this, new FileProcessedEventArgs(new ProcessedFileInfo { Name = varName }));
+        }
+
+        /// <summary>
+        /// Windows: the file's archive attribute. Unix has none (Mono reports none), so the flag is
+        /// kept here: /M writes the size and write time the file had when it copied it into
+        /// LocalApplicationData/RoboSharp/Archive/<SHA-1 of its full path> (~/.local/share under
+        /// Mono); the file has the flag while that record is missing or differs, i.e. it is new or
+        /// changed since /M last copied it.
+        /// </summary>
+        private static bool funcHasArchiveFlag(FileInfo pFile)
+        {
+            if (Path.DirectorySeparatorChar == '\\') return (pFile.Attributes & FileAttributes.Archive) != 0;
+            string varRecord = funcArchiveRecord(pFile);
+            return !File.Exists(varRecord) || File.ReadAllText(varRecord) != pFile.Length + " " + pFile.LastWriteTimeUtc.Ticks;
+        }
+
+        private static void funcResetArchiveFlag(FileInfo pFile)
+        {
+            if (Path.DirectorySeparatorChar == '\\')
+            {
+                File.SetAttributes(pFile.FullName, pFile.Attributes & ~FileAttributes.Archive);
+                return;
+            }
+            string varRecord = funcArchiveRecord(pFile);
+            Directory.CreateDirectory(Path.GetDirectoryName(varRecord));
+            File.WriteAllText(varRecord, pFile.Length + " " + pFile.LastWriteTimeUtc.Ticks);
+        }
+
+        private static string funcArchiveRecord(FileInfo pFile)
+        {
+            using (SHA1 varSha = SHA1.Create())
+            {
+                string varHash = BitConverter.ToString(varSha.ComputeHash(Encoding.UTF8.GetBytes(pFile.FullName))).Replace("-", "");
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RoboSharp", "Archive", varHash);
+            }
         }
 
         private void funcOpenLog(string pSource, string pDestin)
