@@ -27,7 +27,8 @@ namespace srv.fiscal.io
                     string varTypeInt = varChannel.TypeInt;
                     // A channel gets either the RoboCopy folder task "PASTA-ENTRADA-01" or the
                     // plain "PASTA-ENTRADA", never both. funcCheckInterfaceAsync deletes the other
-                    // one.
+                    // one. "PASTA-ENTRADA-02", which imports what -01 copied into the sync folder,
+                    // goes with -01 and is deleted without it.
                     if (clsSrvGeral.funcIsTaskWithRoboCopy(varChannel) == true)
                     {
                         await funcCheckInterfaceAsync(varChannel, "PASTA-ENTRADA-01", varTypeInt.Equals("FOLDER"));
@@ -36,6 +37,7 @@ namespace srv.fiscal.io
                     {
                         await funcCheckInterfaceAsync(varChannel, "PASTA-ENTRADA", varTypeInt.Equals("FOLDER"));
                     }
+                    await funcCheckInterfaceAsync(varChannel, "PASTA-ENTRADA-02", clsSrvGeral.funcIsTaskWithRoboCopy(varChannel));
                     await funcCheckInterfaceAsync(varChannel, "FTP-ENTRADA", varTypeInt.Equals("FTP"));
                     await funcCheckInterfaceAsync(varChannel, "EMAIL-ENTRADA", varTypeInt.Equals("EMAIL"));
                     await funcCheckInterfaceAsync(varChannel, "APIWEB-ENTRADA", varTypeInt.Equals("APIWEB"));

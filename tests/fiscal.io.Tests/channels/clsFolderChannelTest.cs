@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using data.fiscal.io;
@@ -12,7 +13,8 @@ namespace fiscal.io.Tests.channels
     /// A folder channel over temporary folders and a temporary SQLite database: the sender copies a
     /// document's XML to its output folder; the receiver reads that folder, saves the document for the
     /// company it belongs to and moves the file into the result folder. With the storage full the
-    /// file is not imported and goes to the error folder.
+    /// file is not imported and goes to the error folder. With KEEP the channel's tasks store what
+    /// they copied into the sync folder and leave the source in place.
     /// </summary>
     [Collection("datadocs-program-dba")]
     public class clsFolderChannelTest
@@ -61,6 +63,46 @@ namespace fiscal.io.Tests.channels
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
             Assert.True(File.Exists(Path.Combine(varFolder, "Zalsaria_Processados", _Key + ".xml")));
             Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
+        }
+
+        [Fact]
+        public async Task FolderChannelWithKeep_StoresWhatItCopies_AndASecondRunImportsNothing()
+        {
+            string varWork = clsTestServer.funcUseTempProgram();
+            await new clsDataFilial().funcInsertAsync(new FilialView { CNPJ = "98765432000110", Nome = "DESTINATARIO TESTE SA" });
+            string varFolder = Path.Combine(varWork, "entrada"), varXml = Path.Combine(varFolder, _Key + ".xml");
+            Directory.CreateDirectory(varFolder);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "pdf", "data", "nfeProc.xml"), varXml);
+            Channel varChannel = new Channel { ID = Guid.NewGuid().ToString("N"), Proposal = "RECEIV", TypeInt = "FOLDER", Folder_FolderIn = varFolder, Folder_ActionIn = "KEEP", Frequency = "1", ForAllCompanies = "X", DocIn = "X", NFeDoc = "X" };
+            await new clsDataChannel().funcInsertAsync(varChannel);
+            await new clsChannelManager().funcSyncInboundAsync();
+            List<TaskAction> varTasks = await new clsDataTaskAction().funcGetListAsync<TaskAction>("channel = @Channel", new { Channel = varChannel.ID }, "doctype");
+
+            clsFunction.HasStorageSpace = true;
+            try
+            {
+                // Each task of the channel as the runner runs it (PASTA-ENTRADA-01 copies, -02
+                // imports), twice; the document stored by the first pass is removed, so only a new
+                // import would bring it back.
+                foreach (TaskAction varTask in varTasks)
+                {
+                    clsReturn varReturn = await new clsTaskRunner(new Configuration(), new clsTraceService()).funcExecuteAsync(varTask);
+                    Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+                }
+                Document varDoc = await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key);
+                Assert.NotNull(varDoc);
+                Assert.True(File.Exists(varXml));
+                Assert.False(File.Exists(Path.Combine(new clsFileManager().funcGetChannelSyncFolder(varChannel.ID), _Key + ".xml")));
+
+                await new clsDataDoc().funcDeleteAsync(varDoc);
+                foreach (TaskAction varTask in varTasks)
+                    await new clsTaskRunner(new Configuration(), new clsTraceService()).funcExecuteAsync(varTask);
+                Assert.Null(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
+            }
+            finally
+            {
+                clsFunction.HasStorageSpace = false;
+            }
         }
     }
 }
