@@ -64,7 +64,7 @@ namespace audit.fiscal.io
                 var varDocLine = funcGetDocLine(pDocLine);
 
                 //cfe sat
-                if (!clsFunction.funcIsCFeSat(varDocLine.DocModel))
+                if (clsFunction.funcIsCFeSat(varDocLine.DocModel))
                 {
                     return varclsReturnFunc;
                 }
