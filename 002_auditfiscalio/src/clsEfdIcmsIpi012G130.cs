@@ -88,8 +88,7 @@ namespace audit.fiscal.io
                     await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false);
                 }
                 // The stored series is padded to three digits, e.g. 1 becomes 001; the record
-                // series is not padded, so it matches only if the file already carries three
-                // digits.
+                // series is padded the same way when it is read.
                 String varDocSerie = clsFunction.funcGetValue (pclsDoc.Serie, String.Empty).PadLeft (3, '0');
                 if (!clsFunction.IsEqual (pDocLine.DocSerie, varDocSerie))
                 {
@@ -141,7 +140,7 @@ namespace audit.fiscal.io
             varDocLine.IndEmit = clsAuditGeral.funcGetValue (pLine, 2);
             varDocLine.CodPart = clsAuditGeral.funcGetValue (pLine, 3);
             varDocLine.DocModel = clsAuditGeral.funcGetValue (pLine, 4);
-            varDocLine.DocSerie = clsAuditGeral.funcGetValue (pLine, 5);
+            varDocLine.DocSerie = clsAuditGeral.funcGetValue (pLine, 5).PadLeft (3, '0');
             varDocLine.DocNum = clsAuditGeral.funcGetValue (pLine, 6);
             varDocLine.DocNum = varDocLine.DocNum.PadLeft (9, '0');
             varDocLine.DocKey = clsAuditGeral.funcGetValue (pLine, 7);
