@@ -136,7 +136,7 @@ namespace audit.fiscal.io
                 //====================================
                 var varDocSerie = clsFunction.funcGetValue(pclsDoc.Serie, "").PadLeft(3, '0');
 
-                if (!clsFunction.IsEqual(pDocLine.DocSerie, varDocSerie))
+                if (!clsFunction.IsEqual(pDocLine.DocSerie.PadLeft(3, '0'), varDocSerie))
                 {
                     await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc);
                 }
