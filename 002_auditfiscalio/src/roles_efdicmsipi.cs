@@ -641,10 +641,9 @@ namespace audit.fiscal.io
         DocKey = clsAuditGeral.funcGetValue(pLine, 4),
         DocNum = clsAuditGeral.funcGetValue(pLine, 5)
       };
-      // The C116 number is padded to six digits, but the stored document number is padded to nine
-      // before comparison, so a non-empty number here never matches a stored one and
-      // FISC-ERROR-DOCNUM is raised whenever the document is found.
-      varDocLine.DocNum = varDocLine.DocNum.PadLeft(6, '0');
+      // The C116 number is padded to nine digits, the same width as the stored document number
+      // padded before comparison in funcCheckDocValuesAsync.
+      varDocLine.DocNum = varDocLine.DocNum.PadLeft(9, '0');
 
       varDocLine.DocDate = clsAuditGeral.funcGetValue(pLine, 6);
 
