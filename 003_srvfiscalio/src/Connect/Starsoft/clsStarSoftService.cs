@@ -340,8 +340,8 @@ namespace srv.fiscal.io.Connect.Starsoft
             var varDbaType = pclsDatabase.funcGetDbaType();
             // The date filter is written differently for each database type. Oracle compares the
             // text of to_char(timestamp). SQL Server compares against a cast to Date. Any other
-            // type compares timestamp with the DateTime converted by Convert.ToString under the
-            // current culture, and only that branch adds ORDER BY ukey.
+            // type compares timestamp with the date written as yyyy-MM-dd, and only that branch
+            // adds ORDER BY ukey.
             if (clsFunction.IsEqual(varDbaType, "ORACLE"))
             {
                 // The comparison is inclusive (>=), so every company from the pointer day is read
@@ -354,7 +354,7 @@ namespace srv.fiscal.io.Connect.Starsoft
             }
             else
             {
-                varSqlTemplate += " WHERE timestamp >= '" + Convert.ToString(varPointerStrDate) + "'";
+                varSqlTemplate += $" WHERE timestamp >= '{varPointerStrDate:yyyy-MM-dd}'";
                 varSqlTemplate += $" ORDER BY ukey ASC";
             }
 
@@ -548,7 +548,7 @@ namespace srv.fiscal.io.Connect.Starsoft
                     try
                     {
                         /* Carrega o Novo Ponteiro */
-                        varPointerStr = varItem.E10_003_D.ToString("yyyy-MM-dd");
+                        varPointerStr = varItem.E10_014_D.ToString("yyyy-MM-dd");
 
                         varItem.E10_075_C = clsFunction.funcClearSpecialCaracter(varItem.E10_075_C).Trim();
 
