@@ -112,7 +112,10 @@ namespace srv.fiscal.io.Connect
                 // A failed company sync stops the run before any documents are read.
                 varclsReturnFunc = await funcSyncCompaniesAsync(varclsDatabase);
                 if (varclsReturnFunc.HasError)
+                {
+                    varclsReturnFunc.AddRange(await varclsDatabase.funcCloseAsync());
                     return varclsReturnFunc;
+                }
 
                 varclsTracer.funcTrace(LogLevel.Info, varclsExtSyst, "Conexão via " + _ConType, "--> Obtem a Lista de Empresas para processamento", "funcExecuteAsync");
                 // A null filter asks for the whole branch list rather than one branch.
@@ -472,7 +475,7 @@ namespace srv.fiscal.io.Connect
             try
             {
                 bool varNewRecord = false;
-                if (varItem == null) return null;
+                if (varItem == null) return varClsReturn;
 
                 // When ForAllCompanies is empty, only companies already linked to this external
                 // system are handled. Others are ignored.
@@ -480,7 +483,7 @@ namespace srv.fiscal.io.Connect
                 {
                     var varclsFilialExtSystView = await _clsDataExtSystFilial.funcGetItemByKeyAsync(varclsExtSyst.ID, varItem.CNPJ_CPF);
                     if (varclsFilialExtSystView == null)
-                        return null;
+                        return varClsReturn;
                 }
 
                 var varclsFilial = await _clsDataFilial.funcGetItemByKeyAsync(varItem.CNPJ_CPF, false);
