@@ -281,6 +281,7 @@ namespace srv.fiscal.io.Connect
             varclsTracer.funcTrace(DefaultLogLevel, varclsExtSyst, LogSource, $"-> Pegando dados adicionais da empresa (CPF/CNPJ)", "funcSaveFilialAsync");
 
             CompanyAdditionalDataAdapter companyAdditionalData = await GetAdditionalCompanyData(pclsDatabase, varItem.cod_empresa);
+            if (companyAdditionalData == null) return null;
 
             // Unless ForAllCompanies is set, only companies whose document is linked to this
             // external system are imported.
@@ -325,7 +326,7 @@ namespace srv.fiscal.io.Connect
         /// <summary>
         /// This follows a chain of lookups: the first branch of the company by COD_FILIAL, then its
         /// address, then the client, then the client's address, then the city. Every step up to the
-        /// client must return a row. A missing address or city only leaves the state empty.
+        /// client must return a row, or null is returned. A missing address or city only leaves the state empty.
         /// </summary>
         private async Task<CompanyAdditionalDataAdapter> GetAdditionalCompanyData(intDatabase pclsDatabase, long pEmpresaCod)
         {
@@ -333,12 +334,14 @@ namespace srv.fiscal.io.Connect
 
             var varQueryFilial = pclsDatabase.funcGetSqlPage<filiais>($"{filiais.COMPANY_ID_COLUMN} = {pEmpresaCod}", "COD_FILIAL ASC", 1, 0, null, clsAbsTablePrefix.TABLE_SUFIX + filiais._TABLE_NAME);
             var filial = (await pclsDatabase.funcQueryAsync<filiais>(varQueryFilial)).FirstOrDefault();
+            if (filial == null) return null;
 
             varclsTracer.funcTrace(DefaultLogLevel, varclsExtSyst, LogSource, $"- Filial encontrada, id do endereco: {filial.seq_pla_endereco}", "GetAdditionalCompanyData");
             varclsTracer.funcTrace(DefaultLogLevel, varclsExtSyst, LogSource, $"- Buscando dados de endereco do id {filial.seq_pla_endereco}", "GetAdditionalCompanyData");
 
             var varQueryClienteEndereco = BuildQuery(clsAbsTablePrefix.TABLE_SUFIX +  clientes_enderecos._TABLE_NAME, $"{clientes_enderecos.ID_COLUMN} = {filial.seq_pla_endereco}");
             var clienteEndereco = (await pclsDatabase.funcQueryAsync<clientes_enderecos>(varQueryClienteEndereco)).FirstOrDefault();
+            if (clienteEndereco == null) return null;
 
             varclsTracer.funcTrace(DefaultLogLevel, varclsExtSyst, LogSource, $"- Dados do endereco da filial encontrados, client id: {clienteEndereco.seq_pla_cliente}", "GetAdditionalCompanyData");
             varclsTracer.funcTrace(DefaultLogLevel, varclsExtSyst, LogSource, $"- Buscando dados do cliente id {clienteEndereco.seq_pla_cliente}", "GetAdditionalCompanyData");
@@ -346,6 +349,7 @@ namespace srv.fiscal.io.Connect
             var varQueryCliente = BuildQuery(clsAbsTablePrefix.TABLE_SUFIX + clientes._TABLE_NAME, $"{clientes.COD_CLIENTE_COLUMN} = {clienteEndereco.seq_pla_cliente}");
 
             var client = (await pclsDatabase.funcQueryAsync<clientes>(varQueryCliente)).FirstOrDefault();
+            if (client == null) return null;
 
             varclsTracer.funcTrace(DefaultLogLevel, varclsExtSyst, LogSource, $"- Dados do cliente encontrados, clientid : {client.seq_pla_cliente}", "GetAdditionalCompanyData");
             varclsTracer.funcTrace(DefaultLogLevel, varclsExtSyst, LogSource, $"- Buscando dados de endereco do cliente id {client.seq_pla_cliente}", "GetAdditionalCompanyData");
@@ -729,6 +733,7 @@ namespace srv.fiscal.io.Connect
                     varclsTracer.funcTrace(DefaultLogLevel, varclsExtSyst, LogSource, $"-> Salvando documentos de entrada", "funcGetInbOundTableItemAsync");
 
                     varclsReturnFunc.AddRange(await funcGetInBoundTableListItemAsync(pclsDatabase, varList.ToList(), pclsFilial, pclsDoc));
+                    if (varclsReturnFunc.HasError) break;
 
                     page++;
                 }
@@ -928,6 +933,7 @@ namespace srv.fiscal.io.Connect
                     varclsTracer.funcTrace(DefaultLogLevel, varclsExtSyst, LogSource, $"-> Salvando documentos de saída", "funcGetOutBoundTableItemAsync");
 
                     varclsReturnFunc.AddRange(await funcGetOutBoundTableListItemAsync(pclsDatabase, varList.ToList(), pclsFilial, pclsDoc));
+                    if (varclsReturnFunc.HasError) break;
 
                     page++;
                 }
