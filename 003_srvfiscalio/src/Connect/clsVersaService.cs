@@ -803,8 +803,8 @@ namespace srv.fiscal.io.Connect
                 {
                     try
                     {
-                        // The pointer here is taken from datconfirmacao.
-                        varPointerStr = varItem.datconfirmacao.ToString("yyyy-MM-dd");
+                        // The pointer here is taken from the invoice date, matching the query filter.
+                        varPointerStr = varItem.datnota.ToString("yyyy-MM-dd");
                         varItem.dscnfe_chave = util.fiscal.io.clsFunction.funcClearSpecialCaracter(varItem.dscnfe_chave).Trim();
 
                         this.varclsTracer.funcTrace(LogLevel.Info, this.varclsExtSyst, "Conexão via " + this._ConType, "--> Check Record Pointer Pointer");
@@ -839,7 +839,7 @@ namespace srv.fiscal.io.Connect
                         {
                             Chave = varItem.dscnfe_chave,
                             DtEntFisc = varItem.datconfirmacao.ToString("yyyy.MM.dd"),
-                            DtRegFisc = varItem.datenota.ToString("yyyy.MM.dd"),
+                            DtRegFisc = varItem.datnota.ToString("yyyy.MM.dd"),
                             UsRegFisc = varUsuario.nomusuario,
                             DcNumFisc = string.Empty
                         };

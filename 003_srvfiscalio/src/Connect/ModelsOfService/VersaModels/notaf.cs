@@ -9,7 +9,7 @@ namespace srv.fiscal.io.Connect.ModelsOfService.VersaModels
     {
         public string dscnfe_chave { get; set; }
         public DateTime datconfirmacao { get; set; }
-        public DateTime datenota { get; set; }
+        public DateTime datnota { get; set; }
         public int codusuario { get; set; }
         /// <summary>
         /// An int, defaulting to zero.
