@@ -961,12 +961,12 @@ namespace srv.fiscal.io.Connect
                 {
                     DateTime varDtEmi = clsFunction.funcGetDate(pclsDoc.DtEmi);
 
-                    // Here SQL Server compares with equality on the cast date. The incoming
-                    // version uses a half-open range for the same day instead.
+                    // Here SQL Server matches the issue day as a half-open range, as the
+                    // incoming version does.
                     if (clsFunction.IsEqual(varDBAType, "ORACLE"))
                         varSqlTemplate += string.Format(" AND to_char(dtEmissao, 'YYYY-MM-DD') = '{0:yyyy-MM-dd}'", varDtEmi);
                     else if (clsFunction.IsEqual(varDBAType, "SQLSERVER") || clsFunction.IsEqual(varDBAType, "SQLSRVLOC"))
-                        varSqlTemplate += string.Format(" AND dtEmissao = cast('{0:yyyy-MM-dd}' as Date)", varDtEmi);
+                        varSqlTemplate += string.Format(" AND dtEmissao >= cast('{0:yyyy-MM-dd}' as Date) AND dtEmissao < cast('{1:yyyy-MM-dd}' as Date)", varDtEmi, varDtEmi.AddDays(1));
                     else
                         varSqlTemplate += string.Format(" AND dtEmissao = '{0:yyyy-MM-dd}'", varDtEmi);
                     // Número
