@@ -107,8 +107,8 @@ namespace srv.fiscal.io.DFe
                 //-> Obter o nome do arquivo
                 varFileName = await varXMLFactory.funcGetDocClass(pclsConfig, pDocument.Model, true).funcGetBinaryFileAsync(varclsFilial, pDocument.Chave, pDocument, "XML");
                 var varDocFileName = varFileName;
-                // With no XML file the document is not saved to the destination, but it can still
-                // be removed below if no error occurs.
+                // With no XML file the document is not saved to the destination, and an error is
+                // recorded so it is not removed below.
                 if (File.Exists(varFileName))
                 {
                     //-> Carregar o arquivo
@@ -133,6 +133,8 @@ namespace srv.fiscal.io.DFe
                     if (varclsRetObj.HasError)
                     { varclsReturnFunc.AddRange(varclsRetObj); }
                 }
+                else
+                { varclsReturnFunc.AddException(new FileNotFoundException("XML file not found", varFileName)); }
                 
                 //-> Localizar os eventos do documento
                 var varXmlObjectEvt = varXMLFactory.funcGetEventClass(pclsConfig, pDocument.Model, true);
