@@ -1954,7 +1954,7 @@ namespace srv.fiscal.io.DFeData
                 if (varclsHandler == null)
                 {
                     string varMessage1 = @"Handler do XML não encontrado." + funcGetJsonObject(pHtmlCode);
-                    new util.fiscal.io.clsMessage("E", "99999", varMessage1);
+                    varclsReturnFunc.AddMessage(new util.fiscal.io.clsMessage("E", "99999", varMessage1));
                     return varclsReturnFunc;
                 }
 
