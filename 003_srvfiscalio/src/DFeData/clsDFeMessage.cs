@@ -185,7 +185,7 @@ namespace srv.fiscal.io.DFeData
         }
 
         /// <summary>
-        /// The two certificate-unavailable checks must stay before "CERTIFICADODIGITAL", which
+        /// The certificate-unavailable and not-found checks must stay before "CERTIFICADODIGITAL", which
         /// would otherwise match them and finish the request instead of leaving it waiting.
         /// </summary>
         public Boolean funcIsToFinish(String pMessage)
@@ -197,6 +197,7 @@ namespace srv.fiscal.io.DFeData
 
             if (lMessage.Contains("CERTIFICADODIGITALINDISPONIVEL")) { return false; }
             if (lMessage.Contains("NAOFOIENCONTRADOUMCERTIFICADODIGITAL")) { return false; }
+            if (lMessage.Contains("CERTIFICADODIGITALNAOENCONTRADO")) { return false; }
 
             if (lMessage.Contains("MENSAGEMDOPORTAL")) { return true; }
             if (lMessage.Contains("INEXISTENTE")) { return true; }
