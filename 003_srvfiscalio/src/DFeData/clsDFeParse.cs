@@ -195,9 +195,9 @@ namespace srv.fiscal.io.DFeData
                 {
                     return varclsReturn;
                 }
-                // The pattern has no single-line option, so a CDATA body spanning several lines
-                // does not match and the method returns an empty result.
-                Match varMatch = Regex.Match(pHtmlCode, @"\[CDATA\[(.*?)\]\]>");
+                // The pattern uses the single-line option, so a CDATA body spanning several lines
+                // still matches.
+                Match varMatch = Regex.Match(pHtmlCode, @"\[CDATA\[(.*?)\]\]>", RegexOptions.Singleline);
                 if (!varMatch.Success)
                 {
                     return varclsReturn;
@@ -240,8 +240,8 @@ namespace srv.fiscal.io.DFeData
         }
 
         /// <summary>
-        /// Unlike the other expansions, this sets neither cUF, EmitID, nor Mes on the template, so
-        /// those fields stay at their defaults in the documents it returns.
+        /// Like the other expansions, this sets cUF, EmitID and Mes on the template before the
+        /// documents are cloned from it.
         /// </summary>
         private List<Document> funcGetInutListDFeMgItem(FilialView pclsFilial, HtmlNodeCollection pNodeList)
         {
@@ -249,6 +249,8 @@ namespace srv.fiscal.io.DFeData
             List<Document> varDocList = new List<Document>();
             Document varclsDoc = new Document();
             varclsDoc.Filial = pclsFilial.CNPJ;
+            varclsDoc.cUF = pclsFilial.Estado;
+            varclsDoc.EmitID = pclsFilial.CNPJ;
             varclsDoc.Ano = clsFunction.funcClearSpecialCaracter(pNodeList[0].InnerText);
             varclsDoc.Model = clsFunction.funcClearSpecialCaracter(pNodeList[1].InnerText).Trim();
             varclsDoc.Serie = clsFunction.funcClearSpecialCaracter(pNodeList[2].InnerText).Trim();
@@ -258,6 +260,7 @@ namespace srv.fiscal.io.DFeData
             varclsDoc.HrAut = this.funcGetTimeFromHtml(varDhAut);
             varclsDoc.DtEmi = this.funcGetDateFromHtml(varDhAut);
             varclsDoc.HrEmi = this.funcGetTimeFromHtml(varDhAut);
+            varclsDoc.Mes = clsFunction.funcGetDate(varclsDoc.DtAut).ToString("MM");
             int varNumIni = clsFunction.funcConvStrToInt(clsFunction.funcClearSpecialCaracter(pNodeList[3].InnerText).Trim());
             int varNumFinal = clsFunction.funcConvStrToInt(clsFunction.funcClearSpecialCaracter(pNodeList[4].InnerText).Trim());
             for (int i = varNumIni; i <= varNumFinal; i++)
@@ -449,10 +452,9 @@ namespace srv.fiscal.io.DFeData
                     {
                         continue;
                     }
-                    // ChildNodes includes text and whitespace nodes, not only td elements, so the
-                    // indexes 0, 1 and 2 below refer to child nodes in markup order. Whitespace
-                    // between cells would shift which node each index hits.
-                    HtmlNodeCollection tdNodeList = rowNode.ChildNodes;
+                    // Only the row's td elements are taken, so the indexes 0, 1 and 2 below refer
+                    // to cells in markup order regardless of whitespace between them.
+                    HtmlNodeCollection tdNodeList = rowNode.SelectNodes("./td");
                     if (tdNodeList is null)
                     {
                         continue;
