@@ -23,6 +23,8 @@ namespace srv.fiscal.io.Integration.ApiServer
         public byte[] buffer = new byte[BufferSize];
         // Received data string.  
         public StringBuilder sb = new StringBuilder();
+        // UTF-8 decoder that keeps a character split between two reads.
+        public Decoder decoder = Encoding.UTF8.GetDecoder();
     }
     public class clsSocketApiServer
     {
@@ -157,7 +159,9 @@ namespace srv.fiscal.io.Integration.ApiServer
                 }
 
                 // There  might be more data, so store the data received so far.  
-                string varChunk = Encoding.ASCII.GetString(varStateObject.buffer, 0, varBytesRead);
+                char[] varChars = new char[varStateObject.decoder.GetCharCount(varStateObject.buffer, 0, varBytesRead)];
+                varStateObject.decoder.GetChars(varStateObject.buffer, 0, varBytesRead, varChars, 0);
+                string varChunk = new string(varChars);
 
                 varStateObject.sb.Append(varChunk);
 
@@ -260,6 +264,7 @@ namespace srv.fiscal.io.Integration.ApiServer
             }
             catch (Exception ex)
             {
+                varclsReturnFunc.AddException(ex);
                 varclsTracer.funcTrace(NLog.LogLevel.Error, varclsChannel, "Integração via Api Socket", "-> Erro " + ex.Message + " - " + ex.StackTrace, "funcProcessDataAsync");
             }
 
