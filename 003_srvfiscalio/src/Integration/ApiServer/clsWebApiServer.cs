@@ -195,6 +195,7 @@ namespace srv.fiscal.io.Integration.ApiServer
             }
             catch (Exception ex)
             {
+                varclsReturnFunc.AddException(ex);
                 this.varclsTracer.funcTrace(NLog.LogLevel.Error, this.varclsChannel, CONST_TIPOINTEGRACAO, "-> Erro " + ex.Message + " - " + ex.StackTrace, "funcProcessDataAsync");
             }
 
