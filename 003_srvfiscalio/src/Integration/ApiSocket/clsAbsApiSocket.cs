@@ -82,7 +82,7 @@ namespace srv.fiscal.io.Integration.ApiSocket
                     return varclsReturnFunc;
                 }
 
-                string varJson = JsonConvert.SerializeObject(pObject);
+                string varJson = JsonConvert.SerializeObject(pObject, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
                 byte[] varJsonBytes = Encoding.ASCII.GetBytes(varJson);
 
                 varSocketClient.Send(varJsonBytes);
