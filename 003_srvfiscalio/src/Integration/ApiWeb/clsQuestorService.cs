@@ -12,8 +12,8 @@ namespace srv.fiscal.io.Integration.ApiWeb
     public class clsQuestorService : clsAbsApiWeb
     {
         /// <summary>
-        /// Cached token shared by every instance and request; once set it is never refreshed, so
-        /// later posts always reuse the first token obtained.
+        /// Cached token shared by every instance and request; it is cleared when a post fails, so
+        /// the next post obtains a new token.
         /// </summary>
         private static clsSrvQuestorModel _clsSrvQuestorModel = null;
         private const string consApiService = "https://syn.questor.com.br/api/v2/docfiscal/inserir";
@@ -76,7 +76,7 @@ namespace srv.fiscal.io.Integration.ApiWeb
                 //-> Criar token Questor
                 if (_clsSrvQuestorModel == null)
                 {
-                    // Runs only on the first call; on later calls varclsReturnFunc still holds the
+                    // Runs only when no token is cached; otherwise varclsReturnFunc still holds the
                     // fresh result, so the HasError check below passes.
                     clsQuestorTokenService varclsQuestorSrv = new clsQuestorTokenService();
                     varclsReturnFunc = await varclsQuestorSrv.funcGetAsync();
@@ -123,7 +123,7 @@ namespace srv.fiscal.io.Integration.ApiWeb
                 varclsReturnFunc = await this.funcApiPostAsync(consApiService, varDocSend, varAuthList, varTokenQuestor);
 
                 if (varclsReturnFunc.HasError)
-                { return varclsReturnFunc; }
+                { _clsSrvQuestorModel = null; return varclsReturnFunc; }
 
                 //-> Posicionar o conteudo do response
                 var varHttpResponse = (HttpResponseMessage)varclsReturnFunc.GetObject("HttpResponse");
@@ -154,7 +154,7 @@ namespace srv.fiscal.io.Integration.ApiWeb
                 }
 
                 if (varclsReturnFunc.HasError)
-                { return varclsReturnFunc; }
+                { _clsSrvQuestorModel = null; return varclsReturnFunc; }
 
                 varclsReturnFunc.AddValue(new clsValue("Request", varDocSend));
                 varclsReturnFunc.AddValue(new clsValue("Response", varObjJson));
