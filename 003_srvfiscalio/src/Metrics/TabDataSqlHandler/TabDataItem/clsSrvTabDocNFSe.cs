@@ -197,15 +197,15 @@ namespace srv.fiscal.io.Metrics.TabDataSqlHandler.TabDataItem
             docitem.ibscbscdcst,docitem.ibscbsclasstrib as ItemIBSCBSClassTrib,docitem.ibscbsinddoacao,docitem.ibscbsbase as ItemIBSCBSBase,
             docitem.ibsuftaxa,docitem.ibscbstaxadif,docitem.ibscbsvalordif,docitem.ibscbsdevtribvalordev,
             docitem.ibsuftaxared,docitem.ibsuftaxaefet,docitem.ibsufvalor,docitem.ibsmuntaxa,
-            docitem.ibsmuntaxadif,docitem.ibsmunvalordif as ItemIBSMunValorDif,docitem.ibsmunvalordevtrib,docitem.ibsmuntaxared,
+            docitem.ibsmuntaxadif,docitem.ibsmunvalordif as ItemIBSMunValorDif,docitem.ibsmunvalordevtrib as ItemIBSMunValorDevTrib,docitem.ibsmuntaxared,
             docitem.ibsmuntaxaefet,docitem.ibsvalor as ItemIBSValor,docitem.cbstaxa,
-            docitem.cbstaxadif,docitem.cbsvalordif,docitem.cbsvalordevtrib,docitem.cbstaxared,
+            docitem.cbstaxadif,docitem.cbsvalordif as ItemCBSValorDif,docitem.cbsvalordevtrib as ItemCBSValorDevTrib,docitem.cbstaxared,
             docitem.cbstaxaefet,docitem.cbsvalor,docitem.ibscbstribregcdcst as ItemIBSCBSTribRegCdCst,docitem.ibscbstribregclasstrib as ItemIBSCBSTribRegClassTrib,
             docitem.ibstribregtaxauf,docitem.ibstribregvaloruf as ItemIBSTribRegValorUF,docitem.ibstribregtaxamun,docitem.ibstribregvalormun as ItemIBSTribRegValorMun,
             docitem.cbstribregtaxa,docitem.cbstribregvalor as ItemCBSTribRegValor,docitem.ibstaxacompuf,docitem.ibsvalorcompuf as ItemIBSValorCompUf,
             docitem.ibstaxacompmun,docitem.ibsvalorcompmun as ItemIBSValorCompMun,docitem.cbstaxacompragov,docitem.cbsvalorcompragov as ItemCBSValorCompraGov,
-            docitem.bcmonoquant,docitem.ibstaxaadrem,docitem.cbstaxaadrem,docitem.ibsmonovalor,
-            docitem.cbsmonovalor,docitem.bcmonoretenquant,docitem.ibstaxaadremreten,docitem.cbstaxaadremreten,
+            docitem.bcmonoquant,docitem.ibstaxaadrem,docitem.cbstaxaadrem,docitem.ibsmonovalor as ItemIBSMonoValor,
+            docitem.cbsmonovalor as ItemCBSMonoValor,docitem.bcmonoretenquant,docitem.ibstaxaadremreten,docitem.cbstaxaadremreten,
             docitem.bcmonoretquant,docitem.ibstaxaadremret,docitem.ibsvalormonoret,docitem.cbstaxaadremret,
             docitem.cbsvalormonoret,docitem.ibstaxadif,docitem.ibsmonovalordif,docitem.cbsmonotaxadif,
             docitem.cbsmonovalordif,docitem.ibsmonovalortotalitem,docitem.cbsmonovalortotalitem,docitem.ibsvalortransf,
@@ -218,8 +218,8 @@ namespace srv.fiscal.io.Metrics.TabDataSqlHandler.TabDataItem
             docitem.ibscbsvalorcalcreerepres,docitem.ibstaxauf,docitem.ibstaxaredaliquf,docitem.ibstaxaefetuf,
             docitem.ibstaxamun,docitem.ibstaxaredaliqmun,docitem.ibstaxaefetmun,docitem.cbstaxacredpres,
             docitem.cbstotalvalordif,docitem.ibscbcdcst,docitem.redutortaxacompragov as ItemRedutorTaxaCompraGov,docitem.ibscbsisnfvtot as ItemIBSCBSISNFvTot,
-            docitem.ibsufvalordif as ItemIBSUFValorDif,docitem.ibsufvalortotal,docitem.cbsvalorcredpres as ItemCBSValorCredPres,
-            docitem.cbsvalortotal as Itemcbsvalortotal,docitem.ibsmuntotvalor,docitem.ibsmonovalorsujeitoreten,docitem.cbsmonovalorsujeitoreten";
+            docitem.ibsufvalordif as ItemIBSUFValorDif,docitem.ibsufvalortotal as ItemIBSUFValorTotal,docitem.cbsvalorcredpres as ItemCBSValorCredPres,
+            docitem.cbsvalortotal as Itemcbsvalortotal,docitem.ibsmuntotvalor as ItemIBSMunTotValor,docitem.ibsmonovalorsujeitoreten as ItemIBSMonoValorSujeitoReten,docitem.cbsmonovalorsujeitoreten as ItemCBSMonoValorSujeitoReten";
             
             // LEFT JOIN keeps documents that have no line items, giving one row with null item
             // columns; a document with n items yields n rows.
