@@ -134,7 +134,7 @@ namespace srv.fiscal.io.SecureTransport
                                 /* Server closed the connection cleanly. */
                                 break;
                             }
-                            catch (IOException)
+                            catch (EndOfStreamException)
                             {
                                 /* Tolerate TCP shutdown without close_notify (Connection: close). */
                                 break;
