@@ -79,6 +79,14 @@ namespace srv.fiscal.io.SecureTransport
                         // it.
                         System.Net.ServicePointManager.SecurityProtocol = varclsProtoc;
                         varclsReturnThisAttempt = await funcSendOnceAsync(pRequest, varclsProtoc);
+                        if (varclsReturnThisAttempt.HasError) {
+                            foreach (clsMessage varclsAttemptMessage in varclsReturnThisAttempt.Messages) {
+                                if (varclsAttemptMessage != null && varclsAttemptMessage.TExpection != null
+                                    && !clsFunction.funcIsTlsSslError(varclsAttemptMessage.TExpection)) {
+                                    varStopRetrying = true;
+                                }
+                            }
+                        }
                     } catch (Exception ex) {
                         varclsReturnThisAttempt = new clsReturn();
                         varclsReturnThisAttempt.AddError(ex.Message, ex);
