@@ -217,11 +217,11 @@ namespace srv.fiscal.io.SecureTransport
                     pRequest.Url,
                     pEngine.Engine);
 
-                // Merge the policy messages into the return when there are any.
-                if (varclsReturnPolicy.HasMessage())
+                // Merge the policy messages into the return when there are any and none is an error.
+                if (varclsReturnPolicy.HasMessage() && !varclsReturnPolicy.HasError)
                 {
                     // Policy messages are added to a successful send result, so a policy warning
-                    // or error can sit beside a response that succeeded.
+                    // can sit beside a response that succeeded.
                     varclsReturnFunc.AddRange(varclsReturnPolicy);
                 }
             }
