@@ -109,9 +109,9 @@ namespace srv.fiscal.io.Storage
             List<BatchItem> varBatchItemList = await varclsDataBatchItem.funcGetListAsync(varDocList);
             var varBatchIdList = (from r in varBatchItemList select r.BtiBatch).Distinct();
             int varBatchIdCount = varBatchIdList.Count();
-            // Scales by the distinct batch ids in the sample rather than by the document ratio
-            // used for the other tables.
-            long varBatchHeadLimit = varBatchItemTotal * varBatchIdCount / varDocLimit;
+            // Scales the distinct batch ids in the sample by the document ratio used for the
+            // other tables.
+            long varBatchHeadLimit = varBatchIdCount * varDocTotal / varDocLimit;
             varReturn.Add(funcCalculate<BatchHead>(varBatchHeadLimit));
 
             // The batch scan query expects dash-separated dates, unlike the dotted dates used for
