@@ -117,7 +117,7 @@ namespace srv.fiscal.io
         /// <summary>
         /// Returns an empty result, not an error, when the installation id is blank or the API call
         /// fails or returns nothing; only exceptions add a message. The result of the local save is
-        /// discarded.
+        /// returned.
         /// </summary>
         public async System.Threading.Tasks.Task<clsReturn> funcSyncAsync()
         {
@@ -147,7 +147,7 @@ namespace srv.fiscal.io
 
                 // The stored "Object" value is always a SoftwareModel, as set in funcGetAsync.
                 varclsReturnApi = await funcSaveLocalDataAsync((SoftwareModel)varObj);
-                return (varclsReturn);
+                return (varclsReturnApi);
             }
             catch (Exception Ex)
             {
