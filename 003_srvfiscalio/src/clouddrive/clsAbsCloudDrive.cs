@@ -98,7 +98,14 @@ namespace srv.fiscal.io.clouddrive
 
                     if (varAccount != null)
                     {
-                        varAuthRefresh = await varAppBuilder.AcquireTokenSilent(varScopeList, varAccount).ExecuteAsync();
+                        try
+                        {
+                            varAuthRefresh = await varAppBuilder.AcquireTokenSilent(varScopeList, varAccount).ExecuteAsync();
+                        }
+                        catch (MsalUiRequiredException) when (pOnline)
+                        {
+                            varAuthRefresh = await varAppBuilder.AcquireTokenInteractive(varScopeList).WithPrompt(Prompt.SelectAccount).ExecuteAsync();
+                        }
                     }
                     else
                     {
