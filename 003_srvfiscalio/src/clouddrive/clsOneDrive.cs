@@ -128,11 +128,11 @@ namespace srv.fiscal.io.clouddrive
                         // Called with a null first argument; it can return several names, and each
                         // is uploaded from the same stream. The name comes from the file sent.
                         var varFileNameList = await clsSrvGeral.funcGetFileNameAsync(null, pFolderDestin, pFilePath, pFilialId, pFileType, null);
-                        // Every name after the first reuses a stream already read by the previous
-                        // PutAsync, so its content depends on the stream position left by that
-                        // call.
+                        // Every name reuses the same stream, which is rewound to the start before
+                        // each PutAsync.
                         foreach (var varFileName in varFileNameList)
                         {
+                            varSourceStream.Position = 0;
                             //--> Enviar o arquivo XML pela rede
                             varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via CloudDrive", "-> Enviando arquivo", "funcSendFileAsync");
                             // Upload by path relative to the destination folder's id, with one
