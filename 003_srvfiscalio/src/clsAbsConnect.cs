@@ -568,9 +568,9 @@ namespace srv.fiscal.io
                     varclsDoc.DtRegFisc = clsFunction.funcGetValue(pModel.DtRegFisc, "");
                     varclsDoc.DtEntFisc = clsFunction.funcGetValue(pModel.DtEntFisc, "");
                     varclsDoc.UsRegFisc = clsFunction.funcGetValue(pModel.UsRegFisc, "");
-                    // Emission date is overwritten only for documents without XML that already
-                    // have a date, so dates taken from XML are kept.
-                    if (clsFunction.IsEmpty(varclsDoc.HasXml) && !clsFunction.IsEmpty(varclsDoc.DtEmi))
+                    // Emission date is filled only for documents without XML that have no date
+                    // yet, so dates taken from XML are kept.
+                    if (clsFunction.IsEmpty(varclsDoc.HasXml) && clsFunction.IsEmpty(varclsDoc.DtEmi))
                     {
                         varclsDoc.DtEmi = clsFunction.funcGetValue(pModel.DtEmi, "");
                     }
