@@ -53,8 +53,8 @@ namespace srv.fiscal.io
         }
 
         /// <summary>
-        /// A file counts as an event when its path has a hyphen and is not a "_DFeDist"
-        /// distribution file. varFileName is not used in the check.
+        /// A file counts as an event when its file name has a hyphen and its path is not a
+        /// "_DFeDist" distribution file.
         /// </summary>
         public bool funcIsEventFile(String pXmlSource)
         {
@@ -68,7 +68,7 @@ namespace srv.fiscal.io
             }
             else
             {
-                if (!clsFunction.Contains(pXmlSource, "-"))
+                if (!clsFunction.Contains(varFileName, "-"))
                 {
                     varRetorno = false;
                 }
@@ -611,10 +611,10 @@ namespace srv.fiscal.io
         /// <summary>
         /// Finds the branch from the folder path, not from the XML. Backslashes and double slashes
         /// become '|', so the path splits into its folder names. Each folder name keeps only its
-        /// digits and spaces. A result of 11 to 14 characters is looked up, from the root folder
+        /// digits. A result of 11 to 14 characters is looked up, from the root folder
         /// downward, and the first hit wins. For example, folder "12.345.678-0001.90" becomes
-        /// "12345678000190" (14 digits) and is looked up. "Loja 12345678000190" keeps its space,
-        /// becomes 15 characters and is skipped. Returns null when no folder matches.
+        /// "12345678000190" (14 digits) and is looked up. "Loja 12345678000190" also becomes
+        /// "12345678000190" and is looked up. Returns null when no folder matches.
         /// </summary>
         private async Task<FilialView> funcGetFilialView(String pFileName)
         {
@@ -628,9 +628,8 @@ namespace srv.fiscal.io
 
             foreach (var varDir in varDirectories)
             {
-                // The pattern keeps spaces, so a space inside a folder name counts toward the 11
-                // to 14 length window.
-                String varCNPJ = Regex.Replace(varDir, @"[^0-9 ]", "");
+                // Only digits are kept, so only they count toward the 11 to 14 length window.
+                String varCNPJ = Regex.Replace(varDir, @"[^0-9]", "");
                 if ((clsFunction.IsEmpty(varCNPJ)) || (varCNPJ.Length < 11) || (varCNPJ.Length > 14))
                 { continue; }
 
@@ -1092,12 +1091,13 @@ namespace srv.fiscal.io
                 varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via " + varTypeDesc, "--> Movendo arquivo para pasta [" + pFolder + "]. " + varFolderName, "funcFolderMoveFileItem");
                 FileInfo varclsFile = new FileInfo(pFileName);
                 String varTargetFileName = varFolderName + "\\" + varclsFile.Name;
-                // When a file of that name is already in the target folder, the source is left in
-                // place and the method still returns true.
-                if (!File.Exists(varTargetFileName))
+                // When a file of that name is already in the target folder, it is replaced by the
+                // source.
+                if (File.Exists(varTargetFileName))
                 {
-                    File.Move(pFileName, varTargetFileName);
+                    File.Delete(varTargetFileName);
                 }
+                File.Move(pFileName, varTargetFileName);
                 varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via " + varTypeDesc, "--> Arquivo movido com sucesso !!!", "funcFolderMoveFileItem");
             }
             catch (Exception e)
