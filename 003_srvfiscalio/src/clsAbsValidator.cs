@@ -81,7 +81,7 @@ namespace srv.fiscal.io
 
         public string funcGetSqlInList()
         {
-            return " '0010', '0020', '0030', '0040', '0050', '0060', '0070', '0080' ";
+            return " '0010', '0020', '0030', '0040', '0050', '0060', '0070', '0080', '0090' ";
         }
 
         public string funcGetDesc(DocDocItem pclsDocItem)
