@@ -1775,8 +1775,8 @@ namespace srv.fiscal.io
 
         protected async Task<bool> funcDFeInIsOnScanPeriodAsync(clsXmlObjOption pOptions, data.fiscal.io.FilialView pclsFilial, data.fiscal.io.Document pclsDoc)
         {
-            //Nao restringe o ciclo se o canal de DFe for nulo
-            if (pOptions.ParChannel == null) { return true; }
+            //Nao restringe o ciclo se o canal de DFe for informado
+            if (pOptions.ParChannel != null) { return true; }
 
             if (pclsFilial == null)
             {
@@ -2484,9 +2484,9 @@ namespace srv.fiscal.io
                     {
                         clsPluginService varclsPlugSrv = new clsPluginService();
                         IPlugin varclsPlugin = varclsPlugSrv.funcGetByGuid(varChannel.Plugin_Guid);
-                        // A plugin that is not found returns at once, so channels later in the
-                        // list are not processed.
-                        if (varclsPlugin == null) { return varclsReturnFunc; }
+                        // A plugin that is not found skips only this channel, so channels later
+                        // in the list are still processed.
+                        if (varclsPlugin == null) { continue; }
 
                         // The task type is the plugin name without spaces plus "-SAIDA". For
                         // example, "My Plugin" gives "MyPlugin-SAIDA".
