@@ -202,7 +202,8 @@ namespace srv.fiscal.io
             {
                 // Invalid entries are dropped here, including the empty item produced when either
                 // side was empty.
-                if (clsFunction.funcIsValidEmail(varItem) && !string.IsNullOrEmpty(varItem))
+                if (clsFunction.funcIsValidEmail(varItem) && !string.IsNullOrEmpty(varItem) &&
+                    !varEmails.Split(';').Contains(varItem))
                 {
                     // The first kept item starts the list. Later items are joined with ";".
                     if (string.IsNullOrEmpty(varEmails))
