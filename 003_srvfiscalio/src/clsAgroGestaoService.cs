@@ -532,7 +532,11 @@ namespace srv.fiscal.io
 
                     // In batch mode, rows without an access key are excluded. This keeps paging
                     // moving past notes that funcGetBoundListItemAsync would skip anyway.
-                    varSqlTemplate += " AND NFECHAVEACESSO <> '' AND NFECHAVEACESSO IS NOT NULL ";
+                    varSqlTemplate += " AND NFECHAVEACESSO IS NOT NULL ";
+                    if (clsFunction.IsEqual(varDbaType, "ORACLE") == false)
+                    {
+                        varSqlTemplate += " AND NFECHAVEACESSO <> '' ";
+                    }
                 }
 
                 // Ordenacao
@@ -751,7 +755,7 @@ namespace srv.fiscal.io
                             DtEntFisc = varItem.DATA_REGISTRO.ToString("yyyy.MM.dd"),
                             DtRegFisc = varItem.DATA_SAIDA.ToString("yyyy.MM.dd"),
                             UsRegFisc = varNomeUsuario,
-                            DcNumFisc = varItem.ST_ENTRADA_SAI
+                            DcNumFisc = varItem.NUMERO_NF.ToString()
                         };
 
                         // Chama a rotina de processamento básica
