@@ -19,8 +19,8 @@ namespace srv.fiscal.io
 
         private const string consApiService = "v1/authtoken";
         /// <summary>
-        /// Keyed by auth guid; entries are replaced only by funcGetAsync and emptied by
-        /// funcResetBuffer, never expired by time.
+        /// Keyed by auth guid; entries are replaced by funcGetAsync, removed by funcDeleteAsync and
+        /// emptied by funcResetBuffer, never expired by time.
         /// </summary>
         protected static Dictionary<string, AuthTokenResponseModel> _BufferList = new Dictionary<string, AuthTokenResponseModel>();
         private static object varObjLock = new object();
@@ -132,6 +132,8 @@ namespace srv.fiscal.io
                 string varUrlEndPoint = consApiService + "/delete/" + pAuthGuid;
                 varclsReturnFunc = await funcApiDeleteAsync(varUrlEndPoint);
                 if (varclsReturnFunc.HasError) return varclsReturnFunc;
+
+                lock (varObjLock) _BufferList.Remove(pAuthGuid);
 
                 if (varclsReturnFunc.funcHasNumber("NOTFOUND")) return varclsReturnFunc;
             }
