@@ -521,6 +521,16 @@ namespace srv.fiscal.io
                 if (_TracerActive)
                     varclsTracer.funcTrace(LogLevel.Warn, _TracerLogger, _TracerSource, varMessage, "RoboSharp_OnCommandCompleted");
             }
+            catch (Exception ex)
+            {
+                try
+                {
+                    if (_TracerActive)
+                        varclsTracer.funcTrace(LogLevel.Error, _TracerLogger, _TracerSource, ex.ToString(), "RoboSharp_OnCommandCompleted");
+                }
+                catch
+                { }
+            }
             finally
             {
                 // Reset in finally so an exception above still leaves the flag false.
