@@ -48,7 +48,7 @@ namespace srv.fiscal.io
                 BatchScan varBatchScan = funcGetBatchScan(varclsBatchScanModelRet);
 
                 // The server's raw values are replaced by a single "Object" holding the local
-                // BatchScan. It is null if the post returned nothing, because funcGetObjectItem
+                // BatchScan. It is an empty scan if the post returned nothing, because funcGetObjectItem
                 // falls back to an empty model.
                 varclsReturnFunc.ClearValues();
                 varclsReturnFunc.AddValue(new clsValue("Object", varBatchScan));
@@ -160,7 +160,7 @@ namespace srv.fiscal.io
                 BtsTotDocsDFe = pclsBatchScanModel.BtsTotDocsDFe.ToString(),
                 BtsTotEvents = pclsBatchScanModel.BtsTotEvents.ToString(),
                 BtsTotAmount = pclsBatchScanModel.BtsTotAmount.ToString(),
-                BtsDownPerc = pclsBatchScanModel.BtsDownPerc.ToString()
+                BtsDownPerc = pclsBatchScanModel.BtsDownPerc?.ToString()
             };
             return varBatchScan;
         }
