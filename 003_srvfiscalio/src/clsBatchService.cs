@@ -834,10 +834,8 @@ namespace srv.fiscal.io
 
             if (clsFunction.IsEmpty(varBatchGuid)) { varBatchGuid = Guid.NewGuid().ToString().ToUpper(); }
             clsObjectType varObjAction = funcGetBatchTypeByAction(pAction);
-            // This reads the action of the head being replaced, which is empty after the lookups
-            // above, not pAction, so the new head is marked as an API server batch for every
-            // action.
-            bool varUseApiServer = funcIsApiServer(varclsBatchHead.BthAction);
+            // This reads the action mapped from pAction, the same value stored on the new head.
+            bool varUseApiServer = funcIsApiServer(varObjAction.Value);
             varclsBatchHead = new BatchHead();
             varclsBatchHead.BthAction = varObjAction.Value;
             varclsBatchHead.BthDescrt = varObjAction.Name;
