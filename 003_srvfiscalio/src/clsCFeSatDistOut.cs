@@ -151,6 +151,7 @@ namespace srv.fiscal.io
 
             //Faz a sincronização do equipamento junto à base de dados
             varclsReturnFunc = await varclsCFeService.funcSyncSatSerialAsync(varclsReturnAcc);
+            if (varclsReturnFunc.HasError) { return varclsReturnFunc; }
 
             //Retorna todos os equipamentos da filial
 
