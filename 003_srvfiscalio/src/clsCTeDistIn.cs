@@ -279,6 +279,8 @@ namespace srv.fiscal.io
                 catch (Exception exception)
                 {
                     varclsReturnFinal.AddException(exception);
+                    varRepeatCount++;
+                    if (varRepeatCount > 5) varExitLoop = true;
                 }
             }
 
