@@ -219,7 +219,7 @@ namespace srv.fiscal.io
             try
             {
                 // Valida se varFilial é válida
-                if (clsFunction.IsEmpty(this._Filial.GetNFeOutAndEvent))
+                if (clsFunction.IsEmpty(this._Filial.GetCTeOutAndEvent))
                 {
                     return varclsReturnFunc;
                 }
