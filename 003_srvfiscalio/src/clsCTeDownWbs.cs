@@ -76,11 +76,11 @@ namespace srv.fiscal.io
             clsReturn returnProcessResult = await funcProcessResultAsync(varDocResponse, _Event, pBatchNum);
             varclsReturnFunc.AddRange(returnProcessResult);
 
-            // TryAdd keeps the first recorded time when the key already exists, so a later 656
-            // does not move the one-hour window forward.
+            // Each 656 replaces the recorded time for the key, so a later 656 moves the one-hour
+            // window forward.
             if (varclsReturnFunc.funcHasNumber("656"))
             {
-                clsAbsDFeService._List656Message.TryAdd(varMessageKey, DateTime.Now);
+                clsAbsDFeService._List656Message[varMessageKey] = DateTime.Now;
             }
 
             return varclsReturnFunc;
