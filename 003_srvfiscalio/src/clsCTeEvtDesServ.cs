@@ -108,7 +108,7 @@ namespace srv.fiscal.io
         }
 
         /// <summary>
-        /// Builds a procEventoCTe with the first infEvento of the request and the first
+        /// Builds a procEventoCTe with the first eventoCTe of the request and the first
         /// retEventoCTe of the reply; any further matches are ignored.
         /// </summary>
         private XmlDocument funcGetProcEvento(XmlDocument _DocRequest, XmlDocument _DocResponse, WebService pclsWebService)
@@ -132,7 +132,7 @@ namespace srv.fiscal.io
             varXmlNode = varNodeConsChCTe;
 
             //Nodes eventType type
-            foreach (XmlElement varChildDocEvent in _DocRequest.GetElementsByTagName("infEvento"))
+            foreach (XmlElement varChildDocEvent in _DocRequest.GetElementsByTagName("eventoCTe"))
             {
                 varXmlNode.AppendChild(varXmlDocument.ImportNode(varChildDocEvent, true));
                 break;
