@@ -214,7 +214,7 @@ namespace srv.fiscal.io
             varXmlReturn.InsertBefore(varNewDeclaration, varencRoot);
             varXmlNode = varXmlReturn;
 
-            // The proc document is procEventoCTe holding the signed request's infEvento and the
+            // The proc document is procEventoCTe holding the signed request's eventoCTe and the
             // response's retEventoCTe, in that order.
             XmlElement varElement = varXmlReturn.CreateElement("procEventoCTe");
             varElement.SetAttribute("xmlns", "http://www.portalfiscal.inf.br/cte");
@@ -223,9 +223,9 @@ namespace srv.fiscal.io
             varXmlNode.AppendChild(varElement);
             varXmlNode = varElement;
 
-            // Only the first infEvento and the first retEventoCTe are taken. The break stops after
+            // Only the first eventoCTe and the first retEventoCTe are taken. The break stops after
             // one of each.
-            foreach (XmlElement varXmlItem in _DocRequest.GetElementsByTagName("infEvento"))
+            foreach (XmlElement varXmlItem in _DocRequest.GetElementsByTagName("eventoCTe"))
             {
                 varXmlNode.AppendChild(varXmlReturn.ImportNode(varXmlItem, true));
                 break;
