@@ -65,7 +65,7 @@ namespace srv.fiscal.io
             {
                 if (pMustClearTasks == true)
                 {
-                    List<TaskAction> varTaskActionList = await varDataHandler.funcGetListByActionDocTypeChannelAsync("INTEGRAÇÃO", pclsChannelToVerify.TypeInt, pclsChannelToVerify.ID);
+                    List<TaskAction> varTaskActionList = await varDataHandler.funcGetListByActionDocTypeChannelAsync("INTEGRAÇÃO", funcGetInboundDocType(pclsChannelToVerify), pclsChannelToVerify.ID);
                     foreach (TaskAction varTaskAction in varTaskActionList)
                     {
                         await varDataHandler.funcDeleteAsync(varTaskAction);
@@ -75,6 +75,13 @@ namespace srv.fiscal.io
             }
             catch (Exception exp) { varclsReturnFunc.AddException(exp); }
             return varclsReturnFunc;
+        }
+
+        private static string funcGetInboundDocType(Channel pclsChannel)
+        {
+            if (pclsChannel.TypeInt == "FOLDER")
+                return clsSrvGeral.funcIsTaskWithRoboCopy(pclsChannel) == true ? "PASTA-ENTRADA-01" : "PASTA-ENTRADA";
+            return pclsChannel.TypeInt + "-ENTRADA";
         }
 
         /// <summary>
