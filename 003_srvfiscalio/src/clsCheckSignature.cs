@@ -64,7 +64,7 @@ namespace srv.fiscal.io
                 bool varValid = false;
                 foreach (XmlNode varItem in varSignatureList)
                 {
-                    var varSignedXml = new SignedXml();
+                    var varSignedXml = new SignedXml(varXmlDoc);
                     var varSignedElement = (XmlElement)varItem;
                     try
                     {
