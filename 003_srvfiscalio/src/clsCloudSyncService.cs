@@ -116,13 +116,16 @@ namespace srv.fiscal.io
             varclsReturnFunc = varclsZipService.funcZipFolder(varDirDest, varZipFile,
                 ".bkp");
 
+            if (varclsReturnFunc.HasError)
+                return varclsReturnFunc;
+
             // The .bkp files have been zipped, so the originals are removed and only the zip is
             // uploaded.
             funcClearDatabase(varDirDest);
 
             DateTime varDtExpire = DateTime.Now.AddMonths(3);
-            // Metadata is a dictionary: adding "Expires" a second time on this same request would
-            // throw, so the key must be cleared before the later add.
+            // Metadata.Add sets the key through the collection's indexer, so the later value set
+            // on this same request replaces this one.
             varTransferRequestDirectory.Metadata.Add("Expires",
                  varDtExpire.ToString("yyyy-MM-ddTHHmmss"));
 
@@ -151,8 +154,8 @@ namespace srv.fiscal.io
             }
 
             varDtExpire = DateTime.Now.AddYears(5);
-            varTransferRequestDirectory.Metadata.Add("Expires",
-                 varDtExpire.ToString("yyyy-MM-ddTHHmmss"));
+            varTransferRequestDirectory.Metadata["Expires"] =
+                 varDtExpire.ToString("yyyy-MM-ddTHHmmss");
 
             // The prefix is the configuration ID alone, so these files sit at the root of this
             // installation's key space.
