@@ -317,15 +317,15 @@ namespace srv.fiscal.io
             {
 
                 varclsTracer?.funcTrace(varSource, $"Obtem a lista de eventos : {varDocItem.Chave}");
+                varDelList.Clear();
                 List<Event> varEvtList = await varclsDataEvt.funcGetListByChaveAsync(varDocItem.Chave);
                 varclsTracer?.funcTrace(varSource, $"Processando a lista de eventos : {varDocItem.Chave}");
 
                 foreach (Event varEvtItem in varEvtList)
                 {
 
-                    // The deleted list spans every document in pDocList. An event whose type and
-                    // sequence match any event already deleted is skipped, even when it belongs to
-                    // another key.
+                    // The deleted list holds the events deleted for the current document. An event
+                    // whose type and sequence match any of them is skipped.
                     if (varDelList.Any(r => clsFunction.IsEqual(r.tpEvento, varEvtItem.tpEvento) &&
                                             clsFunction.IsEqual(r.nSeqEvento, varEvtItem.nSeqEvento)))
                     {
@@ -460,12 +460,13 @@ namespace srv.fiscal.io
                         ) AND filial <> '99999999999999' AND HASXML = 'X'", varPageSize, varOffSet);
 
                     // An empty page ends the loop. The offset grows by 1000 after every page,
-                    // whether or not rows were deleted.
+                    // less the rows deleted from that page.
                     if (varListDoc.Count <= 0)
                     {
                         break;
                     }
 
+                    int varDelCnt = 0;
                     foreach (Document varDocItem in varListDoc)
                     {
                         intXmlObject varXmlObjectDoc = new clsXmlFactory().funcGetDocClass(varclsConfig, varDocItem.Model, true);
@@ -484,10 +485,11 @@ namespace srv.fiscal.io
                             if (varCnt > 0)
                             {
                                 await varclsDataDoc.funcDeleteAsync(varDocItem);
+                                varDelCnt++;
                             }
                         }
                     }
-                    varOffSet += varPageSize;
+                    varOffSet += varPageSize - varDelCnt;
                 }
             }
             catch
