@@ -1007,6 +1007,8 @@ namespace srv.fiscal.io
                         varTryEmailAlert = false;
                 }
 
+                varclsReturnFunc.AddValue("DueHeaderList", varclsDueHeaderList);
+
                 var varclsDueLink = new data.fiscal.io.DueLink
                 {
                     Num = varclsDueHeader.Num,
@@ -2219,8 +2221,7 @@ namespace srv.fiscal.io
         /// <summary>
         /// This copies transport type, route and cargo document number and date onto clones of each
         /// header, saving them with at most one e-mail. The date has "-" replaced by "." to match
-        /// the yyyy.MM.dd style of the other dates. The input list is returned, not the saved
-        /// clones.
+        /// the yyyy.MM.dd style of the other dates. The saved clones are returned.
         /// </summary>
         private async Task<List<data.fiscal.io.DueHeader>> funcSaveDueHeaderFromSiteCctManifestAsync(List<data.fiscal.io.DueHeader> pclsDueHeaderList, Siscomex.DueCctManifestModel pclsModel, clsReturn pclsReturn)
         {
@@ -2258,7 +2259,7 @@ namespace srv.fiscal.io
                 varclsDueHeaderList.Add(varclsDueHeaderItem);
             }
 
-            return pclsDueHeaderList;
+            return varclsDueHeaderList;
         }
 
         /// <summary>
