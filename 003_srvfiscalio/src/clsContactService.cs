@@ -162,6 +162,11 @@ namespace srv.fiscal.io
                     varclsReturnFunc = await funcApiPutAsync(varService, pObject);
                 }
 
+                if (varclsReturnFunc.HasError)
+                {
+                    return varclsReturnFunc;
+                }
+
                 //Recuperar a resposta
                 var varResponse = (HttpResponseMessage)varclsReturnFunc.GetObject("HttpResponse");
 
