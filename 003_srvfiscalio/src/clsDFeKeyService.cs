@@ -655,9 +655,9 @@ namespace srv.fiscal.io
       try
       {
         // If ParallelThreads does not convert to a positive number while parallel mode is on, the
-        // semaphore cannot admit any item.
+        // semaphore admits one item at a time.
         int varNumThreads = clsFunction.funcConvStrToInt(pclsConfig.ParallelThreads);
-        if (!pclsConfig.IsParallel())
+        if (!pclsConfig.IsParallel() || varNumThreads <= 0)
         {
           varNumThreads = 1;
         }
