@@ -66,9 +66,9 @@ namespace srv.fiscal.io
             String varDocKeyCalc;
 
             varDocKey = clsFunction.funcGetValue(pDocKey, "");
-            // Keeps digits and spaces only, so a formatted key with dots or dashes still
-            // validates. A space left inside changes the length and fails the check below.
-            varDocKey = System.Text.RegularExpressions.Regex.Replace(varDocKey, "[^0-9 ]", "");
+            // Keeps digits only, so a formatted key with dots, dashes or spaces still
+            // validates.
+            varDocKey = System.Text.RegularExpressions.Regex.Replace(varDocKey, "[^0-9]", "");
 
             var Model = clsFunction.funcGetDFeModel(varDocKey);
             // The expected length depends on the model read from the key: 50 for NFSe, 44 for all
