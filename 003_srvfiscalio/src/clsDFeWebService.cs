@@ -340,7 +340,7 @@ namespace srv.fiscal.io
 			if (!await varTask.WaitAsync(pTimeout))
 			{
 				clsReturn varclsReturnFunc = new clsReturn();
-				varclsReturnFunc.AddMessage(new clsMessage("W", "9999",
+				varclsReturnFunc.AddMessage(new clsMessage("E", "9999",
 					string.Format("Tente novamente. Tempo de resposta superior a {0:0} segundos.", pTimeout.TotalSeconds)));
 				return varclsReturnFunc;
 			}
