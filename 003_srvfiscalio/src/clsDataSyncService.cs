@@ -67,8 +67,9 @@ namespace srv.fiscal.io
                         varPointer = varclsItem.Pointer;
                     }
                     // The pointer is saved after every pass, even one cut short by an error. The
-                    // loop then continues, and the next request returns the failed item again.
+                    // loop then stops on an error, and the next run retries the failed item.
                     await varclsDataParam.funcSetAsync("DATA-SYNC-POINTER", varPointer, true, false);
+                    if (varclsReturnFunc.HasError) { varExitLoop = true; }
                 }
                 //---
             }
