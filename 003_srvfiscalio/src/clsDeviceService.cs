@@ -130,11 +130,11 @@ namespace srv.fiscal.io
                 {
                     varclsReturnLocal = await funcGetAsync(varDevice.DevId, string.Empty);
                 }
-                // On a lookup error an empty new result is returned, so the failure is not passed
+                // On a lookup error the lookup result is returned, so the failure is passed
                 // to the caller.
                 if (varclsReturnLocal.HasError)
                 {
-                    return varclsReturnFunc;
+                    return varclsReturnLocal;
                 }
 
                 var varObj = varclsReturnLocal.GetObject<DeviceModel>("Object");
@@ -155,7 +155,7 @@ namespace srv.fiscal.io
                 }
                 if (varclsReturnLocal.HasError)
                 {
-                    return varclsReturnFunc;
+                    return varclsReturnLocal;
                 }
 
                 //Salva o Id encontrado na API para substituição
