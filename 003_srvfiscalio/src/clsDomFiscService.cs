@@ -68,6 +68,8 @@ namespace srv.fiscal.io
                  /* Obtenção das Empresas                                   */
                 /* ******************************************************* */ 
                 varclsTracer.funcTrace(NLog.LogLevel.Info, varclsExtSyst, "Conexão via " + _ConType, "--> Obtem a Lista de Empresas para processamento", "funcExecuteAsync");
+                try
+                {
                 List<FilialView> varFilialList = new List<FilialView>();
 
                 // The branch and its list are reloaded only when the document's branch differs
@@ -96,8 +98,15 @@ namespace srv.fiscal.io
                 }
 
 
-                // The connection is closed only on the success path. An early return or an
-                // exception leaves this step out.
+                }
+                catch
+                {
+                    await varclsDatabase.funcCloseAsync();
+                    throw;
+                }
+
+                // The connection is closed here on the success path. An exception closes it above
+                // before the error is handled.
                 clsReturn varclsReturn = await varclsDatabase.funcCloseAsync();
                 varclsReturnFunc.AddRange(varclsReturn);
             }
@@ -143,7 +152,10 @@ namespace srv.fiscal.io
                 // Companies are stored as branches before the branch list is read, so companies
                 // added in this run are scanned in the same run. Company errors are merged into
                 // the result but do not stop the document scan.
-                clsReturn varclsReturn =  await  this.funcGetCompaniesAsync(varclsDatabase);
+                clsReturn varclsReturn;
+                try
+                {
+                varclsReturn =  await  this.funcGetCompaniesAsync(varclsDatabase);
                 varclsReturnFunc.AddRange(varclsReturn);
 
                   /* ******************************************************* */
@@ -163,6 +175,12 @@ namespace srv.fiscal.io
                 /* ******************************************************* */ 
                 if (!clsFunction.IsEmpty(varclsExtSyst.DFeDocOut))
                     varclsReturnFunc.AddRange(await this.funcGetOutBoundTableAsync(varclsDatabase, varFilialList));
+                }
+                catch
+                {
+                    await varclsDatabase.funcCloseAsync();
+                    throw;
+                }
 
                 varclsReturn = await varclsDatabase.funcCloseAsync();
                 varclsReturnFunc.AddRange(varclsReturn);
