@@ -66,7 +66,7 @@ namespace srv.fiscal.io
                 //Descrição 
                 info = clsFunction.funcGetValue(pclsDocument.VolEspec, "");
                 info = clsFunction.funcClearSpecialCaracter(info);
-                stringBuilder_.Append(info.PadRight(15, ' '));
+                stringBuilder_.Append(clsFunction.funcSubString(info, 0, 15).PadRight(15, ' '));
                 //Quantidade de volumes
                 info = clsFunction.funcClearSpecialCaracter(pclsDocument.VolQuant);
                 // Volume quantity, invoice value, gross weight, insured value, freight and ICMS
