@@ -40,7 +40,7 @@ namespace srv.fiscal.io
                 //Descrição da unidade tipo 1
                 info = clsFunction.funcGetValue(pclsDocument.VolEspec, "");
                 info = clsFunction.funcClearSpecialCaracter(info);
-                stringBuilder_.Append(info.PadRight(15, ' '));
+                stringBuilder_.Append(clsFunction.funcSubString(info, 0, 15).PadRight(15, ' '));
 
                 //Cte-Qtd-Medidas
                 info = _clsXmlHelper.Get(pXmlObject, "prod", "xProd");
