@@ -81,6 +81,11 @@ namespace srv.fiscal.io
                 return varBufferList;
 
             }
+            catch
+            {
+                varBufferList.Clear();
+                throw;
+            }
             finally
             {
                 _Semaphore.Release();
