@@ -141,7 +141,7 @@ namespace srv.fiscal.io
 
         public bool funcHasEvt(string pTpEvent)
         {
-            return EvtData.EvtList.Any(r => clsFunction.IsEqual(r.tpEvento, "210210"));
+            return EvtData.EvtList.Any(r => clsFunction.IsEqual(r.tpEvento, pTpEvent));
         }
 
         public int funcGetFilialCount()
