@@ -717,6 +717,10 @@ namespace srv.fiscal.io
 
                         /* Obtendo dados de usuario */
                         var varclsUser = await funcGetTbUsuarioAsync(pclsDatabase, varItem.idusuariocadastrou.ToString());
+                        if (varclsUser is null)
+                        {
+                            continue;
+                        }
 
                         /* Obtendo dados da Nf */
                         var varExtDataModel = new ExtDocModel
