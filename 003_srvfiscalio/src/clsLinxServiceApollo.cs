@@ -75,9 +75,9 @@ namespace srv.fiscal.io
                         varclsFilial = await clsSrvGeral.funcGetFilialAsync(varItem.Filial, false);
                         varFilialList = await funcGetFilialListAsync(varclsFilial);
                     }
-                    // The document is passed as null, so each listed document triggers a full
-                    // incremental scan of its branch rather than a single-key lookup.
-                    varclsReturnFunc.AddRange(await funcGetInOutAsync(varclsDatabase, varFilialList, null));
+                    // Each listed document is passed on, so its branch is queried by access key
+                    // rather than by a full incremental scan.
+                    varclsReturnFunc.AddRange(await funcGetInOutAsync(varclsDatabase, varFilialList, varItem));
                 }
 
                 varclsReturnFunc.AddRange(await varclsDatabase.funcCloseAsync());
@@ -387,7 +387,7 @@ namespace srv.fiscal.io
                     }
                     // In incremental mode rows with no access key are excluded in SQL; keys are
                     // still checked again after cleanup.
-                    varSqlTemplate += " AND nfe_chave_acesso <> '' AND nfe_chave_acesso IS NOT NULL ";
+                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND nfe_chave_acesso IS NOT NULL " : " AND nfe_chave_acesso <> '' AND nfe_chave_acesso IS NOT NULL ";
                 }
 
                 // Only rows with status 'F' are read, in both modes.
