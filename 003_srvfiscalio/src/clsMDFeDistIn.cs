@@ -99,6 +99,8 @@ namespace srv.fiscal.io
             ((Filial)_Filial).MDFeInStDesc = String.Empty;
             bool varExitLoop = false;
             int varRepeatCount = 0;
+            long varULT_NSU = 0;
+            long varMax_NSU = 0;
 
             while (!varExitLoop)
             {
@@ -109,8 +111,6 @@ namespace srv.fiscal.io
                     // Parsed as int but stored as long, so an NSU above the int range will not
                     // carry over correctly.
                     long varLstNSU = clsFunction.funcConvStrToInt(((Filial)_Filial).NSUMDFe);
-                    long varULT_NSU = 0;
-                    long varMax_NSU = 0;
                     string varLastScan = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
                     XmlDocument varDocResponse = null;
 
@@ -206,9 +206,9 @@ namespace srv.fiscal.io
                     if (varclsReturnFinal.HasError) { return varclsReturnFinal; }
 
                     long varLoopULNsu = clsFunction.funcConvStrToLong(varclsReturnTask.GetValue("ultNSU"));
-                    // A number that goes down from the last pass counts as a retry instead of
-                    // replacing the highest value seen.
-                    if (varLoopULNsu >= varULT_NSU)
+                    // A last number that does not go up from the last pass, or a maximum that goes
+                    // down, counts as a retry instead of replacing the highest value seen.
+                    if (varLoopULNsu > varULT_NSU)
                     {
                         varULT_NSU = varLoopULNsu;
                         varRepeatCount = 0;
@@ -218,12 +218,12 @@ namespace srv.fiscal.io
                         varRepeatCount++;
                     }
                     long varLoopMaxNsu = clsFunction.funcConvStrToLong(varclsReturnTask.GetValue("maxNSU"));
-                    if (varLoopMaxNsu >= varMax_NSU)
+                    if (varLoopMaxNsu > varMax_NSU)
                     {
                         varMax_NSU = varLoopMaxNsu;
                         varRepeatCount = 0;
                     }
-                    else
+                    else if (varLoopMaxNsu < varMax_NSU)
                     {
                         varRepeatCount++;
                     }
@@ -312,6 +312,7 @@ namespace srv.fiscal.io
                 catch (Exception Error)
                 {
                     varclsReturnFinal.AddException(Error);
+                    varExitLoop = true;
                 }
                 finally
                 {
