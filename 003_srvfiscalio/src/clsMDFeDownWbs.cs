@@ -95,9 +95,9 @@ namespace srv.fiscal.io
             //-- Possidel bloqueio 656
             if (varclsReturnFunc.funcHasNumber("656") == true)
             {
-                // TryAdd keeps the first timestamp if the key already exists, so the hour counts
-                // from the first stored 656, not from the newest one.
-                _List656Message.TryAdd(varMessageKey, DateTime.Now);
+                // The timestamp is overwritten on each 656, so the hour counts from the newest
+                // stored 656.
+                _List656Message[varMessageKey] = DateTime.Now;
             }
             //
             return varclsReturnFunc;
