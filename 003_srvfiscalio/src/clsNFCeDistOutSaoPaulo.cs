@@ -154,7 +154,7 @@ namespace srv.fiscal.io
                 // status arrives.
                 while (varExitLoop == false)
                 {
-                    if (varDateBegin > varEndOfDate)
+                    if (varDateBegin >= varEndOfDate)
                     {
                         break;
                     }
@@ -169,6 +169,7 @@ namespace srv.fiscal.io
                         varDateEndOf = varTodayDate;
                     }
 
+                    clsReturn varclsRetWindow = new clsReturn();
                     Boolean varExitScan = false;
                     // Inner loop retries the same window, halving its length each time the
                     // response carries code 101.
@@ -201,15 +202,15 @@ namespace srv.fiscal.io
                         clsReturn varclsRetActions = await this.funcProcessResultAsync(varDocResposta, varBatchNumber);
 
                         varclsReturnFunc.AddRange(varclsRetActions);
+                        varclsRetWindow = varclsRetActions;
                         if (varclsRetRequest.HasError)
                         {
                             break;
                         }
 
                         // Code 101 shrinks the window: 60, 30, 15 minutes and so on, keeping the
-                        // same start. Integer halving reaches 0, giving a window that starts and
-                        // ends at the same minute.
-                        if (varclsRetActions.HasValue("101"))
+                        // same start. Halving stops once the window is down to 1 minute.
+                        if (varclsRetActions.HasValue("101") && varTotalMinutes > 1)
                         {
                             varTotalMinutes = varTotalMinutes / 2;
                             varDateEndOf = varDateBegin.AddMinutes(varTotalMinutes);
@@ -241,7 +242,7 @@ namespace srv.fiscal.io
                     }
 
                     //Houve erro para fazer o request
-                    if (varclsReturnFunc.HasValue("100", "101", "107"))
+                    if (varclsRetWindow.HasValue("100", "101", "107"))
                     {
                         varExitLoop = true;
                         break;
