@@ -124,6 +124,7 @@ namespace srv.fiscal.io
             bool varMustUseDFeInApi = await funcMustUseDFeInApiAsync("NFSe");
             bool varExitLoop = false;
             int varRepeatCount = 0;
+            int var137Count = 0;
 
             while (!varExitLoop)
             {
@@ -288,7 +289,8 @@ namespace srv.fiscal.io
                         // toward the limit of five repeats instead, so the loop still terminates.
                         if (varMustUseDFeInApi)
                         {
-                            varExitLoop = false;
+                            var137Count += 1;
+                            varExitLoop = var137Count > 5;
                             varRepeatCount += 1;
                         }
                     }
