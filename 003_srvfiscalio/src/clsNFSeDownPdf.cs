@@ -116,6 +116,8 @@ namespace srv.fiscal.io
                                 throw new Exception("Erro ao salvar o arquivo XML " + varFilePath, varE);
                         }
                     }
+                    if (varCounter != 999)
+                        throw new Exception("Erro ao salvar o arquivo PDF " + varFilePath);
                 }
                 else
                 {
