@@ -110,6 +110,11 @@ namespace srv.fiscal.io
             {
                 varclsReturnFunc.AddMessage(new clsMessage("S", "135", "Evento registrado e vinculado a NFSe"));
             }
+            else
+            {
+                varclsReturnFunc.AddMessage(new clsMessage("W", "9999", "Informação não retornada pela SEFAZ"));
+                return varclsReturnFunc;
+            }
 
             // Métodos geram erros, processados a parte
             string varCStat = "135";
