@@ -1942,17 +1942,17 @@ namespace srv.fiscal.io
 
             if (clsFunction.IsEqual(pV, "2", true))
             {
-                return "Exportação de Serviço";
+                return "Imunidade";
             }
 
             if (clsFunction.IsEqual(pV, "3", true))
             {
-                return "Não Incidência";
+                return "Exportação de Serviço";
             }
 
             if (clsFunction.IsEqual(pV, "4", true))
             {
-                return "Imune";
+                return "Não Incidência";
             }
 
             return "-";
@@ -2017,17 +2017,27 @@ namespace srv.fiscal.io
 
             if (clsFunction.IsEqual(pV, "2", true))
             {
-                return "Profissional Autônomo";
+                return "Estimativa";
             }
 
             if (clsFunction.IsEqual(pV, "3", true))
             {
-                return "Sociedade Profissional";
+                return "Microempresa Municipal";
             }
 
             if (clsFunction.IsEqual(pV, "4", true))
             {
-                return "Estímulo à Cultura/MEI";
+                return "Notário ou Registrador";
+            }
+
+            if (clsFunction.IsEqual(pV, "5", true))
+            {
+                return "Profissional Autônomo";
+            }
+
+            if (clsFunction.IsEqual(pV, "6", true))
+            {
+                return "Sociedade de Profissionais";
             }
 
             return "-";
