@@ -158,11 +158,11 @@ namespace srv.fiscal.io
 
             await varclsDataFilial.funcUpdateAsync(_Filial, _FilialClone, false);
 
-            // TryAdd keeps the first timestamp of a key; the same CNPJ is blocked again only by
-            // the first 656 recorded.
+            // Each 656 stores the current time for the key, so the CNPJ is blocked for one hour
+            // after the latest 656 recorded.
             if (varclsReturnFunc.funcHasNumber("656") == true)
             {
-                _List656Message.TryAdd(varMessageKey, DateTime.Now);
+                _List656Message[varMessageKey] = DateTime.Now;
             }
 
             return varclsReturnFunc;
