@@ -126,8 +126,6 @@ namespace srv.fiscal.io
                     // Read again on each pass because the end of the previous pass may have
                     // advanced NSUNFe.
                     long varLstNSU = clsFunction.funcConvStrToLong(_Filial.NSUNFe);
-                    varUltNSU = 0;
-                    varMaxNSU = 0;
                     string varLastScan = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
                     XmlDocument varDocResponse = null;
@@ -223,10 +221,10 @@ namespace srv.fiscal.io
                     if (varclsReturnFinal.HasError)
                         return varclsReturnFinal;
 
-                    // The counter is reset only when ultNSU or maxNSU has not gone down. A drop
-                    // counts toward the limit of more than five that ends the loop.
+                    // The counter is reset only when ultNSU or maxNSU has gone up. A pass without
+                    // progress counts toward the limit of more than five that ends the loop.
                     var varUltNSU_Temp = clsFunction.funcConvStrToLong(varclsReturnTask.GetValue("ultNSU"));
-                    if (varUltNSU_Temp >= varUltNSU)
+                    if (varUltNSU_Temp > varUltNSU)
                     {
                         varUltNSU = varUltNSU_Temp;
                         varRepeatCount = 0;
@@ -237,7 +235,7 @@ namespace srv.fiscal.io
                     }
 
                     var varMaxNSU_Temp = clsFunction.funcConvStrToLong(varclsReturnTask.GetValue("maxNSU"));
-                    if (varMaxNSU_Temp >= varMaxNSU)
+                    if (varMaxNSU_Temp > varMaxNSU)
                     {
                         varMaxNSU = varMaxNSU_Temp;
                         varRepeatCount = 0;
@@ -323,6 +321,7 @@ namespace srv.fiscal.io
                 catch (Exception ex)
                 {
                     varclsReturnFinal.AddException(ex);
+                    varExitLoop = true;
                 }
             }
 
