@@ -91,12 +91,11 @@ namespace srv.fiscal.io
             varclsReturnFunc.AddRange(varclsProcessReturn);
 
 
-            // Stores the time only the first time the key is added. TryAdd never overwrites, so
-            // later rejections keep the earlier date.
+            // Stores the time of the latest rejection for the key, replacing any earlier date.
             if (varclsReturnFunc.funcHasNumber("656"))
             {
 
-                _List656Message.TryAdd(varMessageKey, DateTime.Now);
+                _List656Message[varMessageKey] = DateTime.Now;
 
             }
 
