@@ -148,6 +148,8 @@ namespace srv.fiscal.io
             else
             {
               varclsReturnFunc.AddException(ex);
+              util.fiscal.io.clsHttpClientManager.Remove(varClientIdent);
+              return varclsReturnFunc;
             }
             util.fiscal.io.clsHttpClientManager.Remove(varClientIdent);
           }
