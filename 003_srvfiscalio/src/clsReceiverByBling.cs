@@ -176,8 +176,8 @@ namespace srv.fiscal.io {
                     clsSrvBlingDFeHeaderModel varclsHeaderModel = 
                         this.funcGetObject<clsSrvBlingDFeHeaderModel>(varResponse);
 
-                    // An unreadable response deserializes to null (funcGetObject swallows the
-                    // exception) and is treated like an empty page, not as an error.
+                    // A response that deserializes to null is treated like an empty page; an
+                    // unreadable response throws and is reported as an error.
                     if(varclsHeaderModel == null)
                     {
                         varExitLoopPage     = true;
@@ -207,10 +207,17 @@ namespace srv.fiscal.io {
                         }
 
                         var varFileContent = varRetGetDoc.GetObject<byte[]>("Response");
-                        // A missing file body returns at once with whatever messages have been
-                        // collected, which skips the remaining items and pages.
+                        // An item the service does not find (NOTFOUND) is skipped. Any other
+                        // missing file body returns at once with an error, so the caller keeps
+                        // the date pointer and the window is retried.
+                        if (varFileContent == null && varRetGetDoc.funcHasNumber("NOTFOUND"))
+                        {
+                            continue;
+                        }
                         if (varFileContent == null)
                         {
+                            string varMessage = "Erro na Integração via Bling. Documento sem conteúdo: " + varclsItem.chaveAcesso;
+                            varclsReturnFunc.AddMessage(new clsMessage("E", "9999", varMessage, new Exception(varMessage)));
                             return varclsReturnFunc;
                         }
 
@@ -249,18 +256,19 @@ namespace srv.fiscal.io {
         }
         
         /// <summary>
-        /// Returns default(T) on malformed JSON instead of throwing, so callers must check for
-        /// null.
+        /// Throws on malformed JSON; an empty or null body can still give default(T), so callers
+        /// must check for null.
         /// </summary>
         private T funcGetObject<T>(string pObjJson)
         {
             try
             {
+                if (pObjJson == null) return default(T);
                 return JsonConvert.DeserializeObject<T>(pObjJson);
             }
             catch (Exception) 
             {
-                return default(T);
+                throw;
             }
         }
         
