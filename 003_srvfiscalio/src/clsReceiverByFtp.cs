@@ -212,17 +212,22 @@ namespace srv.fiscal.io
                 try
                 {
                     varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Ftp", $"--> Baixando arquivo : {pFileName}", "funcProcessItemAsync");
-                    await pclsFtpClient.funcReceiveFileAsync(varclsChannel.Ftp_FolderIn,
+                    varclsReturnFunc = await pclsFtpClient.funcReceiveFileAsync(varclsChannel.Ftp_FolderIn,
                                                                  varLocalFileName);
+                    if (varclsReturnFunc.HasError)
+                    {
+                        return varclsReturnFunc;
+                    }
                 }
                 catch (Exception ex)
                 {
                     varclsTracer.funcTrace(NLog.LogLevel.Error, varclsChannel, "Integração via Ftp", $"-> Arquivo : {pFileName}.Erro {ex.Message} - {ex.StackTrace}", "funcProcessItemAsync");
                     string varMsgErr = $"Erro na Integração via Diretório. {ex.Message}";
                     varclsReturnFunc.AddMessage(new clsMessage("E", "9999", varMsgErr, ex));
+                    return varclsReturnFunc;
                 }
-                // Processing runs even when the download failed, and its result replaces
-                // varclsReturnFunc, so the download error message added above is dropped.
+                // Processing runs only when the download succeeded, and its result replaces
+                // varclsReturnFunc.
                 varclsReturnFunc = await funcProcessFileAsync(varLocalFileName);
 
                 string varActionIn = clsFunction.funcGetValue(varclsChannel.Ftp_ActionIn, "");
