@@ -304,19 +304,20 @@ namespace srv.fiscal.io
         }
 
         /// <summary>
-        /// Turns a parse exception into default(T), which is null for the header model, so bad JSON
-        /// looks the same as an empty reply.
+        /// Lets a parse exception reach the caller, so bad JSON is reported as an error and not
+        /// taken for an empty reply. A reply without a body (NOTFOUND) still gives default(T).
         /// </summary>
         private T funcGetObject<T>(string pObjJson)
         {
             try
             {
+                if (pObjJson == null) return default(T);
                 var varObjJson = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(pObjJson);
                 return varObjJson;
             }
             catch (Exception)
             {
-                return default(T);
+                throw;
             }
         }
         #endregion private
