@@ -83,8 +83,9 @@ namespace srv.fiscal.io
                     varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Api.Fiscal.io", "--> Processando lista de registros ...", "funcExecuteAsync");
                     var varclsReturnProcess = await funcProcessListAsync(varclsObject);
 
-                    // Processing errors are recorded, but the loop does not stop. Entries that
-                    // finished are still posted back so they are not processed twice.
+                    // Processing errors are recorded. Entries that finished are still posted back
+                    // so they are not processed twice, and the loop stops after a failing pass
+                    // that finished nothing.
                     if (varclsReturnProcess.HasError)
                     {
                         varclsTracer.funcTrace(NLog.LogLevel.Error, varclsChannel, "Integração via Api.Fiscal.io", varclsReturnProcess.funcGetAllMessageResult(true), "funcExecuteAsync");
@@ -119,6 +120,12 @@ namespace srv.fiscal.io
                     {
                         varclsTracer.funcTrace(NLog.LogLevel.Error, varclsChannel, "Integração via Api.Fiscal.io", varclsReturnQueueBookDone.funcGetAllMessageResult(true), "funcExecuteAsync");
                         varclsReturnFunc.AddRange(varclsReturnQueueBookDone);
+                        varExitLoop = true;
+                        break;
+                    }
+
+                    if (varclsReturnProcess.HasError && (varclsObjectProcess == null || varclsObjectProcess.DoneList == null || varclsObjectProcess.DoneList.Count <= 0))
+                    {
                         varExitLoop = true;
                         break;
                     }
