@@ -208,10 +208,11 @@ namespace srv.fiscal.io
                 }
 
                 List<Int64> varSeqList = new List<long>();
+                List<Task> varTasks = new List<Task>();
                 // The loop continues while the head pointer is positive. Continuations set it to
                 // zero or below when a window returns no LastSeq, and that ends the loop after the
                 // current round has been queued.
-                while (varLastSeqHeadNum > 0)
+                while (Interlocked.Read(ref varLastSeqHeadNum) > 0)
                 {
                     //---------------------------------------------------
                     // Atualizando Queue
@@ -251,9 +252,8 @@ namespace srv.fiscal.io
 
                         // Not awaited. Windows run in the background with 1 document at a time
                         // each, and their results reach varclsReturnFunc only through this
-                        // continuation. The method can return before windows that are still
-                        // running have finished.
-                        funcGetApiListItemAsync(varclsSeqItem, 1).ContinueWith(varTask =>
+                        // continuation. The method waits for every window before it returns.
+                        varTasks.Add(funcGetApiListItemAsync(varclsSeqItem, 1).ContinueWith(varTask =>
                         {
                             lock (varObjLock)
                             {
@@ -268,16 +268,18 @@ namespace srv.fiscal.io
                                 // zero LastSeq converts to zero or below and stops the outer loop.
                                 if (varLastSeqItem > varLastSeqHeadNum)
                                 {
-                                    varLastSeqHeadNum = varLastSeqItem;
+                                    Interlocked.Exchange(ref varLastSeqHeadNum, varLastSeqItem);
                                 }
                                 else if (varLastSeqItem <= 0)
                                 {
-                                    varLastSeqHeadNum = varLastSeqItem;
+                                    Interlocked.Exchange(ref varLastSeqHeadNum, varLastSeqItem);
                                 }
                             }
-                        }).ConfigureAwait(false);
+                        }));
                     }
                 }
+
+                await Task.WhenAll(varTasks);
             }
             catch (Exception ex)
             {
