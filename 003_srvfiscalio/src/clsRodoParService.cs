@@ -428,7 +428,9 @@ namespace srv.fiscal.io
                 // because "situac <> 'I'" alone does not match NULL in SQL.
                 varSqlTemplate += " AND ( situac <> 'I' OR situac = ''  OR situac IS NULL ) ";
 
-                string varSqlOrder = " datatu ASC";
+                // nfe_id and numdoc follow datatu so that rows sharing a date keep the same order
+                // from one page to the next.
+                string varSqlOrder = " datatu ASC, nfe_id ASC, numdoc ASC";
 
                 varclsTracer.funcTrace(NLog.LogLevel.Info, varclsExtSyst, "Conexão via " + _ConType, "--> Data base inicial : " + varDFePointerStr, "funcGetInBoundTableEstentAsync");
 
