@@ -72,6 +72,7 @@ namespace srv.fiscal.io {
                 varclsReturnFunc.AddRange(pReturn);
             } catch (Exception ex) {
                 varclsTracer.funcTrace(NLog.LogLevel.Error, varclsExtSyst, "Conexão via " + _ConType, "-> Erro " + ex.Message + " - " + ex.StackTrace, "funcExecuteAsync");
+                if (varclsDatabase != null) varclsReturnFunc.AddRange(await varclsDatabase.funcCloseAsync());
                 var varMsg = "Erro na Integração via  " + _ConType + " " + ex.Message;
                 varclsReturnFunc.AddMessage(new clsMessage("E", "9999", varMsg, ex));
             } finally {
@@ -113,12 +114,13 @@ namespace srv.fiscal.io {
                     varclsReturnFunc.AddRange(await funcGetDFeTableAsync<orin>(varclsDatabase, varFilialList));
                 }
 
-                // Close is only reached on success. An exception skips it and is turned into
+                // Close is reached here on success. An exception is closed and turned into
                 // message 9999 below.
                 pReturn = await varclsDatabase.funcCloseAsync();
                 varclsReturnFunc.AddRange(pReturn);
             } catch (Exception ex) {
                 varclsTracer.funcTrace(NLog.LogLevel.Error, varclsExtSyst, "Conexão via " + _ConType, "-> Erro " + ex.Message + " - " + ex.StackTrace  , "funcExecuteAsync");
+                if (varclsDatabase != null) varclsReturnFunc.AddRange(await varclsDatabase.funcCloseAsync());
                 var varMsg = "Erro na Integração via  " + _ConType + " " + ex.Message;
                 varclsReturnFunc.AddMessage(new clsMessage("E", "9999", varMsg, ex));
             } finally {
