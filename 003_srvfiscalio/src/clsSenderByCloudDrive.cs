@@ -87,11 +87,13 @@ namespace srv.fiscal.io
                     varclsReturnFunc.AddRange(clsReturnPdf);
 
                     var varPdfFile = clsReturnPdf.GetValue("PDF-FILE");
+                    var varPdfSent = false;
                     // If generation produced no name, or the file is missing on disk, the upload
                     // is skipped. Only the generation messages are logged in that case.
                     if (!clsFunction.IsEmpty(varPdfFile) && System.IO.File.Exists(varPdfFile))
                     {
                         this.varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via CloudDrive", $"--> Enviando arquivo PDF para transmissão", "funcExecuteAsync");
+                        varPdfSent = true;
                         clsReturnPdf = await varCloudClient.funcSendFileAsync(this.varclsChannel.CloudDriveFolderOut, pFilePath, varPdfFile, varFilialId, "PDF");
                         if (clsReturnPdf.HasError)
                         {
@@ -112,7 +114,7 @@ namespace srv.fiscal.io
                     // This checks the accumulated result, not only the PDF steps. An earlier XML
                     // failure also stops the PDF export date from being set. The same rule applies
                     // to NotFis and Conemb below.
-                    if (!varclsReturnFunc.HasError)
+                    if (!varclsReturnFunc.HasError && varPdfSent)
                     {
                         var clsReturnExport = await funcSetExportDateAsync(pFilePath, varFilialId, "PDF");
                         if (clsReturnExport.HasError)
