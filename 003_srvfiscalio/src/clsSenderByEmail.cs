@@ -152,16 +152,18 @@ namespace srv.fiscal.io
                 // and splitting on commas. For example, "XML, PDF, EDI NotFis" gives XML, PDF and
                 // NOTFIS after Trim.
                 var varFileTypeArray = varFileType.ToUpper().Replace("EDI", "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                var varHasSendError = varclsReturnEmail.HasError;
                 foreach (var varFileTypeItem in varFileTypeArray)
                 {
                     // Once the send or any export-date update fails, no further types are marked
                     // as exported.
-                    if (!varclsReturnFunc.HasError)
+                    if (!varHasSendError)
                     {
                         // seta o campo de exportado.
                         var varclsReturnExp = await funcSetExportDateAsync(pFilePath, varFilialId, varFileTypeItem.Trim());
                         if (varclsReturnExp.HasError)
                         {
+                            varHasSendError = true;
                             varclsReturnFunc.AddRange(varclsReturnExp);
                         }
                     }
