@@ -92,11 +92,13 @@ namespace srv.fiscal.io
 
                     // Se foi gerado o Pdf envia o Pdf para o Ftp
                     string varDestItem = varResultPdf.GetValue("PDF-FILE");
+                    bool varPdfSent = false;
                     if (!clsFunction.IsEmpty(varDestItem) && File.Exists(varDestItem))
                     {
                         varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "--> Enviando arquivo PDF para transmissão", "funcExecuteAsync");
 
                         varResultPdf = await varclsFtpClient.funcSendFileAsync(varclsChannel.Ftp_FolderOut, pFilePath, varDestItem, varFilialId, "PDF");
+                        varPdfSent = !varResultPdf.HasError;
 
                         if (varResultPdf.HasError)
                         {
@@ -116,7 +118,7 @@ namespace srv.fiscal.io
                     }
 
                     // Atualiza a Data de Saída e Saída Comunicação
-                    if (!varclsReturnFunc.HasError)
+                    if (varPdfSent)
                     {
                         clsReturn varResultWriteMigrationFile = await funcSetExportDateAsync(pFilePath, varFilialId, "PDF");
                         if (varResultWriteMigrationFile.HasError)
@@ -131,6 +133,7 @@ namespace srv.fiscal.io
                 {
                     varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "--> Gerando arquivo EDI NotFis a partir do XML", "funcExecuteAsync");
                     clsReturn varResultEdi = await funcGetEdiFileNameAsync(pFilePath, varFilialId, enEdiType.EdiNotFis);
+                    bool varNotFisSent = false;
                     varclsReturnFunc.AddRange(varResultEdi);
 
                     // Se foi gerado o EDI envia o EDI para o Ftp
@@ -140,6 +143,7 @@ namespace srv.fiscal.io
                         varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "--> Enviando arquivo EDI Notfis para transmissão", "funcExecuteAsync");
 
                         varResultEdi = await varclsFtpClient.funcSendFileAsync(varclsChannel.Ftp_FolderOut, pFilePath, varDestItem, varFilialId, "NOTFIS");
+                        varNotFisSent = !varResultEdi.HasError;
 
                         if (varResultEdi.HasError)
                         {
@@ -158,7 +162,7 @@ namespace srv.fiscal.io
                     }
 
                     // Atualiza a Data de Saída e Saída Comunicação
-                    if (!varclsReturnFunc.HasError)
+                    if (varNotFisSent)
                     {
                         clsReturn varResultWriteMigrationFile = await funcSetExportDateAsync(pFilePath, varFilialId, "NOTFIS");
                         if (varResultWriteMigrationFile.HasError)
@@ -173,6 +177,7 @@ namespace srv.fiscal.io
                 {
                     varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "--> Gerando arquivo EDI Conemb a partir do XML", "funcExecuteAsync");
                     clsReturn varResultEdi = await funcGetEdiFileNameAsync(pFilePath, varFilialId, enEdiType.EditConemb);
+                    bool varConembSent = false;
                     varclsReturnFunc.AddRange(varResultEdi);
 
                     // Se foi gerado o EDI envia o EDI para o Ftp
@@ -182,6 +187,7 @@ namespace srv.fiscal.io
                         varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "--> Enviando arquivo EDI Conemb para transmissão", "funcExecuteAsync");
 
                         varResultEdi = await varclsFtpClient.funcSendFileAsync(varclsChannel.Ftp_FolderOut, pFilePath, varDestItem, varFilialId, "CONEMB");
+                        varConembSent = !varResultEdi.HasError;
 
                         if (varResultEdi.HasError)
                         {
@@ -200,7 +206,7 @@ namespace srv.fiscal.io
                     }
 
                     // Atualiza a Data de Saída e Saída Comunicação
-                    if (!varclsReturnFunc.HasError)
+                    if (varConembSent)
                     {
                         clsReturn varResultWriteMigrationFile = await funcSetExportDateAsync(pFilePath, varFilialId, "CONEMB");
                         if (varResultWriteMigrationFile.HasError)
