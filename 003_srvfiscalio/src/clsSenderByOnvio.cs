@@ -204,8 +204,8 @@ namespace srv.fiscal.io
         }
 
         /// <summary>
-        /// Polls a stored ticket. The task is kept while the status is S1 or any value other than
-        /// S2, and the outcome is decided only once S2 arrives.
+        /// Polls a stored ticket. The task is kept while the status is S1 or empty; any code other
+        /// than S2 is reported as an error, and the outcome is decided once S2 arrives.
         /// </summary>
         private async Task<clsReturn> funcGetResultAsync(TaskAction pclsTaskAction, string pFilePath)
         {
@@ -264,23 +264,26 @@ namespace srv.fiscal.io
                 }
 
                 bool varIsStillProcessing = false;
-                // Any code other than S2, including an empty code from a blank response, keeps the
-                // task waiting instead of failing it.
-                if (clsFunction.IsEqual(clsGetFileResult.status.code, "S1"))
+                // S1, or an empty code from a blank response, keeps the task waiting; any other
+                // code except S2 is reported as an error.
+                if (clsFunction.IsEqual(clsGetFileResult.status.code, "S1") || clsFunction.IsEmpty(clsGetFileResult.status.code))
                 {
                     varIsStillProcessing = true;
                 }
                 else if (!clsFunction.IsEqual(clsGetFileResult.status.code, "S2"))
                 {
                     // Erro no Envio
-                    varIsStillProcessing = true;
+                    varclsReturnFunc.AddError(clsGetFileResult.status.code + " : " + clsGetFileResult.status.message);
+                    return varclsReturnFunc;
                 }
                 if (varIsStillProcessing)
                 {
-                    // The ticket is overwritten with the id from the response. A response without
-                    // an id would clear TaskPoint, and the next run would then post the file
-                    // again.
-                    pclsTaskAction.TaskPoint = clsGetFileResult.id;
+                    // The ticket is overwritten with the id from the response only when the
+                    // response carries an id; otherwise the stored ticket is kept.
+                    if (!clsFunction.IsEmpty(clsGetFileResult.id))
+                    {
+                        pclsTaskAction.TaskPoint = clsGetFileResult.id;
+                    }
                     pclsTaskAction.Message = clsGetFileResult.status.code + " : " + clsGetFileResult.status.message;
                     await new clsDataTaskAction().funcUpdateAsync(pclsTaskAction);
                     varclsReturnFunc.AddWarn(pclsTaskAction.Message);
