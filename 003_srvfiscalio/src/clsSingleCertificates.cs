@@ -925,7 +925,7 @@ namespace srv.fiscal.io
                 // This is a prefix match on the CNPJ root, so the first cached certificate of any
                 // branch of the same company wins. The match depends on list order, which the full
                 // load sets by TitularView.
-                varCertContent = _List.FirstOrDefault(r => { return r.CNPJ.StartsWith(varCNPJRoot); });
+                varCertContent = _List.FirstOrDefault(r => { return r.CNPJ != null && r.CNPJ.StartsWith(varCNPJRoot); });
             }
 
             //BUSCA O BUFFER
