@@ -1392,25 +1392,25 @@ namespace srv.fiscal.io {
                 varSqlStr += " ( document.Canceled = '' OR document.Canceled IS NULL ) OR";
 
             }
-            else if (pclsDataFilter.FilterByDocCan)
+            if (pclsDataFilter.FilterByDocCan)
             {
 
                 varSqlStr += " ( document.Canceled = 'X' ) OR";
 
             }
-            else if (pclsDataFilter.FilterByDocInu)
+            if (pclsDataFilter.FilterByDocInu)
             {
 
                 varSqlStr += " ( document.Canceled = 'I' ) OR";
 
             }
-            else if (pclsDataFilter.FilterByDocDen)
+            if (pclsDataFilter.FilterByDocDen)
             {
 
                 varSqlStr += " ( document.Canceled = 'D' ) OR";
 
             }
-            else if (pclsDataFilter.FilterByDocRej)
+            if (pclsDataFilter.FilterByDocRej)
             {
 
                 varSqlStr += " ( document.Canceled = 'R' ) OR";
@@ -1459,7 +1459,7 @@ namespace srv.fiscal.io {
 
             if (!clsFunction.IsEmpty(varStatement))
             {
-                varStatement = (varStatement + ", " + varStatementInd).Replace(",,", ",");
+                varStatement = clsFunction.IsEmpty(varStatementInd) ? varStatement : (varStatement + ", " + varStatementInd).Replace(",,", ",");
             }
             else
             {
@@ -1611,7 +1611,8 @@ namespace srv.fiscal.io {
             else if (Regex.IsMatch(varStrClr, @"^\d+$") && varLength.Equals(11))
             {
 
-                varSqlStr += "( document.EmitId IN ( '" + varStrClr + "', '" + varStrClr + "' ) ) AND ";
+                varSqlStr += "( document.EmitId = '" + varStrClr + "'" +
+                             " OR document.TomaId = '" + varStrClr + "' ) AND ";
 
             }
             else if (varStrUpr.StartsWith("CPF"))
@@ -1795,7 +1796,7 @@ namespace srv.fiscal.io {
             else if (varStrUpr.StartsWith("DUE"))
             {
 
-                string varText = varStrUpr.Replace("CHAVE:", "").Replace("DUE", "").Trim();
+                string varText = varStrUpr.Replace("CHAVE:", "").Replace("DUE:", "").Replace("DUE", "").Trim();
 
                 if (varStrClr.Contains(","))
                 {
