@@ -87,7 +87,8 @@ namespace srv.fiscal.io
 
             if (clsFunction.IsEmpty(varDocEntradasSql))
             {
-                varFinalSQL += " WHERE " + strCondList;
+                if (!clsFunction.IsEmpty(strCondList))
+                    varFinalSQL += " WHERE " + strCondList;
             }// Fim do IsNullOrEmp
 
             else
@@ -101,7 +102,7 @@ namespace srv.fiscal.io
 
                 // The link filter goes before the other conditions, so it has to end in its own
                 // connector to join cleanly with strCondList.
-                varFinalSQL += " WHERE " + varDocEntradasSql + strCondList;
+                varFinalSQL += " WHERE " + clsFunction.funcClearEnd(varDocEntradasSql + strCondList, " AND ");
             }// Fim doIfElse
 
             // The grouping clause is appended after the WHERE condition in both branches.
