@@ -62,14 +62,15 @@ namespace srv.fiscal.io
         }
 
         /// <summary>
-        /// No group-by is added here, unlike the other select builders; an empty condition still
-        /// leaves a bare WHERE.
+        /// No group-by is added here, unlike the other select builders; an empty condition adds
+        /// no WHERE.
         /// </summary>
         public async Task<string> funcGetSqlStrSelectAsync(clsAbsDataFilter pclsDataFilter)
         {
             string varFinalSQL = "Select " + _SqlFields + " FROM document ";
             string varclsSqlWhereClause = await funcGetSqlConditionListAsync(pclsDataFilter);
-            varFinalSQL += " WHERE " + varclsSqlWhereClause;
+            if (!string.IsNullOrWhiteSpace(varclsSqlWhereClause))
+                varFinalSQL += " WHERE " + varclsSqlWhereClause;
             return varFinalSQL;
         }
     }
