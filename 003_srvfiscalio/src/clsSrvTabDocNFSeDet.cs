@@ -66,8 +66,7 @@ namespace srv.fiscal.io
         /// </summary>
         public async Task<string> funcGetSqlStrSelectAsync(clsAbsDataFilter pclsDataFilter)
         {
-            // The WHERE keyword below is written unconditionally, so an empty condition produces
-            // "WHERE" with nothing after it.
+            // The WHERE keyword below is written only when the condition is not empty.
             string varclsSqlWhereClause = await funcGetSqlConditionListAsync(pclsDataFilter);
             string varFinalSQL = @"select document.filial,document.chave,document.emitid,document.emitnome,
             document.tomaid,document.tomanome,document.dtemi,document.hremi,
@@ -186,15 +185,15 @@ namespace srv.fiscal.io
             docitem.ibscbscdcst,docitem.ibscbsclasstrib as ItemIBSCBSClassTrib,docitem.ibscbsinddoacao,docitem.ibscbsbase as ItemIBSCBSBase,
             docitem.ibsuftaxa,docitem.ibscbstaxadif,docitem.ibscbsvalordif,docitem.ibscbsdevtribvalordev,
             docitem.ibsuftaxared,docitem.ibsuftaxaefet,docitem.ibsufvalor,docitem.ibsmuntaxa,
-            docitem.ibsmuntaxadif,docitem.ibsmunvalordif as ItemIBSMunValorDif,docitem.ibsmunvalordevtrib,docitem.ibsmuntaxared,
+            docitem.ibsmuntaxadif,docitem.ibsmunvalordif as ItemIBSMunValorDif,docitem.ibsmunvalordevtrib as ItemIBSMunValorDevTrib,docitem.ibsmuntaxared,
             docitem.ibsmuntaxaefet,docitem.ibsvalor as ItemIBSValor,docitem.cbstaxa,
-            docitem.cbstaxadif,docitem.cbsvalordif,docitem.cbsvalordevtrib,docitem.cbstaxared,
+            docitem.cbstaxadif,docitem.cbsvalordif as ItemCBSValorDif,docitem.cbsvalordevtrib as ItemCBSValorDevTrib,docitem.cbstaxared,
             docitem.cbstaxaefet,docitem.cbsvalor,docitem.ibscbstribregcdcst as ItemIBSCBSTribRegCdCst,docitem.ibscbstribregclasstrib as ItemIBSCBSTribRegClassTrib,
             docitem.ibstribregtaxauf,docitem.ibstribregvaloruf as ItemIBSTribRegValorUF,docitem.ibstribregtaxamun,docitem.ibstribregvalormun as ItemIBSTribRegValorMun,
             docitem.cbstribregtaxa,docitem.cbstribregvalor as ItemCBSTribRegValor,docitem.ibstaxacompuf,docitem.ibsvalorcompuf as ItemIBSValorCompUf,
             docitem.ibstaxacompmun,docitem.ibsvalorcompmun as ItemIBSValorCompMun,docitem.cbstaxacompragov,docitem.cbsvalorcompragov as ItemCBSValorCompraGov,
-            docitem.bcmonoquant,docitem.ibstaxaadrem,docitem.cbstaxaadrem,docitem.ibsmonovalor,
-            docitem.cbsmonovalor,docitem.bcmonoretenquant,docitem.ibstaxaadremreten,docitem.cbstaxaadremreten,
+            docitem.bcmonoquant,docitem.ibstaxaadrem,docitem.cbstaxaadrem,docitem.ibsmonovalor as ItemIBSMonoValor,
+            docitem.cbsmonovalor as ItemCBSMonoValor,docitem.bcmonoretenquant,docitem.ibstaxaadremreten,docitem.cbstaxaadremreten,
             docitem.bcmonoretquant,docitem.ibstaxaadremret,docitem.ibsvalormonoret,docitem.cbstaxaadremret,
             docitem.cbsvalormonoret,docitem.ibstaxadif,docitem.ibsmonovalordif,docitem.cbsmonotaxadif,
             docitem.cbsmonovalordif,docitem.ibsmonovalortotalitem,docitem.cbsmonovalortotalitem,docitem.ibsvalortransf,
@@ -207,13 +206,15 @@ namespace srv.fiscal.io
             docitem.ibscbsvalorcalcreerepres,docitem.ibstaxauf,docitem.ibstaxaredaliquf,docitem.ibstaxaefetuf,
             docitem.ibstaxamun,docitem.ibstaxaredaliqmun,docitem.ibstaxaefetmun,docitem.cbstaxacredpres,
             docitem.cbstotalvalordif,docitem.ibscbcdcst,docitem.redutortaxacompragov as ItemRedutorTaxaCompraGov,docitem.ibscbsisnfvtot as ItemIBSCBSISNFvTot,
-            docitem.ibsufvalordif as ItemIBSUFValorDif,docitem.ibsufvalortotal,docitem.cbsvalorcredpres as ItemCBSValorCredPres,
-            docitem.cbsvalortotal as Itemcbsvalortotal,docitem.ibsmuntotvalor,docitem.ibsmonovalorsujeitoreten,docitem.cbsmonovalorsujeitoreten";
+            docitem.ibsufvalordif as ItemIBSUFValorDif,docitem.ibsufvalortotal as ItemIBSUFValorTotal,docitem.cbsvalorcredpres as ItemCBSValorCredPres,
+            docitem.cbsvalortotal as Itemcbsvalortotal,docitem.ibsmuntotvalor as ItemIBSMunTotValor,docitem.ibsmonovalorsujeitoreten as ItemIBSMonoValorSujeitoReten,docitem.cbsmonovalorsujeitoreten as ItemCBSMonoValorSujeitoReten";
 
             // Every document must have at least one item to appear; the inner join yields one row
             // per item.
             varFinalSQL += " FROM document INNER JOIN docitem ";
-            varFinalSQL += " ON document.Chave = docitem.Chave WHERE " + varclsSqlWhereClause;
+            varFinalSQL += " ON document.Chave = docitem.Chave";
+            if (!string.IsNullOrEmpty(varclsSqlWhereClause))
+                varFinalSQL += " WHERE " + varclsSqlWhereClause;
             // Agrupamento de dados
             varFinalSQL += await clsSqlFilter.funcGetDocGroupBySqlAsync(pclsDataFilter, true);
             return varFinalSQL;
