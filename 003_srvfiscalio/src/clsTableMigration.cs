@@ -267,9 +267,9 @@ namespace srv.fiscal.io
                             foreach (DocBinary varObjectItem in clsListItem)
                             {
                                 var docBinaryContent = await clsDataDocBinary.funcGetAsync(varObjectItem.DocName, false);
-                                // A missing binary stops the rest of this page with no error. The
+                                // A missing binary skips only that document, with no error. The
                                 // position still advances by the full page count.
-                                if (docBinaryContent == null) break;
+                                if (docBinaryContent == null) continue;
                                 await pDataDestin.funcInsertBinaryAsync(
                                   "docbinary", "docname", varObjectItem.DocName,
                                   "content", docBinaryContent);
