@@ -135,7 +135,7 @@ namespace srv.fiscal.io
 					};
 					await this.varclsDataDocStat.funcInsertAsync(varclsDocStatus);
 				}
-				else if (clsFunction.IsEqual(varModFrete, "4") && !clsFunction.IsEqual(tomaId, destinId))
+				else if (clsFunction.IsEqual(varModFrete, "4") && !clsFunction.IsEqual(emitIdCTe, destinId))
 				{
 					DocStatus varclsDocStatus = new DocStatus()
 					{
