@@ -171,6 +171,11 @@ namespace srv.fiscal.io
 				}
 			}
 
+			if (varMDFeListStep02.Count != 0)
+			{
+				await this.funcRemoveStatusIntAsync(pDocNFe);
+				return varclsReturn;
+			}
 			//检查CTe列表
 			foreach (Document varCTeListStep in varCTeListStep02)
 			{
