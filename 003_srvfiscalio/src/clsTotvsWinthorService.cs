@@ -404,7 +404,7 @@ namespace srv.fiscal.io
                     // keys, because the single-document path skips this filter.
                     varSqlTemplate += " AND chavenfe <> '' AND chavenfe IS NOT NULL ";
                 }
-                string varSqlOrder = " dtent ASC";
+                string varSqlOrder = " dtent ASC, chavenfe ASC";
 
                 // Variáveis de controle
                 this.varclsTracer.funcTrace(LogLevel.Info, this.varclsExtSyst, $"Conexão via { this._ConType}", "--> Data base inicial : " + varPointerStr, "funcGetDFeTableInAsync");
@@ -426,8 +426,8 @@ namespace srv.fiscal.io
                     // Cria uma SQL sob demanda
                     this.varclsTracer.funcTrace(LogLevel.Info, this.varclsExtSyst, $"Conexão via { this._ConType}", "--> Comando SQL Template : " + varSqlTemplate, "funcGetDFeTableInAsync");
                     // The query is read in pages of 1000 rows, with varStartPosit as the row
-                    // offset. Since the ORDER BY uses only the date, rows that share a date may
-                    // come back in a different order from one page to the next.
+                    // offset. The ORDER BY adds the key after the date, so rows that share a date
+                    // keep the same order from one page to the next.
                     string varSqlCommandText = pclsDatabase.funcGetSqlPage<pcnfent>(varSqlTemplate, varSqlOrder, 1000, varStartPosit, null, varTableExtract);
                     this.varclsTracer.funcTrace(LogLevel.Info, this.varclsExtSyst, $"Conexão via { this._ConType}", "--> Comando SQL de Busca : " + varSqlCommandText, "funcGetDFeTableInAsync");
 
@@ -666,7 +666,7 @@ namespace srv.fiscal.io
                     }
                     varSqlTemplate += " AND chavenfe <> '' AND chavenfe IS NOT NULL ";
                 }
-                string varSqlOrder = " dtsaida ASC";
+                string varSqlOrder = " dtsaida ASC, chavenfe ASC";
 
                 // Variáveis de controle
                 this.varclsTracer.funcTrace(LogLevel.Info, this.varclsExtSyst, $"Conexão via { this._ConType}", "--> Data base inicial : " + varPointerStr, "funcGetDFeTableOutAsync");
@@ -857,9 +857,13 @@ namespace srv.fiscal.io
             this.varclsTracer.funcTrace(NLog.LogLevel.Info, varclsExtSyst, $"Conexão via { this._ConType}", string.Format("--> Procurando User Name {0}", pUserId), "funcGetUserNameAsync");
 
             // Obter o nome da Tabela
-            string varTableName = this.varclsExtSyst.TableSufixName + "pcempr";
-            // pUserId is an int, so it is inserted unquoted. The prefix is simply joined here, and
-            // the "tabela" token used by the other queries is not replaced.
+            string varTableName = Regex.Replace(this.varclsExtSyst.TableSufixName, "tabela", "pcempr", RegexOptions.IgnoreCase);
+            if (clsFunction.IsEqual(varTableName, this.varclsExtSyst.TableSufixName))
+            {
+                varTableName = this.varclsExtSyst.TableSufixName + "pcempr";
+            }
+            // pUserId is an int, so it is inserted unquoted. The "tabela" token in the prefix is
+            // replaced as in the other queries.
             string varSql = string.Format("SELECT * FROM {0} WHERE matricula = {1}", varTableName, pUserId);
             this.varclsTracer.funcTrace(LogLevel.Info, varclsExtSyst, $"Conexão via { this._ConType}", "--> Comando SQL de Busca : " + varSql, "funcGetUserNameAsync");
 
