@@ -50,6 +50,11 @@ namespace srv.fiscal.io
                 // funcReadHeaderAsync, so any early return leaves it null.
                 if (varclsFilialList == null)
                 {
+                    if (varclsReturn.GetObject("ProcType") != null)
+                    {
+                        return varclsReturn;
+                    }
+
                     varclsReturnFunc.AddValue(new clsValue("ProcType", enProcessType.enWithoutLink));
 
                     clsMessage varMessage = new clsMessage("W", "888", "Evento não pertence a nenhuma empresa cadastrada no Monitor.");
