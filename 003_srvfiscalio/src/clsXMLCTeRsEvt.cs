@@ -37,6 +37,7 @@ namespace srv.fiscal.io
             var varclsDataEvent = new clsDataEvent();
             try
             {
+                if (_clsConfig == null) { _clsConfig = await clsDataConfig.funcGetItemByKeyAsync("", true); }
                 // CAPTURA OS METADADOS DO CTE PARA GRAVAÇÃO NA TABELA DE LEITURA DO XML
                 clsReturn varFuncReturn = await funcReadHeaderAsync(pOptions);
                 if (varFuncReturn.HasError) { return varFuncReturn; }
