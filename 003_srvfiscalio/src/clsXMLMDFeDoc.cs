@@ -376,8 +376,8 @@ namespace srv.fiscal.io
                 varDocument.HrEmi = _clsHelper.funcGetHora(varData);
                 // Nesse caso o tipo de documento será a modalidade do transporte
                 // 1 - Rodoviário, 2 - Aéreo e assim por diante...
-                varDocument.TpDoc = _clsHelper.Get(pOptions.ParXmlObject, "ide", "Modal", clsXmlHelper.enReturn.String);                
-                varDocument.Modal = _clsHelper.Get(pOptions.ParXmlObject, "ide", "Modal", clsXmlHelper.enReturn.String);
+                varDocument.TpDoc = _clsHelper.Get(pOptions.ParXmlObject, "ide", "modal", clsXmlHelper.enReturn.String);                
+                varDocument.Modal = _clsHelper.Get(pOptions.ParXmlObject, "ide", "modal", clsXmlHelper.enReturn.String);
                 varDocument.Num = _clsHelper.Get(pOptions.ParXmlObject, "ide", "nMDF", clsXmlHelper.enReturn.String);
                 varDocument.Serie = _clsHelper.Get(pOptions.ParXmlObject, "ide", "serie", clsXmlHelper.enReturn.String);
                 varDocument.cUF = _clsHelper.Get(pOptions.ParXmlObject, "ide", "cUF", clsXmlHelper.enReturn.String);
