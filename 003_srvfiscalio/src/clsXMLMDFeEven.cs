@@ -35,6 +35,10 @@ namespace srv.fiscal.io
                 {
                     return varHeaderReturn;
                 }
+                if (varHeaderReturn.GetObject("ProcType") != null)
+                {
+                    return varHeaderReturn;
+                }
 
                 // The header reader only adds "Object" and "ObjFilialList" once it found at least
                 // one company, so a missing list means no link, checked before the missing event.
