@@ -140,19 +140,18 @@ namespace srv.fiscal.io
 
                 foreach (FilialView varFilialItem in varclsFilialList)
                 {
-                    // The per-branch steps use pOptions.ParFilial, not the loop item, so each pass
-                    // repeats the same branch.
-                    await funcSaveEvtStatusAsync(pOptions.ParFilial, varEventHeader);
+                    // The per-branch steps use the loop item, so each pass saves its own branch.
+                    await funcSaveEvtStatusAsync(varFilialItem, varEventHeader);
 
                     if (this._Reload == false)
                     {
-                        await funcSaveBinaryFileEventAsync(pOptions.ParFilial, pOptions.ParXmlObject, varEventHeader);
+                        await funcSaveBinaryFileEventAsync(varFilialItem, pOptions.ParXmlObject, varEventHeader);
                     }
 
                     if (this._Reload == false)
                     {
                         clsReturn varReturnTask = await funcTaskInterfaceEventAsync(
-                            pOptions.ParFilial,
+                            varFilialItem,
                             varEventHeader,
                             varDocHasXML,
                             varDocIsValid,
