@@ -37,9 +37,13 @@ namespace srv.fiscal.io
             try
             {
                 clsReturn varclsReturnHeader = await funcReadHeaderAsync(pOptions);
-                if ((varclsReturnHeader.HasError))
+                if ((varclsReturnHeader.HasError) && varclsReturnHeader.GetObject("Object") == null)
                 {
                     return varclsReturnHeader;
+                }
+                if (varclsReturnHeader.HasError)
+                {
+                    varclsReturnFunc.AddRange(varclsReturnHeader.Messages);
                 }
 
                 Event varEventHeader = (Event)varclsReturnHeader.GetObject("Object");
