@@ -513,7 +513,7 @@ namespace srv.fiscal.io
                 varDocument.RegApTribSN = _clsHelper.Get(pOptions.ParXmlObject, "regTrib", "regApTribSN", clsXmlHelper.enReturn.Nil);
                 varDocument.RegEspTrib = _clsHelper.Get(pOptions.ParXmlObject, "regTrib", "regEspTrib", clsXmlHelper.enReturn.Nil);
                 varDocument.TomaIM = _clsHelper.Get(pOptions.ParXmlObject, "toma", "IM", clsXmlHelper.enReturn.Nil);
-                varDocument.InterIM = _clsHelper.Get(pOptions.ParXmlObject, "interm", "cMun", clsXmlHelper.enReturn.Nil);
+                varDocument.InterIM = _clsHelper.Get(pOptions.ParXmlObject, "interm", "IM", clsXmlHelper.enReturn.Nil);
                 // cancelamento e nota substituta
                 varDocument.cMunNFSeMun = _clsHelper.Get(pOptions.ParXmlObject, "NFSeMun", "cMunNFSeMun", clsXmlHelper.enReturn.Nil);
                 varDocument.nNFSeMun = _clsHelper.Get(pOptions.ParXmlObject, "NFSeMun", "nNFSeMun", clsXmlHelper.enReturn.Nil);
