@@ -39,9 +39,13 @@ namespace srv.fiscal.io
                 // Le as tags principais da NFSe                
                 clsReturn varclsReturnFuncTemp = await funcReadHeaderAsync(pOptions);
 
-                if (varclsReturnFuncTemp.HasError)
+                if (varclsReturnFuncTemp.HasError && varclsReturnFuncTemp.GetObject("ObjFilialList") == null)
                 {
                     return varclsReturnFuncTemp;
+                }
+                if (varclsReturnFuncTemp.HasError)
+                {
+                    varclsReturnFunc.AddRange(varclsReturnFuncTemp.Messages);
                 }
 
                 Event varEventHeader = (Event)varclsReturnFuncTemp.GetObject("Object");
@@ -52,6 +56,11 @@ namespace srv.fiscal.io
                 // unlinked, not as an unreadable XML.
                 if (varclsFilialList == null)
                 {
+                    if (varclsReturnFuncTemp.GetObject("ProcType") != null)
+                    {
+                        return varclsReturnFuncTemp;
+                    }
+
                     varclsReturnFunc.AddValue(new clsValue("ProcType", enProcessType.enWithoutLink));
                     clsMessage varclsMessage = new clsMessage("W", "888", "Evento não pertence a nenhuma empresa cadastrada no Monitor.", null, "");
                     varclsReturnFunc.AddMessage(varclsMessage);
