@@ -99,7 +99,10 @@ namespace srv.fiscal.io
                         string varPropertyNew = (string)varProperty.GetValue(varPartner);
                         string varPropertyBase = (string)varProperty.GetValue(varPartnerActual);
                         //--------------------------
-                        if (clsFunction.IsEmpty(varPropertyNew))
+                        // The emails are merged with the stored ones below, so they are not
+                        // overwritten here.
+                        if (!clsFunction.IsEmpty(varPropertyNew) &&
+                            varProperty.Name != nameof(Partner.Email) && varProperty.Name != nameof(Partner.EmailCert))
                             varProperty.SetValue(varPartnerActual, varPropertyNew);
                     }
                     //----------------------------
@@ -197,9 +200,8 @@ namespace srv.fiscal.io
             // trade name.
             varclsPartner.NmFant = varclsBaseAssinatura.Titular;
             varclsPartner.EmailCert = varclsBaseAssinatura.Email;
-            // ToLower throws if the certificate has no email. The exception is not caught in this
-            // method.
-            varclsPartner.EmailCert = varclsPartner.EmailCert.ToLower();
+            // The email is lowercased when the certificate has one, and stays null otherwise.
+            varclsPartner.EmailCert = varclsPartner.EmailCert?.ToLower();
             //----------------
             varclsPartner.DesMun = varclsBaseAssinatura.Cidade;
             // Any state value longer than two characters is discarded.
