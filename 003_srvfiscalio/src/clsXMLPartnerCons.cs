@@ -92,7 +92,10 @@ namespace srv.fiscal.io
                         string varPropertyNew = (string)varProperty.GetValue(varPartner);
                         string varPropertyBase = (string)varProperty.GetValue(varPartnerActual);
                         //--------------------------
-                        if (clsFunction.IsEmpty(varPropertyNew))
+                        // The emails are merged with the stored ones below, so they are not
+                        // overwritten here.
+                        if (!clsFunction.IsEmpty(varPropertyNew) &&
+                            varProperty.Name != nameof(Partner.Email) && varProperty.Name != nameof(Partner.EmailCert))
                             varProperty.SetValue(varPartnerActual, varPropertyNew);
                     }
                     //----------------------------
