@@ -33,7 +33,7 @@ namespace srv.fiscal.io
 				if (varDistribuicaoList != null && varDistribuicaoList.Count <= 0)
 				{
 					varclsReturnFunc.AddValue(new clsValue("ProcType", enProcessType.enXmlNotValid));
-					new clsMessage("E", "888", "Não foi possível ler uma ou mais tags do arquivo XML.", null, "");
+					varclsReturnFunc.AddMessage(new clsMessage("E", "888", "Não foi possível ler uma ou mais tags do arquivo XML.", null, ""));
 				}
 
 				if (varclsReturnFunc.HasError) return varclsReturnFunc;
