@@ -127,8 +127,18 @@ namespace srv.fiscal.io.email
                     IAccount varCurrentAccount = varAccounts.FirstOrDefault(a => clsFunction.IsEqual(a.Username, varclsChannel.Email_From, true));
                     if (varCurrentAccount != null)
                     {
-                        // Tenta recuperar o token do cache
-                        varAuthRefresh = await varAppBuilder.AcquireTokenSilent(varScopeList, varCurrentAccount).ExecuteAsync();
+                        try
+                        {
+                            // Tenta recuperar o token do cache
+                            varAuthRefresh = await varAppBuilder.AcquireTokenSilent(varScopeList, varCurrentAccount).ExecuteAsync();
+                        }
+                        catch (MsalUiRequiredException) when (pOnline)
+                        {
+                            varAuthRefresh = await varAppBuilder.AcquireTokenInteractive(varScopeList)
+                                .WithAccount(varCurrentAccount)
+                                .WithPrompt(Prompt.SelectAccount)
+                                .ExecuteAsync();
+                        }
                     }
                     else
                     {
