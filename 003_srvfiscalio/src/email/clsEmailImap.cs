@@ -759,8 +759,16 @@ namespace srv.fiscal.io.email
 
             #region " Conectando servidor de e-mail "
 
+            // A conexão já foi estabelecida pelo proxy
+            if (varLimiProxy != null)
+            {
+                if (clsFunction.IsEmpty(varclsChannel.Email_TlsIn) == false && string.IsNullOrEmpty(varclsChannel.Email_SslIn))
+                {
+                    varclsEmailClient.StartTLS();
+                }
+            }
             //Verifica se é OAUTH 2.0
-            if (clsFunction.IsEmpty(varclsChannel.Email_OAuth20) == false)
+            else if (clsFunction.IsEmpty(varclsChannel.Email_OAuth20) == false)
             {
                 varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Email", "-> Abrindo conexão OAuth 2.0 com o servidor de e-mail", "funcGetConnectionAsync");
 
