@@ -320,7 +320,6 @@ namespace srv.fiscal.io.email
                 if (_ConnString.Equals(varConnString) && _Pop3Client != null)
                     return _Pop3Client;
             }
-            else
             {
                 if (_Pop3Client != null)
                 {
@@ -366,7 +365,12 @@ namespace srv.fiscal.io.email
                 }
             }
 
-            if (clsFunction.IsEmpty(varclsChannel.Email_SslIn) && clsFunction.IsEmpty(varclsChannel.Email_TlsIn))
+            if (varProxyClient != null)
+            {
+                if (!clsFunction.IsEmpty(varclsChannel.Email_TlsIn) && string.IsNullOrEmpty(varclsChannel.Email_SslIn))
+                    varEmailClient.StartTLS();
+            }
+            else if (clsFunction.IsEmpty(varclsChannel.Email_SslIn) && clsFunction.IsEmpty(varclsChannel.Email_TlsIn))
             {
                 varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Email", "-> Abrindo conexão [sem TLS e sem SSL] com o servidor de e-mail", "funcGetConnectionAsync");
                 varEmailClient.Connect(varclsChannel.Email_ServerIn, int.Parse(varclsChannel.Email_PortIn));
