@@ -485,7 +485,15 @@ namespace srv.fiscal.io.email
 
             // OAuth uses UrlEndpoint with StartTLS, not the server and port fields. TLS is checked
             // before SSL, so a channel with both set uses StartTLS.
-            if (!clsFunction.IsEmpty(varclsChannel.Email_OAuth20) || !clsFunction.IsEmpty(varclsChannel.Email_OAuthPublic))
+            if (varclsProxy != null)
+            {
+                // The socket is already attached through the proxy; only StartTLS is still needed.
+                if (string.IsNullOrEmpty(varclsChannel.Email_SslOut) && (!clsFunction.IsEmpty(varclsChannel.Email_TlsOut) || !clsFunction.IsEmpty(varclsChannel.Email_OAuth20) || !clsFunction.IsEmpty(varclsChannel.Email_OAuthPublic)))
+                {
+                    varclsEmailClient.StartTLS();
+                }
+            }
+            else if (!clsFunction.IsEmpty(varclsChannel.Email_OAuth20) || !clsFunction.IsEmpty(varclsChannel.Email_OAuthPublic))
             {
                 this.varclsTracer.funcTrace(LogLevel.Info, this.varclsChannel, "Integração via Email", "-> Abrindo conexão OAuth 2.0 com o servidor de e-mail", "funcGetConnectionAsync");
                 varclsEmailClient.Connect(varclsChannel.UrlEndpoint);
