@@ -316,12 +316,13 @@ namespace srv.fiscal.io.ftp
 
         /// <summary>
         /// Checks a folder is writable by uploading the fiscal test file and deleting it again, on
-        /// its own connection and without the semaphore.
+        /// its own connection and holding the semaphore.
         /// </summary>
         public async Task<clsReturn> funcTestDirectoryAsync(string pFtpDirectory)
         {
             var varclsReturnFunc = new clsReturn();
 
+            await _semaphore.WaitAsync();
             try
             {
                 // Obtem uma conexão com o ftp sem buffer (Sempre cria nova conexão)
@@ -352,6 +353,10 @@ namespace srv.fiscal.io.ftp
             {
                 varclsReturnFunc.AddException(ex);
             }
+            finally
+            {
+                _semaphore.Release();
+            }
 
             return varclsReturnFunc;
         }
@@ -364,6 +369,7 @@ namespace srv.fiscal.io.ftp
         {
             var varclsReturnFunc = new clsReturn();
 
+            await _semaphore.WaitAsync();
             try
             {
                 // Obtem uma conexão com o ftp sem buffer (Sempre cria nova conexão)
@@ -379,6 +385,10 @@ namespace srv.fiscal.io.ftp
             catch (Exception ex)
             {
                 varclsReturnFunc.AddException(ex);
+            }
+            finally
+            {
+                _semaphore.Release();
             }
 
             return varclsReturnFunc;
