@@ -114,7 +114,15 @@ namespace srv.fiscal.io.DFeData
                 }
 
                 clsWebRequest varclsWebRequest = new clsWebRequest(_clsCertificate, 30.0, null);
-                string varHtmlText = (await varclsWebRequest.funcGetAsync(pclsObject.XmlLink, null, true)).GetValue("HtmlCode");
+                clsReturn varclsReturnHtml = await varclsWebRequest.funcGetAsync(pclsObject.XmlLink, null, true);
+
+                if (varclsReturnHtml.HasError)
+                {
+                    varclsReturnFunc.AddRange(varclsReturnHtml);
+                    return varclsReturnFunc;
+                }
+
+                string varHtmlText = varclsReturnHtml.GetValue("HtmlCode");
 
                 HtmlAgilityPack.HtmlDocument varclsHtml = varclsWebRequest.funcGetHtmlDoc(varHtmlText);
 
