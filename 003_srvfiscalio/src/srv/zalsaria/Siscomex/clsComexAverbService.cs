@@ -122,32 +122,21 @@ namespace srv.fiscal.io.Siscomex
                     return varclsReturnFunc;
                 }
 
-                List<string> varTaskDueListDone = new List<string>();
                 foreach (Document varclsDoc in pDocList)
                 {
-                    // Documents whose branch is not found are skipped and leave their DU-E numbers
-                    // for later documents.
+                    // Documents whose branch is not found are skipped.
                     var varclsFilial = await clsSrvGeral.funcGetFilialAsync(varclsDoc.Filial);
                     if (varclsFilial == null)
                     {
                         continue;
                     }
 
-                    foreach (string varDueItem in varDueList)
+                    // One task per document: the task reads every DU-E the portal links to the
+                    // document's key.
+                    var varReturn = await _clsTaskScheduler.funcAddTaskToSiscomexQueryDueAsync(varclsFilial, varclsDoc.Chave, pBatchNum);
+                    if (varReturn.HasError)
                     {
-                        if (varTaskDueListDone.Contains(varDueItem))
-                        {
-                            continue;
-                        }
-
-                        var varReturn = await _clsTaskScheduler.funcAddTaskToSiscomexQueryDueAsync(varclsFilial, varclsDoc.Chave, pBatchNum);
-                        if (varReturn.HasError)
-                        {
-                            varclsReturnFunc.AddRange(varReturn);
-                            continue;
-                        }
-
-                        varTaskDueListDone.Add(varDueItem);
+                        varclsReturnFunc.AddRange(varReturn);
                     }
                 }
             }
