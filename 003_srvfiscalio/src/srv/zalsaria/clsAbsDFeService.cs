@@ -342,8 +342,8 @@ namespace srv.fiscal.io
                 // Builds the "<tag>Proc" envelope: the signed document first, then its protocol
                 // element, in that order.
                 XmlElement varElemento = varDocRequest.CreateElement(varDocTag + "Proc");
-                // The namespace is the NFe one for every document type handled here.
-                varElemento.SetAttribute("xmlns", "http://www.portalfiscal.inf.br/nfe");
+                // The namespace is taken from the stored document of the same type.
+                varElemento.SetAttribute("xmlns", varleitura.DocumentElement.NamespaceURI);
                 varElemento.SetAttribute("versao", pclsWebService.WBSVRS);
                 varDocRequest.AppendChild(varElemento);
 
