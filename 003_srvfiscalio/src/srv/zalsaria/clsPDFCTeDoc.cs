@@ -172,14 +172,16 @@ namespace srv.fiscal.io
                     return varclsReturnFunc;
                 }
                 //
-                cteProc varCteProc = GetDoc<CTe.Classes.cteProc>(varXmlPath, isRetry);
+                bool varRetryDoc = isRetry;
+                ReadDoc:
+                cteProc varCteProc = GetDoc<CTe.Classes.cteProc>(varXmlPath, varRetryDoc);
                 // A null root, CTe or infCte means the file did not parse as a standard cteProc,
                 // so the variant rewrite is tried before giving up.
                 if (varCteProc == null || varCteProc?.CTe == null || varCteProc?.CTe?.infCte == null)
                 {
                     //
                     varXmlPath = funcConvertCTeOthersToCTeProc(pChave, varXmlPath);
-                    varCteProc = GetDoc<CTe.Classes.cteProc>(varXmlPath, isRetry);
+                    varCteProc = GetDoc<CTe.Classes.cteProc>(varXmlPath, varRetryDoc);
                 }
                 //
                 if (varCteProc == null || varCteProc?.CTe == null || varCteProc?.CTe?.infCte == null)
@@ -248,10 +250,10 @@ namespace srv.fiscal.io
 
                 DacteFrCte varGeradorPdf = new DacteFrCte(varCteProc, varConfigDacte);
                 //
-                if (DoRetry(varGeradorPdf.GetReport()))
+                if (!varRetryDoc && DoRetry(varGeradorPdf.GetReport()))
                 {
-                    varCteProc = GetDoc<cteProc>(varXmlPath, true);
-                    varGeradorPdf = new DacteFrCte(varCteProc, varConfigDacte);
+                    varRetryDoc = true;
+                    goto ReadDoc;
                 }
 
                 if (varGeradorPdf != null)
