@@ -173,6 +173,7 @@ namespace srv.fiscal.io
                 if(clsFunction.funcIsCTeOs(clsFunction.funcGetDFeModel(pChave)))
                 {
                     varXmlPathEvento = funcConvertCTeOStoCTeProc(pChave, varXmlPathEvento);
+                    varXmlPathDocDFe = funcConvertCTeOStoCTeProc(varDFeChave, varXmlPathDocDFe);
                 }
                 cteProc varCteProc = GetDoc<cteProc>(varXmlPathDocDFe, false);
                 if (varCteProc == null)
