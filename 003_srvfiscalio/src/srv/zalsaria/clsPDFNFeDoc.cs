@@ -178,13 +178,20 @@ namespace srv.fiscal.io
                 varNfeProc.NFe.infNFe.det = this.funcGetDeAddInfoVeic(varNfeProc.NFe.infNFe.det);
                 #endregion
                 DanfeFrNfe varDanfeFrNfe = new DanfeFrNfe(varNfeProc, varConfig, varDesenvolvedor);
-                // Building the report can reveal problems the parse did not; in that case the XML
-                // is read again with the retry flag forced on and a new DanfeFrNfe replaces the
-                // first one, keeping the same configuration.
-                if (DoRetry(varDanfeFrNfe.GetReport()))
+                // Building the report can reveal problems the parse did not; in that case the whole
+                // build runs again with the retry flag on, so the XML is read again and gets the
+                // same adjustments and configuration before a new DanfeFrNfe replaces the first one.
+                if (DoRetry(varDanfeFrNfe.GetReport()) && !isRetry)
                 {
-                    varNfeProc = this.funcGetFixedProc(varXmlPath, true);
-                    varDanfeFrNfe = new DanfeFrNfe(varNfeProc, varConfig, varDesenvolvedor);
+                    isRetry = true;
+                    try
+                    {
+                        return await this.funcGetDanfeFrNfeAsync(pclsFilial, pChave, pclsDoc);
+                    }
+                    finally
+                    {
+                        isRetry = false;
+                    }
                 }
                 if (varDanfeFrNfe != null)
                 {
