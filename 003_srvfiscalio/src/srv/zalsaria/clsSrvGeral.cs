@@ -3199,7 +3199,7 @@ namespace srv.fiscal.io
             return varclsEvent;
         }
         /// <summary>
-        /// True only for a warning whose text contains both the unaccented and the accented
+        /// True for a warning whose text contains either the unaccented or the accented
         /// spelling of the phrase.
         /// </summary>
         public static bool funcIsWarningPrestServ(clsReturn pclsReturn)
@@ -3213,12 +3213,12 @@ namespace srv.fiscal.io
                     continue;
                 }
 
-                if (!varMessage.Message.Contains("Prestacao do Servico em Desacordo"))
+                if (!varMessage.Message.Contains("Prestacao do Servico em Desacordo") && !varMessage.Message.Contains("Prestação do Serviço em Desacordo"))
                 {
                     continue;
                 }
 
-                if (varMessage.Message.Contains("Prestação do Serviço em Desacordo"))
+                if (varMessage.Message.Contains("Prestacao do Servico em Desacordo") || varMessage.Message.Contains("Prestação do Serviço em Desacordo"))
                 {
                     varResult = true;
                     break;
