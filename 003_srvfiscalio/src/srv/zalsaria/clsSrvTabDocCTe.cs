@@ -46,8 +46,7 @@ namespace srv.fiscal.io
             strWhere += clsSqlFilter.funcGetDocFilterByHasLancFiscSql(pclsDataFilter);
             strWhere += clsSqlFilter.funcGetDocsByManifestSql(pclsDataFilter);
             strWhere += await clsSqlFilter.funcGetDocsByLogisticSqlAsync(pclsDataFilter);
-            // If every filter is unset the fragment ends up empty and the statement ends in a bare
-            // WHERE.
+            // If every filter is unset the fragment ends up empty.
             strWhere = clsFunction.funcClearEnd(strWhere, " AND ");
 
             return strWhere;
@@ -65,7 +64,7 @@ namespace srv.fiscal.io
             string strWhere = await funcGetSqlConditionListAsync(pclsDataFilter);
             // There are no joins here, so each document yields one row and the group by has no
             // join duplicates to collapse.
-            string strSQL = "Select document.* from document WHERE " + strWhere;
+            string strSQL = "Select document.* from document " + (string.IsNullOrEmpty(strWhere) ? string.Empty : "WHERE " + strWhere);
             string strGroupBy = await clsSqlFilter.funcGetDocGroupBySqlAsync(pclsDataFilter, false);
             strSQL += strGroupBy;
             return strSQL;
