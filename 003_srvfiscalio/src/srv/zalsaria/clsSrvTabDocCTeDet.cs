@@ -49,7 +49,7 @@ namespace srv.fiscal.io
             strWhere += clsSqlFilter.funcGetDocsByManifestSql(pclsDataFilter);
             strWhere += await clsSqlFilter.funcGetDocsByLogisticSqlAsync(pclsDataFilter);
             // The trailing " AND " is cut so the fragment can follow WHERE directly. If no filter
-            // applies the result is empty and the select ends in a bare WHERE.
+            // applies the result is empty and the select leaves out the WHERE.
             strWhere = clsFunction.funcClearEnd(strWhere, " AND ");
 
             return strWhere;
@@ -181,7 +181,7 @@ namespace srv.fiscal.io
                     " LEFT JOIN docitem on document.chave = docitem.chave " +
                     " LEFT JOIN doclink ON document.chave = doclink.dockey " +
                     " LEFT JOIN document docref ON doclink.refkey = docref.chave " +
-                    " WHERE " + strWhere;
+                    (string.IsNullOrEmpty(strWhere) ? string.Empty : " WHERE " + strWhere);
             // The group by clause is added after the WHERE and depends on the same filter. A
             // repeated row from the joins is collapsed only if the clause groups on it.
             string strGroupBy = await clsSqlFilter.funcGetDocGroupBySqlAsync(pclsDataFilter, false);
