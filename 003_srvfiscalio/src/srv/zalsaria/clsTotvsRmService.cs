@@ -336,7 +336,7 @@ namespace srv.fiscal.io
                     }
                     // In batch mode only rows that carry an access key are fetched. A
                     // single-document request is filtered by its key instead.
-                    varSqlTemplate += " AND chaveacessonfe <> '' AND chaveacessonfe IS NOT NULL ";
+                    varSqlTemplate += Util.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND chaveacessonfe IS NOT NULL " : " AND chaveacessonfe <> '' AND chaveacessonfe IS NOT NULL ";
                 }
 
                 string varSqlOrder = " idmov ASC ";
@@ -410,7 +410,6 @@ namespace srv.fiscal.io
                 {
                     try
                     {
-                        varPointerStr = varItem.idmov.ToString();
                         varItem.chaveacessonfe = Util.clsFunction.funcClearSpecialCaracter(varItem.chaveacessonfe).Trim();
                         varclsTracer.funcTrace(LogLevel.Info, this.varclsExtSyst, "Conexão via " + _ConType, "--> Check Record Pointer Pointer", "funcGetTableListItemAsync");
 
@@ -422,6 +421,7 @@ namespace srv.fiscal.io
                             varCounter = 0;
                         }
                         varCounter += 1;
+                        varPointerStr = varItem.idmov.ToString();
                         varclsTracer.funcTrace(LogLevel.Info, this.varclsExtSyst, "Conexão via " + _ConType, "--> Process DocKey " + varItem.chaveacessonfe, "funcGetTableListItemAsync");
 
                         if (Util.clsFunction.IsEmpty(varItem.chaveacessonfe))
