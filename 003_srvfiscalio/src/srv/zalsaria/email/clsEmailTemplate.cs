@@ -269,7 +269,7 @@ namespace srv.fiscal.io.email
             // A cancellation of a service disagreement gets a built reason text; the registration
             // date is only cited when the original disagreement event is found by key, type and
             // protocol.
-            if (clsFunction.IsEqual(pclsEvent.nSeqEvento, vTpEventoCheckCanc))
+            if (clsFunction.IsEqual(pclsEvent.tpEvento, vTpEventoCheckCanc))
             {
                 var varEvtCheck = await new clsDataEvent().funcGetItemByChaveTpEvtProtcAsync(pclsEvent.Chave, vTpEventoCheck, pclsEvent.ProtRef);
                 string varInfo = string.Empty;
