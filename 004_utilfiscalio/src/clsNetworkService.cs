@@ -13,6 +13,8 @@ namespace util.fiscal.io
     {
         private string _networkName;
 
+        private bool _ownsConnection;
+
         [DllImport("mpr.dll")]
         private static extern int WNetAddConnection2(
             NetResource netResource,
@@ -63,6 +65,7 @@ namespace util.fiscal.io
             // throw; neither path adds to the cache.
             if (ret == 1219 || ret <= 0)
             {
+                _ownsConnection = ret == 0;
                 _serverCache.TryGetValue(pNetworkName, out netResource);
 
                 return;
@@ -99,9 +102,13 @@ namespace util.fiscal.io
 
         protected virtual void Dispose(bool disposing)
         {
-            // Runs for both disposing values; force true drops the connection even with files
-            // open.
-            WNetCancelConnection2(_networkName, 0, true);
+            // Runs for both disposing values; only a connection made by this instance is
+            // cancelled, and not while files are open.
+            if (_ownsConnection)
+            {
+                _ownsConnection = false;
+                WNetCancelConnection2(_networkName, 0, false);
+            }
 
             if (!clsFunction.IsEmpty(_networkName))
             {
