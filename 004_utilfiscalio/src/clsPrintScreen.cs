@@ -84,13 +84,16 @@ namespace util.fiscal.io
                 graphics.ReleaseHdc(desktop);
 		    }
             
-            var screenshot = new Bitmap(width, height);
+            // The screen bounds are in scaled units; the primary display's physical width gives
+            // the factor that turns them into the physical pixels copied below.
+            double scale = (double)width / Screen.PrimaryScreen.Bounds.Width;
+            var screenshot = new Bitmap((int)(screen.Bounds.Width * scale), (int)(screen.Bounds.Height * scale));
 
             using (var graphics = Graphics.FromImage(screenshot))
             {
                 graphics.CopyFromScreen(
-                    screen.Bounds.X,
-                    screen.Bounds.Y,
+                    (int)(screen.Bounds.X * scale),
+                    (int)(screen.Bounds.Y * scale),
                     0,
                     0,
                     screenshot.Size);
