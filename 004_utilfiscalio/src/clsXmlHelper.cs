@@ -393,9 +393,9 @@ namespace util.fiscal.io
                             {
                                 if (vNodeList[vCount] is not XmlElement vElement) continue;
                                 var vReturn = Get(vElement, pGroup, pChild, enReturn.InnerTXT);
-                                // Get never returns null, so the first matching group ends the
-                                // search, even if its child is missing and the result is empty.
-                                if (vReturn is not null)
+                                // An empty result means the child is missing in this group, so
+                                // the search goes on to the next matching group.
+                                if (!string.IsNullOrEmpty(vReturn))
                                 {
                                     return vReturn;
                                 }
@@ -502,17 +502,16 @@ namespace util.fiscal.io
                         if (!clsFunction.IsEmpty(vValor))
                         {
                             string vReturn = vValor;
-                            // Only 3 characters are compared, so the "MDFE" and "NFCE" checks can
-                            // never match. For "NFe" and "CTe" the first 3 characters are dropped.
-                            // A value shorter than 3 characters throws here, and the whole call
-                            // returns an empty string.
-                            string vTemp = vValor.Substring(0, 3).ToUpper();
+                            // Only 3 characters are compared for most prefixes, so the "NFCE" check
+                            // can never match. For "NFe" and "CTe" the first 3 characters are
+                            // dropped, and for "MDFe" the first 4.
+                            string vTemp = vValor.Substring(0, Math.Min(3, vValor.Length)).ToUpper();
                             if (clsFunction.IsEqual(vTemp, "NFE"))
                                 vReturn = vValor.Substring(3);
                             if (clsFunction.IsEqual(vTemp, "CTE"))
                                 vReturn = vValor.Substring(3);
-                            if (clsFunction.IsEqual(vTemp, "MDFE"))
-                                vReturn = vValor.Substring(3);
+                            if (vValor.ToUpper().StartsWith("MDFE", StringComparison.Ordinal))
+                                vReturn = vValor.Substring(4);
                             if (clsFunction.IsEqual(vTemp, "NFCE"))
                                 vReturn = vValor.Substring(3);
                             return vReturn;
@@ -558,12 +557,14 @@ namespace util.fiscal.io
                         if (!clsFunction.IsEmpty(vValue))
                         {
                             var vReturn = vValue;
-                            var vTemp = vValue.Substring(0, 3).ToUpper();
+                            var vTemp = vValue.Substring(0, Math.Min(3, vValue.Length)).ToUpper();
                             if (clsFunction.IsEqual(vTemp, "NFE") ||
                                 clsFunction.IsEqual(vTemp, "CTE") ||
                                 clsFunction.IsEqual(vTemp, "MDFE") ||
                                 clsFunction.IsEqual(vTemp, "NFCE"))
                                 vReturn = vValue.Substring(3);
+                            else if (vValue.ToUpper().StartsWith("MDFE", StringComparison.Ordinal))
+                                vReturn = vValue.Substring(4);
                             vList.Add(vReturn);
                         }
                     }
