@@ -59,9 +59,10 @@ namespace util.fiscal.io
 
                 // Configurações de compressão
                 var varWriterOptions = new WriterOptions(CompressionType.Deflate);
+                var varZipFullPath   = Path.GetFullPath(varZipFileName);
 
                 // Cria o ZIP com os ficheiros
-                using (var varOut = File.OpenWrite(varZipFileName))
+                using (var varOut = File.Create(varZipFileName))
                 using (var varWriter = WriterFactory.Open(varOut, SharpCompress.Common.ArchiveType.Zip, varWriterOptions))
                 {
                     Func<string, bool> varSearchPattern = null;
@@ -71,11 +72,11 @@ namespace util.fiscal.io
                     // an extension test.
                     if (!clsFunction.IsEmpty(pExt01) && !clsFunction.IsEmpty(pExt02))
                     {
-                        varSearchPattern = s => !string.IsNullOrEmpty(s) && (s.ToLower().Contains(pExt01) || s.ToLower().Contains(pExt02));
+                        varSearchPattern = s => !string.IsNullOrEmpty(s) && !string.Equals(Path.GetFullPath(s), varZipFullPath, StringComparison.OrdinalIgnoreCase) && (s.ToLower().Contains(pExt01) || s.ToLower().Contains(pExt02));
                     }
                     else
                     {
-                        varSearchPattern = s => !string.IsNullOrEmpty(s) && s.ToLower().Contains(pExt01);
+                        varSearchPattern = s => !string.IsNullOrEmpty(s) && !string.Equals(Path.GetFullPath(s), varZipFullPath, StringComparison.OrdinalIgnoreCase) && s.ToLower().Contains(pExt01);
                     }
 
                     varWriter.WriteAll(varSourceFolder, ".", varSearchPattern, SearchOption.AllDirectories);
@@ -118,7 +119,7 @@ namespace util.fiscal.io
 
             try
             {
-                using (varclsStream = new MemoryStream())
+                varclsStream = new MemoryStream();
                 {
                     using (IWriter varWriter = WriterFactory.Open(varclsStream, SharpCompress.Common.ArchiveType.Zip, new WriterOptions(CompressionType.Deflate)))
                     {
@@ -132,6 +133,7 @@ namespace util.fiscal.io
                     }
 
                     varclsStream.Flush();
+                    varclsStream.Position = 0;
 
                     varclsReturn.AddValue(new clsValue("Object", varclsStream));
                 }
