@@ -105,6 +105,15 @@ namespace fiscal.io.Tests.channels
                     varClient.GetStream().Write(varRequest, 0, varRequest.Length);
                     varAnswer = new StreamReader(varClient.GetStream()).ReadToEnd();
                 }
+                // A client posting its JSON in UTF-8: the accented name of the company is stored as sent.
+                await new clsDataCertContent().funcInsertAsync(new CertContent { Serial = "0A1B2C", Password = "" });
+                using (TcpClient varClient = new TcpClient(AddressFamily.InterNetwork) { ReceiveTimeout = 30000 })
+                {
+                    varClient.Connect(Dns.GetHostEntry(Environment.MachineName).AddressList.Last(r => r.AddressFamily == AddressFamily.InterNetwork), int.Parse(varServer.SockSrvIn_Port));
+                    byte[] varRequest = System.Text.Encoding.UTF8.GetBytes("{\"Socket\":\"/POST/COMPANY\",\"CNPJ\":\"98765432000110\",\"Nome\":\"CONSTRUÇÃO SÃO JOSÉ LTDA\",\"Estado\":\"SP\",\"Certificado\":\"0A1B2C\",\"Environment\":\"1\"}");
+                    varClient.GetStream().Write(varRequest, 0, varRequest.Length);
+                    new StreamReader(varClient.GetStream()).ReadToEnd();
+                }
             }
             finally
             {
@@ -113,6 +122,7 @@ namespace fiscal.io.Tests.channels
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
             Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
             Assert.Contains(_Warning, varAnswer);
+            Assert.Equal("CONSTRUÇÃO SÃO JOSÉ LTDA", (await new clsDataFilial().funcGetItemByKeyAsync("98765432000110")).Nome);
         }
     }
 }
