@@ -83,6 +83,7 @@ namespace fiscal.io.Tests.channels
 
                     varTask = await funcReceiveAsync("OMIEIN", "S");
                     Assert.True(varTask.HasError != "X", varTask.Message);
+                    TaskAction varQuestorTask = null;
                     foreach (string varKey in new[] { varNFe, varCTe })
                     {
                         Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync(consCnpj, varKey));
@@ -90,9 +91,21 @@ namespace fiscal.io.Tests.channels
                         {
                             varTask = await funcRunAsync(await new clsDataTaskAction().funcGetItemByKeyAsync(consCnpj, "INTEGRAÇÃO", varType, varKey));
                             Assert.True(varTask.HasError != "X", varType + " " + varTask.Message);
+                            if (varKey == varNFe && varType == "QUESTOR-SAIDA") varQuestorTask = varTask;
                         }
                         Assert.True(File.Exists(Path.Combine(_Folder, "apis", "questor", "inserir", consCnpj, varKey + ".xml")));
                     }
+
+                    // Questor expires the token: the post refused with it drops the cached one, so
+                    // the next post asks the cloud again and carries the new token.
+                    funcWrite("apis/questor/tokens.txt", "TOK-U");
+                    funcWrite("api/questor/INS-T.json", "{\"Token\":\"TOK-U\"}");
+                    File.Delete(Path.Combine(_Folder, "apis", "questor", "inserir", consCnpj, varNFe + ".xml"));
+                    varTask = await funcRunAsync(await new clsDataTaskAction().funcInsertAsync(varQuestorTask));
+                    Assert.Equal("X", varTask.HasError);
+                    varTask = await funcRunAsync(varTask);
+                    Assert.True(varTask.HasError != "X", varTask.Message);
+                    Assert.True(File.Exists(Path.Combine(_Folder, "apis", "questor", "inserir", consCnpj, varNFe + ".xml")));
                 }
                 finally
                 {
