@@ -137,9 +137,9 @@ namespace srv.fiscal.io
 
             await varclsDataFilial.funcUpdateAsync(_Filial, _FilialClone, false);
 
-            // TryAdd keeps the first rejection time, so the one-hour block counts from the
-            // earliest 656 still in the list.
-            if (varclsReturnFunc.funcHasNumber("656")) _List656Message.TryAdd(varMessageKey, DateTime.Now);
+            // Each 656 replaces the recorded time for the key, so the one-hour block counts from
+            // the latest 656.
+            if (varclsReturnFunc.funcHasNumber("656")) _List656Message[varMessageKey] = DateTime.Now;
 
             return varclsReturnFunc;
         }
