@@ -137,9 +137,8 @@ namespace srv.fiscal.io
             //add to message 656
             if (varclsReturnFunc.funcHasNumber("656"))
             {
-                // TryAdd keeps the first timestamp; an existing entry is not refreshed, so a later
-                // 656 does not extend the hour.
-                _List656Message.TryAdd(varMessageKey, DateTime.Now);
+                // Each 656 replaces the timestamp, so a later 656 extends the hour.
+                _List656Message[varMessageKey] = DateTime.Now;
             }
 
             return varclsReturnFunc;
