@@ -167,6 +167,16 @@ namespace fiscal.io.Tests.api
             Assert.Null(await new clsDataTaskAction().funcGetItemByKeyAsync(consCnpj, "BATCH-RESPONSE-DATA", varclsBatch.BthAction, varclsBatch.BthId));
         }
 
+        /// <summary>A batch of an action the service runs itself (download with manifestation) is not one of the cloud's batches.</summary>
+        [Fact]
+        public async Task CienciaDownloadBatch_IsRunLocallyNotByTheCloud()
+        {
+            BatchHead varclsBatch = await new clsBatchService().funcGetBatchHeadAsync(consCnpj, "CIENCIA+DOWNLOAD", "", true);
+
+            Assert.True(clsFunction.IsEmpty(varclsBatch.ApiServer), varclsBatch.ApiServer);
+            Assert.DoesNotContain(await new clsDataBatchHead().funcGetListOpenAsync(clsDataBatchHead.enApiServer.Fiscal), r => r.BthId == varclsBatch.BthId);
+        }
+
         [Fact]
         public async Task BatchOfSevenKeys_IsPostedInOneRequestRun()
         {
