@@ -303,7 +303,7 @@ namespace srv.fiscal.io
                 // stored document.
                 if (System.IO.File.Exists(varXmlPath))
                 {
-                    varCTeProc = GetDoc<CTe.Classes.cteProc>(varXmlPath, false);
+                    varCTeProc = GetDoc<CTe.Classes.cteProc>(funcConvertCTeOStoCTeProc(varclsDoc.Chave, varXmlPath), false);
                 }
                 varclsDocReport.EmitPartner = await clsSrvGeral.funcGetCTePartnerEmitAsync(varclsDoc, varCTeProc);
                 varclsDocReport.TomadorPartner = await clsSrvGeral.funcGetCTePartnerTomadorAsync(varclsDoc, varCTeProc);
