@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using data.fiscal.io;
 using srv.fiscal.io;
@@ -59,6 +61,69 @@ namespace fiscal.io.Tests.api
             DataResume varResume = (DataResume)varReturn.GetObject("ObjQtdVlr");
             Assert.Equal(1, varResume.Quant);
             Assert.Equal(100.50m, varResume.Value);
+        }
+
+        private class clsTestDataFilter : clsAbsDataFilter { }
+
+        /// <summary>The user's group may view NF-e; one registered branch.</summary>
+        private async Task<clsAbsDataFilter> funcPrepareAsync()
+        {
+            clsDataConfig varDataConfig = new clsDataConfig();
+            Configuration varConfig = await varDataConfig.funcGetItemByKeyAsync("", true);
+            varConfig.UserEmail = "user@example.com";
+            await varDataConfig.funcUpdateAsync(varConfig);
+            await new clsDataAuthGroup().funcInsertAsync(new AuthGroup { grpId = "G1", grpEmail = "user@example.com", grpName = "Fiscal" });
+            await new clsDataAuthAccess().funcInsertAsync(new AuthAccess { ahaGroup = "G1", ahaObject = "ACCESS-DOCMODEL", ahaAction = "VIEW", ahaObjList = "55" });
+            await new clsDataFilial().funcInsertAsync(new Filial { CNPJ = "11111111000191", Nome = "Matriz" });
+            clsAbsDataFilter varFilter = new clsTestDataFilter();
+            varFilter.FilialList = await new clsDataFilial().funcGetListAsync(true, false);
+            return varFilter;
+        }
+
+        private static async Task<string> funcListKeysAsync(intSqlHandler pHandler, clsAbsDataFilter pFilter)
+        {
+            List<Document> varList = await new clsDataDoc().funcGetListByFullSqlAsync(await pHandler.funcGetSqlStrSelectAsync(pFilter));
+            return string.Join(",", varList.Select(r => r.Chave).OrderBy(r => r));
+        }
+
+        [Fact]
+        public async Task DocOut_ApprovedAndCancelledTicked_ListsBoth()
+        {
+            clsAbsDataFilter varFilter = await funcPrepareAsync();
+            clsDataDoc varDataDoc = new clsDataDoc();
+            await varDataDoc.funcInsertAsync(new Document { Filial = "11111111000191", Chave = "K1", Model = "55", Emitida = "X", Canceled = "" });
+            await varDataDoc.funcInsertAsync(new Document { Filial = "11111111000191", Chave = "K2", Model = "55", Emitida = "X", Canceled = "X" });
+            await varDataDoc.funcInsertAsync(new Document { Filial = "11111111000191", Chave = "K3", Model = "55", Emitida = "X", Canceled = "D" });
+            varFilter.FilterByDocApr = true;
+            varFilter.FilterByDocCan = true;
+
+            Assert.Equal("K1,K2", await funcListKeysAsync(new clsSrvTabDocOut(), varFilter));
+        }
+
+        [Fact]
+        public async Task DocOut_SearchByCpf_FindsTheTaker()
+        {
+            clsAbsDataFilter varFilter = await funcPrepareAsync();
+            await new clsDataFeature((Configuration)null).funcInsertAsync(new Feature { FeatId = "1", FeatExtId = clsFeatureService.consSearchInteligent, FeatType = "PAYED" });
+            clsDataDoc varDataDoc = new clsDataDoc();
+            await varDataDoc.funcInsertAsync(new Document { Filial = "11111111000191", Chave = "K1", Model = "55", Emitida = "X", EmitID = "12345678909", TomaID = "11111111000191" });
+            await varDataDoc.funcInsertAsync(new Document { Filial = "11111111000191", Chave = "K2", Model = "55", Emitida = "X", EmitID = "11111111000191", TomaID = "12345678909" });
+            await varDataDoc.funcInsertAsync(new Document { Filial = "11111111000191", Chave = "K3", Model = "55", Emitida = "X", EmitID = "11111111000191", TomaID = "98765432100" });
+            varFilter.SearchTerm = "12345678909";
+
+            Assert.Equal("K1,K2", await funcListKeysAsync(new clsSrvTabDocOut(), varFilter));
+        }
+
+        [Fact]
+        public async Task ExpBalance_OnlyDirectCfopListSet_ListsOnlyThoseCfops()
+        {
+            clsAbsDataFilter varFilter = await funcPrepareAsync();
+            await new clsDataParameter().funcSetAsync("Exp-Dir-NFe-Mae-Cfop-List", "7101");
+            clsDataDoc varDataDoc = new clsDataDoc();
+            await varDataDoc.funcInsertAsync(new Document { Filial = "11111111000191", Chave = "K1", Model = "55", Emitida = "X", FinNFe = "1", CFOPList = "7101" });
+            await varDataDoc.funcInsertAsync(new Document { Filial = "11111111000191", Chave = "K2", Model = "55", Emitida = "X", FinNFe = "1", CFOPList = "5102" });
+
+            Assert.Equal("K1", await funcListKeysAsync(new clsSrvTabExpBalance(), varFilter));
         }
     }
 }
