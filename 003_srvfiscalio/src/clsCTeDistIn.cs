@@ -95,8 +95,6 @@ namespace srv.fiscal.io
 
                     // Read as int and widened to long, so the stored NSU has to fit in an int.
                     long varLstNSU = clsFunction.funcConvStrToInt(_Filial.NSUCTe);
-                    varUltNSU = 0;
-                    varMaxNSU = 0;
 
                     string varLastScan = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
@@ -188,9 +186,9 @@ namespace srv.fiscal.io
 
                     long varUltNSUXml = clsFunction.funcConvStrToLong(varclsReturnTask.GetValue("ultNSU"));
 
-                    // Any progress resets the repeat counter. Each step backwards counts toward
-                    // the cap of more than 5.
-                    if (varUltNSUXml >= varUltNSU)
+                    // Any progress resets the repeat counter. A last number that does not go up,
+                    // or a maximum that goes down, counts toward the cap of more than 5.
+                    if (varUltNSUXml > varUltNSU)
                     {
                         varUltNSU = varUltNSUXml;
                         varRepeatCount = 0;
@@ -200,12 +198,12 @@ namespace srv.fiscal.io
 
                     long varMaxNSUXml = clsFunction.funcConvStrToLong(varclsReturnTask.GetValue("maxNSU"));
 
-                    if (varMaxNSUXml >= varMaxNSU)
+                    if (varMaxNSUXml > varMaxNSU)
                     {
                         varMaxNSU = varMaxNSUXml;
                         varRepeatCount = 0;
                     }
-                    else
+                    else if (varMaxNSUXml < varMaxNSU)
                         varRepeatCount++;
 
                     varArguments.TimeAfterAction = DateTime.Now;
