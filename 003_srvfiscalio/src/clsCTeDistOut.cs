@@ -118,8 +118,9 @@ namespace srv.fiscal.io
                     if (varclsReturn.HasError)
                     {
                         varExitLoop = true;
-                        // A failed list call ends the loop silently; that error is not added to
-                        // the returned result.
+                        // A failed list call ends the loop; that error is added to the returned
+                        // result.
+                        varclsReturnFunc.AddRange(varclsReturn);
                         break;
                     }
 
