@@ -149,10 +149,11 @@ namespace srv.fiscal.io
                     clsReturn varclsListReturn = await varclsDFeOutService.funcGetListAsync(((Filial)_Filial).CNPJ, "NFe", ((Filial)_Filial).NFeOutNSU);
 
 
-                    // A service error ends the loop without adding that error to the return.
+                    // A service error ends the loop; that error is added to the return.
                     if (varclsListReturn.HasError)
                     {
                         varExitLoop = true;
+                        varclsReturnFunc.AddRange(varclsListReturn);
                         break;
                     }
 
