@@ -51,9 +51,15 @@ namespace srv.fiscal.io
 
 
                 // Checked before the header object because funcReadHeaderAsync returns without
-                // "ObjFilialList" both when no company matches and when the event has no protocol.
+                // "ObjFilialList" both when no company matches and when the event has no protocol;
+                // the latter keeps the header's invalid-file result.
                 if (varclsFilialList == null)
                 {
+                    if (varclsReturnHeader.GetObject("ProcType") != null)
+                    {
+                        return varclsReturnHeader;
+                    }
+
                     varclsReturnFunc.AddValue(new clsValue("ProcType", enProcessType.enWithoutLink));
                     clsMessage varMessage;
                     varMessage = new clsMessage("W", "888", "Evento não pertence a nenhuma empresa cadastrada no Monitor.", null, "");
