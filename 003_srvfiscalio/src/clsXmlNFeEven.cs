@@ -46,9 +46,14 @@ namespace srv.fiscal.io
                 #region " Validações "
                 // The branch list is checked before the header because funcReadHeaderAsync returns
                 // neither object when the event has no protocol or no monitored branch. That case
-                // is reported here as a warning, not an error.
+                // is reported here as a warning, not an error; an event without protocol keeps the
+                // header's invalid-file result.
                 if (varclsFilialList == null)
                 {
+                    if (varReturnHead.GetObject("ProcType") != null)
+                    {
+                        return varReturnHead;
+                    }
                     varclsReturnFunc.AddValue(new clsValue("ProcType", enProcessType.enWithoutLink));
                     clsMessage varclsMessage = new clsMessage("W", "888", "Evento não pertence a nenhuma empresa cadastrada no Monitor.", null, "");
                     varclsReturnFunc.AddMessage(varclsMessage);
