@@ -213,7 +213,7 @@ namespace srv.fiscal.io
             var varXMLFactory = new clsXmlFactory();
 
             int varMaxParallel = clsFunction.funcConvStrToInt(_clsConfig.ParallelThreads);
-            if (!_clsConfig.IsParallel()) varMaxParallel = 1;
+            if (!_clsConfig.IsParallel() || varMaxParallel <= 0) varMaxParallel = 1;
             var varSemaphore = new SemaphoreSlim(varMaxParallel);
 
             await Task.WhenAll(pDocList.Select(async varObjItem =>
