@@ -191,7 +191,7 @@ namespace srv.fiscal.io
             try
             {
                 int varMaxDegreeOfParallelism = util.fiscal.io.clsFunction.funcConvStrToInt(varclsConfig.ParallelThreads);
-                if (varclsConfig.IsParallel() == false)
+                if (varclsConfig.IsParallel() == false || varMaxDegreeOfParallelism <= 0)
                 {
                     varMaxDegreeOfParallelism = 1;
                 }
