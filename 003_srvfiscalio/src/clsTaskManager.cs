@@ -258,7 +258,7 @@ namespace srv.fiscal.io
                 // ParallelThreads from the configuration limits concurrency; it drops to 1 when
                 // the configuration is not parallel or the caller asked for serial execution.
                 var varParallelThreads = clsFunction.funcConvStrToInt(varclsConfig.ParallelThreads);
-                if (!varclsConfig.IsParallel())
+                if (!varclsConfig.IsParallel() || varParallelThreads <= 0)
                     varParallelThreads = 1;
                 else if (!pParallel)
                     varParallelThreads = 1;
