@@ -139,10 +139,10 @@ namespace srv.fiscal.io {
             clsReturn varclsReturnFunc      = new clsReturn();
             try
             {
-                // A parallel count that does not convert to a positive number breaks the
-                // semaphore; when parallel mode is off, files are processed one at a time.
+                // A parallel count that does not convert to a positive number, or parallel mode
+                // off, processes the files one at a time.
                 int varIntParallelThreads   = clsFunction.funcConvStrToInt(varclsConfig.ParallelThreads);
-                if(!varclsConfig.IsParallel())
+                if(!varclsConfig.IsParallel() || varIntParallelThreads <= 0)
                     varIntParallelThreads   = 1;
 
                 varSemaphore                = new System.Threading.SemaphoreSlim(varIntParallelThreads);
