@@ -110,6 +110,8 @@ namespace fiscal.io.Tests.xml
             Document varDoc = await new clsDataDoc().funcGetItemByKeyAsync(clsXmlSamples.Emit, clsXmlSamples.MDFeKey);
             Assert.Equal(new[] { "58", "12", "30,00", "958240000000012", "2024.01.17" }, new[] { varDoc.Model, varDoc.Num, varDoc.Valor, varDoc.Protc, varDoc.DtEmi });
             Assert.Equal(clsXmlSamples.Emit, varDoc.TomaID);
+            // the lowercase <modal> tag of the manifest
+            Assert.Equal("1", varDoc.Modal);
         }
 
         [Fact]
