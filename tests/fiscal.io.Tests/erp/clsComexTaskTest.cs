@@ -127,6 +127,20 @@ namespace fiscal.io.Tests.erp
         }
 
         [Fact]
+        public async Task AverbEvents_ScheduleOneNFeDueTaskForTheDocument()
+        {
+            // an averbação loaded with two DU-E numbers for the NF-e: the task reads the DU-Es by the NF-e key (as ApiDueData does)
+            await new clsDataParameter().funcSetAsync("Export-Siscomex-QueryDue", "X");
+            Document varclsDoc = await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, NFE);
+            clsReturn varclsReturn = await new srv.fiscal.io.Siscomex.clsComexAverbService().funcScheduleTaskToQueryDueOnComexAsync(new System.Collections.Generic.List<Document> { varclsDoc },
+                new System.Collections.Generic.List<Event790700> { new Event790700 { Chave = NFE, nDue = DUE }, new Event790700 { Chave = NFE, nDue = "26BR0000654321" } }, "");
+            Assert.False(varclsReturn.HasError, varclsReturn.funcGetAllMessageResult());
+
+            TaskAction varclsTask = (await new clsDataTaskAction().funcGetListByActionDocTypeChannelAsync("CONSULTA-SISCOMEX", "API-DUE-DATA", "")).Single();
+            Assert.Equal(NFE, varclsTask.DocKey);
+        }
+
+        [Fact]
         public async Task Request_WithoutSignIn_IsRefused()
         {
             FilialView varclsFilial = await new clsDataFilial().funcGetItemByKeyAsync(CNPJ);

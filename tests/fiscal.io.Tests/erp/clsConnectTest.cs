@@ -129,6 +129,27 @@ namespace fiscal.io.Tests.erp
             Assert.Equal("41", varclsDoc.DcNumFisc);
             Assert.False(string.IsNullOrEmpty(varclsDoc.DtRegFisc));
         }
+        [Fact]
+        public async Task Versa_OutboundPointerIsTheInvoiceDateTheQueryFiltersOn()
+        {
+            string varDtNota = DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd");
+            string varDtConf = DateTime.Today.AddDays(-5).ToString("yyyy-MM-dd");
+            string varCStr = await funcSetErpAsync("POSTGRESQL",
+                "DROP TABLE IF EXISTS empresa", "DROP TABLE IF EXISTS notaf", "DROP TABLE IF EXISTS usuario",
+                "CREATE TABLE empresa (codempresa int, nomempresa varchar(60), codestado int, cgc varchar(20), inscrestadual varchar(20))",
+                "CREATE TABLE notaf (dscnfe_chave varchar(60), codempresa int, datnota date, datconfirmacao date, codusuario int)",
+                "CREATE TABLE usuario (codusuario int, nomusuario varchar(20))",
+                "INSERT INTO notaf VALUES ('" + CHAVE + "', 7, '" + varDtNota + "', '" + varDtConf + "', 3)",
+                "INSERT INTO usuario VALUES (3, 'maria')");
+            await funcSetProgramAsync("7");
+            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "Versa", SysType = "PROC-VERSA-VERSATIL", DbaType = "POSTGRESQL", DbaConStr = varCStr, ForAllCompanies = "X", DFeDocOut = "X" });
+            funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
+
+            // the next run filters on datnota, so the pointer is the invoice date (not the later confirmation date)
+            Assert.Equal(varDtNota, await new clsDataParameter().funcGetAsync("EXTSYS-" + _ExtSystId + "-POINTER-DOC-TABLE-" + CNPJ + "-NOTAF", false, true, false));
+            Assert.Equal(varDtNota.Replace("-", "."), (await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, CHAVE)).DtRegFisc);
+        }
+
         [Theory]
         [InlineData("ERP-Sisab")]
         [InlineData("ERP-90-COMPOR")]
