@@ -307,8 +307,8 @@ EndFunction:
                     else { varSqlTemplate = varSqlTemplate + string.Format(" AND datahoraalt >= '{0:yyyy-MM-dd}'", varDtPointRef); }
                     // Rows without a key are left out in the database so they do not take up space
                     // in the pages. Both an empty string and NULL have to be tested because they
-                    // are different values.
-                    varSqlTemplate = varSqlTemplate + " AND chavenfe <> '' AND chavenfe IS NOT NULL ";
+                    // are different values, except on Oracle, where an empty string is NULL.
+                    varSqlTemplate = varSqlTemplate + (clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND chavenfe IS NOT NULL " : " AND chavenfe <> '' AND chavenfe IS NOT NULL ");
                 }
                 string varSqlOrder = " datahoraalt ASC "; //Garante o START POINTER
                 this.varclsTracer.funcTrace(LogLevel.Info, this.varclsExtSyst, "Conexão via " + _ConType, "--> Registro Inicial : " + varPointerStr, "funcGetDFeTableAsync");
