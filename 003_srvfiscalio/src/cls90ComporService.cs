@@ -647,7 +647,7 @@ namespace srv.fiscal.io
 
                     // Rows without an access key are excluded in the query; the row loop checks
                     // them again.
-                    varSqlTemplate += " AND ChaveNotaEletronica  <> '' AND ChaveNotaEletronica   IS NOT NULL ";
+                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND ChaveNotaEletronica   IS NOT NULL " : " AND ChaveNotaEletronica  <> '' AND ChaveNotaEletronica   IS NOT NULL ";
                 }
 
                 var varSqlOrder = " dataregistrofiscal  ASC";
@@ -898,7 +898,7 @@ namespace srv.fiscal.io
                         varSqlTemplate += string.Format(" AND dataregistrofiscal >= '{0:yyyy-MM-dd}'", varDhBase);
                     }
 
-                    varSqlTemplate += " AND ChaveNotaEletronica <> '' AND ChaveNotaEletronica IS NOT NULL ";
+                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND ChaveNotaEletronica IS NOT NULL " : " AND ChaveNotaEletronica <> '' AND ChaveNotaEletronica IS NOT NULL ";
                 }
                 // Only authorised invoices are read, in both scan and single-document modes.
                 varSqlTemplate += " AND SituacaoNFe = 'Autorizada'";
