@@ -469,9 +469,9 @@ namespace srv.fiscal.io
                     else
                         varSqlTemplate = varSqlTemplate + string.Format(" dtescrituracao >= '{0:yyyy-MM-dd}'", vDateInitSearch);
 
-                    // The key must be neither empty nor NULL. Both checks are kept because
-                    // databases differ on whether '' and NULL are the same.
-                    varSqlTemplate = varSqlTemplate + " AND chave_acesso_nota_eletronica <> '' AND chave_acesso_nota_eletronica IS NOT NULL ";
+                    // The key must be neither empty nor NULL. Oracle takes '' as NULL, so there
+                    // only the NULL check is made.
+                    varSqlTemplate = varSqlTemplate + (clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND chave_acesso_nota_eletronica IS NOT NULL " : " AND chave_acesso_nota_eletronica <> '' AND chave_acesso_nota_eletronica IS NOT NULL ");
                 }
 
                 ///
