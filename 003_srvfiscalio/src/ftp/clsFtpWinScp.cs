@@ -209,6 +209,7 @@ namespace srv.fiscal.io.ftp
         public async Task<clsReturn> funcTestDirectoryAsync(string pFtpDirectory)
         {
             clsReturn varclsReturnFunc = new clsReturn();
+            await _semaphore.WaitAsync();
             try
             {
                 Session varclsFtpClient = await funcGetConnectionAsync(false);
@@ -231,12 +232,17 @@ namespace srv.fiscal.io.ftp
             {
                 varclsReturnFunc.AddException(ex);
             }
+            finally
+            {
+                _semaphore.Release();
+            }
             return varclsReturnFunc;
         }
 
         public async Task<clsReturn> funcTestConnectionAsync()
         {
             clsReturn varclsReturnFunc = new clsReturn();
+            await _semaphore.WaitAsync();
             try
             {
                 Session varclsFtpClient = await funcGetConnectionAsync(false);
@@ -247,6 +253,10 @@ namespace srv.fiscal.io.ftp
             catch (Exception ex)
             {
                 varclsReturnFunc.AddException(ex);
+            }
+            finally
+            {
+                _semaphore.Release();
             }
             return varclsReturnFunc;
         }
