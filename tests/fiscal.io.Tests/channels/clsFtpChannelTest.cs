@@ -57,6 +57,46 @@ namespace fiscal.io.Tests.channels
         }
 
         [Fact]
+        public async Task FtpAndSftpReceivers_LeaveAFileTheyCannotDownload_InTheInputFolder()
+        {
+            clsTestServer.funcUseTempProgram();
+            foreach (string varProtocol in new[] { "FTP", "WCP-SFTP" })
+            {
+                string varFolder = "/home/" + clsTestServer.funcGet("FISCALIO_TEST_SFTP_USER") + "/ftpin" + Guid.NewGuid().ToString("N");
+                Channel varChannel = new Channel
+                {
+                    ID = Guid.NewGuid().ToString("N"), Proposal = "RECEIV", TypeInt = "FTP", Ftp_Protocol = varProtocol,
+                    Ftp_Server = clsTestServer.funcGet("FISCALIO_TEST_FTP_HOST"), Ftp_Port = clsTestServer.funcGet(varProtocol == "FTP" ? "FISCALIO_TEST_FTP_PORT" : "FISCALIO_TEST_SFTP_PORT"),
+                    Ftp_UserId = clsTestServer.funcGet("FISCALIO_TEST_SFTP_USER"), Ftp_Password = clsTestServer.funcGet("FISCALIO_TEST_SFTP_PASSWORD"),
+                    Ftp_FolderIn = varFolder, Ftp_ActionIn = "MOVE", ForAllCompanies = "X", DocIn = "X", NFeDoc = "X",
+                };
+                using (FluentFTP.FtpClient varFtp = new FluentFTP.FtpClient(varChannel.Ftp_Server, int.Parse(clsTestServer.funcGet("FISCALIO_TEST_FTP_PORT")), varChannel.Ftp_UserId, varChannel.Ftp_Password))
+                {
+                    varFtp.CreateDirectory(varFolder);
+                    varFtp.UploadFile(Path.Combine(AppContext.BaseDirectory, "pdf", "data", "nfeProc.xml"), varFolder + "/" + _Key + ".xml");
+                    // the server lists the file but refuses to send it: the download fails
+                    varFtp.Chmod(varFolder + "/" + _Key + ".xml", 0);
+                }
+                clsFunction.HasStorageSpace = true;
+                clsReturn varReturn;
+                try
+                {
+                    varReturn = await new clsInterfaceFactory().funcGetClass(new Configuration(), varChannel, new clsTraceService()).funcExecuteAsync(new TaskAction { DocType = "FTP-ENTRADA", Filial = "" }, "");
+                }
+                finally
+                {
+                    clsFunction.HasStorageSpace = false;
+                }
+                Assert.True(varReturn.HasError, varProtocol);
+                // the document stays in the input folder for the next run (it was taken for an invalid file and moved away)
+                using (FluentFTP.FtpClient varFtp = new FluentFTP.FtpClient(varChannel.Ftp_Server, int.Parse(clsTestServer.funcGet("FISCALIO_TEST_FTP_PORT")), varChannel.Ftp_UserId, varChannel.Ftp_Password))
+                {
+                    Assert.True(varFtp.FileExists(varFolder + "/" + _Key + ".xml"), varProtocol);
+                }
+            }
+        }
+
+        [Fact]
         public async Task FtpAndSftpSenders_NameThePdfAfterItself_BesideTheXml_AndTheListingHasTheFilesOnly()
         {
             string varWork = clsTestServer.funcUseTempProgram();
