@@ -82,8 +82,7 @@ namespace srv.fiscal.io
                     this.varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via CloudDrive", $"--> Gerando arquivo PDF a partir do XML", "funcExecuteAsync");
                     var clsReturnPdf = await funcGetPdfFileNameAsync(pFilePath, varFilialId);
                     // Messages from PDF generation, including warnings and errors, are always
-                    // merged into the result. A generation error therefore blocks the PDF export
-                    // date below even though nothing was uploaded.
+                    // merged into the result.
                     varclsReturnFunc.AddRange(clsReturnPdf);
 
                     var varPdfFile = clsReturnPdf.GetValue("PDF-FILE");
@@ -111,10 +110,9 @@ namespace srv.fiscal.io
                     {
                         this.varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via CloudDrive", $"-> Aviso : {clsReturnPdf.funcGetAllMessageResult(true)}", "funcExecuteAsync");
                     }
-                    // This checks the accumulated result, not only the PDF steps. An earlier XML
-                    // failure also stops the PDF export date from being set. The same rule applies
-                    // to NotFis and Conemb below.
-                    if (!varclsReturnFunc.HasError && varPdfSent)
+                    // Set only when this PDF was uploaded; a failure of another file type does not
+                    // stop it. The same rule applies to NotFis and Conemb below.
+                    if (varPdfSent && !clsReturnPdf.HasError)
                     {
                         var clsReturnExport = await funcSetExportDateAsync(pFilePath, varFilialId, "PDF");
                         if (clsReturnExport.HasError)
@@ -127,8 +125,9 @@ namespace srv.fiscal.io
                 {
                     this.varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via CloudDrive", $"--> Gerando arquivo EDI NotFis a partir do XML", "funcExecuteAsync");
                     // Follows the same sequence as the PDF block: generate, merge messages, upload
-                    // if the file exists, then set the export date only if nothing failed so far.
+                    // if the file exists, then set the export date only if it was uploaded.
                     var clsReturnEdi = await funcGetEdiFileNameAsync(pFilePath, varFilialId, enEdiType.EdiNotFis);
+                    var varEdiSent = false;
                     varclsReturnFunc.AddRange(clsReturnEdi);
 
                     var varEdiFile = clsReturnEdi.GetValue("EDI-FILE");
@@ -136,6 +135,7 @@ namespace srv.fiscal.io
                     {
                         this.varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via CloudDrive", $"--> Enviando arquivo EDI Notfis para transmissão", "funcExecuteAsync");
                         clsReturnEdi = await varCloudClient.funcSendFileAsync(this.varclsChannel.CloudDriveFolderOut, pFilePath, varEdiFile, varFilialId, "NOTFIS");
+                        varEdiSent = !clsReturnEdi.HasError;
                         if (clsReturnEdi.HasError)
                         {
                             varclsReturnFunc.AddRange(clsReturnEdi);
@@ -150,7 +150,7 @@ namespace srv.fiscal.io
                     {
                         this.varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via CloudDrive", $"-> Aviso : {clsReturnEdi.funcGetAllMessageResult(true)}", "funcExecuteAsync");
                     }
-                    if (!varclsReturnFunc.HasError)
+                    if (varEdiSent)
                     {
                         var clsReturnExport = await funcSetExportDateAsync(pFilePath, varFilialId, "NOTFIS");
                         if (clsReturnExport.HasError)
@@ -165,6 +165,7 @@ namespace srv.fiscal.io
                     // Same sequence as NotFis, using the Conemb EDI type and the CONEMB tag for
                     // both the upload and the export date.
                     var clsReturnEdi = await funcGetEdiFileNameAsync(pFilePath, varFilialId, enEdiType.EditConemb);
+                    var varEdiSent = false;
                     varclsReturnFunc.AddRange(clsReturnEdi);
 
                     var varEdiFile = clsReturnEdi.GetValue("EDI-FILE");
@@ -172,6 +173,7 @@ namespace srv.fiscal.io
                     {
                         this.varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via CloudDrive", $"--> Enviando arquivo EDI Conemb para transmissão", "funcExecuteAsync");
                         clsReturnEdi = await varCloudClient.funcSendFileAsync(this.varclsChannel.CloudDriveFolderOut, pFilePath, varEdiFile, varFilialId, "CONEMB");
+                        varEdiSent = !clsReturnEdi.HasError;
                         if (clsReturnEdi.HasError)
                         {
                             varclsReturnFunc.AddRange(clsReturnEdi);
@@ -186,7 +188,7 @@ namespace srv.fiscal.io
                     {
                         this.varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via CloudDrive", $"-> Aviso : {clsReturnEdi.funcGetAllMessageResult(true)}", "funcExecuteAsync");
                     }
-                    if (!varclsReturnFunc.HasError)
+                    if (varEdiSent)
                     {
                         var clsReturnExport = await funcSetExportDateAsync(pFilePath, varFilialId, "CONEMB");
                         if (clsReturnExport.HasError)
