@@ -91,12 +91,14 @@ namespace srv.fiscal.io
                     // result before the post is attempted.
                     varclsReturnFunc.AddRange(varclsReturnPdf);
                     var varPdfFile = varclsReturnPdf.GetValue("PDF-FILE");
+                    bool varPdfSent = false;
 
                     if (!clsFunction.IsEmpty(varPdfFile) && System.IO.File.Exists(varPdfFile))
                     {
                         varclsReturnPdf = await varclsWebApiClient.funcPostFileAsync(varclsChannel,
                                                                                 "PDF", varFilialId,
                                                                                 varPdfFile);
+                        varPdfSent = !varclsReturnPdf.HasError;
                         if (varclsReturnPdf.HasError)
                         {
                             varclsReturnFunc.AddRange(varclsReturnPdf);
@@ -112,10 +114,9 @@ namespace srv.fiscal.io
                         varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Api Web", $"-> Aviso : {varclsReturnPdf.funcGetAllMessageResult(true)}", "funcExecuteAsync");
                     }
 
-                    // This checks the accumulated result and not only the PDF step. An earlier XML
-                    // failure or PDF generation error therefore stops the PDF export date from
-                    // being set, and the same applies to each later type.
-                    if (!varclsReturnFunc.HasError)
+                    // Set only when this PDF was posted; a failure of another file type does not
+                    // stop it, and the same applies to each later type.
+                    if (varPdfSent)
                     {
                         // seta o campo de exportado.
                         clsReturn varclsReturnPdfExp = await funcSetExportDateAsync(pFilePath, varFilialId, "PDF");
@@ -133,14 +134,16 @@ namespace srv.fiscal.io
                     varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Api Web", $"--> Gerando arquivo EDI NotFis a partir do XML", "funcExecuteAsync");
                     // NotFis and Conemb follow the same pattern as PDF: generate from the XML,
                     // merge the messages, post if the file exists, and then mark the export if
-                    // nothing has failed so far.
+                    // the post succeeded.
                     clsReturn varclsReturnNotFis = await funcGetEdiFileNameAsync(pFilePath, varFilialId, enEdiType.EdiNotFis);
                     varclsReturnFunc.AddRange(varclsReturnNotFis);
                     var varNotFisFile = varclsReturnNotFis.GetValue("EDI-FILE");
+                    bool varNotFisSent = false;
 
                     if (!clsFunction.IsEmpty(varNotFisFile) && System.IO.File.Exists(varNotFisFile))
                     {
                         varclsReturnNotFis = await varclsWebApiClient.funcPostFileAsync(varclsChannel, "EDI NotFis", varFilialId, varNotFisFile);
+                        varNotFisSent = !varclsReturnNotFis.HasError;
                         if (varclsReturnNotFis.HasError)
                         {
                             varclsReturnFunc.AddRange(varclsReturnNotFis);
@@ -156,7 +159,7 @@ namespace srv.fiscal.io
                         varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Api Web", $"-> Aviso : {varclsReturnNotFis.funcGetAllMessageResult(true)}", "funcExecuteAsync");
                     }
 
-                    if (!varclsReturnFunc.HasError)
+                    if (varNotFisSent)
                     {
                         // seta o campo de exportado.
                         var varclsReturnNotFisExp = await funcSetExportDateAsync(pFilePath, varFilialId, "NOTFIS");
@@ -174,10 +177,12 @@ namespace srv.fiscal.io
                     clsReturn varclsReturnConemb = await funcGetEdiFileNameAsync(pFilePath, varFilialId, enEdiType.EditConemb);
                     varclsReturnFunc.AddRange(varclsReturnConemb);
                     var varConembFile = varclsReturnConemb.GetValue("EDI-FILE");
+                    bool varConembSent = false;
 
                     if (!clsFunction.IsEmpty(varConembFile) && System.IO.File.Exists(varConembFile))
                     {
                         varclsReturnConemb = await varclsWebApiClient.funcPostFileAsync(varclsChannel, "EDI Conemb", varFilialId, varConembFile);
+                        varConembSent = !varclsReturnConemb.HasError;
                         if (varclsReturnConemb.HasError)
                         {
                             varclsReturnFunc.AddRange(varclsReturnConemb);
@@ -193,7 +198,7 @@ namespace srv.fiscal.io
                         varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Api Web", $"-> Aviso : {varclsReturnConemb.funcGetAllMessageResult(true)}", "funcExecuteAsync");
                     }
 
-                    if (!varclsReturnFunc.HasError)
+                    if (varConembSent)
                     {
                         // seta o campo de exportado.
                         var varclsReturnConembExp = await funcSetExportDateAsync(pFilePath, varFilialId, "CONEMB");
