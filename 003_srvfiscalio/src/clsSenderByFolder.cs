@@ -124,8 +124,7 @@ namespace srv.fiscal.io
                 {
                     varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Diretório", "--> Gerando arquivo PDF a partir do XML", "funcExecuteAsync");
                     clsReturn varResultPdf = await funcGetPdfFileNameAsync(pFilePath, varFilialId);
-                    // Warnings and errors from PDF generation are merged into the result here, so
-                    // a generation error also blocks the PDF export date below.
+                    // Warnings and errors from PDF generation are merged into the result here.
                     varclsReturnFunc.AddRange(varResultPdf);
 
                     // The generated file path comes back under the "PDF-FILE" key; an empty value
@@ -137,6 +136,7 @@ namespace srv.fiscal.io
                         // This overload omits the extra string argument that the XML lookup
                         // passes.
                         List<string> varListSubFolder = await clsSrvGeral.funcGetFolderPathAsync(varclsChannel, varRootDestin, pFilePath, varFilialId, "PDF", null);
+                        bool varPdfCopied = true;
                         foreach (var varFolder in varListSubFolder)
                         {
                             string varFolderGuid = varFolder;
@@ -148,13 +148,14 @@ namespace srv.fiscal.io
                                 varResultPdf = funcCopyFileToDestin(varDestItem, varDestino, "PDF");
                                 if (varResultPdf.HasError)
                                 {
+                                    varPdfCopied = false;
                                     varclsReturnFunc.AddRange(varResultPdf);
                                 }
                             }
                         }
 
                         // Atualiza a Data de Saída e Saída Comunicação
-                        if (!varclsReturnFunc.HasError)
+                        if (varPdfCopied)
                         {
                             clsReturn varResultWriteMigrationFile = await funcSetExportDateAsync(pFilePath, varFilialId, "PDF");
                             if (varResultWriteMigrationFile.HasError)
@@ -189,6 +190,7 @@ namespace srv.fiscal.io
                     if (!clsFunction.IsEmpty(varDestItem) && File.Exists(varDestItem))
                     {
                         List<string> varListSubFolder = await clsSrvGeral.funcGetFolderPathAsync(varclsChannel, varRootDestin, pFilePath, varFilialId, "NOTFIS", null);
+                        bool varNotFisCopied = true;
 
                         foreach (var varFolder in varListSubFolder)
                         {
@@ -200,13 +202,14 @@ namespace srv.fiscal.io
                                 varResultEdi = funcCopyFileToDestin(varDestItem, varDestino, "NOTFIS");
                                 if (varResultEdi.HasError)
                                 {
+                                    varNotFisCopied = false;
                                     varclsReturnFunc.AddRange(varResultEdi);
                                 }
                             }
                         }
 
                         // Atualiza a Data de Saída e Saída Comunicação
-                        if (!varclsReturnFunc.HasError)
+                        if (varNotFisCopied)
                         {
                             clsReturn varResultWriteMigrationFile = await funcSetExportDateAsync(pFilePath, varFilialId, "NOTFIS");
                             if (varResultWriteMigrationFile.HasError)
@@ -237,6 +240,7 @@ namespace srv.fiscal.io
                     if (!clsFunction.IsEmpty(varDestItem) && File.Exists(varDestItem))
                     {
                         List<string> varListSubFolder = await clsSrvGeral.funcGetFolderPathAsync(varclsChannel, varRootDestin, pFilePath, varFilialId, "CONEMB", null);
+                        bool varConembCopied = true;
 
                         foreach (string varFolder in varListSubFolder)
                         {
@@ -248,13 +252,14 @@ namespace srv.fiscal.io
                                 varResultEdi = funcCopyFileToDestin(varDestItem, destino, "CONEMB");
                                 if (varResultEdi.HasError)
                                 {
+                                    varConembCopied = false;
                                     varclsReturnFunc.AddRange(varResultEdi);
                                 }
                             }
                         }
 
                         // Atualiza a Data de Saída e Saída Comunicação
-                        if (!varclsReturnFunc.HasError)
+                        if (varConembCopied)
                         {
                             clsReturn varResultWriteMigrationFile = await funcSetExportDateAsync(pFilePath, varFilialId, "CONEMB");
                             if (varResultWriteMigrationFile.HasError)
