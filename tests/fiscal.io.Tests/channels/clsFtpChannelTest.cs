@@ -54,6 +54,16 @@ namespace fiscal.io.Tests.channels
             }
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
             Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
+
+            // a PDF channel handed the document's distribution XML builds no PDF and sends nothing: the PDF is not marked exported
+            string varDist = Path.Combine(varWork, _Key + "_DFeDist.xml");
+            File.Copy(varXml, varDist);
+            varChannel.Proposal = "SENDER";
+            varChannel.DocOutFisXmlFile = null;
+            varChannel.DocOutFisPdfFile = "X";
+            varReturn = await new clsInterfaceFactory().funcGetClass(new Configuration(), varChannel, new clsTraceService()).funcExecuteAsync(new TaskAction { Filial = "98765432000110" }, varDist);
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            Assert.True(clsFunction.IsEmpty((await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key)).DtExptPdf));
         }
 
         [Fact]
