@@ -75,7 +75,7 @@ namespace srv.fiscal.io
                 info = clsFunction.funcClearSpecialCaracter(info);
                 stringBuilder_.Append(clsFunction.funcSubString(info, 0, 35).PadRight(35, ' '));
                 //FILLER
-                stringBuilder_.Append(' ', 11);
+                stringBuilder_.Append(' ', 7);
 
                 clsReturn_.AddValue(new clsValue("LINE", stringBuilder_));
 
