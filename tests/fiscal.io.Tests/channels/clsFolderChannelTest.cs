@@ -66,6 +66,36 @@ namespace fiscal.io.Tests.channels
         }
 
         [Fact]
+        public async Task FolderReceiver_MovesAFileWhoseNameIsInTheResultFolderAlready()
+        {
+            string varWork = clsTestServer.funcUseTempProgram();
+            await new clsDataFilial().funcInsertAsync(new FilialView { CNPJ = "98765432000110", Nome = "DESTINATARIO TESTE SA" });
+            string varFolder = Path.Combine(varWork, "entrada"), varXml = Path.Combine(varFolder, _Key + ".xml");
+            Directory.CreateDirectory(Path.Combine(varFolder, "Zalsaria_Processados"));
+            // The same file name was received and moved before.
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "pdf", "data", "nfeProc.xml"), Path.Combine(varFolder, "Zalsaria_Processados", _Key + ".xml"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "pdf", "data", "nfeProc.xml"), varXml);
+            Channel varReceiver = new Channel { ID = Guid.NewGuid().ToString("N"), Proposal = "RECEIV", TypeInt = "FOLDER", Folder_FolderIn = varFolder, Folder_ActionIn = "MOVE", ForAllCompanies = "X", DocIn = "X", NFeDoc = "X" };
+            intInterfaceType varReceive = new clsInterfaceFactory().funcGetClass(new Configuration(), varReceiver, new clsTraceService());
+
+            clsFunction.HasStorageSpace = true;
+            clsReturn varReturn;
+            try
+            {
+                varReturn = await varReceive.funcExecuteAsync(new TaskAction { DocType = "PASTA-ENTRADA", Filial = "" }, "");
+            }
+            finally
+            {
+                clsFunction.HasStorageSpace = false;
+            }
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
+            // The file leaves the input folder, so the next run does not read it again.
+            Assert.False(File.Exists(varXml));
+            Assert.True(File.Exists(Path.Combine(varFolder, "Zalsaria_Processados", _Key + ".xml")));
+        }
+
+        [Fact]
         public async Task FolderChannelWithKeep_StoresWhatItCopies_AndASecondRunImportsNothing()
         {
             string varWork = clsTestServer.funcUseTempProgram();
