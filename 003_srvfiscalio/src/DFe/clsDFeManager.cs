@@ -25,7 +25,7 @@ namespace srv.fiscal.io.DFe
 
             //-> Configurar o número de taarefas em paralelo
             int varNumThreads = clsFunction.funcConvStrToInt(varclsConfig.ParallelThreads);
-            if (!varclsConfig.IsParallel())
+            if (!varclsConfig.IsParallel() || varNumThreads <= 0)
             { varNumThreads = 1; }
 
             var varSemaphore = new SemaphoreSlim(varNumThreads);
