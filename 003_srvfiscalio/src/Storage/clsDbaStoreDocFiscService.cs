@@ -229,7 +229,7 @@ namespace srv.fiscal.io.Storage
                 }
 
                 int varParallelThreads = clsFunction.funcConvStrToInt(pclsConfig.ParallelThreads);
-                if (!pclsConfig.IsParallel()) 
+                if (!pclsConfig.IsParallel() || varParallelThreads <= 0) 
                 { 
                     varParallelThreads = 1; 
                 }
