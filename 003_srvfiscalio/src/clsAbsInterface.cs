@@ -878,7 +878,7 @@ namespace srv.fiscal.io
                 // ParallelThreads caps how many files are processed at once. When parallel mode is
                 // off, the cap is 1 and files run one at a time.
                 int varIntThreads = clsFunction.funcConvStrToInt(varclsConfig.ParallelThreads);
-                if (!(varclsConfig.IsParallel()))
+                if (!(varclsConfig.IsParallel()) || varIntThreads <= 0)
                 {
                     varIntThreads = 1;
                 }
