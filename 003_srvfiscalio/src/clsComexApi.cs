@@ -2332,7 +2332,7 @@ namespace srv.fiscal.io
 
                 var varclsConfig = await _clsDataConfig.funcGetItemByKeyAsync("", true);
                 int varParallelQuant = util.fiscal.io.clsFunction.funcConvStrToInt(varclsConfig.ParallelThreads);
-                if (varclsConfig.IsParallel() == false)
+                if (varclsConfig.IsParallel() == false || varParallelQuant <= 0)
                     varParallelQuant = 1;
 
                 SemaphoreSlim varSemaphore = new SemaphoreSlim(varParallelQuant);
