@@ -528,7 +528,7 @@ namespace srv.fiscal.io
                 // Sends run in parallel only when the configuration allows it. Otherwise the
                 // semaphore admits one at a time.
                 int varThreads = clsFunction.funcConvStrToInt(varConfig.ParallelThreads);
-                if (!varConfig.IsParallel()) { varThreads = 1; }
+                if (!varConfig.IsParallel() || varThreads <= 0) { varThreads = 1; }
                 //---
                 var varSemaphore = new SemaphoreSlim(varThreads);
                 //---
