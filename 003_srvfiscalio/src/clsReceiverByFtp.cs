@@ -129,11 +129,9 @@ namespace srv.fiscal.io
                 string varLocalFolder = varclsFileManager.funcGetFolderPath("FtpCache");
 
                 // The worker count comes from configuration and is forced to 1 when parallel mode
-                // is off, so files are then handled one at a time. A zero or negative value here
-                // would make the SemaphoreSlim constructor throw, and the outer catch would record
-                // that throw.
+                // is off or the setting is empty or zero, so files are then handled one at a time.
                 int varParallelThreads = clsFunction.funcConvStrToInt(varclsConfig.ParallelThreads);
-                if (!varclsConfig.IsParallel())
+                if (!varclsConfig.IsParallel() || varParallelThreads <= 0)
                 {
                     varParallelThreads = 1; // caso não seja paralelo defini o valor para 1
                 }
