@@ -482,7 +482,7 @@ namespace srv.fiscal.io
                 // Obtendo NParal if change config
                 //
                 int varthreads = clsFunction.funcConvStrToInt(varclsConfig.ParallelThreads);
-                if (!varclsConfig.IsParallel())
+                if (!varclsConfig.IsParallel() || varthreads <= 0)
                 {
                     varthreads = 1;
                 }
