@@ -455,12 +455,20 @@ namespace srv.fiscal.io
 
             // The task record is read again from storage before its message is overwritten with
             // the robocopy error.
-            TaskAction varclsTaskAction = await funcGetTaskActionAsync();
-
-            if (varclsTaskAction != null)
+            try
             {
-                varclsTaskAction.Message = e.Error;
-                await _clsDataTaskAction.funcUpdateAsync(varclsTaskAction);
+                TaskAction varclsTaskAction = await funcGetTaskActionAsync();
+
+                if (varclsTaskAction != null)
+                {
+                    varclsTaskAction.Message = e.Error;
+                    await _clsDataTaskAction.funcUpdateAsync(varclsTaskAction);
+                }
+            }
+            catch (Exception ex)
+            {
+                if (_TracerActive)
+                    varclsTracer.funcTrace(LogLevel.Error, _TracerLogger, _TracerSource, ex.ToString(), "RoboSharp_OnCommandError");
             }
 
             if (!_TracerActive)
