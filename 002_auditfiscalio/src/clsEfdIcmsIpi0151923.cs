@@ -213,7 +213,7 @@ namespace audit.fiscal.io
             {
                 CodPart = clsAuditGeral.funcGetValue(pLine, 2),
                 DocModel = clsAuditGeral.funcGetValue(pLine, 3),
-                DocSerie = clsAuditGeral.funcGetValue(pLine, 4),
+                DocSerie = clsAuditGeral.funcGetValue(pLine, 4).PadLeft(3, '0'),
                 DocNum = clsAuditGeral.funcGetValue(pLine, 6)
             };
 
