@@ -137,7 +137,7 @@ namespace audit.fiscal.io
             var varDocLine = new clsEfdIcmsIpi011E531DocLine ();
             varDocLine.CodPart = clsAuditGeral.funcGetValue (pLine, 2);
             varDocLine.DocModel = clsAuditGeral.funcGetValue (pLine, 3);
-            varDocLine.DocSerie = clsAuditGeral.funcGetValue (pLine, 4);
+            varDocLine.DocSerie = clsAuditGeral.funcGetValue (pLine, 4).PadLeft (3, '0');
             varDocLine.DocNum = clsAuditGeral.funcGetValue (pLine, 6);
             varDocLine.DocNum = varDocLine.DocNum.PadLeft (9, '0');
             varDocLine.DocDate = clsAuditGeral.funcGetValue (pLine, 7);
