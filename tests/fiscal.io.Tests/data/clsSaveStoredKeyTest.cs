@@ -69,5 +69,25 @@ namespace fiscal.io.Tests.data
                 Assert.Equal(2, await new clsDataSatSerial(varDba).funcGetTotalAsync());
             }
         }
+
+        [Fact]
+        public async Task MigrationDocBinary_DocumentWithoutContent_LaterDocumentsOfThePageStillCopied()
+        {
+            string varConn = "Data Source=" + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "fiscalio-mig-" + Guid.NewGuid().ToString("N") + ".sqlite");
+            clsDbaFactory.funcSetDba("SQLLITE", varConn, "fiscal", "migration tests", "MIG-" + Guid.NewGuid().ToString("N"));
+            using (intDatabase varSource = clsDbaFactory.funcGetClass("SQLLITE", varConn, "TEST"))
+            using (intDatabase varDba = funcGetDatabase("SQLLITE"))
+            {
+                var varDataSource = new clsDataDocBinary(varSource);
+                await varDataSource.funcInsertAsync(new DocBinary { DocName = "A.xml", Content = new byte[] { 1 } });
+                await varDataSource.funcInsertAsync(new DocBinary { DocName = "B.xml" });
+                await varDataSource.funcInsertAsync(new DocBinary { DocName = "C.xml", Content = new byte[] { 3 } });
+
+                clsReturn varReturn = await new clsTableMigration().funcCopyTableAsync(0, "docbinary", varSource, varDba);
+
+                Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult(true));
+                Assert.Equal(new byte[] { 3 }, (await new clsDataDocBinary(varDba).funcGetAsync("C.xml", false)).ToArray());
+            }
+        }
     }
 }
