@@ -184,6 +184,21 @@ namespace fiscal.io.Tests.xml
         }
 
         [Fact]
+        public async Task PartnerLookup_StoredPartner_TakesTheNewNameAndKeepsTheFieldsTheLookupLacks()
+        {
+            await funcSetDbaAsync();
+            string varId = "11222333" + (DateTime.Now.Ticks % 1000000).ToString("D6");
+            await new clsDataPartner().funcInsertAsync(new Partner { ID = varId, Name = "NOME ANTIGO", FoneNum = "1133334444", Email = "a@fiscal.test", SrcDFe = "X" });
+
+            clsReturn varReturn = await new clsXMLPartnerCons("infCad", "ender").funcSaveXmlObjAsync(
+                "<retConsCad><infCons><infCad><IE>111</IE><CNPJ>" + varId + "</CNPJ><UF>SP</UF><cSit>1</cSit><xNome>NOME NOVO</xNome></infCad></infCons></retConsCad>", true);
+
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult(true));
+            Partner varPartner = await new clsDataPartner().funcGetItemByKeyAsync(varId);
+            Assert.Equal(new[] { "NOME NOVO", "1133334444", "a@fiscal.test", "X", "X" }, new[] { varPartner.Name, varPartner.FoneNum, varPartner.Email, varPartner.SrcDFe, varPartner.SrcCons });
+        }
+
+        [Fact]
         public void Factory_StopsOnFullStorageOrOverdueInvoice()
         {
             var varXml = new XmlDocument();
