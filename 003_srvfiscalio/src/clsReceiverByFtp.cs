@@ -129,11 +129,9 @@ namespace srv.fiscal.io
                 string varLocalFolder = varclsFileManager.funcGetFolderPath("FtpCache");
 
                 // The worker count comes from configuration and is forced to 1 when parallel mode
-                // is off, so files are then handled one at a time. A zero or negative value here
-                // would make the SemaphoreSlim constructor throw, and the outer catch would record
-                // that throw.
+                // is off or the setting is empty or zero, so files are then handled one at a time.
                 int varParallelThreads = clsFunction.funcConvStrToInt(varclsConfig.ParallelThreads);
-                if (!varclsConfig.IsParallel())
+                if (!varclsConfig.IsParallel() || varParallelThreads <= 0)
                 {
                     varParallelThreads = 1; // caso não seja paralelo defini o valor para 1
                 }
@@ -212,17 +210,22 @@ namespace srv.fiscal.io
                 try
                 {
                     varclsTracer.funcTrace(NLog.LogLevel.Info, varclsChannel, "Integração via Ftp", $"--> Baixando arquivo : {pFileName}", "funcProcessItemAsync");
-                    await pclsFtpClient.funcReceiveFileAsync(varclsChannel.Ftp_FolderIn,
+                    varclsReturnFunc = await pclsFtpClient.funcReceiveFileAsync(varclsChannel.Ftp_FolderIn,
                                                                  varLocalFileName);
+                    if (varclsReturnFunc.HasError)
+                    {
+                        return varclsReturnFunc;
+                    }
                 }
                 catch (Exception ex)
                 {
                     varclsTracer.funcTrace(NLog.LogLevel.Error, varclsChannel, "Integração via Ftp", $"-> Arquivo : {pFileName}.Erro {ex.Message} - {ex.StackTrace}", "funcProcessItemAsync");
                     string varMsgErr = $"Erro na Integração via Diretório. {ex.Message}";
                     varclsReturnFunc.AddMessage(new clsMessage("E", "9999", varMsgErr, ex));
+                    return varclsReturnFunc;
                 }
-                // Processing runs even when the download failed, and its result replaces
-                // varclsReturnFunc, so the download error message added above is dropped.
+                // Processing runs only when the download succeeded, and its result replaces
+                // varclsReturnFunc.
                 varclsReturnFunc = await funcProcessFileAsync(varLocalFileName);
 
                 string varActionIn = clsFunction.funcGetValue(varclsChannel.Ftp_ActionIn, "");

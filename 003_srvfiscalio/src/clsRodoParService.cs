@@ -421,14 +421,16 @@ namespace srv.fiscal.io
 
                     // Rows without a key are left out in the database, so the page holds only
                     // candidates.
-                    varSqlTemplate += " AND nfe_id <> '' AND nfe_id IS NOT NULL ";
+                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND nfe_id IS NOT NULL " : " AND nfe_id <> '' AND nfe_id IS NOT NULL ";
                 }
 
                 // Rows with situac 'I' are left out. A NULL or empty situac is listed explicitly
                 // because "situac <> 'I'" alone does not match NULL in SQL.
                 varSqlTemplate += " AND ( situac <> 'I' OR situac = ''  OR situac IS NULL ) ";
 
-                string varSqlOrder = " datatu ASC";
+                // nfe_id and numdoc follow datatu so that rows sharing a date keep the same order
+                // from one page to the next.
+                string varSqlOrder = " datatu ASC, nfe_id ASC, numdoc ASC";
 
                 varclsTracer.funcTrace(NLog.LogLevel.Info, varclsExtSyst, "Conexão via " + _ConType, "--> Data base inicial : " + varDFePointerStr, "funcGetInBoundTableEstentAsync");
 
@@ -640,7 +642,7 @@ namespace srv.fiscal.io
                         varSqlTemplate += string.Format(" AND datatu >= '{0:yyyy-MM-dd}'", varBaseDate);
                     }
 
-                    varSqlTemplate += " AND nfe_id <> '' AND nfe_id IS NOT NULL ";
+                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND nfe_id IS NOT NULL " : " AND nfe_id <> '' AND nfe_id IS NOT NULL ";
                 }
 
                 varSqlTemplate += " AND ( situac <> 'I' OR situac = ''  OR situac IS NULL ) ";

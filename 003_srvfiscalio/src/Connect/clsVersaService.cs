@@ -358,7 +358,7 @@ namespace srv.fiscal.io.Connect
 
                     // Rows without an access key are excluded in date mode, so later skips by key
                     // only catch keys that become empty after cleaning.
-                    varSqlTemplate += " AND dscnfe_chave <> '' AND dscnfe_chave IS NOT NULL ";
+                    varSqlTemplate += util.fiscal.io.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND dscnfe_chave IS NOT NULL " : " AND dscnfe_chave <> '' AND dscnfe_chave IS NOT NULL ";
                 }
 
                 var varSqlOrder = " datconfirmacao ASC ";
@@ -546,7 +546,7 @@ namespace srv.fiscal.io.Connect
                         varSqlTemplate += string.Format(" AND datctrc >= '{0:yyyy-MM-dd}'", varDtGatilho);
                     }
 
-                    varSqlTemplate += " AND dscnfe_chave <> '' AND dscnfe_chave IS NOT NULL ";
+                    varSqlTemplate += util.fiscal.io.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND dscnfe_chave IS NOT NULL " : " AND dscnfe_chave <> '' AND dscnfe_chave IS NOT NULL ";
                 }
 
                 var varSqlOrder = " datctrc ASC ";
@@ -731,7 +731,7 @@ namespace srv.fiscal.io.Connect
                         varSqlTemplate += string.Format(" AND datnota >= '{0:yyyy-MM-dd}'", varDtGatilho);
                     }
 
-                    varSqlTemplate += " AND dscnfe_chave <> '' AND dscnfe_chave IS NOT NULL ";
+                    varSqlTemplate += util.fiscal.io.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND dscnfe_chave IS NOT NULL " : " AND dscnfe_chave <> '' AND dscnfe_chave IS NOT NULL ";
                 }
 
                 // The query filters and orders by datnota.
@@ -803,8 +803,8 @@ namespace srv.fiscal.io.Connect
                 {
                     try
                     {
-                        // The pointer here is taken from datconfirmacao.
-                        varPointerStr = varItem.datconfirmacao.ToString("yyyy-MM-dd");
+                        // The pointer here is taken from the invoice date, matching the query filter.
+                        varPointerStr = varItem.datnota.ToString("yyyy-MM-dd");
                         varItem.dscnfe_chave = util.fiscal.io.clsFunction.funcClearSpecialCaracter(varItem.dscnfe_chave).Trim();
 
                         this.varclsTracer.funcTrace(LogLevel.Info, this.varclsExtSyst, "Conexão via " + this._ConType, "--> Check Record Pointer Pointer");
@@ -839,7 +839,7 @@ namespace srv.fiscal.io.Connect
                         {
                             Chave = varItem.dscnfe_chave,
                             DtEntFisc = varItem.datconfirmacao.ToString("yyyy.MM.dd"),
-                            DtRegFisc = varItem.datenota.ToString("yyyy.MM.dd"),
+                            DtRegFisc = varItem.datnota.ToString("yyyy.MM.dd"),
                             UsRegFisc = varUsuario.nomusuario,
                             DcNumFisc = string.Empty
                         };

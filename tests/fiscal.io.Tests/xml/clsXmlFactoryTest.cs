@@ -110,6 +110,8 @@ namespace fiscal.io.Tests.xml
             Document varDoc = await new clsDataDoc().funcGetItemByKeyAsync(clsXmlSamples.Emit, clsXmlSamples.MDFeKey);
             Assert.Equal(new[] { "58", "12", "30,00", "958240000000012", "2024.01.17" }, new[] { varDoc.Model, varDoc.Num, varDoc.Valor, varDoc.Protc, varDoc.DtEmi });
             Assert.Equal(clsXmlSamples.Emit, varDoc.TomaID);
+            // the lowercase <modal> tag of the manifest
+            Assert.Equal("1", varDoc.Modal);
         }
 
         [Fact]
@@ -161,6 +163,39 @@ namespace fiscal.io.Tests.xml
             // NOTFIS 000: the same hour field after the two names and the date
             Assert.StartsWith("000", varLines[6]);
             Assert.Contains(varLines[6].Substring(79, 4), new[] { varBefore, varAfter });
+        }
+
+        [Fact]
+        public async Task EdiNotfis_RecordsKeepTheirWidthWithALongVolumeDescription()
+        {
+            await funcSetDbaAsync();
+            string varKey = clsXmlValidatorTest.NFeKey;
+            await funcSaveAsync(clsXmlSamples.NFeProc(varKey, "AAAA").Replace("<qVol>2</qVol>", "<qVol>2</qVol><esp>CAIXAS DE PAPELAO ONDULADO</esp>"), clsDFeCodes.enTypeXML.NFE_DOCUMENT, typeof(clsXMLNFeDoc));
+            FilialView varclsFilial = await new clsDataFilial().funcGetItemByKeyAsync(clsXmlSamples.Emit, false);
+            intEdiObject varEdi = new clsEdiFactory().funcGetDocClass(_clsConfig, new clsXmlFactory().funcGetClassByKey(_clsConfig, varKey, false), clsFunction.funcGetDFeModel(varKey));
+            clsReturn varReturn = await varEdi.funcGenerateAsync(varclsFilial, null, varKey, null, true);
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult(true));
+            string[] varLines = ((string)varReturn.GetObject("CONTENT")).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+
+            // 313: the description cut to its 15 characters, the volume quantity right after it
+            Assert.Equal("CAIXAS DE PAPEL0000002", varLines.Single(r => r.StartsWith("313")).Substring(62, 22));
+            // 314, the redispatch record 315 and the carrier record 317: 240 wide, as 000, 310 and 311
+            Assert.Equal(new[] { 240, 240, 240 }, varLines.Where(r => r.StartsWith("314") || r.StartsWith("315") || r.StartsWith("317")).Select(r => r.Length));
+        }
+
+        [Fact]
+        public async Task PartnerLookup_StoredPartner_TakesTheNewNameAndKeepsTheFieldsTheLookupLacks()
+        {
+            await funcSetDbaAsync();
+            string varId = "11222333" + (DateTime.Now.Ticks % 1000000).ToString("D6");
+            await new clsDataPartner().funcInsertAsync(new Partner { ID = varId, Name = "NOME ANTIGO", FoneNum = "1133334444", Email = "a@fiscal.test", SrcDFe = "X" });
+
+            clsReturn varReturn = await new clsXMLPartnerCons("infCad", "ender").funcSaveXmlObjAsync(
+                "<retConsCad><infCons><infCad><IE>111</IE><CNPJ>" + varId + "</CNPJ><UF>SP</UF><cSit>1</cSit><xNome>NOME NOVO</xNome></infCad></infCons></retConsCad>", true);
+
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult(true));
+            Partner varPartner = await new clsDataPartner().funcGetItemByKeyAsync(varId);
+            Assert.Equal(new[] { "NOME NOVO", "1133334444", "a@fiscal.test", "X", "X" }, new[] { varPartner.Name, varPartner.FoneNum, varPartner.Email, varPartner.SrcDFe, varPartner.SrcCons });
         }
 
         [Fact]

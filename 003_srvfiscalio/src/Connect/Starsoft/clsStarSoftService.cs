@@ -340,8 +340,8 @@ namespace srv.fiscal.io.Connect.Starsoft
             var varDbaType = pclsDatabase.funcGetDbaType();
             // The date filter is written differently for each database type. Oracle compares the
             // text of to_char(timestamp). SQL Server compares against a cast to Date. Any other
-            // type compares timestamp with the DateTime converted by Convert.ToString under the
-            // current culture, and only that branch adds ORDER BY ukey.
+            // type compares timestamp with the date written as yyyy-MM-dd, and only that branch
+            // adds ORDER BY ukey.
             if (clsFunction.IsEqual(varDbaType, "ORACLE"))
             {
                 // The comparison is inclusive (>=), so every company from the pointer day is read
@@ -354,7 +354,7 @@ namespace srv.fiscal.io.Connect.Starsoft
             }
             else
             {
-                varSqlTemplate += " WHERE timestamp >= '" + Convert.ToString(varPointerStrDate) + "'";
+                varSqlTemplate += $" WHERE timestamp >= '{varPointerStrDate:yyyy-MM-dd}'";
                 varSqlTemplate += $" ORDER BY ukey ASC";
             }
 
@@ -454,7 +454,7 @@ namespace srv.fiscal.io.Connect.Starsoft
                     }
                     // Excludes rows whose key is empty or null. This applies only when searching
                     // by date window.
-                    varSqlTemplate += " AND e10_075_c <> '' AND e10_075_c IS NOT NULL ";
+                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND e10_075_c IS NOT NULL " : " AND e10_075_c <> '' AND e10_075_c IS NOT NULL ";
                 }
                 
                 /* Complemento do Sql Template */
@@ -548,7 +548,7 @@ namespace srv.fiscal.io.Connect.Starsoft
                     try
                     {
                         /* Carrega o Novo Ponteiro */
-                        varPointerStr = varItem.E10_003_D.ToString("yyyy-MM-dd");
+                        varPointerStr = varItem.E10_014_D.ToString("yyyy-MM-dd");
 
                         varItem.E10_075_C = clsFunction.funcClearSpecialCaracter(varItem.E10_075_C).Trim();
 
@@ -684,7 +684,7 @@ namespace srv.fiscal.io.Connect.Starsoft
                     {
                         varSqlTemplate += $" AND j10_014_d >= '{varPointerStrDate:yyyy-MM-dd}'";
                     }
-                    varSqlTemplate += " AND j10_105_c <> '' AND j10_105_c IS NOT NULL ";
+                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND j10_105_c IS NOT NULL " : " AND j10_105_c <> '' AND j10_105_c IS NOT NULL ";
                 }
 
                 /* Complemento do Sql Template */
