@@ -647,7 +647,7 @@ namespace srv.fiscal.io
 
                     // Rows without an access key are excluded in the query; the row loop checks
                     // them again.
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND ChaveNotaEletronica   IS NOT NULL " : " AND ChaveNotaEletronica  <> '' AND ChaveNotaEletronica   IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "ChaveNotaEletronica");
                 }
 
                 var varSqlOrder = " dataregistrofiscal  ASC";
@@ -898,7 +898,7 @@ namespace srv.fiscal.io
                         varSqlTemplate += string.Format(" AND dataregistrofiscal >= '{0:yyyy-MM-dd}'", varDhBase);
                     }
 
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND ChaveNotaEletronica IS NOT NULL " : " AND ChaveNotaEletronica <> '' AND ChaveNotaEletronica IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "ChaveNotaEletronica");
                 }
                 // Only authorised invoices are read, in both scan and single-document modes.
                 varSqlTemplate += " AND SituacaoNFe = 'Autorizada'";

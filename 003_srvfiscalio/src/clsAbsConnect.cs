@@ -130,6 +130,15 @@ namespace srv.fiscal.io
             return pclsFilial;
         }
 
+        /// <summary>
+        /// The condition that leaves out rows whose column is empty or NULL. Oracle takes '' as NULL,
+        /// so there only the NULL test is written.
+        /// </summary>
+        protected static string funcGetSqlNotEmpty(string pDbaType, string pColumn)
+        {
+            return clsFunction.IsEqual(pDbaType, "ORACLE") ? $" AND {pColumn} IS NOT NULL " : $" AND {pColumn} <> '' AND {pColumn} IS NOT NULL ";
+        }
+
         protected void funcSetLog(string message)
         {
             varclsTracer.funcTrace(DefaultLogLevel, varclsExtSyst, LogSource, message, "funcSetLog");

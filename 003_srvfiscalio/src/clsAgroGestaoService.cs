@@ -532,11 +532,7 @@ namespace srv.fiscal.io
 
                     // In batch mode, rows without an access key are excluded. This keeps paging
                     // moving past notes that funcGetBoundListItemAsync would skip anyway.
-                    varSqlTemplate += " AND NFECHAVEACESSO IS NOT NULL ";
-                    if (clsFunction.IsEqual(varDbaType, "ORACLE") == false)
-                    {
-                        varSqlTemplate += " AND NFECHAVEACESSO <> '' ";
-                    }
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "NFECHAVEACESSO");
                 }
 
                 // Ordenacao

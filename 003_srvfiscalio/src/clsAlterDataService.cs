@@ -471,7 +471,7 @@ namespace srv.fiscal.io
 
                     // The key must be neither empty nor NULL. Oracle takes '' as NULL, so there
                     // only the NULL check is made.
-                    varSqlTemplate = varSqlTemplate + (clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND chave_acesso_nota_eletronica IS NOT NULL " : " AND chave_acesso_nota_eletronica <> '' AND chave_acesso_nota_eletronica IS NOT NULL ");
+                    varSqlTemplate = varSqlTemplate + funcGetSqlNotEmpty(varDbaType, "chave_acesso_nota_eletronica");
                 }
 
                 ///

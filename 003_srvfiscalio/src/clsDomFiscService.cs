@@ -472,7 +472,7 @@ namespace srv.fiscal.io
 
                     // Rows without a key are excluded only in scan mode. In single-document mode
                     // the key filter above already applies.
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND chave_nfe_ent IS NOT NULL " : " AND chave_nfe_ent <> '' AND chave_nfe_ent IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "chave_nfe_ent");
                 }
 
                 varSqlTemplate += " ORDER BY dorig_ent ASC";
@@ -693,7 +693,7 @@ namespace srv.fiscal.io
                     else
                         varSqlTemplate += String.Format(" AND dorig_sai >= '{0:yyyy-MM-dd}'", varMinDate);
 
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND chave_nfe_sai IS NOT NULL " : " AND chave_nfe_sai <> '' AND chave_nfe_sai IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "chave_nfe_sai");
                 }
 
           

@@ -430,7 +430,7 @@ namespace srv.fiscal.io
 
                     // This filter applies only to the date scan. A lookup by key relies on the key
                     // match instead.
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND br_chv_nfe IS NOT NULL " : " AND br_chv_nfe <> '' AND br_chv_nfe IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "br_chv_nfe");
                 }
 
                 /// <--- Adicionando a ordem
@@ -701,7 +701,7 @@ namespace srv.fiscal.io
                         varSqlTemplate += string.Format(" AND nfe_data_aut >= '{0:yyyy-MM-dd}'", varStartDate);
                     }
 
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND nfe_chave IS NOT NULL " : " AND nfe_chave <> '' AND nfe_chave IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "nfe_chave");
                 }
 
                 /// <--- Adicionando a ordem

@@ -454,7 +454,7 @@ namespace srv.fiscal.io
 
                     // Only rows with a stored access key are read in date mode. In single-document
                     // mode this filter is omitted, because the key match already implies it.
-                    varSqlTemplate += util.fiscal.io.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND desc_chave_acesso IS NOT NULL " : " AND desc_chave_acesso <> '' AND desc_chave_acesso IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "desc_chave_acesso");
                 }
                 // 'E' marks inbound rows. The same tb_nota_cab table also holds outbound rows
                 // marked 'S'.
@@ -563,7 +563,7 @@ namespace srv.fiscal.io
                         varSqlTemplate += string.Format(" AND dt_emissao_conhecimento >= '{0:yyyy-MM-dd}'", dtBase);
                     }
 
-                    varSqlTemplate += util.fiscal.io.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND desc_chave_acesso IS NOT NULL " : " AND desc_chave_acesso <> '' AND desc_chave_acesso IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "desc_chave_acesso");
                 }
 
                 string varSqlOrder = " dt_emissao_conhecimento ASC";
@@ -882,7 +882,7 @@ namespace srv.fiscal.io
                         varSqlTemplate += string.Format(" AND dt_emissao >= '{0:yyyy-MM-dd}'", dtBase);
                     }
 
-                    varSqlTemplate += util.fiscal.io.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND desc_chave_acesso IS NOT NULL " : " AND desc_chave_acesso <> '' AND desc_chave_acesso IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "desc_chave_acesso");
                 }
                 // 'S' selects outbound rows of tb_nota_cab.
                 varSqlTemplate += " AND ind_entrada_saida = 'S'";
@@ -975,7 +975,7 @@ namespace srv.fiscal.io
                         varSqlTemplate += string.Format(" AND dt_emissao_conhecimento >= '{0:yyyy-MM-dd}'", dtBase);
                     }
 
-                    varSqlTemplate += util.fiscal.io.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND desc_chave_acesso IS NOT NULL " : " AND desc_chave_acesso <> '' AND desc_chave_acesso IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "desc_chave_acesso");
                 }
 
                 string varSqlOrder = " dt_emissao_conhecimento ASC";

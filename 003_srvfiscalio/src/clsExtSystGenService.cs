@@ -480,7 +480,7 @@ namespace srv.fiscal.io
 
                     // Rows with no key are left out in the database, so they never take up a page
                     // slot.
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND dockey IS NOT NULL " : " AND dockey <> '' AND dockey IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "dockey");
 
                 }
                 string varSqlOrder = " dtdigi ASC";
@@ -765,7 +765,7 @@ namespace srv.fiscal.io
                         varSqlTemplate += string.Format(" AND dtemit >= '{0:yyyy-MM-dd}'", varDBeDateSnapShot);
                     }
 
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND dockey IS NOT NULL " : " AND dockey <> '' AND dockey IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "dockey");
 
                 }
 

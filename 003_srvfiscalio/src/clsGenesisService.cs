@@ -353,7 +353,7 @@ namespace srv.fiscal.io
                     }
                     // Rows without a key are filtered in SQL as well, so a page does not fill up
                     // with rows that would all be skipped below.
-                    varSqlTemplate += util.fiscal.io.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND chavenotafiscaleletronica IS NOT NULL " : " AND chavenotafiscaleletronica <> '' AND chavenotafiscaleletronica IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "chavenotafiscaleletronica");
                 }
 
 
@@ -610,7 +610,7 @@ namespace srv.fiscal.io
                     {
                         varSqlTemplate += string.Format(" AND dataemissao >= '{0:yyyy-MM-dd}'", varDtaBase);
                     }
-                    varSqlTemplate += util.fiscal.io.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND chavenotafiscaleletronica IS NOT NULL " : " AND chavenotafiscaleletronica <> '' AND chavenotafiscaleletronica IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "chavenotafiscaleletronica");
                 }
 
                 var varSqlOrder = " dataemissao ASC";

@@ -263,7 +263,7 @@ namespace srv.fiscal.io
                     {
                         varSqlTemplate += string.Format(" AND t$date$l >= '{0:yyyy-MM-dd}'", varMinExemisDate);
                     }
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND t$cnfe$l IS NOT NULL " : " AND t$cnfe$l <> '' AND t$cnfe$l IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "t$cnfe$l");
                 }
                 // Ascending date order is what lets the saved pointer act as a high-water mark;
                 // without it, a later date could be saved before earlier records were read.

@@ -387,7 +387,7 @@ namespace srv.fiscal.io
                     }
                     // In incremental mode rows with no access key are excluded in SQL; keys are
                     // still checked again after cleanup.
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND nfe_chave_acesso IS NOT NULL " : " AND nfe_chave_acesso <> '' AND nfe_chave_acesso IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "nfe_chave_acesso");
                 }
 
                 // Only rows with status 'F' are read, in both modes.

@@ -421,7 +421,7 @@ namespace srv.fiscal.io
 
                     // Rows without a key are left out in the database, so the page holds only
                     // candidates.
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND nfe_id IS NOT NULL " : " AND nfe_id <> '' AND nfe_id IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "nfe_id");
                 }
 
                 // Rows with situac 'I' are left out. A NULL or empty situac is listed explicitly
@@ -642,7 +642,7 @@ namespace srv.fiscal.io
                         varSqlTemplate += string.Format(" AND datatu >= '{0:yyyy-MM-dd}'", varBaseDate);
                     }
 
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND nfe_id IS NOT NULL " : " AND nfe_id <> '' AND nfe_id IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "nfe_id");
                 }
 
                 varSqlTemplate += " AND ( situac <> 'I' OR situac = ''  OR situac IS NULL ) ";

@@ -502,7 +502,7 @@ namespace srv.fiscal.io
                         varSqlTemplate += String.Format(" AND dtmovi >= '{0:yyyy-MM-dd}'", varPointerDate);
                     }
 
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND nfe_chave IS NOT NULL " : " AND nfe_chave <> '' AND nfe_chave IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "nfe_chave");
                 }
 
                 String varSqlOrder = " dtmovi ASC";
@@ -819,7 +819,7 @@ namespace srv.fiscal.io
                         varSqlTemplate += String.Format(" AND dtemis >= '{0:yyyy-MM-dd}'", varPointerDate);
                     }
 
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND nfe_chave IS NOT NULL " : " AND nfe_chave <> '' AND nfe_chave IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "nfe_chave");
                 }
 
                 String varSqlOrder = " dtemis ASC";

@@ -202,10 +202,10 @@ namespace srv.fiscal.io
                 else
                 {
                     varSqlTemplate += " AND f1_dtdigit >= '" + varDateIni.ToString("yyyyMMdd") + "'";
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND f1_chvnfe IS NOT NULL " : " AND f1_chvnfe <> '' AND f1_chvnfe IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "f1_chvnfe");
                 }
                 // Rows with an empty or NULL f1_status are excluded in both modes.
-                varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND f1_status IS NOT NULL " : " AND f1_status <> '' AND f1_status IS NOT NULL ";
+                varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "f1_status");
                 // Rows flagged in d_e_l_e_t_ are treated as deleted and excluded.
                 varSqlTemplate += " AND ( d_e_l_e_t_ = '' OR d_e_l_e_t_ IS NULL )";
                 string varSqlOrder = " r_e_c_n_o_ ASC ";
@@ -437,7 +437,7 @@ namespace srv.fiscal.io
                 else
                 {
                     varSqlTemplate += " AND f2_emissao >= '" + varDateIni.ToString("yyyyMMdd") + "'";
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND f2_chvnfe IS NOT NULL " : " AND f2_chvnfe <> '' AND f2_chvnfe IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "f2_chvnfe");
                 }
                 varSqlTemplate += " AND ( d_e_l_e_t_ = '' OR d_e_l_e_t_ IS NULL )";
                 string varSqlOrder = " r_e_c_n_o_ ASC ";

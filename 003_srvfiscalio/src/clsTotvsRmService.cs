@@ -336,7 +336,7 @@ namespace srv.fiscal.io
                     }
                     // In batch mode only rows that carry an access key are fetched. A
                     // single-document request is filtered by its key instead.
-                    varSqlTemplate += Util.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND chaveacessonfe IS NOT NULL " : " AND chaveacessonfe <> '' AND chaveacessonfe IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "chaveacessonfe");
                 }
 
                 string varSqlOrder = " idmov ASC ";

@@ -402,7 +402,7 @@ namespace srv.fiscal.io
                     }
                     // Rows with no key are filtered here. The list step still checks for empty
                     // keys, because the single-document path skips this filter.
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND chavenfe IS NOT NULL " : " AND chavenfe <> '' AND chavenfe IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "chavenfe");
                 }
                 string varSqlOrder = " dtent ASC, chavenfe ASC";
 
@@ -664,7 +664,7 @@ namespace srv.fiscal.io
                     {
                         varSqlTemplate += string.Format(" AND dtsaida >= '{0:yyyy-MM-dd}'", varStartDate);
                     }
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND chavenfe IS NOT NULL " : " AND chavenfe <> '' AND chavenfe IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "chavenfe");
                 }
                 string varSqlOrder = " dtsaida ASC, chavenfe ASC";
 

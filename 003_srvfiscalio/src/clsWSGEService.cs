@@ -382,7 +382,7 @@ namespace srv.fiscal.io
                     }
                     // Rows without an access key are excluded at the query, so paging only counts
                     // usable rows.
-                    varSqlTemplate = varSqlTemplate + (clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND nr_nfe IS NOT NULL " : " AND nr_nfe <> '' AND nr_nfe IS NOT NULL ");
+                    varSqlTemplate = varSqlTemplate + funcGetSqlNotEmpty(varDbaType, "nr_nfe");
                 }
                 string varSqlOrder = " dt_emissao ASC";
 

@@ -308,7 +308,7 @@ EndFunction:
                     // Rows without a key are left out in the database so they do not take up space
                     // in the pages. Both an empty string and NULL have to be tested because they
                     // are different values, except on Oracle, where an empty string is NULL.
-                    varSqlTemplate = varSqlTemplate + (clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND chavenfe IS NOT NULL " : " AND chavenfe <> '' AND chavenfe IS NOT NULL ");
+                    varSqlTemplate = varSqlTemplate + funcGetSqlNotEmpty(varDbaType, "chavenfe");
                 }
                 string varSqlOrder = " datahoraalt ASC "; //Garante o START POINTER
                 this.varclsTracer.funcTrace(LogLevel.Info, this.varclsExtSyst, "Conexão via " + _ConType, "--> Registro Inicial : " + varPointerStr, "funcGetDFeTableAsync");

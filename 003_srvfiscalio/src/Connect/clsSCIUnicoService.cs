@@ -480,7 +480,7 @@ namespace srv.fiscal.io.Connect
                         varSqlTemplate += String.Format(" AND bddataentradaent >= '{0:yyyy-MM-dd}'", varDate);
 
                     // Rows without a key are excluded in SQL, so they never occupy page slots.
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND bdchavenfe IS NOT NULL " : " AND bdchavenfe <> '' AND bdchavenfe IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "bdchavenfe");
                 }
                 // Ascending date order is what makes the saved marker safe to resume from. Every
                 // row before the marker date has already been seen.
@@ -762,7 +762,7 @@ namespace srv.fiscal.io.Connect
                         varSqlTemplate += String.Format(" AND bddataemissao >= '{0:yyyy-MM-dd}'", varDate);
 
                     // Rows without a key are excluded in SQL, matching the inbound query.
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND bdchavenfe IS NOT NULL " : " AND bdchavenfe <> '' AND bdchavenfe IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "bdchavenfe");
                 }
                 string varSqlOrder =  " bddataemissao ASC";
 

@@ -704,7 +704,7 @@ namespace srv.fiscal.io.Connect
                     }
                     // Rows whose keys are empty or null are filtered out in SQL, but only in batch
                     // mode.
-                    conditions = conditions + (clsFunction.IsEqual(varDbaType, "ORACLE") ? $" AND {chaveNfeColumn} IS NOT NULL " : $" AND {chaveNfeColumn} <> '' AND {chaveNfeColumn} IS NOT NULL ");
+                    conditions = conditions + funcGetSqlNotEmpty(varDbaType, chaveNfeColumn);
                 }
 
                 var orderBy = $"{idColumn}";
@@ -905,7 +905,7 @@ namespace srv.fiscal.io.Connect
                             conditions += $" AND data_saida >= '{oneMonthAgo:yyyy-MM-dd}'";
                         }
                     }
-                    conditions = conditions + (clsFunction.IsEqual(varDbaType, "ORACLE") ? $" AND {chaveNfeColumn} IS NOT NULL " : $" AND {chaveNfeColumn} <> '' AND {chaveNfeColumn} IS NOT NULL ");
+                    conditions = conditions + funcGetSqlNotEmpty(varDbaType, chaveNfeColumn);
                 }
 
                 var orderBy = idColumn+" ASC";

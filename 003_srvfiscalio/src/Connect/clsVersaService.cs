@@ -358,7 +358,7 @@ namespace srv.fiscal.io.Connect
 
                     // Rows without an access key are excluded in date mode, so later skips by key
                     // only catch keys that become empty after cleaning.
-                    varSqlTemplate += util.fiscal.io.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND dscnfe_chave IS NOT NULL " : " AND dscnfe_chave <> '' AND dscnfe_chave IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "dscnfe_chave");
                 }
 
                 var varSqlOrder = " datconfirmacao ASC ";
@@ -546,7 +546,7 @@ namespace srv.fiscal.io.Connect
                         varSqlTemplate += string.Format(" AND datctrc >= '{0:yyyy-MM-dd}'", varDtGatilho);
                     }
 
-                    varSqlTemplate += util.fiscal.io.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND dscnfe_chave IS NOT NULL " : " AND dscnfe_chave <> '' AND dscnfe_chave IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "dscnfe_chave");
                 }
 
                 var varSqlOrder = " datctrc ASC ";
@@ -731,7 +731,7 @@ namespace srv.fiscal.io.Connect
                         varSqlTemplate += string.Format(" AND datnota >= '{0:yyyy-MM-dd}'", varDtGatilho);
                     }
 
-                    varSqlTemplate += util.fiscal.io.clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND dscnfe_chave IS NOT NULL " : " AND dscnfe_chave <> '' AND dscnfe_chave IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "dscnfe_chave");
                 }
 
                 // The query filters and orders by datnota.

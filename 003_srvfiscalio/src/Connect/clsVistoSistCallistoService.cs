@@ -444,7 +444,7 @@ namespace srv.fiscal.io.Connect
                     else
                         varSqlTemplate += string.Format(" AND dtLan >= '{0:yyyy-MM-dd}'", varDtMovStart);
                     
-                    varSqlTemplate += clsFunction.IsEqual(varDBAType, "ORACLE") ? " AND chaveNFe IS NOT NULL " : " AND chaveNFe <> '' AND chaveNFe IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDBAType, "chaveNFe");
                 }
 
                 string varSqlOrder = " dtLan ASC";
@@ -662,7 +662,7 @@ namespace srv.fiscal.io.Connect
                     else
                         varSqlTemplate += string.Format(" AND dtLan >= '{0:yyyy-MM-dd}'", varDtMovStart);
 
-                    varSqlTemplate += clsFunction.IsEqual(varDBAType, "ORACLE") ? " AND chaveNFe IS NOT NULL " : " AND chaveNFe <> '' AND chaveNFe IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDBAType, "chaveNFe");
                 }
 
                 string varSqlOrder = " dtLan ASC";

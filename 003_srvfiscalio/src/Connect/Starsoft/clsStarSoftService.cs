@@ -454,7 +454,7 @@ namespace srv.fiscal.io.Connect.Starsoft
                     }
                     // Excludes rows whose key is empty or null. This applies only when searching
                     // by date window.
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND e10_075_c IS NOT NULL " : " AND e10_075_c <> '' AND e10_075_c IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "e10_075_c");
                 }
                 
                 /* Complemento do Sql Template */
@@ -684,7 +684,7 @@ namespace srv.fiscal.io.Connect.Starsoft
                     {
                         varSqlTemplate += $" AND j10_014_d >= '{varPointerStrDate:yyyy-MM-dd}'";
                     }
-                    varSqlTemplate += clsFunction.IsEqual(varDbaType, "ORACLE") ? " AND j10_105_c IS NOT NULL " : " AND j10_105_c <> '' AND j10_105_c IS NOT NULL ";
+                    varSqlTemplate += funcGetSqlNotEmpty(varDbaType, "j10_105_c");
                 }
 
                 /* Complemento do Sql Template */
