@@ -3213,11 +3213,6 @@ namespace srv.fiscal.io
                     continue;
                 }
 
-                if (!varMessage.Message.Contains("Prestacao do Servico em Desacordo") && !varMessage.Message.Contains("Prestação do Serviço em Desacordo"))
-                {
-                    continue;
-                }
-
                 if (varMessage.Message.Contains("Prestacao do Servico em Desacordo") || varMessage.Message.Contains("Prestação do Serviço em Desacordo"))
                 {
                     varResult = true;
