@@ -92,8 +92,8 @@ namespace srv.fiscal.io
                     if (!clsFunction.IsEmpty(varPdfFile) && System.IO.File.Exists(varPdfFile))
                     {
                         this.varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via CloudDrive", $"--> Enviando arquivo PDF para transmissão", "funcExecuteAsync");
-                        varPdfSent = true;
                         clsReturnPdf = await varCloudClient.funcSendFileAsync(this.varclsChannel.CloudDriveFolderOut, pFilePath, varPdfFile, varFilialId, "PDF");
+                        varPdfSent = !clsReturnPdf.HasError;
                         if (clsReturnPdf.HasError)
                         {
                             varclsReturnFunc.AddRange(clsReturnPdf);
@@ -112,7 +112,7 @@ namespace srv.fiscal.io
                     }
                     // Set only when this PDF was uploaded; a failure of another file type does not
                     // stop it. The same rule applies to NotFis and Conemb below.
-                    if (varPdfSent && !clsReturnPdf.HasError)
+                    if (varPdfSent)
                     {
                         var clsReturnExport = await funcSetExportDateAsync(pFilePath, varFilialId, "PDF");
                         if (clsReturnExport.HasError)
