@@ -35,13 +35,7 @@ namespace fiscal.io.Tests.api
         [Fact]
         public async Task DocCanc_CountsCancelledDocumentsOfTheBranches()
         {
-            clsDataConfig varDataConfig = new clsDataConfig();
-            Configuration varConfig = await varDataConfig.funcGetItemByKeyAsync("", true);
-            varConfig.UserEmail = "user@example.com";
-            await varDataConfig.funcUpdateAsync(varConfig);
-            await new clsDataAuthGroup().funcInsertAsync(new AuthGroup { grpId = "G1", grpEmail = "user@example.com", grpName = "Fiscal" });
-            await new clsDataAuthAccess().funcInsertAsync(new AuthAccess { ahaGroup = "G1", ahaObject = "ACCESS-DOCMODEL", ahaAction = "VIEW", ahaObjList = "55" });
-            await new clsDataFilial().funcInsertAsync(new Filial { CNPJ = "11111111000191", Nome = "Matriz" });
+            await funcPrepareAsync();
             clsDataDoc varDataDoc = new clsDataDoc();
             await varDataDoc.funcInsertAsync(new Document { Filial = "11111111000191", Chave = "K1", Model = "55", Valor = "100.50" });
             await varDataDoc.funcInsertAsync(new Document { Filial = "11111111000191", Chave = "K2", Model = "55", Valor = "40" });
