@@ -250,11 +250,12 @@ namespace srv.fiscal.io.Api
 							}
 						}
 						
-						// Only filial links, HTTP headers and task actions are deleted; the
-						// Channel row itself is not removed here.
+						// The filial links, HTTP headers and task actions are deleted, then the
+						// Channel row itself.
 						await new clsDataChannelFilial().funcDeleteByChannelAsync(varclsItem.ID);
 						await new clsDataChannelHttpHeader().funcDeleteByChannelAsync(varclsItem.ID);
 						await new clsDataTaskAction().funcDeleteByChannelAsync(varclsItem.ID);
+						await varDataChannel.funcDeleteAsync(varclsItem);
 					}
 
 					// Runs after inserts, updates and cleanup so inbound processing sees the final

@@ -80,6 +80,33 @@ namespace fiscal.io.Tests.api
         }
 
         [Fact]
+        public async Task ClientSync_RemovesTheAutoCreatedChannelNoLongerListed()
+        {
+            int varPort = funcFreePort();
+            await new clsDataParameter().funcSetAsync(clsFiscalApi.consApiUrlParam, "http://127.0.0.1:" + varPort + "/");
+            await new clsDataChannel().funcInsertAsync(new Channel { ID = "CH-OLD", Proposal = "RECEIV", TypeInt = "EMAIL", Email_UserId = "old@fiscal.test", IsAutoCreated = "X", Machine = Environment.MachineName });
+
+            using (HttpListener varListener = new HttpListener())
+            {
+                varListener.Prefixes.Add("http://127.0.0.1:" + varPort + "/");
+                varListener.Start();
+                Task<clsReturn> varCall = new srv.fiscal.io.Api.clsClientService(new Configuration { InstallId = "INS-T", ContactId = "CNT-T" }).funcSyncAsync();
+
+                HttpListenerContext varContext = await varListener.GetContextAsync();
+                byte[] varBody = System.Text.Encoding.UTF8.GetBytes("[{\"Email\":\"new@fiscal.test\"}]");
+                varContext.Response.StatusCode = 200;
+                varContext.Response.OutputStream.Write(varBody, 0, varBody.Length);
+                varContext.Response.Close();
+                clsReturn varReturn = await varCall;
+
+                Assert.Equal("/v1/client/channel/getdata/INS-T/CNT-T", varContext.Request.Url.AbsolutePath);
+                Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+                Assert.Null(await new clsDataChannel().funcGetItemByKeyAsync("CH-OLD"));
+                Assert.NotNull(await new clsDataChannel().funcGetChannelByDocEmailChannelsAsync("new@fiscal.test"));
+            }
+        }
+
+        [Fact]
         public async Task PostList_AbsentHostGivesAnError()
         {
             await new clsDataParameter().funcSetAsync(clsFiscalApi.consApiUrlParam, "http://127.0.0.1:" + funcFreePort() + "/");
