@@ -77,11 +77,11 @@ namespace audit.fiscal.io
 
 
                 //Verificando se há duplicidade 
-                varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine);
+                varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine));
 
 
                 //Verifica Status da Indentidade do Documento; 
-                varclsReturnFunc = await funcAbsCheckDocStatusAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine);
+                varclsReturnFunc.AddRange(await funcAbsCheckDocStatusAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine));
                 // Situations 02 to 05 stop after the status check, so their values are not
                 // compared and the document is not linked to the file.
                 if (clsFunction.IsEqual(varDocLine.DocSitua, "02", "03", false))
@@ -95,20 +95,20 @@ namespace audit.fiscal.io
 
 
                 //Validando dados do Documento;
-                varclsReturnFunc = await funcCheckDocValuesAsync(pclsFisc, varclsDoc, varclsItemList, varDocLine);
-                varclsReturnFunc = await funcAbsCheckDocOperEmitAsync(pclsFisc, varclsDoc, varDocLine.IndOper, varDocLine.IndEmit, varDocLine);
+                varclsReturnFunc.AddRange(await funcCheckDocValuesAsync(pclsFisc, varclsDoc, varclsItemList, varDocLine));
+                varclsReturnFunc.AddRange(await funcAbsCheckDocOperEmitAsync(pclsFisc, varclsDoc, varDocLine.IndOper, varDocLine.IndEmit, varDocLine));
 
 
                 //Verifica Manifestação do Desinatario - Entradas;
-                varclsReturnFunc = await funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine);
+                varclsReturnFunc.AddRange(await funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine));
 
 
                 //Verificando se o Documento esta inserido corretamente no arquivo efd;
-                varclsReturnFunc = await funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine);
+                varclsReturnFunc.AddRange(await funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine));
 
 
                 //Salvando o Documento na tabela de ligação documento/arquivo;
-                varclsReturnFunc = await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, varDocLine.DocSitua);
+                varclsReturnFunc.AddRange(await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, varDocLine.DocSitua));
             }
             catch (Exception ex) { varclsReturnFunc.AddException(ex); }
 
