@@ -87,11 +87,11 @@ namespace audit.fiscal.io
 
                 // These steps run in a fixed order. The link is saved last, after every check has
                 // had the chance to record its discrepancies.
-                varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLine);
-                varclsReturnFunc = await funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty);
+                varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLine));
+                varclsReturnFunc.AddRange(await funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange(await funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange(await funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange(await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty));
 
             }
             catch (Exception ex)
