@@ -45,13 +45,13 @@ namespace audit.fiscal.io
                 if (varclsDoc == null) { return varclsReturnFunc; }
                 var varclsDocItemList = varclsReturnFunc.GetObject<List<DocItem>> ("ItemList");
                 if (varclsDocItemList == null) { varclsDocItemList = new List<DocItem> (); }
-                // The result is reassigned at each step, so only the outcome of the link save is
-                // returned.
-                varclsReturnFunc = await funcAbsCheckDocDuplicateAsync (pclsFisc, varclsDoc, String.Empty, varDocLine);
-                varclsReturnFunc = await funcCheckDocValuesAsync (pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcAbsCheckDocInManifestAsync (pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcCheckDocOutManifestAsync (pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcAbsSaveDocLinkAsync (pclsFisc, varclsDoc, String.Empty);
+                // Each step's result is added to the returned one, so an error caught in any step
+                // is returned.
+                varclsReturnFunc.AddRange (await funcAbsCheckDocDuplicateAsync (pclsFisc, varclsDoc, String.Empty, varDocLine));
+                varclsReturnFunc.AddRange (await funcCheckDocValuesAsync (pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange (await funcAbsCheckDocInManifestAsync (pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange (await funcCheckDocOutManifestAsync (pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange (await funcAbsSaveDocLinkAsync (pclsFisc, varclsDoc, String.Empty));
             }
             catch (Exception ex) { varclsReturnFunc.AddException (ex); }
             return varclsReturnFunc;
