@@ -45,14 +45,14 @@ namespace audit.fiscal.io
                 if (varclsDoc == null) { return varclsReturnFunc; }
                 var varclsDocItemList = varclsReturnFunc.GetObject<List<DocItem>> ("ItemList");
                 if (varclsDocItemList == null) { varclsDocItemList = new List<DocItem> (); }
-                // Each step reassigns the result, so only the result of the final link save is
-                // returned; audit entries are raised inside each step rather than carried in the
+                // Each step's result is added to the returned one, so an error caught in any step
+                // is returned; audit entries are raised inside each step rather than carried in the
                 // result.
-                varclsReturnFunc = await funcAbsCheckDocDuplicateAsync (pclsFisc, varclsDoc, String.Empty, varDocLine);
-                varclsReturnFunc = await funcCheckDocValuesAsync (pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcAbsCheckDocInManifestAsync (pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcCheckDocOutManifestAsync (pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcAbsSaveDocLinkAsync (pclsFisc, varclsDoc, String.Empty);
+                varclsReturnFunc.AddRange (await funcAbsCheckDocDuplicateAsync (pclsFisc, varclsDoc, String.Empty, varDocLine));
+                varclsReturnFunc.AddRange (await funcCheckDocValuesAsync (pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange (await funcAbsCheckDocInManifestAsync (pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange (await funcCheckDocOutManifestAsync (pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange (await funcAbsSaveDocLinkAsync (pclsFisc, varclsDoc, String.Empty));
             }
             catch (Exception ex) { varclsReturnFunc.AddException (ex); }
             return varclsReturnFunc;
