@@ -77,11 +77,11 @@ namespace audit.fiscal.io
                 varItemList = (varItemList is null) ? new List<DocItem>() : varItemList;
 
                 // The checks run in order, and the link is saved only after all of them.
-                varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLine);
-                varclsReturnFunc = await funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty);
+                varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLine));
+                varclsReturnFunc.AddRange(await funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange(await funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange(await funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange(await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty));
 
             }
             catch (Exception ex)
