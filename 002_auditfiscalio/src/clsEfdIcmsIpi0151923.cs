@@ -79,11 +79,11 @@ namespace audit.fiscal.io
 
                 // The steps run in a fixed order, and the link is saved only after all checks have
                 // run.
-                varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLine);
-                varclsReturnFunc = await funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine);
-                varclsReturnFunc = await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty);
+                varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLine));
+                varclsReturnFunc.AddRange(await funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange(await funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange(await funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine));
+                varclsReturnFunc.AddRange(await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty));
 
             }
             catch (Exception ex)
