@@ -76,8 +76,8 @@ namespace audit.fiscal.io
                 varItemList = (varItemList is null) ? new List<DocItem>() : varItemList;
 
                 // The duplicate check runs before the link is saved.
-                varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLine);
-                varclsReturnFunc = await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty);
+                varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLine));
+                varclsReturnFunc.AddRange(await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty));
 
             }
             catch (Exception ex)
