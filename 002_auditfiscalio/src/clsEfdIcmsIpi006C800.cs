@@ -56,11 +56,10 @@ namespace audit.fiscal.io
                     varclsItemList = new List<DocItem>();
                 }
 
-                // Each call overwrites varclsReturnFunc, so only the outcome of the last call
-                // before a return reaches the caller; findings travel through funcAddAuditAsync
-                // instead.
-                varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine);
-                varclsReturnFunc = await funcAbsCheckDocStatusAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine);
+                // Each call's result is added to varclsReturnFunc, so an error caught in any step
+                // reaches the caller; findings travel through funcAddAuditAsync instead.
+                varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine));
+                varclsReturnFunc.AddRange(await funcAbsCheckDocStatusAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine));
 
                 // CFeSat CANCELADOS (02 e 03)
                 /*
@@ -85,10 +84,10 @@ namespace audit.fiscal.io
 
                 // Value comparison runs before the manifest check and the link save, and only for
                 // situations other than cancelled or denied.
-                varclsReturnFunc = await funcCheckDocValuesAsync(pclsFisc, varclsDoc, varclsItemList, varDocLine);
-                varclsReturnFunc = await funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine);
+                varclsReturnFunc.AddRange(await funcCheckDocValuesAsync(pclsFisc, varclsDoc, varclsItemList, varDocLine));
+                varclsReturnFunc.AddRange(await funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine));
 
-                varclsReturnFunc = await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, varDocLine.DocSitua);
+                varclsReturnFunc.AddRange(await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, varDocLine.DocSitua));
             }
             catch (Exception ex)
             {
