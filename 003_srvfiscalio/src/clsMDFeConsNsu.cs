@@ -42,8 +42,8 @@ namespace srv.fiscal.io
                 // 20.
                 while (!varExitLoop)
                 {
-                    // The local number advances even when the saved NSUMDFe does not, so a gap in
-                    // the sequence is stepped over within one run.
+                    // A gap is answered with 137, which ends the walk; its number is saved first,
+                    // so the next walk starts past it.
                     varNsuNumber++;
                     varCounter++;
                     clsReturn varclsReturnNsu = await funcExecuteAsync(pBatchNum, varNsuNumber.ToString());
@@ -127,6 +127,14 @@ namespace srv.fiscal.io
                 ((Filial)_Filial).MDFeInNsuMax = varMaxNSU.ToString();
             }
 
+            // A 137 for the number after NSUMDFe, below maxNSU, is a gap: NSUMDFe steps over it, and
+            // the number is queued to be asked again, as the bulk scan queues a missing NSU.
+            long varAskedNSU = clsFunction.funcConvStrToLong(pNSUNumber);
+            if (varclsReturnFunc.funcHasNumber("137") && varAskedNSU < varMaxNSU && varAskedNSU == clsFunction.funcConvStrToLong(((Filial)_Filial).NSUMDFe) + 1) {
+                ((Filial)_Filial).NSUMDFe = varAskedNSU.ToString();
+                varclsReturnFunc.AddRange(await _TaskScheduler.funcAddTaskToConsultaNsuNumberAsync(_Filial, "MDFe", varAskedNSU));
+            }
+
             // 589 is recorded as a completed scan by stamping LastScanMDFe.
             if (varclsReturnFunc.funcHasNumber("589")) {
                 ((Filial)_Filial).LastScanMDFe = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
@@ -189,8 +197,9 @@ namespace srv.fiscal.io
             //atualizar o NSU em caso de sucesso
             foreach (clsValue item in varclsReturnFunc.Values)
             {
-                // NSUMDFe only moves forward by exactly one. A gap or an out-of-order value leaves
-                // it unchanged, so the saved point never skips a number.
+                // NSUMDFe only moves forward by exactly one. A document past a gap or an
+                // out-of-order value leaves it unchanged; a gap is stepped over only once the
+                // service answers it with 137.
                 if (clsFunction.IsEqual(item.Name, "NSU"))
                 {
                     long varReceivedNSU = clsFunction.funcConvStrToLong(item.Value);                    

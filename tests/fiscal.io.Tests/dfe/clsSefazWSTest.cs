@@ -132,6 +132,7 @@ namespace fiscal.io.Tests.dfe
         {
             funcWrite("canc.xml", clsXmlSamples.NFeEventProc());
             funcWrite("nfe-" + Cnpj + ".nsu", "1;nfe.xml\n2;cce.xml\n3;canc.xml\n");
+            funcWrite("mdfe-" + Cnpj + ".nsu", "1;old.xml\n2;gone.xml\n3;mdfe.xml\n");
             await funcSetupAsync();
             await funcBuscaAsync("NFe");
             TaskAction varclsTask = await new clsDataTaskAction().funcGetItemByKeyAsync(Cnpj, "CONSULTA-NSU-FALTANTE", "NFe", "2");
@@ -141,6 +142,15 @@ namespace fiscal.io.Tests.dfe
             clsReturn varclsRet = await _clsTask.funcConsultaNsuNumberAsync(varclsTask);
             Assert.False(varclsRet.HasError, varclsRet.FirstErrorMessage());
             Assert.Contains(await funcEventsAsync(clsXmlValidatorTest.NFeKey), r => r.tpEvento == "110110");
+
+            // The MDF-e walk from NSU 1 steps over the gap at 2 (queued to be asked again), and the next walk fetches 3.
+            FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(Cnpj);
+            varclsFilial.NSUMDFe = "1";
+            for (int varRun = 0; varRun < 2; varRun++)
+                Assert.False((await new clsMDFeConsNsu(varclsFilial).funcExecuteAsync("")).HasError);
+            Assert.Equal("3", (await clsSrvGeral.funcGetFilialAsync(Cnpj)).NSUMDFe);
+            Assert.NotNull(await funcDocAsync(clsXmlSamples.MDFeKey));
+            Assert.NotNull(await new clsDataTaskAction().funcGetItemByKeyAsync(Cnpj, "CONSULTA-NSU-FALTANTE", "MDFe", "2"));
         }
 
         [Fact]
