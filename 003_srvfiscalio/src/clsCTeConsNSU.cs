@@ -132,6 +132,15 @@ namespace srv.fiscal.io
 
             if (varUltNSU > 0) _Filial.CTeInNsuMax = varUltNSU.ToString();
 
+            // A 137 for the number after NSUCTe, below maxNSU, is a gap: NSUCTe steps over it, and
+            // the number is queued to be asked again, as the bulk scan queues a missing NSU.
+            long varAskedNSU = clsFunction.funcConvStrToLong(pNSUNumber);
+            if (varclsReturnFunc.funcHasNumber("137") && varAskedNSU < varUltNSU && varAskedNSU == clsFunction.funcConvStrToLong(_Filial.NSUCTe) + 1)
+            {
+                _Filial.NSUCTe = varAskedNSU.ToString();
+                varclsReturnFunc.AddRange(await _TaskScheduler.funcAddTaskToConsultaNsuNumberAsync(_Filial, "CTe", varAskedNSU));
+            }
+
             // Status 589 records a scan time for the branch.
             if (varclsReturnFunc.funcHasNumber("589")) _Filial.LastScanCTe = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
@@ -185,8 +194,9 @@ namespace srv.fiscal.io
                     long varNSUDoc = clsFunction.funcConvStrToLong(varclsValue.Value);
                     long varNSUFilial = clsFunction.funcConvStrToLong(_Filial.NSUCTe);
 
-                    // NSUCTe advances only for the next consecutive number. A gap leaves it in
-                    // place so the missing NSU is tried again.
+                    // NSUCTe advances only for the next consecutive number. A document past a gap
+                    // leaves it in place; the gap is stepped over (and queued to be tried again) once
+                    // the service answers it with 137.
                     if (varNSUDoc == varNSUFilial + 1)
                     {
                         _Filial.NSUCTe = varNSUDoc.ToString();

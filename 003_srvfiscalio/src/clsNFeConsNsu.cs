@@ -150,6 +150,16 @@ namespace srv.fiscal.io
                 _Filial.NFeInNsuMax = varMaxNSU.ToString();
             }
 
+            // A 137 for the number after NSUNFe, below maxNSU, is a gap: NSUNFe steps over it, and
+            // the number is queued to be asked again, as the bulk scan queues a missing NSU.
+            var varAskedNSU = pNSUNumber.funcConvStrToLong();
+
+            if (varclsReturnFunc.funcHasNumber("137") && varAskedNSU < varMaxNSU && varAskedNSU == _Filial.NSUNFe.funcConvStrToLong() + 1)
+            {
+                _Filial.NSUNFe = varAskedNSU.ToString();
+                varclsReturnFunc.AddRange(await _TaskScheduler.funcAddTaskToConsultaNsuNumberAsync(_Filial, "NFe", varAskedNSU));
+            }
+
             // Status 589 records the time of the last scan of this branch.
             if (varclsReturnFunc.funcHasNumber("589"))
             {
@@ -201,7 +211,8 @@ namespace srv.fiscal.io
             }
 
             // The stored NSU moves forward only by exactly one per value (e.g. stored 100 accepts
-            // 101, then 102), so a gap leaves the branch at the last consecutive number.
+            // 101, then 102), so a document past a gap leaves the branch at the last consecutive
+            // number; the gap is stepped over once the service answers it with 137.
             foreach (var varHelperItem in varclsReturnFunc.Values)
             {
                 if (!varHelperItem.Name.IsEqual("NSU", true))

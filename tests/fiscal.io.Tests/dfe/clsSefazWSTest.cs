@@ -133,6 +133,7 @@ namespace fiscal.io.Tests.dfe
             funcWrite("canc.xml", clsXmlSamples.NFeEventProc());
             funcWrite("nfe-" + Cnpj + ".nsu", "1;nfe.xml\n2;cce.xml\n3;canc.xml\n");
             funcWrite("mdfe-" + Cnpj + ".nsu", "1;old.xml\n2;gone.xml\n3;mdfe.xml\n");
+            funcWrite("cte-" + Cnpj + ".nsu", "1;old.xml\n2;gone.xml\n3;cte.xml\n");
             await funcSetupAsync();
             await funcBuscaAsync("NFe");
             TaskAction varclsTask = await new clsDataTaskAction().funcGetItemByKeyAsync(Cnpj, "CONSULTA-NSU-FALTANTE", "NFe", "2");
@@ -143,7 +144,8 @@ namespace fiscal.io.Tests.dfe
             Assert.False(varclsRet.HasError, varclsRet.FirstErrorMessage());
             Assert.Contains(await funcEventsAsync(clsXmlValidatorTest.NFeKey), r => r.tpEvento == "110110");
 
-            // The MDF-e walk from NSU 1 steps over the gap at 2 (queued to be asked again), and the next walk fetches 3.
+            // The MDF-e and CT-e walks from NSU 1 step over the gap at 2 (queued to be asked again), and the next walk fetches 3;
+            // the NF-e walk from 3 steps over 4 and fetches 5.
             FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(Cnpj);
             varclsFilial.NSUMDFe = "1";
             for (int varRun = 0; varRun < 2; varRun++)
@@ -151,6 +153,17 @@ namespace fiscal.io.Tests.dfe
             Assert.Equal("3", (await clsSrvGeral.funcGetFilialAsync(Cnpj)).NSUMDFe);
             Assert.NotNull(await funcDocAsync(clsXmlSamples.MDFeKey));
             Assert.NotNull(await new clsDataTaskAction().funcGetItemByKeyAsync(Cnpj, "CONSULTA-NSU-FALTANTE", "MDFe", "2"));
+            varclsFilial.NSUCTe = "1";
+            for (int varRun = 0; varRun < 2; varRun++)
+                Assert.False((await new clsCTeConsNsu(varclsFilial).funcExecuteAsync("")).HasError);
+            Assert.Equal("3", (await clsSrvGeral.funcGetFilialAsync(Cnpj)).NSUCTe);
+            Assert.NotNull(await funcDocAsync(clsXmlSamples.CTeKey));
+            Assert.NotNull(await new clsDataTaskAction().funcGetItemByKeyAsync(Cnpj, "CONSULTA-NSU-FALTANTE", "CTe", "2"));
+            File.AppendAllText(Path.Combine(_Sefaz, "nfe-" + Cnpj + ".nsu"), "4;gone.xml\n5;nfe.xml\n");
+            for (int varRun = 0; varRun < 2; varRun++)
+                Assert.False((await new clsNFeConsNsu(varclsFilial).funcExecuteAsync("")).HasError);
+            Assert.Equal("5", (await clsSrvGeral.funcGetFilialAsync(Cnpj)).NSUNFe);
+            Assert.NotNull(await new clsDataTaskAction().funcGetItemByKeyAsync(Cnpj, "CONSULTA-NSU-FALTANTE", "NFe", "4"));
         }
 
         [Fact]
