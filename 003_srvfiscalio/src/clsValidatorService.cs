@@ -118,6 +118,8 @@ namespace srv.fiscal.io
                         }
 
                         //Faz a critica dos campos
+                        // funcExecute changes varDocItem itself, so the stored value is read before it.
+                        string varXMLErrorOld = clsFunction.funcGetValue(varDocItem.XmlError, "");
                         clsReturn varRetVld = funcExecute(varDocItem, varXmlDoc);
                         if(varRetVld.HasError)
                         {
@@ -140,7 +142,6 @@ namespace srv.fiscal.io
                             varDocumentRet = varDocItem;
                         }
 
-                        string varXMLErrorOld = clsFunction.funcGetValue(varDocItem.XmlError, "");
                         string varXMLErrorFR = clsFunction.funcGetValue(varDocumentRet.XmlError, "");
                         if(varXMLErrorOld.Equals(varXMLErrorFR))
                         {

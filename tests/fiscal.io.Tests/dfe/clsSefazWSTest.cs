@@ -167,6 +167,20 @@ namespace fiscal.io.Tests.dfe
         }
 
         [Fact]
+        public async Task Validator_SavesAChangedXmlError()
+        {
+            await funcSetupAsync();
+            await funcBuscaAsync("CTe");
+            Document varclsDoc = await funcDocAsync(clsXmlSamples.CTeKey);
+            varclsDoc.XmlError = "9999";
+            await new clsDataDoc().funcUpdateAsync(varclsDoc);
+            clsReturn varclsRet = await new clsValidatorService().funcExecuteAsync(new List<Document> { await funcDocAsync(clsXmlSamples.CTeKey) });
+            Assert.False(varclsRet.HasError, varclsRet.FirstErrorMessage());
+            // The stored CT-e is unsigned: the validators find 0020, which replaces the stale value.
+            Assert.Equal("0020", (await funcDocAsync(clsXmlSamples.CTeKey)).XmlError);
+        }
+
+        [Fact]
         public async Task CienciaThenConfirm_AreRegisteredAndStored()
         {
             await funcSetupAsync();
