@@ -473,9 +473,12 @@ namespace srv.fiscal.io
         public void funcGetData(X509Certificate2 pCert)
         {
             // Clears the fields first so that values from a previous certificate do not survive.
-            // When there is no SAN extension the method returns early, and Titular, Issuer,
-            // Expired and TipoPessoa keep their old values.
+            // When there is no SAN extension the method returns early with them cleared.
             TipoCert = ETipoCertificado.Indefinido;
+            TipoPessoa = default(ETipoPessoa);
+            Titular = string.Empty;
+            Issuer = string.Empty;
+            Expired = false;
             ECPF = string.Empty;
             ECNPJ = string.Empty;
             Email = string.Empty;
