@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using util.fiscal.io;
 using data.fiscal.io;
 using System.Threading.Tasks;
@@ -255,14 +256,15 @@ namespace srv.fiscal.io
 
             // The whole comma-separated list is compiled as one pattern. For "FRETE VALOR, VALOR
             // FRETE" the name must contain that exact text, comma included, so in practice the
-            // Contains checks do the matching.
+            // entry checks do the matching.
             Regex vRgx = new Regex(pUpper);
 
-            // The checks are substring tests of the name inside the list, not the reverse. For
-            // example, "PEDAGIO" matches "VALOR PEDAGIO, PEDAGIO", but "PEDAGIO TOTAL" does not.
-            if (pUpper.Contains(vTarger)) { return true; }
-            if (pUpper.Contains(pSpec)) { return true; }
-            if (pUpper.Contains(pAlfa)) { return true; }
+            // Each form of the name must equal a whole entry of the list. For example, "PEDAGIO"
+            // matches "VALOR PEDAGIO, PEDAGIO", but "VALOR", "PEDAGIO TOTAL" or "" does not.
+            List<String> pItems = pUpper.Split(',').Select(r => r.Trim()).Where(r => r.Length > 0).ToList();
+            if (pItems.Contains(vTarger)) { return true; }
+            if (pItems.Contains(pSpec)) { return true; }
+            if (pItems.Contains(pAlfa)) { return true; }
             if (vRgx.IsMatch(vTarger)) { return true; }
 
             return false;

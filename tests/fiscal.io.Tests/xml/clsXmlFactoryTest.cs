@@ -141,7 +141,9 @@ namespace fiscal.io.Tests.xml
         public async Task Edi_HeaderHourIs24HourAndConembRecordsAre680Wide()
         {
             await funcSetDbaAsync();
-            await funcSaveAsync(clsXmlSamples.CTeProc(), clsDFeCodes.enTypeXML.CTE_DOCUMENT, typeof(clsXMLCTeDoc));
+            // freight components: one named by a list entry, one by a word that is only part of some entries
+            string varComps = "<Comp><xNome>PEDAGIO</xNome><vComp>10.00</vComp></Comp><Comp><xNome>VALOR</xNome><vComp>5.00</vComp></Comp></vPrest>";
+            await funcSaveAsync(clsXmlSamples.CTeProc().Replace("</vPrest>", varComps), clsDFeCodes.enTypeXML.CTE_DOCUMENT, typeof(clsXMLCTeDoc));
             await funcSaveAsync(clsXmlSamples.NFeProc(clsXmlValidatorTest.NFeKey, "AAAA"), clsDFeCodes.enTypeXML.NFE_DOCUMENT, typeof(clsXMLNFeDoc));
             FilialView varclsFilial = await new clsDataFilial().funcGetItemByKeyAsync(clsXmlSamples.Emit, false);
             string varBefore = DateTime.Now.ToString("HHmm");
@@ -160,6 +162,8 @@ namespace fiscal.io.Tests.xml
             // the 000 hour (after 3+35+35+6) on the 24-hour clock
             Assert.All(varLines.Take(6).Where(r => !r.StartsWith("322")), r => Assert.Equal(680, r.Length));
             Assert.Contains(varLines[0].Substring(79, 4), new[] { varBefore, varAfter });
+            // 322: the seven component values (15 wide each, after 95 characters); only the toll takes its component
+            Assert.Equal(new string('0', 30) + "000000000001000" + new string('0', 60), varLines[3].Substring(95, 105));
             // NOTFIS 000: the same hour field after the two names and the date
             Assert.StartsWith("000", varLines[6]);
             Assert.Contains(varLines[6].Substring(79, 4), new[] { varBefore, varAfter });
