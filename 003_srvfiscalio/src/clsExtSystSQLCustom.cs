@@ -872,9 +872,9 @@ namespace srv.fiscal.io
 
                 if (!clsFunction.IsEmpty(existingFilter))
                 {
-                    // Every uppercase "WHERE" in the text receives the condition, including any
-                    // inside subqueries.
-                    return originalSql.Replace("WHERE", "WHERE " + filterCondition + " AND ");
+                    // Every "where" in the text, in any case, receives the condition, including
+                    // any inside subqueries.
+                    return Regex.Replace(originalSql, @"\bwhere\b", m => m.Value + " " + filterCondition + " AND ", RegexOptions.IgnoreCase);
                 }
                 else
                 {
@@ -882,8 +882,8 @@ namespace srv.fiscal.io
 
                     if (whereIndex >= 0)
                     {
-                        // A lowercase "where" gets the condition inserted just after its five
-                        // letters.
+                        // A "where" with nothing after it gets the condition inserted just after
+                        // its five letters.
                         return originalSql.Insert(whereIndex + 5, " " + filterCondition + " AND ");
                     }
                     else
@@ -997,7 +997,7 @@ namespace srv.fiscal.io
 
                 if (!clsFunction.IsEmpty(existingFilter))
                 {
-                    return sql.Replace("WHERE", "WHERE " + filterCondition + " AND ");
+                    return Regex.Replace(sql, @"\bwhere\b", m => m.Value + " " + filterCondition + " AND ", RegexOptions.IgnoreCase);
                 }
                 else
                 {

@@ -65,8 +65,10 @@ namespace fiscal.io.Tests.erp
             Assert.False(pclsReturn.HasError, pclsReturn.funcGetAllMessageResult(true));
         }
 
-        [Fact]
-        public async Task SqlCustom_ImportsCompanyAndBooksInboundDocumentFromPostgres()
+        [Theory]
+        [InlineData("SELECT filial, dockey, docnum, dtdigi, dtlanc, usuario FROM erp_entradas")]
+        [InlineData("SELECT filial, dockey, docnum, dtdigi, dtlanc, usuario FROM erp_entradas where usuario <> ''")]
+        public async Task SqlCustom_ImportsCompanyAndBooksInboundDocumentFromPostgres(string pSqlStr)
         {
             string varDate = DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd");
             string varCStr = await funcSetErpAsync("POSTGRESQL",
@@ -75,17 +77,18 @@ namespace fiscal.io.Tests.erp
                 "CREATE TABLE erp_entradas (filial int, dockey varchar(60), docnum varchar(20), dtdigi date, dtlanc date, usuario varchar(20))",
                 "INSERT INTO erp_empresas VALUES (7, '11.222.333/0001-81', 'Loja ERP', 'SP', true)",
                 "INSERT INTO erp_entradas VALUES (7, '" + CHAVE + "', '123', '" + varDate + "', '" + varDate + "', 'maria')",
-                "INSERT INTO erp_entradas VALUES (8, '" + CHAVE + "', '999', '" + varDate + "', '" + varDate + "', 'outra')");
+                "INSERT INTO erp_entradas VALUES (8, '" + CHAVE + "', '999', '" + DateTime.Today.AddDays(-9).ToString("yyyy-MM-dd") + "', '" + varDate + "', 'outra')");
             await funcSetProgramAsync("");
             clsDataChannelSql varclsDataSql = new clsDataChannelSql();
             await varclsDataSql.funcInsertAsync(new ChannelSql { ExtSyst = _ExtSystId, Tipo = "por Empresa", Pointer = "codigo", SqlStr = "SELECT codigo, ident, nome, estuf, ativo FROM erp_empresas" });
-            await varclsDataSql.funcInsertAsync(new ChannelSql { ExtSyst = _ExtSystId, Tipo = "Emitidos por Terceiro", Pointer = "dtdigi", SqlStr = "SELECT filial, dockey, docnum, dtdigi, dtlanc, usuario FROM erp_entradas" });
+            await varclsDataSql.funcInsertAsync(new ChannelSql { ExtSyst = _ExtSystId, Tipo = "Emitidos por Terceiro", Pointer = "dtdigi", SqlStr = pSqlStr });
             await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "ERP", SysType = "PROC-FISCAL-SQL-CUSTOM", DbaType = "POSTGRESQL", DbaConStr = varCStr, ForAllCompanies = "X", DFeDocIn = "X" });
 
             // the CONEXÃO task names the ExtSyst in its Channel
             funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
 
-            // the company code became the branch's ERP identifier, and the branch's row (filial 7) booked the document
+            // the company code became the branch's ERP identifier, and the branch's row (filial 7) booked the document,
+            // also where the query has its own where clause; the later row of filial 8 is left out
             Assert.Equal("7", (await new clsDataFilial().funcGetItemByKeyAsync(CNPJ, false)).ExtIdent);
             Document varclsDoc = await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, CHAVE);
             string varFiscDate = varDate.Replace("-", ".");
