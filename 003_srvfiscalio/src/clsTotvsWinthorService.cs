@@ -212,12 +212,12 @@ namespace srv.fiscal.io
                 {
                     varTableReplace = varTablePrefix + varTableName;
                 }
-                // The comparison is made against the quoted integer value of the saved pointer. A
-                // missing or unparsable pointer gives whatever funcConvStrToInt returns. Because
-                // ">=" is used, the last branch saved is read again on the next run and is saved
-                // again as an update.
-                string varSql = $"SELECT * FROM {varTableReplace} WHERE codigo >= '{varPointer}'";
-                varSql += " ORDER BY codigo ASC";
+                // The text code is compared and ordered as a number against the integer value of
+                // the saved pointer, so "10" comes after "9". A missing or unparsable pointer
+                // gives whatever funcConvStrToInt returns. Because ">=" is used, the last branch
+                // saved is read again on the next run and is saved again as an update.
+                string varSql = $"SELECT * FROM {varTableReplace} WHERE CAST(codigo AS INTEGER) >= {varPointer}";
+                varSql += " ORDER BY CAST(codigo AS INTEGER) ASC";
                 this.varclsTracer.funcTrace(LogLevel.Info, varclsExtSyst, $"Conexão via { this._ConType}", $"--> Comando SQL de Busca : " + varSql, "funcGetCompaniesAsync");
 
                 // Executar a consulta

@@ -113,6 +113,21 @@ namespace fiscal.io.Tests.erp
         }
 
         [Fact]
+        public async Task Winthor_ImportsBranchWhoseCodeSortsBelowThePointerAsText()
+        {
+            string varCStr = await funcSetErpAsync("POSTGRESQL", "DROP TABLE IF EXISTS pcfilial",
+                "CREATE TABLE pcfilial (codigo varchar(2), razaosocial varchar(60), uf char(2), cgc varchar(20), ie varchar(20))",
+                "INSERT INTO pcfilial VALUES ('9', 'Loja ERP', 'SP', '11.222.333/0001-81', '')");
+            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "Winthor", SysType = "PROC-TOTVS-WINTHOR", DbaType = "POSTGRESQL", DbaConStr = varCStr, TableSufixName = "", ForAllCompanies = "X", DFeFilial = "X" });
+            funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
+
+            // the first sync saved pointer 9; branch 10, created after it, is read from there
+            await funcSetErpAsync("POSTGRESQL", "INSERT INTO pcfilial VALUES ('10', 'Filial Nova', 'SP', '44.555.666/0001-81', '')");
+            funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
+            Assert.Equal("10", (await new clsDataFilial().funcGetItemByKeyAsync("44555666000181", false))?.ExtIdent);
+        }
+
+        [Fact]
         public async Task Protheus_ReadsCompanyTableNamedFromExtIdentOnMariaDb()
         {
             string varDate = DateTime.Today.AddDays(-5).ToString("yyyyMMdd");
