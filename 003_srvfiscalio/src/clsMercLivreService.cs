@@ -282,14 +282,14 @@ namespace srv.fiscal.io
                     }
                     catch (Exception ex)
                     {
-                        // The first exception retries without a refresh. Passes 2 to 5 force a new
-                        // token. After that, the exception is recorded and the loop stops.
+                        // The first exception retries without a refresh. Exceptions on passes 2 to
+                        // 4 retry with a new token. The fifth is recorded and the loop stops.
                         if (varCounter <= 1)
                         {
                             varCounter += 1;
                             varGetNewToken = false;
                         }
-                        else if (varCounter <= 5)
+                        else if (varCounter < 5)
                         {
                             varCounter += 1;
                             varGetNewToken = true;
