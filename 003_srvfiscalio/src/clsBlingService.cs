@@ -313,23 +313,22 @@ namespace srv.fiscal.io
                     }
                     catch (Exception ex)
                     {
-                        // After the first exception the next attempt keeps the current token; any
-                        // later exception, up to the fifth attempt, forces a new token.
+                        // After the first exception the next attempt keeps the current token; an
+                        // exception on attempts 2 to 4 forces a new token.
                         if (varCounter <= 1)
                         {
                             varCounter = varCounter + 1;   // Pular conexão via buffer
                             varGetNewToken = false;
                             continue;
                         }
-                        else if (varCounter <= 5)
+                        else if (varCounter < 5)
                         {
                             varCounter = varCounter + 1;
                             varGetNewToken = true;
                             continue;
                         }
 
-                        // This is reached only when varCounter is over 5, after which the loop
-                        // stops.
+                        // This is reached on the fifth attempt, after which the loop stops.
                         varclsReturnFunc.AddException(ex);
                         break;
                     }
