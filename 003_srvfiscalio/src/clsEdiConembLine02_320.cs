@@ -54,7 +54,7 @@ namespace srv.fiscal.io
                 varFileLine.Append("320");
 
                 // Identificação do documento
-                varFileLine.Append(string.Format("CONHE{0:ddMMhhmm}1", DateTime.Now));
+                varFileLine.Append(string.Format("CONHE{0:ddMMHHmm}1", DateTime.Now));
                 // 3 + 14 + 663 = 680 characters in all.
                 varFileLine.Append(' ', 663);
 

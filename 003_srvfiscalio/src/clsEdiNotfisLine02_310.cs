@@ -29,12 +29,12 @@ namespace srv.fiscal.io
                 Thread.CurrentThread.CurrentUICulture = CultureInfo.CreateSpecificCulture("pt-BR");
 
                 StringBuilder stringBuilder_ = new StringBuilder();
-                // The "hh" specifier is the 12-hour clock, so 14:30 on 5 March gives
-                // "NOTFI050302301", the same name as 02:30 on that day. The name changes only by
-                // the minute, so two files built within the same minute get the same name.
+                // The hour is on the 24-hour clock, so 14:30 on 5 March gives "NOTFI050314301".
+                // The name changes only by the minute, so two files built within the same minute
+                // get the same name.
                 stringBuilder_.Append("310");
                 //Nome do arquivo
-                stringBuilder_.Append(String.Format("NOTFI{0:ddMMhhmm}1", DateTime.Now));
+                stringBuilder_.Append(String.Format("NOTFI{0:ddMMHHmm}1", DateTime.Now));
                 //FILLER
                 stringBuilder_.Append(' ', 223);
 
