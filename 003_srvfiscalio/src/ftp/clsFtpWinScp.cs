@@ -621,7 +621,7 @@ namespace srv.fiscal.io.ftp
         {
             clsReturn varclsReturnFunc = new clsReturn();
             varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "--> Procurando pasta [" + pFtpDestination + "]", "funcMoveFileAsync");
-            string varFolder = clsFunction.funcFixFtpFolder(pFtpDirectory + "//" + "Processados");
+            string varFolder = clsFunction.funcFixFtpFolder(pFtpDirectory + "//" + pFtpDestination);
 
             if (!pFtpClient.FileExists(varFolder))
             {

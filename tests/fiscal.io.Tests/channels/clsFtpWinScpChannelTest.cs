@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using data.fiscal.io;
+using srv.fiscal.io;
 using srv.fiscal.io.ftp;
 using util.fiscal.io;
 using Xunit;
@@ -61,6 +62,23 @@ namespace fiscal.io.Tests.channels
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
             File.Delete(varLocalFile);
             Directory.Delete(varLocalDir, true);
+
+            // The receiver files a non-fiscal file into Zalsaria_Invalidos, not into Processados.
+            File.WriteAllText(varLocalFile, "<pedido/>");
+            string varFolderIn = varFolder + "/in" + Guid.NewGuid().ToString("N");
+            using (FluentFTP.FtpClient varClient = new FluentFTP.FtpClient(varChannel.Ftp_Server, clsTestServer.funcGetPort("FISCALIO_TEST_FTP_PORT"), varUser, varChannel.Ftp_Password)) { varClient.CreateDirectory(varFolderIn); }
+            Assert.False((await varFtp.funcSendFileAsync(varFolderIn, varLocalFile, varLocalFile, "", "XML")).HasError);
+            varChannel.TypeInt = "FTP";
+            varChannel.Proposal = "RECEIV";
+            varChannel.Ftp_FolderIn = varFolderIn;
+            varChannel.Ftp_ActionIn = "MOVE";
+            clsFunction.HasStorageSpace = true;
+            try { await new clsInterfaceFactory().funcGetClass(new Configuration(), varChannel, new clsTraceService()).funcExecuteAsync(new TaskAction { DocType = "FTP-ENTRADA", Filial = "" }, ""); }
+            finally { clsFunction.HasStorageSpace = false; }
+            varReturn = await varFtp.funcGetFileListAsync(varFolderIn + "/Zalsaria_Invalidos");
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            Assert.Contains(varName, varReturn.GetObject<List<string>>("Object"));
+            File.Delete(varLocalFile);
         }
     }
 }
