@@ -54,6 +54,7 @@ namespace fiscal.io.Tests.channels
             }
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
             Assert.NotNull(await new clsDataDoc().funcGetItemByKeyAsync("98765432000110", _Key));
+            using (FluentFTP.FtpClient varFtp = new FluentFTP.FtpClient(varChannel.Ftp_Server, int.Parse(varChannel.Ftp_Port), varChannel.Ftp_UserId, varChannel.Ftp_Password)) { Assert.True(varFtp.FileExists(varFolder + "/Zalsaria_Processados/" + _Key + ".xml")); }
 
             // a PDF channel handed the document's distribution XML builds no PDF and sends nothing: the PDF is not marked exported
             string varDist = Path.Combine(varWork, _Key + "_DFeDist.xml");
