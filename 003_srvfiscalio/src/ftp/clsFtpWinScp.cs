@@ -732,7 +732,7 @@ namespace srv.fiscal.io.ftp
             try
             {
                 string fingerprint = varresponse.ScanFingerprint(varSessionOptions, "SHA-256");
-                if (!string.IsNullOrEmpty(fingerprint))
+                if (!string.IsNullOrEmpty(fingerprint) && (varSessionOptions.Protocol == Protocol.Sftp || varSessionOptions.Protocol == Protocol.Scp))
                 {
                     varSessionOptions.SshHostKeyFingerprint = fingerprint;
                     varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "-> Fingerprint obtido com sucesso", "funcGetConnectionAsync");
