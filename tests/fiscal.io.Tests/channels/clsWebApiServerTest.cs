@@ -40,6 +40,10 @@ namespace fiscal.io.Tests.channels
                 varResponse = await varClient.PostAsync("http://127.0.0.1:" + varPort + "/NADA", new StringContent("{}"));
                 Assert.Equal(HttpStatusCode.BadRequest, varResponse.StatusCode);
                 Assert.Contains("Solicitação e/ou conteúdo inválido.", await varResponse.Content.ReadAsStringAsync());
+
+                // the standard DELETE method reaches the tag route's handler
+                varResponse = await varClient.SendAsync(new HttpRequestMessage(HttpMethod.Delete, "http://127.0.0.1:" + varPort + "/DOC/TAG") { Content = new StringContent("{}") });
+                Assert.Contains("Documento não encontrado.", await varResponse.Content.ReadAsStringAsync());
             }
         }
     }
