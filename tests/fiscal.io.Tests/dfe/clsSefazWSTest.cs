@@ -147,23 +147,21 @@ namespace fiscal.io.Tests.dfe
             // The MDF-e and CT-e walks from NSU 1 step over the gap at 2 (queued to be asked again), and the next walk fetches 3;
             // the NF-e walk from 3 steps over 4 and fetches 5.
             FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(Cnpj);
+            async Task funcWalkPastGapAsync(Func<Task<clsReturn>> pWalk, Func<FilialView, string> pSavedNsu, string pDocType, string pGap, string pNext)
+            {
+                for (int varRun = 0; varRun < 2; varRun++)
+                    Assert.False((await pWalk()).HasError);
+                Assert.Equal(pNext, pSavedNsu(await clsSrvGeral.funcGetFilialAsync(Cnpj)));
+                Assert.NotNull(await new clsDataTaskAction().funcGetItemByKeyAsync(Cnpj, "CONSULTA-NSU-FALTANTE", pDocType, pGap));
+            }
             varclsFilial.NSUMDFe = "1";
-            for (int varRun = 0; varRun < 2; varRun++)
-                Assert.False((await new clsMDFeConsNsu(varclsFilial).funcExecuteAsync("")).HasError);
-            Assert.Equal("3", (await clsSrvGeral.funcGetFilialAsync(Cnpj)).NSUMDFe);
+            await funcWalkPastGapAsync(() => new clsMDFeConsNsu(varclsFilial).funcExecuteAsync(""), r => r.NSUMDFe, "MDFe", "2", "3");
             Assert.NotNull(await funcDocAsync(clsXmlSamples.MDFeKey));
-            Assert.NotNull(await new clsDataTaskAction().funcGetItemByKeyAsync(Cnpj, "CONSULTA-NSU-FALTANTE", "MDFe", "2"));
             varclsFilial.NSUCTe = "1";
-            for (int varRun = 0; varRun < 2; varRun++)
-                Assert.False((await new clsCTeConsNsu(varclsFilial).funcExecuteAsync("")).HasError);
-            Assert.Equal("3", (await clsSrvGeral.funcGetFilialAsync(Cnpj)).NSUCTe);
+            await funcWalkPastGapAsync(() => new clsCTeConsNsu(varclsFilial).funcExecuteAsync(""), r => r.NSUCTe, "CTe", "2", "3");
             Assert.NotNull(await funcDocAsync(clsXmlSamples.CTeKey));
-            Assert.NotNull(await new clsDataTaskAction().funcGetItemByKeyAsync(Cnpj, "CONSULTA-NSU-FALTANTE", "CTe", "2"));
             File.AppendAllText(Path.Combine(_Sefaz, "nfe-" + Cnpj + ".nsu"), "4;gone.xml\n5;nfe.xml\n");
-            for (int varRun = 0; varRun < 2; varRun++)
-                Assert.False((await new clsNFeConsNsu(varclsFilial).funcExecuteAsync("")).HasError);
-            Assert.Equal("5", (await clsSrvGeral.funcGetFilialAsync(Cnpj)).NSUNFe);
-            Assert.NotNull(await new clsDataTaskAction().funcGetItemByKeyAsync(Cnpj, "CONSULTA-NSU-FALTANTE", "NFe", "4"));
+            await funcWalkPastGapAsync(() => new clsNFeConsNsu(varclsFilial).funcExecuteAsync(""), r => r.NSUNFe, "NFe", "4", "5");
         }
 
         [Fact]
