@@ -579,10 +579,10 @@ namespace srv.fiscal.io
             return varLastSequencial;
         }
         /// <summary>
-        /// Pages through document rows. The offset is always 0, and each new page comes only from
-        /// the "&gt;=" pointer filter. Rows dated on the pointer day are therefore read again on
-        /// the next page and the next run. The loop ends on an empty page or on a page shorter than
-        /// limit.
+        /// Pages through document rows. Each new page comes from the "&gt;=" pointer filter at
+        /// offset 0; only a page that leaves the pointer where it was is followed by the next page
+        /// of the same filter. Rows dated on the pointer day are therefore read again on the next
+        /// page and the next run. The loop ends on an empty page or on a page shorter than limit.
         /// </summary>
         private async Task<string> GeraQueryDFeSQL(intDatabase varclsDatabase, int limit, ChannelSql pChannelSQL, string pPointerStr, FilialView pclsFilial, Document pclsDoc, string docType = "ENTRADAS", bool testConection = false)
         {
@@ -592,6 +592,7 @@ namespace srv.fiscal.io
             string varSqlSelect = idColumn ?? "";
 
             string varPointerStrNormalized = NormalizePointerValue(pPointerStr);
+            int varStartPosit = 0;
 
             bool varDone = false;
 
@@ -634,7 +635,7 @@ namespace srv.fiscal.io
                     // afterwards leaves the FROM that is already inside the configured select
                     // list.
                     pstrSQL = varclsDatabase.funcGetSqlPage<object>(varstrFilterSql, idColumn, limit,
-                                                     0,
+                                                     varStartPosit,
                                                      null, "#null#", varSqlSelect);
 
                     pstrSQL = pstrSQL.Replace("FROM #null#", "");
@@ -651,12 +652,12 @@ namespace srv.fiscal.io
                 }
                 else if (!clsFunction.IsEmpty(varstrFilter))
                 {
-                    pstrSQL = varclsDatabase.funcGetSqlPage<object>(varstrFilter, idColumn, limit, 0, null,
+                    pstrSQL = varclsDatabase.funcGetSqlPage<object>(varstrFilter, idColumn, limit, varStartPosit, null,
                                                      originalSql, varSqlSelect);
                 }
                 else
                 {
-                    pstrSQL = varclsDatabase.funcGetSqlPage<object>(string.Empty, idColumn, limit, 0, null,
+                    pstrSQL = varclsDatabase.funcGetSqlPage<object>(string.Empty, idColumn, limit, varStartPosit, null,
                                                      originalSql, varSqlSelect);
                 }
 
@@ -674,9 +675,11 @@ namespace srv.fiscal.io
                 }
 
                 // Normalising keeps the pointer as a bare date, so funcGetFilterByPointer compares
-                // whole days.
+                // whole days. A full page on one pointer value moves the offset to the next page.
+                string varPrevPointer = varPointerStrNormalized;
                 varPointerStrNormalized = await funProcessDFeDocList(varDocList, pChannelSQL, varclsDatabase, pclsFilial, pclsDoc, idColumn, varPointerStrNormalized, docType, testConection);
                 varPointerStrNormalized = NormalizePointerValue(varPointerStrNormalized);
+                varStartPosit = clsFunction.IsEqual(varPointerStrNormalized, varPrevPointer) ? varStartPosit + limit : 0;
 
                 if (varDocList.Count() < limit)
                 {
@@ -1110,14 +1113,16 @@ namespace srv.fiscal.io
         }
 
         /// <summary>
-        /// Returns the text before the first "where" in any case, optionally with the SELECT
-        /// keyword removed. For example, "SELECT a, b FROM t WHERE x=1" gives "a, b FROM t".
+        /// Returns the text before the first "where" in any case (without one, before the first
+        /// "order by"), optionally with the SELECT keyword removed. For example,
+        /// "SELECT a, b FROM t WHERE x=1" gives "a, b FROM t".
         /// </summary>
         private string funcGetSqlSelect(string pTableName, bool pWithSelect)
         {
             string varSqlText = clsFunction.funcGetValue(pTableName, "").Trim();
 
             int varPosFrom = varSqlText.ToLower().IndexOf("where");
+            if (varPosFrom < 0) varPosFrom = varSqlText.ToLower().IndexOf("order by");
 
             if (varPosFrom >= 0)
             {
@@ -1133,8 +1138,8 @@ namespace srv.fiscal.io
         }
 
         /// <summary>
-        /// Returns the text after the first "where" in any case, or an empty string when there is
-        /// none. For example, "... WHERE x=1" gives "x=1".
+        /// Returns the text after the first "where" in any case, up to any "order by", or an empty
+        /// string when there is none. For example, "... WHERE x=1 ORDER BY y" gives "x=1".
         /// </summary>
         private string funcGetSqlFilter(string pTableName)
         {
@@ -1145,6 +1150,8 @@ namespace srv.fiscal.io
             if (varPosFrom >= 0)
             {
                 varSqlText = clsFunction.funcSubString(varSqlText, varPosFrom + 5, 99999).Trim();
+                int varPosOrder = varSqlText.ToLower().IndexOf("order by");
+                if (varPosOrder >= 0) varSqlText = varSqlText.Substring(0, varPosOrder).Trim();
             }
             else
             {

@@ -68,6 +68,7 @@ namespace fiscal.io.Tests.erp
         [Theory]
         [InlineData("SELECT filial, dockey, docnum, dtdigi, dtlanc, usuario FROM erp_entradas")]
         [InlineData("SELECT filial, dockey, docnum, dtdigi, dtlanc, usuario FROM erp_entradas where usuario <> ''")]
+        [InlineData("SELECT filial, dockey, docnum, dtdigi, dtlanc, usuario FROM erp_entradas ORDER BY dtdigi")]
         public async Task SqlCustom_ImportsCompanyAndBooksInboundDocumentFromPostgres(string pSqlStr)
         {
             string varDate = DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd");
@@ -77,7 +78,9 @@ namespace fiscal.io.Tests.erp
                 "CREATE TABLE erp_entradas (filial int, dockey varchar(60), docnum varchar(20), dtdigi date, dtlanc date, usuario varchar(20))",
                 "INSERT INTO erp_empresas VALUES (7, '11.222.333/0001-81', 'Loja ERP', 'SP', true)",
                 "INSERT INTO erp_entradas VALUES (7, '" + CHAVE + "', '123', '" + varDate + "', '" + varDate + "', 'maria')",
-                "INSERT INTO erp_entradas VALUES (8, '" + CHAVE + "', '999', '" + DateTime.Today.AddDays(-9).ToString("yyyy-MM-dd") + "', '" + varDate + "', 'outra')");
+                "INSERT INTO erp_entradas VALUES (8, '" + CHAVE + "', '999', '" + DateTime.Today.AddDays(-9).ToString("yyyy-MM-dd") + "', '" + varDate + "', 'outra')",
+                // a full page (1000 rows) of the branch on one earlier day, before the document's row
+                "INSERT INTO erp_entradas SELECT 7, 'lote' || g, g::text, current_date - 11, current_date - 11, 'lote' FROM generate_series(1, 1000) g");
             await funcSetProgramAsync("");
             clsDataChannelSql varclsDataSql = new clsDataChannelSql();
             await varclsDataSql.funcInsertAsync(new ChannelSql { ExtSyst = _ExtSystId, Tipo = "por Empresa", Pointer = "codigo", SqlStr = "SELECT codigo, ident, nome, estuf, ativo FROM erp_empresas" });
@@ -88,7 +91,7 @@ namespace fiscal.io.Tests.erp
             funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
 
             // the company code became the branch's ERP identifier, and the branch's row (filial 7) booked the document,
-            // also where the query has its own where clause; the later row of filial 8 is left out
+            // also where the query has its own where clause or an order by, and after a full page on one day; the later row of filial 8 is left out
             Assert.Equal("7", (await new clsDataFilial().funcGetItemByKeyAsync(CNPJ, false)).ExtIdent);
             Document varclsDoc = await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, CHAVE);
             string varFiscDate = varDate.Replace("-", ".");
@@ -96,13 +99,15 @@ namespace fiscal.io.Tests.erp
             Assert.Equal(varDate, await new clsDataParameter().funcGetAsync("EXTSYS-" + _ExtSystId + "-POINTER-DOC-TABLE-" + CNPJ + "-ENTRADAS", false, true, false));
         }
 
-        [Fact]
-        public async Task SqlCustom_ImportsCompanyAddedAfterTheFirstSync()
+        [Theory]
+        [InlineData("SELECT codigo, ident, nome, estuf, ativo FROM erp_empresas")]
+        [InlineData("SELECT codigo, ident, nome, estuf, ativo FROM erp_empresas ORDER BY codigo")]
+        public async Task SqlCustom_ImportsCompanyAddedAfterTheFirstSync(string pSqlStr)
         {
             string varCStr = await funcSetErpAsync("POSTGRESQL", "DROP TABLE IF EXISTS erp_empresas",
                 "CREATE TABLE erp_empresas (codigo int, ident varchar(20), nome varchar(60), estuf char(2), ativo boolean)",
                 "INSERT INTO erp_empresas VALUES (4, '11.222.333/0001-81', 'Loja ERP', 'SP', true)");
-            await new clsDataChannelSql().funcInsertAsync(new ChannelSql { ExtSyst = _ExtSystId, Tipo = "por Empresa", Pointer = "codigo", SqlStr = "SELECT codigo, ident, nome, estuf, ativo FROM erp_empresas" });
+            await new clsDataChannelSql().funcInsertAsync(new ChannelSql { ExtSyst = _ExtSystId, Tipo = "por Empresa", Pointer = "codigo", SqlStr = pSqlStr });
             await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "ERP", SysType = "PROC-FISCAL-SQL-CUSTOM", DbaType = "POSTGRESQL", DbaConStr = varCStr, ForAllCompanies = "X", DFeFilial = "X" });
             funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
 
