@@ -416,18 +416,17 @@ namespace srv.fiscal.io
                 // concatenated unquoted, so it must be numeric.
                 string varSqlTemplate = " cod_filial = " + pclsFilial.ExtIdent + " ";
                 // Single-document mode replaces the date window with an exact key match. The
-                // stored key carries an "NFe" or "CTe" prefix, which is chosen by the document
-                // model (55 or 57). Any other model adds no key filter, so every row of the branch
-                // with this direction matches.
+                // stored key carries a "CTe" prefix for model 57 and an "NFe" prefix for any other
+                // model (the NF-e layout, also that of the NFC-e).
                 if (pclsDoc != null)
                 {
-                    if (pclsDoc.Model == "55")
+                    if (pclsDoc.Model != "57")
                     {
                         // Quotes in the key are doubled by funcEscapeSql before it is placed
                         // inside the string literal. A null key becomes an empty string.
                         varSqlTemplate += " AND desc_chave_acesso = 'NFe" + funcEscapeSql(pclsDoc.Chave) + "' ";
                     }
-                    else if (pclsDoc.Model == "57")
+                    else
                     {
                         varSqlTemplate += " AND desc_chave_acesso = 'CTe" + funcEscapeSql(pclsDoc.Chave) + "' ";
                     }
@@ -857,11 +856,11 @@ namespace srv.fiscal.io
                 string varSqlTemplate = " cod_filial = " + pclsFilial.ExtIdent + " ";
                 if (pclsDoc != null)
                 {
-                    if (pclsDoc.Model == "55")
+                    if (pclsDoc.Model != "57")
                     {
                         varSqlTemplate += " AND desc_chave_acesso = 'NFe" + funcEscapeSql(pclsDoc.Chave) + "' ";
                     }
-                    else if (pclsDoc.Model == "57")
+                    else
                     {
                         varSqlTemplate += " AND desc_chave_acesso = 'CTe" + funcEscapeSql(pclsDoc.Chave) + "' ";
                     }

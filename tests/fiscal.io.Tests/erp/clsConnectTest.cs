@@ -173,6 +173,29 @@ namespace fiscal.io.Tests.erp
             Assert.Equal(varDtNota.Replace("-", "."), (await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, CHAVE)).DtRegFisc);
         }
 
+        [Fact]
+        public async Task Sisab_SingleDocumentLookupReadsOnlyThatDocumentsRow()
+        {
+            const string CHAVE65 = "35240311222333000181650010000004561000004567";
+            string varCStr = await funcSetErpAsync("POSTGRESQL",
+                "DROP TABLE IF EXISTS tb_nota_cab", "DROP TABLE IF EXISTS tb_conhecimento_frete", "DROP TABLE IF EXISTS tb_operacao", "DROP TABLE IF EXISTS tb_usuario",
+                "CREATE TABLE tb_nota_cab (desc_chave_acesso varchar(60), dt_emissao date, dt_recebimento date, cod_usuario int, cod_filial int, num_nota int, ind_entrada_saida char(1), cod_operacao int)",
+                "CREATE TABLE tb_conhecimento_frete (desc_chave_acesso varchar(60), dt_recebimento date, dt_emissao_conhecimento date, cod_usuario int, cod_filial int, num_frete int, ind_entrada_saida char(1), cod_operacao int)",
+                "CREATE TABLE tb_operacao (cod_operacao int, ind_emite varchar(1))", "CREATE TABLE tb_usuario (cod_usuario int, nome varchar(20))",
+                "INSERT INTO tb_operacao VALUES (1, 'N')", "INSERT INTO tb_usuario VALUES (3, 'maria')",
+                "INSERT INTO tb_nota_cab VALUES ('NFe" + CHAVE65 + "', current_date - 2, current_date - 2, 3, 7, 456, 'E', 1)",
+                "INSERT INTO tb_nota_cab VALUES ('NFe" + CHAVE + "', current_date - 1, current_date - 1, 3, 7, 123, 'E', 1)");
+            await funcSetProgramAsync("7");
+            await new clsDataDoc().funcInsertAsync(new Document { Filial = CNPJ, Chave = CHAVE65, Model = "65" });
+            ExtSyst varclsExtSyst = new ExtSyst { ID = _ExtSystId, Name = "Sisab", SysType = "ERP-Sisab", DbaType = "POSTGRESQL", DbaConStr = varCStr, TableSufixName = "", ForAllCompanies = "X", DFeDocIn = "X" };
+
+            intConnectType varclsConnect = new clsConnectFactory().funcGetClass(varclsExtSyst, new clsTraceService());
+            funcAssertOk(await varclsConnect.funcExecuteAsync(new System.Collections.Generic.List<Document> { await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, CHAVE65) }));
+
+            // the lookup of the NFC-e (model 65) reads its own row only, not the branch's other document
+            Assert.Equal("456", (await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, CHAVE65)).DcNumFisc);
+        }
+
         [Theory]
         [InlineData("ERP-Sisab")]
         [InlineData("ERP-90-COMPOR")]
