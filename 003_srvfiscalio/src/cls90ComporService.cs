@@ -540,13 +540,13 @@ namespace srv.fiscal.io
 
                         // idusuario is text and must convert to an int; otherwise the exception is
                         // recorded for this row and ends the page. If the user row is missing the
-                        // result is null, and reading login then throws in the same way.
+                        // result is null and the document is booked with no user.
                         var varUserData = await funcGetUserNameAsync(pclsDatabase, Convert.ToInt32(varItem.idusuario));
                         var varclsExtDoc = new ExtDocModel
                         {
                             DtEntFisc = varItem.datainclusao.ToString("yyyy.MM.dd"),
                             DtRegFisc = varItem.dataregistrofiscal.ToString("yyyy.MM.dd"),
-                            UsRegFisc = varUserData.login,
+                            UsRegFisc = varUserData?.login,
                             DcNumFisc = varItem.Numero,
                             CnpjEmit = varItem.CGCEmitente,
                             Valor = varItem.Valor,
@@ -779,7 +779,7 @@ namespace srv.fiscal.io
                             Chave = varItem.ChaveNotaEletronica,
                             DtEntFisc = varItem.datainclusao.ToString("yyyy.MM.dd"),
                             DtRegFisc = varItem.dataregistrofiscal.ToString("yyyy.MM.dd"),
-                            UsRegFisc = varclsUserData.login,
+                            UsRegFisc = varclsUserData?.login,
                             DcNumFisc = varItem.Numero,
                         };
 
@@ -1013,12 +1013,11 @@ namespace srv.fiscal.io
 
                         var varclsUserData = await funcGetUserNameAsync(pclsDatabase, Convert.ToInt32(varItem.idusuario));
                         var varclsUFCompany = await funcGetCNPJCompanyAsync(pclsDatabase, varItem.CGCEmitente);
-                        // An issuer not found among ERP companies ends the whole page, not just
-                        // this row. The final pointer is still saved with this row's date, so the
-                        // remaining rows of the page are not read again.
+                        // An issuer not found among ERP companies is not one of the companies: the
+                        // row is skipped and the rest of the page goes on.
                         if (varclsUFCompany == null)
                         {
-                            break;
+                            continue;
                         }
                         else
                         {
@@ -1037,7 +1036,7 @@ namespace srv.fiscal.io
                             Chave = varItem.ChaveNotaEletronica,
                             DtEntFisc = varItem.datainclusao.ToString("yyyy.MM.dd"),
                             DtRegFisc = varItem.dataregistrofiscal.ToString("yyyy.MM.dd"),
-                            UsRegFisc = varclsUserData.login,
+                            UsRegFisc = varclsUserData?.login,
                             DcNumFisc = varItem.Numero,
                         };
 
@@ -1093,8 +1092,7 @@ namespace srv.fiscal.io
         }
 
         /// <summary>
-        /// Returns null when the user id has no row. Callers read login directly, so a missing user
-        /// raises an error for that document.
+        /// Returns null when the user id has no row; the document is then booked with no user.
         /// </summary>
         private async Task<usuario> funcGetUserNameAsync(intDatabase pclsDatabase, int pUserId)
         {

@@ -168,6 +168,32 @@ namespace fiscal.io.Tests.erp
             Assert.Equal(varDtNota.Replace("-", "."), (await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, CHAVE)).DtRegFisc);
         }
 
+        [Fact]
+        public async Task Compor90_OutboundPageGoesOnPastAnotherIssuerAndAnUnknownUser()
+        {
+            string varDtA = DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd"), varDtB = DateTime.Today.AddDays(-9).ToString("yyyy-MM-dd");
+            string varCStr = await funcSetErpAsync("POSTGRESQL",
+                "DROP TABLE IF EXISTS c90_empresa_financeiro", "DROP TABLE IF EXISTS c90_empresa", "DROP TABLE IF EXISTS c90_usuario", "DROP TABLE IF EXISTS c90_documento",
+                "CREATE TABLE c90_empresa_financeiro (id int, cnpj varchar(20), razaosocial varchar(60), inscricaoestadual varchar(20))",
+                "CREATE TABLE c90_empresa (empresafinanceiro_Id int, uf_demp char(2))",
+                "CREATE TABLE c90_usuario (id int, login varchar(20))",
+                "CREATE TABLE c90_documento (ChaveNotaEletronica varchar(60), dataregistrofiscal date, datainclusao date, idusuario varchar(10), empresa_id int, Numero varchar(20), Valor varchar(20), CGCEmitente varchar(20), SituacaoNFe varchar(20), ModeloDocumentoFiscal varchar(2), FormaMovimento int)",
+                "INSERT INTO c90_empresa_financeiro VALUES (7, '" + CNPJ + "', 'Loja ERP', '')", "INSERT INTO c90_empresa VALUES (7, 'SP')",
+                // first an invoice of another issuer (inbound), then one of the company (outbound); neither user has a row
+                "INSERT INTO c90_documento VALUES ('35240399888777000166550010000000501000000505', '" + varDtA + "', '" + varDtA + "', '3', 7, '50', '0', '99888777000166', 'Autorizada', '55', 1)",
+                "INSERT INTO c90_documento VALUES ('" + CHAVE + "', '" + varDtB + "', '" + varDtB + "', '5', 7, '123', '0', '" + CNPJ + "', 'Autorizada', '55', 1)");
+            await funcSetProgramAsync("7");
+            string varPointerKey = "EXTSYS-" + _ExtSystId + "-POINTER-DOC-TABLE-" + CNPJ + "-SAIDAS";
+            await new clsDataParameter().funcSetAsync(varPointerKey, varDtA, true, false);
+            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "Compor", SysType = "ERP-90-COMPOR", DbaType = "POSTGRESQL", DbaConStr = varCStr, TableSufixName = "c90_", ForAllCompanies = "X", DFeDocIn = "X", DFeDocOut = "X" });
+            funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
+
+            // the company's invoice after the other issuer's is booked, with no user
+            Document varclsDoc = await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, CHAVE);
+            Assert.Equal(new[] { varDtB.Replace("-", "."), "" }, new[] { varclsDoc.DtRegFisc, varclsDoc.UsRegFisc ?? "" });
+            Assert.Equal(varDtB, await new clsDataParameter().funcGetAsync(varPointerKey, false, true, false));
+        }
+
         [Theory]
         [InlineData("ERP-Sisab")]
         [InlineData("ERP-90-COMPOR")]
