@@ -636,11 +636,10 @@ namespace srv.fiscal.io
                     try
                     {
                         DocumentInformation varDocumentInformation = await this.funcGetDocDetailAsync(pclsDatabase, pclsFilial, varItem);
-                        // A header whose access key cannot be matched ends processing of the rest
-                        // of this page and returns without error, so the caller keeps paging and
-                        // the final pointer save below is skipped.
+                        // A header whose access key cannot be matched is skipped and the rest of
+                        // this page goes on.
                         if (varDocumentInformation == null)
-                            return varclsReturnFunc;
+                            continue;
                         varclsTracer.funcTrace(LogLevel.Info, varclsExtSyst, "Conexão via " + _ConType, "--> Check Record Pointer Pointer", "funcGetOutBoundListAsync");
                         // Same 100-item checkpoint rule as the inbound list: only in a full run,
                         // saving the previous item's pointer.
@@ -654,8 +653,7 @@ namespace srv.fiscal.io
                         varCounter = varCounter + 1;
 
                         // The pointer advances here, after the access key lookup succeeded; an
-                        // item that returns early for lack of a matching key never moves the
-                        // pointer, and the whole page stops at that point.
+                        // item skipped for lack of a matching key does not move the pointer.
                         varPointerStr = varItem.dt_emissao.AddMinutes(1).ToString("dd-MM-yyyy HH:mm:ss");
                         varclsTracer.funcTrace(LogLevel.Info, varclsExtSyst, "Conexão via " + _ConType, "--> Process DocKey " + varDocumentInformation.cd_chave, "funcGetOutBoundListAsync");
                         if (clsFunction.IsEmpty(varDocumentInformation.cd_chave))
@@ -710,7 +708,7 @@ namespace srv.fiscal.io
             ge013 varclsReturnFunc = null;
             varclsTracer.funcTrace(LogLevel.Info, varclsExtSyst, "Conexão via " + _ConType, "--> Definindo o template da Consulta SQL", "funcGetCidadeAsync");
             string sqlStmt = " SELECT cd_municipio, cd_uf ";
-            sqlStmt += " FROM ge013 WHERE ";
+            sqlStmt += " FROM " + this.varclsExtSyst.TableSufixName + "ge013 WHERE ";
             sqlStmt = sqlStmt + " cd_municipio = '" + funcSqlQuote(pCodCidade) + "' ";
             varclsTracer.funcTrace(LogLevel.Info, varclsExtSyst, "Conexão via " + _ConType, "--> Comando SQL de Busca : " + sqlStmt, "funcGetCidadeAsync");
             varclsTracer.funcTrace(LogLevel.Info, varclsExtSyst, "Conexão via " + _ConType, "--> Get Cidade from Database", "funcGetCidadeAsync");
@@ -767,7 +765,7 @@ namespace srv.fiscal.io
                 }
             }
 
-            // No matching key means no document information; the caller then stops the page.
+            // No matching key means no document information; the caller then skips the header.
             if (varItem == null)
                 return null;
 
@@ -778,7 +776,7 @@ namespace srv.fiscal.io
                     cd_chave = varItem.cd_chave.ToString(),
                     cd_filial = pDocHeader.cd_filial.ToString(),
                     dt_emissao = pDocHeader.dt_emissao.ToString("yyyy-MM-dd"),
-                    de_usuario = pDocHeader.de_usuario.ToString(),
+                    de_usuario = pDocHeader.de_usuario?.ToString(),
                     nr_nota_fiscal = pDocHeader.nr_nota_fiscal.ToString()
                 };
             return varDocumentInformation;

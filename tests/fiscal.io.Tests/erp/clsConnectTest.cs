@@ -194,6 +194,35 @@ namespace fiscal.io.Tests.erp
             Assert.Equal(varDtB, await new clsDataParameter().funcGetAsync(varPointerKey, false, true, false));
         }
 
+        [Fact]
+        public async Task Wsge_PrefixedCityTableAndOutboundPagePastAHeaderOfAnotherMonth()
+        {
+            DateTime varDtBase = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+            string varKeyNow = "35" + varDtBase.ToString("yyMM") + CHAVE.Substring(6);
+            string varCStr = await funcSetErpAsync("POSTGRESQL",
+                "DROP TABLE IF EXISTS wsge_ge018", "DROP TABLE IF EXISTS wsge_ge013", "DROP TABLE IF EXISTS wsge_ft118", "DROP TABLE IF EXISTS wsge_ne1106",
+                "CREATE TABLE wsge_ge018 (cd_filial int, dn_fantasia varchar(60), cd_cgcccpf varchar(20), cd_insc_est varchar(20), cd_municipio varchar(10))",
+                "CREATE TABLE wsge_ge013 (cd_municipio varchar(10), cd_uf char(2))",
+                "CREATE TABLE wsge_ft118 (dt_emissao timestamp, de_usuario varchar(20), cd_filial int, nr_nota_fiscal int, cd_especie varchar(5), cd_serie int)",
+                "CREATE TABLE wsge_ne1106 (cd_chave varchar(60), cd_filial int, nr_nota_fiscal int, cd_especie int, cd_serie int)",
+                "INSERT INTO wsge_ge018 VALUES (8, 'Filial Nova', '44.555.666/0001-81', '', '3550308')", "INSERT INTO wsge_ge013 VALUES ('3550308', 'SP')",
+                // header 100 has only a key of another month; header 123 (no user) has the key of its emission month
+                "INSERT INTO wsge_ft118 VALUES ('" + varDtBase.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss") + "', 'ana', 7, 100, 'NF', 1)",
+                "INSERT INTO wsge_ft118 VALUES ('" + varDtBase.AddHours(2).ToString("yyyy-MM-dd HH:mm:ss") + "', NULL, 7, 123, 'NF', 1)",
+                "INSERT INTO wsge_ne1106 VALUES ('" + CHAVE + "', 7, 100, 55, 1)", "INSERT INTO wsge_ne1106 VALUES ('" + varKeyNow + "', 7, 123, 55, 1)");
+            await funcSetProgramAsync("7");
+            await new clsDataDoc().funcInsertAsync(new Document { Filial = CNPJ, Chave = varKeyNow });
+            await new clsDataEstado().funcInsertAsync(new Estado { Code = "35", Sigla = "SP", Nome = "São Paulo" });
+            // the pointer's day 01 reads the same whether the database takes the date day or month first
+            await new clsDataParameter().funcSetAsync("EXTSYS-" + _ExtSystId + "-POINTER-DOC-TABLE-" + CNPJ + "-FT118", varDtBase.ToString("dd-MM-yyyy HH:mm:ss"), true, false);
+            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "WSGE", SysType = "PROC-FISCAL-WSGE", DbaType = "POSTGRESQL", DbaConStr = varCStr, TableSufixName = "wsge_", ForAllCompanies = "X", DFeFilial = "X", DFeDocOut = "X" });
+            funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
+
+            // the company's state came from the prefixed city table, and header 123 was booked
+            Assert.Equal("8", (await new clsDataFilial().funcGetItemByKeyAsync("44555666000181", false))?.ExtIdent);
+            Assert.Equal(varDtBase.ToString("yyyy-MM-dd"), (await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, varKeyNow)).DtRegFisc);
+        }
+
         [Theory]
         [InlineData("ERP-Sisab")]
         [InlineData("ERP-90-COMPOR")]
