@@ -223,6 +223,23 @@ namespace fiscal.io.Tests.erp
             Assert.Equal(varDtBase.ToString("yyyy-MM-dd"), (await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, varKeyNow)).DtRegFisc);
         }
 
+        [Fact]
+        public async Task AuditorNet_TableRunWithNoRowsKeepsThePointer()
+        {
+            string varCStr = await funcSetErpAsync("POSTGRESQL", "DROP TABLE IF EXISTS GERJURID", "DROP TABLE IF EXISTS CMPNFREC01005",
+                "CREATE TABLE GERJURID (CODIGO int, FANTASIA varchar(60), CGC varchar(20))",
+                "CREATE TABLE CMPNFREC01005 (CONT_NOTA int, USUARIOCADASTROU int, DATAENTRADA varchar(10), DATACADASTRO varchar(10), CHAVEACESSONFE varchar(60))");
+            await funcSetProgramAsync("1_5");
+            string varPointerKey = "EXTSYS-" + _ExtSystId + "-POINTER-DOC-TABLE-CMPNFREC_" + CNPJ;
+            string varPointer = DateTime.Today.AddDays(-5).ToString("yyyy.MM.dd");
+            await new clsDataParameter().funcSetAsync(varPointerKey, varPointer, true, false);
+            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "Auditor", SysType = "AUDITOR_NET", DbaType = "POSTGRESQL", DbaConStr = varCStr, ForAllCompanies = "X", DFeDocIn = "X" });
+            funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
+
+            // no entry since the pointer: the next run still starts from it, not 90 days back
+            Assert.Equal(varPointer, await new clsDataParameter().funcGetAsync(varPointerKey, false, true, false));
+        }
+
         [Theory]
         [InlineData("ERP-Sisab")]
         [InlineData("ERP-90-COMPOR")]

@@ -466,9 +466,9 @@ namespace srv.fiscal.io.Connect.AuditorNet
                     }
                 }
 
-                // After a full pass the final pointer is always written, even when no row was read
-                // and currentPointer is still empty; the conversion then yields an empty string.
-                if (pclsDoc == null)
+                // After a full pass the final pointer is written when a row gave one; with no row
+                // read the stored pointer stays.
+                if (pclsDoc == null && !currentPointer.IsEmpty())
                 {
                     funcSetLog($"funcProcessDocAsync -> Definindo valor do ponteiro final: {currentPointer}");
                     await funcSetDFePointerAsync($"{tableName}{EXT_IDENT_SEPARATOR}{filial.CNPJ}", funcConvBdDateToFiscalFormat(currentPointer));
