@@ -196,6 +196,78 @@ namespace fiscal.io.Tests.erp
             Assert.Equal("456", (await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, CHAVE65)).DcNumFisc);
         }
 
+        [Fact]
+        public async Task Compor90_OutboundPageGoesOnPastAnotherIssuerAndAnUnknownUser()
+        {
+            string varDtA = DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd"), varDtB = DateTime.Today.AddDays(-9).ToString("yyyy-MM-dd");
+            string varCStr = await funcSetErpAsync("POSTGRESQL",
+                "DROP TABLE IF EXISTS c90_empresa_financeiro", "DROP TABLE IF EXISTS c90_empresa", "DROP TABLE IF EXISTS c90_usuario", "DROP TABLE IF EXISTS c90_documento",
+                "CREATE TABLE c90_empresa_financeiro (id int, cnpj varchar(20), razaosocial varchar(60), inscricaoestadual varchar(20))",
+                "CREATE TABLE c90_empresa (empresafinanceiro_Id int, uf_demp char(2))",
+                "CREATE TABLE c90_usuario (id int, login varchar(20))",
+                "CREATE TABLE c90_documento (ChaveNotaEletronica varchar(60), dataregistrofiscal date, datainclusao date, idusuario varchar(10), empresa_id int, Numero varchar(20), Valor varchar(20), CGCEmitente varchar(20), SituacaoNFe varchar(20), ModeloDocumentoFiscal varchar(2), FormaMovimento int)",
+                "INSERT INTO c90_empresa_financeiro VALUES (7, '" + CNPJ + "', 'Loja ERP', '')", "INSERT INTO c90_empresa VALUES (7, 'SP')",
+                // first an invoice of another issuer (inbound), then one of the company (outbound); neither user has a row
+                "INSERT INTO c90_documento VALUES ('35240399888777000166550010000000501000000505', '" + varDtA + "', '" + varDtA + "', '3', 7, '50', '0', '99888777000166', 'Autorizada', '55', 1)",
+                "INSERT INTO c90_documento VALUES ('" + CHAVE + "', '" + varDtB + "', '" + varDtB + "', '5', 7, '123', '0', '" + CNPJ + "', 'Autorizada', '55', 1)");
+            await funcSetProgramAsync("7");
+            string varPointerKey = "EXTSYS-" + _ExtSystId + "-POINTER-DOC-TABLE-" + CNPJ + "-SAIDAS";
+            await new clsDataParameter().funcSetAsync(varPointerKey, varDtA, true, false);
+            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "Compor", SysType = "ERP-90-COMPOR", DbaType = "POSTGRESQL", DbaConStr = varCStr, TableSufixName = "c90_", ForAllCompanies = "X", DFeDocIn = "X", DFeDocOut = "X" });
+            funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
+
+            // the company's invoice after the other issuer's is booked, with no user
+            Document varclsDoc = await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, CHAVE);
+            Assert.Equal(new[] { varDtB.Replace("-", "."), "" }, new[] { varclsDoc.DtRegFisc, varclsDoc.UsRegFisc ?? "" });
+            Assert.Equal(varDtB, await new clsDataParameter().funcGetAsync(varPointerKey, false, true, false));
+        }
+
+        [Fact]
+        public async Task Wsge_PrefixedCityTableAndOutboundPagePastAHeaderOfAnotherMonth()
+        {
+            DateTime varDtBase = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+            string varKeyNow = "35" + varDtBase.ToString("yyMM") + CHAVE.Substring(6);
+            string varCStr = await funcSetErpAsync("POSTGRESQL",
+                "DROP TABLE IF EXISTS wsge_ge018", "DROP TABLE IF EXISTS wsge_ge013", "DROP TABLE IF EXISTS wsge_ft118", "DROP TABLE IF EXISTS wsge_ne1106",
+                "CREATE TABLE wsge_ge018 (cd_filial int, dn_fantasia varchar(60), cd_cgcccpf varchar(20), cd_insc_est varchar(20), cd_municipio varchar(10))",
+                "CREATE TABLE wsge_ge013 (cd_municipio varchar(10), cd_uf char(2))",
+                "CREATE TABLE wsge_ft118 (dt_emissao timestamp, de_usuario varchar(20), cd_filial int, nr_nota_fiscal int, cd_especie varchar(5), cd_serie int)",
+                "CREATE TABLE wsge_ne1106 (cd_chave varchar(60), cd_filial int, nr_nota_fiscal int, cd_especie int, cd_serie int)",
+                "INSERT INTO wsge_ge018 VALUES (8, 'Filial Nova', '44.555.666/0001-81', '', '3550308')", "INSERT INTO wsge_ge013 VALUES ('3550308', 'SP')",
+                // header 100 has only a key of another month; header 123 (no user) has the key of its emission month
+                "INSERT INTO wsge_ft118 VALUES ('" + varDtBase.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss") + "', 'ana', 7, 100, 'NF', 1)",
+                "INSERT INTO wsge_ft118 VALUES ('" + varDtBase.AddHours(2).ToString("yyyy-MM-dd HH:mm:ss") + "', NULL, 7, 123, 'NF', 1)",
+                "INSERT INTO wsge_ne1106 VALUES ('" + CHAVE + "', 7, 100, 55, 1)", "INSERT INTO wsge_ne1106 VALUES ('" + varKeyNow + "', 7, 123, 55, 1)");
+            await funcSetProgramAsync("7");
+            await new clsDataDoc().funcInsertAsync(new Document { Filial = CNPJ, Chave = varKeyNow });
+            await new clsDataEstado().funcInsertAsync(new Estado { Code = "35", Sigla = "SP", Nome = "São Paulo" });
+            // the pointer's day 01 reads the same whether the database takes the date day or month first
+            await new clsDataParameter().funcSetAsync("EXTSYS-" + _ExtSystId + "-POINTER-DOC-TABLE-" + CNPJ + "-FT118", varDtBase.ToString("dd-MM-yyyy HH:mm:ss"), true, false);
+            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "WSGE", SysType = "PROC-FISCAL-WSGE", DbaType = "POSTGRESQL", DbaConStr = varCStr, TableSufixName = "wsge_", ForAllCompanies = "X", DFeFilial = "X", DFeDocOut = "X" });
+            funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
+
+            // the company's state came from the prefixed city table, and header 123 was booked
+            Assert.Equal("8", (await new clsDataFilial().funcGetItemByKeyAsync("44555666000181", false))?.ExtIdent);
+            Assert.Equal(varDtBase.ToString("yyyy-MM-dd"), (await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, varKeyNow)).DtRegFisc);
+        }
+
+        [Fact]
+        public async Task AuditorNet_TableRunWithNoRowsKeepsThePointer()
+        {
+            string varCStr = await funcSetErpAsync("POSTGRESQL", "DROP TABLE IF EXISTS GERJURID", "DROP TABLE IF EXISTS CMPNFREC01005",
+                "CREATE TABLE GERJURID (CODIGO int, FANTASIA varchar(60), CGC varchar(20))",
+                "CREATE TABLE CMPNFREC01005 (CONT_NOTA int, USUARIOCADASTROU int, DATAENTRADA varchar(10), DATACADASTRO varchar(10), CHAVEACESSONFE varchar(60))");
+            await funcSetProgramAsync("1_5");
+            string varPointerKey = "EXTSYS-" + _ExtSystId + "-POINTER-DOC-TABLE-CMPNFREC_" + CNPJ;
+            string varPointer = DateTime.Today.AddDays(-5).ToString("yyyy.MM.dd");
+            await new clsDataParameter().funcSetAsync(varPointerKey, varPointer, true, false);
+            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "Auditor", SysType = "AUDITOR_NET", DbaType = "POSTGRESQL", DbaConStr = varCStr, ForAllCompanies = "X", DFeDocIn = "X" });
+            funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
+
+            // no entry since the pointer: the next run still starts from it, not 90 days back
+            Assert.Equal(varPointer, await new clsDataParameter().funcGetAsync(varPointerKey, false, true, false));
+        }
+
         [Theory]
         [InlineData("ERP-Sisab")]
         [InlineData("ERP-90-COMPOR")]
