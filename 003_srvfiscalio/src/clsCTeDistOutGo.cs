@@ -104,7 +104,7 @@ namespace srv.fiscal.io
                 }
 
                 DateTime varEndOfDate = DateTime.Now;
-                if (!clsFunction.IsEmpty(_Filial.CTeOutLastScan))
+                if (!clsFunction.IsEmpty(_Filial.CTeOutLastScan) && !clsFunction.IsEmpty(_Filial.CTeOutFirstScan))
                 {
                     varEndOfDate = clsFunction.funcGetDate(_Filial.LastScanCTeOut);
                 }

@@ -93,7 +93,7 @@ namespace srv.fiscal.io
                     varStartDate = clsFunction.funcGetDate(_Filial.LastScanNFCeOut);
 
                 DateTime varEndOfDate = DateTime.Now;
-                if (!clsFunction.IsEmpty(_Filial.NFCeOutLastScan))
+                if (!clsFunction.IsEmpty(_Filial.NFCeOutLastScan) && !clsFunction.IsEmpty(_Filial.NFCeOutFirstScan))
                     varEndOfDate = clsFunction.funcGetDate(_Filial.LastScanNFCeOut);
 
                 _clsArguments.Message = "Consultando saldo de créditos especiais";

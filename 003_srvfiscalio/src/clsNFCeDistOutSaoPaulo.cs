@@ -121,9 +121,9 @@ namespace srv.fiscal.io
 
                 DateTime varEndOfDate = DateTime.Now;
 
-                // Note the flag NFCeOutLastScan is tested while LastScanNFCeOut is read as the end
-                // date.
-                if (!clsFunction.IsEmpty(_Filial.NFCeOutLastScan))
+                // With the flag NFCeOutLastScan, the first scan ends at LastScanNFCeOut; later runs,
+                // which start there, scan up to now.
+                if (!clsFunction.IsEmpty(_Filial.NFCeOutLastScan) && !clsFunction.IsEmpty(_Filial.NFCeOutFirstScan))
                 {
                     varEndOfDate = clsFunction.funcGetDateTime(_Filial.LastScanNFCeOut);
                 }

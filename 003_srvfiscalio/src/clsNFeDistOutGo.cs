@@ -144,10 +144,10 @@ namespace srv.fiscal.io
 
                 DateTime varEndOfDate = DateTime.Now;
 
-                if (!clsFunction.IsEmpty(_Filial.NFeOutLastScan))
+                if (!clsFunction.IsEmpty(_Filial.NFeOutLastScan) && !clsFunction.IsEmpty(_Filial.NFeOutFirstScan))
                 {
-                    // Upper bound of the scan: now, or the last saved scan date when the
-                    // NFeOutLastScan setting is filled.
+                    // Upper bound of the scan: now, or the last saved scan date on the first scan
+                    // when the NFeOutLastScan setting is filled.
                     varEndOfDate = clsFunction.funcGetDate(_Filial.LastScanNFeOut);
                 }
 				#endregion

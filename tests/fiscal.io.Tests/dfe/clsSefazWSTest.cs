@@ -272,6 +272,17 @@ namespace fiscal.io.Tests.dfe
             clsReturn varclsRet = await _clsTask.funcScanDFeOutScanAsync(funcTask("SCAN-DOCS-SAIDA", "NFe"));
             Assert.False(varclsRet.HasError, varclsRet.FirstErrorMessage());
             Assert.Equal("X", (await funcDocAsync(varKey))?.Emitida);
+
+            // With the last-scan flag set, a later scan covers the days since the last scan up to today.
+            const string varKey2 = "52241211444777000161550010000012351000012351";
+            funcWrite("nfe2.xml", clsXmlSamples.NFeProc(varKey2, "AAAA").Replace(clsXmlSamples.Emit, Cnpj).Replace("<dhEmi>2024-01-15", "<dhEmi>" + DateTime.Today.ToString("yyyy-MM-dd")));
+            FilialView varclsFilial = await clsSrvGeral.funcGetFilialAsync(Cnpj);
+            varclsFilial.NFeOutLastScan = "X";
+            varclsFilial.LastScanNFeOut = DateTime.Today.AddDays(-2).ToString("yyyy-MM-ddTHH:mm:ss");
+            await new clsDataFilial().funcUpdateAsync(varclsFilial);
+            varclsRet = await _clsTask.funcScanDFeOutScanAsync(funcTask("SCAN-DOCS-SAIDA", "NFe"));
+            Assert.False(varclsRet.HasError, varclsRet.FirstErrorMessage());
+            Assert.Equal("X", (await funcDocAsync(varKey2))?.Emitida);
         }
     }
 }
