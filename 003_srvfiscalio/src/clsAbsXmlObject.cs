@@ -984,8 +984,8 @@ namespace srv.fiscal.io
 
         /// <summary>
         /// Order matters: each event is saved, then its documents are re-analysed, then status rows
-        /// are written. After the loop, the 790700 detail rows are stored. Only when there are no
-        /// such rows are the Comex balance and scheduling steps requested.
+        /// are written. After the loop, the 790700 detail rows are stored, then the Comex balance and
+        /// scheduling steps are requested.
         /// </summary>
         public async Task<util.fiscal.io.clsReturn> funcSaveEventListFromDowSec(string pDocKey, List<data.fiscal.io.Event> pEventList, List<data.fiscal.io.Event790700> pEvent790700List, string pBatchNum)
         {
@@ -1087,10 +1087,6 @@ namespace srv.fiscal.io
                         await varclsDataEvt790700.funcUpdateAsync(varclsItem);
                     }
                 }
-
-                // Any 790700 detail rows end the method here. The balance and scheduling steps
-                // below run only for batches without such rows.
-                if (pEvent790700List.Count > 0) { return varclsReturnFunc; }
 
                 //Solicita o balanceamento automático - ISSUE #38.
 

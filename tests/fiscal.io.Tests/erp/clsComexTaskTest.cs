@@ -141,6 +141,20 @@ namespace fiscal.io.Tests.erp
         }
 
         [Fact]
+        public async Task AverbEventsOfADownload_StoreTheItemsAndScheduleTheNFeDueTask()
+        {
+            // the events of a downloaded NF-e with its averbação detail row (clsDFeKeyService)
+            await new clsDataParameter().funcSetAsync("Export-Siscomex-QueryDue", "X");
+            clsReturn varclsReturn = await new clsXMLNFeKey(await new clsDataConfig().funcGetItemByKeyAsync("", true), false).funcSaveEventListFromDowSec(NFE,
+                new System.Collections.Generic.List<Event> { new Event { Chave = NFE, tpEvento = "790700", nSeqEvento = "1", cStat = "135" } },
+                new System.Collections.Generic.List<Event790700> { new Event790700 { Chave = NFE, tpEvento = "790700", nSeqEvento = "1", nItem = "1", nDue = DUE } }, "");
+            Assert.False(varclsReturn.HasError, varclsReturn.funcGetAllMessageResult());
+
+            Assert.Equal(DUE, (await new clsDataEvent790700().funcGetItemByKeyAsync(new Event790700 { Chave = NFE, tpEvento = "790700", nSeqEvento = "1", nItem = "001" })).nDue);
+            Assert.Equal(NFE, (await new clsDataTaskAction().funcGetListByActionDocTypeChannelAsync("CONSULTA-SISCOMEX", "API-DUE-DATA", "")).Single().DocKey);
+        }
+
+        [Fact]
         public async Task Request_WithoutSignIn_IsRefused()
         {
             FilialView varclsFilial = await new clsDataFilial().funcGetItemByKeyAsync(CNPJ);
