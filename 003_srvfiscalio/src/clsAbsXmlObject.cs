@@ -69,9 +69,9 @@ namespace srv.fiscal.io
                     varxmlStr = funcFixXmlSefazParana(varxmlStr, pDocType);
                     System.Xml.XmlDocument varXmlDocument = util.fiscal.io.clsXmlHandler.funcGetStr(varxmlStr);
                     intXmlObject varclsFactorySave = await varclsFactory.funcGetClassAsync(_clsConfig, varXmlDocument, _Reload);
-                    // A node that no factory class handles stops the whole list. Values already
-                    // collected from earlier nodes are returned without an error.
-                    if (varclsFactorySave == null) { return varclsReturnFunc; }
+                    // A node that no factory class handles is passed over; the nodes after it
+                    // are still saved.
+                    if (varclsFactorySave == null) { continue; }
                     // Each item gets its own clone of the options, so setting ParXmlObject for one
                     // node does not leak into the options of the next.
                     clsXmlObjOption varclsOptionsItem = pOptions.GetClone();

@@ -59,7 +59,7 @@ namespace srv.fiscal.io
 
 				varString = _clsHelper.Get(pOptions.ParXmlObject, @"distDFeInt", @"CNPJ");
 
-				if (varString == null && pOptions.ParFilial == null)
+				if (clsFunction.IsEmpty(varString) && pOptions.ParFilial == null)
 				{
 					varclsReturnFunc.AddValue(
 						new clsValue(@"ProcType", enProcessType.enXmlNotValid));
@@ -67,6 +67,7 @@ namespace srv.fiscal.io
 					clsMessage varclsMessage = new clsMessage(
 						@"E", @"888", @"Não foi possível ler uma ou mais tags do arquivo XML.", null, string.Empty);
 					varclsReturnFunc.AddMessage(varclsMessage);
+					return varclsReturnFunc;
 				}
 				else
 				{
@@ -94,9 +95,9 @@ namespace srv.fiscal.io
 
 					if (varclsXmlObj == null)
 					{
-						// An entry no handler recognises ends the whole list, keeping only the
-						// values gathered from the entries before it.
-						return varclsReturnFunc;
+						// An entry no handler recognises is passed over; the entries after it
+						// are still saved.
+						continue;
 					}
 
 					// Outras propriedades que atendem ao processo

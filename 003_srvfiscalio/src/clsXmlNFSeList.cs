@@ -51,13 +51,13 @@ namespace srv.fiscal.io
 
 						XmlDocument varXmlDocument = clsXmlHandler.funcGetStr(varXmlText);
 
-						// If no handler is recognised for a document, processing stops and only
-						// the values gathered from earlier entries are returned.
+						// A document no handler recognises is passed over; the entries after it
+						// are still saved.
 						intXmlObject varclsXmlObj = await varclsFactory.funcGetClassAsync(_clsConfig, varXmlDocument, _Reload);
 
 						if (varclsXmlObj == null)
 						{
-							return varclsReturnFunc;
+							continue;
 						}
 
 						// Each entry is saved with a clone of the caller's options, with only its

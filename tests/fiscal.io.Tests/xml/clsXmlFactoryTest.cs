@@ -125,6 +125,40 @@ namespace fiscal.io.Tests.xml
         }
 
         [Fact]
+        public async Task DFeList_PassesOverAnUnknownEntryAndRefusesAListWithoutBranch()
+        {
+            await funcSetDbaAsync();
+            string varLote = "<loteDistDFeInt><docZip>" + clsCompress.funcZipTextToString("<outro/>") + "</docZip><docZip>"
+                + clsCompress.funcZipTextToString(clsXmlSamples.NFeProc(clsXmlValidatorTest.NFeKey, "AAAA")) + "</docZip></loteDistDFeInt>";
+            // an entry no handler reads is passed over: the NF-e after it is saved
+            await funcSaveAsync("<retDistDFeInt><distDFeInt><CNPJ>" + clsXmlSamples.Emit + "</CNPJ></distDFeInt>" + varLote + "</retDistDFeInt>", clsDFeCodes.enTypeXML.DFE_LIST, typeof(clsXmlDFeList));
+            Assert.Equal("X", (await new clsDataDoc().funcGetItemByKeyAsync(clsXmlSamples.Emit, clsXmlValidatorTest.NFeKey))?.HasXml);
+
+            // no branch CNPJ tag and no branch in the options: the list is refused
+            var varXml = new XmlDocument();
+            varXml.LoadXml("<retDistDFeInt>" + varLote + "</retDistDFeInt>");
+            clsReturn varReturn = await new clsXmlDFeList(_clsConfig, false).funcSaveXmlObjAsync(new clsXmlObjOption { ParXmlObject = varXml, ParDFeSource = "Sefaz" });
+            Assert.Equal("Não foi possível ler uma ou mais tags do arquivo XML.", varReturn.FirstErrorMessage());
+        }
+
+        [Fact]
+        public async Task NFSeListAndNFeLog_PassOverAnUnknownEntry()
+        {
+            await funcSetDbaAsync();
+            string varKey = "35503082212345678000195000000000001024011234567891";
+            string varNFSe = "<NFSe xmlns=\"http://www.sped.fazenda.gov.br/nfse\" versao=\"1.00\"><infNFSe Id=\"NFS" + varKey + "\"><xLocEmi>SAO PAULO</xLocEmi><nNFSe>10</nNFSe><cStat>100</cStat>"
+                + "<dhProc>2024-01-18T09:00:00-03:00</dhProc><emit><CNPJ>" + clsXmlSamples.Emit + "</CNPJ><xNome>EMITENTE TESTE LTDA</xNome></emit><valores><vLiq>100.00</vLiq></valores>"
+                + "<DPS versao=\"1.00\"><infDPS Id=\"DPS1\"><tpAmb>2</tpAmb><dhEmi>2024-01-18T08:00:00-03:00</dhEmi><prest><CNPJ>" + clsXmlSamples.Emit + "</CNPJ></prest>"
+                + "<toma><CNPJ>" + clsXmlSamples.Dest + "</CNPJ><xNome>DESTINATARIO TESTE SA</xNome></toma></infDPS></DPS></infNFSe></NFSe>";
+            await funcSaveAsync("<LoteDistribuicaoNSUResponse><DistribuicaoNSU><ArquivoXml>" + clsCompress.funcZipTextToString("<outro/>") + "</ArquivoXml></DistribuicaoNSU>"
+                + "<DistribuicaoNSU><ArquivoXml>" + clsCompress.funcZipTextToString(varNFSe) + "</ArquivoXml></DistribuicaoNSU></LoteDistribuicaoNSUResponse>", clsDFeCodes.enTypeXML.NFSE_LIST, typeof(clsXmlNFSeList));
+            Assert.Equal("10", (await new clsDataDoc().funcGetItemByKeyAsync(clsXmlSamples.Emit, varKey))?.Num);
+
+            await funcSaveAsync("<NFeLog><outro/>" + clsXmlSamples.NFeProc(clsXmlValidatorTest.NFeKey, "AAAA") + "</NFeLog>", clsDFeCodes.enTypeXML.NFE_BATCH, typeof(clsXMLNFeBatch));
+            Assert.Equal("X", (await new clsDataDoc().funcGetItemByKeyAsync(clsXmlSamples.Emit, clsXmlValidatorTest.NFeKey))?.HasXml);
+        }
+
+        [Fact]
         public async Task CTeInutilization_OneVoidedDocumentPerNumber()
         {
             await funcSetDbaAsync();
