@@ -520,7 +520,7 @@ namespace srv.fiscal.io.ftp
                         varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Ftp", "-> Enviando arquivo ao Servidor Ftp", "funcSendFileAsync");
                         var options = new TransferOptions();
                         options.OverwriteMode = OverwriteMode.Overwrite;
-                        pFtpClient.PutFiles(pFilePath, varDestinationFileName, false, options);
+                        pFtpClient.PutFiles(pFilePath, varDestinationFileName, false, options).Check();
                     }
                 }
             }

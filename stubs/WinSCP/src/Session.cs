@@ -131,18 +131,28 @@ namespace WinSCP
         /// <summary>
         /// Uploads one local file to remotePath (a path ending in "/" is a folder: the file keeps
         /// its name), replacing a remote file; with remove, the local file is deleted afterwards.
-        /// A failed transfer throws here (WinSCP would keep it in the result it returns).
+        /// As WinSCP, a failed transfer does not throw: it is kept in the result, whose Check()
+        /// throws it.
         /// </summary>
-        public void PutFiles(string localPath, string remotePath, bool remove, TransferOptions options)
+        public TransferOperationResult PutFiles(string localPath, string remotePath, bool remove, TransferOptions options)
         {
             clsRemote varRemote = funcGetRemote();
-            if (!File.Exists(localPath))
-                throw new FileNotFoundException("File " + localPath + " does not exist.", localPath);
+            TransferOperationResult varResult = new TransferOperationResult();
+            try
+            {
+                if (!File.Exists(localPath))
+                    throw new FileNotFoundException("File " + localPath + " does not exist.", localPath);
 
-            string varTarget = remotePath.EndsWith("/") ? remotePath + Path.GetFileName(localPath) : remotePath;
-            varRemote.funcUpload(localPath, varTarget);
-            varRemote.funcSetTime(varTarget, File.GetLastWriteTimeUtc(localPath));
-            if (remove) File.Delete(localPath);
+                string varTarget = remotePath.EndsWith("/") ? remotePath + Path.GetFileName(localPath) : remotePath;
+                varRemote.funcUpload(localPath, varTarget);
+                varRemote.funcSetTime(varTarget, File.GetLastWriteTimeUtc(localPath));
+                if (remove) File.Delete(localPath);
+            }
+            catch (Exception ex)
+            {
+                varResult.Failures.Add(ex);
+            }
+            return varResult;
         }
 
         /// <summary>True when a file or folder is at path.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for the WinSCP .NET assembly's SessionOptions, TransferOptions, RemoteFileInfo and
+// Stand-in for the WinSCP .NET assembly's SessionOptions, TransferOptions, TransferOperationResult, RemoteFileInfo and
 // enumerations (WinSCP drives WinSCP.exe, which neither a registry serves nor Mono runs): only the
 // options the callers set.
 using System;
@@ -75,6 +75,18 @@ namespace WinSCP
     public sealed class TransferOptions
     {
         public OverwriteMode OverwriteMode { get; set; } = OverwriteMode.Overwrite;
+    }
+
+    /// <summary>The result of PutFiles: the errors of its transfers, which it does not throw.</summary>
+    public sealed class TransferOperationResult
+    {
+        internal readonly System.Collections.Generic.List<Exception> Failures = new System.Collections.Generic.List<Exception>();
+
+        /// <summary>Nothing when every transfer succeeded, else throws the first error.</summary>
+        public void Check()
+        {
+            if (Failures.Count > 0) throw Failures[0];
+        }
     }
 
     public sealed class RemoteFileInfo

@@ -41,6 +41,8 @@ namespace fiscal.io.Tests.channels
 
             clsReturn varReturn = await varFtp.funcSendFileAsync(varFolder, varLocalFile, varLocalFile, "", "XML");
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            // a folder the user may not write into: the server refuses the upload, and the send is an error
+            Assert.True((await varFtp.funcSendFileAsync("/", varLocalFile, varLocalFile, "", "XML")).HasError);
             varReturn = await varFtp.funcGetFileListAsync(varFolder);
             Assert.Contains(varName, varReturn.GetObject<List<string>>("Object"));
 
