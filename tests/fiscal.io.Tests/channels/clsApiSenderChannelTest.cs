@@ -105,13 +105,15 @@ namespace fiscal.io.Tests.channels
                     varClient.GetStream().Write(varRequest, 0, varRequest.Length);
                     varAnswer = new StreamReader(varClient.GetStream()).ReadToEnd();
                 }
-                // A client posting its JSON in UTF-8: the accented name of the company is stored as sent.
+                // A client posting its JSON in UTF-8, in two parts a moment apart: the accented name of the company is stored as sent.
                 await new clsDataCertContent().funcInsertAsync(new CertContent { Serial = "0A1B2C", Password = "" });
                 using (TcpClient varClient = new TcpClient(AddressFamily.InterNetwork) { ReceiveTimeout = 30000 })
                 {
                     varClient.Connect(Dns.GetHostEntry(Environment.MachineName).AddressList.Last(r => r.AddressFamily == AddressFamily.InterNetwork), int.Parse(varServer.SockSrvIn_Port));
                     byte[] varRequest = System.Text.Encoding.UTF8.GetBytes("{\"Socket\":\"/POST/COMPANY\",\"CNPJ\":\"98765432000110\",\"Nome\":\"CONSTRUÇÃO SÃO JOSÉ LTDA\",\"Estado\":\"SP\",\"Certificado\":\"0A1B2C\",\"Environment\":\"1\"}");
-                    varClient.GetStream().Write(varRequest, 0, varRequest.Length);
+                    varClient.GetStream().Write(varRequest, 0, 40);
+                    await Task.Delay(500);
+                    varClient.GetStream().Write(varRequest, 40, varRequest.Length - 40);
                     new StreamReader(varClient.GetStream()).ReadToEnd();
                 }
             }

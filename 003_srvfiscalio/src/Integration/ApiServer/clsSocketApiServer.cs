@@ -165,7 +165,7 @@ namespace srv.fiscal.io.Integration.ApiServer
 
                 varStateObject.sb.Append(varChunk);
 
-                if (varHandler.Available > 0)
+                if (varHandler.Available > 0 || !funcIsWholeRequest(varStateObject.sb.ToString()))
                 {
                     AsyncCallback ascallback = new AsyncCallback(funcReadCallback);
 
@@ -199,6 +199,33 @@ namespace srv.fiscal.io.Integration.ApiServer
             {
                 varclsTracer.funcTrace(NLog.LogLevel.Error, varclsChannel, "Integração via Api Socket", "-> Erro " + ex.Message + " - " + ex.StackTrace, "funcReadCallback");
             }
+        }
+
+        /// <summary>
+        /// A request is whole once its JSON object is closed: the client sends no length nor end
+        /// mark and waits for the answer on the same socket, so a request that came in several
+        /// segments is read on until then. A request that is no JSON object (/GET/...) is whole as read.
+        /// </summary>
+        private static bool funcIsWholeRequest(string pContent)
+        {
+            if (!pContent.TrimStart().StartsWith("{"))
+            {
+                return true;
+            }
+            int varDepth = 0;
+            bool varInString = false;
+            for (int i = 0; i < pContent.Length; i++)
+            {
+                if (varInString)
+                {
+                    if (pContent[i] == '\\') i++;
+                    else if (pContent[i] == '"') varInString = false;
+                }
+                else if (pContent[i] == '"') varInString = true;
+                else if (pContent[i] == '{') varDepth++;
+                else if (pContent[i] == '}') varDepth--;
+            }
+            return varDepth <= 0 && !varInString;
         }
 
         private void funcSendToClient(Socket pHandler, string pContent)
