@@ -117,13 +117,22 @@ namespace srv.fiscal.io
                         Directory.CreateDirectory(varPluginFolder);
 
                         //Faz extração de todos arquivos do binário
-                        foreach (ZipArchiveEntry zipArchiveEntry in ZipArchive
-                            .Open(await varclsDataDocBin.funcGetAsync(varclsPlugin.plGuid, false), null)
-                            .Entries.Where(entry => !entry.IsDirectory))
+                        try
                         {
-                            //Escreve o arquivo na pasta correta
-                            ExtractionOptions varExtOptions = new ExtractionOptions() { ExtractFullPath = false, Overwrite = true };
-                            zipArchiveEntry.WriteToDirectory(varPluginFolder, varExtOptions);
+                            foreach (ZipArchiveEntry zipArchiveEntry in ZipArchive
+                                .Open(await varclsDataDocBin.funcGetAsync(varclsPlugin.plGuid, false), null)
+                                .Entries.Where(entry => !entry.IsDirectory))
+                            {
+                                //Escreve o arquivo na pasta correta
+                                ExtractionOptions varExtOptions = new ExtractionOptions() { ExtractFullPath = false, Overwrite = true };
+                                zipArchiveEntry.WriteToDirectory(varPluginFolder, varExtOptions);
+                            }
+                        }
+                        catch
+                        {
+                            //Extração falhou: remove a pasta, para que a próxima sincronização extraia de novo
+                            Directory.Delete(varPluginFolder, true);
+                            throw;
                         }
                     }
                 }

@@ -58,6 +58,13 @@ public class clsMainClass : IPlugin
             }
             clsReturn varReturn = await new clsPluginService().funcImportAsync(varZip);
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
+            // an extraction that fails (its binary cannot be read) leaves no folder: once the binary is back, the next sync loads the plug-in
+            foreach (string varFolder in Directory.GetDirectories(new clsFileManager().funcGetFolderPath("Plugins"))) Directory.Delete(varFolder, true);
+            await new clsDataDocBinary().funcDeleteAsync(varGuid);
+            Assert.True((await new clsPluginService().funcSyncAsync()).HasError);
+            await new clsDataDocBinary().funcPutAsync(varGuid, varZip);
+            varReturn = await new clsPluginService().funcSyncAsync();
+            Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
 
             Channel varChannel = new Channel { ID = Guid.NewGuid().ToString("N"), Proposal = "RECEIV", TypeInt = "PLUGIN", Plugin_Guid = varGuid, ForAllCompanies = "X", DocIn = "X", NFeDoc = "X" };
             await new clsDataChannel().funcInsertAsync(varChannel);
