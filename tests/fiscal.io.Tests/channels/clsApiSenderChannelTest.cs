@@ -114,7 +114,8 @@ namespace fiscal.io.Tests.channels
                     varClient.GetStream().Write(varRequest, 0, 40);
                     await Task.Delay(500);
                     varClient.GetStream().Write(varRequest, 40, varRequest.Length - 40);
-                    new StreamReader(varClient.GetStream()).ReadToEnd();
+                    // the answer, the company as stored, carries the name as sent
+                    Assert.Contains("CONSTRUÇÃO SÃO JOSÉ LTDA", new StreamReader(varClient.GetStream()).ReadToEnd());
                 }
             }
             finally

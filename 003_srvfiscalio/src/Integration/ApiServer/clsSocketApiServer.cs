@@ -232,7 +232,7 @@ namespace srv.fiscal.io.Integration.ApiServer
         {
             try
             {
-                byte[] varSendData = Encoding.ASCII.GetBytes(pContent);
+                byte[] varSendData = Encoding.UTF8.GetBytes(pContent);
 
                 AsyncCallback varasyncCallback = new AsyncCallback(funcSendCallback);
 
