@@ -129,32 +129,32 @@ namespace audit.fiscal.io
                     if (clsFunction.IsEqual(pclsDoc.Canceled, "X") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "101"))
                     {
-                        await funcAddAuditAsync(
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(
                             pclsFisc, pclsDoc.Chave,
                             "DOC-CANC-FISC-APRV",
-                            "Aprovado", "Cancelado", pFisObjLine, pclsDoc);
+                            "Aprovado", "Cancelado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "I") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "102"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-INUT-FISC-APRV", "Aprovado",
-                            "Inutilizado", pFisObjLine, pclsDoc);
+                            "Inutilizado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "D") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "110") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "301") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "302"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-DENE-FISC-APRV", "Aprovado",
-                            "Denegado", pFisObjLine, pclsDoc);
+                            "Denegado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "R"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-REJE-FISC-APRV", "Aprovado",
-                            "Rejeitado", pFisObjLine, pclsDoc);
+                            "Rejeitado", pFisObjLine, pclsDoc));
                     }
                 }
                 else if (clsFunction.IsEqual(DocSitua, "02", "03", false))
@@ -164,31 +164,31 @@ namespace audit.fiscal.io
                     if (clsFunction.IsEqual(pclsDoc.Canceled, "") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "100"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-APRV-FISC-CANC", "Cancelado",
-                            "Aprovado", pFisObjLine, pclsDoc);
+                            "Aprovado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "I") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "102"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-INUT-FISC-CANC", "Cancelado",
-                            "Inutilizado", pFisObjLine, pclsDoc);
+                            "Inutilizado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "D") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "110") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "301") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "302"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-DENE-FISC-CANC", "Cancelado",
-                            "Denegado", pFisObjLine, pclsDoc);
+                            "Denegado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "R"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-REJE-FISC-CANC", "Cancelado",
-                            "Rejeitado", pFisObjLine, pclsDoc);
+                            "Rejeitado", pFisObjLine, pclsDoc));
                     }
                 }
                 else if (clsFunction.IsEqual(DocSitua, "04"))
@@ -196,29 +196,29 @@ namespace audit.fiscal.io
                     if (clsFunction.IsEqual(pclsDoc.Canceled, "") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "100"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-APRV-FISC-DENE", "Denegado",
-                            "Aprovado", pFisObjLine, pclsDoc);
+                            "Aprovado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "I") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "102"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-INUT-FISC-DENE", "Denegado",
-                            "Inutilizado", pFisObjLine, pclsDoc);
+                            "Inutilizado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "X") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "101"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-CANC-FISC-DENE",
-                            "Denegado", "Cancelado", pFisObjLine, pclsDoc);
+                            "Denegado", "Cancelado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "R"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-REJE-FISC-DENE", "Denegado",
-                            "Rejeitado", pFisObjLine, pclsDoc);
+                            "Rejeitado", pFisObjLine, pclsDoc));
                     }
                 }
                 else if (clsFunction.IsEqual(DocSitua, "05"))
@@ -226,31 +226,31 @@ namespace audit.fiscal.io
                     if (clsFunction.IsEqual(pclsDoc.Canceled, "") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "100"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-APRV-FISC-INUT", "Inutilizado",
-                            "Aprovado", pFisObjLine, pclsDoc);
+                            "Aprovado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "X") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "101"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-CANC-FISC-INUT", "Inutilizado",
-                            "Cancelado", pFisObjLine, pclsDoc);
+                            "Cancelado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "D") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "110") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "301") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "302"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-DENE-FISC-INUT", "Inutilizado",
-                            "Denegado", pFisObjLine, pclsDoc);
+                            "Denegado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "R"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-REJE-FISC-INUT", "Inutilizado",
-                            "Rejeitado", pFisObjLine, pclsDoc);
+                            "Rejeitado", pFisObjLine, pclsDoc));
                     }
                 }
                 else if (clsFunction.IsEqual(DocSitua, "06"))
@@ -258,32 +258,32 @@ namespace audit.fiscal.io
                     if (clsFunction.IsEqual(pclsDoc.Canceled, "X") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "101"))
                     {
-                        await funcAddAuditAsync(
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(
                             pclsFisc, pclsDoc.Chave,
                             "DOC-CANC-FISC-APRV",
-                            "Aprovado", "Cancelado", pFisObjLine, pclsDoc);
+                            "Aprovado", "Cancelado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "I") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "102"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-INUT-FISC-APRV", "Aprovado",
-                            "Inutilizado", pFisObjLine, pclsDoc);
+                            "Inutilizado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "D") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "110") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "301") ||
                         clsFunction.IsEqual(pclsDoc.cStat, "302"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-DENE-FISC-APRV", "Aprovado",
-                            "Denegado", pFisObjLine, pclsDoc);
+                            "Denegado", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.Canceled, "R"))
                     {
-                        await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pclsDoc.Chave,
                             "DOC-REJE-FISC-APRV", "Aprovado",
-                            "Rejeitado", pFisObjLine, pclsDoc);
+                            "Rejeitado", pFisObjLine, pclsDoc));
                     }
 
                     // The complement check needs the parsed XML fields. Without a stored XML,
@@ -295,29 +295,29 @@ namespace audit.fiscal.io
                         if (clsFunction.funcIsNFe(pclsDoc.Model) &&
                             !clsFunction.IsEqual(pclsDoc.FinNFe, "2"))
                         {
-                            await funcAddAuditAsync(
+                            varclsReturnFunc.AddRange(await funcAddAuditAsync(
                                 pclsFisc, pclsDoc.Chave,
                                 "DOC-NORM-FISC-COMP",
                                 "Complementar", "Normal",
-                                pFisObjLine, pclsDoc);
+                                pFisObjLine, pclsDoc));
                         }
                         else if (clsFunction.funcIsNFCe(pclsDoc.Model) &&
                             !clsFunction.IsEqual(pclsDoc.FinNFe, "2"))
                         {
-                            await funcAddAuditAsync(
+                            varclsReturnFunc.AddRange(await funcAddAuditAsync(
                                 pclsFisc, pclsDoc.Chave,
                                 "DOC-NORM-FISC-COMP",
                                 "Complementar", "Normal",
-                                pFisObjLine, pclsDoc);
+                                pFisObjLine, pclsDoc));
                         }
                         else if (clsFunction.funcIsCTe(pclsDoc.Model) &&
                             !clsFunction.IsEqual(pclsDoc.TpDoc, "1"))
                         {
-                            await funcAddAuditAsync(
+                            varclsReturnFunc.AddRange(await funcAddAuditAsync(
                                 pclsFisc, pclsDoc.Chave,
                                 "DOC-NORM-FISC-COMP",
                                 "Complementar", "Normal",
-                                pFisObjLine, pclsDoc);
+                                pFisObjLine, pclsDoc));
                         }
                     }
                 }
@@ -345,24 +345,24 @@ namespace audit.fiscal.io
 
                 if (varclsDFeCodes.IsNFeDisagree(pclsDoc.ManifCode))
                 {
-                    await funcAddAuditAsync(
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(
                         pclsFisc, pclsDoc.Chave,
                         "DOC-TERC-NFE-DISAGR", "Regular",
-                        "Operação não realizada", pFisObjLine, pclsDoc);
+                        "Operação não realizada", pFisObjLine, pclsDoc));
                 }
                 else if (varclsDFeCodes.IsNFeUnknow(pclsDoc.ManifCode))
                 {
-                    await funcAddAuditAsync(
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(
                         pclsFisc, pclsDoc.Chave,
                         "DOC-TERC-NFE-UNKNOW", "Regular",
-                        "Operação desconhecida", pFisObjLine, pclsDoc);
+                        "Operação desconhecida", pFisObjLine, pclsDoc));
                 }
                 else if (varclsDFeCodes.IsCTeDisagree(pclsDoc.ManifCode))
                 {
-                    await funcAddAuditAsync(
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(
                         pclsFisc, pclsDoc.Chave,
                         "DOC-TERC-CTE-DISAGR", "Regular",
-                        "Desacordo do Serviço", pFisObjLine, pclsDoc);
+                        "Desacordo do Serviço", pFisObjLine, pclsDoc));
                 }
             }
             catch (Exception ex)
@@ -388,18 +388,18 @@ namespace audit.fiscal.io
                     if (clsFunction.IsEqual(pclsDoc.TomaID,
                         pclsFisc.Filial) && !clsFunction.IsEqual(pIndOper, "0"))
                     {
-                        await funcAddAuditAsync(
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(
                             pclsFisc, pclsDoc.Chave,
                             "DOC-TOMAD-FISC-PREST", "1 - Prestação",
-                            "0 - Aquisição", pFisObjLine, pclsDoc);
+                            "0 - Aquisição", pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pclsDoc.EmitID,
                         pclsFisc.Filial) && !clsFunction.IsEqual(pIndOper, "1"))
                     {
-                        await funcAddAuditAsync(
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(
                             pclsFisc, pclsDoc.Chave,
                             "DOC-PREST-FISC-TOMAD", "0 - Aquisição",
-                            "1 - Prestação", pFisObjLine, pclsDoc);
+                            "1 - Prestação", pFisObjLine, pclsDoc));
                     }
 
                     // This runs independently of the branch above. A transport document where the
@@ -409,9 +409,9 @@ namespace audit.fiscal.io
                         pclsFisc.Filial) && !clsFunction.IsEqual(
                             pclsDoc.EmitID, pclsFisc.Filial))
                     {
-                        await funcAddAuditAsync(
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(
                             pclsFisc, pclsDoc.Chave, "DFE-NOTE-RELATED",
-                            string.Empty, string.Empty, pFisObjLine, pclsDoc);
+                            string.Empty, string.Empty, pFisObjLine, pclsDoc));
                     }
                 }
 
@@ -424,24 +424,24 @@ namespace audit.fiscal.io
                     if (!clsFunction.IsEqual(pclsDoc.EmitID, pclsFisc.Filial) &&
                         !clsFunction.IsEqual(pclsDoc.DestinID, pclsFisc.Filial))
                     {
-                        await funcAddAuditAsync(
+                        varclsReturnFunc.AddRange(await funcAddAuditAsync(
                             pclsFisc, pclsDoc.Chave, "DFE-NOTE-RELATED",
-                            string.Empty, string.Empty, pFisObjLine, pclsDoc);
+                            string.Empty, string.Empty, pFisObjLine, pclsDoc));
                     }
                     else if (clsFunction.IsEqual(pIndOper, "1"))
                     {
                         if (!clsFunction.IsEqual(pclsDoc.EmitID, pclsFisc.Filial))
                         {
-                            await funcAddAuditAsync(
+                            varclsReturnFunc.AddRange(await funcAddAuditAsync(
                                 pclsFisc, pclsDoc.Chave, "DOC-ENTRA-FISC-SAIDA",
-                                "1 - Saida", "0 - Entrada", pFisObjLine, pclsDoc);
+                                "1 - Saida", "0 - Entrada", pFisObjLine, pclsDoc));
                         }
                         else if (clsFunction.IsEqual(pclsDoc.EmitID, pclsFisc.Filial) &&
                             clsFunction.IsEqual(pclsDoc.TpDoc, "0"))
                         {
-                            await funcAddAuditAsync(
+                            varclsReturnFunc.AddRange(await funcAddAuditAsync(
                                 pclsFisc, pclsDoc.Chave, "DOC-ENTRA-FISC-SAIDA",
-                                "1 - Saida", "0 - Entrada", pFisObjLine, pclsDoc);
+                                "1 - Saida", "0 - Entrada", pFisObjLine, pclsDoc));
                         }
                     }
                     else if (clsFunction.IsEqual(pIndOper, "0"))
@@ -455,31 +455,31 @@ namespace audit.fiscal.io
                                 pclsDoc.DestinID, pclsFisc.Filial, string.Empty, false) &&
                             clsFunction.IsEqual(pclsDoc.TpDoc, "1"))
                         {
-                            await funcAddAuditAsync(
+                            varclsReturnFunc.AddRange(await funcAddAuditAsync(
                             pclsFisc, pclsDoc.Chave, "DOC-SAIDA-FISC-ENTRA",
-                            "0 - Entrada", "1 - Saída", pFisObjLine, pclsDoc);
+                            "0 - Entrada", "1 - Saída", pFisObjLine, pclsDoc));
                         }
                         else if (clsFunction.IsEqual(pclsDoc.DestinID, pclsFisc.Filial) &&
                             clsFunction.IsEqual(pclsDoc.TpDoc, "0"))
                         {
-                            await funcAddAuditAsync(
+                            varclsReturnFunc.AddRange(await funcAddAuditAsync(
                                 pclsFisc, pclsDoc.Chave, "DFE-FORN-ENTRADA",
-                                "0 - Entrada", "0 - Entrada", pFisObjLine, pclsDoc);
+                                "0 - Entrada", "0 - Entrada", pFisObjLine, pclsDoc));
                         }
                         else if (clsFunction.IsEqual(pclsDoc.EmitID, pclsFisc.Filial) &&
                             clsFunction.IsEqual(pclsDoc.TpDoc, "1"))
                         {
-                            await funcAddAuditAsync(
+                            varclsReturnFunc.AddRange(await funcAddAuditAsync(
                                 pclsFisc, pclsDoc.Chave, "DOC-SAIDA-FISC-ENTRA",
-                                "0 - Entrada", "1 - Saida", pFisObjLine, pclsDoc);
+                                "0 - Entrada", "1 - Saida", pFisObjLine, pclsDoc));
                         }
                         else if (!clsFunction.IsEqual(pclsDoc.EmitID, pclsFisc.Filial) &&
                             !clsFunction.IsEqual(
                                 pclsDoc.DestinID, pclsFisc.Filial, string.Empty, false))
                         {
-                            await funcAddAuditAsync(
+                            varclsReturnFunc.AddRange(await funcAddAuditAsync(
                                 pclsFisc, pclsDoc.Chave, "DFE-NOTE-RELATED",
-                                string.Empty, string.Empty, pFisObjLine, pclsDoc);
+                                string.Empty, string.Empty, pFisObjLine, pclsDoc));
                         }
                     }
                 }
@@ -489,16 +489,16 @@ namespace audit.fiscal.io
                 if (clsFunction.IsEmpty(pclsDoc.Emitida) &&
                     clsFunction.IsEqual(pIndEmit, "0"))
                 {
-                    await funcAddAuditAsync(
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(
                         pclsFisc, pclsDoc.Chave, "DOC-TERCR-FISC-PROPR",
-                        "0 - Emissão própria", "1 - Terceiros", pFisObjLine, pclsDoc);
+                        "0 - Emissão própria", "1 - Terceiros", pFisObjLine, pclsDoc));
                 }
                 else if (!clsFunction.IsEmpty(pclsDoc.Emitida) &&
                     clsFunction.IsEqual(pIndEmit, "1"))
                 {
-                    await funcAddAuditAsync(
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(
                         pclsFisc, pclsDoc.Chave, "DOC-PROPR-FISC-TERCR",
-                        "1 - Terceiros", "0 - Emissão própria", pFisObjLine, pclsDoc);
+                        "1 - Terceiros", "0 - Emissão própria", pFisObjLine, pclsDoc));
                 }
             }
             catch (Exception ex)
@@ -525,34 +525,34 @@ namespace audit.fiscal.io
 
                 if (!varclsService.funcIsDigitOk(pDocKey))
                 {
-                    await funcAddAuditAsync(
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(
                         pclsFisc, pDocKey, "FISC-ERROR-DOCKEY",
-                        string.Empty, string.Empty, null, null);
+                        string.Empty, string.Empty, null, null));
                 }
 
                 var varclsDoc = await varclsDataDoc.funcGetItemByKeyAsync(
                     pclsFisc.Filial, pDocKey);
                 if (varclsDoc == null)
                 {
-                    await funcAddAuditAsync(
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(
                         pclsFisc, pDocKey, "DOC-NOT-FOUND",
-                        string.Empty, string.Empty, null, null);
+                        string.Empty, string.Empty, null, null));
                     return varclsReturnFunc;
                 }
 
                 if (!clsFunction.IsEmpty(varclsDoc.XmlError) &&
                     clsFunction.IsEmpty(varclsDoc.FisIoApi))
                 {
-                    await funcAddAuditAsync(
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(
                         pclsFisc, pDocKey, "DOC-ERROR-XMLJUR",
-                        string.Empty, string.Empty, null, null);
+                        string.Empty, string.Empty, null, null));
                 }
 
                 if (clsFunction.IsEmpty(varclsDoc.HasXml))
                 {
-                    await funcAddAuditAsync(
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(
                         pclsFisc, pDocKey, "XML-NOT-FOUND",
-                        string.Empty, string.Empty, null, null);
+                        string.Empty, string.Empty, null, null));
                 }
 
                 var varclsItemList = new List<DocItem>();
@@ -592,15 +592,15 @@ namespace audit.fiscal.io
                 if (varclsFiscLinks.Any(r => clsFunction
                     .IsEqual(r.DocFisc, pclsFisc.DocId)))
                 {
-                    await funcAddAuditAsync(
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(
                         pclsFisc, pclsDoc.Chave, "DOC-DUPLIC-CURRENT",
-                        string.Empty, string.Empty, pFisObjLine, pclsDoc);
+                        string.Empty, string.Empty, pFisObjLine, pclsDoc));
                 }
                 else if (varclsFiscLinks.Count > 0)
                 {
-                    await funcAddAuditAsync(
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(
                         pclsFisc, pclsDoc.Chave, "DOC-DUPLIC-OTHERS",
-                        string.Empty, string.Empty, pFisObjLine, pclsDoc);
+                        string.Empty, string.Empty, pFisObjLine, pclsDoc));
                 }
             }
             catch (Exception ex)

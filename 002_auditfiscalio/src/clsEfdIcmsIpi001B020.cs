@@ -131,7 +131,7 @@ namespace audit.fiscal.io
             {
                 if (!clsFunction.IsEqual(pDocLine.DocModel, pclsDoc.Model))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc, false));
                 }
 
 
@@ -139,7 +139,7 @@ namespace audit.fiscal.io
                 string varFisValue = clsFunction.funcGetValue(pclsDoc.Num, "").PadLeft(9, '0');
                 if (!clsFunction.IsEqual(pDocLine.DocNum, varFisValue))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varFisValue, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varFisValue, pDocLine, pclsDoc, false));
                 }
 
 
@@ -147,7 +147,7 @@ namespace audit.fiscal.io
                 varFisValue = clsFunction.funcGetValue(pclsDoc.Serie, "").PadLeft(3, '0');
                 if (!clsFunction.IsEqual(pDocLine.DocSerie, varFisValue))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varFisValue, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varFisValue, pDocLine, pclsDoc, false));
                 }
 
 
@@ -163,14 +163,14 @@ namespace audit.fiscal.io
                 string varFisDoc = clsFunction.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
                 if (!clsFunction.IsEqual(varDocValue, varFisDoc))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDocValue, varFisDoc, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDocValue, varFisDoc, pDocLine, pclsDoc, false));
                 }
 
 
                 //Verificando se Valor Total do Documento;
                 if (!clsFunction.IsEqualDouble(pDocLine.DocValue, pclsDoc.Valor))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCVAL", pDocLine.DocValue, pclsDoc.Valor, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCVAL", pDocLine.DocValue, pclsDoc.Valor, pDocLine, pclsDoc, false));
                 }
             }
             catch (Exception ex) { varclsReturnFunc.AddException(ex); }
@@ -235,7 +235,7 @@ namespace audit.fiscal.io
 
 
                 //Cadastrando a Inconsistencia e Salvando as mudanças;
-                await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, varFisValue, varDocValue, pDocLine, pclsDoc, true);
+                varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, varFisValue, varDocValue, pDocLine, pclsDoc, true));
             }
             catch (Exception ex) { varclsReturnFunc.AddException(ex); }
 

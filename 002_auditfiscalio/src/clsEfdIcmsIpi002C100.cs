@@ -141,7 +141,7 @@ namespace audit.fiscal.io
             {
                 if (!clsFunction.IsEqual(pDocLine.DocModel, pclsDoc.Model))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc, false));
                 }
 
 
@@ -149,7 +149,7 @@ namespace audit.fiscal.io
                 string varFisValue = clsFunction.funcGetValue(pclsDoc.Num, "").PadLeft(9, '0');
                 if (!clsFunction.IsEqual(pDocLine.DocNum, varFisValue))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varFisValue, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varFisValue, pDocLine, pclsDoc, false));
                 }
 
 
@@ -157,7 +157,7 @@ namespace audit.fiscal.io
                 varFisValue = clsFunction.funcGetValue(pclsDoc.Serie, "").PadLeft(3, '0');
                 if (!clsFunction.IsEqual(pDocLine.DocSerie, varFisValue))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varFisValue, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varFisValue, pDocLine, pclsDoc, false));
                 }
 
 
@@ -174,14 +174,14 @@ namespace audit.fiscal.io
                 string varFisDoc = clsFunction.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
                 if (!clsFunction.IsEqual(varDocValue, varFisDoc))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDocValue, varFisDoc, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDocValue, varFisDoc, pDocLine, pclsDoc, false));
                 }
 
 
                 //Verificando se Valor Total do Documento;
                 if (!clsFunction.IsEqualDouble(pDocLine.DocValue, pclsDoc.Valor))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCVAL", pDocLine.DocValue, pclsDoc.Valor, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCVAL", pDocLine.DocValue, pclsDoc.Valor, pDocLine, pclsDoc, false));
                 }
 
 
@@ -192,34 +192,34 @@ namespace audit.fiscal.io
                     // readable.
                     string varDocValue1 = pDocLine.DocIndFrt + " - " + varclsDFeCodes.funcGetNFeModFrete(pclsDoc.Model, pDocLine.DocIndFrt);
                     string varFisValue1 = pclsDoc.ModFrete + " - " + varclsDFeCodes.funcGetNFeModFrete(pclsDoc.Model, pclsDoc.ModFrete);
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODFRETE", varDocValue1, varFisValue1, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODFRETE", varDocValue1, varFisValue1, pDocLine, pclsDoc, false));
                 }
 
 
                 //Verificando se o campo Total do Desconto no Documento;
                 if (!clsFunction.IsEqualDouble(pDocLine.DocVlrDesc, pclsDoc.VlrTotDesc))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRDESC", pDocLine.DocVlrDesc, pclsDoc.VlrTotDesc, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRDESC", pDocLine.DocVlrDesc, pclsDoc.VlrTotDesc, pDocLine, pclsDoc, false));
                 }
 
 
                 //Verificando se o campo Total de Frete no Documento;
                 if (!clsFunction.IsEqualDouble(pDocLine.DocVlrFrt, pclsDoc.VlrTotFrete))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRFRET", pDocLine.DocVlrFrt, pclsDoc.VlrTotFrete, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRFRET", pDocLine.DocVlrFrt, pclsDoc.VlrTotFrete, pDocLine, pclsDoc, false));
                 }
 
                 //Verificando se o campo Total do Seguro no Documento;
                 if (!clsFunction.IsEqualDouble(pDocLine.DocVlrSeg, pclsDoc.VlrTotSeg))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRSEGR", pDocLine.DocVlrSeg, pclsDoc.VlrTotSeg, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRSEGR", pDocLine.DocVlrSeg, pclsDoc.VlrTotSeg, pDocLine, pclsDoc, false));
                 }
 
 
                 //Verificando se o campo Total de Outros no Documento;
                 if (!clsFunction.IsEqualDouble(pDocLine.DocVlrOutr, pclsDoc.VlrTotOutro))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLROTRS", pDocLine.DocVlrOutr, pclsDoc.VlrTotOutro, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLROTRS", pDocLine.DocVlrOutr, pclsDoc.VlrTotOutro, pDocLine, pclsDoc, false));
                 }
 
 
@@ -238,7 +238,7 @@ namespace audit.fiscal.io
                 if (!clsFunction.IsEqualDouble(pDocLine.DocVlrBcIcms, varFisValue))
                 {
                     string varAudRole = (clsFunction.IsEmpty(pclsDoc.IndSimplesNac) ? "FISC-ERROR-BASEICMS" : "FISC-ERROR-BASEICSN");
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, pDocLine.DocVlrBcIcms, varFisValue, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, pDocLine.DocVlrBcIcms, varFisValue, pDocLine, pclsDoc, false));
                 }
 
 
@@ -251,21 +251,21 @@ namespace audit.fiscal.io
                 if (!clsFunction.IsEqualDouble(pDocLine.DocVlrIcms, varFisValue))
                 {
                     string varAudRole = (clsFunction.IsEmpty(pclsDoc.IndSimplesNac) ? "FISC-ERROR-VLRICMS" : "FISC-ERROR-VLRICSN");
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, pDocLine.DocVlrIcms, varFisValue, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, pDocLine.DocVlrIcms, varFisValue, pDocLine, pclsDoc, false));
                 }
 
 
                 //Verificando se o campo Base ST. no Documento;  
                 if (!clsFunction.IsEqualDouble(pDocLine.DocVlrBcSt, pclsDoc.VlrBCST))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-BASEICST", pDocLine.DocVlrBcSt, pclsDoc.VlrBCST, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-BASEICST", pDocLine.DocVlrBcSt, pclsDoc.VlrBCST, pDocLine, pclsDoc, false));
                 }
 
 
                 //Verificando se o campo Total.do ST no Documento; 
                 if (!clsFunction.IsEqualDouble(pDocLine.DocVlrTotSt, pclsDoc.VlrTotST))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRICST", pDocLine.DocVlrTotSt, pclsDoc.VlrTotST, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRICST", pDocLine.DocVlrTotSt, pclsDoc.VlrTotST, pDocLine, pclsDoc, false));
                 }
 
 
@@ -273,7 +273,7 @@ namespace audit.fiscal.io
                 varFisValue = (clsFunction.funcConvStrToDouble(pclsDoc.VlrTotIPI, false) + clsFunction.funcConvStrToDouble(pclsDoc.VlrTotIPIDevol, false)).ToString();
                 if (!clsFunction.IsEqualDouble(pDocLine.DocVlrIPI, varFisValue))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRIPI", pDocLine.DocVlrIPI, varFisValue, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRIPI", pDocLine.DocVlrIPI, varFisValue, pDocLine, pclsDoc, false));
                 }
             }
             catch (Exception ex) { varclsReturnFunc.AddException(ex); }
@@ -343,7 +343,7 @@ namespace audit.fiscal.io
 
 
                 //Cadastrando a Inconsistencia e Salvando as mudanças;
-                await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, varFisValue, varDocValue, pDocLine, pclsDoc, true);
+                varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, varFisValue, varDocValue, pDocLine, pclsDoc, true));
             }
             catch (Exception ex) { varclsReturnFunc.AddException(ex); }
 

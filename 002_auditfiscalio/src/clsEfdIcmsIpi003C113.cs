@@ -113,13 +113,13 @@ namespace audit.fiscal.io
                 string varDocNum = clsFunction.funcGetValue(pclsDoc.Num, string.Empty).PadLeft(9, '0');
                 if (!clsFunction.IsEqual(pDocLine.DocNum, varDocNum))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false));
                 }
 
                 string varDocSerie = clsFunction.funcGetValue(pclsDoc.Serie, string.Empty).PadLeft(3, '0');
                 if (!clsFunction.IsEqual(pDocLine.DocSerie, varDocSerie))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false));
                 }
 
                 // Number and series are always compared; the issue date only when XML content
@@ -133,7 +133,7 @@ namespace audit.fiscal.io
                 string varDtEmissaoXml = clsFunction.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
                 if (!clsFunction.IsEqual(varDtEmissao, varDtEmissaoXml))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtEmissao, varDtEmissaoXml, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtEmissao, varDtEmissaoXml, pDocLine, pclsDoc, false));
                 }
             }
             catch (Exception ex)
@@ -163,7 +163,7 @@ namespace audit.fiscal.io
                 {
                     // Raised with empty expected/found values because the finding is absence, not
                     // a value mismatch.
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", string.Empty, string.Empty, pDocLine, pclsDoc, true);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", string.Empty, string.Empty, pDocLine, pclsDoc, true));
                 }
             }
             catch (Exception ex)

@@ -115,7 +115,7 @@ namespace audit.fiscal.io
                 string varDocNum = clsFunction.funcGetValue(pclsDoc.Num, string.Empty).PadLeft(6, '0');
                 if (!clsFunction.IsEqual(pDocLine.DocNum, varDocNum))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false));
                 }
 
                 // Without XML content only the number can be compared; date, values and ICMS are
@@ -131,32 +131,32 @@ namespace audit.fiscal.io
                 string varDtEmissaoXml = clsFunction.funcGetDate(pclsDoc.DtEmi).ToString("yyyy-MM-dd");
                 if (!clsFunction.IsEqual(varDtEmissao, varDtEmissaoXml))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtEmissao, varDtEmissaoXml, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtEmissao, varDtEmissaoXml, pDocLine, pclsDoc, false));
                 }
 
                 if (!clsFunction.IsEqualDouble(pDocLine.DocValue, pclsDoc.Valor))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCVAL", pDocLine.DocValue, pclsDoc.Valor, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCVAL", pDocLine.DocValue, pclsDoc.Valor, pDocLine, pclsDoc, false));
                 }
 
                 if (!clsFunction.IsEqualDouble(pDocLine.DestinId, pclsDoc.DestinID))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DESTINID", pDocLine.DestinId, pclsDoc.DestinID, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DESTINID", pDocLine.DestinId, pclsDoc.DestinID, pDocLine, pclsDoc, false));
                 }
 
                 if (!clsFunction.IsEqualDouble(pDocLine.DocVlrMerc, pclsDoc.VlrTotProd))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRPROD", pDocLine.DocVlrMerc, pclsDoc.VlrTotProd, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRPROD", pDocLine.DocVlrMerc, pclsDoc.VlrTotProd, pDocLine, pclsDoc, false));
                 }
 
                 if (!clsFunction.IsEqualDouble(pDocLine.DocVlrDesc, pclsDoc.VlrTotDesc))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRDESC", pDocLine.DocVlrDesc, pclsDoc.VlrTotDesc, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRDESC", pDocLine.DocVlrDesc, pclsDoc.VlrTotDesc, pDocLine, pclsDoc, false));
                 }
 
                 if (!clsFunction.IsEqualDouble(pDocLine.DocVlrOutr, pclsDoc.VlrTotOutro))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLROTRS", pDocLine.DocVlrOutr, pclsDoc.VlrTotOutro, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLROTRS", pDocLine.DocVlrOutr, pclsDoc.VlrTotOutro, pDocLine, pclsDoc, false));
                 }
 
                 clsSimplesIcms varSimplesIcms = funcSimplesIcmsData(pclsDoc, pclsItemList);
@@ -175,7 +175,7 @@ namespace audit.fiscal.io
                         varICMSVal = varSimplesIcms.IcmsValor;
                     }
 
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRICMS", pDocLine.DocVlrIcms, varICMSVal, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-VLRICMS", pDocLine.DocVlrIcms, varICMSVal, pDocLine, pclsDoc, false));
                 }
             }
             catch (Exception ex)

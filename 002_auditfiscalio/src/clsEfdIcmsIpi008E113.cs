@@ -132,7 +132,7 @@ namespace audit.fiscal.io
                 //====================================
                 if (!clsFunction.IsEqual(pDocLine.DocModel, pclsDoc.Model))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc));
                 }
 
                 //====================================
@@ -140,7 +140,7 @@ namespace audit.fiscal.io
 
                 if (!clsFunction.IsEqual(pDocLine.DocNum, varDocNum))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc));
                 }
 
                 //====================================
@@ -148,7 +148,7 @@ namespace audit.fiscal.io
 
                 if (!clsFunction.IsEqual(pDocLine.DocSerie, varDocSerie))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc));
                 }
 
                 //====================================
@@ -164,7 +164,7 @@ namespace audit.fiscal.io
                 //====================================
                 if (!clsFunction.IsEqual(varDocDate, varXmDate))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDocDate, varXmDate, pDocLine, pclsDoc);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDocDate, varXmDate, pDocLine, pclsDoc));
                 }
 
             }
@@ -202,7 +202,7 @@ namespace audit.fiscal.io
                 {
                     // A missing main-register entry is recorded under "DOC-REFR-WHT-MAIN" with
                     // empty expected and found values.
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true));
                 }
 
             }

@@ -76,21 +76,21 @@ namespace audit.fiscal.io
             {
                 if (!clsFunction.IsEqual (pDocLine.DocModel, pclsDoc.Model))
                 {
-                    await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange (await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc, false));
                 }
                 // Padding to nine digits lets the stored number match the padded record number,
                 // e.g. 305 becomes 000000305.
                 var varDocNum = clsFunction.funcGetValue (pclsDoc.Num, String.Empty).PadLeft (9, '0');
                 if (!clsFunction.IsEqual (pDocLine.DocNum, varDocNum))
                 {
-                    await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange (await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false));
                 }
                 // The stored series is padded to three digits, e.g. 9 becomes 009, before it is
                 // compared.
                 String varDocSerie = clsFunction.funcGetValue (pclsDoc.Serie, String.Empty).PadLeft (3, '0');
                 if (!clsFunction.IsEqual (pDocLine.DocSerie, varDocSerie))
                 {
-                    await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange (await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false));
                 }
                 // The issue date is checked only when the invoice has XML; the earlier checks
                 // always run.
@@ -100,7 +100,7 @@ namespace audit.fiscal.io
                 var varDocDate = clsFunction.funcGetDate (pclsDoc.DtEmi).ToString ("yyyy-MM-dd");
                 if (!clsFunction.IsEqual (varLineDate, varDocDate))
                 {
-                    await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varLineDate, varDocDate, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange (await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varLineDate, varDocDate, pDocLine, pclsDoc, false));
                 }
             }
             catch (Exception ex) { varclsReturnFunc.AddException (ex); }
@@ -118,7 +118,7 @@ namespace audit.fiscal.io
                 // An issued invoice counts as referenced if it is linked under C100, D100 or C800.
                 if (await varclsDataDocFiscLink.funcGetItemByDocTypeDocKeyDocPart (pclsFisc, pclsDoc.Chave, "C100", "D100", "C800") == null)
                 {
-                    await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", String.Empty, String.Empty, pDocLine, pclsDoc, true);
+                    varclsReturnFunc.AddRange (await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", String.Empty, String.Empty, pDocLine, pclsDoc, true));
                 }
             }
             catch (Exception ex) { varclsReturnFunc.AddException (ex); }

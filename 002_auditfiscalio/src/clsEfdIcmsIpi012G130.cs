@@ -78,21 +78,21 @@ namespace audit.fiscal.io
             {
                 if (!clsFunction.IsEqual (pDocLine.DocModel, pclsDoc.Model))
                 {
-                    await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange (await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc, false));
                 }
                 // The stored number is left-padded to nine digits so it compares with the record
                 // number, which is padded the same way, e.g. 1234 becomes 000001234.
                 var varDocNum = clsFunction.funcGetValue (pclsDoc.Num, String.Empty).PadLeft (9, '0');
                 if (!clsFunction.IsEqual (pDocLine.DocNum, varDocNum))
                 {
-                    await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange (await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false));
                 }
                 // The stored series is padded to three digits, e.g. 1 becomes 001; the record
                 // series is padded the same way when it is read.
                 String varDocSerie = clsFunction.funcGetValue (pclsDoc.Serie, String.Empty).PadLeft (3, '0');
                 if (!clsFunction.IsEqual (pDocLine.DocSerie, varDocSerie))
                 {
-                    await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange (await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false));
                 }
                 // The issue date is compared only when the invoice has XML content; the model,
                 // number and series checks above run regardless.
@@ -103,7 +103,7 @@ namespace audit.fiscal.io
                 var varDocDate = clsFunction.funcGetDate (pclsDoc.DtEmi).ToString ("yyyy-MM-dd");
                 if (!clsFunction.IsEqual (varLineDate, varDocDate))
                 {
-                    await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varLineDate, varDocDate, pDocLine, pclsDoc, false);
+                    varclsReturnFunc.AddRange (await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varLineDate, varDocDate, pDocLine, pclsDoc, false));
                 }
             }
             catch (Exception ex) { varclsReturnFunc.AddException (ex); }
@@ -122,7 +122,7 @@ namespace audit.fiscal.io
                 // this reference is flagged.
                 if (await varclsDataDocFiscLink.funcGetItemByDocTypeDocKeyDocPart (pclsFisc, pclsDoc.Chave, "C100", "D100", String.Empty) == null)
                 {
-                    await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", String.Empty, String.Empty, pDocLine, pclsDoc, true);
+                    varclsReturnFunc.AddRange (await funcAddAuditAsync (pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", String.Empty, String.Empty, pDocLine, pclsDoc, true));
                 }
             }
             catch (Exception ex) { varclsReturnFunc.AddException (ex); }

@@ -122,7 +122,7 @@ namespace audit.fiscal.io
                 //====================================
                 if (!clsFunction.IsEqual(pDocLine.DocModel, pclsDoc.Model))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc));
                 }
 
                 //====================================
@@ -130,7 +130,7 @@ namespace audit.fiscal.io
 
                 if (!clsFunction.IsEqual(pDocLine.DocNum, varDocNum))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc));
                 }
 
                 //====================================
@@ -138,7 +138,7 @@ namespace audit.fiscal.io
 
                 if (!clsFunction.IsEqual(pDocLine.DocSerie.PadLeft(3, '0'), varDocSerie))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc));
                 }
 
                 //====================================
@@ -154,7 +154,7 @@ namespace audit.fiscal.io
                 //====================================
                 if (!clsFunction.IsEqual(varDocDate, varXmDate))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDocDate, varXmDate, pDocLine, pclsDoc);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDocDate, varXmDate, pDocLine, pclsDoc));
                 }
 
             }
@@ -191,7 +191,7 @@ namespace audit.fiscal.io
                 if (varItem is null)
                 {
                     // A missing main-register entry is recorded as "DOC-REFR-WHT-MAIN".
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true));
                 }
 
             }

@@ -124,7 +124,7 @@ namespace audit.fiscal.io
                 //====================================
                 if (!clsFunction.IsEqual(pDocLine.DocModel, pclsDoc.Model))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc));
                 }
 
                 //====================================
@@ -132,7 +132,7 @@ namespace audit.fiscal.io
 
                 if (!clsFunction.IsEqual(pDocLine.DocNum, varDocNum))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc));
                 }
 
                 //====================================
@@ -140,7 +140,7 @@ namespace audit.fiscal.io
 
                 if (!clsFunction.IsEqual(pDocLine.DocSerie, varDocSerie))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc));
                 }
 
                 //====================================
@@ -156,7 +156,7 @@ namespace audit.fiscal.io
                 //====================================
                 if (!clsFunction.IsEqual(varDocDate, varXmDate))
                 {
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDocDate, varXmDate, pDocLine, pclsDoc);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDocDate, varXmDate, pDocLine, pclsDoc));
                 }
 
             }
@@ -194,7 +194,7 @@ namespace audit.fiscal.io
                 {
                     // A missing main-register entry is recorded as "DOC-REFR-WHT-MAIN" with empty
                     // compared values.
-                    await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true);
+                    varclsReturnFunc.AddRange(await funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true));
                 }
 
             }

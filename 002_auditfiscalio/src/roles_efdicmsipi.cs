@@ -117,7 +117,7 @@ namespace audit.fiscal.io
         // The model found on the line is compared with the stored model as text.
         if (!clsFunction.IsEqual(pDocLine.DocModel, pclsDoc.Model))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc, false));
         }
 
         // Both numbers are left-padded with zeros to nine digits, e.g. a stored 1234 becomes
@@ -125,7 +125,7 @@ namespace audit.fiscal.io
         string varDocNum = clsFunction.funcGetValue(pclsDoc.Num, "").PadLeft(9, '0');
         if (!clsFunction.IsEqual(pDocLine.DocNum, varDocNum))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false));
         }
 
         // Series are padded to three digits, e.g. 1 becomes 001, matching the padding applied when
@@ -133,7 +133,7 @@ namespace audit.fiscal.io
         string varDocSerie = clsFunction.funcGetValue(pclsDoc.Serie, "").PadLeft(3, '0');
         if (!clsFunction.IsEqual(pDocLine.DocSerie, varDocSerie))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false));
         }
 
         //PelveTix NL não temos o XML da NFSe, neste caso deixar de comparar a data
@@ -147,13 +147,13 @@ namespace audit.fiscal.io
         //---Determinar se os mesmos valores não são iguais
         if (!clsFunction.IsEqual(varDtDocLine, varDtDoc))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtDocLine, varDtDoc, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtDocLine, varDtDoc, pDocLine, pclsDoc, false));
         }
 
         //---
         if (!clsFunction.IsEqualDouble(pDocLine.DocValue, pclsDoc.Valor))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCVAL", pDocLine.DocValue, pclsDoc.Valor, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCVAL", pDocLine.DocValue, pclsDoc.Valor, pDocLine, pclsDoc, false));
         }
 
         //---
@@ -206,7 +206,7 @@ namespace audit.fiscal.io
         //---
         if (!clsFunction.IsEmpty(varAudRole))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, varAudRoleFis, varAudRoleDoc, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, varAudRoleFis, varAudRoleDoc, pDocLine, pclsDoc, false));
         }
 
         //---
@@ -219,7 +219,7 @@ namespace audit.fiscal.io
           string varValueFis = pDocLine.TipoDoc + " - " + this.varclsDFeCodes.funcGetTipoDoc(pclsDoc.Model, pDocLine.TipoDoc);
           string varValueDoc = pclsDoc.TpDoc + " - " + this.varclsDFeCodes.funcGetTipoDoc(pclsDoc.Model, pclsDoc.TpDoc);
 
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-TPDOC", varValueFis, varValueDoc, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-TPDOC", varValueFis, varValueDoc, pDocLine, pclsDoc, false));
         }
 
         // Carregar os Impostos do Documento FISCAL
@@ -234,7 +234,7 @@ namespace audit.fiscal.io
         if (!clsFunction.IsEqualDouble(pDocLine.DocVlrBcIcms, varDocBaseICMS))
         {
           string varAudRoleBase = clsFunction.IsEmpty(pclsDoc.IndSimplesNac) ? "FISC-ERROR-BASEICMS" : "FISC-ERROR-BASEICSN";
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRoleBase, pDocLine.DocVlrBcIcms, varDocBaseICMS, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRoleBase, pDocLine.DocVlrBcIcms, varDocBaseICMS, pDocLine, pclsDoc, false));
         }
 
         //---Verificar o Valor do ICMS
@@ -246,7 +246,7 @@ namespace audit.fiscal.io
         if (!clsFunction.IsEqualDouble(pDocLine.DocVlrIcms, varDocValorICMS))
         {
           string varAudRoleICMS = clsFunction.IsEmpty(pclsDoc.IndSimplesNac) ? "FISC-ERROR-VLRICMS" : "FISC-ERROR-VLRICSN";
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRoleICMS, pDocLine.DocVlrIcms, varDocValorICMS, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRoleICMS, pDocLine.DocVlrIcms, varDocValorICMS, pDocLine, pclsDoc, false));
         }
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
@@ -291,7 +291,7 @@ namespace audit.fiscal.io
         // marks it as disputed or unknown.
         if (await this.varclsDataDocFiscLink.funcGetItemByDocTypeDocKeyDocPart(pclsFisc, pclsDoc.Chave, "D100", "", "") != null) { return varclsReturnFunc; }
 
-        await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, varFisValue, varDocValue, pDocLine, pclsDoc, true);
+        varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, varFisValue, varDocValue, pDocLine, pclsDoc, true));
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
 
@@ -309,7 +309,7 @@ namespace audit.fiscal.io
         if (clsFunction.IsEmpty(pclsDoc.Emitida)) { return varclsReturnFunc; }
         if (await this.varclsDataDocFiscLink.funcGetItemByDocTypeDocKeyDocPart(pclsFisc, pclsDoc.Chave, "D100", "", "") == null)
         {
-          await this.funcAddAuditAsync(pclsFisc, pclsDoc.Chave, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pclsDoc.Chave, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true));
         }
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
@@ -442,20 +442,20 @@ namespace audit.fiscal.io
         string varDocNum = clsFunction.funcGetValue(pclsDoc.Num, "").PadLeft(9, '0');
         if (!clsFunction.IsEqual(pDocLine.DocNum, varDocNum))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false));
         }
 
         string varDocSerie = clsFunction.funcGetValue(pclsDoc.Serie, "").PadLeft(3, '0');
         if (!clsFunction.IsEqual(pDocLine.DocSerie, varDocSerie))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false));
         }
 
         // The participant on the line must equal the issuer of the stored document; any difference
         // is reported as FISC-ERROR-PARTNER.
         if (!clsFunction.IsEqual(pDocLine.CodPart, pclsDoc.EmitID))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-PARTNER", pDocLine.CodPart, pclsDoc.EmitID, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-PARTNER", pDocLine.CodPart, pclsDoc.EmitID, pDocLine, pclsDoc, false));
         }
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
@@ -474,7 +474,7 @@ namespace audit.fiscal.io
         // its main line.
         if (await this.varclsDataDocFiscLink.funcGetItemByDocTypeDocKeyDocPart(pclsFisc, pclsDoc.Chave, "C100", "", "") == null)
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true));
         }
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
@@ -592,7 +592,7 @@ namespace audit.fiscal.io
         string varDocNum = clsFunction.funcGetValue(pclsDoc.Num, "").PadLeft(9, '0');
         if (!clsFunction.IsEqual(pDocLine.DocNum, varDocNum))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false));
         }
 
         //PelveTix NL não temos o XML da NFSe, neste caso deixar de comparar a data
@@ -604,7 +604,7 @@ namespace audit.fiscal.io
         //---Determinar se os mesmos valores não são iguais
         if (!clsFunction.IsEqual(varDtDocLine, varDtDoc))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtDocLine, varDtDoc, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtDocLine, varDtDoc, pDocLine, pclsDoc, false));
         }
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
@@ -624,7 +624,7 @@ namespace audit.fiscal.io
         // main line.
         if (await this.varclsDataDocFiscLink.funcGetItemByDocTypeDocKeyDocPart(pclsFisc, pclsDoc.Chave, "C800", "", "") == null)
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true));
         }
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
