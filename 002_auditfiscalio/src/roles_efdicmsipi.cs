@@ -56,10 +56,10 @@ namespace audit.fiscal.io
         if (varclsItemList == null) { varclsItemList = new List<DocItem>(); }
 
         //Se sim verificar POSTAR NO DOC-LINE-FISC
-        varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine);
-        // Each awaited check replaces the returned result, so only the outcome of the last step
+        varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine));
+        // Each awaited check's result is added to the returned one, so an error any step caught
         // reaches the caller; audits are recorded inside each check as it runs.
-        varclsReturnFunc = await funcAbsCheckDocStatusAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine);
+        varclsReturnFunc.AddRange(await funcAbsCheckDocStatusAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine));
 
         // Situations 02 and 03, and 04 and 05 below, end processing after the duplicate and status
         // checks, so values, manifests and the link are not recorded for them.
@@ -67,19 +67,20 @@ namespace audit.fiscal.io
         if (clsFunction.IsEqual(varDocLine.DocSitua, "04", "05", false)) { return varclsReturnFunc; }
 
         //---
-        varclsReturnFunc = await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varclsItemList, varDocLine);
-        varclsReturnFunc = await funcAbsCheckDocOperEmitAsync(pclsFisc, varclsDoc, varDocLine.IndOper, varDocLine.IndEmit, varDocLine);
-        varclsReturnFunc = await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine);
-        varclsReturnFunc = await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine);
+        varclsReturnFunc.AddRange(await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varclsItemList, varDocLine));
+        varclsReturnFunc.AddRange(await funcAbsCheckDocOperEmitAsync(pclsFisc, varclsDoc, varDocLine.IndOper, varDocLine.IndEmit, varDocLine));
+        varclsReturnFunc.AddRange(await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine));
+        varclsReturnFunc.AddRange(await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine));
 
         // The link is saved before the link checks below, so a document just linked by this line
         // is found by them and not reported as missing.
-        varclsReturnFunc = await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, varDocLine.DocSitua);
+        varclsReturnFunc.AddRange(await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, varDocLine.DocSitua));
 
         if (!string.IsNullOrEmpty(varDocLine.DocKeyRef))
         {
           //---
-          varclsReturnFunc = await funcAbsCheckDocExistAsync(pclsFisc, varDocLine.DocKeyRef);
+          varclsReturnFunc.ClearValues();
+          varclsReturnFunc.AddRange(await funcAbsCheckDocExistAsync(pclsFisc, varDocLine.DocKeyRef));
           Document varclsDocRef = varclsReturnFunc.GetObject<Document>("DocHeader");
           // If the referenced key is not found, the method returns here and the final link check
           // on the main document below is skipped.
@@ -88,12 +89,12 @@ namespace audit.fiscal.io
           List<DocItem> varclsItemListRef = varclsReturnFunc.GetObject<List<DocItem>>("ItemList");
           if (varclsItemListRef == null) { varclsItemListRef = new List<DocItem>(); }
 
-          varclsReturnFunc = await this.funcCheckDocOutRefManifestAsync(pclsFisc, varclsDocRef, varDocLine);
+          varclsReturnFunc.AddRange(await this.funcCheckDocOutRefManifestAsync(pclsFisc, varclsDocRef, varDocLine));
         }
 
         // This runs for the main document even when no referenced key is present, so a main
         // document without a D100 link is also reported as DOC-REFR-WHT-MAIN.
-        varclsReturnFunc = await this.funcCheckDocOutRefManifestAsync(pclsFisc, varclsDoc, varDocLine);
+        varclsReturnFunc.AddRange(await this.funcCheckDocOutRefManifestAsync(pclsFisc, varclsDoc, varDocLine));
 
         //---
       }
@@ -391,12 +392,12 @@ namespace audit.fiscal.io
           {
             // Passing an empty situation means the duplicate check runs without a situation code
             // from this line.
-            varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLineUlti);
-            varclsReturnFunc = await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLineUlti);
-            varclsReturnFunc = await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLineUlti);
-            varclsReturnFunc = await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLineUlti);
+            varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLineUlti));
+            varclsReturnFunc.AddRange(await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLineUlti));
+            varclsReturnFunc.AddRange(await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLineUlti));
+            varclsReturnFunc.AddRange(await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLineUlti));
             // The link is saved with an empty situation, as C176 lines carry no situation field.
-            varclsReturnFunc = await this.funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty);
+            varclsReturnFunc.AddRange(await this.funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty));
           }
         }
 
@@ -404,7 +405,8 @@ namespace audit.fiscal.io
         clsEfdIcmsIpi004C176DocLine varDocLineReten = this.funcGetDocLineReten(pDocLine);
         if (clsFunction.funcIsNFe(varDocLineReten.DocModel))
         {
-          varclsReturnFunc = await funcAbsCheckDocExistAsync(pclsFisc, varDocLineReten.DocKey);
+          varclsReturnFunc.ClearValues();
+          varclsReturnFunc.AddRange(await funcAbsCheckDocExistAsync(pclsFisc, varDocLineReten.DocKey));
           Document varclsDoc = varclsReturnFunc.GetObject<Document>("DocHeader");
 
           List<DocItem> varclsItemList = varclsReturnFunc.GetObject<List<DocItem>>("ItemList");
@@ -413,11 +415,11 @@ namespace audit.fiscal.io
           // Se sim verificar POSTAR NO DOC-LINE-FISC
           if (varclsDoc != null)
           {
-            varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLineReten);
-            varclsReturnFunc = await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLineReten);
-            varclsReturnFunc = await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLineReten);
-            varclsReturnFunc = await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLineReten);
-            varclsReturnFunc = await this.funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty);
+            varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLineReten));
+            varclsReturnFunc.AddRange(await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLineReten));
+            varclsReturnFunc.AddRange(await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLineReten));
+            varclsReturnFunc.AddRange(await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLineReten));
+            varclsReturnFunc.AddRange(await this.funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty));
           }
         }
       }
@@ -562,14 +564,14 @@ namespace audit.fiscal.io
         if (varclsItemList == null) { varclsItemList = new List<DocItem>(); }
 
         //Se sim verificar POSTAR NO DOC-LINE-FISC
-        varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLine);
+        varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLine));
 
         //---
-        varclsReturnFunc = await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLine);
-        varclsReturnFunc = await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine);
-        varclsReturnFunc = await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine);
+        varclsReturnFunc.AddRange(await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLine));
+        varclsReturnFunc.AddRange(await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine));
+        varclsReturnFunc.AddRange(await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine));
 
-        varclsReturnFunc = await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty);
+        varclsReturnFunc.AddRange(await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty));
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
 
