@@ -688,8 +688,8 @@ namespace srv.fiscal.io
                 varPartner.CodUf = pclsDoc?.TranspUf;
             }
 
-            // IM is taken from dest, not from transporta.
-            if (!clsFunction.IsEmpty(pclsNFeProc?.NFe?.infNFe?.dest?.IM))
+            // transporta carries no IM; dest's IM is the carrier's only when the carrier is the recipient.
+            if (!clsFunction.IsEmpty(pclsDoc?.TranspID) && clsFunction.IsEqual(pclsDoc?.TranspID, pclsDoc?.DestinID) && !clsFunction.IsEmpty(pclsNFeProc?.NFe?.infNFe?.dest?.IM))
             {
                 varPartner.CodIMun = pclsNFeProc?.NFe?.infNFe?.dest?.IM;
             }

@@ -203,6 +203,18 @@ namespace fiscal.io.Tests.xml
         }
 
         [Fact]
+        public async Task NFePartnerTransp_TakesTheRecipientIMOnlyWhenTheCarrierIsTheRecipient()
+        {
+            await funcSetDbaAsync();
+            var varProc = new NFe.Classes.nfeProc { NFe = new NFe.Classes.NFe { infNFe = new NFe.Classes.Informacoes.infNFe { dest = new NFe.Classes.Informacoes.Destinatario.dest { IM = "998877" } } } };
+
+            Partner varCarrier = await clsSrvGeral.funcGetNFePartnerTranspAsync(new Document { TranspID = "44555666000177", DestinID = clsXmlSamples.Dest }, varProc);
+            Partner varRecipient = await clsSrvGeral.funcGetNFePartnerTranspAsync(new Document { TranspID = clsXmlSamples.Dest, DestinID = clsXmlSamples.Dest }, varProc);
+
+            Assert.Equal(new[] { null, "998877" }, new[] { varCarrier.CodIMun, varRecipient.CodIMun });
+        }
+
+        [Fact]
         public void Factory_StopsOnFullStorageOrOverdueInvoice()
         {
             var varXml = new XmlDocument();
