@@ -70,17 +70,17 @@ namespace srv.fiscal.io
                 //Quantidade de volumes
                 info = clsFunction.funcClearSpecialCaracter(pclsDocument.VolQuant);
                 // Volume quantity, invoice value, gross weight, insured value, freight and ICMS
-                // are written with all special characters removed and then zero-padded on the
-                // left. Their width depends on how many digits the stored text has.
-                stringBuilder_.Append(info.PadLeft(7, '0'));
+                // are written with all special characters removed, cut to their width and then
+                // zero-padded on the left, as the other EDI records fit their numbers.
+                stringBuilder_.Append(clsFunction.funcSubString(info, 0, 7).PadLeft(7, '0'));
 
                 //Valor da nota fiscal
                 info = clsFunction.funcClearSpecialCaracter(pclsDocument.Valor);
-                stringBuilder_.Append(info.PadLeft(15, '0'));
+                stringBuilder_.Append(clsFunction.funcSubString(info, 0, 15).PadLeft(15, '0'));
 
                 //peso tonelada 11,3
                 info = clsFunction.funcClearSpecialCaracter(pclsDocument.VolPesoB);
-                stringBuilder_.Append(info.PadLeft(7, '0'));
+                stringBuilder_.Append(clsFunction.funcSubString(info, 0, 7).PadLeft(7, '0'));
 
                 //preencher campo com zeros -- MANIFESTO INTERNACIONAL
                 stringBuilder_.Append('0', 5);
@@ -107,7 +107,7 @@ namespace srv.fiscal.io
 
                 //Valor total da carga
                 info = clsFunction.funcClearSpecialCaracter(pclsDocument.VlrTotSeg);
-                stringBuilder_.Append(info.PadLeft(15, '0'));
+                stringBuilder_.Append(clsFunction.funcSubString(info, 0, 15).PadLeft(15, '0'));
                 //Valor unitário da mercadoria
                 stringBuilder_.Append('0', 15);
                 //placa do veiculo
@@ -124,12 +124,12 @@ namespace srv.fiscal.io
                 stringBuilder_.Append("0".PadLeft(15, '0'));
                 //Valor Frete
                 info = clsFunction.funcClearSpecialCaracter(pclsDocument.VlrTotFrete);
-                stringBuilder_.Append(info.PadLeft(15, '0'));
+                stringBuilder_.Append(clsFunction.funcSubString(info, 0, 15).PadLeft(15, '0'));
                 //Indicador do ICMS
                 stringBuilder_.Append("I");
                 //Valor do ICMS
                 info = clsFunction.funcClearSpecialCaracter(pclsDocument.ValorICMS);
-                stringBuilder_.Append(info.PadLeft(10, '0'));
+                stringBuilder_.Append(clsFunction.funcSubString(info, 0, 10).PadLeft(10, '0'));
                 //Valor Seguro Facultativo
                 stringBuilder_.Append("0".PadLeft(10, '0'));
                 //indicador do seguro facultativo

@@ -32,10 +32,9 @@ namespace srv.fiscal.io
 
                 //Quantidade Unitária de Carga Tipo1
                 String info = clsFunction.funcClearSpecialCaracter(pclsDocument.VolQuant);
-                // The quantity is padded to at least 7 digits with leading zeros, for example "12"
-                // becomes "0000012". No funcSubString is applied here, so nothing cuts the value
-                // to 7.
-                stringBuilder_.Append(info.PadLeft(7, '0'));
+                // The quantity is cut to 7 digits and padded with leading zeros, for example "12"
+                // becomes "0000012".
+                stringBuilder_.Append(clsFunction.funcSubString(info, 0, 7).PadLeft(7, '0'));
 
                 //Descrição da unidade tipo 1
                 info = clsFunction.funcGetValue(pclsDocument.VolEspec, "");

@@ -25,16 +25,15 @@ namespace srv.fiscal.io
 				var varFileLine = new StringBuilder();
 				varFileLine.Append("318");
 
-				// Values are stripped of separators but neither cut nor reformatted, so a value
-				// longer than its width widens the line, and the stored decimal places decide the
-				// implied decimals.
-				varFileLine.Append(clsFunction.funcClearSpecialCaracter(pclsDocument.Valor).PadLeft(15, '0'));
-				varFileLine.Append(clsFunction.funcClearSpecialCaracter(pclsDocument.VolPesoB).PadLeft(7, '0'));
+				// Values are stripped of separators and cut to their width but not reformatted, so
+				// the stored decimal places decide the implied decimals.
+				varFileLine.Append(clsFunction.funcSubString(clsFunction.funcClearSpecialCaracter(pclsDocument.Valor), 0, 15).PadLeft(15, '0'));
+				varFileLine.Append(clsFunction.funcSubString(clsFunction.funcClearSpecialCaracter(pclsDocument.VolPesoB), 0, 7).PadLeft(7, '0'));
 				// A field of 15 zeros is written here without reading any document value.
 				varFileLine.Append('0', 15);
-				varFileLine.Append(clsFunction.funcClearSpecialCaracter(pclsDocument.VolQuant).PadLeft(15, '0'));
-				varFileLine.Append(clsFunction.funcClearSpecialCaracter(pclsDocument.VlrTotFrete).PadLeft(15, '0'));
-				varFileLine.Append(clsFunction.funcClearSpecialCaracter(pclsDocument.VlrTotSeg).PadLeft(15, '0'));
+				varFileLine.Append(clsFunction.funcSubString(clsFunction.funcClearSpecialCaracter(pclsDocument.VolQuant), 0, 15).PadLeft(15, '0'));
+				varFileLine.Append(clsFunction.funcSubString(clsFunction.funcClearSpecialCaracter(pclsDocument.VlrTotFrete), 0, 15).PadLeft(15, '0'));
+				varFileLine.Append(clsFunction.funcSubString(clsFunction.funcClearSpecialCaracter(pclsDocument.VlrTotSeg), 0, 15).PadLeft(15, '0'));
 				varFileLine.Append(' ', 147);
 
 				varclsReturnFunc.AddValue(new clsValue("LINE", varFileLine));

@@ -174,15 +174,19 @@ namespace fiscal.io.Tests.xml
         {
             await funcSetDbaAsync();
             string varKey = clsXmlValidatorTest.NFeKey;
-            await funcSaveAsync(clsXmlSamples.NFeProc(varKey, "AAAA").Replace("<qVol>2</qVol>", "<qVol>2</qVol><esp>CAIXAS DE PAPELAO ONDULADO</esp>"), clsDFeCodes.enTypeXML.NFE_DOCUMENT, typeof(clsXMLNFeDoc));
+            await funcSaveAsync(clsXmlSamples.NFeProc(varKey, "AAAA").Replace("<qVol>2</qVol><pesoB>3.500</pesoB>", "<qVol>12345678</qVol><esp>CAIXAS DE PAPELAO ONDULADO</esp><pesoB>12345.678</pesoB>"), clsDFeCodes.enTypeXML.NFE_DOCUMENT, typeof(clsXMLNFeDoc));
             FilialView varclsFilial = await new clsDataFilial().funcGetItemByKeyAsync(clsXmlSamples.Emit, false);
             intEdiObject varEdi = new clsEdiFactory().funcGetDocClass(_clsConfig, new clsXmlFactory().funcGetClassByKey(_clsConfig, varKey, false), clsFunction.funcGetDFeModel(varKey));
             clsReturn varReturn = await varEdi.funcGenerateAsync(varclsFilial, null, varKey, null, true);
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult(true));
             string[] varLines = ((string)varReturn.GetObject("CONTENT")).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
 
-            // 313: the description cut to its 15 characters, the volume quantity right after it
-            Assert.Equal("CAIXAS DE PAPEL0000002", varLines.Single(r => r.StartsWith("313")).Substring(62, 22));
+            // 313: the description cut to its 15 characters, the volume quantity right after it; quantity and
+            // gross weight cut to their 7 digits, the 5 zeros of the international manifest right after the weight
+            Assert.Equal("CAIXAS DE PAPEL1234567", varLines.Single(r => r.StartsWith("313")).Substring(62, 22));
+            Assert.Equal("123456700000", varLines.Single(r => r.StartsWith("313")).Substring(99, 12));
+            // 318: the gross weight after the 15-digit invoice value, cut to its 7 digits before the 15 zeros
+            Assert.Equal("1234567" + new string('0', 15), varLines.Single(r => r.StartsWith("318")).Substring(18, 22));
             // 314, the redispatch record 315 and the carrier record 317: 240 wide, as 000, 310 and 311
             Assert.Equal(new[] { 240, 240, 240 }, varLines.Where(r => r.StartsWith("314") || r.StartsWith("315") || r.StartsWith("317")).Select(r => r.Length));
         }
