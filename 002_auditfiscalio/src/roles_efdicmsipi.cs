@@ -56,10 +56,10 @@ namespace audit.fiscal.io
         if (varclsItemList == null) { varclsItemList = new List<DocItem>(); }
 
         //Se sim verificar POSTAR NO DOC-LINE-FISC
-        varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine);
-        // Each awaited check replaces the returned result, so only the outcome of the last step
+        varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine));
+        // Each awaited check's result is added to the returned one, so an error any step caught
         // reaches the caller; audits are recorded inside each check as it runs.
-        varclsReturnFunc = await funcAbsCheckDocStatusAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine);
+        varclsReturnFunc.AddRange(await funcAbsCheckDocStatusAsync(pclsFisc, varclsDoc, varDocLine.DocSitua, varDocLine));
 
         // Situations 02 and 03, and 04 and 05 below, end processing after the duplicate and status
         // checks, so values, manifests and the link are not recorded for them.
@@ -67,19 +67,20 @@ namespace audit.fiscal.io
         if (clsFunction.IsEqual(varDocLine.DocSitua, "04", "05", false)) { return varclsReturnFunc; }
 
         //---
-        varclsReturnFunc = await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varclsItemList, varDocLine);
-        varclsReturnFunc = await funcAbsCheckDocOperEmitAsync(pclsFisc, varclsDoc, varDocLine.IndOper, varDocLine.IndEmit, varDocLine);
-        varclsReturnFunc = await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine);
-        varclsReturnFunc = await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine);
+        varclsReturnFunc.AddRange(await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varclsItemList, varDocLine));
+        varclsReturnFunc.AddRange(await funcAbsCheckDocOperEmitAsync(pclsFisc, varclsDoc, varDocLine.IndOper, varDocLine.IndEmit, varDocLine));
+        varclsReturnFunc.AddRange(await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine));
+        varclsReturnFunc.AddRange(await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine));
 
         // The link is saved before the link checks below, so a document just linked by this line
         // is found by them and not reported as missing.
-        varclsReturnFunc = await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, varDocLine.DocSitua);
+        varclsReturnFunc.AddRange(await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, varDocLine.DocSitua));
 
         if (!string.IsNullOrEmpty(varDocLine.DocKeyRef))
         {
           //---
-          varclsReturnFunc = await funcAbsCheckDocExistAsync(pclsFisc, varDocLine.DocKeyRef);
+          varclsReturnFunc.ClearValues();
+          varclsReturnFunc.AddRange(await funcAbsCheckDocExistAsync(pclsFisc, varDocLine.DocKeyRef));
           Document varclsDocRef = varclsReturnFunc.GetObject<Document>("DocHeader");
           // If the referenced key is not found, the method returns here and the final link check
           // on the main document below is skipped.
@@ -88,12 +89,12 @@ namespace audit.fiscal.io
           List<DocItem> varclsItemListRef = varclsReturnFunc.GetObject<List<DocItem>>("ItemList");
           if (varclsItemListRef == null) { varclsItemListRef = new List<DocItem>(); }
 
-          varclsReturnFunc = await this.funcCheckDocOutRefManifestAsync(pclsFisc, varclsDocRef, varDocLine);
+          varclsReturnFunc.AddRange(await this.funcCheckDocOutRefManifestAsync(pclsFisc, varclsDocRef, varDocLine));
         }
 
         // This runs for the main document even when no referenced key is present, so a main
         // document without a D100 link is also reported as DOC-REFR-WHT-MAIN.
-        varclsReturnFunc = await this.funcCheckDocOutRefManifestAsync(pclsFisc, varclsDoc, varDocLine);
+        varclsReturnFunc.AddRange(await this.funcCheckDocOutRefManifestAsync(pclsFisc, varclsDoc, varDocLine));
 
         //---
       }
@@ -117,7 +118,7 @@ namespace audit.fiscal.io
         // The model found on the line is compared with the stored model as text.
         if (!clsFunction.IsEqual(pDocLine.DocModel, pclsDoc.Model))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-MODEL", pDocLine.DocModel, pclsDoc.Model, pDocLine, pclsDoc, false));
         }
 
         // Both numbers are left-padded with zeros to nine digits, e.g. a stored 1234 becomes
@@ -125,7 +126,7 @@ namespace audit.fiscal.io
         string varDocNum = clsFunction.funcGetValue(pclsDoc.Num, "").PadLeft(9, '0');
         if (!clsFunction.IsEqual(pDocLine.DocNum, varDocNum))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false));
         }
 
         // Series are padded to three digits, e.g. 1 becomes 001, matching the padding applied when
@@ -133,7 +134,7 @@ namespace audit.fiscal.io
         string varDocSerie = clsFunction.funcGetValue(pclsDoc.Serie, "").PadLeft(3, '0');
         if (!clsFunction.IsEqual(pDocLine.DocSerie, varDocSerie))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false));
         }
 
         //PelveTix NL não temos o XML da NFSe, neste caso deixar de comparar a data
@@ -147,13 +148,13 @@ namespace audit.fiscal.io
         //---Determinar se os mesmos valores não são iguais
         if (!clsFunction.IsEqual(varDtDocLine, varDtDoc))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtDocLine, varDtDoc, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtDocLine, varDtDoc, pDocLine, pclsDoc, false));
         }
 
         //---
         if (!clsFunction.IsEqualDouble(pDocLine.DocValue, pclsDoc.Valor))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCVAL", pDocLine.DocValue, pclsDoc.Valor, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCVAL", pDocLine.DocValue, pclsDoc.Valor, pDocLine, pclsDoc, false));
         }
 
         //---
@@ -206,7 +207,7 @@ namespace audit.fiscal.io
         //---
         if (!clsFunction.IsEmpty(varAudRole))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, varAudRoleFis, varAudRoleDoc, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, varAudRoleFis, varAudRoleDoc, pDocLine, pclsDoc, false));
         }
 
         //---
@@ -219,7 +220,7 @@ namespace audit.fiscal.io
           string varValueFis = pDocLine.TipoDoc + " - " + this.varclsDFeCodes.funcGetTipoDoc(pclsDoc.Model, pDocLine.TipoDoc);
           string varValueDoc = pclsDoc.TpDoc + " - " + this.varclsDFeCodes.funcGetTipoDoc(pclsDoc.Model, pclsDoc.TpDoc);
 
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-TPDOC", varValueFis, varValueDoc, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-TPDOC", varValueFis, varValueDoc, pDocLine, pclsDoc, false));
         }
 
         // Carregar os Impostos do Documento FISCAL
@@ -234,7 +235,7 @@ namespace audit.fiscal.io
         if (!clsFunction.IsEqualDouble(pDocLine.DocVlrBcIcms, varDocBaseICMS))
         {
           string varAudRoleBase = clsFunction.IsEmpty(pclsDoc.IndSimplesNac) ? "FISC-ERROR-BASEICMS" : "FISC-ERROR-BASEICSN";
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRoleBase, pDocLine.DocVlrBcIcms, varDocBaseICMS, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRoleBase, pDocLine.DocVlrBcIcms, varDocBaseICMS, pDocLine, pclsDoc, false));
         }
 
         //---Verificar o Valor do ICMS
@@ -246,7 +247,7 @@ namespace audit.fiscal.io
         if (!clsFunction.IsEqualDouble(pDocLine.DocVlrIcms, varDocValorICMS))
         {
           string varAudRoleICMS = clsFunction.IsEmpty(pclsDoc.IndSimplesNac) ? "FISC-ERROR-VLRICMS" : "FISC-ERROR-VLRICSN";
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRoleICMS, pDocLine.DocVlrIcms, varDocValorICMS, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRoleICMS, pDocLine.DocVlrIcms, varDocValorICMS, pDocLine, pclsDoc, false));
         }
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
@@ -291,7 +292,7 @@ namespace audit.fiscal.io
         // marks it as disputed or unknown.
         if (await this.varclsDataDocFiscLink.funcGetItemByDocTypeDocKeyDocPart(pclsFisc, pclsDoc.Chave, "D100", "", "") != null) { return varclsReturnFunc; }
 
-        await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, varFisValue, varDocValue, pDocLine, pclsDoc, true);
+        varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, varAudRole, varFisValue, varDocValue, pDocLine, pclsDoc, true));
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
 
@@ -309,7 +310,7 @@ namespace audit.fiscal.io
         if (clsFunction.IsEmpty(pclsDoc.Emitida)) { return varclsReturnFunc; }
         if (await this.varclsDataDocFiscLink.funcGetItemByDocTypeDocKeyDocPart(pclsFisc, pclsDoc.Chave, "D100", "", "") == null)
         {
-          await this.funcAddAuditAsync(pclsFisc, pclsDoc.Chave, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pclsDoc.Chave, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true));
         }
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
@@ -391,12 +392,12 @@ namespace audit.fiscal.io
           {
             // Passing an empty situation means the duplicate check runs without a situation code
             // from this line.
-            varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLineUlti);
-            varclsReturnFunc = await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLineUlti);
-            varclsReturnFunc = await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLineUlti);
-            varclsReturnFunc = await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLineUlti);
+            varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLineUlti));
+            varclsReturnFunc.AddRange(await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLineUlti));
+            varclsReturnFunc.AddRange(await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLineUlti));
+            varclsReturnFunc.AddRange(await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLineUlti));
             // The link is saved with an empty situation, as C176 lines carry no situation field.
-            varclsReturnFunc = await this.funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty);
+            varclsReturnFunc.AddRange(await this.funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty));
           }
         }
 
@@ -404,7 +405,8 @@ namespace audit.fiscal.io
         clsEfdIcmsIpi004C176DocLine varDocLineReten = this.funcGetDocLineReten(pDocLine);
         if (clsFunction.funcIsNFe(varDocLineReten.DocModel))
         {
-          varclsReturnFunc = await funcAbsCheckDocExistAsync(pclsFisc, varDocLineReten.DocKey);
+          varclsReturnFunc.ClearValues();
+          varclsReturnFunc.AddRange(await funcAbsCheckDocExistAsync(pclsFisc, varDocLineReten.DocKey));
           Document varclsDoc = varclsReturnFunc.GetObject<Document>("DocHeader");
 
           List<DocItem> varclsItemList = varclsReturnFunc.GetObject<List<DocItem>>("ItemList");
@@ -413,11 +415,11 @@ namespace audit.fiscal.io
           // Se sim verificar POSTAR NO DOC-LINE-FISC
           if (varclsDoc != null)
           {
-            varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLineReten);
-            varclsReturnFunc = await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLineReten);
-            varclsReturnFunc = await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLineReten);
-            varclsReturnFunc = await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLineReten);
-            varclsReturnFunc = await this.funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty);
+            varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLineReten));
+            varclsReturnFunc.AddRange(await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLineReten));
+            varclsReturnFunc.AddRange(await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLineReten));
+            varclsReturnFunc.AddRange(await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLineReten));
+            varclsReturnFunc.AddRange(await this.funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty));
           }
         }
       }
@@ -442,20 +444,20 @@ namespace audit.fiscal.io
         string varDocNum = clsFunction.funcGetValue(pclsDoc.Num, "").PadLeft(9, '0');
         if (!clsFunction.IsEqual(pDocLine.DocNum, varDocNum))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false));
         }
 
         string varDocSerie = clsFunction.funcGetValue(pclsDoc.Serie, "").PadLeft(3, '0');
         if (!clsFunction.IsEqual(pDocLine.DocSerie, varDocSerie))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-SERIE", pDocLine.DocSerie, varDocSerie, pDocLine, pclsDoc, false));
         }
 
         // The participant on the line must equal the issuer of the stored document; any difference
         // is reported as FISC-ERROR-PARTNER.
         if (!clsFunction.IsEqual(pDocLine.CodPart, pclsDoc.EmitID))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-PARTNER", pDocLine.CodPart, pclsDoc.EmitID, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-PARTNER", pDocLine.CodPart, pclsDoc.EmitID, pDocLine, pclsDoc, false));
         }
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
@@ -474,7 +476,7 @@ namespace audit.fiscal.io
         // its main line.
         if (await this.varclsDataDocFiscLink.funcGetItemByDocTypeDocKeyDocPart(pclsFisc, pclsDoc.Chave, "C100", "", "") == null)
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true));
         }
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
@@ -562,14 +564,14 @@ namespace audit.fiscal.io
         if (varclsItemList == null) { varclsItemList = new List<DocItem>(); }
 
         //Se sim verificar POSTAR NO DOC-LINE-FISC
-        varclsReturnFunc = await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLine);
+        varclsReturnFunc.AddRange(await funcAbsCheckDocDuplicateAsync(pclsFisc, varclsDoc, string.Empty, varDocLine));
 
         //---
-        varclsReturnFunc = await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLine);
-        varclsReturnFunc = await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine);
-        varclsReturnFunc = await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine);
+        varclsReturnFunc.AddRange(await this.funcCheckDocValuesAsync(pclsFisc, varclsDoc, varDocLine));
+        varclsReturnFunc.AddRange(await this.funcAbsCheckDocInManifestAsync(pclsFisc, varclsDoc, varDocLine));
+        varclsReturnFunc.AddRange(await this.funcCheckDocOutManifestAsync(pclsFisc, varclsDoc, varDocLine));
 
-        varclsReturnFunc = await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty);
+        varclsReturnFunc.AddRange(await funcAbsSaveDocLinkAsync(pclsFisc, varclsDoc, string.Empty));
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
 
@@ -592,7 +594,7 @@ namespace audit.fiscal.io
         string varDocNum = clsFunction.funcGetValue(pclsDoc.Num, "").PadLeft(9, '0');
         if (!clsFunction.IsEqual(pDocLine.DocNum, varDocNum))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DOCNUM", pDocLine.DocNum, varDocNum, pDocLine, pclsDoc, false));
         }
 
         //PelveTix NL não temos o XML da NFSe, neste caso deixar de comparar a data
@@ -604,7 +606,7 @@ namespace audit.fiscal.io
         //---Determinar se os mesmos valores não são iguais
         if (!clsFunction.IsEqual(varDtDocLine, varDtDoc))
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtDocLine, varDtDoc, pDocLine, pclsDoc, false);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "FISC-ERROR-DTEMIT", varDtDocLine, varDtDoc, pDocLine, pclsDoc, false));
         }
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
@@ -624,7 +626,7 @@ namespace audit.fiscal.io
         // main line.
         if (await this.varclsDataDocFiscLink.funcGetItemByDocTypeDocKeyDocPart(pclsFisc, pclsDoc.Chave, "C800", "", "") == null)
         {
-          await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true);
+          varclsReturnFunc.AddRange(await this.funcAddAuditAsync(pclsFisc, pDocLine.DocKey, "DOC-REFR-WHT-MAIN", "", "", pDocLine, pclsDoc, true));
         }
       }
       catch (Exception varEx) { varclsReturnFunc.AddException(varEx); }
