@@ -179,9 +179,9 @@ namespace srv.fiscal.io
                 {
                     try
                     {
-                        // The municipality code is trimmed before lookup; a null value throws here
-                        // and is reported for that row only.
-                        varItem.cd_municipio = varItem.cd_municipio.Trim();
+                        // The municipality code is trimmed before lookup; a null value finds no
+                        // city, so that branch is skipped below.
+                        varItem.cd_municipio = varItem.cd_municipio?.Trim();
                         //verificar o estado com base no municipio
                         var varclsEstado = await this.funcGetCidadeAsync(pclsDatabase, varItem.cd_municipio);
                         // Branches whose municipality or state cannot be resolved are skipped

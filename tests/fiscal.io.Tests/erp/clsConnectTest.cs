@@ -233,7 +233,7 @@ namespace fiscal.io.Tests.erp
                 "CREATE TABLE wsge_ge013 (cd_municipio varchar(10), cd_uf char(2))",
                 "CREATE TABLE wsge_ft118 (dt_emissao timestamp, de_usuario varchar(20), cd_filial int, nr_nota_fiscal int, cd_especie varchar(5), cd_serie int)",
                 "CREATE TABLE wsge_ne1106 (cd_chave varchar(60), cd_filial int, nr_nota_fiscal int, cd_especie int, cd_serie int)",
-                "INSERT INTO wsge_ge018 VALUES (8, 'Filial Nova', '44.555.666/0001-81', '', '3550308')", "INSERT INTO wsge_ge013 VALUES ('3550308', 'SP')",
+                "INSERT INTO wsge_ge018 VALUES (5, 'Sem Cidade', '11.222.333/0001-81', '', NULL)", "INSERT INTO wsge_ge018 VALUES (8, 'Filial Nova', '44.555.666/0001-81', '', '3550308')", "INSERT INTO wsge_ge013 VALUES ('3550308', 'SP')",
                 // header 100 has only a key of another month; header 123 (no user) has the key of its emission month
                 "INSERT INTO wsge_ft118 VALUES ('" + varDtBase.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss") + "', 'ana', 7, 100, 'NF', 1)",
                 "INSERT INTO wsge_ft118 VALUES ('" + varDtBase.AddHours(2).ToString("yyyy-MM-dd HH:mm:ss") + "', NULL, 7, 123, 'NF', 1)",
@@ -246,7 +246,7 @@ namespace fiscal.io.Tests.erp
             await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "WSGE", SysType = "PROC-FISCAL-WSGE", DbaType = "POSTGRESQL", DbaConStr = varCStr, TableSufixName = "wsge_", ForAllCompanies = "X", DFeFilial = "X", DFeDocOut = "X" });
             funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
 
-            // the company's state came from the prefixed city table, and header 123 was booked
+            // branch 5 has no city and is passed over; branch 8's state came from the prefixed city table, and header 123 was booked
             Assert.Equal("8", (await new clsDataFilial().funcGetItemByKeyAsync("44555666000181", false))?.ExtIdent);
             Assert.Equal(varDtBase.ToString("yyyy-MM-dd"), (await new clsDataDoc().funcGetItemByKeyAsync(CNPJ, varKeyNow)).DtRegFisc);
         }
