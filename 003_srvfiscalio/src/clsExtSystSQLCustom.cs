@@ -1054,13 +1054,14 @@ namespace srv.fiscal.io
         /// <summary>
         /// Builds the "&gt;=" or "&gt;" condition on the pointer column, or returns an empty string
         /// when there is no pointer. Dates are tried before numbers. Examples: Oracle gives
-        /// "to_char(col, 'YYYY-MM-DD') &gt;= '2024-03-05'", SQL Server gives "col &gt;=
+        /// "to_date(to_char(col, 'YYYY-MM-DD'), 'YYYY-MM-DD') &gt;= to_date('2024-03-05',
+        /// 'YYYY-MM-DD')", SQL Server gives "col &gt;=
         /// cast('2024-03-05' as Date)", and "por Empresa" always gives a plain "col &gt;= value".
         /// </summary>
         private string funcGetFilterByPointer(string idColumn, string pointerValue, ChannelSql pChannelSQL, bool vargreaterEqual = false)
         {
-            // The mask applies only to the Oracle to_char form. When none is configured it
-            // defaults to YYYY-MM-DD, matching the formatted value.
+            // The mask applies only to the Oracle form, where the column is cut to the mask and
+            // compared as a date. When none is configured it defaults to YYYY-MM-DD.
             string dateMask = string.IsNullOrEmpty(pChannelSQL.FormatData) ? "YYYY-MM-DD" : pChannelSQL.FormatData;
 
             string varstrComparison = string.Empty;
@@ -1098,7 +1099,7 @@ namespace srv.fiscal.io
 
             if (clsFunction.IsEqual(varclsExtSyst.DbaType, "ORACLE") && !clsFunction.IsEqual(pChannelSQL.Tipo, "por Empresa"))
             {
-                return "to_char(" + idColumn + ", '" + dateMask + "') " + varstrComparison + " " + formattedValue;
+                return "to_date(to_char(" + idColumn + ", '" + dateMask + "'), '" + dateMask + "') " + varstrComparison + " to_date(" + formattedValue + ", 'YYYY-MM-DD')";
             }
             else if (clsFunction.IsEqual(varclsExtSyst.DbaType, "SQLSERVER") ||
                      clsFunction.IsEqual(varclsExtSyst.DbaType, "SQLSRVLOC"))

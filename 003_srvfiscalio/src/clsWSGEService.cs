@@ -368,17 +368,17 @@ namespace srv.fiscal.io
                 {
                     if (clsFunction.IsEqual(varDbaType, "ORACLE"))
                     {
-                        // The DateTime goes into the SQL through its default string form, so the
-                        // text depends on the process culture and the database's date parsing.
-                        varSqlTemplate = varSqlTemplate + string.Format(" AND dt_emissao >= '{0}'", varPointerDateTime);                        
+                        // The date is written in a fixed form for each database, whatever the
+                        // process culture.
+                        varSqlTemplate = varSqlTemplate + string.Format(System.Globalization.CultureInfo.InvariantCulture, " AND dt_emissao >= to_date('{0:yyyy-MM-dd HH:mm:ss}', 'YYYY-MM-DD HH24:MI:SS')", varPointerDateTime);
                     }
                     else if (clsFunction.IsEqual(varDbaType, "SQLSERVER") || clsFunction.IsEqual(varDbaType, "SQLSRVLOC"))
                     {
-                        varSqlTemplate = varSqlTemplate + string.Format(" AND dt_emissao >= '{0}'", varPointerDateTime);
+                        varSqlTemplate = varSqlTemplate + string.Format(System.Globalization.CultureInfo.InvariantCulture, " AND dt_emissao >= '{0:yyyy-MM-ddTHH:mm:ss}'", varPointerDateTime);
                     }
                     else
                     {
-                        varSqlTemplate = varSqlTemplate + string.Format(" AND dt_emissao >= '{0}'", varPointerDateTime);
+                        varSqlTemplate = varSqlTemplate + string.Format(System.Globalization.CultureInfo.InvariantCulture, " AND dt_emissao >= '{0:yyyy-MM-dd HH:mm:ss}'", varPointerDateTime);
                     }
                     // Rows without an access key are excluded at the query, so paging only counts
                     // usable rows.
@@ -568,11 +568,11 @@ namespace srv.fiscal.io
                     varSqlTemplate = varSqlTemplate + " AND ( cd_serie = '" + varSerie + "' OR cd_serie = '" + varSerie.PadLeft(5, '0') + "' ) ";
                 }
                 else if (clsFunction.IsEqual(varDbaType, "ORACLE"))
-                    varSqlTemplate = varSqlTemplate + string.Format(" AND dt_emissao >= '{0}' ", varPointerDateTime);
+                    varSqlTemplate = varSqlTemplate + string.Format(System.Globalization.CultureInfo.InvariantCulture, " AND dt_emissao >= to_date('{0:yyyy-MM-dd HH:mm:ss}', 'YYYY-MM-DD HH24:MI:SS') ", varPointerDateTime);
                 else if (clsFunction.IsEqual(varDbaType, "SQLSERVER") || clsFunction.IsEqual(varDbaType, "SQLSRVLOC"))
-                    varSqlTemplate = varSqlTemplate + string.Format(" AND dt_emissao >= '{0}'", varPointerDateTime);
+                    varSqlTemplate = varSqlTemplate + string.Format(System.Globalization.CultureInfo.InvariantCulture, " AND dt_emissao >= '{0:yyyy-MM-ddTHH:mm:ss}'", varPointerDateTime);
                 else
-                    varSqlTemplate = varSqlTemplate + string.Format(" AND dt_emissao >= '{0}'", varPointerDateTime);
+                    varSqlTemplate = varSqlTemplate + string.Format(System.Globalization.CultureInfo.InvariantCulture, " AND dt_emissao >= '{0:yyyy-MM-dd HH:mm:ss}'", varPointerDateTime);
                 string varSqlOrder = " dt_emissao ASC";
                 varclsTracer.funcTrace(LogLevel.Info, varclsExtSyst, "Conexão via " + _ConType, "--> Data base inicial : " + varDFePointer, "funcGetDFeTableOutAsync");
                 bool varExitLoop = false;

@@ -221,6 +221,7 @@ namespace srv.fiscal.io.email
 
                 // Define como a pasta inicial
                 varclsReturnFunc = funcSelectInbox(pEmailClient);
+                if (varclsReturnFunc.HasError) return varclsReturnFunc;
 
                 varclsTracer.funcTrace(LogLevel.Info, varclsChannel, "Integração via Email", "--> Obtendo a Lista de E-mails", "funcGetMailList");
 
@@ -578,6 +579,7 @@ namespace srv.fiscal.io.email
 
                 // Define como a pasta inicial
                 varclsReturnFunc = funcSelectInbox(pEmailClient);
+                if (varclsReturnFunc.HasError) return varclsReturnFunc;
 
                 // Reads pclsMailInfo.Email, so a mail info with no parsed Email throws here,
                 // before anything is deleted. The exception is caught below.

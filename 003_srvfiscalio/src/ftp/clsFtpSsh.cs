@@ -952,9 +952,8 @@ namespace srv.fiscal.io.ftp
                     return _FtpClient;
                 }
             }
-            else
             {
-                //Se não pode utilizar o buffer, não pode utlizar a instância que está nele
+                //A instância do buffer que não será reutilizada é fechada
                 if (_FtpClient != null)
                 {
                     // Disconnect errors are ignored; the cache is cleared either way.

@@ -682,7 +682,6 @@ namespace srv.fiscal.io.ftp
                     return _FtpClient;
                 }
             }
-            else
             {
                 if (_FtpClient != null)
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using data.fiscal.io;
 using srv.fiscal.io;
@@ -132,6 +133,12 @@ namespace fiscal.io.Tests.channels
                 List<string> varNames = (await varFtpType.funcGetFileListAsync(varFolder)).GetObject<List<string>>("Object");
                 // the files only: not the result folder beside them (nor "." and "..")
                 Assert.Equal(new[] { _Key + ".pdf", _Key + ".xml" }, varNames.OrderBy(n => n));
+
+                // a request on another connection (the same server by its name) disconnects the buffered client first
+                object varClient = varFtpType.GetType().GetField("_FtpClient", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                varChannel.Ftp_Server = "localhost";
+                Assert.False((await varFtpType.funcGetFileListAsync(varFolder)).HasError);
+                Assert.False((bool)varClient.GetType().GetProperty("IsConnected").GetValue(varClient));
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading.Tasks;
 using data.fiscal.io;
 using srv.fiscal.io;
@@ -81,6 +82,13 @@ namespace fiscal.io.Tests.channels
             Assert.False(varReturn.HasError, varReturn.funcGetAllMessageResult());
             Assert.Contains(varName, varReturn.GetObject<List<string>>("Object"));
             File.Delete(varLocalFile);
+
+            // a request on another connection (the same server by its name) closes the buffered session first
+            Assert.False((await varFtp.funcGetFileListAsync(varFolder)).HasError);
+            WinSCP.Session varSession = (WinSCP.Session)typeof(clsFtpWinScp).GetField("_FtpClient", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            varChannel.Ftp_Server = "localhost";
+            Assert.False((await varFtp.funcGetFileListAsync(varFolder)).HasError);
+            Assert.False(varSession.Opened);
         }
     }
 }

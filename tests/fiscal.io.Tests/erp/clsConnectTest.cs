@@ -228,7 +228,8 @@ namespace fiscal.io.Tests.erp
             DateTime varDtBase = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
             string varKeyNow = "35" + varDtBase.ToString("yyMM") + CHAVE.Substring(6);
             string varCStr = await funcSetErpAsync("POSTGRESQL",
-                "DROP TABLE IF EXISTS wsge_ge018", "DROP TABLE IF EXISTS wsge_ge013", "DROP TABLE IF EXISTS wsge_ft118", "DROP TABLE IF EXISTS wsge_ne1106",
+                "DROP TABLE IF EXISTS wsge_ge018", "DROP TABLE IF EXISTS wsge_ge013", "DROP TABLE IF EXISTS wsge_ft118", "DROP TABLE IF EXISTS wsge_ne1106", "DROP TABLE IF EXISTS wsge_rm155",
+                "CREATE TABLE wsge_rm155 (nr_nfe varchar(60), dt_emissao timestamp, dt_recebimento timestamp, de_usu_atu varchar(20), cd_filial int, nr_nota_fiscal int)",
                 "CREATE TABLE wsge_ge018 (cd_filial int, dn_fantasia varchar(60), cd_cgcccpf varchar(20), cd_insc_est varchar(20), cd_municipio varchar(10))",
                 "CREATE TABLE wsge_ge013 (cd_municipio varchar(10), cd_uf char(2))",
                 "CREATE TABLE wsge_ft118 (dt_emissao timestamp, de_usuario varchar(20), cd_filial int, nr_nota_fiscal int, cd_especie varchar(5), cd_serie int)",
@@ -241,9 +242,10 @@ namespace fiscal.io.Tests.erp
             await funcSetProgramAsync("7");
             await new clsDataDoc().funcInsertAsync(new Document { Filial = CNPJ, Chave = varKeyNow });
             await new clsDataEstado().funcInsertAsync(new Estado { Code = "35", Sigla = "SP", Nome = "São Paulo" });
-            // the pointer's day 01 reads the same whether the database takes the date day or month first
-            await new clsDataParameter().funcSetAsync("EXTSYS-" + _ExtSystId + "-POINTER-DOC-TABLE-" + CNPJ + "-FT118", varDtBase.ToString("dd-MM-yyyy HH:mm:ss"), true, false);
-            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "WSGE", SysType = "PROC-FISCAL-WSGE", DbaType = "POSTGRESQL", DbaConStr = varCStr, TableSufixName = "wsge_", ForAllCompanies = "X", DFeFilial = "X", DFeDocOut = "X" });
+            // the pointer, the last day of the month before, reaches the database in its own date form, not the day-first culture's
+            await new clsDataParameter().funcSetAsync("EXTSYS-" + _ExtSystId + "-POINTER-DOC-TABLE-" + CNPJ + "-FT118", varDtBase.AddDays(-1).ToString("dd-MM-yyyy HH:mm:ss"), true, false);
+            await new clsDataParameter().funcSetAsync("EXTSYS-" + _ExtSystId + "-POINTER-DOC-TABLE-" + CNPJ + "-RM155", varDtBase.AddDays(-1).ToString("dd-MM-yyyy HH:mm:ss"), true, false);
+            await new clsDataExtSyst().funcInsertAsync(new ExtSyst { ID = _ExtSystId, Name = "WSGE", SysType = "PROC-FISCAL-WSGE", DbaType = "POSTGRESQL", DbaConStr = varCStr, TableSufixName = "wsge_", ForAllCompanies = "X", DFeFilial = "X", DFeDocIn = "X", DFeDocOut = "X" });
             funcAssertOk(await new clsTaskFunction(new clsTraceService()).funcConectivityAsync(_ExtSystId));
 
             // branch 5 has no city and is passed over; branch 8's state came from the prefixed city table, and header 123 was booked
